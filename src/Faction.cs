@@ -1,0 +1,17 @@
+using System;
+
+[Flags]
+public enum Faction
+{
+    /// <summary>
+    /// Flags: a single value can combine several factions.
+    /// </summary>
+    other = 1 << 0,
+    scavengers = 1 << 1,
+    faceless = 1 << 2,
+    remnants = 1 << 3,
+    mushrooms = 1 << 4,
+    chimaera = 1 << 5,
+    constructs = 1 << 6,
+    corruption = 1 << 7
+}

@@ -1,0 +1,41 @@
+using Newtonsoft.Json;
+using System;
+
+/// <summary>
+/// With CanWrite false the serializer writes values itself and never calls WriteJson. Integers
+/// become Int32; Convert.ToInt32 throws OverflowException outside that range.
+/// </summary>
+public class JsonInt32Converter : JsonConverter
+{
+    public override bool CanWrite
+    {
+        get { return false; }
+    }
+
+    public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+    {
+        throw new NotSupportedException();
+    }
+
+    public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+    {
+        if (reader.TokenType == JsonToken.Integer)
+        {
+            return Convert.ToInt32(reader.Value);
+        }
+
+        if (reader.TokenType == JsonToken.Float)
+        {
+            return Convert.ToSingle(reader.Value);
+        }
+
+        return serializer.Deserialize(reader);
+    }
+
+    public override bool CanConvert(Type objectType)
+    {
+        return objectType == typeof(Int32) ||
+               objectType == typeof(Int64) ||
+               objectType == typeof(Object);
+    }
+}

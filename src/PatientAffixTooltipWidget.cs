@@ -1,0 +1,48 @@
+using TMPro;
+using UnityEngine;
+using Mitevel.Localization;
+
+public class PatientAffixTooltipWidget : TooltipWidget<PatientAffixData>
+{
+    private GameDataDatabase _gameDataDb;
+    private TextMeshProUGUI _affixText;
+
+    protected override void DisplayTooltipInternal(PatientAffixData affix)
+    {
+        // The patient description key is tried first, then the transposition key. A characteristic
+        // affix falls back to its room affix description. For any other type the previous text
+        // stays.
+        string locAssessmentPatientDesc = LocUtility.Instance.GetLocStringText($"patientAffixPatientDesc_{affix.Id}");
+        string locAssessmentProsperoDesc = LocUtility.Instance.GetLocStringText($"patientAffixTranspoDesc_{affix.Id}");
+
+        if (!string.IsNullOrEmpty(locAssessmentPatientDesc))
+        {
+            _affixText.text = LocUtility.Instance.GetLocStringText($"patientAffixPatientDesc_{affix.Id}");
+        }
+        else if (!string.IsNullOrEmpty(locAssessmentProsperoDesc))
+        {
+            _affixText.text = LocUtility.Instance.GetLocStringText($"patientAffixTranspoDesc_{affix.Id}");
+        }
+        else if (affix.affixType == AffixType.characteristic)
+        {
+            // For this to work, a characteristic affix must store a string "affixId" that names an
+            // existing room affix.
+            RoomAffixData roomAffix = _gameDataDb.GetRoomAffixInstance((string)affix.GetAffixValue("affixId").value);
+            _affixText.text = roomAffix.description;
+        }
+
+        if (_doesScaleWithText)
+        {
+            ScaleToTextSize(_affixText);
+        }
+
+        AutoPose();
+    }
+
+    public PatientAffixTooltipWidget(RectTransform rectTransform, GameDataDatabase gameDataDb, Vector2 hBounds, Vector2 vBounds) : base(rectTransform, hBounds, vBounds)
+    {
+        _gameDataDb = gameDataDb;
+        _affixText = rectTransform.GetComponentInChildren<TextMeshProUGUI>();
+        ToggleTooltip(false);
+    }
+}

@@ -1,0 +1,9 @@
+public enum SynapseType
+{
+    /// <summary>
+    /// FORM is 0 and is the default.
+    /// </summary>
+    FORM,
+    EFFECT,
+    EFFICIENCY
+}
