@@ -130,7 +130,7 @@ public class AIDecisionManager
             WLog.Log("AIDecisionManager - null action", WLog.LogLevel.verbose);
 
             // Team 0 is the player's side; only other teams wander while the patient is unaware.
-            if (casterEntity.Team != 0 && Singleton<TranspositionPatientState>.Instance.AttentionLevel == TranspositionPatientState.PatientAttention.Unaware)
+            if (casterEntity.Team != 0 && Singleton<TranspositionPatientState>.Instance.AttentionLevel == PatientAttention.Unaware)
             {
                return ReturnUnawareAction(casterEntity, remainingAP);
             }
@@ -326,7 +326,7 @@ public class AIDecisionManager
             {
                 WLog.Log("AIDecisionManager - invalid movement action" + nextAction.Name, WLog.LogLevel.verbose);
 
-                if (Singleton<TranspositionPatientState>.Instance.AttentionLevel == TranspositionPatientState.PatientAttention.Unaware)
+                if (Singleton<TranspositionPatientState>.Instance.AttentionLevel == PatientAttention.Unaware)
                 {
                     return ReturnUnawareAction(casterEntity, remainingAP);
                 }
@@ -363,7 +363,7 @@ public class AIDecisionManager
                 // A negative cost is treated as an unusable path.
                 if (apCost > casterEntity.GetAttribute("Available instants").CurrentValue || apCost < 0)
                 {
-                    if (Singleton<TranspositionPatientState>.Instance.AttentionLevel == TranspositionPatientState.PatientAttention.Unaware)
+                    if (Singleton<TranspositionPatientState>.Instance.AttentionLevel == PatientAttention.Unaware)
                     {
                         return ReturnUnawareAction(casterEntity, remainingAP);
                     }
@@ -622,7 +622,7 @@ public class AIDecisionManager
         AISkillCastingConditions castingCond = s.SkillAIInformation.AIConditions;
 
         // ignore this skill if the patient isn't attentive and this skill is locked while unaware
-        if(Singleton<TranspositionPatientState>.Instance.AttentionLevel == TranspositionPatientState.PatientAttention.Unaware && s.SkillAIInformation.LockedWhileUnaware && entity.Team != 0)
+        if(Singleton<TranspositionPatientState>.Instance.AttentionLevel == PatientAttention.Unaware && s.SkillAIInformation.LockedWhileUnaware && entity.Team != 0)
         {
             return null;
         }
@@ -667,7 +667,7 @@ public class AIDecisionManager
             }
 
             // skip if enemy and patient is unaware
-            if (potentialSkillTarget.Team == 0 && entity.Team != 0 && Singleton<TranspositionPatientState>.Instance.AttentionLevel == TranspositionPatientState.PatientAttention.Unaware)
+            if (potentialSkillTarget.Team == 0 && entity.Team != 0 && Singleton<TranspositionPatientState>.Instance.AttentionLevel == PatientAttention.Unaware)
             {
                 continue;
             }

@@ -125,7 +125,7 @@ public class APWidget : EntityBoundWidget
             }
             else
             {
-                if (entity.Quality > CharacterQuality.None)
+                if (entity.Quality > Quality.NORMAL)
                 {
                     var color = _uiGraphicsSo.GetQualityColor(entity.Quality);
                     mask.color = Color.black;

@@ -762,7 +762,7 @@ public class AffixInterpreter : MonoBehaviour
     {
         // Only gloves carry the auto-attack effect that these modifiers change; other gear types
         // are left untouched here.
-        if(gear.Type != ItemData.ItemType.Gloves)
+        if(gear.Type != GearType.Gloves)
             return;
 
         switch (affixMod.ModifierType)

@@ -20,7 +20,7 @@ public class AlterationRecipeEngrave : IAlterationRecipe
         return "Engrave";
     }
 
-    public (string recipeName, string recipeDescription) GetRecipeNameAndDescription()
+    public (string name, string description) GetRecipeNameAndDescription()
     {
         return (Singleton<LocUtility>.Instance.GetLocStringText("alterationRecipe_Engrave"),
             Singleton<LocUtility>.Instance.GetLocStringText("alterationRecipe_EngraveDescription"));

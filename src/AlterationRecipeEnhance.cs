@@ -26,7 +26,7 @@ public class AlterationRecipeEnhance : IAlterationRecipe
 
     public bool IsPreviewObfuscated() { return false; }
 
-    public (string recipeName, string recipeDescription) GetRecipeNameAndDescription()
+    public (string name, string description) GetRecipeNameAndDescription()
     {
         return (Singleton<LocUtility>.Instance.GetLocStringText("alterationRecipe_Enhance"),
             Singleton<LocUtility>.Instance.GetLocStringText("alterationRecipe_EnhanceDescription"));

@@ -19,7 +19,7 @@ public class AlterationRecipeRefine : IAlterationRecipe
         return "Refine";
     }
 
-    public (string recipeName, string recipeDescription) GetRecipeNameAndDescription()
+    public (string name, string description) GetRecipeNameAndDescription()
     {
         return (Singleton<LocUtility>.Instance.GetLocStringText("alterationRecipe_Refine"),
             Singleton<LocUtility>.Instance.GetLocStringText("alterationRecipe_RefineDescription"));

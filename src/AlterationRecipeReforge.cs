@@ -26,7 +26,7 @@ public class AlterationRecipeReforge : IAlterationRecipe
 
     public bool IsPreviewObfuscated() { return true; }
 
-    public (string recipeName, string recipeDescription) GetRecipeNameAndDescription()
+    public (string name, string description) GetRecipeNameAndDescription()
     {
         return (Singleton<LocUtility>.Instance.GetLocStringText("alterationRecipe_Reforge"),
             Singleton<LocUtility>.Instance.GetLocStringText("alterationRecipe_ReforgeDescription"));

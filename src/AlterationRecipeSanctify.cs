@@ -26,7 +26,7 @@ public class AlterationRecipeSanctify : IAlterationRecipe
 
     public bool IsPreviewObfuscated() { return false; }
 
-    public (string recipeName, string recipeDescription) GetRecipeNameAndDescription()
+    public (string name, string description) GetRecipeNameAndDescription()
     {
         return (Singleton<LocUtility>.Instance.GetLocStringText("alterationRecipe_Sanctify"),
             Singleton<LocUtility>.Instance.GetLocStringText("alterationRecipe_SanctifyDescription"));

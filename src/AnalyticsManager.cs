@@ -12,7 +12,7 @@ using Mitevel.Patterns;
 /// </summary>
 public class AnalyticsManager : Singleton<AnalyticsManager>
 {
-        private string url = "https://api2.amplitude.com/2/httpapi";
+        [SerializeField] private string url = "https://api2.amplitude.com/2/httpapi";
         private string apiKey = "YOUR_AMPLITUDE_API_KEY";
         private UnityWebRequest webRequest;
         private UnityWebRequestAsyncOperation webRequestOperation;

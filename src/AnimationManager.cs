@@ -8,7 +8,7 @@ using UnityEngine.Events;
 using UnityEngine.Serialization;
 using Mitevel.Patterns;
 using Mitevel.Transposition;
-using Mitevel.Transposition.Skill;
+using static Mitevel.Transposition.Skill;
 
 public class AnimationManager
 {

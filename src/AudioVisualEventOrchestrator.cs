@@ -9,6 +9,8 @@ using Mitevel.Collections;
 using Mitevel.Coroutines;
 using Mitevel.Patterns;
 using Mitevel.Transposition;
+using Mitevel.TurnBasedEncounter;
+using Assets._Project.Scripts.MonoBehaviours.Managers;
 
 /// <summary>
 /// Central hub between gameplay and presentation. Gameplay calls Update with a string tag and
@@ -360,7 +362,7 @@ public class AudioVisualEventOrchestrator : ICallbackObserver, ISubject
     /// </summary>
     private System.Collections.IEnumerator PlayerStartTurnRoutine(TranspositionActor playerEntity, System.Action callback)
     {
-        if (_tbeManager.IsOutOfCombat && _mapManager.GetCurrentRoom().RoomCombatType == RoomCombatType.NONE)
+        if (_tbeManager.IsOutOfCombat && _mapManager.GetCurrentRoom().RoomCombatType == MapRoom.CombatType.NON_COMBAT)
         {
             _cameraMovementManager.RecoverFreeControl();
             callback?.Invoke();
@@ -391,7 +393,7 @@ public class AudioVisualEventOrchestrator : ICallbackObserver, ISubject
 
     private System.Collections.IEnumerator AIStartTurnRoutine(TranspositionActor entity, System.Action callback)
     {
-        if (_tbeManager.IsOutOfCombat && _mapManager.GetCurrentRoom().RoomCombatType == RoomCombatType.NONE)
+        if (_tbeManager.IsOutOfCombat && _mapManager.GetCurrentRoom().RoomCombatType == MapRoom.CombatType.NON_COMBAT)
         {
             callback?.Invoke();
             yield break;
@@ -486,7 +488,7 @@ public class AudioVisualEventOrchestrator : ICallbackObserver, ISubject
         {
             Notify("Delayed single target", null);
         }
-        else if (action.Caster.Team == Team.Team1 && action.Skill.GetSkillAlignment() == EffectAlignment.Offense)
+        else if (action.Caster.Team == EntityTeams.ENEMY && action.Skill.GetSkillAlignment() == EffectAlignment.Offense)
         {
             Notify("Delayed aoe", action.Skill.Id);
         }
@@ -920,7 +922,7 @@ public class AudioVisualEventOrchestrator : ICallbackObserver, ISubject
     {
         Vector3 worldPos = Singleton<IsometricWorldManager>.Instance.CoordinatesToIsometricPos(vfxInstanceData.targetPos.x, vfxInstanceData.targetPos.y, 1);
         _particleManager.DisplayParticleObject(vfxInstanceData.vfxType, vfxInstanceData.vfxId, worldPos, Vector3.zero, null, 0f, false, 1f, null, Quality.NORMAL, -1, "", 0f, -1);
-        if (vfxInstanceData.vfxType == ParticleManager.VFXType.effect)
+        if (vfxInstanceData.vfxType == ParticleManager.VFXType.effectApplication)
         {
             _audioManager.PlaySound(AudioManager.SFXType.effectSFX, vfxInstanceData.vfxId, 0f, 1f);
         }
@@ -1438,7 +1440,7 @@ public class AudioVisualEventOrchestrator : ICallbackObserver, ISubject
         else
         {
             Vector2 enemiesCenter = _gridFunctions.GetAverageWorldPosBetweenEntities(entities
-                .Where(e => e.Team != Team.Team0 && e.IsControlled)
+                .Where(e => e.Team != EntityTeams.PLAYER && e.IsControlled)
                 .ToList());
             yield return YieldForCameraMovement(enemiesCenter, _aveoSo.roomFadeInDuration, true, Ease.InOutExpo);
         }
@@ -1454,14 +1456,14 @@ public class AudioVisualEventOrchestrator : ICallbackObserver, ISubject
         foreach (TranspositionEntity entity in entities)
         {
             EntityAudioVisualState entityAVState = GetEntityAVState(entity);
-            if (entity.Team != Team.Team0 && entity.IsControlled)
+            if (entity.Team != EntityTeams.PLAYER && entity.IsControlled)
             {
                 entityAVState.OnActorSetupBeforeSpawn();
             }
         }
         foreach (TranspositionEntity entity in entities)
         {
-            if (entity.Team != Team.Team0 && entity.IsControlled)
+            if (entity.Team != EntityTeams.PLAYER && entity.IsControlled)
             {
                 EntityAudioVisualState entityAVState = GetEntityAVState(entity);
                 yield return entityAVState.OnActorSpawn(true);
@@ -1714,7 +1716,7 @@ public class AudioVisualEventOrchestrator : ICallbackObserver, ISubject
             _uiManager.EndTurnExitRoomWidget.SwitchMode(EndTurnExitRoomWidget.ButtonMode.hidden);
             EirisAudioVisualState.ReleaseInTurnFeedback();
             _playerRaycastAudioVisualState.ReleaseAllHoverTooltips();
-            if (room.RoomCombatType == RoomCombatType.NONE && room.IsRoomComplete)
+            if (room.RoomCombatType == MapRoom.CombatType.NON_COMBAT && room.IsRoomComplete)
             {
                 yield return new WaitForSeconds(0.1f);
                 TranspositionActor player = Singleton<PlayerEntityAccessor>.Instance.GetPlayerEntity();
@@ -1802,7 +1804,7 @@ public class AudioVisualEventOrchestrator : ICallbackObserver, ISubject
     /// </summary>
     private System.Collections.IEnumerator RoomExitToggleEvent(PlayerRoomExitState state, System.Action callback)
     {
-        if (state != PlayerRoomExitState.NONE)
+        if (state != PlayerRoomExitState.INVALID)
         {
             TranspositionActor player = Singleton<PlayerEntityAccessor>.Instance.GetPlayerEntity();
             Transform playerTransform = Singleton<IsometricWorldManager>.Instance.GetEntityTransform(player.EID).GetTransform();
@@ -1823,7 +1825,7 @@ public class AudioVisualEventOrchestrator : ICallbackObserver, ISubject
                 return currentCoordinates != initialCoordinates && exits.Contains(currentCoordinates);
             });
         }
-        _uiManager.EndTurnExitRoomWidget.SwitchMode(state != PlayerRoomExitState.NONE ? EndTurnExitRoomWidget.ButtonMode.exitRoom : EndTurnExitRoomWidget.ButtonMode.hidden);
+        _uiManager.EndTurnExitRoomWidget.SwitchMode(state != PlayerRoomExitState.INVALID ? EndTurnExitRoomWidget.ButtonMode.exitRoom : EndTurnExitRoomWidget.ButtonMode.hidden);
         callback?.Invoke();
     }
 
@@ -2141,7 +2143,7 @@ public class AudioVisualEventOrchestrator : ICallbackObserver, ISubject
             _playerRaycastAudioVisualState.OnRoomStateUpdate(_mapManager.GetCurrentRoom());
         }
         // "Summoned ally" is only for non-player team-0 spawns during combat.
-        if (entity.Team == Team.Team0 && !_tbeManager.IsOutOfCombat && entity.EID != Singleton<PlayerEntityAccessor>.Instance.GetPlayerEid())
+        if (entity.Team == EntityTeams.PLAYER && !_tbeManager.IsOutOfCombat && entity.EID != Singleton<PlayerEntityAccessor>.Instance.GetPlayerEid())
         {
             Notify("Summoned ally", null);
         }
@@ -2167,7 +2169,7 @@ public class AudioVisualEventOrchestrator : ICallbackObserver, ISubject
     private void SetIsWaitingRoutine(InputLockLevel lockLevel, System.Action callback)
     {
         WLog.Log("Set lock is waiting " + lockLevel + " at time " + Time.time, WLog.LogLevel.fundamental);
-        bool isLocked = lockLevel != InputLockLevel.NONE;
+        bool isLocked = lockLevel != InputLockLevel.UNLOCKED;
         if (isLocked)
         {
             _cursorManager.SwapToCursor(CursorManager.CursorType.Default, false);

@@ -7,6 +7,7 @@ using Mitevel.Patterns;
 using Mitevel.Transposition;
 using DG.Tweening;
 using UnityEngine.Serialization;
+using Action = System.Action;
 
 /// <summary>
 /// A class responsible for controlling the camera. Features activation/deactivation of free control,
@@ -71,6 +72,7 @@ public class CameraMovementManager : MonoBehaviour, ICallbackSubject
 
     public enum CameraDirection
     {
+        NONE = 0,
         RIGHT = 1,
         UP = 2,
         LEFT = 4,
@@ -154,7 +156,7 @@ public class CameraMovementManager : MonoBehaviour, ICallbackSubject
             }
         }
 
-        if (freeControlMode && GameFlowManager.Instance.InputLockLevel < InputLockLevel.Total)
+        if (freeControlMode && GameFlowManager.Instance.InputLockLevel < InputLockLevel.SOFT_LOCKED)
         {
             var screenWidth = Screen.width;
             var screenHeight = Screen.height;

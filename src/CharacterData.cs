@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using UnityEngine;
 using Mitevel.Transposition;
+using Action = System.Action;
 
 /// <summary>
 /// Saved hero state: entity data, attribute values, gear and mind-tree passive effects, and level

@@ -280,8 +280,8 @@ public class CombatLog : MonoBehaviour
     
     public void Toggle()
     {
-        // Ignored while input is locked at Locked or higher.
-        if (Singleton<GameFlowManager>.Instance.InputLockLevel >= GameFlowManager.InputLockLevel.Locked)
+        // Ignored while input is locked at HARD_LOCKED or higher.
+        if (Singleton<GameFlowManager>.Instance.InputLockLevel >= InputLockLevel.HARD_LOCKED)
             return;
 
         // Only the mask child is shown or hidden; the component itself stays active and keeps

@@ -142,7 +142,7 @@ public class CraftedSkillTooltipWidget : TooltipWidget<Skill>
             // numbered rows then list the summon's override effects.
             Effect summonEffect = item.Effects[0];
             _formSummonEffectObject.effectText.text =
-                _descriptionParser.ParseEffect(summonEffect, EffectTargetType.Ally, false, 0, true, item);
+                _descriptionParser.ParseEffect(summonEffect, EffectTargetType.ALLY, false, 0, true, item);
             _formSummonEffectObject.effectText.font = item.AwarenessCost > 0 ? _awarenessEffectFont : _baseEffectFont;
             _formSummonEffectObject.go.SetActive(true);
 
@@ -170,7 +170,7 @@ public class CraftedSkillTooltipWidget : TooltipWidget<Skill>
             // their base position otherwise.
             effectObject.SetOffsetYPos(hasSummon);
             effectObject.effectText.text =
-                _descriptionParser.ParseEffect(effects[i], EffectTargetType.Ally, false, 0, false, null);
+                _descriptionParser.ParseEffect(effects[i], EffectTargetType.ALLY, false, 0, false, null);
             effectObject.effectText.font = item.AwarenessCost > 0 ? _awarenessEffectFont : _baseEffectFont;
             effectObject.go.SetActive(true);
 

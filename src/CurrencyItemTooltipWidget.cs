@@ -44,7 +44,7 @@ public class CurrencyItemTooltipWidget : TooltipWidget<SimpleItemizable>
 
 		// Common items use the chargedInstant colour; every other quality takes its colour from
 		// the graphics asset.
-		Color col = ( item.Quality == GenericItem.eItemQuality.common ) ?
+		Color col = ( item.Quality == Quality.NORMAL ) ?
 			_uiGraphicsSo.chargedInstant : _uiGraphicsSo.GetQualityColor(item.Quality);
 
 		_nameText.color = col;

@@ -8,7 +8,9 @@ using Mitevel.Coroutines;
 using Mitevel.Patterns;
 using Mitevel.Transposition;
 using Mitevel.Transposition.Attributes;
+using Mitevel.TurnBasedEncounter;
 using Random = UnityEngine.Random;
+using Action = System.Action;
 
 public class DeathManager : ICallbackSubject, ISubject
 {
@@ -234,7 +236,7 @@ public class DeathManager : ICallbackSubject, ISubject
         WLog.Log("KillEntityRoutine on " + entity.DebugCredentials + " 2.1 at time " + Time.time, WLog.LogLevel.verbose);
 
         // Update progression state to record kill of this entity
-        if (_gameState?.progressionState != null && entity.IsControlled && entity.Team == (int)PLAYER_TEAMS.ENEMY)
+        if (_gameState?.progressionState != null && entity.IsControlled && entity.Team == EntityTeams.ENEMY)
             _gameState.progressionState.AddCreatureKill(string.IsNullOrEmpty(entity.SharedId) ? entity.Id : entity.SharedId);
 
         // Remove invisibility
@@ -262,7 +264,7 @@ public class DeathManager : ICallbackSubject, ISubject
 
         WLog.Log("KillEntityRoutine on " + entity.DebugCredentials + " 2.3 at time " + Time.time, WLog.LogLevel.verbose);
         // Gain instability on ally death attribute
-        if (entity.Team == (int)PLAYER_TEAMS.ALLY)
+        if (entity.Team == EntityTeams.PLAYER)
         {
             if (Singleton<PlayerEntityAccessor>.Instance.GetPlayerEntity().TryGetAttribute("Instability on ally death")?.CurrentValue > 0)
                 AddInstabilityOnAllyDeath();
@@ -328,7 +330,7 @@ public class DeathManager : ICallbackSubject, ISubject
                 deathSkill.OverrideEffects(effects);
             }
             
-            if (entity.Team != (int)PLAYER_TEAMS.ALLY)
+            if (entity.Team != EntityTeams.PLAYER)
             {
                 // Exception for TranspositionImpulse if triggered by an elite modifier
                 if ((entity.Tags & TranspositionEntity.EntityTags.impulse) != 0) 
@@ -378,7 +380,7 @@ public class DeathManager : ICallbackSubject, ISubject
                     {
                         var deathSkill = _gameDataDb.GetSkillInstance(skillId);
 
-                        if (entity.Team != (int)PLAYER_TEAMS.ALLY)
+                        if (entity.Team != EntityTeams.PLAYER)
                         {
                             var deathSkillAction = _actionBuilder.ReturnAction(entity, 99, entity.Position, entity.Position,
                                 deathSkill, true) as SkillAction;
@@ -446,10 +448,10 @@ public class DeathManager : ICallbackSubject, ISubject
             var actor = (TranspositionActor)entity;
             if (!_objectivesManager.IsTranspositionComplete || entity.IsObjective)
             {
-                if (entity.Team != (int)PLAYER_TEAMS.ALLY)
+                if (entity.Team != EntityTeams.PLAYER)
                     EntitiesKilledThisTurn++;
 
-                if (_tbeManager.EntityInTurn.Team == (int)PLAYER_TEAMS.ALLY)
+                if (_tbeManager.EntityInTurn.Team == EntityTeams.PLAYER)
                 {
                     EntitiesKilledByLastSkill++;
                     EntitiesKilledByLastSkillPositions.Add(entity.Position);
@@ -480,7 +482,7 @@ public class DeathManager : ICallbackSubject, ISubject
 
         WLog.Log("KillEntityRoutine on " + entity.DebugCredentials + " 10 at time " + Time.time, WLog.LogLevel.verbose);
         // Manage input and input lock and release only if the boss isn't yet defeated
-        var playerIsAlive = !_objectivesManager.IsTranspositionComplete && _tbeManager.EntitiesInTurnOrder.Where(x => x.Team == (int)PLAYER_TEAMS.ENEMY && x.IsControlled).ToList()?.Count > 0;
+        var playerIsAlive = !_objectivesManager.IsTranspositionComplete && _tbeManager.EntitiesInTurnOrder.Where(x => x.Team == EntityTeams.ENEMY && x.IsControlled).ToList()?.Count > 0;
         if (playerIsAlive)
         {
             Singleton<GameFlowManager>.Instance.ReleaseLockLevel(_inputLockIds[0]);
@@ -642,7 +644,7 @@ public class DeathManager : ICallbackSubject, ISubject
         }
 
         // Turning off a technique makes the player summons fleeting
-        if (entity.Team == (int)PLAYER_TEAMS.ALLY)
+        if (entity.Team == EntityTeams.PLAYER)
         {
             if (entity.StatusComponent.FleetingValue && entity.StatusComponent.SummonedValue)
             {
@@ -651,7 +653,7 @@ public class DeathManager : ICallbackSubject, ISubject
             }
         }
         // Turning off a ward makes the enemy summons fleeting
-        else if (entity.Team == (int)PLAYER_TEAMS.NEUTRAL)
+        else if (entity.Team == EntityTeams.SELECTABLE_ALLY)
         {
             if (entity.StatusComponent.SummonedValue && (entity.Tags & TranspositionEntity.EntityTags.impulse) != 0)
             {
@@ -810,7 +812,7 @@ public class DeathManager : ICallbackSubject, ISubject
     {
         var playerActor = Singleton<PlayerEntityAccessor>.Instance.GetPlayerEntity();
 
-        if (entity.Team == (int)PLAYER_TEAMS.ENEMY && entity.IsControlled)
+        if (entity.Team == EntityTeams.ENEMY && entity.IsControlled)
         {
             // refresh player status, enemies with lasting effects are capable of applying methods on death that target remains
             var keys = entity.StatusComponent.ActiveLastingEffects.Keys.ToArray();
@@ -870,7 +872,7 @@ public class DeathManager : ICallbackSubject, ISubject
         }
         
         // Apply player affliction attributes
-        if (entity.Team == (int)PLAYER_TEAMS.ENEMY && entity.IsControlled)
+        if (entity.Team == EntityTeams.ENEMY && entity.IsControlled)
         {
             // Enemies spread player afflictions on death attribute
             if (playerActor.TryGetAttribute("Enemies spread afflictions on death")?.CurrentValue > 0)
@@ -908,7 +910,7 @@ public class DeathManager : ICallbackSubject, ISubject
             }
         }
         // Apply ally attributes
-        if (entity.Team == (int)PLAYER_TEAMS.ALLY)
+        if (entity.Team == EntityTeams.PLAYER)
         {
             // Growth totem hp damage to owner on death attribute
             if (entity.IsControlled && (entity.Tags & TranspositionEntity.EntityTags.immobile) != 0)
@@ -917,7 +919,7 @@ public class DeathManager : ICallbackSubject, ISubject
                 if (hpLossPct > 0)
                 {
                     var effectHpDamage = new Modifier("Hp", (long)Mathf.RoundToInt(entity.GetAttribute("Hp").MaxValue * hpLossPct * 0.01f));
-                    var effectDmgTypeHpDamage = new Modifier("Dmg type", (long)DamageType.true_damage); // true damage type so that sv cant lscc
+                    var effectDmgTypeHpDamage = new Modifier("Dmg type", (long)DamageType.pure); // true damage type so that sv cant lscc
                     var damageEffectType = new Effect(EffectType.Instant, EffectAlignment.Offense, "Damage",
                         "Instant damage", EffectTargetType.ALLY, new Modifier[] { effectHpDamage, effectDmgTypeHpDamage },
                         0, false, false, new Modifier[0], new Modifier[0], new Modifier[0], new EffectApplicationAttributes(), "", false, false, false, false);
@@ -955,11 +957,11 @@ public class DeathManager : ICallbackSubject, ISubject
         {
             var onDeathBurstEffectParent = _gameDataDb.GetSkillInstance("AlliesBurstOnDeath_Explode");
             var effectBurstHpDamage = new Modifier("Hp", (long)Mathf.RoundToInt(entity.GetAttribute("Hp").MaxValue * allyBurst * 0.01f));
-            var effectDmgTypeHpDamage = new Modifier("Dmg type", (long)DamageType.true_damage); // true damage type so that sv cant lscc
+            var effectDmgTypeHpDamage = new Modifier("Dmg type", (long)DamageType.pure); // true damage type so that sv cant lscc
             var effectCustomHpDamage = new Modifier("Custom", (long)CustomDamageType.ally_burst_on_death); // Mark as burst of ally death
             var allyFF = (playerActor.TryGetAttribute("Friendly fire")?.CurrentValue ?? 0) > 0;
             var onDeathBurstEffectType = new Effect(EffectType.Instant, EffectAlignment.Offense, "Damage", 
-            "Instant damage", allyFF ? EffectTargetType.ALLY_FRIENDLY_FIRE_ONLY : EffectTargetType.FOE, 
+            "Instant damage", allyFF ? EffectTargetType.ALLY | EffectTargetType.FOE : EffectTargetType.FOE, 
             new Modifier[] { effectBurstHpDamage, effectDmgTypeHpDamage, effectCustomHpDamage},
             0, false, false, new Modifier[0], new Modifier[0], new Modifier[0], new EffectApplicationAttributes(), "", false, false, false, false);
 

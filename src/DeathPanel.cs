@@ -11,6 +11,7 @@ using Mitevel.Coroutines;
 using Mitevel.InputManaging;
 using Mitevel.Patterns;
 using Mitevel.Transposition;
+using Action = System.Action;
 
 #pragma warning disable CS0618 // Obsolete
 /// <summary>

@@ -8,10 +8,11 @@ using UnityEngine.Networking;
 /// </summary>
 public class DebugAmplitudeAPICall : MonoBehaviour
 {
+    [SerializeField] private string apiUrl = "https://api2.amplitude.com/2/httpapi";
+
     IEnumerator Start()
     {
         string jsonBody = "{\"api_key\":\"YOUR_AMPLITUDE_API_KEY\",\"events\":[{\"user_id\":\"15315215431351\",\"event_type\":\"test_connexion\",\"event_properties\":{\"testInt\":450,\"testBool\":false,\"testString\":\"This test works\"}}]}";
-        string apiUrl = "https://api2.amplitude.com/2/httpapi";
 
         // Convert the JSON body to bytes
         byte[] jsonBodyBytes = Encoding.UTF8.GetBytes(jsonBody);

@@ -8,6 +8,7 @@ using UnityEngine.UI;
 using Mitevel.Patterns;
 using Mitevel.Transposition;
 using Mitevel.Transposition.MapEditor;
+using Mitevel.TurnBasedEncounter;
 using Mitevel.Collections;
 
 public partial class DescriptionParser : MonoBehaviour
@@ -1827,7 +1828,7 @@ public partial class DescriptionParser : MonoBehaviour
                 var foulgroundMods = effect.GetOnTickModifiers("Hp");
                 // Allies see the damage tick (first Hp modifier), while others see the heal tick
                 // (second Hp modifier) with the generic template.
-                if (entity.Team == (int) TranspositionEntity.eTeam.ALLY) 
+                if (entity.Team == EntityTeams.PLAYER) 
                 {
                     result = Singleton<LocUtility>.Instance.GetLocStringText("parsePersEffectFoulgroundPlayer");
                     result = result.Replace("{colorCode}", _colors[DescColorType.damagePure]);
@@ -1855,7 +1856,7 @@ public partial class DescriptionParser : MonoBehaviour
                 break;
             
             case "Haze":
-                if (entity.Team == (int) TranspositionEntity.eTeam.ALLY) 
+                if (entity.Team == EntityTeams.PLAYER) 
                 {
                     result = Singleton<LocUtility>.Instance.GetLocStringText("parsePersEffectHazePlayer");
                     result = result.Replace("{colorCode}", _colors[DescColorType.Debuff]);
@@ -1868,7 +1869,7 @@ public partial class DescriptionParser : MonoBehaviour
                 break;
             
             case "Thick haze":
-                if (entity.Team == (int) TranspositionEntity.eTeam.ALLY) 
+                if (entity.Team == EntityTeams.PLAYER) 
                 {
                     result = Singleton<LocUtility>.Instance.GetLocStringText("parsePersEffectThickhazePlayer");
                     result = result.Replace("{colorCode}", _colors[DescColorType.Debuff]);
@@ -1998,7 +1999,7 @@ public partial class DescriptionParser : MonoBehaviour
             
             case "Instability":
                 result = result.Replace("{colorCode}", _colors[DescColorType.Gameplay]);
-                if (entity.Team == (int) TranspositionEntity.eTeam.ALLY)
+                if (entity.Team == EntityTeams.PLAYER)
                 {
                     result += Singleton<LocUtility>.Instance.GetLocStringText("parsePersEffectInstabilityPlayer");
                 }
@@ -2479,9 +2480,9 @@ public partial class DescriptionParser : MonoBehaviour
     {
         switch (team)
         {
-            case (int) TranspositionEntity.eTeam.ALLY: return Singleton<LocUtility>.Instance.GetLocStringText("teamLabel_PlayerTeam");
-            case (int) TranspositionEntity.eTeam.NEUTRAL:
-            case (int) TranspositionEntity.eTeam.ENEMY: return Singleton<LocUtility>.Instance.GetLocStringText("teamLabel_MindTeam");
+            case EntityTeams.PLAYER: return Singleton<LocUtility>.Instance.GetLocStringText("teamLabel_PlayerTeam");
+            case EntityTeams.SELECTABLE_ALLY:
+            case EntityTeams.ENEMY: return Singleton<LocUtility>.Instance.GetLocStringText("teamLabel_MindTeam");
             default: return Singleton<LocUtility>.Instance.GetLocStringText("teamLabel_Default");
         }
     }

@@ -100,7 +100,7 @@ public class DoorPointerHandler : MonoBehaviour
             return;
         }
         // Acts only when the exit cursor is showing and input is fully unlocked.
-        if (_doorTilePosition != Position2D.invalid && _cursorManager.CurrentCursorType == CursorManager.CursorType.ExitRoom && GameFlowManager.Instance.InputLockLevel <= InputLockLevel.None)
+        if (_doorTilePosition != Position2D.invalid && _cursorManager.CurrentCursorType == CursorManager.CursorType.ExitRoom && GameFlowManager.Instance.InputLockLevel <= InputLockLevel.UNLOCKED)
         {
             var allEntities = _turnBasedEncounterManager.GetAllEntities();
             if (!CollectionsUtility.NullOrEmpty(allEntities))

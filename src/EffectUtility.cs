@@ -4,13 +4,13 @@ using Mitevel.Transposition;
 
 /// <summary>
 /// Merges effect alignments with bitwise OR, so the result holds every flag found; a null or empty
-/// list gives neutral.
+/// list gives NONE.
 /// </summary>
 public static class EffectUtility
 {
     public static EffectAlignment GetAlignement(List<Effect> effects)
     {
-        EffectAlignment align = EffectAlignment.neutral;
+        EffectAlignment align = EffectAlignment.NONE;
         if (effects != null)
         {
             foreach (var effect in effects)
@@ -23,7 +23,7 @@ public static class EffectUtility
 
     public static EffectAlignment GetAlignement(List<TileEffect> tileEffects)
     {
-        EffectAlignment align = EffectAlignment.neutral;
+        EffectAlignment align = EffectAlignment.NONE;
         if (tileEffects != null)
         {
             foreach (var effect in tileEffects)

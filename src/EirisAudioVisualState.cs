@@ -10,6 +10,7 @@ using Mitevel.Basics;
 using Mitevel.Coroutines;
 using Mitevel.Patterns;
 using Mitevel.Transposition;
+using Action = System.Action;
 
 public class EirisAudioVisualState : EntityAudioVisualState
 {

@@ -5,6 +5,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Mitevel.Transposition;
 using Mitevel.Utility;
+using Action = System.Action;
 
 /// <summary>
 /// Card introducing an enemy. The close button stays disabled until the fade-in completes, and the

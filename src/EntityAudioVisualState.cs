@@ -32,6 +32,7 @@ using Mitevel.Collections;
 using Mitevel.Logging;
 using Mitevel.Graphics;
 using Mitevel.Transposition.Interface;
+using Action = System.Action;
 
 /// <summary>
 /// Per-entity audio-visual state. It owns the ids of every particle, tile effect, line renderer,
@@ -177,7 +178,7 @@ public class EntityAudioVisualState
 		// revealed. The same rule gates movement particles and spawn effects below.
 		if (!_entity.StatusComponent.InvisibleValue || _entity.Team != 1)
 		{
-			_tileVfxId_InTurn = _tileVfxManager.DisplayTileEffects(new List<Position2D>() { _entity.Position }, _isAlly ? TileVisualEffectManager.TileEffectType.ALLIED_IN_TURN : TileVisualEffectManager.TileEffectType.ENEMY_IN_TURN);
+			_tileVfxId_InTurn = _tileVfxManager.DisplayTileEffects(new List<Position2D>() { _entity.Position }, _isAlly ? TileVisualEffectManager.TileEffectType.ALLY_TURN_SELECTION : TileVisualEffectManager.TileEffectType.AI_TURN_SELECTION);
 		}
 
 		_uiManager.ToggleEntityWidgetCg(_entity, EntityWidgetContainer.EntityActivity.inTurn, true, -1);
@@ -928,7 +929,7 @@ public class EntityAudioVisualState
 					// restored only if this actor is currently in turn.
 					if (_actor != null && _tbeManager.IsEntityInTurn(_actor))
 					{
-						_tileVfxId_InTurn = _tileVfxManager.DisplayTileEffects(new List<Position2D>() { _entity.Position }, _isAlly ? TileVisualEffectManager.TileEffectType.ALLIED_IN_TURN : TileVisualEffectManager.TileEffectType.ENEMY_IN_TURN);
+						_tileVfxId_InTurn = _tileVfxManager.DisplayTileEffects(new List<Position2D>() { _entity.Position }, _isAlly ? TileVisualEffectManager.TileEffectType.ALLY_TURN_SELECTION : TileVisualEffectManager.TileEffectType.AI_TURN_SELECTION);
 					}
 
 					// The movement loop was suppressed while invisible. It is restarted if the
@@ -2608,15 +2609,15 @@ public class EntityAudioVisualState
 	protected void FadeOutEntityBeforeInstantMovement(float duration, string particlesAndAudioId, bool isVfxOverriden)
 	{
 		DissolveEntityOut(duration);
-		DisplayVfxOnEntityMesh(isVfxOverriden ? ParticleManager.VFXType.misc : ParticleManager.VFXType.entityStateChange, particlesAndAudioId, false);
-		_audioManager.PlaySound(isVfxOverriden ? AudioManager.SFXType.transpoSFX : AudioManager.SFXType.transitionSFX, particlesAndAudioId);
+		DisplayVfxOnEntityMesh(isVfxOverriden ? ParticleManager.VFXType.misc : ParticleManager.VFXType.entityAnim, particlesAndAudioId, false);
+		_audioManager.PlaySound(isVfxOverriden ? AudioManager.SFXType.transpoSFX : AudioManager.SFXType.entityAnim, particlesAndAudioId);
 	}
 
 	protected void FadeInEntityAfterInstantMovement(float duration, string particlesAndAudioId, Position2D targetPos, bool isVfxOverriden)
 	{
 		DissolveEntityIn(duration);
-		DisplayVfxOnEntityMesh(isVfxOverriden ? ParticleManager.VFXType.misc : ParticleManager.VFXType.entityStateChange, particlesAndAudioId, false);
-		_audioManager.PlaySound(isVfxOverriden ? AudioManager.SFXType.transpoSFX : AudioManager.SFXType.transitionSFX, particlesAndAudioId);
+		DisplayVfxOnEntityMesh(isVfxOverriden ? ParticleManager.VFXType.misc : ParticleManager.VFXType.entityAnim, particlesAndAudioId, false);
+		_audioManager.PlaySound(isVfxOverriden ? AudioManager.SFXType.transpoSFX : AudioManager.SFXType.entityAnim, particlesAndAudioId);
 
 		if (!_tbeManager.IsOutOfCombat && _tileVfxId_InTurn != -1)
 		{

@@ -8,6 +8,7 @@ using Mitevel.Collections;
 using Mitevel.Coroutines;
 using Mitevel.Patterns;
 using Mitevel.Transposition;
+using Action = System.Action;
 
 /// <summary>
 /// Spawns lists of entities through one coroutine and reports spawn feedback and first encounters
@@ -140,10 +141,10 @@ public class EntitySpawner : ICallbackSubject
         // Spawning waits for any death in progress to finish first.
         yield return new WaitUntil(()=> !_deathManager.IsEntityDying);
         
-        // Without an initialized game state there is no map difficulty, so tier Z is used.
+        // Without an initialized game state there is no map difficulty, so tier T0 is used.
         Tier scale = _gameState.isInitialized
             ? _proceduralGenerationSO.GetTier(_gameState.transpositionData.patient.MapData.averageDifficultyScore)
-            : Tier.Z;
+            : Tier.T0;
 
         for (int i = 0; i < entities.Count; i++)
         {

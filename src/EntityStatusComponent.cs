@@ -9,6 +9,7 @@ using Mitevel.Basics;
 using Mitevel.Patterns;
 using Mitevel.Transposition;
 using Attribute = Mitevel.Attribute;
+using Action = System.Action;
 
 /// <summary>
 /// Holds one unit's status state: the effect attributes keyed by effect name, the lasting effect

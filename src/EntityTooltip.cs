@@ -243,7 +243,7 @@ public class EntityTooltip : TooltipBase<TranspositionEntity> {
 
         Color qualityColor = _uiGraphicsSo.lightBlue;
         string qualityLabel = "";
-        if (entity.Quality == EntityQuality.Baseform) {
+        if (entity.Quality == Quality.NORMAL) {
             _qualityOutline.gameObject.SetActive(false);
             _headerBgOutline.color = _uiGraphicsSo.lightBlue;
             // A base-form unit that is controlled and on team 1 gets a pink header icon; the type
@@ -459,7 +459,7 @@ public class EntityTooltip : TooltipBase<TranspositionEntity> {
                         case EffectAlignment.Defense:
                             name = _uiGraphicsSo.ColoredText(_descriptionParser.ParsePersistentEffectNameWithStacks(effect, entity), _uiGraphicsSo.positiveGreen);
                             break;
-                        case EffectAlignment.Mixed:
+                        case EffectAlignment.Offense | EffectAlignment.Defense:
                             name = _uiGraphicsSo.ColoredText(_descriptionParser.ParsePersistentEffectNameWithStacks(effect, entity), _uiGraphicsSo.neutralYellow);
                             break;
                         case EffectAlignment.Offense:
@@ -589,7 +589,7 @@ public class EntityTooltip : TooltipBase<TranspositionEntity> {
                     _headerIcon.sprite = _iconsSo.GetEntityTypeIcon("Enemy");
                 }
 
-                _headerIcon.color = entity.Quality == EntityQuality.Baseform ? _uiGraphicsSo.highlightPink : _uiGraphicsSo.GetQualityColor(entity.Quality);
+                _headerIcon.color = entity.Quality == Quality.NORMAL ? _uiGraphicsSo.highlightPink : _uiGraphicsSo.GetQualityColor(entity.Quality);
             }
         }
         else {

@@ -199,11 +199,11 @@ public class FTUEObserver : MonoBehaviour, IObserver
                         {
                             eventId = "Opened forge with fusion";
                         }
-                        else if (_gameState.progressionState.completedFTUEEvents.Contains("Opened forge with summon form") == false && _gameState.characterState.synapseInventory.ItemList.Find(x => x.StoredData.Type == ItemAffix.SynapseEffect.Summon && ( (x.StoredData.SynapseTags & ItemAffix.SynapseTags.SummonAutomaton) != 0 || (x.StoredData.SynapseTags & ItemAffix.SynapseTags.SummonTotem) != 0 )) != null)
+                        else if (_gameState.progressionState.completedFTUEEvents.Contains("Opened forge with summon form") == false && _gameState.characterState.synapseInventory.ItemList.Find(x => x.StoredData.Type == SynapseType.FORM && ( (x.StoredData.SynapseTags & ItemAffix.SynapseTags.SummonAutomaton) != 0 || (x.StoredData.SynapseTags & ItemAffix.SynapseTags.SummonTotem) != 0 )) != null)
                         {
                             eventId = "Opened forge with summon form";
                         }
-                        else if (_gameState.progressionState.completedFTUEEvents.Contains("Opened forge with rare synapse") == false && _gameState.characterState.synapseInventory.ItemList.Find(x => x.StoredData.Quality > ItemAffix.EQuality.Standard) != null)
+                        else if (_gameState.progressionState.completedFTUEEvents.Contains("Opened forge with rare synapse") == false && _gameState.characterState.synapseInventory.ItemList.Find(x => x.StoredData.Quality > Quality.NORMAL) != null)
                         {
                             eventId = "Opened forge with rare synapse";
                         }
@@ -246,7 +246,7 @@ public class FTUEObserver : MonoBehaviour, IObserver
                         }
                     }
 
-                    if (patients.Find(x => x.Quality > ItemAffix.EQuality.Standard) != null)
+                    if (patients.Find(x => x.Quality > Quality.NORMAL) != null)
                     {
                         ReceiveNotification("Opened patients menu with rare patient", null);
                     }

@@ -11,6 +11,7 @@ using Mitevel.InputManaging;
 using Mitevel.Patterns;
 using Mitevel.Transposition;
 using Mitevel.Utility;
+using Action = System.Action;
 
 /// <summary>
 /// Drives a single tooltip panel at a time; tooltips that cannot be shown yet are pushed on

@@ -6,6 +6,7 @@ public enum Faction
     /// <summary>
     /// Flags: a single value can combine several factions.
     /// </summary>
+    none = 0,
     other = 1 << 0,
     scavengers = 1 << 1,
     faceless = 1 << 2,
@@ -13,5 +14,6 @@ public enum Faction
     mushrooms = 1 << 4,
     chimaera = 1 << 5,
     constructs = 1 << 6,
-    corruption = 1 << 7
+    corruption = 1 << 7,
+    Conclave = 1 << 8
 }

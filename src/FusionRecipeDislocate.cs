@@ -55,7 +55,7 @@ public class FusionRecipeDislocate : IFusionRecipe
 
 
         // HOLLOW quality cannot be regenerated.
-        if (synapses.Count != 1 || synapses[0].GetQuality() == Quality.HOLLOW)
+        if (synapses.Count != 1 || synapses[0].GetQuality() == Quality.NORMAL)
             return false;
 
         foreach (var synapse in synapses)

@@ -49,7 +49,7 @@ public class FusionRecipePurify : IFusionRecipe
         }
 
         // Common cannot go lower, so quality minus one never falls below it.
-        if (synapses[0].StoredData.Quality == Quality.COMMON)
+        if (synapses[0].StoredData.Quality == Quality.NORMAL)
         {
             return false;
         }

@@ -67,7 +67,7 @@ public class FusionRecipeQuantumShift : IFusionRecipe
             return false;
         }
 
-        SynapseData synapseData = synapses[0].StoredData;
+        Synapse synapseData = synapses[0].StoredData;
         if (synapseData.IsUnique)
         {
             return false;

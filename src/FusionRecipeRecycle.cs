@@ -50,7 +50,7 @@ public class FusionRecipeRecycle : IFusionRecipe
         }
         foreach (SynapseItem synapse in synapses)
         {
-            SynapseData synapseData = synapse.StoredData;
+            Synapse synapseData = synapse.StoredData;
             if (synapseData.IsUnique)
             {
                 return false;

@@ -58,9 +58,9 @@ public class FusionRecipeSynthesize : IFusionRecipe
             return false;
         }
 
-        SynapseData synapseData = synapses[0].StoredData;
-        // Modules at T8 or above cannot be fused further.
-        if (synapseData.Tier >= Tier.T8)
+        Synapse synapseData = synapses[0].StoredData;
+        // Modules at T4 or above cannot be fused further.
+        if (synapseData.Tier >= Tier.T4)
         {
             return false;
         }
@@ -112,8 +112,8 @@ public class FusionRecipeSynthesize : IFusionRecipe
             GenericItem.eItemType.synapse, -1, 0, 0f, null, null,
             constrainedParams: !string.IsNullOrEmpty(synapses[0].StoredData.TierFusionResultSynapse) ? new List<ConstrainedItemGenerationParams> {
                 new(GenericItem.eItemType.synapse, synapses[0].StoredData.TierFusionResultSynapse, 0, resultingEnhanceLevel) } : null);
-        // A result generated at T10 or above is discarded.
-        if (((SynapseItem)item[0].GetData()).StoredData.Tier >= Tier.T10)
+        // A result generated at T5 or above is discarded.
+        if (((SynapseItem)item[0].GetData()).StoredData.Tier >= Tier.T5)
         {
             return null;
         }
@@ -147,7 +147,7 @@ public class FusionRecipeSynthesize : IFusionRecipe
             GenericItem.eItemType.synapse, -1, 0, 0f, null, null,
             constrainedParams: !string.IsNullOrEmpty(synapses[0].StoredData.TierFusionResultSynapse) ? new List<ConstrainedItemGenerationParams> {
                 new(GenericItem.eItemType.synapse, synapses[0].StoredData.TierFusionResultSynapse, 0, resultingEnhanceLevel) } : null);
-        if (((SynapseItem)item[0].GetData()).StoredData.Tier >= Tier.T10)
+        if (((SynapseItem)item[0].GetData()).StoredData.Tier >= Tier.T5)
         {
             return null;
         }

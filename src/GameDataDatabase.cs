@@ -1165,7 +1165,7 @@ public class GameDataDatabase : DontDestroyOnLoad<GameDataDatabase>
             // Only the EntityAny type goes to the entity table; every other type becomes an actor.
             // An id therefore lives in at most one of the two tables, which is why
             // GetEntityOrActorInstance checks them one after the other.
-            if (entityData.entityType == Mitevel.Transposition.TranspositionEntity.Type.EntityAny)
+            if (entityData.entityType == Mitevel.Transposition.TranspositionEntityData.EntityType.Entity)
             {
                 _entityDatabase.Add(
                     entityData.Id,

@@ -200,7 +200,7 @@ public class GameFlowManager : Singleton<GameFlowManager>, ICallbackSubject
 			}
 
 			InputLockLevel = lockLevel;
-			_debugPanel.TogglePanelInteractibility(InputLockLevel < InputLockLevel.SHOP_RESET_ONLY);
+			_debugPanel.TogglePanelInteractibility(InputLockLevel < InputLockLevel.HARD_LOCKED);
 			DebugLockLevelQueue();
 		}
 		return currentLockId - 1;
@@ -240,7 +240,7 @@ public class GameFlowManager : Singleton<GameFlowManager>, ICallbackSubject
 			WLog.Log("Remaining lock level = " + InputLockLevel);
 		}
 
-		_debugPanel.TogglePanelInteractibility(InputLockLevel < InputLockLevel.SHOP_RESET_ONLY);
+		_debugPanel.TogglePanelInteractibility(InputLockLevel < InputLockLevel.HARD_LOCKED);
 		DebugLockLevelQueue();
 
 		// The callback fires only when every lock is gone.

@@ -16,6 +16,7 @@ using Mitevel.Reordering;
 using Mitevel.Transposition;
 using Debug = UnityEngine.Debug;
 using Object = UnityEngine.Object;
+using Action = System.Action;
 
 [Serializable]
 public class GameState : DontDestroyOnLoad<GameState>
@@ -238,7 +239,7 @@ public class GameState : DontDestroyOnLoad<GameState>
         else
         {
             _mitevelVersion =
-                _jsonSerializer.DeserializeFromJson<MitevelVersion>("Version.json", useStreamingAssetsPath: false);
+                _jsonSerializer.DeserializeFromJson<MitevelVersion>("Version.json", isRuntimeData: false);
         }
         WLog.Log($"mitevelVersion {_mitevelVersion.buildNumber}", WLog.LogLevel.fundamental);
 

@@ -131,7 +131,7 @@ public class GearData : IGameData, IItemizable
         Value = 0;
         IconId = "";
         canDrop = true;
-        tags = GearTags.NONE;
+        tags = 0;
         maximumQuality = Quality.NORMAL;
         onlyDropsInItsOwnTier = false;
         // Defaults describe a single-tile, range-1 glove that targets foes. The record defaults to

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using Mitevel.Attribute;
+using static Mitevel.Attribute;
 using Mitevel.Transposition;
 
 public class GearItem : Item<Gear>
@@ -24,8 +24,8 @@ public class GearItem : Item<Gear>
         int affixIndex = 0;
         switch (gear.Type)
         {
-            case GearType.AMULET:
-            case GearType.RING:
+            case GearType.Coat:
+            case GearType.Trinket:
 
                 if (gear.MainAffixData != null)
                 {
@@ -37,7 +37,7 @@ public class GearItem : Item<Gear>
                 }
 
                 break;
-            case GearType.GLOVES:
+            case GearType.Gloves:
 
                 //Set auto gear skill IF gloves are the item being equipped
                 EffectTargetType targetType;
@@ -254,8 +254,8 @@ public class GearItem : Item<Gear>
 
         switch (gear.Type)
         {
-            case GearType.AMULET:
-            case GearType.RING:
+            case GearType.Coat:
+            case GearType.Trinket:
 
                 affixIndex = 0;
 
@@ -269,7 +269,7 @@ public class GearItem : Item<Gear>
                 }
 
                 break;
-            case GearType.GLOVES:
+            case GearType.Gloves:
 
                 //Restore auto attack back to default if auto gear unequipped
                 RestoreDefaultAutoAttack(gameState, gameDataDatabase);

@@ -102,7 +102,7 @@ public class GearTooltipWidget : TooltipWidget<Gear>
             qualityColor = _uiGraphicsSo.sacredQuality;
         else if (item.IsUnique)
             qualityColor = _uiGraphicsSo.uniqueQuality;
-        else if (item.Quality == Quality.instant)
+        else if (item.Quality == Quality.NORMAL)
             qualityColor = _uiGraphicsSo.chargedInstant;
         else
             qualityColor = _uiGraphicsSo.GetQualityColor(item.Quality);
@@ -136,11 +136,11 @@ public class GearTooltipWidget : TooltipWidget<Gear>
 
         switch (item.Type)
         {
-            case GearType.glove:
+            case GearType.Gloves:
                 _apCostText.text = item.GloveAutoAttackApCost.ToString();
                 _rangeText.text = item.GloveAutoAttackRange.ToString();
                 _effectDescText.text = Obfuscate ?
-                    "???" : _descriptionParser.ParseEffect(item.GloveAutoAttackEffect, EffectTargetType.Enemy);
+                    "???" : _descriptionParser.ParseEffect(item.GloveAutoAttackEffect, EffectTargetType.FOE);
                 if (!Obfuscate)
                 {
                     // Roll details are added only for gloves that are not unique, and only when
@@ -158,8 +158,8 @@ public class GearTooltipWidget : TooltipWidget<Gear>
                 _coatAndTrinketParent.gameObject.SetActive(false);
                 break;
 
-            case GearType.coat:
-            case GearType.trinket:
+            case GearType.Coat:
+            case GearType.Trinket:
                 // A null main affix list counts as zero, so every main affix row is hidden.
                 int mainAffixCount = item.MainAffixData?.Count ?? 0;
                 List<string> mainZones = _descriptionParser.ParseItemAffixes(item.MainAffixData, GenericItem.eItemType.gear, item.Tier, item.EnhanceLevel, _gameDataDb, item.UniqueItemId);
@@ -244,7 +244,7 @@ public class GearTooltipWidget : TooltipWidget<Gear>
                 // secondary tooltip is hidden so the two do not overlap.
                 _showAllAffixesRt.anchoredPosition = new Vector2(_rectTransform.anchoredPosition.x <= 0 ? AFFIX_LIST_X_POS_RIGHT : AFFIX_LIST_X_POS_LEFT, _showAllAffixesRt.anchoredPosition.y);
                 _showAllAffixesTm.text = "";
-                foreach(ItemAffix itemAffix in _gameDataDb.GetGearAffixes().Where(x => x.baseAffixTo == baseAffixTo.None && x.canRoll
+                foreach(ItemAffix itemAffix in _gameDataDb.GetGearAffixes().Where(x => x.baseAffixTo == 0 && x.canRoll
                 && x.minimumQuality <= item.Quality
                 && x.rarity != 0
                 && x.MatchesGearType(item.Type) && x.IsGearCompatible( item.Tags) && x.affixTiers.Find(x => x.minTier <= item.Tier + 2) != null).ToList())

@@ -7,5 +7,6 @@ public enum GearType
 {
     Gloves,
     Coat,
-    Trinket
+    Trinket,
+    SOULSHARD
 }

@@ -44,6 +44,7 @@ public class GenericItem : IItem
     [System.Flags]
     public enum eItemType
     {
+        undefined = 0,
         synapse = 1,
         skill = 2,
         currencyItem = 4, //Non placing item in the bag
@@ -55,6 +56,7 @@ public class GenericItem : IItem
         neuralKey = 256,
         fusionCatalyst = 512,
         evidence = 1024,
+        actor = 2048,
     }
 
     /// <summary>

@@ -99,7 +99,7 @@ public class GenericItemDraggable : ItemDraggable<GenericItem>
                     }
                     switch (eqGear.StoredData.Type)
                     {
-                        case Itemization.GearType.Weapon:
+                        case GearType.Gloves:
                             // Equipped slot 0 holds the weapon and slot 1 the coat; an empty id
                             // means nothing equipped, so no comparison tooltip appears.
                             if (!string.IsNullOrEmpty(_gameState.characterState.gearInventory.equippedItems[0]))
@@ -108,14 +108,14 @@ public class GenericItemDraggable : ItemDraggable<GenericItem>
                                 _equippedGearTooltip.DisplayTooltip(_gameState.characterState.gearInventory.ItemsPerItemId[_gameState.characterState.gearInventory.equippedItems[0]].StoredData, autoposParameters); 
                             }
                             break;
-                        case Itemization.GearType.Coat:
+                        case GearType.Coat:
                             if (!string.IsNullOrEmpty(_gameState.characterState.gearInventory.equippedItems[1]))
                             {
                                 _equippedGearTooltip.CyclingMode = false;
                                 _equippedGearTooltip.DisplayTooltip(_gameState.characterState.gearInventory.ItemsPerItemId[_gameState.characterState.gearInventory.equippedItems[1]].StoredData, autoposParameters); 
                             }
                             break;
-                        case Itemization.GearType.Trinket:
+                        case GearType.Trinket:
                             // Slots from 2 upward are trinkets; empty slots add default so each
                             // list index still matches its slot, and the tooltip cycles through
                             // them.
@@ -380,27 +380,27 @@ public class GenericItemDraggable : ItemDraggable<GenericItem>
             // the old colours in place.
             switch (item.GetQuality())
             {
-                case Itemization.Quality.NORMAL:
+                case Quality.NORMAL:
                     QualityImage.color = _uiGraphicsSo.itemQualityBgNormal;
                     if (QualityOutlineImage != null)
                         QualityOutlineImage.color = _uiGraphicsSo.itemQualityOutlineNormal;
                     break;
-                case Itemization.Quality.UNCOMMON:
+                case Quality.UNCOMMON:
                     QualityImage.color = _uiGraphicsSo.itemQualityBgUncommon;
                     if (QualityOutlineImage != null)
                         QualityOutlineImage.color = _uiGraphicsSo.itemQualityOutlineUncommon;
                     break;
-                case Itemization.Quality.RARE:
+                case Quality.RARE:
                     QualityImage.color = _uiGraphicsSo.itemQualityBgRare;
                     if (QualityOutlineImage != null)
                         QualityOutlineImage.color = _uiGraphicsSo.itemQualityOutlineRare;
                     break;
-                case Itemization.Quality.EPIC:
+                case Quality.EPIC:
                     QualityImage.color = _uiGraphicsSo.itemQualityBgEpic;
                     if (QualityOutlineImage != null)
                         QualityOutlineImage.color = _uiGraphicsSo.itemQualityOutlineEpic;
                     break;
-                case Itemization.Quality.LEGENDARY:
+                case Quality.LEGENDARY:
                     QualityImage.color = _uiGraphicsSo.itemQualityBgLegendary;
                     if (QualityOutlineImage != null)
                         QualityOutlineImage.color = _uiGraphicsSo.itemQualityOutlineLegendary;

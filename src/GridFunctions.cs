@@ -399,7 +399,7 @@ public class GridFunctions : TileReader
     {
         // Mirrors the skill's matrix on both axes and recomputes its centre, so the area is placed
         // from the target's point of view rather than the caster's.
-        bool[,] flippedMatrix = GridUtility.ReturnMirroredMatrix(skill.AreaOfEffect.AOEMatrix, GridUtility.Axis.xy);
+        bool[,] flippedMatrix = GridUtility.ReturnMirroredMatrix(skill.AreaOfEffect.AOEMatrix, GridUtility.Axis.X | GridUtility.Axis.Y);
         Position2D flippedCenter = GridUtility.ReturnMirroredMatrixCenter(flippedMatrix.GetLength(0), flippedMatrix.GetLength(1), skill.AreaOfEffect.Center);
         AreaOfEffect aoe = new AreaOfEffect(flippedMatrix, flippedCenter);
 

@@ -437,8 +437,8 @@ public class HUBOrchestrator : MonoBehaviour, ICallbackSubject
             if (_gameState.transpositionData?.simulator ?? false)
             {
                 _gameState.transpositionData = new TranspositionData();
-                _menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.Forge);
-                _forgeAndSkillMenu.ClickSubMenuTab((int)ForgeAndSkillMenu.eSubMenu.NeuralShaping);
+                _menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.NEURAL_SHAPING);
+                _forgeAndSkillMenu.ClickSubMenuTab(0);
             }
         }
 

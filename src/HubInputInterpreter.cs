@@ -187,7 +187,7 @@ public class HubInputInterpreter : IInputInterpreter
 		}
 
 		// From here, visible inputs can be blocked (ie in Cinematics)
-		if (GameFlowManager.Instance.InputLockLevel >= InputLockLevel.SHOP_RESET_ONLY)
+		if (GameFlowManager.Instance.InputLockLevel >= InputLockLevel.HARD_LOCKED)
 		{
 			return;
 		}
@@ -323,7 +323,7 @@ public class HubInputInterpreter : IInputInterpreter
 	public void InterpretHeldInput(string input)
 	{
 		// From here, visible inputs can be blocked (ie in Cinematics)
-		if (GameFlowManager.Instance.InputLockLevel >= InputLockLevel.SHOP_RESET_ONLY)
+		if (GameFlowManager.Instance.InputLockLevel >= InputLockLevel.HARD_LOCKED)
 		{
 			return;
 		}

@@ -125,7 +125,7 @@ public class InitialBuildPickerPanel : MonoBehaviour
         for (int i = 0; i < buildsCount; i++)
         {
             // Saved skill data has to be restored before the menu elements read StoredData.
-            foreach (SkillItem skill in initialBuilds[i].skills)
+            foreach (Mitevel.Transposition.SkillItem skill in initialBuilds[i].skills)
                 skill.RestoreSavedData(gameDataDatabase, affixInterpreter);
 
             RectTransform menuElementTransform = Instantiate(_buildPrefab, transform).GetComponent<RectTransform>();

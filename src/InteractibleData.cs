@@ -26,6 +26,7 @@ public struct InteractibleData
         LootShards = 4,
         CurrencyItem = 5,
         UtilityExplodeAndDie = 6,
-        HighLootChance = 7
+        HighLootChance = 7,
+        InteractibleGiveReward = 8
     }
 }

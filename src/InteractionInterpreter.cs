@@ -9,7 +9,9 @@ using Mitevel.Mat.Reactables;
 using Mitevel.Coroutines;
 using Mitevel.CustomAttributes;
 using Mitevel.Transposition;
+using Assets._Project.Scripts.MonoBehaviours.Managers;
 using static Mitevel.Transposition.TranspositionEntity;
+using Action = System.Action;
 
 /// <summary>
 /// Resolves a player or system interaction with an entity: mimic reveal, effects, rewards, skill,

@@ -23,7 +23,7 @@ public class JsonSerializer
         GENERIC_ITEM,
     }
 
-    public void SerializeToJson(object obj, string fileName, bool doesAppend, bool useSpecificDataPath)
+    public void SerializeToJson(object obj, string fileName, bool doesAppend = false, bool useSpecificDataPath = false)
     {
         CheckDataPath();
 
@@ -57,7 +57,7 @@ public class JsonSerializer
         writer.Close();
     }
 
-    public T DeserializeFromJson<T>(string fileName, bool isRuntimeData)
+    public T DeserializeFromJson<T>(string fileName, bool isRuntimeData = true)
     {
         CheckDataPath();
 

@@ -132,9 +132,9 @@ public class MapInformationData
     public MapInformationData()
     {
         this.mapSize = MapSize.SMALL;
-        this.biome = Biome.NIGHTMARE;
-        this.subBiomes = SubBiome.NONE;
-        this.factionCompatibility = Faction.NONE;
+        this.biome = Biome.DesolateNightmares;
+        this.subBiomes = SubBiome.None;
+        this.factionCompatibility = Faction.none;
         this.averageDifficultyScore = 0;
         this.hiddenDifficultyScore = 0;
         this.averageRewardScore = 0;

@@ -14,6 +14,7 @@ using Mitevel.Tiles;
 using Mitevel.TurnBasedEncounter;
 using Mitevel.Transposition;
 using Mitevel.Utility;
+using Assets._Project.Scripts.MonoBehaviours.Managers;
 
 /// <summary>
 /// Drives room transitions for a mind map: checks exit rules, tears down the old room, builds the
@@ -695,7 +696,7 @@ public class MapManager : ICallbackSubject, IObserver, ISubject
                 long shieldStarter = Mathf.RoundToInt(playerEntity.GetAttribute("Hp").MaxValue * shieldAttr.CurrentValue * 0.01f);
                 Effect shield = _gameDataDatabase.GetEffectInstance("Shield");
                 Modifier shieldMod = new Modifier("Shield", shieldStarter);
-                shield.OverrideDurationModifiers(shieldMod, shieldMod);
+                shield.OverrideDurationModifiers(new[] {shieldMod, shieldMod});
                 _effectInterpreter.InterpretEffect(shield, playerEntity, playerEntity);
             }
         }
@@ -905,7 +906,7 @@ public class MapManager : ICallbackSubject, IObserver, ISubject
             
             if (entity.IsControlled && entity.Team == 1)
             {
-                if (!hasRareEnemy && entity.Quality > TranspositionEntity.EntityQuality.Normal) 
+                if (!hasRareEnemy && entity.Quality > Quality.NORMAL) 
                 {
                     hasRareEnemy = true;
                 }
@@ -1083,7 +1084,7 @@ public class MapManager : ICallbackSubject, IObserver, ISubject
 
         yield return ResolvePatientStorytellingEvent(storytellingEvents, null);
 
-        if (TranspositionPatientState.Instance.AttentionLevel == PatientAttention.Concealed && newRoom.RoomCombatType == MapRoom.CombatType.COMBAT)
+        if (TranspositionPatientState.Instance.AttentionLevel == PatientAttention.Unaware && newRoom.RoomCombatType == MapRoom.CombatType.COMBAT)
         {
             Notify("Entered combat while concealed", null);
         }
@@ -1711,7 +1712,7 @@ public class MapManager : ICallbackSubject, IObserver, ISubject
         //if any of the exits of our neighbouring rooms are rare, then we want to keep things majestic
         foreach (int roomExit in currentRoom.OutgoingExits.Values)
         {
-            if (_mindMap.GetRoom(roomExit).RoomQuality != MapRoom.RoomDifficulty.Normal)
+            if (_mindMap.GetRoom(roomExit).RoomQuality != Quality.NORMAL)
             {
                 Notify("Found rare room", null);
                 return;

@@ -18,7 +18,10 @@ public class MenuHeader : MonoBehaviour, ICallbackSubject, ISubject
         PROGRESSION_TREE,
         SHOP,
         MAP,
-        TRANSPOSER_LOGS
+        TRANSPOSER_LOGS,
+        OVERVIEW,
+        EIRIS,
+        SAVE_LOAD
     }
 
     public const string SUB_MENU_SKILLS = "Skills";
@@ -135,7 +138,7 @@ public class MenuHeader : MonoBehaviour, ICallbackSubject, ISubject
         MenuHeaderMenuObject mho = _menuObjects[(eMenu)index];
         // Requires the toggle to already be on, so this only opens a menu when called from the
         // toggle's own change; reopening the displayed menu is ignored.
-        if (_isHeaderLocked || mho.isLocked || GameFlowManager.Instance.InputLockLevel != Menu.InputLockLevels.NONE 
+        if (_isHeaderLocked || mho.isLocked || GameFlowManager.Instance.InputLockLevel != InputLockLevel.UNLOCKED 
             || ((int)DisplayedMenu) == index || !mho.toggle.isOn) return;
         if (IsFtueActionLocked()) return;
 
@@ -181,7 +184,7 @@ public class MenuHeader : MonoBehaviour, ICallbackSubject, ISubject
 
     public void CloseCurrentMenu(bool animateOut)
     {
-        if (_isHeaderLocked || GameFlowManager.Instance.InputLockLevel != Menu.InputLockLevels.NONE)
+        if (_isHeaderLocked || GameFlowManager.Instance.InputLockLevel != InputLockLevel.UNLOCKED)
             return;
         if (IsFtueActionLocked()) return;
 

@@ -184,7 +184,7 @@ public class NeuralShaper
 
         // The animation is set again after the effects are reordered, with the same rule. Only a
         // purely offensive alignment uses the attacking animation.
-        newSkill.skillAnimation = resultingEffectAlignment ==  EffectAlignment.Offense ? Skill.SkillAnim.attacking : Skill.SkillAnim.casting;
+        newSkill.skillAnimation = resultingEffectAlignment ==  EffectAlignment.Offense ? Skill.SkillAnim.Attack : Skill.SkillAnim.Cast;
         newSkill.effectData = new List<SkillDataSerializableEffect>();
         int reduceCdSkillCharacteristic = -1;
 
@@ -558,7 +558,7 @@ public class NeuralShaper
         // reordered and costed.
         newSkill.SpecialCaseEffectReorder(_gameDataDb);
         newSkill.requiredCenterTargetType = requiredCenterTargetTyping;
-        newSkill.skillAnimation = resultingEffectAlignment ==  EffectAlignment.Offense ? Skill.SkillAnim.attacking : Skill.SkillAnim.casting;
+        newSkill.skillAnimation = resultingEffectAlignment ==  EffectAlignment.Offense ? Skill.SkillAnim.Attack : Skill.SkillAnim.Cast;
         newSkill.castingDelay = 0;
         newSkill.doesRetargetOnCast = false;
         newSkill.doesSpendAllInstants = false;

@@ -68,7 +68,10 @@ public class NeuralShapingWarning
         /// Error and warning kinds are mixed in this enum, and the position of an entry does not
         /// mark it as one or the other. Use isError to tell them apart.
         /// </summary>
-        ERROR_ZERO_RANGE_PUSH_PULL
+        ERROR_ZERO_RANGE_PUSH_PULL,
+        ERROR_SYNAPSE_NOT_RECOGNIZED,
+        RESIZED,
+        NONE
     }
 
     public bool isError;

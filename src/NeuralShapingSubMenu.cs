@@ -24,6 +24,7 @@ using UnityEngine.InputSystem.Controls;
 using Attribute = Mitevel.Attribute;
 using Random = System.Random;
 using SkillItem = Mitevel.Transposition.SkillItem;
+using Action = System.Action;
 
 public class NeuralShapingSubMenu : MonoBehaviour, ICallbackSubject, ISubject
 {
@@ -559,7 +560,7 @@ public class NeuralShapingSubMenu : MonoBehaviour, ICallbackSubject, ISubject
             var skillSummonCreatureName = "";
             var skillEffectName = "";
             var firstEffect = true;
-            var skillAlignment = EffectAlignment.Nonetype;
+            var skillAlignment = EffectAlignment.NONE;
             var extraEffectSlots = (int)neuralShaper.GameState.characterState.characterData.ActualEntity.GetAttribute("Effect slot count mod").CurrentValue;
             for (int i = 0; i < _effectSlots.Count; i++)
             {

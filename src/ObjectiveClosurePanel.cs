@@ -9,6 +9,7 @@ using Mitevel.Coroutines;
 using Mitevel.Debugging;
 using Mitevel.Patterns;
 using Mitevel.Transposition;
+using Action = System.Action;
 
 /// <summary>
 /// Object in charge of displaying an ending panel, either after completing an objective or failing to do so.

@@ -93,7 +93,7 @@ public class ObjectiveHubDisplay : MonoBehaviour
         }
         else if (objective.isNew) {
             // Ignore the new objective notification while the player actually still is on the hub
-            if (_menuHeader.DisplayedMenu != MenuHeader.eMenu.HUB) {
+            if (_menuHeader.DisplayedMenu != MenuHeader.eMenu.NONE) {
                 _objectiveNotification.NewObjective(objective);
             }
             objectiveDisplay.AnimateDisplay(objective, _gameState.progressionState.progressionUnlocks.HasCompleted("EA endgame pause"));

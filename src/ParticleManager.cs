@@ -72,7 +72,7 @@ public class ParticleManager : MonoBehaviour
             // leg moves, it starts at the target and leaves from there.
             if (_isMoving)
             {
-                if (vfxData.vfxMovementData.inMovementType != VFXMovementData.MovementType.Fixed)  fixedPosition = vfxTargetingData.GetOriginPosition();
+                if (vfxData.vfxMovementData.inMovementType != VFXMovementData.MovementType.None)  fixedPosition = vfxTargetingData.GetOriginPosition();
                 else                                                                               fixedPosition = vfxTargetingData.GetTargetPosition();
             }
             else
@@ -502,7 +502,7 @@ public class ParticleManager : MonoBehaviour
             }
         }
     }
-    public int DisplayParticleObject(VFXType type, string name, Vector3 position, Vector3 eulerRotation, Transform parent = null, float delayBeforeDestruction = 0, bool reversed = false, float parentScaleFactor = 1, EntityGraphicsComponent entityGraphicsComponentForScaleMultiplier = null, Quality quality = Quality.NORMAL, int overrideScalingMode = -1, string overrideSortingLayer = "", float overrideDuration = 0f, int overrideZSorting = -1)
+    public int DisplayParticleObject(VFXType type, string name, Vector3 position, Vector3 eulerRotation = default, Transform parent = null, float delayBeforeDestruction = 0, bool reversed = false, float parentScaleFactor = 1, EntityGraphicsComponent entityGraphicsComponentForScaleMultiplier = null, Quality quality = Quality.NORMAL, int overrideScalingMode = -1, string overrideSortingLayer = "", float overrideDuration = 0f, int overrideZSorting = -1)
     {
         var vfxData = _vfxSo.GetVFX(type, name);
         GameObject vfx = vfxData.prefab;
@@ -569,7 +569,7 @@ public class ParticleManager : MonoBehaviour
         VFXTargetingData vfxtargetingData = null;
         // Movement data is only built when either the in leg or the out leg moves. Otherwise the
         // effect just sits on the target.
-        if (vfxData.vfxMovementData.inMovementType != VFXMovementData.MovementType.Fixed || vfxData.vfxMovementData.outMovementType != VFXMovementData.MovementType.Fixed)
+        if (vfxData.vfxMovementData.inMovementType != VFXMovementData.MovementType.None || vfxData.vfxMovementData.outMovementType != VFXMovementData.MovementType.None)
         {
             vfxtargetingData = new MovingVFXTargetingData(origin, target, originTransform, targetTransform, path);
         }

@@ -20,7 +20,13 @@ public class PatientAffixData : IGameData
         nothing,
         extraFloors,
         noAwarenessGain,
-        replaceEntities
+        replaceEntities,
+        // Single-use categories that PatientGenerator tests as bits; their bits lie above every
+        // value listed before them.
+        bonus = 1 << 4,
+        malus = 1 << 5,
+        curse = 1 << 6,
+        ForceMaxedAffixInfusion = 1 << 7
     }
     public const string ROOM_AFFIX_ID = "affixId";
     public const string POWER_LEVEL_MULT = "powerLevelMult";

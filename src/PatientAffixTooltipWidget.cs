@@ -23,7 +23,7 @@ public class PatientAffixTooltipWidget : TooltipWidget<PatientAffixData>
         {
             _affixText.text = LocUtility.Instance.GetLocStringText($"patientAffixTranspoDesc_{affix.Id}");
         }
-        else if (affix.affixType == AffixType.characteristic)
+        else if (affix.affixType == PatientAffixData.PatientAffixType.allRoomsHaveAffix)
         {
             // For this to work, a characteristic affix must store a string "affixId" that names an
             // existing room affix.

@@ -43,7 +43,7 @@ public class PatientAffixWidget : Widget
                 finalString += "- " + LocUtility.Instance.GetLocStringText($"patientAffixTranspoDesc_{patientAffixData.Id}") + "\n";
             }
             // No localization string - use room affix description instead.
-            else if (patientAffixData.affixType == PatientAffixData.AffixType.TranspositionAffix)
+            else if (patientAffixData.affixType == PatientAffixData.PatientAffixType.allRoomsHaveAffix)
             {
                 // Transposition affixes without a localized text show the room affix named by
                 // their T0 "affixId" value. Other types are skipped.

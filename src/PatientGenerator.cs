@@ -547,7 +547,7 @@ public class PatientGenerator
             {
                 // A batch biome constraint overrides both area compatibility and unlocked biomes;
                 // only the tier gate still applies.
-                if (_gameState.progressionState.nextPatientBatchBiomeConstraint != Biome.None)
+                if (_gameState.progressionState.nextPatientBatchBiomeConstraint != 0)
                 {
                     if((biome & _gameState.progressionState.nextPatientBatchBiomeConstraint) != 0)
                     {
@@ -558,7 +558,7 @@ public class PatientGenerator
                 {
                     // When no biome is unlocked at all, every area-compatible biome counts as
                     // allowed.
-                    if ((biome & _gameState.progressionState.unlockedBiomes) != 0 || _gameState.progressionState.unlockedBiomes == Biome.None)
+                    if ((biome & _gameState.progressionState.unlockedBiomes) != 0 || _gameState.progressionState.unlockedBiomes == 0)
                     {
                         possibleBiomes.Add(biome);
                     }
@@ -568,7 +568,7 @@ public class PatientGenerator
 
         if (possibleBiomes.Count <= 0)
         {
-            if (_gameState.progressionState.nextPatientBatchBiomeConstraint != Biome.None)
+            if (_gameState.progressionState.nextPatientBatchBiomeConstraint != 0)
             {
                 // A constraint that matches no tier-eligible biome falls back to
                 // DesolateNightmares; without a constraint, any enum value may be picked,
@@ -667,8 +667,8 @@ public class PatientGenerator
         mapData.hideProwess = _gameState.progressionState.playerStateMetadata.concludedTranspositions < 2;
         mapData.disablePatientState = false;
 
-        // Enhancement is only offered from tier T6 up.
-        mapData.canBeEnhanced = tier >= Tier.T6;
+        // Enhancement is only offered from tier T3 up.
+        mapData.canBeEnhanced = tier >= Tier.T3;
 
         switch (mapObjective.objectiveType)
         {
@@ -1176,7 +1176,7 @@ public class PatientGenerator
 
         // Editorial data is loaded once at construction; every name, subject, trivia and story
         // roll reads from it.
-        _editorialGenerationData = serializer.DeserializeFromJson<PatientGenerationEditorialData>(PATIENT_EDITORIAL_FILE);
+        _editorialGenerationData = serializer.DeserializeFromJson<PatientGenerationEditorialData>(PATIENT_EDITORIAL_FILE, false);
         
         _proceduralGenerationSo = proceduralGenerationSO;
     }

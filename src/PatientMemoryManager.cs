@@ -355,7 +355,7 @@ public class PatientMemoryManager : MonoBehaviour, IObserver, ISubject
         if (memoryIC.Reward is null)
         {
             Reward reward = new Reward(_procGenSo.GenerateItemRewards(mapTier, mapInformationData.averageRewardScore, 1,
-                GenericItem.eItemType.currencyItem, -1, 0, mapInformationData.bonusItemRarity, null, null, null, false, false), 0, 0, ConditionalWeight.Category.NONE);
+                GenericItem.eItemType.currencyItem, -1, 0, mapInformationData.bonusItemRarity, null, null, null, false, false), 0, 0, 0);
             memoryIC.SetReward(reward);
         }
 

@@ -13,6 +13,7 @@ using Mitevel.Coroutines;
 using Mitevel.Patterns;
 using Mitevel.Transposition;
 using Mitevel.Utilities;
+using Action = System.Action;
 
 public partial class PatientStabilityManager : MonoBehaviour, ISubject, ICallbackSubject
 {

@@ -8,7 +8,7 @@ using JetBrains.Annotations;
 using TMPro;
 using MapRewards;
 using UI;
-using UIUtility;
+using static UIUtility;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -7,7 +7,7 @@ using JetBrains.Annotations;
 using TMPro;
 using MapRewards;
 using UI;
-using UIUtility;
+using static UIUtility;
 using UnityEngine;
 using CollectionsUtility = Mitevel.Collections.CollectionsUtility;
 
@@ -87,7 +87,7 @@ public class PatientStateWidgetTooltip : MonoBehaviour
         _patientQualityTm.text = tierAndQualityText;
         // Unique patients always use the unique colour. Qualities above Default use their quality
         // colour and the rest fall back to light blue.
-        var color = patient.IsUnique ? uiGraphicsSo.chargedInstant : patient.Quality > Quality.Default ? uiGraphicsSo.GetQualityColor(patient.Quality) : uiGraphicsSo.lightBlue;
+        var color = patient.IsUnique ? uiGraphicsSo.chargedInstant : patient.Quality > Quality.NORMAL ? uiGraphicsSo.GetQualityColor(patient.Quality) : uiGraphicsSo.lightBlue;
         _qualityColoredGraphics.SetColor(color);
         List<PatientAffixData> affixes = patient.GetAffixData(gameDataDb);
         if (CollectionsUtility.NullOrEmpty(affixes))

@@ -216,7 +216,7 @@ public class PatientsManager
         }
 
         // The biome constraint applies to one batch only and is cleared once it is built.
-        _gameState.progressionState.nextPatientBatchBiomeConstraint = Biome.None;
+        _gameState.progressionState.nextPatientBatchBiomeConstraint = 0;
         _gameState.SaveProgressionData(false);
 
         currentPatients.Shuffle();

@@ -697,7 +697,7 @@ public class PatientsMenu : Menu, ICallbackSubject, ISubject {
       // Quality is used directly as an index into patientToggleGraphicsPerQuality, so that array
       // needs one entry per Quality value.
       PatientQualityGraphics patientQualityGraphics = _selectedPatient.IsUnique ? _uiGraphicsSo.uniquePatientQualityGraphics : _uiGraphicsSo.patientToggleGraphicsPerQuality[(int) _selectedPatient.Quality];
-      Color selectedPatientThemeColor = _selectedPatient.IsUnique ? _uiGraphicsSo.chargedInstant : _selectedPatient.Quality == Quality.POOR ? _uiGraphicsSo.titleWhite : _uiGraphicsSo.GetQualityColor(_selectedPatient.Quality);
+      Color selectedPatientThemeColor = _selectedPatient.IsUnique ? _uiGraphicsSo.chargedInstant : _selectedPatient.Quality == Quality.NORMAL ? _uiGraphicsSo.titleWhite : _uiGraphicsSo.GetQualityColor(_selectedPatient.Quality);
       _selectedPatientPortraitFrame.sprite = patientQualityGraphics.portraitFrame;
       _selectedPatientPortraitFrame.color = _selectedPatient.IsUnique ? _uniquePatientFrameColor : selectedPatientThemeColor;
       _selectedPatientPortraitLine.color = selectedPatientThemeColor;
@@ -705,7 +705,7 @@ public class PatientsMenu : Menu, ICallbackSubject, ISubject {
       _selectedPatientName.color = selectedPatientThemeColor;
       
       
-      if (!_selectedPatient.IsUnique && _selectedPatient.Quality == Quality.POOR) {
+      if (!_selectedPatient.IsUnique && _selectedPatient.Quality == Quality.NORMAL) {
          _selectedPatientQualityBannerTop.gameObject.SetActive(false);
          _selectedPatientQualityBannerBot.gameObject.SetActive(false);
          _selectedPatientQualityGradient.gameObject.SetActive(false);

@@ -503,8 +503,8 @@ public class PlayerRaycastAudioVisualState : ISubject {
                 }
                 _iconObj_RaycastedActionIcon = _iconManager.DisplayIcon(raycastedAction.TargetPosition,
                     raycastedAction.Skill.AwarenessCost > 0f ?
-                        TranspositionIconDisplayManager.TranspoIconType.skillWithAwareness :
-                        TranspositionIconDisplayManager.TranspoIconType.skill);
+                        TranspositionIconDisplayManager.TranspoIconType.skillActionAwareness :
+                        TranspositionIconDisplayManager.TranspoIconType.skillAction);
                 _tileVfxId_RaycastedTileActionTypeIndicator = _tileVfxManager.DisplayTileEffects(
                     new List<Position2D>() { raycastedAction.TargetPosition },
                     TileVisualEffectManager.TileEffectType.ACTION_TILE_RAYCAST);
@@ -896,7 +896,7 @@ public class PlayerRaycastAudioVisualState : ISubject {
         }
         // Hover feedback is released before this check, so locked input still clears the old hover
         // but never shows a new one.
-        if (!eidIsReal || GameFlowManager.Instance.InputLockLevel != GameFlowManager.InputLockType.inputAvailable) {
+        if (!eidIsReal || GameFlowManager.Instance.InputLockLevel != InputLockLevel.UNLOCKED) {
             return;
         }
 
@@ -1054,7 +1054,7 @@ public class PlayerRaycastAudioVisualState : ISubject {
         EntityAudioVisualState eavs = _audioVisualEventOrchestrator.GetEntityAVStatePublic(entity.EID);
 
         // if there's at least one valid effect in this entity's skill raycast, set the entity highlight and the icon
-        EffectAlignment actionAlignment = EffectAlignment.Undetermined;
+        EffectAlignment actionAlignment = EffectAlignment.NONE;
         // Bool that determines if the resistant icon (shield) should appear.
         bool isEntityResistant = entity.StatusComponent.ImperviousValue || entity.StatusComponent.InvulnerableValue;
         foreach (var effect in action.Skill.Effects) {
@@ -1094,7 +1094,7 @@ public class PlayerRaycastAudioVisualState : ISubject {
         }
         // Entities that no effect touches get no icon and no highlight, and are not listed as
         // targets.
-        if (actionAlignment == EffectAlignment.Undetermined) {
+        if (actionAlignment == EffectAlignment.NONE) {
             return;
         }
 

@@ -60,7 +60,7 @@ public class PreserveMemoriesObjective : TranspositionObjective
 
     override public void OnRoomEnter(MapRoom newRoom, int currentFloor, int totalFloors)
     {
-        if (newRoom.RoomCombatType == RoomCombatType.NONE || newRoom.RoomType == RoomType.START)
+        if (newRoom.RoomCombatType == MapRoom.CombatType.NON_COMBAT || newRoom.RoomType == RoomType.START)
             return;
 
         // Entering a combat room costs 2 memories. Example: 10 memories left with 3 still needed

@@ -456,7 +456,7 @@ public class ProgressionState
         }
         else
         {
-            this.unlockedObjectiveTypes = TranspositionObjective.ObjectiveType.KILL_CREATURE | TranspositionObjective.ObjectiveType.KILL_AMOUNT | TranspositionObjective.ObjectiveType.HARVEST_CORPSE;
+            this.unlockedObjectiveTypes = TranspositionObjective.ObjectiveType.KillBossEntity | TranspositionObjective.ObjectiveType.KillEntities | TranspositionObjective.ObjectiveType.HARVEST_CORPSE;
         }
 
         this.lockedMenus = lockedMenus;
@@ -580,7 +580,7 @@ public class ProgressionState
         metaProgressionStats = new MetaProgressionStats();
 
         nextPatientRewardOverrides = new List<PatientCharacteristicsOverride>();
-        nextPatientBatchBiomeConstraint = Biome.NORMAL;
+        nextPatientBatchBiomeConstraint = 0;
 
         maximumCompletedTranspoTier = Tier.T0;
 

@@ -12,7 +12,7 @@ public class ProtectMemoriesObjective : TranspositionObjective
     public override void OnEntityInteraction(EntityInteractionComponent interactionComponent)
     {
         // Only entities tagged as memories count; any other interaction is ignored.
-        if ( ( interactionComponent.ReferenceEntity.Tags & TranspositionEntity.EntityTags.memory ) == 0 )
+        if ( ( interactionComponent.ReferenceEntity.Tags & Mitevel.Transposition.TranspositionEntity.EntityTags.memory ) == 0 )
         {
             return;
         }

@@ -9,6 +9,7 @@ using Mitevel.Debugging;
 using Mitevel.Patterns;
 using Mitevel.Transposition;
 using Mitevel.Transposition.MapEditor;
+using Action = System.Action;
 
 /// <summary>
 /// Test menu that builds map and build toggles, checks the picks, then sets the player entity, its

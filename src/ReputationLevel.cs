@@ -7,5 +7,6 @@ public enum ReputationLevel
     tolerated,
     trusted,
     esteemed,
-    renowned
+    renowned,
+    count
 }

@@ -46,7 +46,7 @@ public class Reward
     }
     
     [Newtonsoft.Json.JsonConstructor]
-    public Reward( List<GenericItem> items, List<string> uniqueItemIds, List<int> uniqueItemEnhance, List<string> oneTimeOnlyIds, int currency, int experience, int reputation, int choiceCount )
+    public Reward( List<GenericItem> items, List<string> uniqueItemIds, List<int> uniqueItemEnhance, List<string> oneTimeOnlyIds = null, int currency = 0, int experience = 0, int reputation = 0, int choiceCount = 0 )
     {
         this.items = items;
         this.uniqueItemIds = uniqueItemIds;
@@ -58,7 +58,7 @@ public class Reward
         this.choiceCount = choiceCount;
     }
     
-    public Reward( List<GenericItem> items, int currency, int experience, int reputation, int choiceCount )
+    public Reward( List<GenericItem> items, int currency = 0, int experience = 0, int reputation = 0, int choiceCount = 0 )
     {
         this.items = items;
         this.currency = currency;

@@ -126,10 +126,10 @@ public class RoomCompletionRewardPanel : MonoBehaviour, ICallbackSubject
                 items = _proceduralGenerationSo.GenerateItemRewards(tier, difficultyScore, 1, GenericItem.eItemType.synapse, -1, _gameState.transpositionData?.patient?.MapData?.neuralActivityEnhanceLevel ?? 0, bonusRarity, constraints:new List<ConstrainedItemGenerationParams> { new(GenericItem.eItemType.synapse, "", 4) } );
                 break;
             case RoomCompletionPulse.PulseType.Awakening:
-                items = _proceduralGenerationSo.GenerateItemRewards(tier, difficultyScore, 1, GenericItem.eItemType.gear_upgrade, -1, _gameState.transpositionData?.patient?.MapData?.neuralActivityEnhanceLevel ?? 0, bonusRarity);
+                items = _proceduralGenerationSo.GenerateItemRewards(tier, difficultyScore, 1, GenericItem.eItemType.gear, -1, _gameState.transpositionData?.patient?.MapData?.neuralActivityEnhanceLevel ?? 0, bonusRarity);
                 break;
             case RoomCompletionPulse.PulseType.Analysis:
-                items = _proceduralGenerationSo.GenerateItemRewards(tier, difficultyScore, 1, GenericItem.eItemType.synapse_upgrade, -1, _gameState.transpositionData?.patient?.MapData?.neuralActivityEnhanceLevel ?? 0, bonusRarity);
+                items = _proceduralGenerationSo.GenerateItemRewards(tier, difficultyScore, 1, GenericItem.eItemType.synapse, -1, _gameState.transpositionData?.patient?.MapData?.neuralActivityEnhanceLevel ?? 0, bonusRarity);
                 break;
             case RoomCompletionPulse.PulseType.Structure:
                 items = _proceduralGenerationSo.GenerateItemRewards(tier, difficultyScore, 1, GenericItem.eItemType.synapse, 0, _gameState.transpositionData?.patient?.MapData?.neuralActivityEnhanceLevel ?? 0, bonusRarity);

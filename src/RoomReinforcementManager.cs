@@ -10,6 +10,7 @@ using Mitevel.Patterns;
 using Mitevel.Coroutines;
 using Mitevel.Transposition;
 using static Mitevel.Transposition.EntityGroupData;
+using Action = System.Action;
 
 /// <summary>
 /// Feeds a room's queued reinforcement entities into combat a batch at a time, on turns counted

@@ -987,7 +987,7 @@ public class SaveStateValidator : DontDestroyOnLoad<SaveStateValidator>
 
                     progressionState.disableFtueTooltipsAndStorytelling = true;
 
-                    progressionState.unlockedObjectiveTypes = TranspositionObjective.ObjectiveType.objective_rankup | TranspositionObjective.ObjectiveType.objective_tranpose;
+                    progressionState.unlockedObjectiveTypes = TranspositionObjective.ObjectiveType.objective_rankup | TranspositionObjective.ObjectiveType.TransposeIntoSlumber;
 
                     //hence, we remove all locks
                     progressionState.lockedMenus?.Clear();

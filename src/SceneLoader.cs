@@ -149,7 +149,7 @@ public class SceneLoader : Singleton<SceneLoader>
                 currentSceneHandle = Addressables.LoadSceneAsync(_initializationSceneReference, priority: 100);
                 break;
             case 2:
-                _ftueObserver.GetComponent<CanvasScalerSettings>().SetScale(CanvasScalerSettings.eResolutionMode.Hub);
+                _ftueObserver.GetComponent<CanvasScalerSettings>().SetScale(0);
                 currentSceneHandle = Addressables.LoadSceneAsync(_hubSceneReference, priority: 100);
                 break;
             case 3:

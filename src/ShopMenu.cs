@@ -431,7 +431,7 @@ public class ShopMenu : Menu, ICallbackSubject, ISubject
 	{
 		Color m_color = _uiGraphicsSo.GetQualityColor(item.GetQuality());
 		if (item.IsUnique()) m_color = _uiGraphicsSo.uniqueQuality;
-		else if (item.GetQuality() == Quality.common) m_color = _uiGraphicsSo.chargedInstant;
+		else if (item.GetQuality() == Quality.NORMAL) m_color = _uiGraphicsSo.chargedInstant;
 		return _uiGraphicsSo.ColoredText(name, m_color);
 	}
 

@@ -33,7 +33,7 @@ public class SimpleItemTooltipWidget : TooltipWidget<SimpleItemizable>
         _typeText.text = Singleton<LocUtility>.Instance.GetLocStringText(DescriptionParser.GetItemTypeLocKey(item));
         
         // Common items use the chargedInstant colour instead of their quality colour.
-        Color iconColor = item.Quality == GenericItem.eQuality.common ? _uiGraphicsSo.chargedInstant : _uiGraphicsSo.GetQualityColor(item.Quality);
+        Color iconColor = item.Quality == Quality.NORMAL ? _uiGraphicsSo.chargedInstant : _uiGraphicsSo.GetQualityColor(item.Quality);
         _nameText.color = iconColor;
         _outline.color = iconColor;
         _headerSpearator.color = iconColor;

@@ -246,13 +246,13 @@ public class SimulationResultWidget : EntityBoundWidget
                         long min = (long)Mathf.Abs(newShieldValue);
                         long max = (long)Mathf.Abs(bestNewShieldValue);
                         var mod = (min <= max) ? min.ToString() + "-" + max.ToString() : max.ToString() + "-" + min.ToString();
-                        AddText("<sprite name=\"" + _iconsSo.GetEffectIcon("Shield").name + "\">" + DescriptionParser.ColoredText(mod, newShieldValue > 0 ? DescColorType.damageShield : DescColorType.damageShieldDmg));
+                        AddText("<sprite name=\"" + _iconsSo.GetEffectIcon("Shield").name + "\">" + DescriptionParser.ColoredText(mod, newShieldValue > 0 ? DescColorType.Healing : DescColorType.Damage));
                     }
                     else
-                        AddText("<sprite name=\"" + _iconsSo.GetEffectIcon("Shield").name + "\">" + DescriptionParser.ColoredText(Mathf.Abs(newShieldValue).ToString(), newShieldValue > 0 ? DescColorType.damageShield : DescColorType.damageShieldDmg));
+                        AddText("<sprite name=\"" + _iconsSo.GetEffectIcon("Shield").name + "\">" + DescriptionParser.ColoredText(Mathf.Abs(newShieldValue).ToString(), newShieldValue > 0 ? DescColorType.Healing : DescColorType.Damage));
                 }
                 else
-                    AddText("<sprite name=\"" + _iconsSo.GetEffectIcon("Shield").name + "\">" + DescriptionParser.ColoredText(Mathf.Abs(newShieldValue).ToString(), newShieldValue > 0 ? DescColorType.damageShield : DescColorType.damageShieldDmg));
+                    AddText("<sprite name=\"" + _iconsSo.GetEffectIcon("Shield").name + "\">" + DescriptionParser.ColoredText(Mathf.Abs(newShieldValue).ToString(), newShieldValue > 0 ? DescColorType.Healing : DescColorType.Damage));
 
             }
         }

@@ -5,6 +5,7 @@ using Mitevel.TailoredSimulations;
 using Mitevel.Transposition;
 using UnityEngine.EventSystems;
 using Mitevel.Coroutines;
+using Action = System.Action;
 
 /// <summary>
 /// Tester panel: toggles limitless mode, sets health and instability, and reloads the transposition

@@ -160,7 +160,7 @@ public class SkillCustomSummonParameters
         summonSkillNameOverride = "";
         summonSkillApCostOverride = 0;
         summonSkillTargetTypeOverride = default;
-        aiTargetTeamConstraintOverride = Condition.eTeam.FOE;
+        aiTargetTeamConstraintOverride = Condition.eTeam.enemies;
         summonSkillEffectOverride = new List<SkillDataSerializableEffect>();
         summonPassiveEffectsOverride = null;
         summonAutoCastSkillsOnSummoner = null;

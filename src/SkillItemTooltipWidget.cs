@@ -342,7 +342,7 @@ public class SkillItemTooltipWidget : TooltipWidget<Skill>
             // Summons tagged immobile use one preview style and all others use another; skills
             // without a summon use a third.
             specialType = ((summonEntity.Tags & TranspositionEntity.EntityTags.immobile) != 0)
-                ? FormPreviewManager.SpecialFormType.Dustfall : FormPreviewManager.SpecialFormType.Arles;
+                ? FormPreviewManager.SpecialFormType.Totem : FormPreviewManager.SpecialFormType.Automaton;
 
             // If no summon skill is found the preview isn't updated at all, so whatever it showed
             // before stays visible.

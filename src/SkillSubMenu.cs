@@ -22,6 +22,7 @@ using Mitevel.Transposition;
 using Mitevel.Transposition.MapEditor;
 
 using Attribute = Mitevel.Attribute;
+using Action = System.Action;
 
 public class SkillSubMenu : MonoBehaviour, ICallbackSubject, ISubject
 {
@@ -542,8 +543,8 @@ public class SkillSubMenu : MonoBehaviour, ICallbackSubject, ISubject
 
 
 		//Re-equipping starting auto-attack
-		if ( !string.IsNullOrEmpty(GameState.characterState.gearInventory.equippedItems[(int)EGearSlot.WEAPON]) )
-			GameState.characterState.gearInventory.ItemsPerItemId[GameState.characterState.gearInventory.equippedItems[(int)EGearSlot.WEAPON]].ApplyGearStats(GameState, _gameDatabase, true);
+		if ( !string.IsNullOrEmpty(GameState.characterState.gearInventory.equippedItems[(int)GearType.Gloves]) )
+			GameState.characterState.gearInventory.ItemsPerItemId[GameState.characterState.gearInventory.equippedItems[(int)GearType.Gloves]].ApplyGearStats(GameState, _gameDatabase, true);
 		else
             GearItem.RestoreDefaultAutoAttack(GameState, _gameDatabase);
 

@@ -369,7 +369,7 @@ public class SkillTooltipWidget : TooltipWidget<Skill>
             }
             // Immobile summons preview as a totem and all others as a summon; skills with no
             // summon keep the Eiris default.
-            specialType = (actor.Tags & EntityTags.immobile) != 0 ? FormPreviewManager.SpecialFormType.Totem : FormPreviewManager.SpecialFormType.Summon;
+            specialType = (actor.Tags & EntityTags.immobile) != 0 ? FormPreviewManager.SpecialFormType.Totem : FormPreviewManager.SpecialFormType.Automaton;
            
             // On failure the preview is left unchanged from the last skill shown; DisplayAoe is
             // not called.

@@ -9,7 +9,6 @@ using Mitevel.Debugging;
 using Mitevel.Patterns;
 using Mitevel.Transposition;
 using Mitevel.Utility;
-using AoeTargetingType = SkillTargetingSO.AoeTargetingType;
 
 /// <summary>
 /// Plays the particles and sounds of a skill action, splitting its affected tiles into timed waves.
@@ -89,10 +88,10 @@ public class SkillVFXManager
             // A damage type value outside these four cases leaves the particle id unchanged.
             switch (dmgTypeMod.Value)
             {
-               case (int)TranspoDamageType.pain: particleId = "Instant damage pain"; break;
-               case (int)TranspoDamageType.fear: particleId = "Instant damage fear"; break;
-               case (int)TranspoDamageType.grief: particleId = "Instant damage grief"; break;
-               case (int)TranspoDamageType.pure: particleId = "Instant damage pure"; break;
+               case (int)DamageType.pain: particleId = "Instant damage pain"; break;
+               case (int)DamageType.fear: particleId = "Instant damage fear"; break;
+               case (int)DamageType.grief: particleId = "Instant damage grief"; break;
+               case (int)DamageType.pure: particleId = "Instant damage pure"; break;
             }
          }
          else if (particleId == "Blood burst")
@@ -105,10 +104,10 @@ public class SkillVFXManager
             }
             switch (dmgTypeMod.Value)
             {
-               case (int)TranspoDamageType.pain: particleId = "Blood burst pain"; break;
-               case (int)TranspoDamageType.fear: particleId = "Blood burst fear"; break;
-               case (int)TranspoDamageType.grief: particleId = "Blood burst grief"; break;
-               case (int)TranspoDamageType.pure: particleId = "Blood burst pure"; break;
+               case (int)DamageType.pain: particleId = "Blood burst pain"; break;
+               case (int)DamageType.fear: particleId = "Blood burst fear"; break;
+               case (int)DamageType.grief: particleId = "Blood burst grief"; break;
+               case (int)DamageType.pure: particleId = "Blood burst pure"; break;
             }
          }
          else if (particleId == "Shield bash")
@@ -121,10 +120,10 @@ public class SkillVFXManager
             }
             switch (dmgTypeMod.Value)
             {
-               case (int)TranspoDamageType.pain: particleId = "Shield bash pain"; break;
-               case (int)TranspoDamageType.fear: particleId = "Shield bash fear"; break;
-               case (int)TranspoDamageType.grief: particleId = "Shield bash grief"; break;
-               case (int)TranspoDamageType.pure: particleId = "Shield bash pure"; break;
+               case (int)DamageType.pain: particleId = "Shield bash pain"; break;
+               case (int)DamageType.fear: particleId = "Shield bash fear"; break;
+               case (int)DamageType.grief: particleId = "Shield bash grief"; break;
+               case (int)DamageType.pure: particleId = "Shield bash pure"; break;
             }
          }
          else if (particleId == "Push pull")

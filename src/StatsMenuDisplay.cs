@@ -237,7 +237,7 @@ public class StatsMenuDisplay : MonoBehaviour
             // rules that offset or scale by 100, since both show as zero.
             if(attributeInfo.hiddenAtDefaultvalue)
             {
-                if(attributeInfo.valueDisplayRule == AttributeInfo.ValueDisplayRule.noRule && playerActor.GetAttribute(attributeKey).CurrentValue == 0)
+                if(attributeInfo.valueDisplayRule == AttributeInfo.ValueDisplayRule.wholeValue && playerActor.GetAttribute(attributeKey).CurrentValue == 0)
                 {
                     continue;
                 }

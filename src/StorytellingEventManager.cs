@@ -9,6 +9,7 @@ using Mitevel.Coroutines;
 using Mitevel.Patterns;
 using Mitevel.Transposition;
 using Mitevel.Utility;
+using Action = System.Action;
 
 public class StorytellingEventManager : ICallbackSubject
 {

@@ -6,6 +6,7 @@ public enum SubBiome
     /// <summary>
     /// Flags, so one value can stand for a set of sub-biomes.
     /// </summary>
+    None = 0,
     DeadSlums = 1 << 0,
     ToxicSewers = 1 << 1,
     GhostTown = 1 << 2,

@@ -130,8 +130,8 @@ public class SynapseMenuSlot
 
         cg = rt.GetComponent<CanvasGroup>();
 
-        // Only SKILL slots have a skill icon; for other types skillIcon and skillIconRt stay null.
-        if (slotType == SynapseType.SKILL)
+        // Only FORM slots have a skill icon; for other types skillIcon and skillIconRt stay null.
+        if (slotType == SynapseType.FORM)
         {
             skillIcon = rt.GetComponentInChildren<SkillIconComponent>();
             skillIconRt = skillIcon.GetComponent<RectTransform>();

@@ -255,7 +255,7 @@ public class SynapseTooltipWidget : TooltipWidget<Synapse>
                 qualityColor = _uiGraphicsSo.uniqueQuality;
                 synapseTypeStr = synapseTypeStr.ToLower();
             }
-            else if (item.Quality != Quality.STANDARD)
+            else if (item.Quality != Quality.NORMAL)
             {
                 qualityColor = _uiGraphicsSo.GetQualityColor(item.Quality);
                 synapseTypeStr = synapseTypeStr.ToLower();
@@ -316,7 +316,7 @@ public class SynapseTooltipWidget : TooltipWidget<Synapse>
         // Standard, non-unique items get light blue type text instead of the default quality
         // colour that the rest of the header uses.
         _qualityAndTypeText.color =
-            item.Quality == Quality.STANDARD && !item.IsUnique ? _uiGraphicsSo.lightBlue : qualityColor;
+            item.Quality == Quality.NORMAL && !item.IsUnique ? _uiGraphicsSo.lightBlue : qualityColor;
 
         if (_usedFor != null)
         {
@@ -633,7 +633,7 @@ public class SynapseTooltipWidget : TooltipWidget<Synapse>
             _showAllAffixesTm.text = "";
                 
             foreach (var a in _gameDataDb.GetSynapseAffixesWithoutCloning()
-                         .Where(x => x.baseAffixTo == ItemAffix.BaseAffixTarget.ANY && x.canRoll &&
+                         .Where(x => x.baseAffixTo == 0 && x.canRoll &&
                                      x.minimumQuality <= item.Quality && x.rarity != 0 &&
                                      x.MatchesSynapseType(item.Type) && x.IsSynapseCompatible(item.Type,item.SynapseTags, item.Effect?.MethodName) &&
                                      x.affixTiers.Find(y => y.minTier <= item.Tier + 2) != null).ToList())

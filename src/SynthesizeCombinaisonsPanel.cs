@@ -33,7 +33,7 @@ public class SynthesizeCombinaisonsPanel : MonoBehaviour {
             Tier lastUsedTierEfficiency = Tier.T0;
 
             for (int i = 0; i < synapses.Length; i++) {
-                if ((int)synapses[i].Tier > (int)Tier.T6) {
+                if ((int)synapses[i].Tier > (int)Tier.T3) {
                     continue;
                 }
 
@@ -42,21 +42,21 @@ public class SynthesizeCombinaisonsPanel : MonoBehaviour {
                         lastUsedTierForm = synapses[i].Tier;
                         formFusionList += "\n";
                     }
-                    formFusionList += ("[" + synapses[i].Tier.GetTierLabelMinified()) + "] " + "synapseName_".GetLoc(synapses[i].Id) + ARROW + "[" + ((Tier)((int)synapses[i].Tier + 2)).GetTierLabelMinified() + "] " + "synapseName_".GetLoc(synapses[i].tierFusionResultSynapse) + "\n";
+                    formFusionList += ("[" + DescriptionParser.GetTierLabelMinified(synapses[i].Tier)) + "] " + "synapseName_".GetLoc(synapses[i].Id) + ARROW + "[" + DescriptionParser.GetTierLabelMinified((Tier)((int)synapses[i].Tier + 2)) + "] " + "synapseName_".GetLoc(synapses[i].tierFusionResultSynapse) + "\n";
                 }
                 else if (synapses[i].type == SynapseType.EFFECT && synapses[i].canDrop && !synapses[i].tierFusionResultSynapse.NullOrEmpty()) {
                     if ((int)synapses[i].Tier > (int)lastUsedTierEffect) {
                         lastUsedTierEffect = synapses[i].Tier;
                         effectFusionList += "\n";
                     }
-                    effectFusionList += ("[" + synapses[i].Tier.GetTierLabelMinified()) + "] " + "synapseName_".GetLoc(synapses[i].Id) + ARROW + "[" + ((Tier)((int)synapses[i].Tier + 2)).GetTierLabelMinified() + "] " + "synapseName_".GetLoc(synapses[i].tierFusionResultSynapse) + "\n";
+                    effectFusionList += ("[" + DescriptionParser.GetTierLabelMinified(synapses[i].Tier)) + "] " + "synapseName_".GetLoc(synapses[i].Id) + ARROW + "[" + DescriptionParser.GetTierLabelMinified((Tier)((int)synapses[i].Tier + 2)) + "] " + "synapseName_".GetLoc(synapses[i].tierFusionResultSynapse) + "\n";
                 }
                 else if (synapses[i].type == SynapseType.EFFICIENCY && synapses[i].canDrop && !synapses[i].tierFusionResultSynapse.NullOrEmpty()) {
                     if ((int)synapses[i].Tier > (int)lastUsedTierEfficiency) {
                         lastUsedTierEfficiency = synapses[i].Tier;
                         efficiencyFusionList += "\n";
                     }
-                    efficiencyFusionList += ("[" + synapses[i].Tier.GetTierLabelMinified()) + "] " + "synapseName_".GetLoc(synapses[i].Id) + ARROW + "[" + ((Tier)((int)synapses[i].Tier + 2)).GetTierLabelMinified() + "] " + "synapseName_".GetLoc(synapses[i].tierFusionResultSynapse) + "\n";
+                    efficiencyFusionList += ("[" + DescriptionParser.GetTierLabelMinified(synapses[i].Tier)) + "] " + "synapseName_".GetLoc(synapses[i].Id) + ARROW + "[" + DescriptionParser.GetTierLabelMinified((Tier)((int)synapses[i].Tier + 2)) + "] " + "synapseName_".GetLoc(synapses[i].tierFusionResultSynapse) + "\n";
                 }
             }
 

@@ -43,7 +43,8 @@ public class TextSpawningManager
         MISS,
         REMOVE_BUFF,
         REMOVE_DEBUFF,
-        REMOVE_MIXED
+        REMOVE_MIXED,
+        NONE
     }
 
     /// <summary>

@@ -19,6 +19,7 @@ using Mitevel.Transposition;
 using Mitevel.UI;
 using Mitevel.Utility;
 using Random = UnityEngine.Random;
+using Action = System.Action;
 
 /// <summary>
 /// Plays one thought sequence at a time through a shared coroutine runner; starting a new one

@@ -202,7 +202,7 @@ public class TileEffectManager : IObserver
             TileEffectData effectData = _gameDataDb.GetTileEffectDataInstance(effectId);
             foreach (var pos in room.TileEffectData[effectId])
             {
-                TranspositionEntity caster = effectData.defaultCastingTeam == CastingTeam.PLAYER_TEAM ? _effectInterpreter.defaultTileEffectCasterPlayerTeam : _effectInterpreter.defaultTileEffectCasterEnemyTeam;
+                TranspositionEntity caster = effectData.defaultCastingTeam == TileEffectData.CastingTeam.allies ? _effectInterpreter.defaultTileEffectCasterPlayerTeam : _effectInterpreter.defaultTileEffectCasterEnemyTeam;
                 string effectEffectId = effectData.alwaysUseT0 ? effectData.effectIdsPerTier[Tier.T0] : effectData.effectIdsPerTier[mapTier];
                 TileEffect effect = new TileEffect(effectData.Id, effectData.name, caster, _gameDataDb.GetEffectInstance(effectEffectId),
                     effectData.consumeType, effectData.targetType, effectData.duration,

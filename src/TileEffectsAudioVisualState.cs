@@ -217,7 +217,7 @@ public class TileEffectsAudioVisualState
       TileEffectFeedbackParams feedbackParams = new TileEffectFeedbackParams();
       
       // Display tile vfx if requested
-      if (effectInfo.tileEffectFeedbackType != TileEffectFeedbackType.NONE)
+      if (effectInfo.tileEffectFeedbackType != TileVisualEffectManager.TileEffectType.NONE)
       {
          feedbackParams.tileFeedbackId = _tileVfxManager.DisplayTileEffects(new List<Position2D> {pos},
             effectInfo.tileEffectFeedbackType);
@@ -237,7 +237,7 @@ public class TileEffectsAudioVisualState
 
       
       // Add icon if required
-      if (effectInfo.iconType != TranspositionIconType.NONE)
+      if (effectInfo.iconType != TranspositionIconDisplayManager.TranspoIconType.None)
       {
          feedbackParams.icon =
             _iconManager.DisplayIcon(vfxPos, effectInfo.iconType, 0, null, firstTierEffect.MethodName);

@@ -16,6 +16,7 @@ using Mitevel.Patterns.ServiceProvider;
 using Mitevel.Tiles;
 using Mitevel.Transposition;
 using Mitevel.Transposition.Traits;
+using Action = System.Action;
 
 public class TileRaisingManager : MonoBehaviour, IObserver, ICallbackSubject
 {

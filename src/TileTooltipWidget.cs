@@ -59,7 +59,7 @@ public class TileTooltipWidget : TooltipWidget<Tile>
                 startingIndex++;
                 TileEffect tileEffect = tile.AppliedEffects[i];
                 Effect effect = tile.AppliedEffects[i].effect;
-                string effectsParsedText = _descriptionParser.ParseEffect(effect, EffectTargetType.THIS);
+                string effectsParsedText = _descriptionParser.ParseEffect(effect, EffectTargetType.TILE);
 
                 // The duration line is added only for effects with a positive remaining duration.
                 if (tileEffect.currentDuration > 0)

@@ -92,7 +92,8 @@ public class TileVisualEffectManager : MonoBehaviour
         LINE_OF_SIGHT,
         ON_DEATH_SKILL,
         LOCKED_MOVEMENT,
-        ENEMY_TARGETED_TILE
+        ENEMY_TARGETED_TILE,
+        NONE
     }
 
     public int GetInstantiatedGroupCount => instantiatedTileEffectGroups?.Count ?? 0;

@@ -592,7 +592,7 @@ public class TimeManager : MonoBehaviour, ICallbackSubject, ISubject
 
 				case eEventType.UnlockMenu:
 					// Defer changing logs menu status
-					if (eventAction.intParam == (int)MenuHeader.eMenu.LOG && !_gameState.progressionState.completedEventIds.Contains("Ready to unlock log"))
+					if (eventAction.intParam == (int)MenuHeader.eMenu.TRANSPOSER_LOGS && !_gameState.progressionState.completedEventIds.Contains("Ready to unlock log"))
 					{
 						EventActionCallback?.Invoke();
 					}

@@ -15,7 +15,7 @@ public class TransposeIntoSlumberObjective : TranspositionObjective
 
     public override void OnEntityInteraction(EntityInteractionComponent interactionComponent)
     {
-        if ( ( interactionComponent.ReferenceEntity.Tags & TranspositionEntity.EntityTags.wants ) == 0 )
+        if ( ( interactionComponent.ReferenceEntity.Tags & Mitevel.Transposition.TranspositionEntity.EntityTags.wants ) == 0 )
         {
             return;
         }

@@ -140,7 +140,7 @@ public class TransposerLogEntityEntryDisplay : TransposerLogEntryDisplay
         {
             // Entities with no signature sub-biome get no backdrop, and the previous entity's
             // sprite is hidden too.
-            if(_displayedEntity.SignatureSubBiomes == BiomeData.SubBiome.NONE)
+            if(_displayedEntity.SignatureSubBiomes == SubBiome.None)
             {
                 _subBiomeBackground.gameObject.SetActive(false);
             }

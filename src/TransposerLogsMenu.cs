@@ -333,7 +333,7 @@ public class TransposerLogsMenu : Menu
             List<string> discoveredControledEntitiies = new List<string>();
             foreach (MapRoom room in _mapManager.GetMap().GetRooms())
             {
-                foreach (TranspositionEntity entity in room.GetEntities())
+                foreach (Mitevel.Transposition.TranspositionEntity entity in room.GetEntities())
                 {
                     // The same entity id can appear in several rooms or several times in one room,
                     // so each id is added once.

@@ -8,6 +8,7 @@ using UnityEngine;
 using Mitevel.Coroutines;
 using Mitevel.Patterns;
 using Mitevel.Transposition;
+using Action = System.Action;
 
 /// <summary>
 /// Speech box bound to one entity; fades in, types each localized line in turn, holds it for that
@@ -24,6 +25,7 @@ public class TranspositionDialogueWidget : EntityBoundWidget
     private TextAnimatorPlayer _textAnim;
     private TextMeshProUGUI _text;
     private Tween _tweenInProgress;
+    private IEnumerator routine;
 
     public TranspositionDialogueWidget(TranspositionEntity entity, IsometricTransform entityTransform, UIGraphicsScriptableObject uiGraphicsSo, UIManager uiManager)
     {

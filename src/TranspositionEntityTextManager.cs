@@ -4,6 +4,7 @@ using UnityEngine;
 using Mitevel.Coroutines;
 using Mitevel.Patterns;
 using Mitevel.Transposition;
+using Mitevel.TurnBasedEncounter;
 
 /// <summary>
 /// Shows speech bubbles above entities, either one at a time or as a burst across the player's
@@ -78,7 +79,7 @@ public class TranspositionEntityTextManager : MonoBehaviour
 
             var actor = actors[i];
 
-            if (actor.Team == (int)CombatTeam.Player && !actor.IsDead)
+            if (actor.Team == EntityTeams.PLAYER && !actor.IsDead)
             {
                 Singleton<CoroutineManager>.Instance.CallCoroutine(DisplayEntityDialogueFrenzyRoutine(actor, list));
                 // Staggers each speaker by 0.1 to 0.2 s so the bubbles don't all appear at once.

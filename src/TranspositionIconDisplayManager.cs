@@ -28,7 +28,7 @@ public class TranspositionIconDisplayManager : ObjectPool<TranspoIcon>
 
     public enum TranspoIconType
     {
-        movement, offense, defense, mixed, exit_right, exit_top, exit_left, exit_bot, death, awareness, skillAction, skillActionAwareness, interactionAction, effectOnTile, floatingTileEffect, floatingEffect, resistant
+        movement, offense, defense, mixed, exit_right, exit_top, exit_left, exit_bot, death, awareness, skillAction, skillActionAwareness, interactionAction, effectOnTile, floatingTileEffect, floatingEffect, resistant, None
     }
 
     /// <summary>
@@ -206,7 +206,7 @@ public class TranspositionIconDisplayManager : ObjectPool<TranspoIcon>
     /// Grid overload; the isometric conversion owns the mapping, and effectName is left empty, so
     /// effect icon types need the other overload.
     /// </summary>
-    public TranspoIcon DisplayIcon(Position2D pos, TranspoIconType type, float extraYOffset, Transform parent = null)
+    public TranspoIcon DisplayIcon(Position2D pos, TranspoIconType type, float extraYOffset = 0f, Transform parent = null)
     {
         Vector3 posIso = Singleton<IsometricWorldManager>.Instance.CoordinatesToIsometricPos(pos.x, pos.y);
         return DisplayIcon(posIso, type, extraYOffset, parent);
@@ -228,7 +228,7 @@ public class TranspositionIconDisplayManager : ObjectPool<TranspoIcon>
             case EffectAlignment.Defense: return TranspoIconType.defense;
             case EffectAlignment.Offense: return TranspoIconType.offense;
             case (EffectAlignment.Offense | EffectAlignment.Defense): return TranspoIconType.mixed;
-            case EffectAlignment.None: return TranspoIconType.movement;
+            case EffectAlignment.NONE: return TranspoIconType.movement;
         }
         return TranspoIconType.movement;
     }

@@ -6,6 +6,7 @@ using UnityEngine;
 using Mitevel.Collections;
 using Mitevel.Coroutines;
 using Mitevel.Transposition;
+using Action = System.Action;
 
 /// <summary>
 /// Spawns the merchant after eligible rooms, rolls its trades, applies purchases and rerolls, and
@@ -52,9 +53,9 @@ public class TranspositionMerchantManager : MonoBehaviour, ICallbackSubject, ISu
         _deathManager = deathManager;
 
         // If this is a simulator room, the map data is null
-        Biome biome = _gameState.isInitialized && _gameState.transpositionData != null ? _gameState.transpositionData.patient.MapData.biome : Biome.FOREST;
+        Biome biome = _gameState.isInitialized && _gameState.transpositionData != null ? _gameState.transpositionData.patient.MapData.biome : Biome.TwistedDream;
         // Without transposition data (simulator rooms or an uninitialized state), the biome falls
-        // back to FOREST and the tier to T0, so a merchant entity id is still resolved.
+        // back to TwistedDream and the tier to T0, so a merchant entity id is still resolved.
         _mapTier = _gameState.isInitialized && _gameState.transpositionData != null ? _procGenSo.GetTier(_gameState.transpositionData.patient.MapData.averageDifficultyScore) : Tier.T0;
         _merchantEntityId = _biomeSo.GetBiomeData(biome).GetMerchantEntity(_mapTier);
         _availableTrades = new List<TranspositionMerchantTrade>();
@@ -88,7 +89,7 @@ public class TranspositionMerchantManager : MonoBehaviour, ICallbackSubject, ISu
     
     public void CompletedRoom(RoomType roomType, Quality roomQuality)
     {
-        if (roomType is not (RoomType.NORMAL_COMBAT or RoomType.HARD_COMBAT or RoomType.ELITE_COMBAT or RoomType.BOSS or RoomType.ARENA))
+        if (roomType is not (RoomType.COMBAT or RoomType.HORDE_COMBAT or RoomType.ELITE_COMBAT or RoomType.BOSS or RoomType.ARENA))
             return;
         
         // Don't spawn a merchant if this is a simulator room

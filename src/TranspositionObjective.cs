@@ -9,6 +9,7 @@ public class TranspositionObjective
 {
     public enum ObjectiveType
     {
+        NONE = 0,
         /// <summary>
         /// The values are single bits, so objective types could be combined into masks.
         /// </summary>
@@ -17,7 +18,9 @@ public class TranspositionObjective
         ZeroInstability = 1 << 2,
         PreserveMemories = 1 << 3,
         ProtectMemories = 1 << 4,
-        TransposeIntoSlumber = 1 << 5
+        TransposeIntoSlumber = 1 << 5,
+        HARVEST_CORPSE = 1 << 6,
+        objective_rankup = 1 << 7
     }
 
     protected string _originalDesc;

@@ -1,5 +1,9 @@
 public partial class TranspositionObjectiveTargetEntityState
 {
+    /// <summary>
+    /// An objective keyed by this id counts every target of its kind, whatever the target's own id.
+    /// </summary>
+    public const string WILDCARD_IDENTIFIER = "*";
     public int killCount;
     public int targetCount;
     /// <summary>

@@ -29,7 +29,8 @@ public class TranspositionObjectivesManager : IObserver, ICallbackSubject
     public enum ObjectiveFailureMotive
     {
         MEMORY_LOSS,
-        INSTABILITY
+        INSTABILITY,
+        TIME
     }
 
     public GameState GameState { get; private set; }

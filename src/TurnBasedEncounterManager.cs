@@ -9,6 +9,7 @@ using Mitevel.Patterns;
 using Mitevel.Patterns.Observer;
 using Mitevel.Transposition;
 using Mitevel.TurnBasedEncounter;
+using Action = System.Action;
 
 /// <summary>
 /// Runs the round cycle: each turn rebuilds the order if the teams changed, then hands control to
@@ -136,12 +137,12 @@ public class TurnBasedEncounterManager : ITurnBasedEncounterManager, ITurnBasedE
     
     public List<TranspositionActor> GetEnemyActors()
     {
-        return EntitiesInTurnOrder.Where(x => x.Team == (int)teams.enemy).ToList();
+        return EntitiesInTurnOrder.Where(x => x.Team == EntityTeams.ENEMY).ToList();
     }
     
     public List<TranspositionActor> GetAllyActors()
     {
-        return EntitiesInTurnOrder.Where(x => x.Team == (int)teams.ally).ToList();
+        return EntitiesInTurnOrder.Where(x => x.Team == EntityTeams.PLAYER).ToList();
     }
     
     public bool IsActorDead(EntityID eid)
@@ -558,7 +559,7 @@ public class TurnBasedEncounterManager : ITurnBasedEncounterManager, ITurnBasedE
         {
             if (_gameState?.progressionState?.completedFTUEEvents != null && !_gameState.progressionState.completedFTUEEvents.Contains("Found invisible enemy"))
             {
-                if (EntitiesInTurnOrder.Find(x => x.Team == (int)teams.enemy && x.StatusComponent.InvisibleValue) != null)
+                if (EntitiesInTurnOrder.Find(x => x.Team == EntityTeams.ENEMY && x.StatusComponent.InvisibleValue) != null)
                 {
                     Notify("Found invisible enemy", null);
                 }
@@ -727,19 +728,19 @@ public class TurnBasedEncounterManager : ITurnBasedEncounterManager, ITurnBasedE
     
     public bool IsThereANonPacifiedEnemy()
     {
-         return _entities.Find(x => x.Team == (int)teams.enemy && x.IsControlled && !x.IsDead && !x.StatusComponent.Pacified) != null; 
+         return _entities.Find(x => x.Team == EntityTeams.ENEMY && x.IsControlled && !x.IsDead && !x.StatusComponent.Pacified) != null; 
     }
 
     public bool IsThereAnEnemy()
     {
-        return _entities.Find(x => x.Team == (int)teams.enemy && x.IsControlled && !x.IsDead) != null; 
+        return _entities.Find(x => x.Team == EntityTeams.ENEMY && x.IsControlled && !x.IsDead) != null; 
     }
     #endregion
 
     public void SetCanExitRoom(PlayerRoomExitState state)
     {
-        // Any exit state other than NONE is refused during combat, and the state stays unchanged.
-        if (state != PlayerRoomExitState.NONE && !IsOutOfCombat)
+        // Any exit state other than INVALID is refused during combat, and the state stays unchanged.
+        if (state != PlayerRoomExitState.INVALID && !IsOutOfCombat)
         {
             WLog.LogError("Trying to enable room exit while still in combat", WLog.LogLevel.fundamental);
             return;

@@ -11,9 +11,10 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using UnityEngine.UI.Extensions;
 using Mitevel.Coroutines;
-using Mitevel.Linq;
+using Mitevel.TurnBasedEncounter;
 using Mitevel.Patterns;
 using Mitevel.Transposition;
+using Action = System.Action;
 
 public class TurnInformationWidget : Widget {
 
@@ -205,7 +206,7 @@ public class TurnInformationWidget : Widget {
         int turn = _tbeManager.CurrentTurnSinceRoomStarted + 1;
 
         bool inPlayerTurn = _tbeManager.InTurnIndex == 0;
-        bool inAlliesTurn = _tbeManager.GetActor(_tbeManager.InTurnIndex).Team == TranspositionTeam.Ally;
+        bool inAlliesTurn = _tbeManager.GetActor(_tbeManager.InTurnIndex).Team == EntityTeams.PLAYER;
 
         if (inPlayerTurn)
         {
@@ -651,7 +652,7 @@ public class TurnInformationWidget : Widget {
             {
                 _frame.sprite = _uiGraphicsSo.eirisPortraitFrame;
             }
-            else if (newRefEntity.Team == TranspositionTeam.Ally)
+            else if (newRefEntity.Team == EntityTeams.PLAYER)
             {
                 _frame.sprite = _uiGraphicsSo.allyPortraitFrame;
             }
@@ -738,7 +739,7 @@ public class TurnInformationWidget : Widget {
 
             // Invisible enemies show the default portrait instead of their own.
             _portrait.sprite = ReferenceEntity.StatusComponent.InvisibleValue
-                && ReferenceEntity.Team == TranspositionTeam.Enemy
+                && ReferenceEntity.Team == EntityTeams.ENEMY
                 ? _invisiblePortrait
                 : ReferenceEntity.GraphicsComponent.PortraitSprite;
         }
@@ -806,12 +807,12 @@ public class TurnInformationWidget : Widget {
         private void OnClick()
         {
             // Clicks are ignored for dead or invisible enemies, and while input is locked above
-            // Lvl1.
+            // CAMERA_ONLY.
             if (ReferenceEntity == null 
                 || ReferenceEntity.IsDead
-                || GameFlowManager.Instance.InputLockLevel > InputLockLevel.Lvl1
+                || GameFlowManager.Instance.InputLockLevel > InputLockLevel.CAMERA_ONLY
                 || ReferenceEntity.StatusComponent.InvisibleValue 
-                && ReferenceEntity.Team == TranspositionTeam.Enemy)
+                && ReferenceEntity.Team == EntityTeams.ENEMY)
             {
                 return;
             }
@@ -836,7 +837,7 @@ public class TurnInformationWidget : Widget {
             // Read as (isOn and scrambled) or invisible enemy. Invisible enemies never show
             // details, and scrambled actors cannot turn theirs on.
             if (isOn && ReferenceEntity.StatusComponent.ScrambledValue 
-                || (ReferenceEntity.StatusComponent.InvisibleValue && ReferenceEntity.Team == TranspositionTeam.Enemy))
+                || (ReferenceEntity.StatusComponent.InvisibleValue && ReferenceEntity.Team == EntityTeams.ENEMY))
             {
                 _details.SetActive(false);
                 return;

@@ -1359,8 +1359,8 @@ public class UIManager : Singleton<UIManager> {
     }
 
     public void TogglePauseMenu() {
-        // Pausing is blocked while input is locked at gameplay level or higher.
-        if (GameFlowManager.Instance.InputLockLevel >= GameFlowManager.InputLock.MaximumLevel.Gameplay) return;
+        // Pausing is blocked while input is locked at HARD_LOCKED or higher.
+        if (GameFlowManager.Instance.InputLockLevel >= InputLockLevel.HARD_LOCKED) return;
         
         // The pause menu is looked up lazily, once, on the first toggle. A null result would throw
         // on Toggle.

@@ -98,7 +98,7 @@ public class UnlockConditionData : IGameData
         x = 0;
         minTier = Tier.T0;
         compatibleRoomTypes = RoomType.none;
-        compatibleBiomes = Biome.none;
+        compatibleBiomes = 0;
         incompatibleAffixes = new List<string>();
         incompatibleUnlockObjectives = new List<string>();
     }

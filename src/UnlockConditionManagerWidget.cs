@@ -12,6 +12,7 @@ using Mitevel.Coroutines;
 using Mitevel.Transposition;
 using Mitevel.Patterns;
 using Mitevel.Utility;
+using Action = System.Action;
 
 /// <summary>
 /// Panel listing a room's bonus-reward conditions, one row per unlockable entity, with a sliding
@@ -298,8 +299,8 @@ public class UnlockConditionManagerWidget : MonoBehaviour, ICallbackSubject
             return;
         }
         
-        // Clicks are ignored when input is locked above the interactions-and-talk level.
-        if (Singleton<GameFlowManager>.Instance.InputLockLevel > InputLockLevel.INTERACTIONS_AND_TALK)
+        // Clicks are ignored when input is locked above the camera-only level.
+        if (Singleton<GameFlowManager>.Instance.InputLockLevel > InputLockLevel.CAMERA_ONLY)
         {
             return;
         }

@@ -17,7 +17,7 @@ using UnityEngine.EventSystems;
 using Febucci.UI;
 using DigitalGlitches;
 using UnityEngine.InputSystem;
-using UIUtility;
+using static UIUtility;
 using System.Text;
 
 #if UNITY_EDITOR
@@ -505,7 +505,7 @@ public class VictoryMenu : MonoBehaviour, ICallbackSubject, ISubject
 
         if (!_gameState.progressionState.completedEventIds.Contains("Ready to unlock alteration") && (_gameState.hubState.currentArea.Id == "db8e8612-fd58-4e89-889c-21c378f0b01e" ||
                                                                                                            _gameState.hubState.currentArea.Id == "ce40b8ac-a531-4692-a524-8e7d3e736f2f" ||
-                                                                                                           _gameState.progressionState.unlockedTranspositionDepth >= 2 && _gameState.hubState.timeState.currentDay >= 20 && !_gameState.progressionState.completedEventIds.Contains("SuspiciousOldManPostTransposition") && (areaState.reputationLevel == ReputationLevel.oblivious || _gameState.progressionState.completedEventIds.Contains("SuspiciousOldManArrives"))))
+                                                                                                           _gameState.progressionState.unlockedTranspositionDepth >= 2 && _gameState.hubState.timeState.currentDay >= 20 && !_gameState.progressionState.completedEventIds.Contains("SuspiciousOldManPostTransposition") && (areaState.reputationLevel == ReputationLevel.unwelcome || _gameState.progressionState.completedEventIds.Contains("SuspiciousOldManArrives"))))
         {
             _gameState.progressionState.CompleteEvent("Ready to unlock alteration");
         }
@@ -903,7 +903,7 @@ public class VictoryMenu : MonoBehaviour, ICallbackSubject, ISubject
         {
             if (_gameState.hubState.currentArea.Id == "db8e8612-fd58-4e89-889c-21c378f0b01e" ||
                 _gameState.hubState.currentArea.Id == "ce40b8ac-a531-4692-a524-8e7d3e736f2f" ||
-                (_gameState.progressionState.unlockedTranspositionDepth >= 2 && _gameState.hubState.timeState.currentDay >= 20 && !_gameState.progressionState.completedEventIds.Contains("SuspiciousOldManPostTransposition") && (areaState.reputationLevel == ReputationLevel.oblivious || _gameState.progressionState.completedEventIds.Contains("SuspiciousOldManArrives")) && (uniquePatient?.Id ?? "") != "MainStory_SuspiciousOldMan"))
+                (_gameState.progressionState.unlockedTranspositionDepth >= 2 && _gameState.hubState.timeState.currentDay >= 20 && !_gameState.progressionState.completedEventIds.Contains("SuspiciousOldManPostTransposition") && (areaState.reputationLevel == ReputationLevel.unwelcome || _gameState.progressionState.completedEventIds.Contains("SuspiciousOldManArrives")) && (uniquePatient?.Id ?? "") != "MainStory_SuspiciousOldMan"))
             {
                 _gameState.progressionState.CompleteEvent("Ready to unlock alteration");
             }

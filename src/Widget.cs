@@ -16,6 +16,6 @@ public abstract class Widget
     protected IEnumerator amw = null;
 
     public abstract void ToggleDisplay(bool isOn);
-    public abstract void DestroyWidget();
+    public virtual void DestroyWidget() { }
     public abstract void Initialize(RectTransform graphicTransform);
 }

@@ -38,7 +38,7 @@ public class ZeroInstabilityObjective : TranspositionObjective
     override public void OnRoomEnter(MapRoom newRoom, int currentFloor, int totalFloors)
     {
         // Rooms with no combat and the start room cost no memory.
-        if (newRoom.RoomCombatType == RoomCombatType.NONE || newRoom.RoomType == RoomType.START)
+        if (newRoom.RoomCombatType == MapRoom.CombatType.NON_COMBAT || newRoom.RoomType == RoomType.START)
             return;
 
         ReduceRemainingMemoriesBy(1);

@@ -8,6 +8,7 @@ namespace Mitevel.Transposition
     [Flags]
     public enum EffectAlignment
     {
+        NONE = 0,
         Defense = 1,
         Offense = 2
     }

@@ -240,7 +240,7 @@ namespace Mitevel.Transposition
 
             IconId = "";
 
-            iconTags = ItemAffix.SkillIconTags.none;
+            iconTags = 0;
 
             castingDelay = 0;
             doesRetargetOnCast = false;

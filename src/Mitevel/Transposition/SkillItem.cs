@@ -73,7 +73,7 @@ namespace Mitevel.Transposition
 
             // Attack is the default animation, so saved skills with that value get it re-derived
             // from their effects. If the combined alignment is anything other than Offense alone,
-            // the skill uses Special.
+            // the skill uses Cast.
             if (StoredData.skillAnimation == Skill.SkillAnim.Attack)
             {
                 EffectAlignment ea = EffectAlignment.NONE;
@@ -82,7 +82,7 @@ namespace Mitevel.Transposition
                     ea |= e.EffectAlignment;
                 }
 
-                StoredData.skillAnimation = ea == EffectAlignment.Offense ? Skill.SkillAnim.Attack : Skill.SkillAnim.Special;
+                StoredData.skillAnimation = ea == EffectAlignment.Offense ? Skill.SkillAnim.Attack : Skill.SkillAnim.Cast;
                 _skill.SetSkillAnimation(StoredData.skillAnimation);
             }
         }

@@ -244,7 +244,7 @@ namespace Mitevel.Utility {
 
 		#region Misc
 		public static MapRoom.Exits OppositeExit(MapRoom.Exits exit) {
-			MapRoom.Exits returned = MapRoom.Exits.NO_EXIT;
+			MapRoom.Exits returned = 0;
 			if ((exit & MapRoom.Exits.RIGHT_EXIT) != 0) {
 				returned |= MapRoom.Exits.LEFT_EXIT;
 			} if ((exit & MapRoom.Exits.TOP_EXIT) != 0) {
@@ -257,7 +257,7 @@ namespace Mitevel.Utility {
 			return returned;
 		}
 
-		public static Position2D[] GetAdjacentPositions(Position2D center) {
+		public static Position2D[] GetAdjacentPositions(this Position2D center) {
 			return new Position2D[] { new Position2D(center.x + 1, center.y), new Position2D(center.x, center.y + 1), new Position2D(center.x - 1, center.y), new Position2D(center.x, center.y - 1) };
 		}
 		#endregion

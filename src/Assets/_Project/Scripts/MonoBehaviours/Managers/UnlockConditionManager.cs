@@ -9,7 +9,6 @@ using Mitevel.Basics;
 using Mitevel.Collections;
 using Mitevel.Patterns;
 using Mitevel.Transposition;
-using IObserver = Assets._Project.Scripts.Networking.Patterns.IObserver;
 using Action = Mitevel.Transposition.Action;
 
 namespace Assets._Project.Scripts.MonoBehaviours.Managers
@@ -412,7 +411,7 @@ namespace Assets._Project.Scripts.MonoBehaviours.Managers
                     {
                         switch (entity.StatusComponent.UnlockCondition.unlockConditionData.type)
                         {
-                            case UnlockConditionData.UnlockConditionType.clearRoomWithXTurns:
+                            case UnlockConditionData.UnlockConditionType.clearRoomInXTurns:
                                 AddEntityUnlockCurrentX(entity, 1);
                                 // Each new turn counts as one. The challenge fails once the turn
                                 // count exceeds x.

@@ -1,0 +1,65 @@
+using System;
+
+namespace Mitevel.Basics
+{
+    /// <summary>
+    /// Grid coordinates. Two positions with the same x and y are equal and hash alike, so a
+    /// position works as a dictionary key and with ==. It is read from and written to JSON as
+    /// {"x":..,"y":..}. invalid (-1, -1) stands for "no position".
+    /// </summary>
+    [Serializable]
+    public class Position2D : IEquatable<Position2D>
+    {
+        public static readonly Position2D invalid = new Position2D(-1, -1);
+        public static readonly Position2D zero = new Position2D(0, 0);
+
+        public readonly int x;
+        public readonly int y;
+
+        public Position2D(int x, int y)
+        {
+            this.x = x;
+            this.y = y;
+        }
+
+        public bool Equals(Position2D other)
+        {
+            return !ReferenceEquals(other, null) && x == other.x && y == other.y;
+        }
+
+        public override bool Equals(object obj)
+        {
+            return Equals(obj as Position2D);
+        }
+
+        public override int GetHashCode()
+        {
+            return HashCode.Combine(x, y);
+        }
+
+        public static bool operator ==(Position2D a, Position2D b)
+        {
+            return ReferenceEquals(a, null) ? ReferenceEquals(b, null) : a.Equals(b);
+        }
+
+        public static bool operator !=(Position2D a, Position2D b)
+        {
+            return !(a == b);
+        }
+
+        public static Position2D operator +(Position2D a, Position2D b)
+        {
+            return new Position2D(a.x + b.x, a.y + b.y);
+        }
+
+        public static Position2D operator -(Position2D a, Position2D b)
+        {
+            return new Position2D(a.x - b.x, a.y - b.y);
+        }
+
+        public override string ToString()
+        {
+            return "(" + x + ", " + y + ")";
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Mitevel.Collections
+{
+    [Serializable]
+    public class StringBarInteractiblePropDict : SerializableDictionary<string, BarInteractibleProp>
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Mitevel.Collections
+{
+    [Serializable]
+    public class StringBarStaticPropDict : SerializableDictionary<string, BarStaticProp>
+    {
+    }
+}

@@ -1,0 +1,309 @@
+// Stand-in for Unity's UnityEngine.Transform: position, rotation and scale of an object, and its place among its parent's children.
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum Space
+    {
+        World = 0,
+        Self = 1
+    }
+
+    public class Transform : Component, IEnumerable
+    {
+        internal Transform engineParent;
+        internal readonly List<Transform> engineChildren = new List<Transform>();
+        internal Vector3 engineLocalPosition;
+        Quaternion engineLocalRotation = Quaternion.identity;
+        Vector3 engineLocalScale = Vector3.one;
+
+        internal Transform()
+        {
+        }
+
+        // RectTransform keeps its position relative to its anchors instead.
+        internal virtual Vector3 GetLocalPosition()
+        {
+            return engineLocalPosition;
+        }
+
+        internal virtual void SetLocalPosition(Vector3 value)
+        {
+            engineLocalPosition = value;
+        }
+
+        public Vector3 localPosition
+        {
+            get { return GetLocalPosition(); }
+            set { SetLocalPosition(value); }
+        }
+
+        public Quaternion localRotation
+        {
+            get { return engineLocalRotation; }
+            set { engineLocalRotation = value; }
+        }
+
+        public Vector3 localScale
+        {
+            get { return engineLocalScale; }
+            set { engineLocalScale = value; }
+        }
+
+        public Vector3 localEulerAngles
+        {
+            get { return engineLocalRotation.eulerAngles; }
+            set { engineLocalRotation = Quaternion.Euler(value); }
+        }
+
+        public Vector3 position
+        {
+            get { return engineParent == null ? localPosition : engineParent.TransformPoint(localPosition); }
+            set { localPosition = engineParent == null ? value : engineParent.InverseTransformPoint(value); }
+        }
+
+        public Quaternion rotation
+        {
+            get { return engineParent == null ? engineLocalRotation : engineParent.rotation * engineLocalRotation; }
+            set { engineLocalRotation = engineParent == null ? value : Quaternion.Inverse(engineParent.rotation) * value; }
+        }
+
+        public Vector3 eulerAngles
+        {
+            get { return rotation.eulerAngles; }
+            set { rotation = Quaternion.Euler(value); }
+        }
+
+        public Vector3 lossyScale
+        {
+            get { return engineParent == null ? engineLocalScale : Vector3.Scale(engineParent.lossyScale, engineLocalScale); }
+        }
+
+        public Vector3 right
+        {
+            get { return rotation * Vector3.right; }
+        }
+
+        public Vector3 up
+        {
+            get { return rotation * Vector3.up; }
+        }
+
+        public Vector3 forward
+        {
+            get { return rotation * Vector3.forward; }
+        }
+
+        public Vector3 TransformPoint(Vector3 point)
+        {
+            Vector3 inParent = engineLocalRotation * Vector3.Scale(engineLocalScale, point) + localPosition;
+            return engineParent == null ? inParent : engineParent.TransformPoint(inParent);
+        }
+
+        public Vector3 InverseTransformPoint(Vector3 point)
+        {
+            Vector3 inParent = engineParent == null ? point : engineParent.InverseTransformPoint(point);
+            Vector3 unrotated = Quaternion.Inverse(engineLocalRotation) * (inParent - localPosition);
+            return new Vector3(Divide(unrotated.x, engineLocalScale.x), Divide(unrotated.y, engineLocalScale.y), Divide(unrotated.z, engineLocalScale.z));
+        }
+
+        public Vector3 TransformDirection(Vector3 direction)
+        {
+            return rotation * direction;
+        }
+
+        public Vector3 InverseTransformDirection(Vector3 direction)
+        {
+            return Quaternion.Inverse(rotation) * direction;
+        }
+
+        static float Divide(float value, float by)
+        {
+            return by == 0f ? 0f : value / by;
+        }
+
+        public void Translate(Vector3 translation)
+        {
+            Translate(translation, Space.Self);
+        }
+
+        public void Translate(Vector3 translation, Space relativeTo)
+        {
+            position += relativeTo == Space.World ? translation : TransformDirection(translation);
+        }
+
+        public void Translate(float x, float y, float z)
+        {
+            Translate(new Vector3(x, y, z), Space.Self);
+        }
+
+        public void Rotate(Vector3 eulers)
+        {
+            Rotate(eulers, Space.Self);
+        }
+
+        public void Rotate(Vector3 eulers, Space relativeTo)
+        {
+            Quaternion turn = Quaternion.Euler(eulers);
+            if (relativeTo == Space.Self)
+                engineLocalRotation = engineLocalRotation * turn;
+            else
+                rotation = turn * rotation;
+        }
+
+        public void Rotate(float xAngle, float yAngle, float zAngle)
+        {
+            Rotate(new Vector3(xAngle, yAngle, zAngle), Space.Self);
+        }
+
+        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo)
+        {
+            Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
+        }
+
+        public void Rotate(Vector3 axis, float angle)
+        {
+            engineLocalRotation = engineLocalRotation * Quaternion.AngleAxis(angle, axis);
+        }
+
+        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
+        {
+            this.position = position;
+            this.rotation = rotation;
+        }
+
+        // Hierarchy
+        public Transform parent
+        {
+            get { return engineParent; }
+            set { SetParent(value, true); }
+        }
+
+        public Transform root
+        {
+            get
+            {
+                Transform t = this;
+                while (t.engineParent != null)
+                    t = t.engineParent;
+                return t;
+            }
+        }
+
+        public int childCount
+        {
+            get { return engineChildren.Count; }
+        }
+
+        public void SetParent(Transform parent)
+        {
+            SetParent(parent, true);
+        }
+
+        public void SetParent(Transform parent, bool worldPositionStays)
+        {
+            if (parent == engineParent)
+                return;
+            for (Transform t = parent; t != null; t = t.engineParent)
+                if (t == this)
+                {
+                    Debug.LogError("A Transform can't become a child of itself or of its children.");
+                    return;
+                }
+            Vector3 worldPosition = position;
+            Quaternion worldRotation = rotation;
+            Vector3 worldScale = lossyScale;
+            int oldScene = root.gameObject.engineScene;
+            if (engineParent != null)
+                engineParent.engineChildren.Remove(this);
+            engineParent = parent;
+            if (parent != null)
+                parent.engineChildren.Add(this);
+            else
+                gameObject.engineScene = oldScene;
+            if (worldPositionStays)
+            {
+                position = worldPosition;
+                rotation = worldRotation;
+                Vector3 parentScale = parent == null ? Vector3.one : parent.lossyScale;
+                engineLocalScale = new Vector3(Divide(worldScale.x, parentScale.x), Divide(worldScale.y, parentScale.y), Divide(worldScale.z, parentScale.z));
+            }
+            Lifecycle.RefreshHierarchy(gameObject);
+        }
+
+        public Transform GetChild(int index)
+        {
+            if (index < 0 || index >= engineChildren.Count)
+                throw new UnityException("Transform child out of bounds");
+            return engineChildren[index];
+        }
+
+        // A name, or a path of names separated by '/', among the children (inactive ones included).
+        public Transform Find(string n)
+        {
+            if (n == null)
+                return null;
+            Transform current = this;
+            foreach (string part in n.Split('/'))
+            {
+                if (part.Length == 0)
+                    continue;
+                Transform next = null;
+                foreach (Transform child in current.engineChildren)
+                    if (child.gameObject.name == part)
+                    {
+                        next = child;
+                        break;
+                    }
+                if (next == null)
+                    return null;
+                current = next;
+            }
+            return current;
+        }
+
+        public bool IsChildOf(Transform parent)
+        {
+            for (Transform t = this; t != null; t = t.engineParent)
+                if (t == parent)
+                    return true;
+            return false;
+        }
+
+        public void DetachChildren()
+        {
+            foreach (Transform child in new List<Transform>(engineChildren))
+                child.SetParent(null, true);
+        }
+
+        public int GetSiblingIndex()
+        {
+            return engineParent == null ? SceneManagement.SceneManager.RootIndex(gameObject) : engineParent.engineChildren.IndexOf(this);
+        }
+
+        public void SetSiblingIndex(int index)
+        {
+            if (engineParent == null)
+                return;
+            List<Transform> siblings = engineParent.engineChildren;
+            siblings.Remove(this);
+            siblings.Insert(Mathf.Clamp(index, 0, siblings.Count), this);
+        }
+
+        public void SetAsFirstSibling()
+        {
+            SetSiblingIndex(0);
+        }
+
+        public void SetAsLastSibling()
+        {
+            SetSiblingIndex(int.MaxValue);
+        }
+
+        public IEnumerator GetEnumerator()
+        {
+            return new List<Transform>(engineChildren).GetEnumerator();
+        }
+    }
+}
