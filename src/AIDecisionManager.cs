@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Transposition;
 using UISystem;
 using UnityEngine;
 using Mitevel.Basics;
@@ -1179,7 +1178,7 @@ public class AIDecisionManager
 
                 return CheckValueComparison((Condition.eOperator)condition.intValue, emanateRange, condition.intValue2);
             case eConditionType.hasFreeAdjacentTile:
-                var freeTiles = _gridFunctions.ReturnTilesInRange(entity.Position, 1, false, 1, requiresForward: true);
+                var freeTiles = _gridFunctions.ReturnTilesInRange(entity.Position, 1, false, 1, emptyTilesOnly: true);
                 if(freeTiles.NullOrEmpty())
                 {
                     return false;
@@ -1672,7 +1671,7 @@ public class AIDecisionManager
                     // A min below max enables diagonal tiles in the range search; equal values
                     // search only the exact ring.
                     bool isDiagonal = tileTargetingHeuristics.reqDistanceRangeToAiTarget.x < tileTargetingHeuristics.reqDistanceRangeToAiTarget.y;
-                    nearbyEmptyTiles = _gridFunctions.ReturnTilesInRange(targetPosition, tileTargetingHeuristics.reqDistanceRangeToAiTarget.y, isDiagonal, tileTargetingHeuristics.reqDistanceRangeToAiTarget.x, requiresForward: tileTargetingHeuristics.requiresWalkable);
+                    nearbyEmptyTiles = _gridFunctions.ReturnTilesInRange(targetPosition, tileTargetingHeuristics.reqDistanceRangeToAiTarget.y, isDiagonal, tileTargetingHeuristics.reqDistanceRangeToAiTarget.x, emptyTilesOnly: tileTargetingHeuristics.requiresWalkable);
                 }
 
                 if(tileTargetingHeuristics.reqDistanceRangeFromCurrentPos != Position2D.zero)
@@ -1767,7 +1766,7 @@ public class AIDecisionManager
         }
 
         // Candidate tiles span the full AP range, both min and max set to remaining AP.
-        List<Position2D> validWanderLocations = _gridFunctions.ReturnTilesInRange(casterEntity.Position, remainingAP, false, remainingAP, requiresForward: true, waypointConstraint: true);
+        List<Position2D> validWanderLocations = _gridFunctions.ReturnTilesInRange(casterEntity.Position, remainingAP, false, remainingAP, emptyTilesOnly: true, avoidTileEffects: true);
 
         if (validWanderLocations.NullOrEmpty())
         {

@@ -215,7 +215,7 @@ public class AnimationManager
 		entityAnimObject.SetBaseEmissionColor(Color.black);
 	}
 
-	public TrackEntry PlayAnimation(EntityID id, string animationName, bool loops, bool queue, float timeScaleMultiplier = 1f, bool onlyInterruptsIdle = false)
+	public TrackEntry PlayAnimation(EntityID id, string animationName, bool loops = false, bool queue = false, float timeScaleMultiplier = 1f, bool onlyInterruptsIdle = false)
 	{
 		var entityAnim = _animationObjects[id];
 		var skeletonAnimation = entityAnim.SkeletonAnimation;
@@ -520,7 +520,7 @@ public class AnimationManager
 
 	
 
-	public AnimationManager( ParticleManager particleManager, AudioManager audioManager, EntityAnimationScriptableObject entityAnimSo, PatientStabilityManager stabilityManager)
+	public AnimationManager( ParticleManager particleManager, AudioManager audioManager, EntityAnimationScriptableObject entityAnimSo, PatientStabilityManager stabilityManager = null)
 	{
 		_animationObjects = null;
 		_particleManager = particleManager;

@@ -1163,7 +1163,7 @@ public class AreaMapMenu : MonoBehaviour, ISubject, ICallbackSubject
         if (_lockId != -1) return;
         if (_selectedArea == null) return;
 
-        if (FTUEActionManager.IsFtueActionLocked(new("Travel to area", _selectedArea.Id))) return;
+        if (FTUEActionManager.IsFtueActionLocked(new FTUEActionCheckParam("Travel to area", _selectedArea.Id))) return;
 
         _lockId = Singleton<GameFlowManager>.Instance.SetLockLevel(InputLockLevel.HARD_LOCKED);
 

@@ -500,7 +500,7 @@ public class AudioManager : MonoBehaviour
 
         #endregion
 
-        public void ReleaseAll(bool releaseOnlyLoops)
+        public void ReleaseAll(bool releaseOnlyLoops = false)
         {
                 // With releaseOnlyLoops, only tracked loops are stopped and the rest keeps
                 // playing. Otherwise tracking is dropped and every event under the master bus is

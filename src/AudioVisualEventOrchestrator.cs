@@ -351,7 +351,7 @@ public class AudioVisualEventOrchestrator : ICallbackObserver, ISubject
         _cameraMovementManager.AdjustZoomLevel(targetOrthoSize, duration, callback, 0f, 0f, ease, false);
     }
 
-    public void RequestNotify(string tag, object obj)
+    public void RequestNotify(string tag, object obj = null)
     {
         Notify(tag, obj);
     }
@@ -2333,7 +2333,7 @@ public class AudioVisualEventOrchestrator : ICallbackObserver, ISubject
     /// throws an invalid cast. Tags that start routines pass the callback into them, and several
     /// tags never invoke the callback.
     /// </summary>
-    public void Update(string tag, object subject, System.Action callback)
+    public void Update(string tag, object subject, System.Action callback = null)
     {
         if (tag == START_TURN)
         {
@@ -2954,7 +2954,7 @@ public class AudioVisualEventOrchestrator : ICallbackObserver, ISubject
     public static readonly string WORLD_INITIALIZATION = "World initialization";
     public static readonly string PRE_VICTORY = "Pre victory";
     public static readonly string VICTORY = "Victory";
-    public static readonly string ROOM_COMBAT_TOGGLE = "Room combat toggle";
+    public const string ROOM_COMBAT_TOGGLE = "Room combat toggle";
     public static readonly string ROOM_EXIT_TOGGLE = "Room exit toggle";
     public static readonly string CENTER_CAMERA_ON_ENTITY = "Center camera";
     public static readonly string EFFECT_TURN_DECREASED = "Effect turn decreased";

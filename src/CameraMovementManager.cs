@@ -400,7 +400,7 @@ public class CameraMovementManager : MonoBehaviour, ICallbackSubject
     /// with ease material
     /// value < 0: current zoom level
     /// </summary>
-    public void AdjustZoomLevel(float value, float duration, Action callback = default, float overshootValue = 0f, float overshootDuration = 0f, Ease easeType = Ease.Linear, bool ignoreTimescale = false)
+    public void AdjustZoomLevel(float value, float duration = 0f, Action callback = default, float overshootValue = 0f, float overshootDuration = 0f, Ease easeType = Ease.Linear, bool ignoreTimescale = false)
     {
         if (zoomTween.IsActive())
         {
@@ -529,7 +529,7 @@ public class CameraMovementManager : MonoBehaviour, ICallbackSubject
         _currentLookAheadSpeedSmoothing = 0f;
     }
 
-    public void MoveInDirection(Vector3 dir, float speed, bool doesLockControl, Action callback = default)
+    public void MoveInDirection(Vector3 dir, float speed, bool doesLockControl = false, Action callback = default)
     {
         KillTweens();
 

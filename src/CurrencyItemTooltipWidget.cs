@@ -62,8 +62,8 @@ public class CurrencyItemTooltipWidget : TooltipWidget<SimpleItemizable>
 
 	public CurrencyItemTooltipWidget(RectTransform rectTransform, 
 		UIGraphicsScriptableObject uiGraphicsSo, 
-		Vector2 hBounds, 
-		Vector2 vBounds) : base(rectTransform, hBounds, vBounds)
+		Vector2 hBounds = default, 
+		Vector2 vBounds = default) : base(rectTransform, hBounds, vBounds)
 	{
 		_uiGraphicsSo = uiGraphicsSo;
 

@@ -101,7 +101,7 @@ public class DeathManager : ICallbackSubject, ISubject
         }
     }
 
-    public void KillEntity(TranspositionEntity entity, bool isSystemRemoval, float awarenessMultiplier = 1f, bool ignoreOnDeathSkill = false)
+    public void KillEntity(TranspositionEntity entity, bool isSystemRemoval = false, float awarenessMultiplier = 1f, bool ignoreOnDeathSkill = false)
     {
         if (entity == null)
             return;

@@ -99,7 +99,7 @@ public class DebugItemGenerator : MonoBehaviour
             1,
             itemType,
             _gameState.transpositionData?.patient?.MapData?.neuralActivityEnhanceLevel ?? 0,
-            constrainedItem: !string.IsNullOrEmpty(itemId) ? new() { new ConstrainedItemGenerationParams(itemType, itemId) } : null);
+            constrainedGenerationParams: !string.IsNullOrEmpty(itemId) ? new() { new ConstrainedItemGenerationParams(itemType, itemId) } : null);
     }
 
     private List<GenericItem> GenerateItem(GenericItem.eItemType itemType, string itemId, Quality qualityConstraint, int rewardLevel, int enhanceLvl)
@@ -111,7 +111,7 @@ public class DebugItemGenerator : MonoBehaviour
             itemType,
             -1,
             _gameState.transpositionData?.patient?.MapData?.neuralActivityEnhanceLevel ?? 0,
-            constrainedItem: !string.IsNullOrEmpty(itemId) ? new() { new ConstrainedItemGenerationParams(itemType, itemId, (int)qualityConstraint, enhanceLvl) } : null);
+            constrainedGenerationParams: !string.IsNullOrEmpty(itemId) ? new() { new ConstrainedItemGenerationParams(itemType, itemId, (int)qualityConstraint, enhanceLvl) } : null);
     }
 
     private void AddItemToInventory(GenericItem item)

@@ -2192,7 +2192,7 @@ public partial class DescriptionParser : MonoBehaviour
         return result;
     }
     
-    public string ParseItemAffix(AffixData affix, GenericItem.eItemType itemType, Tier itemTier, int enhanceLevel, GameDataDatabase gameDataDb, string uniqueItemId, string affixId="")
+    public string ParseItemAffix(AffixData affix, GenericItem.eItemType itemType, Tier itemTier, int enhanceLevel, GameDataDatabase gameDataDb, string uniqueItemId = "", string affixId="")
     {
         return _affixDescriptionParser.ParseAffix(affix, itemType, itemTier, enhanceLevel, gameDataDb, uniqueItemId, affixId);
     }
@@ -2617,7 +2617,7 @@ public partial class DescriptionParser : MonoBehaviour
     /// ANY, then ally without foe means ALLY even if self is also set. Self alone means SELF, foe
     /// mixed with ally or self means ANY, and foe alone means FOE. No flags returns 0.
     /// </summary>
-    public static SkillTargetType GetSkillTargetTypeFromEffectTargetType(EffectTargetType effectTargetType, bool requiresEmptyTile)
+    public static SkillTargetType GetSkillTargetTypeFromEffectTargetType(EffectTargetType effectTargetType, bool requiresEmptyTile = false)
     {
         if (requiresEmptyTile)
         {

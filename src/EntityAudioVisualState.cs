@@ -2691,7 +2691,7 @@ public class EntityAudioVisualState
 		return _tileVfxManager.DisplayTileEffects(action.AffectedTiles, _tileVfxManager.GetDelayedTileEffectTypeFromEffectAligment(skillAlignment));
 	}
 
-	protected void DisplayVfxOnEntityMesh(ParticleManager.VFXType vfxType, string vfxId, bool parented)
+	protected void DisplayVfxOnEntityMesh(ParticleManager.VFXType vfxType, string vfxId, bool parented = false)
 	{
 		// Unparented effects on invisible enemies are skipped so they don't reveal the enemy.
 		// Parented ones still play.
@@ -2942,7 +2942,7 @@ public class EntityAudioVisualState
 		_animationManager.PlayAnimation(_entityId, animationId, false, false, speedMult);
 	}
 
-	protected void PlayLoopingAnimation(string id, bool queue)
+	protected void PlayLoopingAnimation(string id, bool queue = false)
 	{
 		_animationManager.PlayAnimation(_entityId, id, true, queue);
 	}

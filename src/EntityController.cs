@@ -55,7 +55,7 @@ public abstract class EntityController : IEntityController
     /// The simulation is optional and defaults to null, so overrides must handle the case where
     /// none is passed.
     /// </summary>
-    public abstract bool TryInterrupt(EffectInterruptType interruptType, SkillSimulationResult simulation = null);
+    public abstract bool TryInterrupt(EffectInterruptType interruptType = EffectInterruptType.all, SkillSimulationResult simulation = null);
 
     protected EntityController()
     {

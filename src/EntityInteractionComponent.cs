@@ -118,10 +118,10 @@ public class EntityInteractionComponent
         List<Effect> effects,
         Skill skill,
         InteractionType type,
-        string transpositionDialogueId,
-        EntityInteractionComponent transformedInteraction,
-        string transformedEntityName,
-        bool triggerInteractionBeforeAnimation,
+        string transpositionDialogueId = "",
+        EntityInteractionComponent transformedInteraction = null,
+        string transformedEntityName = "",
+        bool triggerInteractionBeforeAnimation = false,
         int triggerLimit = -1
         )
     {

@@ -46,7 +46,7 @@ public class EntityMovementManager : ISubject, ICallbackSubject
         _particleManager = particleManager;
     }
 
-    public void TeleportEntity(TranspositionEntity entity, Position2D destination, bool noOriginPosition, System.Action callback)
+    public void TeleportEntity(TranspositionEntity entity, Position2D destination, bool noOriginPosition = false, System.Action callback = null)
     {
         IsometricTransform entityTransform = IsometricWorldManager.Instance.GetEntityTransform(entity.EID);
 
@@ -94,7 +94,7 @@ public class EntityMovementManager : ISubject, ICallbackSubject
         callback?.Invoke();
     }
 
-    public void JumpEntity(TranspositionEntity entity, Position2D destination, float power, float duration, Ease jumpEase, System.Action callback)
+    public void JumpEntity(TranspositionEntity entity, Position2D destination, float power, float duration, Ease jumpEase, System.Action callback = null)
     {
         CoroutineManager.Instance.CallCoroutine(JumpEntityRoutine(entity, destination, power, duration, jumpEase, callback));
     }
@@ -440,7 +440,7 @@ public class EntityMovementManager : ISubject, ICallbackSubject
         {
             // Stops are interpreted as inverted (passing through), except the last one in the loop
             // below, which lands.
-            _tileEffectManager.InterpretTileEffect(origin, movedThroughPositions[0], entity, true, true, invertedApplication: true);
+            _tileEffectManager.InterpretTileEffect(origin, movedThroughPositions[0], entity, true, true, isMidMovement: true);
         }
         if (!unobstrucedDash)
         {
@@ -493,7 +493,7 @@ public class EntityMovementManager : ISubject, ICallbackSubject
             if (!effectParam.Effect.HasAttribute("Dash chance to avoid tile effects") ||
                 UnityEngine.Random.Range(0, 100) > effectParam.Effect.EffectApplicationAttributes.GetEffectAttribute("Dash chance to avoid tile effects") - 100)
             {
-                _tileEffectManager.InterpretTileEffect(currentStartPos, movedThroughPositions[i + 1], entity, true, true, invertedApplication: (i + 1 != movedThroughPositions.Count - 1));
+                _tileEffectManager.InterpretTileEffect(currentStartPos, movedThroughPositions[i + 1], entity, true, true, isMidMovement: (i + 1 != movedThroughPositions.Count - 1));
             }
             if (!unobstrucedDash)
             {

@@ -106,7 +106,7 @@ public class EntitySpawner : ICallbackSubject
     //---------------------------------ENTITY SPAWNING AND DESTRUCTION-----------------------//
 
     public void SummonEntities(List<TranspositionEntity> entities,
-        int team, bool waitForFeedback, bool isSummoned, TranspositionEntity replicatedEntity, Action callback)
+        int team, bool waitForFeedback = false, bool isSummoned = false, TranspositionEntity replicatedEntity = null, Action callback = null)
     {
         IsSpawningEntity = true;
         CoroutineManager.Instance.CallCoroutine(SummonEntitiesRoutine(entities, team, waitForFeedback,
@@ -117,8 +117,8 @@ public class EntitySpawner : ICallbackSubject
     /// The instance is returned at once, but it is only placed and shown after the coroutine runs;
     /// its spawn-in-progress flag stays true until then.
     /// </summary>
-    public TranspositionEntity SummonSpecialEntity(string id, int team, bool isActor, Position2D pos, bool silentSpawn,
-        Action callback)
+    public TranspositionEntity SummonSpecialEntity(string id, int team, bool isActor, Position2D pos, bool silentSpawn = false,
+        Action callback = null)
     {
         IsSpawningEntity = true;
         TranspositionEntity summonedEntity = isActor

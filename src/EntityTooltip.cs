@@ -375,12 +375,12 @@ public class EntityTooltip : TooltipBase<TranspositionEntity> {
                             color2 = _uiGraphicsSo.neutralYellow;
                         }
 
-                        _entityTooltipAbilities[skillToDisplayIndex].Display(skill, sprite, color2, researched: true, onDeath: isOnDeathSkill);
+                        _entityTooltipAbilities[skillToDisplayIndex].Display(skill, sprite, color2, gradientEnabled: true, isOnDeath: isOnDeathSkill);
                     } else if (abilityResearched.rewardType == ResearchGoalRewardData.RewardType.PASSIVE_EFFECT) {
                         Effect passiveEffect = _gameDataDb.GetEffectInstance(abilityResearched.rewardContent);
                         Sprite sprite = _iconsSo.GetEffectIcon(passiveEffect.MethodName);
                         Color color2 = _uiGraphicsSo.GetEffectAlignmentColor(passiveEffect.EffectAlignment);
-                        _entityTooltipAbilities[skillToDisplayIndex].DisplayPassiveEffect(passiveEffect, sprite, color2, researched: true);
+                        _entityTooltipAbilities[skillToDisplayIndex].DisplayPassiveEffect(passiveEffect, sprite, color2, gradientEnabled: true);
                     }
 
                     skillToDisplayIndex++;

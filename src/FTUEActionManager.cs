@@ -48,7 +48,7 @@ public class FTUEActionManager : Singleton<FTUEActionManager>, ICallbackSubject
         _onCompleteCallback?.Invoke();
     }
 
-    public void Notify(string eventId, object subject)
+    public void Notify(string eventId, object subject = null)
     {
         if (_currentClosureEvent == null)
         {
@@ -228,7 +228,7 @@ public class FTUEActionCheckParam
         param = null;
     }
 
-    public FTUEActionCheckParam(string id, object param)
+    public FTUEActionCheckParam(string id, object param = null)
     {
         this.id = id;
         this.param = param;

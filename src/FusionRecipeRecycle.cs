@@ -81,7 +81,7 @@ public class FusionRecipeRecycle : IFusionRecipe
         // Generates a single Knowledge shard item whose count is overwritten below with the summed
         // yield.
         List<GenericItem> item = procGenSo.GenerateItemRewards(procGenSo.GetTier(1), 1, 1, GenericItem.eItemType.misc, -1, 0, 0f, null, null,
-            constrainedParams: new List<ConstrainedItemGenerationParams>
+            constrainedGenerationParams: new List<ConstrainedItemGenerationParams>
         {
             new(GenericItem.eItemType.misc, "Knowledge shard", 0)
         });

@@ -62,7 +62,7 @@ public class FusionRecipeReverseTransform : IFusionRecipe
         // Generation is constrained to "Still catalyst", so preview and cook yield the same item
         // type.
         return procGenSo.GenerateItemRewards(Tier.T0, 0, 3, GenericItem.eItemType.fusionCatalyst, -1, 0, 0f, null, null,
-        constrainedParams: new List<ConstrainedItemGenerationParams>
+        constrainedGenerationParams: new List<ConstrainedItemGenerationParams>
         {
             new(GenericItem.eItemType.fusionCatalyst, "Still catalyst", 0)
         })[0];
@@ -74,7 +74,7 @@ public class FusionRecipeReverseTransform : IFusionRecipe
             return null;
         }
         return procGenSo.GenerateItemRewards(Tier.T0, 0, 3, GenericItem.eItemType.fusionCatalyst, -1, 0, 0f, null, null,
-        constrainedParams: new List<ConstrainedItemGenerationParams>
+        constrainedGenerationParams: new List<ConstrainedItemGenerationParams>
         {
             new(GenericItem.eItemType.fusionCatalyst, "Still catalyst", 0)
         })[0];

@@ -110,7 +110,7 @@ public class FusionRecipeSynthesize : IFusionRecipe
         List<GenericItem> item =
             procGenSo.GenerateItemRewards(procGenSo.GetTier(resultRoomLvl), resultRoomLvl, 1, 
             GenericItem.eItemType.synapse, -1, 0, 0f, null, null,
-            constrainedParams: !string.IsNullOrEmpty(synapses[0].StoredData.TierFusionResultSynapse) ? new List<ConstrainedItemGenerationParams> {
+            constrainedGenerationParams: !string.IsNullOrEmpty(synapses[0].StoredData.TierFusionResultSynapse) ? new List<ConstrainedItemGenerationParams> {
                 new(GenericItem.eItemType.synapse, synapses[0].StoredData.TierFusionResultSynapse, 0, resultingEnhanceLevel) } : null);
         // A result generated at T5 or above is discarded.
         if (((SynapseItem)item[0].GetData()).StoredData.Tier >= Tier.T5)
@@ -145,7 +145,7 @@ public class FusionRecipeSynthesize : IFusionRecipe
         List<GenericItem> item =
             procGenSo.GenerateItemRewards(procGenSo.GetTier(resultRoomLvl), resultRoomLvl, 1,
             GenericItem.eItemType.synapse, -1, 0, 0f, null, null,
-            constrainedParams: !string.IsNullOrEmpty(synapses[0].StoredData.TierFusionResultSynapse) ? new List<ConstrainedItemGenerationParams> {
+            constrainedGenerationParams: !string.IsNullOrEmpty(synapses[0].StoredData.TierFusionResultSynapse) ? new List<ConstrainedItemGenerationParams> {
                 new(GenericItem.eItemType.synapse, synapses[0].StoredData.TierFusionResultSynapse, 0, resultingEnhanceLevel) } : null);
         if (((SynapseItem)item[0].GetData()).StoredData.Tier >= Tier.T5)
         {

@@ -294,7 +294,7 @@ public class GameFlowManager : Singleton<GameFlowManager>, ICallbackSubject
 		this.callbackObserver = observer;
 	}
 
-	public void Detach(ICallbackObserver observer)
+	public void Detach(ICallbackObserver observer = null)
 	{
 		this.callbackObserver = null;
 	}

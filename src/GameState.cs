@@ -262,7 +262,7 @@ public class GameState : DontDestroyOnLoad<GameState>
                 foreach (var key in initialCharacter.characterData.EntityData.maxAttributes.Keys.Where(key =>
                              !characterState.characterData.EntityData.maxAttributes.ContainsKey(key)))
                 {
-                    characterState.characterData.AddAttribute(key, initialCharacter.characterData.EntityData.maxAttributes[key]);
+                    characterState.characterData.AddAttribute(key, (long)initialCharacter.characterData.EntityData.maxAttributes[key]);
                 }
             }
             catch (Exception e)

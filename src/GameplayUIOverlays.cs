@@ -24,7 +24,7 @@ public class GameplayUIOverlayManager : MonoBehaviour
         // order.
         _gameplayUIOverlays[(int)type].DisplayOverlay(alphaTarget, fadeInDur, alphaAnimationTarget, alphaAnimationDur);
     }
-    public void HideOverlay(GameplayUiOverlayType type, float fadeOutDur)
+    public void HideOverlay(GameplayUiOverlayType type, float fadeOutDur = 0.3f)
     {
         _gameplayUIOverlays[(int)type].HideOverlay(fadeOutDur);
     }

@@ -463,7 +463,7 @@ public class GearItem : Item<Gear>
     }
 
     public GearItem(Gear gear)
-        : base(gear, isStackable: false)
+        : base(gear, nameAsId: false)
     {
         // -1 marks an item that is not equipped in any slot.
         EquippedSlot = -1;

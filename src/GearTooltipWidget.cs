@@ -408,8 +408,8 @@ public class GearTooltipWidget : TooltipWidget<Gear>
         _isGearMenu = isGearMenu;
     }
 
-    public GearTooltipWidget(RectTransform rectTransform, DescriptionParser descriptionParser, UIGraphicsScriptableObject uiGraphicsSo, IconsScriptableObject iconsSo, GameDataDatabase gameDataDb, GearMenu gearMenu,
-        bool showsInputIndicator, Vector2 hBounds, Vector2 vBounds, GearTooltipWidget secondaryGearTooltip = null) : base(rectTransform, hBounds, vBounds)
+    public GearTooltipWidget(RectTransform rectTransform, DescriptionParser descriptionParser, UIGraphicsScriptableObject uiGraphicsSo, IconsScriptableObject iconsSo, GameDataDatabase gameDataDb, GearMenu gearMenu = null,
+        bool showsInputIndicator = false, Vector2 hBounds = default, Vector2 vBounds = default, GearTooltipWidget secondaryGearTooltip = null) : base(rectTransform, hBounds, vBounds)
     {
         _cyclingObjects = new List<Gear>();
         _descriptionParser = descriptionParser;

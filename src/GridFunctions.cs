@@ -206,7 +206,7 @@ public class GridFunctions : TileReader
         return ReturnTilesInRange(target, range, true, 1, false, false, false, true).Where(x => { Tile t = GetTile(x); return (t.AppliedEffects != null && t.AppliedEffects.Find(b => b.effect.MethodName == tileEffectId) != null); }).ToList();
     }
 
-    public List<Position2D> ReturnTilesInRange(Position2D target, int range, bool doesReturnLowerRanges, int minRange = 1, bool doesReturnUntraversable = true, bool doesReturnTarget = false, bool avoidTileEffects = false, bool emptyTilesOnly = false, bool useLineOfSight = false, bool requireWalkableTargetPos = false, bool requireUnblockedTrajectory = false, bool ignoreInvisible = false, bool unobstructedDash = false)
+    public List<Position2D> ReturnTilesInRange(Position2D target, int range, bool doesReturnLowerRanges = true, int minRange = 1, bool doesReturnUntraversable = true, bool doesReturnTarget = false, bool avoidTileEffects = false, bool emptyTilesOnly = false, bool useLineOfSight = false, bool requireWalkableTargetPos = false, bool requireUnblockedTrajectory = false, bool ignoreInvisible = false, bool unobstructedDash = false)
     {
         List<Position2D> tiles;
         if (!doesReturnTarget)
@@ -537,7 +537,7 @@ public class GridFunctions : TileReader
         return nodes;
     }
 
-    public List<Position2D> ReturnInlineFreeTiles(Position2D target, int minRange, int maxRange, bool clearLineOfSight)
+    public List<Position2D> ReturnInlineFreeTiles(Position2D target, int minRange, int maxRange, bool clearLineOfSight = true)
     {
         List<Position2D> nodes = new List<Position2D>();
         Tile candidateTile = null;
@@ -737,7 +737,7 @@ public class GridFunctions : TileReader
     /// <param name="hasLoS">if TRUE, returns all viable positions with Line of Sight</param>
     /// <param name="range"></param>
     /// <returns></returns>
-    public List<Position2D> ReturnFullLineOfSight(Position2D from, bool hasLoS, int range = -1)
+    public List<Position2D> ReturnFullLineOfSight(Position2D from, bool hasLoS = true, int range = -1)
     {
         // -1 means unlimited, and is treated as 99 rings.
         if (range == -1) range = 99;

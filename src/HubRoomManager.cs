@@ -48,7 +48,7 @@ public class HubRoomManager : MonoBehaviour
     // Display a room with:
     // - black screen
     // use this when entering a new room
-    public void DisplayRoom(string roomId, bool instantBlack, Action callback)
+    public void DisplayRoom(string roomId, bool instantBlack, Action callback = null)
     {
         // The fader is enabled before branching because both paths, including the hide path, tween
         // its alpha.
@@ -120,7 +120,7 @@ public class HubRoomManager : MonoBehaviour
     // - fading to black
     // - setting the relevant room to false
     // use this when exiting a room
-    public void HideRoom(Action callback)
+    public void HideRoom(Action callback = null)
     {
         _fader.gameObject.SetActive(true);
         // The rooms are hidden only once the screen is fully black, so the player never sees them

@@ -56,13 +56,13 @@ public class InteractionInterpreter : ISubject, ICallbackSubject
         _gridFunctions = gridFunctions;
     }
 
-    public void InterpretInteraction(InteractionAction interactionAction, Action callback)
+    public void InterpretInteraction(InteractionAction interactionAction, Action callback = null)
     {
         EntityInteractionComponent newInteraction = interactionAction.Interaction;
         InterpretInteractionInternal(newInteraction, interactionAction.Caster, callback);
     }
 
-    public void InterpretInteraction(EntityInteractionComponent interaction, Action callback)
+    public void InterpretInteraction(EntityInteractionComponent interaction, Action callback = null)
     {
         InterpretInteractionInternal(interaction, null, callback);
     }

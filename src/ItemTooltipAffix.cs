@@ -38,7 +38,7 @@ public class ItemTooltipAffix
     /// <param name="text">The Affix text to display</param>
     /// <param name="isSpecial">Whether or not the Affix is to be displayed as Special (skill changing)</param>
     /// <param name="isEngraved">Whether or not the Affix is engraved; its color tags are then replaced by the engraved color</param>
-    public int DisplayAffix(string text, bool isSpecial, bool isEngraved)
+    public int DisplayAffix(string text, bool isSpecial = false, bool isEngraved = false)
     {
         isUsed = true;
 

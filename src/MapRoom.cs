@@ -163,7 +163,7 @@ public class MapRoom
     /// is true. The order is right, top, left, bottom. A room with no exits gives an empty list,
     /// not null.
     /// </summary>
-    public List<Position2D> GetActiveExitTiles(bool ignoreDisabled)
+    public List<Position2D> GetActiveExitTiles(bool ignoreDisabled = false)
     {
         List<Position2D> exitTiles = new List<Position2D>();
 

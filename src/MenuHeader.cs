@@ -306,7 +306,7 @@ public class MenuHeader : MonoBehaviour, ICallbackSubject, ISubject
         InteractibleClick(eMenu.PATIENTS, null);
     }
 
-    public void InteractibleClick(eMenu menu, Action callback, Transform zoomInOverrideTransform = null)
+    public void InteractibleClick(eMenu menu, Action callback = null, Transform zoomInOverrideTransform = null)
     {
         _menuMark.HideMenuMarksTemporarily();
         if (menu != eMenu.TRANSPOSER_LOGS && menu != eMenu.PROGRESSION_TREE)

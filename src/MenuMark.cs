@@ -146,7 +146,7 @@ public class MenuMark : MonoBehaviour {
         }
     }
 
-    public void UnhideMenuMarks(float delay, float duration) {
+    public void UnhideMenuMarks(float delay = 0f, float duration = .5f) {
         foreach (var menuMarkState in _menuMarkStates.Values) {
             if (menuMarkState != null) {
                 Debug.Log("Unhiding menu mark " + menuMarkState + " at time " + Time.time);

@@ -62,7 +62,7 @@ public class MiniMapWidget : Widget
 
     }
 
-    public void UpdateMap(bool centerMap) {
+    public void UpdateMap(bool centerMap = true) {
         CoroutineManager.Instance.CallCoroutine(UpdateMapRoutine(centerMap));
     }
 

@@ -3406,7 +3406,7 @@ public class NeuralShapingSubMenu : MonoBehaviour, ICallbackSubject, ISubject
     {
         if (!GameState.progressionState.progressionUnlocks.HasCompleted("Unequipping")) return;
 
-        neuralShaper.DestroySkillItemsUsingItemIdRecursive(new List<string>() { item.ItemId }, notifyPlayerWithErrorMessage: true);
+        neuralShaper.DestroySkillItemsUsingItemIdRecursive(new List<string>() { item.ItemId }, currentSkillSetOnly: true);
 
         CallbackNotify("Disassemble skill", null, null);
 

@@ -65,7 +65,7 @@ public class OnScreenEventManager : MonoBehaviour
         };
     }
 
-    public void FadeIn(float duration, Action callback, Color color = default)
+    public void FadeIn(float duration, Action callback = null, Color color = default)
     {
         // When the overlay is already fully transparent, the zero duration takes the instant path,
         // so the callback runs synchronously before this call returns.
@@ -76,7 +76,7 @@ public class OnScreenEventManager : MonoBehaviour
         FadeToCustomAlpha(0f, duration, callback, color);
     }
     
-    public void FadeOut(float duration, Action callback, Color color = default)
+    public void FadeOut(float duration, Action callback = null, Color color = default)
     {
         // As with FadeIn, an already opaque overlay skips the tween and the callback fires at
         // once.

@@ -90,7 +90,7 @@ public class OutOfFocusMarksManager : ObjectPool<OutOfFocusMark>
     #endregion
 
     #region POOLING METHODS
-    public OutOfFocusMark DisplayOutOfFocusMark(UnityEngine.Vector2 targetPos, Sprite sprite, Color iconColorOverride, Color backgroundColorOverride, Color outlineColorOverride, Color haloColorOverride, Material glowMat, Vector2 iconSizeOverride)
+    public OutOfFocusMark DisplayOutOfFocusMark(UnityEngine.Vector2 targetPos, Sprite sprite, Color iconColorOverride, Color backgroundColorOverride, Color outlineColorOverride, Color haloColorOverride, Material glowMat, Vector2 iconSizeOverride = default)
     {
         OutOfFocusMark instance = GetInstance();
         // Applied before Initialize so the glow state matches the manager even on a reused
@@ -102,7 +102,7 @@ public class OutOfFocusMarksManager : ObjectPool<OutOfFocusMark>
         return instance;
     }
 
-    public OutOfFocusMark DisplayOutOfFocusMark(Transform targetTransform, Sprite sprite, Color iconColorOverride, Color backgroundColorOverride, Color outlineColorOverride, Color haloColorOverride, Material glowMat, Vector2 iconSizeOverride)
+    public OutOfFocusMark DisplayOutOfFocusMark(Transform targetTransform, Sprite sprite, Color iconColorOverride, Color backgroundColorOverride, Color outlineColorOverride, Color haloColorOverride, Material glowMat, Vector2 iconSizeOverride = default)
     {
         OutOfFocusMark instance = GetInstance();
         instance.SetOutOfCombat(_outOfCombat);

@@ -309,7 +309,7 @@ public class PatientStory
     /// Custom constructor
     /// </summary>
     [JsonConstructor]
-    public PatientStory(string[] storyText, string successLine, string defeatLine, string sumUpDialogueLine, bool hasBeenRead)
+    public PatientStory(string[] storyText, string successLine, string defeatLine, string sumUpDialogueLine, bool hasBeenRead = false)
     {
         StoryText = storyText;
         SuccessLine = successLine;

@@ -76,7 +76,7 @@ public class PatientAffixData : IGameData
     public const PatientAffixType SOLO_TYPES = PatientAffixType.forcedMonsterFamily | PatientAffixType.forcedRoomQuality | PatientAffixType.moreRoomType | PatientAffixType.bossRoomHasQualityLevel;
 
 
-    public AffixValue GetAffixValue(string label, Tier tier)
+    public AffixValue GetAffixValue(string label, Tier tier = Tier.T0)
     {
         // With allTiersAtT0 set, every tier reads the T0 values, and the other tiers' lists are
         // ignored.

@@ -39,7 +39,7 @@ public class PatientAffixTooltipWidget : TooltipWidget<PatientAffixData>
         AutoPose();
     }
 
-    public PatientAffixTooltipWidget(RectTransform rectTransform, GameDataDatabase gameDataDb, Vector2 hBounds, Vector2 vBounds) : base(rectTransform, hBounds, vBounds)
+    public PatientAffixTooltipWidget(RectTransform rectTransform, GameDataDatabase gameDataDb, Vector2 hBounds = default, Vector2 vBounds = default) : base(rectTransform, hBounds, vBounds)
     {
         _gameDataDb = gameDataDb;
         _affixText = rectTransform.GetComponentInChildren<TextMeshProUGUI>();

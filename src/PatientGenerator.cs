@@ -174,7 +174,7 @@ public class PatientGenerator
             patientGraphics = new PatientGraphics(editorial.portraitIndex, editorial.portraitVariantIndex, new SerializableColor(1, 1, 1, 1), editorial.Type, editorial.silhouetteIndex);
         }
 
-        Patient patient = new Patient(
+        Patient generatedPatient = new Patient(
             editorial.name, 
             editorial.subject, 
             editorial.adjective, 
@@ -188,20 +188,20 @@ public class PatientGenerator
             affixes, 
             overrideParams != null ? overrideParams.minNeuralActivityEnhanceOverride : 0);
 
-        patient.IsUnique = false;
+        generatedPatient.IsUnique = false;
 
 		if (reward_overrides_exist)
 		{
 			if (!string.IsNullOrEmpty(_gameState.progressionState.nextPatientRewardOverrides[0].mapIdOverride))
-				patient.PremadeMapIdOverride = _gameState.progressionState.nextPatientRewardOverrides[0].mapIdOverride;
+				generatedPatient.PremadeMapIdOverride = _gameState.progressionState.nextPatientRewardOverrides[0].mapIdOverride;
 
 			// Removal happens last because GeneratePatientMap also reads entry 0 for its reward;
 			// removing earlier would hand that reward to the next patient.
 			_gameState.progressionState.nextPatientRewardOverrides.RemoveAt(0);
 		}
 
-        WLog.Log($"Generated patient {Singleton<LocUtility>.Instance.GetLocStringText(patient)}, difficulty: {patient.MapData.hiddenDifficultyScore}", WLog.LogLevel.fundamental);
-        return patient;
+        WLog.Log($"Generated patient {Singleton<LocUtility>.Instance.GetLocStringText(generatedPatient)}, difficulty: {generatedPatient.MapData.hiddenDifficultyScore}", WLog.LogLevel.fundamental);
+        return generatedPatient;
     }
 
     public Patient GenerateFirstPatient()

@@ -259,7 +259,7 @@ public class PatientMemoryManager : MonoBehaviour, IObserver, ISubject
         MindMap mindMap = _mapManager.GetMap();
         BiomeData biomeData = _biomeSo.GetBiomeData(mindMap.MapBiome);
         Dictionary<string, float> memoryWeights = biomeData.GetMemoryWeights(mindMap.MapTier);
-        float summonedMemoryProbability = biomeData.GetMemoryProbability(mapRoom.RoomType);
+        float summonedMemoryProbability = biomeData.GetMemoryProbability(mapRoom.RoomType).probability;
 
         Position2D position = PositionMemory(entityPos, entity);
 

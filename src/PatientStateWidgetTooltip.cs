@@ -112,7 +112,7 @@ public class PatientStateWidgetTooltip : MonoBehaviour
             }
             else
             {
-                if (patientAffixData.affixType == PatientAffixData.AffixType.Room)
+                if (patientAffixData.affixType == PatientAffixData.PatientAffixType.allRoomsHaveAffix)
                 {
                     // The room affix id is read from the T0 tier value.
                     RoomAffixData roomAffixData = gameDataDb.GetRoomAffixInstance((string)patientAffixData.GetAffixValue("affixId", Tier.T0).value);
@@ -164,11 +164,11 @@ public class PatientStateWidgetTooltip : MonoBehaviour
         _fadeAnimTween.TryKillTween();
         // Runs independent of time scale, so the panel still animates while the game is paused.
         _posAnimTween = _rt.DOAnchorPosX(isOn ? _deployedXPos : _baseXPos, _animDuration)
-            .SetUpdate(isUpdateIndependent: true);
+            .SetUpdate(isIndependentUpdate: true);
         if (_doesAnimFade)
         {
             _fadeAnimTween = _cg.DOFade(isOn ? 1f : 0f, _animDuration)
-                .SetUpdate(isUpdateIndependent: true);
+                .SetUpdate(isIndependentUpdate: true);
         }
         else if (_cg.alpha != 1f)
         {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Mitevel.Utility;
 using Mitevel.VFX.VFXMaker;
 
 /// <summary>

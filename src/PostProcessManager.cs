@@ -73,7 +73,7 @@ public class PostProcessManager : MonoBehaviour
     /// <summary>
     /// Initialize a post processing instantly and slowly blend it
     /// </summary>
-    public void EnablePostProcess(string id, float duration)
+    public void EnablePostProcess(string id, float duration = 0f)
     {
         // Zero or negative duration sets the weight straight to 1 with no tween.
         if (duration <= 0)
@@ -192,7 +192,7 @@ public class PostProcessManager : MonoBehaviour
         }
     }
 
-    public void OverlayPostProcess(string id, float intensity, float fadeInDuration, float fadeOutDuration, float duration)
+    public void OverlayPostProcess(string id, float intensity, float fadeInDuration, float fadeOutDuration, float duration = 0f)
     {
         // Only one overlay runs at a time. The previous tween and routine are stopped, and the
         // weight is left where it was.

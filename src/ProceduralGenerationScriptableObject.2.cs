@@ -261,7 +261,7 @@ public class ConstrainedItemGenerationParams
     /// becomes -1.
     /// </summary>
     [JsonConstructor]
-    public ConstrainedItemGenerationParams(GenericItem.eItemType type, string itemId, int itemQuality, int enhanceLvl = -1)
+    public ConstrainedItemGenerationParams(GenericItem.eItemType type, string itemId, int itemQuality = -1, int enhanceLvl = -1)
     {
         this.type = type;
         this.itemId = itemId;

@@ -484,7 +484,7 @@ public class ProceduralGenerationScriptableObject : ScriptableObject
             _roomTypeRollWeights = new RollWeights<RoomType>(GetRoomTypeWeights());
         }
 
-        return _roomTypeRollWeights.GetRollParameterized(excludedTypes: excludedTypes, rollModifiers: rollModifiers, forcedMargin: 0);
+        return _roomTypeRollWeights.GetRollParameterized(excludedValues: excludedTypes, weightModifiers: rollModifiers, luckyCount: 0);
     }
 
     public EnemyQualityParameters GetEnemyQualityParams(Quality quality)
@@ -522,7 +522,7 @@ public class ProceduralGenerationScriptableObject : ScriptableObject
                 var realAffix = _gameDataDatabase.GetAffixInstance(m_affix.affixId);
                 // Affixes are re-interpreted with their stored affixTier so enhancing does not
                 // reroll their tiers, only rescales values at the new enhance level.
-                _affixInterpreter.InterpretGearAffixOnGeneration(((Gear)newItem.GetItemizable()), realAffix, ((Gear)newItem.GetItemizable()).Tier + 2, true, this, _gameDataDatabase, affixTier: m_affix.affixTier);
+                _affixInterpreter.InterpretGearAffixOnGeneration(((Gear)newItem.GetItemizable()), realAffix, ((Gear)newItem.GetItemizable()).Tier + 2, true, this, _gameDataDatabase, overrideAffixTier: m_affix.affixTier);
             }
         }
 
@@ -531,7 +531,7 @@ public class ProceduralGenerationScriptableObject : ScriptableObject
             foreach(var affix in item.StoredData.AffixData)
             {
                 var realAffix = _gameDataDatabase.GetAffixInstance(affix.affixId);
-                _affixInterpreter.InterpretGearAffixOnGeneration(((Gear)newItem.GetItemizable()), realAffix, ((Gear)newItem.GetItemizable()).Tier + 2, false, this, _gameDataDatabase, affixTier: affix.affixTier);
+                _affixInterpreter.InterpretGearAffixOnGeneration(((Gear)newItem.GetItemizable()), realAffix, ((Gear)newItem.GetItemizable()).Tier + 2, false, this, _gameDataDatabase, overrideAffixTier: affix.affixTier);
             }
         }
 
@@ -559,7 +559,7 @@ public class ProceduralGenerationScriptableObject : ScriptableObject
                 engravedOnFirstPass.Add(item.StoredData.AffixData[i].engraved);
                 var realAffix = _gameDataDatabase.GetAffixInstance(item.StoredData.AffixData[i].affixId);
 
-                _affixInterpreter.InterpretSynapseAffixOnGeneration(((Synapse)newItem.GetItemizable()), realAffix, ((Synapse)newItem.GetItemizable()).Tier + 2, false, this, affixTier: item.StoredData.AffixData[i].affixTier);
+                _affixInterpreter.InterpretSynapseAffixOnGeneration(((Synapse)newItem.GetItemizable()), realAffix, ((Synapse)newItem.GetItemizable()).Tier + 2, false, this, overrideAffixTier: item.StoredData.AffixData[i].affixTier);
             }
         }
 
@@ -733,7 +733,7 @@ public class ProceduralGenerationScriptableObject : ScriptableObject
         return newItem;
     }
 
-    public List<GenericItem> GenerateItemRewards(Tier tier, int rewardValue, int quantity, GenericItem.eItemType typeConstraint, int subTypeConstraint, int enhanceLevel,
+    public List<GenericItem> GenerateItemRewards(Tier tier, int rewardValue, int quantity, GenericItem.eItemType typeConstraint, int subTypeConstraint = -1, int enhanceLevel = 0,
         float bonusRarityMultiplier = 0f, List<TypedItemId> excludedItemIds = null, Dictionary<GenericItem.eItemType, float> typeWeightMultipliers = null,
         List<ConstrainedItemGenerationParams> constrainedGenerationParams = null, bool noDuplicateItems = false, bool guaranteeEnhance = false, int qualityConstraint = -1, string uniqueItemId = "")
     {

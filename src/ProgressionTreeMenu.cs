@@ -566,7 +566,7 @@ public class ProgressionTreeMenu : Menu, ISubject
         {
             _animatingCamera = true;
             _cameraMovementManager.LockControl();
-            _cameraMovementManager.AdjustZoomLevel(4 + nodesUnlocked - 1, 0.5f, finishCallback: () =>
+            _cameraMovementManager.AdjustZoomLevel(4 + nodesUnlocked - 1, 0.5f, callback: () =>
             {
                 DisplayAnimationCallback();
             }, 

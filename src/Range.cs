@@ -10,5 +10,11 @@ namespace System
     {
         public int min;
         public int max;
+
+        public Range(int min, int max)
+        {
+            this.min = min;
+            this.max = max;
+        }
     }
 }

@@ -28,7 +28,7 @@ public class RollWeights<T>
     /// Works on a copy, so exclusions and modifiers never change the stored weights. Modifiers for
     /// excluded or unknown keys are ignored.
     /// </summary>
-    public T GetRollParameterized(List<T> excludedValues, Dictionary<T, float> weightModifiers, int luckyCount)
+    public T GetRollParameterized(List<T> excludedValues, Dictionary<T, float> weightModifiers = null, int luckyCount = 0)
     {
         Dictionary<T, float> weights = new Dictionary<T, float>();
 

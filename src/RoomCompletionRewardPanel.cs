@@ -114,16 +114,16 @@ public class RoomCompletionRewardPanel : MonoBehaviour, ICallbackSubject
                 items = _proceduralGenerationSo.GenerateItemRewards(tier, difficultyScore, 1, GenericItem.eItemType.synapse, -1, _gameState.transpositionData?.patient?.MapData?.neuralActivityEnhanceLevel ?? 0, bonusRarity);
                 break;
             case RoomCompletionPulse.PulseType.Competence:
-                items = _proceduralGenerationSo.GenerateItemRewards(tier, difficultyScore, 1, GenericItem.eItemType.synapse, -1, _gameState.transpositionData?.patient?.MapData?.neuralActivityEnhanceLevel ?? 0, bonusRarity, constraints:new List<ConstrainedItemGenerationParams> { new(GenericItem.eItemType.synapse, "", 1) } );
+                items = _proceduralGenerationSo.GenerateItemRewards(tier, difficultyScore, 1, GenericItem.eItemType.synapse, -1, _gameState.transpositionData?.patient?.MapData?.neuralActivityEnhanceLevel ?? 0, bonusRarity, constrainedGenerationParams:new List<ConstrainedItemGenerationParams> { new(GenericItem.eItemType.synapse, "", 1) } );
                 break;
             case RoomCompletionPulse.PulseType.Expertise:
-                items = _proceduralGenerationSo.GenerateItemRewards(tier, difficultyScore, 1, GenericItem.eItemType.synapse, -1, _gameState.transpositionData?.patient?.MapData?.neuralActivityEnhanceLevel ?? 0, bonusRarity, constraints:new List<ConstrainedItemGenerationParams> { new(GenericItem.eItemType.synapse, "", 2) } );
+                items = _proceduralGenerationSo.GenerateItemRewards(tier, difficultyScore, 1, GenericItem.eItemType.synapse, -1, _gameState.transpositionData?.patient?.MapData?.neuralActivityEnhanceLevel ?? 0, bonusRarity, constrainedGenerationParams:new List<ConstrainedItemGenerationParams> { new(GenericItem.eItemType.synapse, "", 2) } );
                 break;
             case RoomCompletionPulse.PulseType.Mastery:
-                items = _proceduralGenerationSo.GenerateItemRewards(tier, difficultyScore, 1, GenericItem.eItemType.synapse, -1, _gameState.transpositionData?.patient?.MapData?.neuralActivityEnhanceLevel ?? 0, bonusRarity, constraints:new List<ConstrainedItemGenerationParams> { new(GenericItem.eItemType.synapse, "", 3) } );
+                items = _proceduralGenerationSo.GenerateItemRewards(tier, difficultyScore, 1, GenericItem.eItemType.synapse, -1, _gameState.transpositionData?.patient?.MapData?.neuralActivityEnhanceLevel ?? 0, bonusRarity, constrainedGenerationParams:new List<ConstrainedItemGenerationParams> { new(GenericItem.eItemType.synapse, "", 3) } );
                 break;
             case RoomCompletionPulse.PulseType.Epiphany:
-                items = _proceduralGenerationSo.GenerateItemRewards(tier, difficultyScore, 1, GenericItem.eItemType.synapse, -1, _gameState.transpositionData?.patient?.MapData?.neuralActivityEnhanceLevel ?? 0, bonusRarity, constraints:new List<ConstrainedItemGenerationParams> { new(GenericItem.eItemType.synapse, "", 4) } );
+                items = _proceduralGenerationSo.GenerateItemRewards(tier, difficultyScore, 1, GenericItem.eItemType.synapse, -1, _gameState.transpositionData?.patient?.MapData?.neuralActivityEnhanceLevel ?? 0, bonusRarity, constrainedGenerationParams:new List<ConstrainedItemGenerationParams> { new(GenericItem.eItemType.synapse, "", 4) } );
                 break;
             case RoomCompletionPulse.PulseType.Awakening:
                 items = _proceduralGenerationSo.GenerateItemRewards(tier, difficultyScore, 1, GenericItem.eItemType.gear, -1, _gameState.transpositionData?.patient?.MapData?.neuralActivityEnhanceLevel ?? 0, bonusRarity);
@@ -144,16 +144,16 @@ public class RoomCompletionRewardPanel : MonoBehaviour, ICallbackSubject
                 items = _proceduralGenerationSo.GenerateItemRewards(tier, difficultyScore, 1, GenericItem.eItemType.gear, -1, _gameState.transpositionData?.patient?.MapData?.neuralActivityEnhanceLevel ?? 0, bonusRarity);
                 break;
             case RoomCompletionPulse.PulseType.Craftsmanship:
-                items = _proceduralGenerationSo.GenerateItemRewards(tier, difficultyScore, 1, GenericItem.eItemType.gear, -1, _gameState.transpositionData?.patient?.MapData?.neuralActivityEnhanceLevel ?? 0, bonusRarity, constraints:new List<ConstrainedItemGenerationParams> { new(GenericItem.eItemType.gear, "", 1) } );
+                items = _proceduralGenerationSo.GenerateItemRewards(tier, difficultyScore, 1, GenericItem.eItemType.gear, -1, _gameState.transpositionData?.patient?.MapData?.neuralActivityEnhanceLevel ?? 0, bonusRarity, constrainedGenerationParams:new List<ConstrainedItemGenerationParams> { new(GenericItem.eItemType.gear, "", 1) } );
                 break;
             case RoomCompletionPulse.PulseType.Ingenuity:
-                items = _proceduralGenerationSo.GenerateItemRewards(tier, difficultyScore, 1, GenericItem.eItemType.gear, -1, _gameState.transpositionData?.patient?.MapData?.neuralActivityEnhanceLevel ?? 0, bonusRarity, constraints:new List<ConstrainedItemGenerationParams> { new(GenericItem.eItemType.gear, "", 2) } );
+                items = _proceduralGenerationSo.GenerateItemRewards(tier, difficultyScore, 1, GenericItem.eItemType.gear, -1, _gameState.transpositionData?.patient?.MapData?.neuralActivityEnhanceLevel ?? 0, bonusRarity, constrainedGenerationParams:new List<ConstrainedItemGenerationParams> { new(GenericItem.eItemType.gear, "", 2) } );
                 break;
             case RoomCompletionPulse.PulseType.Artistry:
-                items = _proceduralGenerationSo.GenerateItemRewards(tier, difficultyScore, 1, GenericItem.eItemType.gear, -1, _gameState.transpositionData?.patient?.MapData?.neuralActivityEnhanceLevel ?? 0, bonusRarity, constraints:new List<ConstrainedItemGenerationParams> { new(GenericItem.eItemType.gear, "", 3) } );
+                items = _proceduralGenerationSo.GenerateItemRewards(tier, difficultyScore, 1, GenericItem.eItemType.gear, -1, _gameState.transpositionData?.patient?.MapData?.neuralActivityEnhanceLevel ?? 0, bonusRarity, constrainedGenerationParams:new List<ConstrainedItemGenerationParams> { new(GenericItem.eItemType.gear, "", 3) } );
                 break;
             case RoomCompletionPulse.PulseType.Virtuosity:
-                items = _proceduralGenerationSo.GenerateItemRewards(tier, difficultyScore, 1, GenericItem.eItemType.gear, -1, _gameState.transpositionData?.patient?.MapData?.neuralActivityEnhanceLevel ?? 0, bonusRarity, constraints:new List<ConstrainedItemGenerationParams> { new(GenericItem.eItemType.gear, "", 4) } );
+                items = _proceduralGenerationSo.GenerateItemRewards(tier, difficultyScore, 1, GenericItem.eItemType.gear, -1, _gameState.transpositionData?.patient?.MapData?.neuralActivityEnhanceLevel ?? 0, bonusRarity, constrainedGenerationParams:new List<ConstrainedItemGenerationParams> { new(GenericItem.eItemType.gear, "", 4) } );
                 break;
             case RoomCompletionPulse.PulseType.Dexterity:
                 items = _proceduralGenerationSo.GenerateItemRewards(tier, difficultyScore, 1, GenericItem.eItemType.gear, 0, _gameState.transpositionData?.patient?.MapData?.neuralActivityEnhanceLevel ?? 0, bonusRarity);

@@ -284,7 +284,7 @@ public class RoomExitAudioVisualState
     {
         MapRoom toRoom = _mapManager.GetRoom(_mapManager.GetCurrentRoom().OutgoingExits[exitDir]);
         string toggle = state ? AnimationManager.DOOR_OPEN : AnimationManager.DOOR_INACTIVE;
-        _animationManager.PlayAnimation(doorEntity.EID, toggle, true, useLocalScale: false);
+        _animationManager.PlayAnimation(doorEntity.EID, toggle, true, queue: false);
         // Odd indices are the top and bottom doors, which get their axis set after the animation
         // plays.
         if (index % 2 != 0)
@@ -327,7 +327,7 @@ public class RoomExitAudioVisualState
                     _iconObj_exitTilesArrowIcons.Add(_iconManager.DisplayIcon(pos, TranspositionIconDisplayManager.TranspoIconType.exit_top));
                     tilesToDisplayFeedbackOn.Add(pos);
                 }
-                _uiManager.RoomExitTooltipWidget.DisplayTooltipOverride(room, toRoom, _objectivesManager, _gameState, _gameDataDatabase, Singleton<IsometricWorldManager>.Instance.CoordinatesToIsometricPos(pos.x, pos.y + 1), showUnderneath: true);
+                _uiManager.RoomExitTooltipWidget.DisplayTooltipOverride(room, toRoom, _objectivesManager, _gameState, _gameDataDatabase, Singleton<IsometricWorldManager>.Instance.CoordinatesToIsometricPos(pos.x, pos.y + 1), reverseDoor: true);
             }
             else if (room.LeftExits.Contains(pos))
             {
@@ -347,7 +347,7 @@ public class RoomExitAudioVisualState
                     _iconObj_exitTilesArrowIcons.Add(_iconManager.DisplayIcon(pos, TranspositionIconDisplayManager.TranspoIconType.exit_bot));
                     tilesToDisplayFeedbackOn.Add(pos);
                 }
-                _uiManager.RoomExitTooltipWidget.DisplayTooltipOverride(room, toRoom, _objectivesManager, _gameState, _gameDataDatabase, Singleton<IsometricWorldManager>.Instance.CoordinatesToIsometricPos(pos.x, pos.y - 1), showUnderneath: true);
+                _uiManager.RoomExitTooltipWidget.DisplayTooltipOverride(room, toRoom, _objectivesManager, _gameState, _gameDataDatabase, Singleton<IsometricWorldManager>.Instance.CoordinatesToIsometricPos(pos.x, pos.y - 1), reverseDoor: true);
             }
         }
 

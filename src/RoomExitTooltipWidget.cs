@@ -20,7 +20,7 @@ public class RoomExitTooltipWidget : TooltipWidget<MapRoom>
     /// <summary>
     /// Takes the first free pooled instance; when all four are in use the call does nothing.
     /// </summary>
-    public void DisplayTooltipOverride(MapRoom currentRoom, MapRoom room, TranspositionObjectivesManager objectivesManager, GameState gameState, GameDataDatabase gameDataDb, Vector2 pos, bool reverseDoor)
+    public void DisplayTooltipOverride(MapRoom currentRoom, MapRoom room, TranspositionObjectivesManager objectivesManager, GameState gameState, GameDataDatabase gameDataDb, Vector2 pos, bool reverseDoor = false)
     {
         foreach (var roomExitWidgetInstance in _roomExitWidgetInstances)
         {

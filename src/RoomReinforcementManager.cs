@@ -84,7 +84,7 @@ public class RoomReinforcementManager : MonoBehaviour, ICallbackSubject
         _uiManager.ReinforcementWidget.UpdateRoom();
     }
 
-    public void SpawnNextReinforcement(bool fromTbe, bool forceSpawnAll, Action callback)
+    public void SpawnNextReinforcement(bool fromTbe = true, bool forceSpawnAll = false, Action callback = null)
     {
         if (DebugParameters.Instance.DisableReinforcements || _tbeManager.IsOutOfCombat || _room == null)
         {

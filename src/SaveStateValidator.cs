@@ -677,7 +677,7 @@ public class SaveStateValidator : DontDestroyOnLoad<SaveStateValidator>
                     {
                         affixMod.aMod.ModifierType = AffixModifier.AffixModifierType.GearAttributeAdd;
                         affixMod.aMod.stringValue = "Hit dmg is 1";
-                        affixMod.chosenValue = 1f;
+                        affixMod.chosenValue = 1;
                     }
                 }
             }

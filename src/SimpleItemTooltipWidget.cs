@@ -44,7 +44,7 @@ public class SimpleItemTooltipWidget : TooltipWidget<SimpleItemizable>
         AutoPose();
     }
 
-    public SimpleItemTooltipWidget (RectTransform rectTransform, UIGraphicsScriptableObject uiGraphicsSo, Vector2 hBounds, Vector2 vBounds) : base(rectTransform, hBounds, vBounds)
+    public SimpleItemTooltipWidget (RectTransform rectTransform, UIGraphicsScriptableObject uiGraphicsSo, Vector2 hBounds = default, Vector2 vBounds = default) : base(rectTransform, hBounds, vBounds)
     {
         _uiGraphicsSo = uiGraphicsSo;
         var headerGo = rectTransform.Find("Horizontal layout group");

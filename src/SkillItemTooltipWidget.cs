@@ -56,7 +56,7 @@ public class SkillItemTooltipWidget : TooltipWidget<Skill>
     private bool _hasInteraction;
     private bool _isForge;
 
-    public SkillItemTooltipWidget(RectTransform rectTransform , DescriptionParser descriptionParser, GameDataDatabase gameDataDb, SkillSubMenu skillMenu, bool hasInteraction, Vector2 hBounds, Vector2 vBounds)
+    public SkillItemTooltipWidget(RectTransform rectTransform , DescriptionParser descriptionParser, GameDataDatabase gameDataDb, SkillSubMenu skillMenu = null, bool hasInteraction = false, Vector2 hBounds = default, Vector2 vBounds = default)
         : base(rectTransform, hBounds, vBounds)
     {
         _descriptionParser = descriptionParser;

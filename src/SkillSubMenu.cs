@@ -766,7 +766,7 @@ public class SkillSubMenu : MonoBehaviour, ICallbackSubject, ISubject
 	/// Writes the remaining discipline into the character, then either animates the pool and checks
 	/// validity when the animation ends, or updates it at once.
 	/// </summary>
-	public void UpdateDiscipline(bool animate)
+	public void UpdateDiscipline(bool animate = true)
 	{
 		if (GameState?.characterState?.skillInventory == null) return;
 

@@ -29,7 +29,7 @@ public class SkillVFXManager
    /// <summary>
    /// Returns at once. The display runs as a coroutine, so callers must not wait on it.
    /// </summary>
-   public void DisplaySkillVFX(SkillAction skillAction, float delayBeforeStart)
+   public void DisplaySkillVFX(SkillAction skillAction, float delayBeforeStart = 0f)
    {
       CoroutineManager.Instance.CallCoroutine(DisplaySkillVFXRoutine(skillAction, delayBeforeStart));
    }

@@ -98,7 +98,7 @@ public class SynapseTooltipWidget : TooltipWidget<Synapse>
     private bool _isCollection;
     private bool _isForge;
 
-    public SynapseTooltipWidget(RectTransform rectTransform, DescriptionParser descriptionParser, UIGraphicsScriptableObject uiGraphicsSo, IconsScriptableObject iconsSo, GameDataDatabase gameDataDb, GameState gameState, NeuralShapingSubMenu neuralForge, ShopMenu shopMenu, bool showsInputIndicator, Vector2 hBounds, Vector2 vBounds) : base(rectTransform, hBounds, vBounds)
+    public SynapseTooltipWidget(RectTransform rectTransform, DescriptionParser descriptionParser, UIGraphicsScriptableObject uiGraphicsSo, IconsScriptableObject iconsSo, GameDataDatabase gameDataDb, GameState gameState, NeuralShapingSubMenu neuralForge = null, ShopMenu shopMenu = null, bool showsInputIndicator = false, Vector2 hBounds = default, Vector2 vBounds = default) : base(rectTransform, hBounds, vBounds)
     {
         _descriptionParser = descriptionParser;
         _uiGraphicsSo = uiGraphicsSo;
@@ -461,7 +461,7 @@ public class SynapseTooltipWidget : TooltipWidget<Synapse>
                             // The index i is used into both affixTitles and AffixData, so
                             // ParseItemAffixes has to return one entry per affix, in the same
                             // order.
-                            affixUI.DisplayAffix(t, engravedAffix: item.AffixData[i].engraved);
+                            affixUI.DisplayAffix(t, isEngraved: item.AffixData[i].engraved);
                         }
                     }
                 }
@@ -599,7 +599,7 @@ public class SynapseTooltipWidget : TooltipWidget<Synapse>
             _effectText.text = Obfuscate
                 ? "???"
                 : _descriptionParser.ParseEffect(item.Effect, item.EffectSynapseTargetType,
-                    doCalc: true);
+                    showAffix: true);
             
             if (!Obfuscate && (DescriptionParser.ShowAltInfos || DescriptionParser.AlwaysShowItemRolls) && !item.IsUnique)
             {

@@ -112,7 +112,7 @@ public class TextSpawningManager
     /// <param name="entity">To where this text refers.</param>
     /// <param name="offset">Position offset.</param>
     /// <param name="isWorldChild">Is the w canvas parent.</param>
-    public void DisplayText(string text, TextType type, TranspositionEntity entity, Vector2 offset, bool isWorldChild = false, float widthLimit = -1f)
+    public void DisplayText(string text, TextType type, TranspositionEntity entity, Vector2 offset = default, bool isWorldChild = false, float widthLimit = -1f)
     {
         DisplayTextInternal(text, type, offset, entity, isWorldChild, widthLimit);
     }
@@ -366,7 +366,7 @@ public class TextSpawningManager
         {
             // Anchors above the entity's sprite top, plus DISPLAY_OFFSET. The caller's position
             // acts as an extra offset.
-            position += Singleton<IsometricWorldManager>.Instance.GetEntityTransform(entity.EID).Position + Vector2.up * entity.GraphicsComponent.ConvertedSpriteHeight + DISPLAY_OFFSET;
+            position += (Vector2)Singleton<IsometricWorldManager>.Instance.GetEntityTransform(entity.EID).Position + Vector2.up * entity.GraphicsComponent.ConvertedSpriteHeight + DISPLAY_OFFSET;
             if(offsetRange != Vector2.zero)
             {
                 position += new Vector2(Random.Range(offsetRange.x, offsetRange.y), 0);

@@ -150,7 +150,7 @@ public class TileEffectManager : IObserver
         _tilesWithTileEffects.Clear();
     }
 
-    public void InterpretTileEffect(Position2D originPos, Position2D targetPos, TranspositionEntity entity, bool applyOriginExit, bool applyTargetEnter, bool isMidMovement)
+    public void InterpretTileEffect(Position2D originPos, Position2D targetPos, TranspositionEntity entity, bool applyOriginExit = true, bool applyTargetEnter = true, bool isMidMovement = false)
     {
         Tile originTile = _gridFunctions.GetTilePublic(originPos);
         Tile targetTile = _gridFunctions.GetTilePublic(targetPos);

@@ -80,7 +80,7 @@ public class TileRaisingManager : MonoBehaviour, IObserver, ICallbackSubject
         if (keyboard.rKey.wasPressedThisFrame)
         {
             // Debug raises are not added to _instabilityRaised, so instability never lowers them.
-            Position2D pos = _gridFunctions.ReturnRandomEmptyPos(requireFreeAdjacents: _requireFreeAdjacent);
+            Position2D pos = _gridFunctions.ReturnRandomEmptyPos(requireEmptyAdjacent: _requireFreeAdjacent);
             if (pos != Position2D.invalid)
             {
                 RaiseTile(pos, _debugDistToCenter);
@@ -173,8 +173,8 @@ public class TileRaisingManager : MonoBehaviour, IObserver, ICallbackSubject
         
         for (int i = 0; i < count; i++)
         {
-            Position2D pos = _gridFunctions.ReturnRandomEmptyPos(requireFreeAdjacents: requireFreeAdjacents,
-                forbiddenPositions: forbiddenPositions);
+            Position2D pos = _gridFunctions.ReturnRandomEmptyPos(requireEmptyAdjacent: requireFreeAdjacents,
+                positionsToAvoid: forbiddenPositions);
             // The grid may run out of candidates. Fewer tiles than asked for can be raised, and
             // only the ones actually raised are returned and tracked.
             if (pos != Position2D.invalid)

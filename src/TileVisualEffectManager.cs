@@ -120,7 +120,7 @@ public class TileVisualEffectManager : MonoBehaviour
         noOverlapTypes = new List<TileEffectType> { TileEffectType.DETECTION_ZONE };
     }
 
-    public int DisplayTileEffects(List<Position2D> affectedTiles, TileEffectType type, int displayTime)
+    public int DisplayTileEffects(List<Position2D> affectedTiles, TileEffectType type, int displayTime = 0)
     {
         // The id is read now but only consumed when the routine runs; currentTileEffectGroupId is
         // incremented inside the routine, so two calls before the routine reaches that point would

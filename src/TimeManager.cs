@@ -102,7 +102,7 @@ public class TimeManager : MonoBehaviour, ICallbackSubject, ISubject
 		if (isThereValidPostTranspoEvent)
 		{
 			// leave transition room up
-			_hubRoomManager.DisplayRoom("transpo_room", showEntranceAnim: true);
+			_hubRoomManager.DisplayRoom("transpo_room", instantBlack: true);
 		}
 		CoroutineManager.Instance.CallCoroutine(BackFromTranspositionRoutine(isThereValidPostTranspoEvent));
 	}
@@ -317,9 +317,9 @@ public class TimeManager : MonoBehaviour, ICallbackSubject, ISubject
 	}
 
 	// FTUE
-	public void AddTimeEvent(string Id, TimeEvent.eEventTime time, int daysBeforeTrigger, bool isRecurrent, string overrideTriggerDisplayText, List<TimeEventUpdate> timeEventUpdates, List<string> dependencyEvents, List<string> dependencyObjectives, List<string> compatibleAreas, ReputationLevel minimumReputation, List<EventAction> eventActions, bool saveStateRightAfter)
+	public void AddTimeEvent(string Id, TimeEvent.eEventTime time, int daysBeforeTrigger, bool isRecurrent, string overrideTriggerDisplayText, List<TimeEventUpdate> timeEventUpdates = null, List<string> dependencyEvents = null, List<string> dependencyObjectives = null, List<string> compatibleAreas = null, ReputationLevel minimumReputation = ReputationLevel.unwelcome, List<EventAction> eventActions = null, bool saveStateRightAfter = false)
 	{
-		TimeEvent tEvent = new TimeEvent(Id, time, daysBeforeTrigger, daysBeforeTrigger, isRecurrent, timeEventUpdates, dependencyEvents, dependencyObjectives, compatibleAreas, minimumReputation, eventActions, isLastElementInMovie: false, isEndgame: false, suppressCallbackAfterStellaChildhoodMemory: false, resolveLast: false, mustBeSoleStorytellingEvent: false);
+		TimeEvent tEvent = new TimeEvent(Id, time, daysBeforeTrigger, daysBeforeTrigger, isRecurrent, timeEventUpdates, dependencyEvents, dependencyObjectives, compatibleAreas, minimumReputation, eventActions, isFtue: false, isEndgame: false, forceProgressionSave: false, resolveLast: false, mustBeSoleStorytellingEvent: false);
 		tEvent.overridenTriggerDisplayText = overrideTriggerDisplayText;
 		_timeEvents.Add(tEvent);
 

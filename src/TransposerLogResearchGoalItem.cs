@@ -92,7 +92,7 @@ public class TransposerLogResearchGoalItem : MonoBehaviour
             Singleton<LocUtility>.Instance.UpdateLocVarWithLocString(_goalRewardNameLs, "goalId", entry.Data.titleName);
         }
 
-        if (goal.mainReward.rewardType == ResearchGoalRewardData.RewardType.CUSTOM)
+        if (goal.mainReward.rewardType == ResearchGoalRewardData.RewardType.TEXT)
         {
             // Only the generic reward key is shown as-is. Any other custom content falls back to
             // the generic researched tip.

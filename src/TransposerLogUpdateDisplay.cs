@@ -101,7 +101,7 @@ public class TransposerLogUpdateDisplay : MonoBehaviour
             {
                 TransposerLogResearchGoalItem researchItem = _researchGoalFactory.Get();
                 researchItem.transform.SetParent(_updateContentParent);
-                researchItem.Display(-1, entry, entry.Data.initialUnlock, isNew:false, entity);
+                researchItem.Display(-1, entry, entry.Data.initialUnlock, locked:false, entity);
                 _researchGoalItems.Add(researchItem);
 
                 // Add spacer
@@ -122,9 +122,9 @@ public class TransposerLogUpdateDisplay : MonoBehaviour
                 {
                     TransposerLogResearchGoalItem researchItem = _researchGoalFactory.Get();
                     researchItem.transform.SetParent(_updateContentParent);
-                    // The loop runs only while i is below CurrentResearchLevel, so isNew is always
+                    // The loop runs only while i is below CurrentResearchLevel, so locked is always
                     // false here.
-                    researchItem.Display(i, entry, entry.Data.researchData.goals[i], isNew:i == entry.CurrentResearchLevel, entity);
+                    researchItem.Display(i, entry, entry.Data.researchData.goals[i], locked:i == entry.CurrentResearchLevel, entity);
                     _researchGoalItems.Add(researchItem);
 
                     SpawnCustomEmptyText(5);

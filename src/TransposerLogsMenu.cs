@@ -59,7 +59,7 @@ public class TransposerLogsMenu : Menu
     public bool IsUp { get => _menuObject.activeInHierarchy; }
     private int _transpositionInputLockId = -1;
 
-    public void Initialize(TransposerLogManager transposerLogManager, AudioManager audioManager, GameDataDatabase gameDB,  MenuMark menuMark, DescriptionParser descriptionParser, MenuHeader header, GameState gameState, MapManager mapManager)
+    public void Initialize(TransposerLogManager transposerLogManager, AudioManager audioManager, GameDataDatabase gameDB,  MenuMark menuMark, DescriptionParser descriptionParser, MenuHeader header, GameState gameState, MapManager mapManager = null)
     {
         _transposerLogManager = transposerLogManager;
         _descriptionParser = descriptionParser;
@@ -75,7 +75,7 @@ public class TransposerLogsMenu : Menu
         _currencyTooltip = new CurrencyItemTooltipWidget(_currencyTooltipRt, _uiGraphicsSo);
         _simpleItemTooltip = new SimpleItemTooltipWidget(_simpleItemTooltipRt, _uiGraphicsSo);
         _equippedGearTooltip = new GearTooltipWidget(_equippedGearTooltipRt, _descriptionParser, _uiGraphicsSo, _iconsSo, gameDB);
-        _gearTooltip = new GearTooltipWidget(_gearTooltipRt, _descriptionParser, _uiGraphicsSo, _iconsSo, gameDB, equippedGear: _equippedGearTooltip);
+        _gearTooltip = new GearTooltipWidget(_gearTooltipRt, _descriptionParser, _uiGraphicsSo, _iconsSo, gameDB, secondaryGearTooltip: _equippedGearTooltip);
 
         // factories
         _researchGoalFactory.Initialize(gameDB, _synapseTooltip, _skillTooltip, _currencyTooltip, _simpleItemTooltip, _gearTooltip, _audioManager, _gameState);

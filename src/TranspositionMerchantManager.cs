@@ -150,7 +150,7 @@ public class TranspositionMerchantManager : MonoBehaviour, ICallbackSubject, ISu
             }
             case TranspositionMerchantTrade.MerchantTradeType.RandomItem:
             {
-                List<GenericItem> generatedItems = _procGenSo.GenerateItemRewards(_mapTier, _procGenSo.GetRandomTierDifficulty(_mapTier), 1, trade.itemType, quality: new List<ConstrainedItemGenerationParams>{new ConstrainedItemGenerationParams(trade.itemType, "",((int)trade.quality), -1)}, neuralActivityEnhanceLevel: _gameState.transpositionData?.patient?.MapData.neuralActivityEnhanceLevel ?? 0);
+                List<GenericItem> generatedItems = _procGenSo.GenerateItemRewards(_mapTier, _procGenSo.GetRandomTierDifficulty(_mapTier), 1, trade.itemType, constrainedGenerationParams: new List<ConstrainedItemGenerationParams>{new ConstrainedItemGenerationParams(trade.itemType, "",((int)trade.quality), -1)}, enhanceLevel: _gameState.transpositionData?.patient?.MapData.neuralActivityEnhanceLevel ?? 0);
                 _uiManager.transpositionInventoryUi.AddItem(generatedItems[0]);
                 break;
             }
@@ -213,7 +213,7 @@ public class TranspositionMerchantManager : MonoBehaviour, ICallbackSubject, ISu
         // Incremented before the summon, so later spawn chances halve even if spawning fails after
         // this line.
         _spawnCountThisTransposition++;
-        _currentMerchantActor = _entitySpawner.SummonSpecialEntity(_merchantEntityId,2, true,  _gridFunctions.ReturnEmptyTileClosestToCenter(), flipRandomly: false) as TranspositionActor;
+        _currentMerchantActor = _entitySpawner.SummonSpecialEntity(_merchantEntityId,2, true,  _gridFunctions.ReturnEmptyTileClosestToCenter(), silentSpawn: false) as TranspositionActor;
         EntityInteractionComponent merchantInteraction = new(_gameDataDatabase.GetEntityInteractionInstance(MERCHANT_INTERACTION), _gameDataDatabase);
         _currentMerchantActor.SetNewInteraction(merchantInteraction);
         merchantInteraction.SetEntity(_currentMerchantActor);
@@ -281,7 +281,7 @@ public class TranspositionMerchantManager : MonoBehaviour, ICallbackSubject, ISu
             // item. RandomItem trades generate their item only on purchase.
             if (trade.tradeType == TranspositionMerchantTrade.MerchantTradeType.SpecificItem)
             {
-                List<GenericItem> generatedItems = _procGenSo.GenerateItemRewards(_mapTier, _procGenSo.GetRandomTierDifficulty(_mapTier), 1, trade.itemType, quality: new List<ConstrainedItemGenerationParams>{new ConstrainedItemGenerationParams(trade.itemType, "",((int)trade.quality), -1)}, neuralActivityEnhanceLevel: _gameState.transpositionData?.patient?.MapData.neuralActivityEnhanceLevel ?? 0);
+                List<GenericItem> generatedItems = _procGenSo.GenerateItemRewards(_mapTier, _procGenSo.GetRandomTierDifficulty(_mapTier), 1, trade.itemType, constrainedGenerationParams: new List<ConstrainedItemGenerationParams>{new ConstrainedItemGenerationParams(trade.itemType, "",((int)trade.quality), -1)}, enhanceLevel: _gameState.transpositionData?.patient?.MapData.neuralActivityEnhanceLevel ?? 0);
                 trade.specificItem = generatedItems[0];
             }
             
@@ -325,7 +325,7 @@ public class TranspositionMerchantManager : MonoBehaviour, ICallbackSubject, ISu
             
             if (trade.tradeType == TranspositionMerchantTrade.MerchantTradeType.SpecificItem)
             {
-                List<GenericItem> generatedItems = _procGenSo.GenerateItemRewards(_mapTier, _procGenSo.GetRandomTierDifficulty(_mapTier), 1, trade.itemType, quality: new List<ConstrainedItemGenerationParams>{new ConstrainedItemGenerationParams(trade.itemType, "",((int)trade.quality), -1)}, neuralActivityEnhanceLevel: _gameState.transpositionData?.patient?.MapData.neuralActivityEnhanceLevel ?? 0);
+                List<GenericItem> generatedItems = _procGenSo.GenerateItemRewards(_mapTier, _procGenSo.GetRandomTierDifficulty(_mapTier), 1, trade.itemType, constrainedGenerationParams: new List<ConstrainedItemGenerationParams>{new ConstrainedItemGenerationParams(trade.itemType, "",((int)trade.quality), -1)}, enhanceLevel: _gameState.transpositionData?.patient?.MapData.neuralActivityEnhanceLevel ?? 0);
                 trade.specificItem = generatedItems[0];
             }
             
@@ -452,7 +452,7 @@ public class TranspositionMerchantManager : MonoBehaviour, ICallbackSubject, ISu
     /// Clears the observer whatever argument is passed, since only one callback observer is held.
     /// </summary>
     public void Detach(ICallbackObserver observer) => callbackObserver = null;
-    public void CallbackNotify(string tag, object subject, Action callback) => callbackObserver?.Update(tag, subject, callback);
+    public void CallbackNotify(string tag, object subject, Action callback = null) => callbackObserver?.Update(tag, subject, callback);
     
     #endregion
     

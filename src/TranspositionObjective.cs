@@ -90,7 +90,7 @@ public class TranspositionObjective
     {
     }
 
-    protected virtual void UpdateDescription(bool isComplete)
+    protected virtual void UpdateDescription(bool isComplete = false)
     {
         
     }

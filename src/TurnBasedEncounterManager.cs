@@ -483,7 +483,7 @@ public class TurnBasedEncounterManager : ITurnBasedEncounterManager, ITurnBasedE
             {
                 var isReinforcementSpawningFeedbackDone = false;
                 _roomReinforcementManager.SpawnNextReinforcement(
-                    onFinish: () =>
+                    callback: () =>
                     {
                         isReinforcementSpawningFeedbackDone = true;
                     });

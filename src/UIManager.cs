@@ -736,7 +736,7 @@ public class UIManager : Singleton<UIManager> {
         TranspositionPatientState.Instance.UpdateWidgetApRaycast(0);
     }
     
-    public void UpdatePlayerSkillWidget(Skill skill, bool isPing, bool limitedFeedback) {
+    public void UpdatePlayerSkillWidget(Skill skill, bool isPing = false, bool limitedFeedback = false) {
         if (tbeManager.IsOutOfCombat) return;
         
         PlayerSkillWidget.Update(skill, isPing, limitedFeedback);
@@ -814,7 +814,7 @@ public class UIManager : Singleton<UIManager> {
         }
     }
     
-    public void ShowDialogueWidget(TranspositionEntity entity, TranspositionDialogue dialogue, System.Action callback) {
+    public void ShowDialogueWidget(TranspositionEntity entity, TranspositionDialogue dialogue, System.Action callback = null) {
         var et = IsometricWorldManager.Instance.GetEntityTransform(entity.EID);
         if (dialogueWidgets != null && dialogueWidgets.ContainsKey(et)) {
             dialogueWidgets[et].Display(dialogue, callback);
@@ -972,7 +972,7 @@ public class UIManager : Singleton<UIManager> {
     /// Container GameObjects are destroyed along with the widgets. Unlock condition widgets are
     /// removed only when the entity itself is destroyed, so they outlive a plain widget teardown.
     /// </summary>
-    public void DestroyDynamicWidgets(IsometricTransform transform, bool isEntityDestruction) {
+    public void DestroyDynamicWidgets(IsometricTransform transform, bool isEntityDestruction = true) {
         if (transform == null) {
             WLog.LogError("Trying to destroy dynamic widgets for a null transform", WLog.LogLevel.fundamental);
             return;

@@ -318,7 +318,7 @@ public class EventAction
 	}
 
 	[JsonConstructor]
-	public EventAction(TimeManager.eEventType type, List<string> stringParams, int intParam, float floatParam)
+	public EventAction(TimeManager.eEventType type, List<string> stringParams, int intParam, float floatParam = 0f)
 	{
 		this.type = type;
 		this.stringParams = stringParams;

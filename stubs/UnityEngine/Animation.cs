@@ -7,7 +7,6 @@ namespace UnityEngine
     {
         readonly Dictionary<string, object> parameters = new Dictionary<string, object>();
 
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public float speed { get; set; } = 1f;
         public bool keepAnimatorControllerStateOnDisable { get; set; }
 
@@ -15,12 +14,8 @@ namespace UnityEngine
         public void SetBool(string name, bool value) { parameters[name] = value; }
         public float GetFloat(string name) { return parameters.TryGetValue(name, out object v) && v is float f ? f : 0f; }
         public void SetFloat(string name, float value) { parameters[name] = value; }
-        public int GetInteger(string name) { return parameters.TryGetValue(name, out object v) && v is int i ? i : 0; }
-        public void SetInteger(string name, int value) { parameters[name] = value; }
         public void SetTrigger(string name) { parameters[name] = true; }
-        public void ResetTrigger(string name) { parameters.Remove(name); }
         public void Play(string stateName) { }
-        public void Rebind() { parameters.Clear(); }
     }
 
     public class ParticleSystem : Component
@@ -123,15 +118,12 @@ namespace UnityEngine
         public MainModule main { get { return new MainModule(this); } }
         public ColorOverLifetimeModule colorOverLifetime { get { return new ColorOverLifetimeModule(this); } }
         public bool isPlaying { get; private set; }
-        public bool isPaused { get; private set; }
-        public bool isStopped { get { return !isPlaying && !isPaused; } }
 
         public void Play() { Play(true); }
 
         public void Play(bool withChildren)
         {
             isPlaying = true;
-            isPaused = false;
             if (withChildren)
                 foreach (ParticleSystem child in GetComponentsInChildren<ParticleSystem>(true))
                     if (child != this)
@@ -143,24 +135,11 @@ namespace UnityEngine
         public void Stop(bool withChildren)
         {
             isPlaying = false;
-            isPaused = false;
             if (withChildren)
                 foreach (ParticleSystem child in GetComponentsInChildren<ParticleSystem>(true))
                     if (child != this)
                         child.Stop(false);
         }
 
-        public void Pause()
-        {
-            if (isPlaying)
-            {
-                isPlaying = false;
-                isPaused = true;
-            }
-        }
-
-        public void Clear()
-        {
-        }
     }
 }

@@ -7,36 +7,12 @@ using System.Text;
 
 namespace UnityEngine
 {
-    public enum RuntimePlatform
-    {
-        OSXPlayer = 1,
-        WindowsPlayer = 2,
-        LinuxPlayer = 13
-    }
-
     public static class Application
     {
         public static bool isEditor { get { return false; } }
         public static bool isPlaying { get { return true; } }
-        public static bool isFocused { get { return true; } }
-        public static bool isBatchMode { get { return true; } }
         public static string version { get { return "1.0"; } }
-        public static string productName { get { return "Game"; } }
-        public static string companyName { get { return "DefaultCompany"; } }
-        public static string unityVersion { get { return "2021.3"; } }
-        public static RuntimePlatform platform { get { return RuntimePlatform.LinuxPlayer; } }
         public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; }
-
-        public static string dataPath
-        {
-            get { return AppContext.BaseDirectory.TrimEnd('/', '\\'); }
-        }
-
-        public static string streamingAssetsPath
-        {
-            get { return Path.Combine(dataPath, "StreamingAssets"); }
-        }
 
         public static string persistentDataPath
         {
@@ -50,8 +26,6 @@ namespace UnityEngine
             }
         }
 
-        public static event Action quitting;
-
         public static void Quit()
         {
             Quit(0);
@@ -60,7 +34,6 @@ namespace UnityEngine
         public static void Quit(int exitCode)
         {
             EngineLoop.quitRequested = true;
-            quitting?.Invoke();
         }
 
         public static void OpenURL(string url)
@@ -164,8 +137,5 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        public static void UnloadAsset(Object assetToUnload)
-        {
-        }
     }
 }

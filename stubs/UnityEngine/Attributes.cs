@@ -1,4 +1,4 @@
-// Stand-in for Unity's inspector and serialization attributes (SerializeField, Header, Range, RequireComponent...): markers the stand-in reads only where Unity acts on them (SerializeField, RequireComponent).
+// Stand-in for Unity's inspector and serialization attributes the game uses (SerializeField, Header, Range, RequireComponent...): markers the stand-in reads only where Unity acts on them (SerializeField, RequireComponent).
 using System;
 
 namespace UnityEngine
@@ -7,22 +7,12 @@ namespace UnityEngine
     {
     }
 
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeReference : Attribute
-    {
-    }
-
     public sealed class HideInInspector : Attribute
     {
     }
 
-    public abstract class PropertyAttribute : Attribute
-    {
-        public int order { get; set; }
-    }
-
     [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = true)]
-    public class HeaderAttribute : PropertyAttribute
+    public class HeaderAttribute : Attribute
     {
         public readonly string header;
 
@@ -33,7 +23,7 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = false)]
-    public sealed class RangeAttribute : PropertyAttribute
+    public sealed class RangeAttribute : Attribute
     {
         public readonly float min;
         public readonly float max;
@@ -46,18 +36,7 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = false)]
-    public sealed class MinAttribute : PropertyAttribute
-    {
-        public readonly float min;
-
-        public MinAttribute(float min)
-        {
-            this.min = min;
-        }
-    }
-
-    [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = false)]
-    public class TooltipAttribute : PropertyAttribute
+    public class TooltipAttribute : Attribute
     {
         public readonly string tooltip;
 
@@ -67,62 +46,11 @@ namespace UnityEngine
         }
     }
 
-    [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = true)]
-    public class SpaceAttribute : PropertyAttribute
-    {
-        public readonly float height;
-
-        public SpaceAttribute() : this(8f)
-        {
-        }
-
-        public SpaceAttribute(float height)
-        {
-            this.height = height;
-        }
-    }
-
     [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = false)]
-    public class TextAreaAttribute : PropertyAttribute
-    {
-        public readonly int minLines;
-        public readonly int maxLines;
-
-        public TextAreaAttribute() : this(3, 3)
-        {
-        }
-
-        public TextAreaAttribute(int minLines, int maxLines)
-        {
-            this.minLines = minLines;
-            this.maxLines = maxLines;
-        }
-    }
-
-    [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = false)]
-    public sealed class MultilineAttribute : PropertyAttribute
-    {
-        public readonly int lines;
-
-        public MultilineAttribute() : this(3)
-        {
-        }
-
-        public MultilineAttribute(int lines)
-        {
-            this.lines = lines;
-        }
-    }
-
-    [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = false)]
-    public sealed class ColorUsageAttribute : PropertyAttribute
+    public sealed class ColorUsageAttribute : Attribute
     {
         public readonly bool showAlpha;
         public readonly bool hdr;
-
-        public ColorUsageAttribute(bool showAlpha) : this(showAlpha, false)
-        {
-        }
 
         public ColorUsageAttribute(bool showAlpha, bool hdr)
         {
@@ -131,27 +59,14 @@ namespace UnityEngine
         }
     }
 
-    public enum ColorSpace
-    {
-        Uninitialized = -1,
-        Gamma = 0,
-        Linear = 1
-    }
-
     [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = false)]
-    public sealed class GradientUsageAttribute : PropertyAttribute
+    public sealed class GradientUsageAttribute : Attribute
     {
         public readonly bool hdr;
-        public readonly ColorSpace colorSpace;
 
-        public GradientUsageAttribute(bool hdr) : this(hdr, ColorSpace.Gamma)
-        {
-        }
-
-        public GradientUsageAttribute(bool hdr, ColorSpace colorSpace)
+        public GradientUsageAttribute(bool hdr)
         {
             this.hdr = hdr;
-            this.colorSpace = colorSpace;
         }
     }
 
@@ -161,18 +76,6 @@ namespace UnityEngine
         public string menuName { get; set; }
         public string fileName { get; set; }
         public int order { get; set; }
-    }
-
-    [AttributeUsage(AttributeTargets.Class, Inherited = false, AllowMultiple = false)]
-    public sealed class AddComponentMenu : Attribute
-    {
-        public AddComponentMenu(string menuName)
-        {
-        }
-
-        public AddComponentMenu(string menuName, int order)
-        {
-        }
     }
 
     // Honoured: AddComponent adds the required components first.
@@ -200,33 +103,7 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.Class, Inherited = false, AllowMultiple = false)]
-    public sealed class DisallowMultipleComponent : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Class, Inherited = false, AllowMultiple = false)]
     public sealed class ExecuteInEditMode : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Class, Inherited = false, AllowMultiple = false)]
-    public sealed class ExecuteAlways : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Class, Inherited = false, AllowMultiple = false)]
-    public class DefaultExecutionOrder : Attribute
-    {
-        public int order { get; private set; }
-
-        public DefaultExecutionOrder(int order)
-        {
-            this.order = order;
-        }
-    }
-
-    [AttributeUsage(AttributeTargets.Class, Inherited = true, AllowMultiple = false)]
-    public sealed class SelectionBaseAttribute : Attribute
     {
     }
 
@@ -239,36 +116,8 @@ namespace UnityEngine
         {
             menuItem = itemName;
         }
-
-        public ContextMenu(string itemName, bool isValidateFunction)
-        {
-            menuItem = itemName;
-        }
     }
 
-    [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = true)]
-    public class ContextMenuItemAttribute : PropertyAttribute
-    {
-        public ContextMenuItemAttribute(string name, string function)
-        {
-        }
-    }
-
-    [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = false)]
-    public class InspectorNameAttribute : PropertyAttribute
-    {
-        public readonly string displayName;
-
-        public InspectorNameAttribute(string displayName)
-        {
-            this.displayName = displayName;
-        }
-    }
-
-    [AttributeUsage(AttributeTargets.Field, Inherited = true, AllowMultiple = false)]
-    public sealed class NonReorderableAttribute : PropertyAttribute
-    {
-    }
 }
 
 namespace UnityEngine.Serialization

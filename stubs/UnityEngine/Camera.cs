@@ -4,37 +4,20 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags
-    {
-        Skybox = 1,
-        Color = 2,
-        SolidColor = 2,
-        Depth = 3,
-        Nothing = 4
-    }
-
     public class Camera : Behaviour
     {
         public bool orthographic { get; set; } = true;
         public float orthographicSize { get; set; } = 5f;
-        public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public float depth { get; set; }
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.SolidColor;
-        public int cullingMask { get; set; } = -1;
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
-        public RenderTexture targetTexture { get; set; }
 
         public Rect pixelRect
         {
             get { return new Rect(rect.x * Screen.width, rect.y * Screen.height, rect.width * Screen.width, rect.height * Screen.height); }
         }
 
-        public int pixelWidth { get { return (int)pixelRect.width; } }
         public int pixelHeight { get { return (int)pixelRect.height; } }
-        public float aspect { get { return pixelHeight == 0 ? 1f : (float)pixelWidth / pixelHeight; } }
 
         public static Camera main
         {
@@ -106,30 +89,6 @@ namespace UnityEngine
             return ScreenToWorldPoint(new Vector3(pixels.x + position.x * pixels.width, pixels.y + position.y * pixels.height, position.z));
         }
 
-        public Vector3 ScreenToViewportPoint(Vector3 position)
-        {
-            Rect pixels = pixelRect;
-            return new Vector3((position.x - pixels.x) / pixels.width, (position.y - pixels.y) / pixels.height, position.z);
-        }
-
-        public Vector3 ViewportToScreenPoint(Vector3 position)
-        {
-            Rect pixels = pixelRect;
-            return new Vector3(pixels.x + position.x * pixels.width, pixels.y + position.y * pixels.height, position.z);
-        }
-
-        public void Render()
-        {
-        }
-    }
-
-    public class RenderTexture : Texture
-    {
-        public RenderTexture(int width, int height, int depth)
-        {
-            this.width = width;
-            this.height = height;
-        }
     }
 
     public enum FullScreenMode
@@ -159,7 +118,6 @@ namespace UnityEngine
 
         public static int width { get { return engineWidth; } }
         public static int height { get { return engineHeight; } }
-        public static float dpi { get { return 96f; } }
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
 
         public static bool fullScreen
@@ -226,6 +184,5 @@ namespace UnityEngine
     {
         public static int vSyncCount { get; set; } = 1;
         public static int masterTextureLimit { get; set; }
-        public static int antiAliasing { get; set; }
     }
 }

@@ -11,16 +11,11 @@ namespace UnityEngine
 
     public sealed class Canvas : Behaviour
     {
-        public RenderMode renderMode { get; set; }
         public float scaleFactor { get; set; } = 1f;
-        public float referencePixelsPerUnit { get; set; } = 100f;
         public Camera worldCamera { get; set; }
-        public float planeDistance { get; set; } = 100f;
-        public bool overrideSorting { get; set; }
         public int sortingOrder { get; set; }
         public string sortingLayerName { get; set; } = "Default";
         public int sortingLayerID { get; set; }
-        public bool pixelPerfect { get; set; }
 
         public bool isRootCanvas
         {
@@ -42,9 +37,6 @@ namespace UnityEngine
             }
         }
 
-        public static void ForceUpdateCanvases()
-        {
-        }
     }
 
     public sealed class CanvasGroup : Behaviour

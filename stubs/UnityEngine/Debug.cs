@@ -4,7 +4,7 @@ using System.Diagnostics;
 
 namespace UnityEngine
 {
-    public enum LogType
+    internal enum LogType
     {
         Error = 0,
         Assert = 1,
@@ -39,13 +39,10 @@ namespace UnityEngine
 
         public static void Log(object message) { Write(LogType.Log, message); }
         public static void Log(object message, Object context) { Write(LogType.Log, message); }
-        public static void LogFormat(string format, params object[] args) { Write(LogType.Log, string.Format(format, args)); }
         public static void LogWarning(object message) { Write(LogType.Warning, message); }
         public static void LogWarning(object message, Object context) { Write(LogType.Warning, message); }
-        public static void LogWarningFormat(string format, params object[] args) { Write(LogType.Warning, string.Format(format, args)); }
         public static void LogError(object message) { Write(LogType.Error, message); }
         public static void LogError(object message, Object context) { Write(LogType.Error, message); }
-        public static void LogErrorFormat(string format, params object[] args) { Write(LogType.Error, string.Format(format, args)); }
         public static void LogException(Exception exception) { Write(LogType.Exception, exception); }
         public static void LogException(Exception exception, Object context) { Write(LogType.Exception, exception); }
 
@@ -96,9 +93,5 @@ namespace UnityEngine
             return new StackTrace(1, true).ToString();
         }
 
-        public static string ExtractStringFromException(object exception)
-        {
-            return exception == null ? "" : exception.ToString();
-        }
     }
 }

@@ -90,11 +90,15 @@ namespace UnityEngine
         // Destroys every object, forgets the scenes' state, resets Time, then raises Cleared.
         public static void Clear()
         {
-            foreach (GameObject go in objects.ToArray())
-                if (!go.engineDestroyed && go.transform.parent == null)
-                    Lifecycle.Destroy(go);
-            foreach (ScriptableObject asset in scriptableObjects.ToArray())
-                Lifecycle.Destroy(asset);
+            // Objects made by OnDisable/OnDestroy while others go (a singleton looked up again) go in a later pass.
+            for (int pass = 0; pass < 8 && (objects.Exists(go => !go.engineDestroyed) || scriptableObjects.Count > 0); pass++)
+            {
+                foreach (GameObject go in objects.ToArray())
+                    if (!go.engineDestroyed && go.transform.parent == null)
+                        Lifecycle.Destroy(go);
+                foreach (ScriptableObject asset in scriptableObjects.ToArray())
+                    Lifecycle.Destroy(asset);
+            }
             objects.Clear();
             behaviours.Clear();
             pendingStart.Clear();

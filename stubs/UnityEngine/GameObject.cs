@@ -280,26 +280,5 @@ namespace UnityEngine
             return null;
         }
 
-        public static GameObject FindWithTag(string tag)
-        {
-            return FindGameObjectWithTag(tag);
-        }
-
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (GameObject go in EngineLoop.LiveObjects())
-                if (go.tag == tag && go.activeInHierarchy)
-                    return go;
-            return null;
-        }
-
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var found = new List<GameObject>();
-            foreach (GameObject go in EngineLoop.LiveObjects())
-                if (go.tag == tag && go.activeInHierarchy)
-                    found.Add(go);
-            return found.ToArray();
-        }
     }
 }

@@ -17,8 +17,6 @@ namespace UnityEngine
             this.u64_1 = u64_1;
         }
 
-        public bool isValid { get { return u64_0 != 0 || u64_1 != 0; } }
-
         public static Hash128 Compute(string data)
         {
             byte[] digest = MD5.HashData(Encoding.UTF8.GetBytes(data ?? ""));

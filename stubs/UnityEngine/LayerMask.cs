@@ -84,9 +84,5 @@ namespace UnityEngine
             return id >= 0 && id < layers.Count ? layers[id] : "<unknown layer>";
         }
 
-        public static int GetLayerValueFromName(string name)
-        {
-            return NameToID(name);
-        }
     }
 }

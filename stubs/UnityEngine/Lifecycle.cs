@@ -52,7 +52,10 @@ namespace UnityEngine
         internal static Component AddComponent(GameObject go, Type type, bool fill)
         {
             if (!Object.Alive(go))
-                throw new MissingReferenceException("The GameObject has been destroyed but you are still trying to access it.");
+            {
+                Debug.LogError("AddComponent: the GameObject has been destroyed but you are still trying to access it.");
+                return null;
+            }
             if (type == null || !typeof(Component).IsAssignableFrom(type))
             {
                 Debug.LogError("AddComponent asking for invalid type " + type);
@@ -241,17 +244,6 @@ namespace UnityEngine
             component.engineDestroyed = true;
             component.gameObject.engineComponents.Remove(component);
             EngineLoop.destroyedSinceCompaction = true;
-        }
-    }
-
-    public class MissingReferenceException : Exception
-    {
-        public MissingReferenceException()
-        {
-        }
-
-        public MissingReferenceException(string message) : base(message)
-        {
         }
     }
 }

@@ -14,8 +14,6 @@ namespace UnityEngine
         internal bool engineNeedsFill;
         internal readonly List<Coroutine> engineCoroutines = new List<Coroutine>();
 
-        public bool useGUILayout { get; set; } = true;
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null)

@@ -4,20 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    [Flags]
-    public enum HideFlags
-    {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
-        HideAndDontSave = 61
-    }
-
     public class Object
     {
         static int nextInstanceId;
@@ -30,13 +16,6 @@ namespace UnityEngine
         {
             get { return objectName ?? ""; }
             set { objectName = value; }
-        }
-
-        public HideFlags hideFlags { get; set; }
-
-        public int GetInstanceID()
-        {
-            return instanceId;
         }
 
         public override string ToString()

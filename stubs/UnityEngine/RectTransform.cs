@@ -5,20 +5,6 @@ namespace UnityEngine
 {
     public class RectTransform : Transform
     {
-        public enum Axis
-        {
-            Horizontal = 0,
-            Vertical = 1
-        }
-
-        public enum Edge
-        {
-            Left = 0,
-            Right = 1,
-            Top = 2,
-            Bottom = 3
-        }
-
         Vector2 engineAnchoredPosition;
         float engineZ;
         Vector2 engineAnchorMin = new Vector2(0.5f, 0.5f);
@@ -139,28 +125,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            int i = (int)axis;
-            Vector2 delta = engineSizeDelta;
-            delta[i] = size - (engineAnchorMin[i] != engineAnchorMax[i] ? ParentRect.size[i] * (engineAnchorMax[i] - engineAnchorMin[i]) : 0f);
-            engineSizeDelta = delta;
-        }
-
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int axis = edge == Edge.Left || edge == Edge.Right ? 0 : 1;
-            bool end = edge == Edge.Right || edge == Edge.Top;
-            Vector2 anchorMin = engineAnchorMin, anchorMax = engineAnchorMax, position = engineAnchoredPosition, delta = engineSizeDelta;
-            anchorMin[axis] = anchorMax[axis] = end ? 1f : 0f;
-            delta[axis] = size;
-            position[axis] = end ? -inset - size * (1f - enginePivot[axis]) : inset + size * enginePivot[axis];
-            engineAnchorMin = anchorMin;
-            engineAnchorMax = anchorMax;
-            engineSizeDelta = delta;
-            engineAnchoredPosition = position;
-        }
-
         // Corners in the order bottom-left, top-left, top-right, bottom-right.
         public void GetLocalCorners(Vector3[] fourCornersArray)
         {
@@ -183,10 +147,6 @@ namespace UnityEngine
                 return;
             for (int i = 0; i < 4; i++)
                 fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
-        }
-
-        public void ForceUpdateRectTransforms()
-        {
         }
 
         internal void CopyRectFrom(RectTransform other)

@@ -14,8 +14,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
-        public bool isVisible { get { return enabled && gameObject.activeInHierarchy; } }
-        public Bounds bounds { get { return new Bounds(transform.position, Vector3.zero); } }
 
         public string sortingLayerName
         {
@@ -81,33 +79,12 @@ namespace UnityEngine
             engineBlock = properties == null ? null : properties.Copy();
         }
 
-        public void GetPropertyBlock(MaterialPropertyBlock dest)
-        {
-            dest.Clear();
-            if (engineBlock != null)
-                dest.CopyFrom(engineBlock);
-        }
-
-        public bool HasPropertyBlock()
-        {
-            return engineBlock != null && !engineBlock.isEmpty;
-        }
-    }
-
-    public enum SpriteDrawMode
-    {
-        Simple = 0,
-        Sliced = 1,
-        Tiled = 2
     }
 
     public class SpriteRenderer : Renderer
     {
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
-        public bool flipX { get; set; }
-        public bool flipY { get; set; }
-        public SpriteDrawMode drawMode { get; set; }
         public Vector2 size { get; set; } = Vector2.one;
     }
 
@@ -145,14 +122,9 @@ namespace UnityEngine
     {
         Vector3[] enginePositions = new Vector3[0];
 
-        public bool useWorldSpace { get; set; } = true;
-        public bool loop { get; set; }
-        public float widthMultiplier { get; set; } = 1f;
-        public AnimationCurve widthCurve { get; set; } = new AnimationCurve(new Keyframe(0f, 1f));
+        public AnimationCurve widthCurve { get; set; } = new AnimationCurve();
         public Gradient colorGradient { get; set; } = new Gradient();
         public LineTextureMode textureMode { get; set; }
-        public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
 
         public Color startColor
         {
@@ -172,18 +144,6 @@ namespace UnityEngine
             gradient.SetKeys(new[] { new GradientColorKey(start, 0f), new GradientColorKey(end, 1f) },
                 new[] { new GradientAlphaKey(start.a, 0f), new GradientAlphaKey(end.a, 1f) });
             colorGradient = gradient;
-        }
-
-        public float startWidth
-        {
-            get { return widthCurve.Evaluate(0f) * widthMultiplier; }
-            set { widthCurve = new AnimationCurve(new Keyframe(0f, value), new Keyframe(1f, endWidth)); widthMultiplier = 1f; }
-        }
-
-        public float endWidth
-        {
-            get { return widthCurve.Evaluate(1f) * widthMultiplier; }
-            set { widthCurve = new AnimationCurve(new Keyframe(0f, startWidth), new Keyframe(1f, value)); widthMultiplier = 1f; }
         }
 
         public int positionCount
@@ -215,28 +175,10 @@ namespace UnityEngine
         }
     }
 
-    // Per-renderer shader values, by property name or id (Shader.PropertyToID).
+    // Per-renderer shader values, by property name.
     public sealed class MaterialPropertyBlock
     {
-        static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
-        static readonly List<string> names = new List<string>();
         Dictionary<string, object> values = new Dictionary<string, object>();
-
-        internal static int PropertyId(string name)
-        {
-            if (!ids.TryGetValue(name, out int id))
-            {
-                id = names.Count + 1;
-                ids[name] = id;
-                names.Add(name);
-            }
-            return id;
-        }
-
-        internal static string PropertyName(int id)
-        {
-            return id >= 1 && id <= names.Count ? names[id - 1] : "#" + id;
-        }
 
         public bool isEmpty { get { return values.Count == 0; } }
 
@@ -260,28 +202,12 @@ namespace UnityEngine
         }
 
         public void SetFloat(string name, float value) { values[name] = value; }
-        public void SetFloat(int nameID, float value) { SetFloat(PropertyName(nameID), value); }
         public float GetFloat(string name) { return Get<float>(name); }
-        public float GetFloat(int nameID) { return GetFloat(PropertyName(nameID)); }
-        public void SetInt(string name, int value) { values[name] = (float)value; }
-        public int GetInt(string name) { return (int)Get<float>(name); }
         public void SetColor(string name, Color value) { values[name] = value; }
-        public void SetColor(int nameID, Color value) { SetColor(PropertyName(nameID), value); }
         public Color GetColor(string name) { return Get<Color>(name); }
-        public Color GetColor(int nameID) { return GetColor(PropertyName(nameID)); }
         public void SetVector(string name, Vector4 value) { values[name] = value; }
-        public void SetVector(int nameID, Vector4 value) { SetVector(PropertyName(nameID), value); }
         public Vector4 GetVector(string name) { return Get<Vector4>(name); }
-        public Vector4 GetVector(int nameID) { return GetVector(PropertyName(nameID)); }
         public void SetTexture(string name, Texture value) { values[name] = value; }
-        public void SetTexture(int nameID, Texture value) { SetTexture(PropertyName(nameID), value); }
-        public Texture GetTexture(string name) { return Get<Texture>(name); }
-    }
-
-    public enum GradientMode
-    {
-        Blend = 0,
-        Fixed = 1
     }
 
     [Serializable]
@@ -310,14 +236,12 @@ namespace UnityEngine
         }
     }
 
-    // Colour and alpha keys over [0, 1]; Evaluate blends between the keys around a time (or takes the next key, in Fixed mode).
+    // Colour and alpha keys over [0, 1]; Evaluate blends between the keys around a time.
     [Serializable]
     public class Gradient
     {
         GradientColorKey[] engineColorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
         GradientAlphaKey[] engineAlphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
-
-        public GradientMode mode { get; set; }
 
         public GradientColorKey[] colorKeys
         {
@@ -361,8 +285,6 @@ namespace UnityEngine
             {
                 if (time > keyTime(keys[i]))
                     continue;
-                if (mode == GradientMode.Fixed)
-                    return value(keys[i]);
                 float span = keyTime(keys[i]) - keyTime(keys[i - 1]);
                 float t = span <= 0f ? 1f : (time - keyTime(keys[i - 1])) / span;
                 Vector4 a = value(keys[i - 1]), b = value(keys[i]);
@@ -372,103 +294,9 @@ namespace UnityEngine
         }
     }
 
-    [Serializable]
-    public struct Keyframe
-    {
-        public float time;
-        public float value;
-        public float inTangent;
-        public float outTangent;
-
-        public Keyframe(float time, float value)
-        {
-            this.time = time;
-            this.value = value;
-            inTangent = 0f;
-            outTangent = 0f;
-        }
-
-        public Keyframe(float time, float value, float inTangent, float outTangent)
-        {
-            this.time = time;
-            this.value = value;
-            this.inTangent = inTangent;
-            this.outTangent = outTangent;
-        }
-    }
-
-    // Keys over time; Evaluate follows the keys' tangents between them (a cubic Hermite curve) and holds the end values outside them.
+    // Only kept and handed on: nothing is drawn.
     [Serializable]
     public class AnimationCurve
     {
-        Keyframe[] engineKeys;
-
-        public AnimationCurve(params Keyframe[] keys)
-        {
-            this.keys = keys;
-        }
-
-        public Keyframe[] keys
-        {
-            get { return (Keyframe[])engineKeys.Clone(); }
-            set
-            {
-                engineKeys = (Keyframe[])(value ?? new Keyframe[0]).Clone();
-                Array.Sort(engineKeys, (a, b) => a.time.CompareTo(b.time));
-            }
-        }
-
-        public int length { get { return engineKeys.Length; } }
-
-        public Keyframe this[int index] { get { return engineKeys[index]; } }
-
-        public int AddKey(float time, float value)
-        {
-            return AddKey(new Keyframe(time, value));
-        }
-
-        public int AddKey(Keyframe key)
-        {
-            var list = new List<Keyframe>(engineKeys) { key };
-            keys = list.ToArray();
-            return Array.IndexOf(engineKeys, key);
-        }
-
-        public float Evaluate(float time)
-        {
-            if (engineKeys.Length == 0)
-                return 0f;
-            if (time <= engineKeys[0].time)
-                return engineKeys[0].value;
-            for (int i = 1; i < engineKeys.Length; i++)
-            {
-                Keyframe a = engineKeys[i - 1], b = engineKeys[i];
-                if (time > b.time)
-                    continue;
-                float span = b.time - a.time;
-                if (span <= 0f)
-                    return b.value;
-                float t = (time - a.time) / span, t2 = t * t, t3 = t2 * t;
-                return (2f * t3 - 3f * t2 + 1f) * a.value + (t3 - 2f * t2 + t) * span * a.outTangent
-                    + (-2f * t3 + 3f * t2) * b.value + (t3 - t2) * span * b.inTangent;
-            }
-            return engineKeys[engineKeys.Length - 1].value;
-        }
-
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            float slope = timeEnd == timeStart ? 0f : (valueEnd - valueStart) / (timeEnd - timeStart);
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, slope), new Keyframe(timeEnd, valueEnd, slope, 0f));
-        }
-
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            return new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-        }
-
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
-        {
-            return new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
-        }
     }
 }

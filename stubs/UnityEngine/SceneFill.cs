@@ -29,7 +29,7 @@ namespace UnityEngine
         {
             if (field.IsStatic || field.IsInitOnly || field.IsLiteral || field.IsDefined(typeof(NonSerializedAttribute), false) || typeof(Delegate).IsAssignableFrom(field.FieldType))
                 return false;
-            return field.IsPublic || field.IsDefined(typeof(SerializeField), false) || field.IsDefined(typeof(SerializeReference), false);
+            return field.IsPublic || field.IsDefined(typeof(SerializeField), false);
         }
 
         // The serialized fields the game's own classes declare (the stand-ins' classes set up their own state).
@@ -116,7 +116,7 @@ namespace UnityEngine
             if (type == typeof(string))
                 return "";
             if (type.IsArray)
-                return Array.CreateInstance(type.GetElementType(), 0);
+                return type.GetArrayRank() == 1 ? Array.CreateInstance(type.GetElementType(), 0) : null; // Unity serializes no multidimensional array
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
                 return Activator.CreateInstance(type);
             if (type == typeof(GameObject))

@@ -7,7 +7,6 @@ namespace UnityEngine
 
         internal static double engineTime;
         internal static double engineUnscaledTime;
-        internal static double engineLevelLoadTime;
         static float engineTimeScale = 1f;
 
         internal static void Advance()
@@ -23,7 +22,6 @@ namespace UnityEngine
         {
             engineTime = 0;
             engineUnscaledTime = 0;
-            engineLevelLoadTime = 0;
             engineTimeScale = 1f;
             frameCount = 0;
             deltaTime = 0f;
@@ -33,20 +31,14 @@ namespace UnityEngine
 
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float smoothDeltaTime { get { return deltaTime; } }
         public static int frameCount { get; private set; }
 
         public static float time { get { return (float)engineTime; } }
-        public static double timeAsDouble { get { return engineTime; } }
         public static float unscaledTime { get { return (float)engineUnscaledTime; } }
-        public static double unscaledTimeAsDouble { get { return engineUnscaledTime; } }
         public static float realtimeSinceStartup { get { return (float)engineUnscaledTime; } }
-        public static double realtimeSinceStartupAsDouble { get { return engineUnscaledTime; } }
-        public static float timeSinceLevelLoad { get { return (float)(engineTime - engineLevelLoadTime); } }
 
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedUnscaledDeltaTime { get { return fixedDeltaTime; } }
-        public static float fixedTime { get { return (float)engineTime; } }
 
         public static float timeScale
         {

@@ -4,12 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum Space
-    {
-        World = 0,
-        Self = 1
-    }
-
     public class Transform : Component, IEnumerable
     {
         internal Transform engineParent;
@@ -80,21 +74,6 @@ namespace UnityEngine
             get { return engineParent == null ? engineLocalScale : Vector3.Scale(engineParent.lossyScale, engineLocalScale); }
         }
 
-        public Vector3 right
-        {
-            get { return rotation * Vector3.right; }
-        }
-
-        public Vector3 up
-        {
-            get { return rotation * Vector3.up; }
-        }
-
-        public Vector3 forward
-        {
-            get { return rotation * Vector3.forward; }
-        }
-
         public Vector3 TransformPoint(Vector3 point)
         {
             Vector3 inParent = engineLocalRotation * Vector3.Scale(engineLocalScale, point) + localPosition;
@@ -108,69 +87,20 @@ namespace UnityEngine
             return new Vector3(Divide(unrotated.x, engineLocalScale.x), Divide(unrotated.y, engineLocalScale.y), Divide(unrotated.z, engineLocalScale.z));
         }
 
-        public Vector3 TransformDirection(Vector3 direction)
-        {
-            return rotation * direction;
-        }
-
-        public Vector3 InverseTransformDirection(Vector3 direction)
-        {
-            return Quaternion.Inverse(rotation) * direction;
-        }
-
         static float Divide(float value, float by)
         {
             return by == 0f ? 0f : value / by;
         }
 
-        public void Translate(Vector3 translation)
-        {
-            Translate(translation, Space.Self);
-        }
-
-        public void Translate(Vector3 translation, Space relativeTo)
-        {
-            position += relativeTo == Space.World ? translation : TransformDirection(translation);
-        }
-
-        public void Translate(float x, float y, float z)
-        {
-            Translate(new Vector3(x, y, z), Space.Self);
-        }
-
+        // Turns by Euler angles about the object's own axes.
         public void Rotate(Vector3 eulers)
         {
-            Rotate(eulers, Space.Self);
-        }
-
-        public void Rotate(Vector3 eulers, Space relativeTo)
-        {
-            Quaternion turn = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self)
-                engineLocalRotation = engineLocalRotation * turn;
-            else
-                rotation = turn * rotation;
+            engineLocalRotation = engineLocalRotation * Quaternion.Euler(eulers);
         }
 
         public void Rotate(float xAngle, float yAngle, float zAngle)
         {
-            Rotate(new Vector3(xAngle, yAngle, zAngle), Space.Self);
-        }
-
-        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo)
-        {
-            Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
-        }
-
-        public void Rotate(Vector3 axis, float angle)
-        {
-            engineLocalRotation = engineLocalRotation * Quaternion.AngleAxis(angle, axis);
-        }
-
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
-        {
-            this.position = position;
-            this.rotation = rotation;
+            Rotate(new Vector3(xAngle, yAngle, zAngle));
         }
 
         // Hierarchy
@@ -261,20 +191,6 @@ namespace UnityEngine
                 current = next;
             }
             return current;
-        }
-
-        public bool IsChildOf(Transform parent)
-        {
-            for (Transform t = this; t != null; t = t.engineParent)
-                if (t == parent)
-                    return true;
-            return false;
-        }
-
-        public void DetachChildren()
-        {
-            foreach (Transform child in new List<Transform>(engineChildren))
-                child.SetParent(null, true);
         }
 
         public int GetSiblingIndex()

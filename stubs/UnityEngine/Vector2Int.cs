@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.Vector2Int and UnityEngine.Vector3Int: integer grid vectors.
+// Stand-in for Unity's UnityEngine.Vector2Int: an integer grid vector.
 using System;
 
 namespace UnityEngine
@@ -50,47 +50,10 @@ namespace UnityEngine
         public static bool operator !=(Vector2Int a, Vector2Int b) { return !(a == b); }
 
         public static implicit operator Vector2(Vector2Int v) { return new Vector2(v.x, v.y); }
-        public static explicit operator Vector3Int(Vector2Int v) { return new Vector3Int(v.x, v.y, 0); }
 
         public bool Equals(Vector2Int other) { return this == other; }
         public override bool Equals(object other) { return other is Vector2Int v && Equals(v); }
         public override int GetHashCode() { return x.GetHashCode() ^ (y.GetHashCode() << 2); }
         public override string ToString() { return "(" + x + ", " + y + ")"; }
-    }
-
-    [Serializable]
-    public struct Vector3Int : IEquatable<Vector3Int>
-    {
-        public int x;
-        public int y;
-        public int z;
-
-        public Vector3Int(int x, int y, int z)
-        {
-            this.x = x;
-            this.y = y;
-            this.z = z;
-        }
-
-        public Vector3Int(int x, int y) : this(x, y, 0)
-        {
-        }
-
-        public static Vector3Int zero { get { return new Vector3Int(0, 0, 0); } }
-        public static Vector3Int one { get { return new Vector3Int(1, 1, 1); } }
-
-        public static Vector3Int operator +(Vector3Int a, Vector3Int b) { return new Vector3Int(a.x + b.x, a.y + b.y, a.z + b.z); }
-        public static Vector3Int operator -(Vector3Int a, Vector3Int b) { return new Vector3Int(a.x - b.x, a.y - b.y, a.z - b.z); }
-        public static Vector3Int operator *(Vector3Int a, int d) { return new Vector3Int(a.x * d, a.y * d, a.z * d); }
-        public static bool operator ==(Vector3Int a, Vector3Int b) { return a.x == b.x && a.y == b.y && a.z == b.z; }
-        public static bool operator !=(Vector3Int a, Vector3Int b) { return !(a == b); }
-
-        public static implicit operator Vector3(Vector3Int v) { return new Vector3(v.x, v.y, v.z); }
-        public static explicit operator Vector2Int(Vector3Int v) { return new Vector2Int(v.x, v.y); }
-
-        public bool Equals(Vector3Int other) { return this == other; }
-        public override bool Equals(object other) { return other is Vector3Int v && Equals(v); }
-        public override int GetHashCode() { return x.GetHashCode() ^ (y.GetHashCode() << 4) ^ (z.GetHashCode() >> 4); }
-        public override string ToString() { return "(" + x + ", " + y + ", " + z + ")"; }
     }
 }

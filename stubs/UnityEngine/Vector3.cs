@@ -123,12 +123,6 @@ namespace UnityEngine
             return vector.sqrMagnitude > maxLength * maxLength ? vector.normalized * maxLength : vector;
         }
 
-        public static Vector3 Project(Vector3 vector, Vector3 onNormal)
-        {
-            float sqrMag = Dot(onNormal, onNormal);
-            return sqrMag < Mathf.Epsilon ? zero : onNormal * Dot(vector, onNormal) / sqrMag;
-        }
-
         public static Vector3 Reflect(Vector3 inDirection, Vector3 inNormal)
         {
             return inDirection - 2f * Dot(inNormal, inDirection) * inNormal;

@@ -1,4 +1,4 @@
-// Stand-in for Unity's yield instructions (YieldInstruction, CustomYieldInstruction, WaitForSeconds, WaitForSecondsRealtime, WaitUntil, WaitWhile, WaitForEndOfFrame, WaitForFixedUpdate) and AsyncOperation; the coroutine runner in Coroutines.cs reads them.
+// Stand-in for Unity's yield instructions (YieldInstruction, CustomYieldInstruction, WaitForSeconds, WaitForSecondsRealtime, WaitUntil, WaitWhile, WaitForEndOfFrame) and AsyncOperation; the coroutine runner in Coroutines.cs reads them.
 using System;
 using System.Collections;
 
@@ -20,10 +20,6 @@ namespace UnityEngine
     }
 
     public sealed class WaitForEndOfFrame : YieldInstruction
-    {
-    }
-
-    public sealed class WaitForFixedUpdate : YieldInstruction
     {
     }
 

@@ -1,4 +1,6 @@
 using System;
+using Newtonsoft.Json;
+using UnityEngine;
 
 namespace Mitevel.Basics
 {
@@ -16,10 +18,15 @@ namespace Mitevel.Basics
         public readonly int x;
         public readonly int y;
 
+        [JsonConstructor]
         public Position2D(int x, int y)
         {
             this.x = x;
             this.y = y;
+        }
+
+        public Position2D(float x, float y) : this(Mathf.RoundToInt(x), Mathf.RoundToInt(y))
+        {
         }
 
         public bool Equals(Position2D other)
@@ -55,6 +62,33 @@ namespace Mitevel.Basics
         public static Position2D operator -(Position2D a, Position2D b)
         {
             return new Position2D(a.x - b.x, a.y - b.y);
+        }
+
+        // A world or float grid position is taken to its nearest tile, as the callers that sample
+        // along a line expect (they keep only samples close to a tile's centre).
+        public static implicit operator Position2D(Vector2 v)
+        {
+            return new Position2D(v.x, v.y);
+        }
+
+        public static implicit operator Position2D(Vector2Int v)
+        {
+            return new Position2D(v.x, v.y);
+        }
+
+        public static implicit operator Vector2(Position2D p)
+        {
+            return new Vector2(p.x, p.y);
+        }
+
+        public static implicit operator Vector3(Position2D p)
+        {
+            return new Vector3(p.x, p.y, 0f);
+        }
+
+        public static implicit operator Vector2Int(Position2D p)
+        {
+            return new Vector2Int(p.x, p.y);
         }
 
         public override string ToString()

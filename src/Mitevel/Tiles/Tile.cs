@@ -120,6 +120,14 @@ namespace Mitevel.Tiles
 
     #region Constructor
 
+        /// <summary>
+        /// A tile of no position that nothing can enter (TooltipWidget&lt;Tile&gt; asks for a
+        /// parameterless constructor).
+        /// </summary>
+        public Tile() : this(Position2D.invalid, false, false)
+        {
+        }
+
         public Tile(Position2D position, bool traversable, bool blocksLoS)
         {
             Position = position;

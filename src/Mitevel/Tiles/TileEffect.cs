@@ -47,7 +47,7 @@ namespace Mitevel.Tiles
         }
 
 
-        public TileEffect(string id, string name, TranspositionEntity caster, Effect effect, ConsumeType consumeType, EffectTargetType targetType, int duration, bool interruptsMovement, bool unclearable, bool onlyAppliesWhenStoppingOnTile, bool dontRemoveEffectIfWhenMovingOnItAgain, Faction excludedFactions, bool avoidedByPlayerPathfinding, bool appliesOnEntities, string spawnVfx, string lastingVfx, string onTriggerVfx, EntityID emanatedFrom)
+        public TileEffect(string id, string name, TranspositionEntity caster, Effect effect, ConsumeType consumeType, EffectTargetType targetType, int duration, bool interruptsMovement, bool unclearable, bool onlyAppliesWhenStoppingOnTile, bool dontRemoveEffectIfWhenMovingOnItAgain, Faction excludedFactions, bool avoidedByPlayerPathfinding, bool appliesOnEntities, string spawnVfx, string lastingVfx, string onTriggerVfx, EntityID emanatedFrom = null)
         {
             this.id = id;
             this.name = name;

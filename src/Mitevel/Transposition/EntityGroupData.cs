@@ -55,7 +55,7 @@ namespace Mitevel.Transposition
         /// parameters by name; lists are kept as given and may be null.
         /// </summary>
         [JsonConstructor]
-        public EntityGroupData(string Id, GroupType groupType, Biome compatibleBiomes, SubBiome compatibleSubBiomes, RoomType compatibleRoomTypes, Tier tier, Faction factions, int numberOfEntities, List<string> entityIds, List<string> interactionIds, List<bool> isActor, int difficultyValue, int rewardValue, int targetIndex, int floor)
+        public EntityGroupData(string Id, GroupType groupType, Biome compatibleBiomes, SubBiome compatibleSubBiomes, RoomType compatibleRoomTypes, Tier tier, Faction factions, int numberOfEntities, List<string> entityIds, List<string> interactionIds, List<bool> isActor, int difficultyValue = 0, int rewardValue = 0, int targetIndex = 0, int floor = 0)
         {
             this.Id = Id;
             this.groupType = groupType;

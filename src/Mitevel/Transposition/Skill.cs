@@ -276,7 +276,7 @@ namespace Mitevel.Transposition
                         Modifier modifier = effect.GetModifier(new Vector2Int(modifiedMod.bucket, modifiedMod.index));
                         if (modifier != null)
                         {
-                            modifier.SetValue(modifiedMod.value);
+                            modifier.SetValue(Modifier.ReadDataValue(modifiedMod.value));
                             modifier.SetValueModified();
                         }
                     }

@@ -168,7 +168,7 @@ namespace Mitevel.Transposition
         /// distance; walls do not stop the spread, only the optional line-of-sight test filters
         /// tiles.
         /// </summary>
-        public List<EntityID> ReturnEntitiesInRange(Position2D center, int range, bool useLineOfSight)
+        public List<EntityID> ReturnEntitiesInRange(Position2D center, int range, bool useLineOfSight = false)
         {
             if (range < 0)
             {
@@ -242,7 +242,7 @@ namespace Mitevel.Transposition
         /// Samples the straight isometric screen line between tile centres at twice the Manhattan
         /// distance, testing every tile the line passes near; the end tiles themselves are skipped.
         /// </summary>
-        public bool HasClearLineOfSight(Position2D from, Position2D to, bool requireWalkableTargetPos, bool requireUnblockedTrajectory = false, bool ignoreInvisible = false, bool ignoreEntities = false)
+        public bool HasClearLineOfSight(Position2D from, Position2D to, bool requireWalkableTargetPos = false, bool requireUnblockedTrajectory = false, bool ignoreInvisible = false, bool ignoreEntities = false)
         {
             // The target tile is checked before the debug bypass, so an unreachable target fails
             // even with line of sight turned off.

@@ -19,7 +19,7 @@ namespace Mitevel.TurnBasedEncounter
         /// The callback runs once execution ends; isDelayed defaults to false, so immediate
         /// execution is the usual case.
         /// </summary>
-        public void ExecuteAction(Mitevel.Transposition.Action action, int apSpent, System.Action callback, bool isDelayed = false);
+        public void ExecuteAction(Mitevel.Transposition.Action action, int apSpent, System.Action callback = null, bool isDelayed = false);
         /// <summary>
         /// Predicts an action's outcome for the given AP spend without running it.
         /// </summary>

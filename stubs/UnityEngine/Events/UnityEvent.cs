@@ -33,11 +33,6 @@ namespace UnityEngine.Events
             engineListeners.Clear();
         }
 
-        public int GetPersistentEventCount()
-        {
-            return 0;
-        }
-
         // Each listener is called; one that throws is logged and the others still run, as in Unity.
         protected void InvokeAll(object[] args)
         {

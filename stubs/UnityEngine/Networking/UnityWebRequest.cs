@@ -13,7 +13,6 @@ namespace UnityEngine.Networking
         internal byte[] engineData;
 
         public byte[] data { get { return engineData; } }
-        public string contentType { get; set; }
 
         public void Dispose()
         {
@@ -62,7 +61,6 @@ namespace UnityEngine.Networking
         }
 
         public const string kHttpVerbGET = "GET";
-        public const string kHttpVerbPOST = "POST";
 
         static readonly HttpClient client = new HttpClient();
         readonly Dictionary<string, string> headers = new Dictionary<string, string>();
@@ -177,10 +175,6 @@ namespace UnityEngine.Networking
                 error = "HTTP/1.1 " + responseCode + " " + sending.Result.ReasonPhrase;
             }
             return true;
-        }
-
-        public void Abort()
-        {
         }
 
         public void Dispose()

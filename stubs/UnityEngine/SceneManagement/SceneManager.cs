@@ -1,5 +1,5 @@
 // Stand-in for Unity's UnityEngine.SceneManagement (SceneManager, Scene, LoadSceneMode). Scenes are not written: a scene of the table that the start fills
-// (EngineLoop.RegisterScene) is loaded, on the next frame as in Unity, by creating one GameObject named after it holding its root components.
+// (EngineLoop.RegisterScene) is loaded, on the next frame as in Unity, by creating one GameObject named after it, holding one child object for each of its root components.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -21,26 +21,8 @@ namespace UnityEngine.SceneManagement
             m_Handle = handle;
         }
 
-        public int handle { get { return m_Handle; } }
         public string name { get { return SceneManager.NameOf(m_Handle); } }
         public int buildIndex { get { return SceneManager.BuildIndexOf(m_Handle); } }
-        public string path { get { return "Assets/Scenes/" + name + ".unity"; } }
-        public bool isLoaded { get { return SceneManager.IsLoaded(m_Handle); } }
-        public int rootCount { get { return GetRootGameObjects().Length; } }
-
-        public bool IsValid()
-        {
-            return m_Handle != 0 && SceneManager.Exists(m_Handle);
-        }
-
-        public GameObject[] GetRootGameObjects()
-        {
-            var roots = new List<GameObject>();
-            foreach (GameObject go in EngineLoop.LiveObjects())
-                if (go.transform.parent == null && go.engineScene == m_Handle)
-                    roots.Add(go);
-            return roots.ToArray();
-        }
 
         public static bool operator ==(Scene a, Scene b) { return a.m_Handle == b.m_Handle; }
         public static bool operator !=(Scene a, Scene b) { return a.m_Handle != b.m_Handle; }
@@ -76,8 +58,6 @@ namespace UnityEngine.SceneManagement
         static int nextHandle = 1;
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static event UnityAction<Scene> sceneUnloaded;
-        public static event UnityAction<Scene, Scene> activeSceneChanged;
 
         internal static void Register(string name, int buildIndex, Type[] roots)
         {
@@ -107,8 +87,6 @@ namespace UnityEngine.SceneManagement
             pending.Clear();
             activeHandle = 0;
             sceneLoaded = null;
-            sceneUnloaded = null;
-            activeSceneChanged = null;
         }
 
         static Entry EntryOf(int handle)
@@ -133,16 +111,6 @@ namespace UnityEngine.SceneManagement
             return entry == null ? 0 : entry.buildIndex;
         }
 
-        internal static bool Exists(int handle)
-        {
-            return handle == DontDestroyOnLoadHandle || instances.ContainsKey(handle);
-        }
-
-        internal static bool IsLoaded(int handle)
-        {
-            return handle == DontDestroyOnLoadHandle || loaded.Contains(handle);
-        }
-
         internal static Scene SceneOf(GameObject go)
         {
             return new Scene(go.transform.root.gameObject.engineScene);
@@ -161,56 +129,17 @@ namespace UnityEngine.SceneManagement
             return index;
         }
 
-        public static int sceneCount
-        {
-            get
-            {
-                int unused = ActiveHandle;
-                return loaded.Count;
-            }
-        }
-
-        public static int sceneCountInBuildSettings
-        {
-            get { return table.Count; }
-        }
-
         public static Scene GetActiveScene()
         {
             return new Scene(ActiveHandle);
         }
 
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!loaded.Contains(scene.handle))
-                return false;
-            Scene previous = GetActiveScene();
-            activeHandle = scene.handle;
-            if (previous != scene)
-                activeSceneChanged?.Invoke(previous, scene);
-            return true;
-        }
-
-        public static Scene GetSceneAt(int index)
-        {
-            int unused = ActiveHandle;
-            return new Scene(loaded[index]);
-        }
-
+        // A loaded scene of that name; an invalid scene when none is loaded.
         public static Scene GetSceneByName(string name)
         {
             int unused = ActiveHandle;
             foreach (int handle in loaded)
                 if (NameOf(handle) == name)
-                    return new Scene(handle);
-            return new Scene(0);
-        }
-
-        public static Scene GetSceneByBuildIndex(int buildIndex)
-        {
-            int unused = ActiveHandle;
-            foreach (int handle in loaded)
-                if (BuildIndexOf(handle) == buildIndex)
                     return new Scene(handle);
             return new Scene(0);
         }
@@ -255,20 +184,6 @@ namespace UnityEngine.SceneManagement
             return Queue(table.Find(e => e.buildIndex == sceneBuildIndex), "#" + sceneBuildIndex, mode);
         }
 
-        public static AsyncOperation UnloadSceneAsync(Scene scene)
-        {
-            var operation = new AsyncOperation();
-            if (loaded.Contains(scene.handle))
-                Unload(scene.handle);
-            operation.Finish();
-            return operation;
-        }
-
-        public static AsyncOperation UnloadSceneAsync(string sceneName)
-        {
-            return UnloadSceneAsync(GetSceneByName(sceneName));
-        }
-
         static AsyncOperation Queue(Entry entry, string asked, LoadSceneMode mode)
         {
             if (entry == null)
@@ -298,14 +213,6 @@ namespace UnityEngine.SceneManagement
                 if (!go.engineDestroyed && go.transform.parent == null && go.engineScene == handle)
                     Lifecycle.Destroy(go);
             loaded.Remove(handle);
-            try
-            {
-                sceneUnloaded?.Invoke(new Scene(handle));
-            }
-            catch (Exception e)
-            {
-                Debug.LogException(e);
-            }
         }
 
         static void Load(Pending load)
@@ -320,26 +227,19 @@ namespace UnityEngine.SceneManagement
             loaded.Add(handle);
             var scene = new Scene(handle);
             if (load.mode == LoadSceneMode.Single)
-            {
-                Scene previous = new Scene(activeHandle);
                 activeHandle = handle;
-                Time.engineLevelLoadTime = Time.engineTime;
-                try
-                {
-                    activeSceneChanged?.Invoke(previous, scene);
-                }
-                catch (Exception e)
-                {
-                    Debug.LogException(e);
-                }
-            }
 
-            // Like a scene's objects: all made first, filled, then woken.
+            // Like a scene's objects: all made first, then filled and woken when the object becomes active.
             var root = new GameObject(load.entry.name);
             root.engineScene = handle;
             root.engineActiveSelf = false;
+            // Each root component on an object of its own (a menu hides its own object), under the scene's.
             foreach (Type type in load.entry.roots)
-                Lifecycle.AddComponent(root, type, true);
+            {
+                var holder = new GameObject(type.Name);
+                holder.transform.SetParent(root.transform, false);
+                Lifecycle.AddComponent(holder, type, true);
+            }
             root.SetActive(true);
 
             try

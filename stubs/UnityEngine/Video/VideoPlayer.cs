@@ -1,12 +1,7 @@
-// Stand-in for Unity's UnityEngine.Video.VideoPlayer: plays its clip (a placeholder of no length unless set) on the frame loop and raises
-// loopPointReached when the clip ends.
+// Stand-in for Unity's UnityEngine.Video.VideoPlayer: the video is not in the source, so Play plays a clip of no length: loopPointReached is raised
+// at the end of the next frame.
 namespace UnityEngine.Video
 {
-    public class VideoClip : Object
-    {
-        public double length { get; set; }
-    }
-
     public class VideoPlayer : Behaviour
     {
         public delegate void EventHandler(VideoPlayer source);
@@ -14,19 +9,8 @@ namespace UnityEngine.Video
         bool hooked;
 
         public event EventHandler loopPointReached;
-        public event EventHandler started;
 
-        public VideoClip clip { get; set; }
-        public bool isLooping { get; set; }
-        public bool playOnAwake { get; set; } = true;
         public bool isPlaying { get; private set; }
-        public double time { get; set; }
-        public float playbackSpeed { get; set; } = 1f;
-
-        public double length
-        {
-            get { return clip != null ? clip.length : 0.0; }
-        }
 
         public void Play()
         {
@@ -36,18 +20,6 @@ namespace UnityEngine.Video
                 hooked = true;
                 EngineLoop.FrameEnded += Advance;
             }
-            started?.Invoke(this);
-        }
-
-        public void Pause()
-        {
-            isPlaying = false;
-        }
-
-        public void Stop()
-        {
-            isPlaying = false;
-            time = 0.0;
         }
 
         void Advance()
@@ -59,12 +31,7 @@ namespace UnityEngine.Video
             }
             if (!isPlaying || !enabled || !gameObject.activeInHierarchy)
                 return;
-            time += Time.unscaledDeltaTime * playbackSpeed;
-            if (time + 1e-6 < length)
-                return;
-            time = 0.0;
-            if (!isLooping)
-                isPlaying = false;
+            isPlaying = false;
             loopPointReached?.Invoke(this);
         }
     }

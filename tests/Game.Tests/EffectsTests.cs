@@ -1,0 +1,167 @@
+using System.Collections.Generic;
+using Mitevel.Patterns;
+using Mitevel.Transposition;
+using UnityEngine;
+using Xunit;
+
+// The effect rules through EffectInterpreter as the combat builds it (constructed, then handed its
+// managers), on entities built from their data, with lasting effects counted down by the status
+// component's turn flow.
+public class EffectsTests : System.IDisposable
+{
+	private readonly EffectInterpreter _interpreter;
+	private readonly TranspositionActor _player;
+	private readonly TranspositionActor _foe;
+	private readonly RecordingObserver _observer = new RecordingObserver();
+
+	private class RecordingObserver : ICallbackObserver
+	{
+		public readonly List<(string tag, object subject)> Received = new List<(string, object)>();
+
+		public void Update(string tag, object subject, System.Action callback)
+		{
+			Received.Add((tag, subject));
+			callback?.Invoke();
+		}
+	}
+
+	public EffectsTests()
+	{
+		EngineLoop.Clear();
+		_interpreter = new EffectInterpreter(null, null, null);
+		_interpreter.Initialize(null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
+		_interpreter.Attach(_observer);
+
+		_player = Actor(0);
+		Singleton<PlayerEntityAccessor>.Instance.SetPlayerEntity(_player);
+		_foe = Actor(1);
+	}
+
+	public void Dispose()
+	{
+		EngineLoop.Clear();
+	}
+
+	private TranspositionActor Actor(int team)
+	{
+		TranspositionEntityData data = new TranspositionEntityData();
+		data.maxAttributes["Hp"] = 100;
+		TranspositionActor actor = new TranspositionActor(data, new List<Skill>(), null, false, null);
+		actor.SetTeam(team);
+		actor.SetActorDependencies(_interpreter, null);
+		return actor;
+	}
+
+	private static Effect MakeEffect(string method, EffectType type, int duration, params (int bucket, string attribute, object value)[] modifiers)
+	{
+		EffectData data = new EffectData { Id = method, methodName = method, effectType = type, duration = duration, ticksWithTurns = true };
+		foreach ((int bucket, string attribute, object value) in modifiers)
+		{
+			List<ModifierData> list = bucket == 0 ? data.onApplicationModifiers : bucket == 1 ? data.durationModifiers : data.onTickModifiers;
+			list.Add(new ModifierData(attribute, value));
+		}
+		return new Effect(data, EffectTargetType.FOE | EffectTargetType.ALLY | EffectTargetType.SELF);
+	}
+
+	private static long Hp(TranspositionEntity entity) => entity.GetAttribute("Hp").CurrentValue;
+
+	private void EndTurns(TranspositionEntity entity, int turns)
+	{
+		for (int i = 0; i < turns; i++)
+			entity.StatusComponent.DecreaseTurnsBy(1, false);
+	}
+
+	[Fact]
+	public void HitsGoThroughShieldAndResistanceAndHealsStopAtTheMax()
+	{
+		Effect painHit = MakeEffect(EffectInterpreter.INSTANT_DAMAGE, EffectType.Instant, 0, (0, "Hp", 40), (0, "Dmg type", (long)DamageType.pain));
+		// 150 pain resistance halves pain damage; the shield takes the first 10.
+		_foe.SetAttribute("Pain res", 150, true);
+		_foe.SetAttribute("Pain res", 150, false);
+		_foe.GetAttribute("Shield").CurrentValue = 10;
+
+		Assert.True(_interpreter.InterpretEffect(painHit, _player, _foe));
+		Assert.Equal(0, _foe.GetAttribute("Shield").CurrentValue);
+		Assert.Equal(90, Hp(_foe));
+
+		Effect heal = MakeEffect(EffectInterpreter.INSTANT_HEAL, EffectType.Instant, 0, (0, "Hp", 25), (0, "Hp", 25));
+		_interpreter.InterpretEffect(heal, _player, _foe);
+		Assert.Equal(100, Hp(_foe));
+	}
+
+	[Fact]
+	public void LethalDamageKillsUnlessTheEntityCannotDie()
+	{
+		Effect hit = MakeEffect(EffectInterpreter.INSTANT_DAMAGE, EffectType.Instant, 0, (0, "Hp", 500), (0, "Dmg type", (long)DamageType.pure));
+		_player.StatusComponent.Undying = true;
+		_interpreter.InterpretEffect(hit, _foe, _player);
+		Assert.Equal(1, Hp(_player));
+		Assert.False(_player.IsDead);
+
+		_interpreter.InterpretEffect(hit.Clone(), _player, _foe);
+		Assert.True(_foe.IsDead);
+		// The dead take no further effect.
+		Assert.False(_interpreter.InterpretEffect(hit.Clone(), _player, _foe));
+	}
+
+	[Fact]
+	public void ABuffLastsItsDurationThenItsStatComesBack()
+	{
+		Effect damageUp = MakeEffect(EffectInterpreter.DAMAGE_UP, EffectType.Lasting, 2, (1, "Damage multiplier", 1.5));
+		_interpreter.InterpretEffect(damageUp, _player, _player);
+		Assert.Equal(150, _player.GetAttribute("Damage multiplier").CurrentValue);
+
+		EndTurns(_player, 1);
+		Assert.Equal(150, _player.GetAttribute("Damage multiplier").CurrentValue);
+		EndTurns(_player, 1);
+		Assert.Equal(100, _player.GetAttribute("Damage multiplier").CurrentValue);
+		Assert.Empty(_player.StatusComponent.ActiveLastingEffects);
+	}
+
+	[Fact]
+	public void AnAfflictionTicksEachTurnUntilItEnds()
+	{
+		Effect poison = MakeEffect(EffectInterpreter.POISON, EffectType.Ticking, 2, (2, "Hp", 7), (2, "Hp", 7));
+		_interpreter.InterpretEffect(poison, _player, _foe);
+		Assert.Equal(7, _foe.StatusComponent.PoisonValue);
+		Assert.Equal(100, Hp(_foe));
+
+		EndTurns(_foe, 1);
+		Assert.Equal(93, Hp(_foe));
+		EndTurns(_foe, 1);
+		Assert.Equal(86, Hp(_foe));
+		Assert.Equal(0, _foe.StatusComponent.PoisonValue);
+		EndTurns(_foe, 1);
+		Assert.Equal(86, Hp(_foe));
+	}
+
+	[Fact]
+	public void StacksStopAtTheirCapAndARemovalStackTakesOneOff()
+	{
+		Effect distress = MakeEffect(EffectInterpreter.DISTRESS, EffectType.Lasting, -1);
+		for (int i = 0; i < EffectInterpreter.DISTRESS_MAX_STACKS + 2; i++)
+			_interpreter.InterpretEffect(distress.Clone(), _player, _foe);
+		Assert.Equal(EffectInterpreter.DISTRESS_MAX_STACKS, _foe.StatusComponent.DistressValue);
+		Assert.Equal(100 + EffectInterpreter.DISTRESS_MAX_STACKS * EffectInterpreter.DISTRESS_DMG_REDUCTION_PER_STACK, _foe.GetAttribute("Damage reduction").CurrentValue);
+
+		Effect removeStack = MakeEffect(EffectInterpreter.DISTRESS, EffectType.Instant, 0, (0, "Stacks", -1));
+		_interpreter.InterpretEffect(removeStack, _player, _foe);
+		Assert.Equal(EffectInterpreter.DISTRESS_MAX_STACKS - 1, _foe.StatusComponent.DistressValue);
+	}
+
+	[Fact]
+	public void AnUnknownOrResistedEffectFailsAndIsShownAsAMiss()
+	{
+		Effect unknown = MakeEffect("No such effect", EffectType.Instant, 0);
+		Assert.False(_interpreter.InterpretEffect(unknown, _player, _foe));
+		Assert.Contains(_observer.Received, x => x.tag == AudioVisualEventOrchestrator.EFFECT_MISS
+			&& ((FailedEffectInformation)x.subject).missType == FailedEffectInformation.MissType.FAILED);
+
+		_interpreter.InterpretEffect(MakeEffect(EffectInterpreter.UNYIELDING, EffectType.Lasting, 2), _foe, _foe);
+		Effect stun = MakeEffect(EffectInterpreter.STUN, EffectType.Lasting, 1);
+		Assert.False(_interpreter.InterpretEffect(stun, _player, _foe));
+		Assert.False(_foe.StatusComponent.StunValue);
+		Assert.Contains(_observer.Received, x => x.tag == AudioVisualEventOrchestrator.EFFECT_MISS
+			&& ((FailedEffectInformation)x.subject).missType == FailedEffectInformation.MissType.RESISTED);
+	}
+}

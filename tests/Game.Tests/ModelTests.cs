@@ -1,0 +1,88 @@
+using System.Collections.Generic;
+using Mitevel.Transposition;
+using Xunit;
+using APUpdateType = Mitevel.Transposition.TranspositionActor.APUpdateType;
+using SkillAvailability = Mitevel.Transposition.Skill.SkillAvailability;
+
+public class ModelTests
+{
+	// An actor and its skills built as GameDataDatabase builds them from their data.
+	private static TranspositionActor Actor(params SkillData[] skills)
+	{
+		List<Skill> actorSkills = new List<Skill>();
+		foreach (SkillData skillData in skills)
+			actorSkills.Add(new Skill(skillData, null).Clone());
+		return new TranspositionActor(new TranspositionEntityData(), actorSkills, null, false, null);
+	}
+
+	private static long Ap(TranspositionActor actor, string attribute) => actor.GetAttribute(attribute).CurrentValue;
+
+	[Fact]
+	public void ActorApIsSpentAndRefilledWithinItsMax()
+	{
+		TranspositionActor actor = Actor();
+		// A new actor has no AP until the turn flow makes some available.
+		Assert.Equal(0, Ap(actor, TranspositionActor.AVAILABLE_INSTANTS));
+
+		actor.UpdateAP(APUpdateType.MAX_AVAILABLE);
+		actor.UpdateAP(APUpdateType.USE, 3);
+		Assert.Equal(5, Ap(actor, TranspositionActor.AVAILABLE_INSTANTS));
+		Assert.Equal(3, Ap(actor, TranspositionActor.USED_INSTANTS));
+
+		// Used AP stay unavailable until the end of the turn clears them.
+		actor.UpdateAP(APUpdateType.UNAV_TO_AVAILABLE, 4);
+		Assert.Equal(5, Ap(actor, TranspositionActor.AVAILABLE_INSTANTS));
+		actor.UpdateAP(APUpdateType.CLEAR_USED);
+		actor.UpdateAP(APUpdateType.UNAV_TO_AVAILABLE, 4);
+		Assert.Equal(8, Ap(actor, TranspositionActor.AVAILABLE_INSTANTS));
+	}
+
+	[Fact]
+	public void SkillWaitsForApThenForItsCooldown()
+	{
+		TranspositionActor actor = Actor(new SkillData { Id = "Strike", instantCost = 3, cooldown = 2 });
+		Skill skill = actor.GetSkill(0);
+
+		Assert.Equal(SkillAvailability.notEnoughAp, actor.IsCurrentSkillCastable(0));
+		actor.UpdateAP(APUpdateType.MAX_AVAILABLE);
+		Assert.Equal(SkillAvailability.available, actor.IsCurrentSkillCastable(0));
+
+		skill.SetCooldown();
+		// The turn of the cast does not count: cooldown 2 lasts the next two turns.
+		actor.DecreaseSkillCooldownsBy(1);
+		actor.DecreaseSkillCooldownsBy(1);
+		Assert.Equal(SkillAvailability.inCooldown, actor.IsCurrentSkillCastable(0));
+		actor.DecreaseSkillCooldownsBy(1);
+		Assert.Equal(SkillAvailability.available, actor.IsCurrentSkillCastable(0));
+	}
+
+	[Fact]
+	public void SkillUsesPerTurnComeBackWithTheTurn()
+	{
+		TranspositionActor actor = Actor(new SkillData { Id = "Strike", maxNumberOfUsesPerTurn = 1 });
+		actor.UpdateAP(APUpdateType.MAX_AVAILABLE);
+
+		actor.GetSkill("Strike").IncreaseNumberOfUsesThisTurnBy(1);
+		Assert.Equal(SkillAvailability.alreadyUsedThisTurn, actor.IsCurrentSkillCastable(0));
+		actor.ResetNumberOfSkillUsesPerTurn();
+		Assert.Equal(SkillAvailability.available, actor.IsCurrentSkillCastable(0));
+	}
+
+	[Fact]
+	public void EffectDataValuesReadAsTheEffectCodeReadsThem()
+	{
+		// JSON gives whole numbers as longs and decimals as doubles. Effect code casts whole
+		// numbers to long, switches on a damage type as an int, and reads ratios as floats.
+		EffectData data = new EffectData();
+		data.onApplicationModifiers.Add(new ModifierData("Move", -2L));
+		data.onApplicationModifiers.Add(new ModifierData("Dmg type", (long)DamageType.grief));
+		data.durationModifiers.Add(new ModifierData("Damage multiplier", 1.3));
+
+		Effect effect = new Effect(data, EffectTargetType.FOE);
+
+		Assert.Equal(-2L, (long)effect.GetOnApplicationModifiers("Move")[0].Value);
+		Assert.True(effect.GetOnApplicationModifiers("Move")[0].Value < 0);
+		Assert.Equal((object)(int)DamageType.grief, (object)effect.GetOnApplicationModifiers("Dmg type")[0].Value);
+		Assert.Equal(1.3f, (float)effect.GetDurationModifiers("Damage multiplier")[0].Value);
+	}
+}
