@@ -50,7 +50,6 @@ public partial class PatientStabilityManager
 
         InstabilityLevelParameters instabilityLevelParams = GetCurrentInstabilityLevelParameters();
         _postProcessManager.OverlayPostProcess("Instability", instabilityLevelParams.postProcessBlendLevel, instabilityLevelParams.postProcessFadeDuration, instabilityLevelParams.postProcessFadeDuration, instabilityLevelParams.postProcessStayDuration);
-        _patientThoughtManager.StartThoughtFrenzy(null, instabilityLevelParams.thoughtEventDuration, instabilityLevelParams.thoughtEventCooldownRangeOverride);
 
         OnInstabilityChanged(ObserverEvent.INSTABILITY_UP);
     }

@@ -1,5 +1,9 @@
 using System.Collections.Generic;
+using Mitevel.Basics;
+using Mitevel.Pathfinding;
+using Mitevel.Tiles;
 using Mitevel.Transposition;
+using UnityEngine;
 using Xunit;
 using APUpdateType = Mitevel.Transposition.TranspositionActor.APUpdateType;
 using SkillAvailability = Mitevel.Transposition.Skill.SkillAvailability;
@@ -66,6 +70,31 @@ public class ModelTests
 		Assert.Equal(SkillAvailability.alreadyUsedThisTurn, actor.IsCurrentSkillCastable(0));
 		actor.ResetNumberOfSkillUsesPerTurn();
 		Assert.Equal(SkillAvailability.available, actor.IsCurrentSkillCastable(0));
+	}
+
+	[Fact]
+	public void MoveCostsOneApPerTileAtSpeedOneAndNeedsThatAp()
+	{
+		EngineLoop.Clear();
+		Tile[,] tiles = new Tile[5, 1];
+		for (int x = 0; x < 5; x++)
+			tiles[x, 0] = new Tile(new Position2D(x, 0), true, false);
+		GridManager gridManager = new GridManager(new TileGrid(tiles));
+		PathfindingManager pathfinding = new PathfindingManager(gridManager);
+		GridFunctions grid = new GridFunctions(gridManager, pathfinding);
+		TurnBasedEncounterManager tbeManager = new TurnBasedEncounterManager();
+		EntityMovementManager movementManager = new EntityMovementManager(null, tbeManager, grid, null, null, null, null, null, null, null, null);
+		ActionBuilder actionBuilder = new ActionBuilder(gridManager, pathfinding, tbeManager, null, grid, movementManager, null, null, null);
+		TranspositionActor actor = Actor();
+		actor.SetPosition(new Position2D(0, 0));
+
+		MovementAction tooFar = (MovementAction)actionBuilder.ReturnAction(actor, 2, actor.Position, new Position2D(3, 0));
+		MovementAction move = (MovementAction)actionBuilder.ReturnAction(actor, 3, actor.Position, new Position2D(3, 0));
+
+		Assert.Equal(3, tooFar.APCost);
+		Assert.Equal(ActionValidity.INSUFFICIENT_AP, tooFar.Validity);
+		Assert.Equal(ActionValidity.VALID, move.Validity);
+		Assert.Equal(new Position2D(3, 0), move.Path.GetDestination());
 	}
 
 	[Fact]
