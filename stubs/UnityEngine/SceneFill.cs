@@ -60,6 +60,7 @@ namespace UnityEngine
             depth++;
             try
             {
+                SerializedData.Load(component);
                 FillFields(component, component.gameObject);
             }
             finally
@@ -104,6 +105,14 @@ namespace UnityEngine
                 {
                     depth++;
                     FillFields(value, owner);
+                    depth--;
+                }
+                else if (value is IList items && !(value is string))
+                {
+                    depth++;
+                    foreach (object item in items)
+                        if (item != null && IsPlainSerializable(item.GetType()))
+                            FillFields(item, owner);
                     depth--;
                 }
             }
@@ -200,6 +209,7 @@ namespace UnityEngine
             asset.name = type.Name;
             shared[type] = asset;
             EngineLoop.scriptableObjects.Add(asset);
+            SerializedData.Load(asset);
             FillAsset(asset);
             Lifecycle.Send(asset, "Awake");
             Lifecycle.Send(asset, "OnEnable");

@@ -1,4 +1,6 @@
 using System;
+using System.ComponentModel;
+using System.Globalization;
 using Newtonsoft.Json;
 using UnityEngine;
 
@@ -10,8 +12,26 @@ namespace Mitevel.Basics
     /// {"x":..,"y":..}. invalid (-1, -1) stands for "no position".
     /// </summary>
     [Serializable]
+    [TypeConverter(typeof(KeyConverter))]
     public class Position2D : IEquatable<Position2D>
     {
+        // As a dictionary key in JSON a position is written as its ToString, "(x, y)", and read back from it.
+        public class KeyConverter : TypeConverter
+        {
+            public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType)
+            {
+                return sourceType == typeof(string) || base.CanConvertFrom(context, sourceType);
+            }
+
+            public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
+            {
+                if (!(value is string text))
+                    return base.ConvertFrom(context, culture, value);
+                string[] parts = text.Trim('(', ')', ' ').Split(',');
+                return new Position2D(int.Parse(parts[0].Trim(), CultureInfo.InvariantCulture), int.Parse(parts[1].Trim(), CultureInfo.InvariantCulture));
+            }
+        }
+
         public static readonly Position2D invalid = new Position2D(-1, -1);
         public static readonly Position2D zero = new Position2D(0, 0);
 
