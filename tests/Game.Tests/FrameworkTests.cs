@@ -23,6 +23,18 @@ public class FrameworkTests
 	}
 
 	[Fact]
+	public void APositionKeyedMapRoomSurvivesJson()
+	{
+		var room = new Mitevel.Transposition.MapEditor.MindMapRoomData();
+		room.tileData[new Position2D(4, 1)] = new Mitevel.Transposition.MapEditor.MinimalRoomTileData();
+		string json = Newtonsoft.Json.JsonConvert.SerializeObject(new { room, at = new Position2D(4, 1) });
+
+		var read = Newtonsoft.Json.Linq.JObject.Parse(json);
+		Assert.True(read["room"].ToObject<Mitevel.Transposition.MapEditor.MindMapRoomData>().tileData.ContainsKey(new Position2D(4, 1)));
+		Assert.Equal(new Position2D(4, 1), read["at"].ToObject<Position2D>());
+	}
+
+	[Fact]
 	public void ModifiersAddThenMultiplyAndJoinUnderTheirId()
 	{
 		Attribute hp = new Attribute(100);

@@ -12,10 +12,11 @@ namespace Mitevel.Basics
     /// {"x":..,"y":..}. invalid (-1, -1) stands for "no position".
     /// </summary>
     [Serializable]
-    [TypeConverter(typeof(KeyConverter))]
+    [TypeConverter(typeof(KeyConverter)), JsonObject]
     public class Position2D : IEquatable<Position2D>
     {
-        // As a dictionary key in JSON a position is written as its ToString, "(x, y)", and read back from it.
+        // As a dictionary key in JSON a position is written as its ToString, "(x, y)", and read back from it;
+        // elsewhere it stays an object (JsonObject).
         public class KeyConverter : TypeConverter
         {
             public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType)
