@@ -1,7 +1,8 @@
 // The start: it does the engine's part and no more. It fills the engine stand-in's scene table,
-// builds scene 0's "Game manager (DDOL)" object with the components that the code says it holds,
-// sets on them what the scene would set, and runs the frame loop; the game's own code goes on to
-// load the main menu.
+// builds scene 0's persistent objects (its menu canvas and the "Game manager (DDOL)" object) with
+// the components that the code says they hold, sets on them what the scene would set, and runs the
+// frame loop; the game's own code goes on to load the main menu. The scenes' and assets' data is in
+// src/Assets/Serialized.
 using System;
 using System.Reflection;
 using UnityEngine;
@@ -14,10 +15,41 @@ public static class Program
 	static readonly Type[] GameManagerComponents =
 	{
 		typeof(WLog), typeof(Mitevel.Coroutines.CoroutineManager), typeof(GameFlowManager), typeof(AudioManager),
-		typeof(SettingsMenu), typeof(AffixInterpreter), typeof(GameDataSaveManager), typeof(SaveStateValidator),
+		typeof(AffixInterpreter), typeof(GameDataSaveManager), typeof(SaveStateValidator),
 		typeof(GameState), typeof(GameDataDatabase), typeof(Mitevel.InputManaging.InputManager), typeof(LoadingScreen),
 		typeof(CanvasScalerSettings), typeof(FTUEObserver), typeof(DebugPanel), typeof(AnalyticsManager),
-		typeof(SceneLoader), typeof(InitializationSceneReloader),
+		typeof(TransposerLogManager), typeof(SceneLoader), typeof(InitializationSceneReloader),
+	};
+
+	// Scene 0's persistent canvas of the menus that every scene opens (settings, credits, pause); it wakes
+	// first, since GameState's Awake reads the settings menu.
+	static readonly Type[] MetaMenuCanvasComponents =
+	{
+		typeof(Canvas), typeof(PersistentMetaMenuCanvasInitializer), typeof(SettingsMenu), typeof(CreditsMenu), typeof(PauseMenu),
+	};
+
+	// The Hub scene: its orchestrator and the managers, menus and widgets that the orchestrator finds in it, then those that they find or
+	// hold (the gear menu of the menu header).
+	static readonly Type[] HubComponents =
+	{
+		typeof(HUBOrchestrator), typeof(UICameraMovementManager), typeof(TimeManager), typeof(AreaEventManager), typeof(HubRoomManager),
+		typeof(HubBarManager), typeof(OnScreenEventManager), typeof(InitialBuildPickerPanel), typeof(HubBarEventHandlerActivator),
+		typeof(ParticleManager), typeof(FTUETooltip), typeof(MenuMark), typeof(MenuHeader), typeof(ObjectivesManager),
+		typeof(LineRenderingManager), typeof(ReputationUpPopup), typeof(AreaMapMenu), typeof(BroadcastSubMenu),
+		typeof(EndgameAnnouncementPopup), typeof(GameStateChangePopup), typeof(OutOfFocusMarksManager), typeof(FTUEActionManager),
+		typeof(FTUESkipper), typeof(CursorManager), typeof(MapMainMenu), typeof(PostProcessManager), typeof(DialogueManager),
+		typeof(ThoughtTextManager), typeof(CurrencyDisplay), typeof(KnowledgeShardsDisplay), typeof(ReputationDisplay),
+		typeof(DescriptionParser), typeof(PatientsMenu), typeof(ShopMenu), typeof(ForgeAndSkillMenu), typeof(NeuralShapingSubMenu),
+		typeof(NeuralFusionSubMenu), typeof(SkillSubMenu), typeof(GearMenu), typeof(GearAlterationSubMenu), typeof(ProgressionTreeMenu),
+		typeof(StatsMenuDisplay), typeof(TransposerLogsMenu), typeof(GlossaryMenu), typeof(GearMainMenu), typeof(AreaMapImporter),
+		typeof(ObjectiveHubDisplay), typeof(DeelerDisappearsWhenShopIsLocked),
+	};
+
+	// The Hub's second tabs, which show and hide their own object and wait for their menu to show them: hidden when the scene loads (the
+	// orchestrator finds them inactive; the fusion tab's OnEnable needs its Initialize).
+	static readonly Type[] HubHiddenComponents =
+	{
+		typeof(BroadcastSubMenu), typeof(NeuralFusionSubMenu),
 	};
 
 	public static int Main(string[] args)
@@ -36,10 +68,11 @@ public static class Program
 	public static GameObject Boot(string analyticsUrl)
 	{
 		EngineLoop.RegisterScene("Initialization", 0);
-		EngineLoop.RegisterScene("MainMenu", 1, typeof(MainMenu));
-		EngineLoop.RegisterScene("HUB", 2, typeof(HUBOrchestrator));
+		EngineLoop.RegisterScene("MainMenu", 1, typeof(MainMenu), typeof(PostProcessManager));
+		EngineLoop.RegisterScene("HUB", 2, HubComponents, HubHiddenComponents);
 		EngineLoop.RegisterScene("Transposition", 3);
 
+		new GameObject("Persistent meta menu canvas", MetaMenuCanvasComponents);
 		var gameManager = new GameObject("Game manager (DDOL)");
 		gameManager.SetActive(false);
 		foreach (Type component in GameManagerComponents)

@@ -26,7 +26,13 @@ namespace UnityEngine
         // The scene table: LoadScene(name or buildIndex) creates one GameObject named after the scene holding these components.
         public static void RegisterScene(string name, int buildIndex, params Type[] rootComponents)
         {
-            SceneManager.Register(name, buildIndex, rootComponents);
+            SceneManager.Register(name, buildIndex, rootComponents, null);
+        }
+
+        // The same, where the objects of hiddenRootComponents (also among rootComponents) are inactive when the scene loads, as a scene holds a panel hidden until the code shows it.
+        public static void RegisterScene(string name, int buildIndex, Type[] rootComponents, Type[] hiddenRootComponents)
+        {
+            SceneManager.Register(name, buildIndex, rootComponents, hiddenRootComponents);
         }
 
         // One frame of 1/60 s of game time.

@@ -11,7 +11,8 @@ namespace UnityEngine
         internal int engineScene;
         // A placeholder prefab referenced by an asset: in no scene, never active, found by no finder; its copies are ordinary objects.
         internal bool engineAsset;
-        // A blank object standing for one a scene or prefab held (see SceneFill): asked for a component it lacks, it adds one, as the real one had it.
+        // A blank object standing for one a scene or prefab held (see SceneFill): asked for a component or a child (Transform.Find, GetChild) it lacks, it adds
+        // one, as the real one had it.
         internal bool enginePlaceholder;
         internal bool engineActiveSelf = true;
         readonly RectTransform engineTransform;

@@ -84,7 +84,9 @@ namespace UnityEngine
             }
             Attach(go, component);
             var behaviour = component as MonoBehaviour;
-            if (fill && behaviour != null && !go.activeInHierarchy)
+            // On an inactive object the fields wait for its activation (so that the start can add all of an object's components first), but a
+            // placeholder's component stands for one that its object held all along: its fields are set at once.
+            if (fill && behaviour != null && !go.activeInHierarchy && !go.enginePlaceholder)
                 behaviour.engineNeedsFill = true;
             else if (fill)
                 SceneFill.Fill(component);
@@ -149,6 +151,25 @@ namespace UnityEngine
                 }
             foreach (MonoBehaviour behaviour in behaviours)
                 Refresh(behaviour);
+        }
+
+        // Fills every behaviour of the hierarchy that waits for its fields, active or not, and those that the filling adds to it.
+        internal static void FillHierarchy(GameObject go)
+        {
+            var behaviours = new List<MonoBehaviour>();
+            for (bool filled = true; filled;)
+            {
+                filled = false;
+                behaviours.Clear();
+                CollectBehaviours(go, behaviours);
+                foreach (MonoBehaviour behaviour in behaviours)
+                    if (behaviour.engineNeedsFill)
+                    {
+                        behaviour.engineNeedsFill = false;
+                        SceneFill.Fill(behaviour);
+                        filled = true;
+                    }
+            }
         }
 
         static void CollectBehaviours(GameObject go, List<MonoBehaviour> into)

@@ -4,6 +4,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
@@ -51,8 +52,9 @@ namespace UnityEngine
         // A component's null field (not a reference hidden from the inspector) gets: for a component type of the game, the existing object of that type (in its own hierarchy first, then anywhere),
         // else a new child GameObject named after the field holding a new one (always so for the engine's and packages' component types, such as
         // Transform or Image, which a scene gives each object its own of); for a GameObject, a blank child (these new objects are placeholders, which
-        // add a component they are asked for and lack); for a ScriptableObject type, one instance
-        // shared by all; for art, a blank placeholder; for a string, list or array, an empty one; for a [Serializable] class, a new instance filled the same way.
+        // add a component or a child they are asked for and lack); for a ScriptableObject type, one instance
+        // shared by all; for art, a blank placeholder; for a string, list or array, an empty one; for a [Serializable] class, a new instance filled the same way
+        // (and a [Serializable] struct's fields too).
         internal static void Fill(Component component)
         {
             if (!IsGameType(component.GetType()))
@@ -60,7 +62,7 @@ namespace UnityEngine
             depth++;
             try
             {
-                SerializedData.Load(component);
+                SerializedData.Load(component, component.gameObject);
                 FillFields(component, component.gameObject);
             }
             finally
@@ -101,24 +103,39 @@ namespace UnityEngine
                     if (value != null)
                         field.SetValue(target, value);
                 }
-                else if (IsPlainSerializable(value.GetType()))
+                else if (IsPlainSerializable(value.GetType()) || IsPlainStruct(value.GetType()))
                 {
                     depth++;
                     FillFields(value, owner);
                     depth--;
+                    if (value.GetType().IsValueType)
+                        field.SetValue(target, value);
                 }
                 else if (value is IList items && !(value is string))
                 {
                     depth++;
-                    foreach (object item in items)
-                        if (item != null && IsPlainSerializable(item.GetType()))
+                    for (int i = 0; i < items.Count; i++)
+                    {
+                        object item = items[i];
+                        if (item != null && (IsPlainSerializable(item.GetType()) || IsPlainStruct(item.GetType())))
+                        {
                             FillFields(item, owner);
+                            if (item.GetType().IsValueType)
+                                items[i] = item;
+                        }
+                    }
                     depth--;
                 }
             }
         }
 
-        static object Make(Type type, GameObject owner, string name)
+        // A [Serializable] struct of the game's, whose fields are filled the same way (on a copy, put back).
+        static bool IsPlainStruct(Type type)
+        {
+            return type.IsValueType && !type.IsPrimitive && !type.IsEnum && IsGameType(type) && type.IsDefined(typeof(SerializableAttribute), false);
+        }
+
+        internal static object Make(Type type, GameObject owner, string name)
         {
             if (type.IsValueType || typeof(Delegate).IsAssignableFrom(type))
                 return null;
@@ -142,12 +159,12 @@ namespace UnityEngine
                 placeholder.name = name;
                 return placeholder;
             }
-            if (IsPlainSerializable(type) && type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)
+            if (IsPlainSerializable(type))
             {
                 object instance;
                 try
                 {
-                    instance = Activator.CreateInstance(type, true);
+                    instance = NewPlain(type);
                 }
                 catch (TargetInvocationException e)
                 {
@@ -162,8 +179,15 @@ namespace UnityEngine
             return null;
         }
 
+        // As Unity's serializer makes a [Serializable] class or struct: through its parameterless constructor if it has one, else through none.
+        internal static object NewPlain(Type type)
+        {
+            return type.IsValueType || type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+                ? Activator.CreateInstance(type, true) : RuntimeHelpers.GetUninitializedObject(type);
+        }
+
         // A blank placeholder GameObject: a child of the owner, or (for an asset) a prefab outside any scene.
-        static GameObject NewObject(string name, GameObject owner)
+        internal static GameObject NewObject(string name, GameObject owner)
         {
             var go = new GameObject(name);
             go.enginePlaceholder = true;
@@ -209,7 +233,7 @@ namespace UnityEngine
             asset.name = type.Name;
             shared[type] = asset;
             EngineLoop.scriptableObjects.Add(asset);
-            SerializedData.Load(asset);
+            SerializedData.Load(asset, null);
             FillAsset(asset);
             Lifecycle.Send(asset, "Awake");
             Lifecycle.Send(asset, "OnEnable");

@@ -1,7 +1,11 @@
 // Stand-in-only (no Unity counterpart): the data of the game's scenes and assets (.unity and .asset files), which are not in the source. A file
 // Assets/Serialized/<Type>.json beside the program, if there is one, gives each scene object or shared asset of that type the serialized values it
-// names (field name to value, as Unity's serializer writes them: enums by name or number, [Serializable] classes and lists as objects and arrays),
-// before the fields it leaves null are filled with placeholders.
+// names (field name to value, as Unity's serializer writes them: enums by name or number, [Serializable] classes and lists as objects and arrays,
+// serializable dictionaries as objects), before the fields it leaves null are filled with placeholders. A field that holds another scene object may
+// name, as a JSON object, what that object held: its "name", its "children" (placeholders described the same way) and its values (the serialized
+// fields of a component of the game's, which gets an object of its own; the documented public members of the engine's and packages' types, such as a
+// dropdown's "options"); an entry of art (a Sprite, a Texture2D...) is a blank placeholder of that "name". A reference to the scene's object of a type
+// of the game's is the name of that type (such as "PatientsMenu"), since a scene holds one of each here.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -15,34 +19,41 @@ namespace UnityEngine
     {
         static readonly JsonSerializerOptions options = new JsonSerializerOptions { IncludeFields = true };
 
-        internal static void Load(object target)
+        internal static void Load(object target, GameObject owner)
         {
             string path = Path.Combine(AppContext.BaseDirectory, "Assets", "Serialized", target.GetType().Name + ".json");
             if (!File.Exists(path))
                 return;
             using (JsonDocument document = JsonDocument.Parse(File.ReadAllText(path)))
-                Set(target, document.RootElement, path);
+                Set(target, document.RootElement, path, owner);
         }
 
-        static void Set(object target, JsonElement json, string path)
+        static void Set(object target, JsonElement json, string path, GameObject owner)
         {
             foreach (JsonProperty property in json.EnumerateObject())
-            {
-                FieldInfo field = null;
-                foreach (FieldInfo f in SceneFill.GameFields(target.GetType()))
-                    if (f.Name == property.Name)
-                        field = f;
-                if (field == null)
-                    Debug.LogWarning(path + ": " + target.GetType().Name + " has no serialized field " + property.Name);
-                else
-                    field.SetValue(target, Read(field.FieldType, property.Value, path));
-            }
+                SetField(target, property, path, owner);
         }
 
-        static object Read(Type type, JsonElement json, string path)
+        static void SetField(object target, JsonProperty property, string path, GameObject owner)
+        {
+            FieldInfo field = null;
+            foreach (FieldInfo f in SceneFill.GameFields(target.GetType()))
+                if (f.Name == property.Name)
+                    field = f;
+            if (field == null)
+                Debug.LogWarning(path + ": " + target.GetType().Name + " has no serialized field " + property.Name);
+            else
+                field.SetValue(target, Read(field.FieldType, property.Value, path, owner, field.Name));
+        }
+
+        static object Read(Type type, JsonElement json, string path, GameObject owner, string name)
         {
             if (json.ValueKind == JsonValueKind.Null)
                 return null;
+            if (typeof(Object).IsAssignableFrom(type) && json.ValueKind == JsonValueKind.Object)
+                return Describe(type, owner, name, json, path);
+            if (typeof(Object).IsAssignableFrom(type) && json.ValueKind == JsonValueKind.String)
+                return Reference(type, json.GetString(), path);
             if (type.IsEnum)
                 return json.ValueKind == JsonValueKind.String ? Enum.Parse(type, json.GetString()) : Enum.ToObject(type, json.GetInt64());
             Type element = type.IsArray ? type.GetElementType()
@@ -51,20 +62,101 @@ namespace UnityEngine
             {
                 var items = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(element));
                 foreach (JsonElement item in json.EnumerateArray())
-                    items.Add(Read(element, item, path));
+                    items.Add(Read(element, item, path, owner, name));
                 if (!type.IsArray)
                     return items;
                 Array array = Array.CreateInstance(element, items.Count);
                 items.CopyTo(array, 0);
                 return array;
             }
+            Type[] entry = DictionaryTypes(type);
+            if (entry != null && SceneFill.IsGameType(type))
+            {
+                // A serializable dictionary of the game's: its key (a string, an enum or a number) to its value.
+                var dictionary = (IDictionary)Activator.CreateInstance(type, true);
+                foreach (JsonProperty property in json.EnumerateObject())
+                    dictionary[entry[0] == typeof(string) ? property.Name : entry[0].IsEnum ? Enum.Parse(entry[0], property.Name)
+                        : Convert.ChangeType(property.Name, entry[0], System.Globalization.CultureInfo.InvariantCulture)] = Read(entry[1], property.Value, path, owner, property.Name);
+                return dictionary;
+            }
             if (SceneFill.IsGameType(type) && (SceneFill.IsPlainSerializable(type) || type.IsValueType && !type.IsPrimitive))
             {
-                object instance = Activator.CreateInstance(type, true);
-                Set(instance, json, path);
+                object instance = SceneFill.NewPlain(type);
+                Set(instance, json, path, owner);
                 return instance;
             }
             return json.Deserialize(type, options);
+        }
+
+        static Type[] DictionaryTypes(Type type)
+        {
+            for (Type t = type; t != null; t = t.BaseType)
+                if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(Dictionary<,>))
+                    return t.GetGenericArguments();
+            return null;
+        }
+
+        // The scene's object (or the shared asset) of the game's type of that name, as a scene holds one of each of those here.
+        static Object Reference(Type type, string typeName, string path)
+        {
+            foreach (Object o in EngineLoop.FindAll(type, true))
+                if (o.GetType().Name == typeName)
+                    return o;
+            Debug.LogWarning(path + ": no " + typeName + " for a reference to a " + type.Name);
+            return null;
+        }
+
+        // A scene object or piece of art made as a placeholder (see SceneFill), given the name, children and values that the JSON names: the serialized
+        // fields of the game's classes, the public members of the engine's and packages' ones. A component of the game's gets an object of its own (one
+        // of several of its type, such as a map's nodes), woken once its values are set.
+        static Object Describe(Type type, GameObject owner, string name, JsonElement json, string path)
+        {
+            bool game = SceneFill.IsGameType(type);
+            GameObject holder = null;
+            Object made;
+            if (game && typeof(Component).IsAssignableFrom(type))
+            {
+                holder = SceneFill.NewObject(name, owner);
+                holder.SetActive(false);
+                made = Lifecycle.AddComponent(holder, type, true);
+            }
+            else
+            {
+                made = SceneFill.Make(type, owner, name) as Object;
+            }
+            if (made == null)
+                return null;
+            GameObject go = made is Component component ? component.gameObject : made as GameObject;
+            foreach (JsonProperty property in json.EnumerateObject())
+            {
+                if (property.Name == "name")
+                {
+                    (go ?? made).name = property.Value.GetString();
+                }
+                else if (property.Name == "children" && go != null)
+                {
+                    foreach (JsonElement child in property.Value.EnumerateArray())
+                        Describe(typeof(GameObject), go, "GameObject", child, path);
+                }
+                else if (game)
+                {
+                    SetField(made, property, path, go ?? owner);
+                }
+                else
+                {
+                    PropertyInfo member = made.GetType().GetProperty(property.Name, BindingFlags.Instance | BindingFlags.Public);
+                    FieldInfo field = made.GetType().GetField(property.Name, BindingFlags.Instance | BindingFlags.Public);
+                    if (member != null && member.CanWrite)
+                        member.SetValue(made, property.Value.Deserialize(member.PropertyType, options));
+                    else if (field != null)
+                        field.SetValue(made, property.Value.Deserialize(field.FieldType, options));
+                    else
+                        Debug.LogWarning(path + ": " + made.GetType().Name + " has no public member " + property.Name);
+                }
+            }
+            if (holder != null)
+                holder.SetActive(true);
+            return made;
         }
     }
 }

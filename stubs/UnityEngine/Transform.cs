@@ -162,14 +162,17 @@ namespace UnityEngine
             Lifecycle.RefreshHierarchy(gameObject);
         }
 
+        // A placeholder (see SceneFill) adds the blank children it lacks up to the index asked for.
         public Transform GetChild(int index)
         {
+            while (index >= engineChildren.Count && index >= 0 && gameObject.enginePlaceholder && !gameObject.engineDestroyed)
+                SceneFill.NewObject("GameObject", gameObject);
             if (index < 0 || index >= engineChildren.Count)
                 throw new UnityException("Transform child out of bounds");
             return engineChildren[index];
         }
 
-        // A name, or a path of names separated by '/', among the children (inactive ones included).
+        // A name, or a path of names separated by '/', among the children (inactive ones included); a placeholder adds a missing child.
         public Transform Find(string n)
         {
             if (n == null)
@@ -187,7 +190,12 @@ namespace UnityEngine
                         break;
                     }
                 if (next == null)
-                    return null;
+                {
+                    // A placeholder (see SceneFill) stands for an object whose named children the scene held: asked for one it lacks, it adds a blank one.
+                    if (!current.gameObject.enginePlaceholder || current.gameObject.engineDestroyed)
+                        return null;
+                    next = SceneFill.NewObject(part, current.gameObject).transform;
+                }
                 current = next;
             }
             return current;

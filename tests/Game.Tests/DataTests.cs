@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Mitevel.Transposition;
 using Newtonsoft.Json;
 using UnityEngine;
 using Xunit;
@@ -30,12 +29,8 @@ public class DataTests : IDisposable
 	{
 		GameObject manager = new GameObject("Game manager (DDOL)");
 		manager.SetActive(false);
-		GameDataSaveManager saveManager = manager.AddComponent<GameDataSaveManager>();
+		manager.AddComponent<GameDataSaveManager>();
 		GameDataDatabase database = manager.AddComponent<GameDataDatabase>();
-		// The scene's icons asset holds a portrait (blank art here) for each entity of the data.
-		database.iconsSo = ScriptableObject.CreateInstance<IconsScriptableObject>();
-		foreach (TranspositionEntityData entity in saveManager.GetDataFromFile<TranspositionEntityData>().GetValues())
-			database.iconsSo.entityPortraits.Add(new IdToIcon { id = entity.graphicsComponent.portraitId, icon = new Sprite() });
 		manager.SetActive(true);
 		return database;
 	}

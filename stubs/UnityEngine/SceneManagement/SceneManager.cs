@@ -1,5 +1,6 @@
 // Stand-in for Unity's UnityEngine.SceneManagement (SceneManager, Scene, LoadSceneMode). Scenes are not written: a scene of the table that the start fills
-// (EngineLoop.RegisterScene) is loaded, on the next frame as in Unity, by creating one GameObject named after it, holding one child object for each of its root components.
+// (EngineLoop.RegisterScene) is loaded, on the next frame as in Unity, by creating one GameObject named after it (a screen-sized canvas), holding one child object for
+// each of its root components.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
@@ -38,6 +39,7 @@ namespace UnityEngine.SceneManagement
             public string name;
             public int buildIndex;
             public Type[] roots;
+            public Type[] hidden;
         }
 
         sealed class Pending
@@ -59,10 +61,10 @@ namespace UnityEngine.SceneManagement
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
 
-        internal static void Register(string name, int buildIndex, Type[] roots)
+        internal static void Register(string name, int buildIndex, Type[] roots, Type[] hidden)
         {
             table.RemoveAll(e => e.name == name || e.buildIndex == buildIndex);
-            table.Add(new Entry { name = name, buildIndex = buildIndex, roots = roots ?? new Type[0] });
+            table.Add(new Entry { name = name, buildIndex = buildIndex, roots = roots ?? new Type[0], hidden = hidden ?? new Type[0] });
         }
 
         // The scene the program starts in: the table's scene 0 (its objects are the start's to make).
@@ -233,13 +235,22 @@ namespace UnityEngine.SceneManagement
             var root = new GameObject(load.entry.name);
             root.engineScene = handle;
             root.engineActiveSelf = false;
-            // Each root component on an object of its own (a menu hides its own object), under the scene's.
+            // A screen-sized canvas, since the UI objects that a scene holds stand under one and can't be told apart (each object carries a RectTransform for that reason).
+            root.AddComponent<Canvas>();
+            ((RectTransform)root.transform).sizeDelta = new Vector2(Screen.width, Screen.height);
+            // Each root component on an object of its own (a menu hides its own object), under the scene's; a hidden one's object inactive. The object
+            // stands for the scene's (a placeholder, see SceneFill): asked for a component or a named child it lacks, it adds one, as the scene's had it.
             foreach (Type type in load.entry.roots)
             {
                 var holder = new GameObject(type.Name);
                 holder.transform.SetParent(root.transform, false);
                 Lifecycle.AddComponent(holder, type, true);
+                holder.enginePlaceholder = true;
+                if (Array.IndexOf(load.entry.hidden, type) >= 0)
+                    holder.engineActiveSelf = false;
             }
+            // As Unity deserializes a scene: every object's fields are set, the inactive ones' too, before the active ones wake.
+            Lifecycle.FillHierarchy(root);
             root.SetActive(true);
 
             try
