@@ -12,11 +12,33 @@ namespace Mitevel.Basics
     /// {"x":..,"y":..}. invalid (-1, -1) stands for "no position".
     /// </summary>
     [Serializable]
-    [TypeConverter(typeof(KeyConverter)), JsonObject]
+    [TypeConverter(typeof(KeyConverter)), JsonConverter(typeof(ValueConverter))]
     public class Position2D : IEquatable<Position2D>
     {
-        // As a dictionary key in JSON a position is written as its ToString, "(x, y)", and read back from it;
-        // elsewhere it stays an object (JsonObject).
+        // A position is immutable, so reading one always makes a new one (never fills the object a
+        // field already holds, such as the shared invalid).
+        public class ValueConverter : JsonConverter<Position2D>
+        {
+            public override void WriteJson(JsonWriter writer, Position2D value, Newtonsoft.Json.JsonSerializer serializer)
+            {
+                writer.WriteStartObject();
+                writer.WritePropertyName("x");
+                writer.WriteValue(value.x);
+                writer.WritePropertyName("y");
+                writer.WriteValue(value.y);
+                writer.WriteEndObject();
+            }
+
+            public override Position2D ReadJson(JsonReader reader, Type objectType, Position2D existingValue, bool hasExistingValue, Newtonsoft.Json.JsonSerializer serializer)
+            {
+                if (reader.TokenType == JsonToken.Null)
+                    return null;
+                Newtonsoft.Json.Linq.JObject json = Newtonsoft.Json.Linq.JObject.Load(reader);
+                return new Position2D((int)json["x"], (int)json["y"]);
+            }
+        }
+
+        // As a dictionary key in JSON a position is written as its ToString, "(x, y)", and read back from it.
         public class KeyConverter : TypeConverter
         {
             public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType)
@@ -39,7 +61,6 @@ namespace Mitevel.Basics
         public readonly int x;
         public readonly int y;
 
-        [JsonConstructor]
         public Position2D(int x, int y)
         {
             this.x = x;

@@ -173,12 +173,10 @@ namespace Mitevel.Transposition
                 return;
             }
 
-            if (_glossaryMenu.IsVisible)
+            // glossary menu only reacts to pause input
+            if (_glossaryMenu.IsVisible && input == _inputLabels["Pause"])
             {
-                if (input == _inputLabels["Pause"] || input == _inputLabels["Glossary"])
-                {
-                    _glossaryMenu.Hide();
-                }
+                _glossaryMenu.Hide();
                 return;
             }
 
