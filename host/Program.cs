@@ -52,6 +52,26 @@ public static class Program
 		typeof(BroadcastSubMenu), typeof(NeuralFusionSubMenu),
 	};
 
+	// The Transposition scene: its orchestrator and the managers, menus and widgets that the orchestrator, the UI manager and the menus find in it
+	// (not the Hub's objective display, which the objectives manager does without).
+	static readonly Type[] TranspositionComponents =
+	{
+		typeof(TranspositionOrchestrator), typeof(UIManager), typeof(MapGenerationManager), typeof(EntityInstantiator),
+		typeof(LineRenderingManager), typeof(Mitevel.TurnBasedEncounter.LightManager), typeof(RoomReinforcementManager),
+		typeof(TranspositionMerchantManager), typeof(PatientStabilityManager), typeof(PatientMemoryManager), typeof(TileRaisingManager),
+		typeof(CameraMovementManager), typeof(TileVisualEffectManager), typeof(OnScreenEventManager), typeof(EntityHighlightManager),
+		typeof(ParticleManager), typeof(DialogueManager), typeof(ThoughtTextManager), typeof(PostProcessManager),
+		typeof(PlayerTranspositionDialogueManager), typeof(CombatLog), typeof(PathLineRenderer), typeof(TranspositionIconDisplayManager),
+		typeof(EffectFeedbackManager), typeof(GhostEntityManager), typeof(CursorManager), typeof(GlossaryMenu),
+		typeof(TranspositionEntityTextManager), typeof(OutOfFocusMarksManager), typeof(Mitevel.Transposition.TranspositionCursorRaycaster),
+		typeof(HallucinationManager), typeof(GlitchManager), typeof(PatientThoughtTextManager), typeof(TranspositionDecorMaterialManager),
+		typeof(TranspositionSkinSwapper), typeof(BiomeGraphicsManager), typeof(UnlockConditionManagerWidget), typeof(TextObjectPool),
+		typeof(TranspositionAudioAmbientManager), typeof(StuntPopup), typeof(SimulatorControlPanel), typeof(PrototypeMenu),
+		typeof(FTUETooltip), typeof(FTUESkipper), typeof(FTUEActionManager), typeof(DescriptionParser), typeof(ObjectivesManager),
+		typeof(InsightGaugeWidget), typeof(PatientStateWidget), typeof(MapAnnouncementWidget), typeof(TranspositionObjectivesWidget),
+		typeof(GameSpeedWidget), typeof(HoverTooltip), typeof(IsometricWorldManager),
+	};
+
 	public static int Main(string[] args)
 	{
 		int frames = args.Length > 0 ? int.Parse(args[0]) : int.MaxValue;
@@ -70,7 +90,7 @@ public static class Program
 		EngineLoop.RegisterScene("Initialization", 0);
 		EngineLoop.RegisterScene("MainMenu", 1, typeof(MainMenu), typeof(PostProcessManager));
 		EngineLoop.RegisterScene("HUB", 2, HubComponents, HubHiddenComponents);
-		EngineLoop.RegisterScene("Transposition", 3);
+		EngineLoop.RegisterScene("Transposition", 3, TranspositionComponents);
 
 		new GameObject("Persistent meta menu canvas", MetaMenuCanvasComponents);
 		var gameManager = new GameObject("Game manager (DDOL)");

@@ -232,6 +232,9 @@ public class TranspositionOrchestrator : MonoBehaviour, ICallbackSubject
         else
         {
             _playerEntity = CreatePlayerEntity();
+            // The procedural map's floor count reads the player's added max instability through
+            // the accessor.
+            PlayerEntityAccessor.Instance.SetPlayerEntity(_playerEntity);
             _mindMap = GenerateMap();
         }
 
@@ -518,15 +521,16 @@ public class TranspositionOrchestrator : MonoBehaviour, ICallbackSubject
 
     /// <summary>
     /// Called back by the map manager the first time the player enters the map, once the start
-    /// room's entities stand on the grid: the HUD is built around the player, the map and the
-    /// turn order, then the menus that read those widgets.
+    /// room's entities stand on the grid: the HUD is built around the turn order (the player's
+    /// health widget shows its hp there as soon as it is made), the player and the map, then the
+    /// menus that read those widgets.
     /// </summary>
     public void FinalUiInitialization()
     {
+        _uiManager.CreateTurnWidgets(TBEManager, _aveo);
         _uiManager.CreatePlayerAndTooltipWidgets(_gameDataDatabase, _playerEntity, _inputInterpreter, _descriptionParser, _aveo, _iconDisplayManager,
             _audioManager, _outOfFocusMarksManager, _gameState, _ftueObserver);
         _uiManager.CreateMiniMapWidget(_mapManager);
-        _uiManager.CreateTurnWidgets(TBEManager, _aveo);
         _uiManager.CreatePatientWidgets(TBEManager, _aveo, _reinforcementManager, _gameState, _gameDataDatabase, _audioManager);
         _uiManager.InitializeObjectiveWidget(_transpositionObjectivesManager, _gameState);
         _uiManager.InitializeMenus(TBEManager, _gameState, _descriptionParser, _gameDataDatabase, _effectInterpreter, _transpositionRewardSo,

@@ -1,5 +1,6 @@
 // Stand-in for Unity's Addressables package (UnityEngine.AddressableAssets): AssetReference by key, and loads that finish at the end of the next frame of the engine stand-in.
-// An asset is looked up under Assets/Resources by its key (less the file extension); a prefab that isn't there is a blank placeholder prefab.
+// An asset is looked up under Assets/Resources by its key (less the file extension); a prefab that isn't there is a blank placeholder prefab, which
+// (as the engine stand-in's placeholders do) adds a component it is asked for and lacks, so that its instances have the renderer the game reads.
 // A scene is loaded through SceneManager with the key as the scene's name. No catalog is here, so no asset carries a label.
 using System;
 using System.Collections;
@@ -70,7 +71,7 @@ namespace UnityEngine.AddressableAssets
                 return asset;
             if (typeof(TObject) == typeof(GameObject))
             {
-                var prefab = new GameObject(Path.GetFileName(path)) { engineAsset = true, engineScene = SceneManager.AssetHandle };
+                var prefab = new GameObject(Path.GetFileName(path)) { engineAsset = true, engineScene = SceneManager.AssetHandle, enginePlaceholder = true };
                 return (TObject)(object)prefab;
             }
             Debug.LogError("Addressables: no asset of key '" + key + "'.");

@@ -5,7 +5,8 @@
 // name, as a JSON object, what that object held: its "name", its "children" (placeholders described the same way) and its values (the serialized
 // fields of a component of the game's, which gets an object of its own; the documented public members of the engine's and packages' types, such as a
 // dropdown's "options"); an entry of art (a Sprite, a Texture2D...) is a blank placeholder of that "name". A reference to the scene's object of a type
-// of the game's is the name of that type (such as "PatientsMenu"), since a scene holds one of each here.
+// of the game's is the name of that type (such as "PatientsMenu"), since a scene holds one of each here. Where one scene's object of a type holds other
+// values than the rest, Assets/Serialized/<SceneName>/<Type>.json, if there is one, is read for an object of that scene instead of <Type>.json.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -21,7 +22,10 @@ namespace UnityEngine
 
         internal static void Load(object target, GameObject owner)
         {
-            string path = Path.Combine(AppContext.BaseDirectory, "Assets", "Serialized", target.GetType().Name + ".json");
+            string directory = Path.Combine(AppContext.BaseDirectory, "Assets", "Serialized");
+            string path = Path.Combine(directory, owner == null ? "" : owner.scene.name, target.GetType().Name + ".json");
+            if (!File.Exists(path))
+                path = Path.Combine(directory, target.GetType().Name + ".json");
             if (!File.Exists(path))
                 return;
             using (JsonDocument document = JsonDocument.Parse(File.ReadAllText(path)))

@@ -1,41 +1,21 @@
 using System;
-using System.IO;
 using UnityEngine;
 using Xunit;
 
 // The start as the program joins it: scene 0 loads the main menu, and a new game from the main menu reaches the Hub.
 public class StartTests : IDisposable
 {
-	private readonly string _dataPath;
-	private readonly AnalyticsReceiver _analytics = new AnalyticsReceiver();
-
-	public StartTests()
-	{
-		EngineLoop.Clear();
-		_dataPath = Path.Combine(Path.GetTempPath(), "game-start-tests-" + Guid.NewGuid().ToString("N"));
-		Directory.CreateDirectory(_dataPath);
-		Environment.SetEnvironmentVariable("GAME_DATA_PATH", _dataPath);
-	}
+	private readonly GameStart _start = new GameStart();
 
 	public void Dispose()
 	{
-		EngineLoop.Clear();
-		_analytics.Dispose();
-		Directory.Delete(_dataPath, true);
-	}
-
-	// Boots scene 0 and runs frames until the main menu's scene is loaded and the loading screen gone.
-	private MainMenu StartToMainMenu()
-	{
-		Program.Boot(_analytics.Url);
-		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.MainMenu && SceneLoader.Instance.IsSceneLoaded, 200000));
-		return UnityEngine.Object.FindObjectOfType<MainMenu>();
+		_start.Dispose();
 	}
 
 	[Fact]
 	public void TheStartReachesTheMainMenu()
 	{
-		MainMenu mainMenu = StartToMainMenu();
+		MainMenu mainMenu = _start.ToMainMenu();
 
 		Assert.NotNull(mainMenu);
 		Assert.Equal("MainMenu", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
@@ -44,13 +24,7 @@ public class StartTests : IDisposable
 	[Fact]
 	public void ANewGameFromTheMainMenuReachesTheHub()
 	{
-		MainMenu mainMenu = StartToMainMenu();
-
-		// The play button, then the first (empty) save slot's button.
-		mainMenu.ShowPlayPanel();
-		EngineLoop.RunFrames(30);
-		mainMenu.ChooseSaveSlotButton(0);
-		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Hub && SceneLoader.Instance.IsSceneLoaded, 200000));
+		_start.NewGameToHub(_start.ToMainMenu());
 		EngineLoop.RunFrames(10);
 
 		GameState gameState = UnityEngine.Object.FindObjectOfType<GameState>();
