@@ -98,7 +98,7 @@ public class MapRoom
 
     private List<TranspositionEntity> _roomEntities;
 
-    private List<TranspositionEntity> _reinforcementEntities;
+    private List<TranspositionEntity> _reinforcementEntities = new List<TranspositionEntity>();
     private List<TranspositionEntity> _roomMemories;
     private List<TranspositionEntity> _postCombatEntities;
     private List<TranspositionEntity> _secondaryObjectiveChests;

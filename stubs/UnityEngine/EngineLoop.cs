@@ -96,12 +96,14 @@ namespace UnityEngine
         // Destroys every object, forgets the scenes' state, resets Time, then raises Cleared.
         public static void Clear()
         {
-            // Objects made by OnDisable/OnDestroy while others go (a singleton looked up again) go in a later pass.
+            // Objects made by OnDisable/OnDestroy while others go (a singleton looked up again) go in a later pass. As quitting
+            // a game unloads its scene first, the loaded scenes' objects go before the persistent (DontDestroyOnLoad) ones.
             for (int pass = 0; pass < 8 && (objects.Exists(go => !go.engineDestroyed) || scriptableObjects.Count > 0); pass++)
             {
-                foreach (GameObject go in objects.ToArray())
-                    if (!go.engineDestroyed && go.transform.parent == null)
-                        Lifecycle.Destroy(go);
+                foreach (bool persistent in new[] { false, true })
+                    foreach (GameObject go in objects.ToArray())
+                        if (!go.engineDestroyed && go.transform.parent == null && (go.engineScene == SceneManager.DontDestroyOnLoadHandle) == persistent)
+                            Lifecycle.Destroy(go);
                 foreach (ScriptableObject asset in scriptableObjects.ToArray())
                     Lifecycle.Destroy(asset);
             }

@@ -124,26 +124,62 @@ public class CombatTests : IDisposable
 		Assert.Contains(enemies, x => x.Controller.ApSpentThisTurn > 0);
 	}
 
-	// The patients menu's transpose button on the new game's first patient (the header's patients toggle, the patient's
-	// toggle, then the button): SceneLoader loads the Transposition scene, whose orchestrator builds the patient's map from
-	// the run's data (the first patient's premade map, one combat room) and starts its encounter, the player's turn open.
+	// The patients menu's transpose button on a patient that the Hub's day pass generates: the new game's first day offers
+	// the first patient alone; once the first map is won (the state VictoryMenu leaves), the next day's pass generates
+	// patients. SceneLoader loads the Transposition scene, whose orchestrator generates the patient's map: a start room
+	// on floor 0, then floors of up to four rooms, each room leading into the next floor through the exits the generator
+	// gives it. The player walks onto an exit of the start room and leaves it for a combat room, whose encounter starts.
 	[Fact]
-	public void ThePatientsMenusTransposeReachesARunningEncounter()
+	public void ThePatientsMenusTransposeReachesAGeneratedMapsEncounter()
 	{
 		_start.NewGameToHub(_start.ToMainMenu());
+		GameState gameState = UnityEngine.Object.FindObjectOfType<GameState>();
+		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
+		Assert.True(EngineLoop.RunUntil(() => gameState.hubState.scheduledTimePass == 0 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		Assert.Equal(PatientGenerator.FIRST_PATIENT_ID, patientsMenu.GetPatient(0).Id);
+		gameState.progressionState.hasFinishedFirstMap = true;
+		UnityEngine.Object.FindObjectOfType<TimeManager>().PassDays(1);
+		Assert.True(EngineLoop.RunUntil(() => GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED && !patientsMenu.GetPatient(0).IsUnique, 20000));
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
 		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
 		menuHeader.SwapToMenu((int)MenuHeader.eMenu.PATIENTS);
 		EngineLoop.RunFrames(30);
-		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
-		Assert.Equal(PatientGenerator.FIRST_PATIENT_ID, patientsMenu.GetPatient(0).Id);
+		Patient patient = patientsMenu.GetPatient(0);
 		patientsMenu.TogglePatientIndex(0);
 		patientsMenu.TransposeButton();
 
 		TurnBasedEncounterManager tbeManager = RunToThePlayersFirstTurn();
-		Assert.False(tbeManager.IsOutOfCombat);
+		Assert.Same(patient, gameState.transpositionData.patient);
+		MindMap map = (MindMap)typeof(TranspositionOrchestrator).GetField("_mindMap", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+			.GetValue(UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>());
+		MapRoom startRoom = map.GetStartRoom();
+		Assert.Equal(RoomType.START, startRoom.RoomType);
+		Assert.True(tbeManager.IsOutOfCombat);
+		for (int floor = 1; floor <= map.FinalFloor; floor++)
+			Assert.Equal(Math.Min(floor + 1, 4), map.GetRooms().Count(x => x.Floor == floor));
+		foreach (MapRoom room in map.GetRooms().Where(x => x.Floor < map.FinalFloor))
+		{
+			Assert.NotEmpty(room.OutgoingExits);
+			Assert.All(room.OutgoingExits, x => Assert.Equal(room.Floor + 1, map.GetRoom(x.Value).Floor));
+			Assert.All(room.OutgoingExits.Keys, x => Assert.NotEmpty(room.GetExitTiles(x)));
+			Assert.Equal(room.RoomExits, room.OutgoingExits.Keys.Aggregate((MapRoom.Exits)0, (a, b) => a | b));
+		}
+		Assert.All(map.GetRooms().Where(x => x.Floor > 0), x => Assert.Contains(x.GetEntities(), e => e.IsControlled));
+
+		Position2D exitTile = startRoom.GetExitTiles(startRoom.OutgoingExits.Keys.First())[0];
+		PointAt(exitTile);
+		Press("Confirm");
+		if (Player.Position != exitTile && PlayerController.RaycastedMovementTile == exitTile)
+			Press("Confirm");
+		RunUntilPlayersTurnIsOpen(tbeManager, () => Player.Position == exitTile);
+		Press("Leave room");
+		Assert.True(EngineLoop.RunUntil(() =>
+		{
+			if (UIManager.Instance.enemyIntroPanel.IsUp)
+				UIManager.Instance.enemyIntroPanel.CloseButton();
+			return !tbeManager.IsOutOfCombat && IsPlayersTurnOpen(tbeManager);
+		}, 200000));
 		Assert.NotEmpty(tbeManager.GetEnemyActors());
-		Assert.Equal(PatientGenerator.FIRST_PATIENT_ID, UnityEngine.Object.FindObjectOfType<GameState>().transpositionData.patient.Id);
 	}
 
 	[Fact]

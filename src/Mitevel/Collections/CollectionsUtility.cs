@@ -65,11 +65,12 @@ namespace Mitevel.Collections
         }
 
         /// <summary>
-        /// One of the enum's single-bit values, at random.
+        /// One of the enum's single-bit values, at random, other than its lowest value: the none value of the game's
+        /// flags enums (MapRoom.Exits.NONE is 1, not 0).
         /// </summary>
         public static T GetRandomEnumFlagsValue<T>() where T : struct, Enum
         {
-            return GetValues<T>().Where(x => IsSingleFlag(Convert.ToInt64(x))).ToList().GetRandom();
+            return GetValues<T>().Skip(1).Where(x => IsSingleFlag(Convert.ToInt64(x))).ToList().GetRandom();
         }
 
         private static bool IsSingleFlag(long value)
