@@ -10,6 +10,9 @@ public sealed class GameStart : IDisposable
 	private readonly string _dataPath;
 	private readonly AnalyticsReceiver _analytics = new AnalyticsReceiver();
 
+	// The events the game's analytics posted, as the local receiver got them.
+	public System.Collections.Generic.IReadOnlyList<AnalyticsReceiver.ReceivedEvent> AnalyticsEvents => _analytics.Events;
+
 	public GameStart()
 	{
 		EngineLoop.Clear();

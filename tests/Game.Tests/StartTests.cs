@@ -2,7 +2,7 @@ using System;
 using UnityEngine;
 using Xunit;
 
-// The start as the program joins it: scene 0 loads the main menu, and a new game from the main menu reaches the Hub.
+// The start as the program joins it: scene 0 loads the main menu (its analytics reaching the local receiver), and a new game from the main menu reaches the Hub.
 public class StartTests : IDisposable
 {
 	private readonly GameStart _start = new GameStart();
@@ -19,6 +19,10 @@ public class StartTests : IDisposable
 
 		Assert.NotNull(mainMenu);
 		Assert.Equal("MainMenu", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+		// AnalyticsManager's queue: the event its Awake queued goes out once Steam is initialized, to the address the start sets.
+		// The request goes over HTTP on another thread: each frame waits a millisecond for it.
+		Assert.True(EngineLoop.RunUntil(() => { System.Threading.Thread.Sleep(1); return _start.AnalyticsEvents.Count > 0; }, 5000));
+		Assert.Equal("game_started", _start.AnalyticsEvents[0].EventType);
 	}
 
 	[Fact]
