@@ -11,12 +11,13 @@ using UnityEngine.AddressableAssets;
 public static class Program
 {
 	// Scene 0's persistent object, in the order its components wake (SceneLoader and the managers it
-	// finds before InitializationSceneReloader, which loads the main menu).
+	// finds before InitializationSceneReloader, which loads the main menu; AudioManager after GameState,
+	// whose loaded settings give it its volumes).
 	static readonly Type[] GameManagerComponents =
 	{
-		typeof(WLog), typeof(Mitevel.Coroutines.CoroutineManager), typeof(GameFlowManager), typeof(AudioManager),
+		typeof(WLog), typeof(Mitevel.Coroutines.CoroutineManager), typeof(GameFlowManager),
 		typeof(AffixInterpreter), typeof(GameDataSaveManager), typeof(SaveStateValidator),
-		typeof(GameState), typeof(GameDataDatabase), typeof(Mitevel.InputManaging.InputManager), typeof(LoadingScreen),
+		typeof(GameState), typeof(AudioManager), typeof(GameDataDatabase), typeof(Mitevel.InputManaging.InputManager), typeof(LoadingScreen),
 		typeof(CanvasScalerSettings), typeof(FTUEObserver), typeof(DebugPanel), typeof(AnalyticsManager),
 		typeof(TransposerLogManager), typeof(SceneLoader), typeof(InitializationSceneReloader),
 	};
@@ -46,10 +47,10 @@ public static class Program
 	};
 
 	// The Hub's second tabs, which show and hide their own object and wait for their menu to show them: hidden when the scene loads (the
-	// orchestrator finds them inactive; the fusion tab's OnEnable needs its Initialize).
+	// orchestrator finds them inactive). The fusion tab stays up until its menu hides it, since its Initialize builds its slots' tiles.
 	static readonly Type[] HubHiddenComponents =
 	{
-		typeof(BroadcastSubMenu), typeof(NeuralFusionSubMenu),
+		typeof(BroadcastSubMenu),
 	};
 
 	// The Transposition scene: its orchestrator and the managers, menus and widgets that the orchestrator, the UI manager and the menus find in it
@@ -91,6 +92,15 @@ public static class Program
 		EngineLoop.RegisterScene("MainMenu", 1, typeof(MainMenu), typeof(PostProcessManager));
 		EngineLoop.RegisterScene("HUB", 2, HubComponents, HubHiddenComponents);
 		EngineLoop.RegisterScene("Transposition", 3, TranspositionComponents);
+		// The Hub holds the forge menu's tabs under the forge menu's object, where they look for it.
+		UnityEngine.SceneManagement.SceneManager.sceneLoaded += (scene, mode) =>
+		{
+			if (scene.name != "HUB")
+				return;
+			Transform forgeMenu = UnityEngine.Object.FindObjectOfType<ForgeAndSkillMenu>(true).transform;
+			foreach (Type tab in new[] { typeof(NeuralShapingSubMenu), typeof(SkillSubMenu), typeof(NeuralFusionSubMenu) })
+				((Component)UnityEngine.Object.FindObjectOfType(tab, true)).transform.SetParent(forgeMenu, false);
+		};
 
 		new GameObject("Persistent meta menu canvas", MetaMenuCanvasComponents);
 		var gameManager = new GameObject("Game manager (DDOL)");

@@ -90,8 +90,13 @@ public class GearAlterationSubMenu : MonoBehaviour, ISubject {
 	#endregion
 
 	#region Display
+	/// <summary>
+	/// The gear menu's inventory stays up beside the alteration slots (its loadout is not up, so a
+	/// click on its gear puts the gear in the alteration slot).
+	/// </summary>
 	public void Display() {
 		gameObject.SetActive(true);
+		_gearMenu.gameObject.SetActive(true);
 		_gearMenu.UpdateGearInventory();
 		UpdateAvailableRecipes();
 
@@ -101,6 +106,7 @@ public class GearAlterationSubMenu : MonoBehaviour, ISubject {
 	public void Hide() {
 		_gearTooltip.ToggleTooltip(false);
 		HideAffixSelectionPopup();
+		_gearMenu.gameObject.SetActive(false);
 		gameObject.SetActive(false);
 	}
 

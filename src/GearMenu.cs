@@ -137,6 +137,8 @@ public class GearMenu : MonoBehaviour, ICallbackSubject, ISubject {
 	/// slot.
 	/// </summary>
 	public void UpdateGearInventory() {
+		// A hidden menu's new draggables would find none of their children: Display shows the inventory.
+		if (!gameObject.activeInHierarchy) return;
 		List<GearItem> items = _gameState.characterState.gearInventory.ItemList;
 
 		for (int i = 0; i < items.Count; i++) {
@@ -466,7 +468,7 @@ public class GearMenu : MonoBehaviour, ICallbackSubject, ISubject {
 		foreach (string skinId in _gameState.characterState.skinsUnlocked) {
 			if (!_cloakSkinToggles.ContainsKey(skinId)) {
 				Toggle toggle = Instantiate(_cloakSkinTogglePrefab, _cloakSkinTogglesParent).GetComponent<Toggle>();
-				toggle.GetComponentInChildren<Image>().sprite = _iconsSo.GetCloakSkinIcon(skinId);
+				toggle.GetComponentInChildren<Image>(true).sprite = _iconsSo.GetCloakSkinIcon(skinId);
 				toggle.onValueChanged.AddListener(isOn => { if (isOn) SelectCloakSkin(skinId); });
 				_cloakSkinToggles.Add(skinId, toggle);
 			}

@@ -88,7 +88,7 @@ public class NeuralFusionSubMenu : MonoBehaviour, ISubject
 	private SynapseItemDraggable[] _synapseToFuseDraggables = null;
 	private GameObject[] _synapseSlotDragHighlights = null;
 	private GameObject[] _synapseSlotConnectedHighlights = null;
-	private List<GenericItemDraggable> _catalystDraggables = null;
+	private List<GenericItemDraggable> _catalystDraggables = new();
 	private List<SimpleItemizable> _catalystTypes = null;
 
 	private List<IObserver> observers;

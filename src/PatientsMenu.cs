@@ -422,6 +422,12 @@ public class PatientsMenu : Menu, ICallbackSubject, ISubject {
       if (_transpositionRequested) {
          return;
       }
+
+      // A new game's initial build is picked before its first transposition, which then goes on.
+      if (!_gameState.progressionState.hasChosenBuild) {
+         _initialBuildPickerPanel.Display(() => Transpose(callback));
+         return;
+      }
       
       // If a storytelling input lock is still held, it is released first, because the off-callback
       // that would normally release it may never run.

@@ -96,6 +96,12 @@ namespace FMOD.Studio
             return RESULT.OK;
         }
 
+        public RESULT getVolume(out float volume)
+        {
+            volume = state?.volume ?? 0f;
+            return state == null ? RESULT.ERR_INVALID_HANDLE : RESULT.OK;
+        }
+
         // Which bus an event is routed to comes from the banks, which are not here: only the master bus ("bus:/") knows its events, all of them.
         public RESULT stopAllEvents(STOP_MODE stopMode)
         {

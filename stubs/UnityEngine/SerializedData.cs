@@ -2,11 +2,12 @@
 // Assets/Serialized/<Type>.json beside the program, if there is one, gives each scene object or shared asset of that type the serialized values it
 // names (field name to value, as Unity's serializer writes them: enums by name or number, [Serializable] classes and lists as objects and arrays,
 // serializable dictionaries as objects), before the fields it leaves null are filled with placeholders. A field that holds another scene object may
-// name, as a JSON object, what that object held: its "name", its "children" (placeholders described the same way) and its values (the serialized
-// fields of a component of the game's, which gets an object of its own; the documented public members of the engine's and packages' types, such as a
-// dropdown's "options"); an entry of art (a Sprite, a Texture2D...) is a blank placeholder of that "name". A reference to the scene's object of a type
-// of the game's is the name of that type (such as "PatientsMenu"), since a scene holds one of each here. Where one scene's object of a type holds other
-// values than the rest, Assets/Serialized/<SceneName>/<Type>.json, if there is one, is read for an object of that scene instead of <Type>.json.
+// name, as a JSON object, what that object held: its "name" (a path of names, "Popup/Text", where it stands deeper under its owner), its "children"
+// (placeholders described the same way) and its values (the serialized fields of a component of the game's, which gets an object of its own; the
+// documented public members of the engine's and packages' types, such as a dropdown's "options"); an entry of art (a Sprite, a Texture2D...) is a
+// blank placeholder of that "name". A reference to the scene's object of a type of the game's is the name of that type (such as "PatientsMenu"),
+// since a scene holds one of each here. Where one scene's object of a type holds other values than the rest,
+// Assets/Serialized/<SceneName>/<Type>.json, if there is one, is read for an object of that scene instead of <Type>.json.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -135,7 +136,13 @@ namespace UnityEngine
             {
                 if (property.Name == "name")
                 {
-                    (go ?? made).name = property.Value.GetString();
+                    // A path of names ("Popup/Panel/Text"): the object stands that deep under the owner, below the owner's children of those names
+                    // (placeholders, added when missing).
+                    string names = property.Value.GetString();
+                    int slash = names.LastIndexOf('/');
+                    if (slash >= 0 && go != null && owner != null)
+                        go.transform.SetParent(owner.transform.Find(names.Substring(0, slash)), false);
+                    (go ?? made).name = names.Substring(slash + 1);
                 }
                 else if (property.Name == "children" && go != null)
                 {

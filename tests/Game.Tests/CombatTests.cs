@@ -150,6 +150,8 @@ public class CombatTests : IDisposable
 
 		TurnBasedEncounterManager tbeManager = RunToThePlayersFirstTurn();
 		Assert.Same(patient, gameState.transpositionData.patient);
+		// The new game's one initial build was picked on the way: its skill stands in the first slot after the auto-attack's.
+		Assert.Contains(gameState.characterState.skillInventory.ItemList, x => x.StoredData.Id == "Strike" && x.equippedSlot == 1);
 		MindMap map = (MindMap)typeof(TranspositionOrchestrator).GetField("_mindMap", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
 			.GetValue(UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>());
 		MapRoom startRoom = map.GetStartRoom();

@@ -1,0 +1,113 @@
+using System;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Xunit;
+
+// The Hub's gear menu as the program joins it: a new game's Hub, the header's gear toggle, then the loadout
+// tab's gear inventory and slots, and the alteration tab's recipes.
+public class GearMenuTests : IDisposable
+{
+	private readonly GameStart _start = new GameStart();
+
+	public void Dispose()
+	{
+		_start.Dispose();
+	}
+
+	// A new game's Hub once its first day has passed.
+	private GameState ToTheHub()
+	{
+		_start.NewGameToHub(_start.ToMainMenu());
+		GameState gameState = UnityEngine.Object.FindObjectOfType<GameState>();
+		Assert.True(EngineLoop.RunUntil(() => gameState.hubState.scheduledTimePass == 0 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		return gameState;
+	}
+
+	// The gear menu (locked in a new game) unlocked as the day event that unlocks it does, then opened from the header.
+	private static GearMainMenu OpenGearMenu(GameState gameState)
+	{
+		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
+		menuHeader.SetMenuLock(MenuHeader.eMenu.GEAR, false);
+		gameState.progressionState.UnlockMenu(MenuHeader.eMenu.GEAR);
+		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.GEAR);
+		menuHeader.SwapToMenu((int)MenuHeader.eMenu.GEAR);
+		EngineLoop.RunFrames(30);
+		Assert.Equal(MenuHeader.eMenu.GEAR, menuHeader.DisplayedMenu);
+		return UnityEngine.Object.FindObjectOfType<GearMainMenu>();
+	}
+
+	// A gear item of the game's data, given to the character as a run's loot would give it.
+	private static GearItem GiveGear(GameState gameState, string id)
+	{
+		GenericItem item = new GenericItem(UnityEngine.Object.FindObjectOfType<GameDataDatabase>().GetGearInstance(id), null);
+		gameState.characterState.AddItem(item.GetData(), GenericItem.eItemType.gear);
+		return (GearItem)item.GetData();
+	}
+
+	// The draggable of the gear inventory that shows the item.
+	private static GearItemDraggable InventoryDraggable(GearItem item)
+	{
+		return Array.Find(UnityEngine.Object.FindObjectsOfType<GearItemDraggable>(), x => x.Item == item && !x.IsInSlot);
+	}
+
+	// A left click on a draggable as the event system hands it over: pointer down, then up.
+	private static void ClickLeft(GearItemDraggable draggable)
+	{
+		Assert.True(draggable.gameObject.activeInHierarchy);
+		PointerEventData click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+		draggable.OnPointerDown(click);
+		draggable.OnPointerUp(click);
+		EngineLoop.RunFrames(10);
+	}
+
+	// Equipping: a click on a coat of the gear inventory puts it in the coat slot, where the character's gear
+	// inventory records it.
+	[Fact]
+	public void ClickingACoatOfTheInventoryEquipsItInTheCoatSlot()
+	{
+		GameState gameState = ToTheHub();
+		GearItem coat = GiveGear(gameState, "Thin coat");
+		OpenGearMenu(gameState);
+		Assert.True(UnityEngine.Object.FindObjectOfType<GearMenu>().isUp);
+
+		GearItemDraggable draggable = InventoryDraggable(coat);
+		ClickLeft(draggable);
+
+		Assert.Equal(1, coat.EquippedSlot);
+		Assert.Equal(coat.ItemId, gameState.characterState.gearInventory.equippedItems[1]);
+		Assert.True(draggable.IsInSlot);
+	}
+
+	// Alteration: on the alteration tab, a click on a gear item of the inventory puts it in the alteration slot; the
+	// Enhance recipe chosen and cooked raises the item's enhance level, its tokens and catalyst taken.
+	[Fact]
+	public void EnhanceCookedOnAGearItemRaisesItsLevelForItsCost()
+	{
+		GameState gameState = ToTheHub();
+		GearItem coat = GiveGear(gameState, "Thin coat");
+		gameState.characterState.AddToCurrency(2500);
+		SimpleItemizable catalyst = UnityEngine.Object.FindObjectOfType<GameDataDatabase>().GetItemInstance("Silent catalyst");
+		gameState.characterState.AddItem(new SimpleItem(1, catalyst), GenericItem.eItemType.fusionCatalyst);
+		GearMainMenu gearMainMenu = OpenGearMenu(gameState);
+
+		// The alteration tab as the player clicks it (the scene hands the toggle's change to SwitchSubMenu).
+		gearMainMenu.ClickSubMenuTab(1);
+		gearMainMenu.SwitchSubMenu(1);
+		EngineLoop.RunFrames(10);
+		GearAlterationSubMenu alterationMenu = UnityEngine.Object.FindObjectOfType<GearAlterationSubMenu>();
+		Assert.NotNull(alterationMenu);
+		ClickLeft(InventoryDraggable(coat));
+		GearAlterationRecipeItem enhance = Array.Find(UnityEngine.Object.FindObjectsOfType<GearAlterationRecipeItem>(),
+			x => typeof(GearAlterationRecipeItem).GetField("_trackedRecipe", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(x) is AlterationRecipeEnhance);
+		Assert.True(enhance.IsAvailable);
+		enhance.OnRecipeItemClicked();
+		alterationMenu.ConfirmAlteration();
+		EngineLoop.RunFrames(10);
+
+		Assert.Equal(1, coat.StoredData.EnhanceLevel);
+		Assert.Same(coat, gameState.characterState.gearInventory.ItemsPerItemId[coat.ItemId]);
+		Assert.Equal(500, gameState.characterState.currency);
+		Assert.Equal(0, gameState.characterState.fusionCatalystInventory.GetItemIdCount("Silent catalyst"));
+	}
+}

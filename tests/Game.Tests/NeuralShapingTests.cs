@@ -1,0 +1,107 @@
+using System;
+using Mitevel.Transposition;
+using UnityEngine;
+using Xunit;
+
+// The Hub's neural shaping menu (the forge, skills and fusion tabs) as the player uses it: reached from the header's toggle after a new game.
+public class NeuralShapingTests : IDisposable
+{
+	private readonly GameStart _start = new GameStart();
+
+	public void Dispose()
+	{
+		_start.Dispose();
+	}
+
+	// A new game's Hub, after its first day pass.
+	private GameState ToHub()
+	{
+		_start.NewGameToHub(_start.ToMainMenu());
+		GameState gameState = UnityEngine.Object.FindObjectOfType<GameState>();
+		Assert.True(EngineLoop.RunUntil(() => gameState.hubState.scheduledTimePass == 0 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		return gameState;
+	}
+
+	// The neural shaping menu, opened from the header's toggle.
+	private static ForgeAndSkillMenu OpenNeuralShaping()
+	{
+		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
+		// A new game holds the menu locked until the tutorial's time event unlocks it, as here.
+		menuHeader.SetMenuLock(MenuHeader.eMenu.NEURAL_SHAPING, false);
+		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.NEURAL_SHAPING);
+		menuHeader.SwapToMenu((int)MenuHeader.eMenu.NEURAL_SHAPING);
+		EngineLoop.RunFrames(30);
+		Assert.Equal(MenuHeader.eMenu.NEURAL_SHAPING, menuHeader.DisplayedMenu);
+		return UnityEngine.Object.FindObjectOfType<ForgeAndSkillMenu>(true);
+	}
+
+	// Equipping a skill: a skill the character owns, dragged from the skills tab's inventory onto a free slot of the loadout,
+	// is equipped there.
+	[Fact]
+	public void ASkillDraggedOntoAFreeSlotIsEquippedThere()
+	{
+		GameState gameState = ToHub();
+		// A starting build's skill, which the character owns but has not equipped.
+		InitialBuild build = UnityEngine.Object.FindObjectOfType<GameDataSaveManager>().GetDataFromFile<InitialBuild>().GetValues()[0];
+		SkillItem skill = new SkillItem(build.skills[0].StoredData, UnityEngine.Object.FindObjectOfType<GameDataDatabase>());
+		gameState.characterState.skillInventory.AddItem(skill);
+		ForgeAndSkillMenu menu = OpenNeuralShaping();
+
+		// The skills tab, as its toggle hands its change to the menu.
+		menu.ClickSubMenuTab(1);
+		menu.SwitchSubMenu(1);
+		EngineLoop.RunFrames(10);
+		SkillSubMenu skillMenu = UnityEngine.Object.FindObjectOfType<SkillSubMenu>(true);
+		Assert.True(skillMenu.IsUp);
+		SkillItemDraggable draggable = UnityEngine.Object.FindObjectOfType<SkillInventoryUI>(true).GetDraggable(skill.ItemId);
+		Assert.NotNull(draggable);
+
+		// The drop on the loadout's second slot, where the drag's raycast finds it.
+		skillMenu.FindAndUpdateEquippedSkill(skillMenu.transform.Find("Equipped skills").GetChild(1), draggable);
+		EngineLoop.RunFrames(10);
+
+		Assert.Equal(skill.ItemId, gameState.characterState.skillInventory.equippedSkillItemIds[1]);
+		Assert.Equal(1, skill.equippedSlot);
+		Assert.True(draggable.IsInSlot);
+		// The auto-attack keeps its slot.
+		Assert.Equal("Auto-attack", gameState.characterState.skillInventory.equippedSkillItemIds[0]);
+	}
+
+	// Fusing: a synapse of the character's, clicked into the fusion tab's slots and recycled by the Recycle recipe, is consumed and
+	// its knowledge shards given.
+	[Fact]
+	public void ARecycledSynapseIsConsumedForItsKnowledgeShards()
+	{
+		GameState gameState = ToHub();
+		// A synapse as a run's loot gives it.
+		SynapseItem synapse = new SynapseItem(UnityEngine.Object.FindObjectOfType<GameDataDatabase>().GetSynapseInstance("Effect_Wound"));
+		gameState.characterState.synapseInventory.AddItem(synapse);
+		int shards = gameState.characterState.knowledgeShards;
+		ForgeAndSkillMenu menu = OpenNeuralShaping();
+
+		// The fusion tab, as its toggle hands its change to the menu; the synapse inventory on its effect tab.
+		menu.ClickSubMenuTab(2);
+		menu.SwitchSubMenu(2);
+		NeuralFusionSubMenu fusionMenu = UnityEngine.Object.FindObjectOfType<NeuralFusionSubMenu>(true);
+		Assert.True(fusionMenu.isUp);
+		NeuralShapingSubMenu forge = UnityEngine.Object.FindObjectOfType<NeuralShapingSubMenu>(true);
+		SynapseInventoryUI inventory = forge.transform.Find("Synapse inventory").GetComponent<SynapseInventoryUI>();
+		inventory.SelectTab(SynapseType.EFFECT);
+		EngineLoop.RunFrames(10);
+
+		// A click on the synapse slots it; a click on the recipe selects it, then the fuse button and its confirmation.
+		Assert.True(fusionMenu.FindAndUpdateFirstFreeSlot(inventory.GetDraggable(synapse.ItemId)));
+		string recycle = LocUtility.Instance.GetLocStringText("fusionRecipe_Recycle");
+		NeuralFusionRecipeItem recipeItem = Array.Find(UnityEngine.Object.FindObjectsOfType<NeuralFusionRecipeItem>(true),
+			x => Array.Exists(x.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true), t => t.text == recycle));
+		Assert.True(recipeItem.IsAvailable);
+		recipeItem.OnRecipeItemClicked();
+		fusionMenu.FuseRecipe();
+		fusionMenu.ConfirmFuseRecipe();
+		Assert.True(EngineLoop.RunUntil(() => GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 2000));
+
+		Assert.False(gameState.characterState.synapseInventory.ItemsPerItemId.ContainsKey(synapse.ItemId));
+		// A tier 0, normal quality synapse: 5 shards.
+		Assert.Equal(shards + 5, gameState.characterState.knowledgeShards);
+	}
+}

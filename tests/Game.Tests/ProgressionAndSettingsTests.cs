@@ -1,0 +1,78 @@
+using System;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Xunit;
+
+// The Hub's progression tree and the settings menu as the program joins them: a new game's Hub, the header's toggle that
+// opens the tree, and the main menu's settings button; then the menus' own handlers as the player's clicks call them.
+public class ProgressionAndSettingsTests : IDisposable
+{
+	private readonly GameStart _start = new GameStart();
+
+	public void Dispose()
+	{
+		_start.Dispose();
+	}
+
+	// Unlocking a node of the progression tree: the node's click previews it for a learning point, the save button
+	// spends the point and records the unlock in the character's tree state.
+	[Fact]
+	public void UnlockingATreeNodeSpendsALearningPointAndRecordsTheUnlock()
+	{
+		_start.NewGameToHub(_start.ToMainMenu());
+		GameState gameState = UnityEngine.Object.FindObjectOfType<GameState>();
+		Assert.True(EngineLoop.RunUntil(() => gameState.hubState.scheduledTimePass == 0 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+
+		// A level gained grants the point that the new game has none of.
+		CharacterData character = gameState.characterState.characterData;
+		character.AddToCharacterXp(character.LevelData.XpToNextLevel);
+		ProgressionTreeState treeState = gameState.characterState.CurrentTreeState;
+		Assert.Equal(1, treeState.availablePoints);
+
+		// The tree unlocked as the day event that unlocks it does, then opened from the header.
+		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
+		menuHeader.SetMenuLock(MenuHeader.eMenu.PROGRESSION_TREE, false);
+		gameState.progressionState.UnlockMenu(MenuHeader.eMenu.PROGRESSION_TREE);
+		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PROGRESSION_TREE);
+		menuHeader.SwapToMenu((int)MenuHeader.eMenu.PROGRESSION_TREE);
+		EngineLoop.RunFrames(30);
+		Assert.Equal(MenuHeader.eMenu.PROGRESSION_TREE, menuHeader.DisplayedMenu);
+
+		// The press on the node, which its event trigger hands to the menu.
+		ProgressionTreeMenu treeMenu = UnityEngine.Object.FindObjectOfType<ProgressionTreeMenu>();
+		ProgressionTreeMenuNode vigour = treeMenu.GetComponent<ProgressionTreeImporter>().menuNodes["Vigour"];
+		ExecuteEvents.Execute(vigour.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerDownHandler);
+		Assert.Equal(1, treeState.availablePoints);
+		treeMenu.ConfirmNodeChanges();
+
+		Assert.Equal(0, treeState.availablePoints);
+		Assert.Contains("Vigour", treeState.progressionTreeUnlocks);
+	}
+
+	// The volume that the game has set on the master bus.
+	private static float MasterBusVolume()
+	{
+		FMODUnity.RuntimeManager.GetBus("bus:/").getVolume(out float volume);
+		return volume;
+	}
+
+	// A settings change: the main menu's settings button opens the menu, the master volume slider's change sets the
+	// master bus, closing the menu keeps it in PlayerSettings.json, and the next start reads it and sets the bus again.
+	[Fact]
+	public void AVolumeSetInTheSettingsMenuIsKeptAcrossARestart()
+	{
+		_start.ToMainMenu().SettingsButton();
+		SettingsMenu settingsMenu = UnityEngine.Object.FindObjectOfType<SettingsMenu>();
+		Assert.True(settingsMenu.IsUp);
+
+		// The slider's change, which the scene hands to the menu.
+		settingsMenu.SoundTab_SetMasterVolume(40f);
+		Assert.Equal(0.4f, MasterBusVolume(), 5);
+		settingsMenu.Hide();
+
+		EngineLoop.Clear();
+		_start.ToMainMenu();
+		Assert.Equal(0.4f, UnityEngine.Object.FindObjectOfType<GameState>().settingsState.masterVolume, 5);
+		Assert.Equal(0.4f, MasterBusVolume(), 5);
+	}
+}

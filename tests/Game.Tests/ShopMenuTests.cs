@@ -1,0 +1,100 @@
+using System;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Xunit;
+
+// The Hub's shop menu as the program joins it: a new game's Hub whose time manager restocks the shop on a day pass,
+// the header's shop toggle, then the shop's stock and the sell panel, whose items the player clicks, and the popup's
+// confirm button.
+public class ShopMenuTests : IDisposable
+{
+	private readonly GameStart _start = new GameStart();
+
+	public void Dispose()
+	{
+		_start.Dispose();
+	}
+
+	// A new game's Hub once its first day has passed; once back from the first run (the state the first run's return
+	// leaves), the next day's pass restocks the shop and unlocks its menu; the shop opened from the header.
+	private GameState OpenShop(Action<GameState> beforeOpening)
+	{
+		_start.NewGameToHub(_start.ToMainMenu());
+		GameState gameState = UnityEngine.Object.FindObjectOfType<GameState>();
+		Assert.True(EngineLoop.RunUntil(() => gameState.hubState.scheduledTimePass == 0 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		Assert.False(gameState.hubState.isShopUp);
+		gameState.progressionState.CompleteEvent("FTUE_BackFromFirstTranspo");
+		UnityEngine.Object.FindObjectOfType<TimeManager>().PassDays(1);
+		Assert.True(EngineLoop.RunUntil(() => gameState.hubState.isShopUp && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		beforeOpening(gameState);
+
+		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
+		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.SHOP);
+		menuHeader.SwapToMenu((int)MenuHeader.eMenu.SHOP);
+		EngineLoop.RunFrames(30);
+		Assert.Equal(MenuHeader.eMenu.SHOP, menuHeader.DisplayedMenu);
+		return gameState;
+	}
+
+	// A click on an item tile, as the pointer gives it.
+	private static void Click(GenericItemDraggable draggable)
+	{
+		ExecuteEvents.Execute(draggable.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, ExecuteEvents.pointerDownHandler);
+		ExecuteEvents.Execute(draggable.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, ExecuteEvents.pointerUpHandler);
+		EngineLoop.RunFrames(10);
+	}
+
+	// Buying: a click on an item of the shop's currency tab opens the purchase popup, whose confirm button takes the
+	// item's price from the character's currency and puts the item in the character's inventory.
+	[Fact]
+	public void BuyingAnItemTakesItsPriceAndGivesItToTheCharacter()
+	{
+		GameState gameState = OpenShop(x => x.characterState.AddToCurrency(1000));
+		ShopMenu shopMenu = UnityEngine.Object.FindObjectOfType<ShopMenu>(true);
+		ShopInventoryUI shopInventory = UnityEngine.Object.FindObjectOfType<ShopInventoryUI>(true);
+		Assert.Equal(ShopInventoryUI.ShopTab.currency, shopInventory.SelectedTab);
+		// The area's default synapse, which every restock puts in the currency tab.
+		ShopItem shopItem = gameState.hubState.currencyShopItems.Values.Single(x => x.isDefault);
+		int synapses = gameState.characterState.synapseInventory.ItemList.Count;
+
+		Click(shopInventory.GetAllDraggables().Single(x => x.Item == shopItem.item));
+		Assert.True(shopMenu.IsTransactionInProgress);
+		shopMenu.ConfirmTransaction();
+		EngineLoop.RunFrames(10);
+
+		Assert.False(shopMenu.IsTransactionInProgress);
+		Assert.Equal(1000 - shopItem.unitValue, gameState.characterState.currency);
+		Assert.Equal(synapses + 1, gameState.characterState.synapseInventory.ItemList.Count);
+		Assert.Contains(gameState.characterState.synapseInventory.ItemList, x => x.GetDataId() == "Form_Touch");
+		Assert.DoesNotContain(gameState.hubState.currencyShopItems.Values, x => x == shopItem);
+	}
+
+	// Selling: a click on an item of the sell panel opens the sale popup, whose confirm button pays the item's sale
+	// price into the character's currency, takes the item from the character's inventory and offers it for buyback.
+	[Fact]
+	public void SellingAnItemPaysItsPriceAndTakesItFromTheCharacter()
+	{
+		GearItem coat = null;
+		GameState gameState = OpenShop(x =>
+		{
+			GenericItem item = new GenericItem(UnityEngine.Object.FindObjectOfType<GameDataDatabase>().GetGearInstance("Thin coat"), null);
+			x.characterState.AddItem(item.GetData(), GenericItem.eItemType.gear);
+			coat = (GearItem)item.GetData();
+		});
+		ShopMenu shopMenu = UnityEngine.Object.FindObjectOfType<ShopMenu>(true);
+		SellInventoryUI sellInventory = UnityEngine.Object.FindObjectOfType<SellInventoryUI>(true);
+		int currency = gameState.characterState.currency;
+
+		Click(sellInventory.GetDraggable(coat.ItemId));
+		Assert.True(shopMenu.IsTransactionInProgress);
+		shopMenu.ConfirmTransaction();
+		EngineLoop.RunFrames(10);
+
+		Assert.False(shopMenu.IsTransactionInProgress);
+		Assert.Equal(currency + ShopMenu.ReturnSalePrice(coat.GetValue()), gameState.characterState.currency);
+		Assert.DoesNotContain(gameState.characterState.gearInventory.ItemList, x => x.ItemId == coat.ItemId);
+		Assert.Contains(gameState.hubState.buybackShopItems.Values, x => x.GetDataId() == coat.GetDataId());
+		Assert.Null(sellInventory.GetDraggable(coat.ItemId));
+	}
+}
