@@ -100,6 +100,17 @@ public static class Program
 			Transform forgeMenu = UnityEngine.Object.FindObjectOfType<ForgeAndSkillMenu>(true).transform;
 			foreach (Type tab in new[] { typeof(NeuralShapingSubMenu), typeof(SkillSubMenu), typeof(NeuralFusionSubMenu) })
 				((Component)UnityEngine.Object.FindObjectOfType(tab, true)).transform.SetParent(forgeMenu, false);
+			// The Hub's menu props (blank sprites), which register with the menu header as they wake, before the orchestrator
+			// starts; the patients menu shares the forge's prop.
+			foreach (MenuHeader.eMenu menu in new[] { MenuHeader.eMenu.NEURAL_SHAPING, MenuHeader.eMenu.GEAR, MenuHeader.eMenu.PROGRESSION_TREE,
+				MenuHeader.eMenu.SHOP, MenuHeader.eMenu.MAP, MenuHeader.eMenu.TRANSPOSER_LOGS })
+			{
+				var prop = new GameObject(menu + " prop");
+				prop.SetActive(false);
+				prop.AddComponent<SpriteRenderer>().sprite = new Sprite();
+				Set(prop.AddComponent<HubBarInteractibleMenuPropComponent>(), "_menu", menu);
+				prop.SetActive(true);
+			}
 		};
 
 		new GameObject("Persistent meta menu canvas", MetaMenuCanvasComponents);

@@ -1680,8 +1680,8 @@ public class AudioVisualEventOrchestrator : ICallbackObserver, ISubject
     }
 
     /// <summary>
-    /// Toggles all combat HUD and room feedback together. On leaving combat in a completed room
-    /// with no combat type, it waits until the player is alive, not resurrecting, not at max
+    /// Toggles all combat HUD and room feedback together. On leaving combat in a completed combat
+    /// room, it waits until the player is alive, not resurrecting, not at max
     /// instability and the transposition isn't complete before the clear feedback plays.
     /// </summary>
     private System.Collections.IEnumerator RoomCombatToggleEvent(bool combatState, System.Action callback)
@@ -1716,7 +1716,7 @@ public class AudioVisualEventOrchestrator : ICallbackObserver, ISubject
             _uiManager.EndTurnExitRoomWidget.SwitchMode(EndTurnExitRoomWidget.ButtonMode.hidden);
             EirisAudioVisualState.ReleaseInTurnFeedback();
             _playerRaycastAudioVisualState.ReleaseAllHoverTooltips();
-            if (room.RoomCombatType == MapRoom.CombatType.NON_COMBAT && room.IsRoomComplete)
+            if (room.RoomCombatType == MapRoom.CombatType.COMBAT && room.IsRoomComplete)
             {
                 yield return new WaitForSeconds(0.1f);
                 TranspositionActor player = Singleton<PlayerEntityAccessor>.Instance.GetPlayerEntity();

@@ -1339,6 +1339,7 @@ public class UIManager : Singleton<UIManager> {
         victoryMenu.Attach(ftueObserver);
         
         deathPanel.Initialize(gameState, gameDataDb, effectInterpreter, tbeManager, transpositionInventoryUi.simpleItemTooltip, iconsSo, uiGraphicsSo, transpositionInventoryUi, this, audioManager, deathManager, mapManager);
+        deathPanel.Attach(aveo);
         roomCompletionRewardPanel.Initialize(gameState, gameDataDb, transpositionInventoryUi, effectInterpreter, uiGraphicsSo, transpositionRewardSo, proceduralGenerationSo, mapManager, patientStabilityManager);
         roomCompletionRewardPanel.Attach(aveo);
         inspectEntityWidget.Initialize(transposerLogManager, uiGraphicsSo, aveo, EffectTooltipWidget, iconsSo, cameraMovementManager, gameDataDb, proceduralGenerationSo, gameState);

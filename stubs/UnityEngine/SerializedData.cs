@@ -4,7 +4,8 @@
 // serializable dictionaries as objects), before the fields it leaves null are filled with placeholders. A field that holds another scene object may
 // name, as a JSON object, what that object held: its "name" (a path of names, "Popup/Text", where it stands deeper under its owner), its "children"
 // (placeholders described the same way) and its values (the serialized fields of a component of the game's, which gets an object of its own; the
-// documented public members of the engine's and packages' types, such as a dropdown's "options"); an entry of art (a Sprite, a Texture2D...) is a
+// documented public members of the engine's and packages' types, such as a dropdown's "options"; a placeholder's engine component, such as a
+// "LineRenderer" with its "positions", under the component's name); an entry of art (a Sprite, a Texture2D...) is a
 // blank placeholder of that "name". A reference to the scene's object of a type of the game's is the name of that type (such as "PatientsMenu"),
 // since a scene holds one of each here. Where one scene's object of a type holds other values than the rest,
 // Assets/Serialized/<SceneName>/<Type>.json, if there is one, is read for an object of that scene instead of <Type>.json.
@@ -153,21 +154,42 @@ namespace UnityEngine
                 {
                     SetField(made, property, path, go ?? owner);
                 }
+                else if (made is GameObject child && typeof(Object).Assembly.GetType("UnityEngine." + property.Name) is Type engineType
+                    && typeof(Component).IsAssignableFrom(engineType) && !engineType.IsAbstract)
+                {
+                    // An engine component the object holds (such as a "LineRenderer"), with its values.
+                    Component held = child.GetComponent(engineType) ?? child.AddComponent(engineType);
+                    foreach (JsonProperty value in property.Value.EnumerateObject())
+                        SetMember(held, value, path);
+                }
                 else
                 {
-                    PropertyInfo member = made.GetType().GetProperty(property.Name, BindingFlags.Instance | BindingFlags.Public);
-                    FieldInfo field = made.GetType().GetField(property.Name, BindingFlags.Instance | BindingFlags.Public);
-                    if (member != null && member.CanWrite)
-                        member.SetValue(made, property.Value.Deserialize(member.PropertyType, options));
-                    else if (field != null)
-                        field.SetValue(made, property.Value.Deserialize(field.FieldType, options));
-                    else
-                        Debug.LogWarning(path + ": " + made.GetType().Name + " has no public member " + property.Name);
+                    SetMember(made, property, path);
                 }
             }
             if (holder != null)
                 holder.SetActive(true);
             return made;
+        }
+
+        // A documented public member of an engine's or package's object; a line's "positions" as SetPositions takes them.
+        static void SetMember(Object made, JsonProperty property, string path)
+        {
+            if (made is LineRenderer line && property.Name == "positions")
+            {
+                Vector3[] positions = property.Value.Deserialize<Vector3[]>(options);
+                line.positionCount = positions.Length;
+                line.SetPositions(positions);
+                return;
+            }
+            PropertyInfo member = made.GetType().GetProperty(property.Name, BindingFlags.Instance | BindingFlags.Public);
+            FieldInfo field = made.GetType().GetField(property.Name, BindingFlags.Instance | BindingFlags.Public);
+            if (member != null && member.CanWrite)
+                member.SetValue(made, property.Value.Deserialize(member.PropertyType, options));
+            else if (field != null)
+                field.SetValue(made, property.Value.Deserialize(field.FieldType, options));
+            else
+                Debug.LogWarning(path + ": " + made.GetType().Name + " has no public member " + property.Name);
         }
     }
 }

@@ -16,6 +16,9 @@ public sealed class GameStart : IDisposable
 	public GameStart()
 	{
 		EngineLoop.Clear();
+		// The engine's random state as a fresh start leaves it (the tests before move it on), so that the maps that a run
+		// generates and its fights go the same way every time.
+		UnityEngine.Random.InitState(0);
 		_dataPath = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
 		Directory.CreateDirectory(_dataPath);
 		Environment.SetEnvironmentVariable("GAME_DATA_PATH", _dataPath);

@@ -164,7 +164,7 @@ namespace Mitevel.Transposition
             {
                 if (input == _inputLabels["End turn"])
                 {
-                    _playerController.EndTurnInput();
+                    _uiManager.GetEndTurnConfirmationPopup().ConfirmEndTurn();
                 }
                 else if (input == _inputLabels["Pause"])
                 {

@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+// The Hub's map and transposer logs menus as the program joins them: a new game's Hub once its first day has passed, the header's
+// toggle that opens the menu, then the menus' own handlers as the player's clicks call them.
+public class AreaMapAndLogsTests : IDisposable
+{
+	private const string HARBOUR = "3e1c2f0a-5b7d-4c21-9a51-0d6f4f2b7a10";
+	private const string MARSH = "8a4d7e23-1f6b-4f0e-b2c8-6e9a3d5c1b42";
+
+	private readonly GameStart _start = new GameStart();
+
+	public void Dispose()
+	{
+		_start.Dispose();
+	}
+
+	// A new game's Hub once its first day has passed.
+	private GameState ToHubAfterFirstDay()
+	{
+		_start.NewGameToHub(_start.ToMainMenu());
+		GameState gameState = UnityEngine.Object.FindObjectOfType<GameState>();
+		Assert.True(EngineLoop.RunUntil(() => gameState.hubState.scheduledTimePass == 0 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		return gameState;
+	}
+
+	private static MenuHeader OpenMenu(MenuHeader.eMenu menu)
+	{
+		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
+		menuHeader.ToggleMenuToggle((int)menu);
+		menuHeader.SwapToMenu((int)menu);
+		Assert.Equal(menu, menuHeader.DisplayedMenu);
+		return menuHeader;
+	}
+
+	// Travelling: the first day's pass opened travel out of the harbour, whose neighbour the map announces when it opens; a click on
+	// that area and the travel button move the ship there, make it the current area, close the menu and pass the trip's day.
+	[Fact]
+	public void TravellingToAnAreaMakesItCurrentAndPassesADay()
+	{
+		GameState gameState = ToHubAfterFirstDay();
+		// The navigation module made operational, as the time event that ends its maintenance does.
+		TimeManager timeManager = UnityEngine.Object.FindObjectOfType<TimeManager>();
+		timeManager.AddTimeEvent("Maintenance", TimeEvent.eEventTime.beforeNewDayPopup, 0, false, "",
+			eventActions: new List<EventAction> { new EventAction(TimeManager.eEventType.ToggleTravel, null, 1) });
+		timeManager.PassDays(1);
+		Assert.True(EngineLoop.RunUntil(() => gameState.hubState.travelEnabled && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		int day = gameState.hubState.timeState.currentDay;
+
+		// The map, unlocked as the day event that unlocks it does, then opened from the header.
+		UnityEngine.Object.FindObjectOfType<MenuHeader>().SetMenuLock(MenuHeader.eMenu.MAP, false);
+		gameState.progressionState.UnlockMenu(MenuHeader.eMenu.MAP);
+		MenuHeader menuHeader = OpenMenu(MenuHeader.eMenu.MAP);
+		Assert.True(EngineLoop.RunUntil(() => GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		Assert.Contains(MARSH, gameState.progressionState.unlockedAreas);
+
+		AreaMapMenu areaMapMenu = UnityEngine.Object.FindObjectOfType<AreaMapMenu>();
+		areaMapMenu.OnNodeClick(MARSH);
+		areaMapMenu.TravelToSelectedArea();
+		Assert.True(EngineLoop.RunUntil(() => gameState.hubState.timeState.currentDay == day + 1 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+
+		Assert.Equal(MARSH, gameState.hubState.currentArea.Id);
+		Assert.Equal(MenuHeader.eMenu.NONE, menuHeader.DisplayedMenu);
+		// The ship stands at the end of the link's line, on the marsh.
+		Assert.Equal(200f, gameState.hubState.mapShipPositionX);
+	}
+
+	// Reading a log entry: the first day's game event unlocks the transposer's entry as new; a click on its row in the logs menu shows
+	// it, which clears its new mark and the logs' new info.
+	[Fact]
+	public void ReadingANewLogEntryClearsItsNewMark()
+	{
+		GameState gameState = ToHubAfterFirstDay();
+		TransposerLogManager logManager = UnityEngine.Object.FindObjectOfType<TransposerLogManager>();
+		TransposerLogEntry entry = logManager.GetLogEntryById("Log_Transposer");
+		Assert.True(entry.Unlocked);
+		Assert.True(entry.NewInfoAvailable);
+
+		// The logs, unlocked as the run that readies them does, then opened from the header.
+		gameState.progressionState.CompleteEvent("Ready to unlock log");
+		UnityEngine.Object.FindObjectOfType<MenuHeader>().SetMenuLock(MenuHeader.eMenu.TRANSPOSER_LOGS, false);
+		OpenMenu(MenuHeader.eMenu.TRANSPOSER_LOGS);
+		EngineLoop.RunFrames(30);
+
+		UnityEngine.Object.FindObjectsOfType<TransposerLogListItem>().Single(x => x.Entry == entry).OnItemClicked();
+
+		Assert.False(entry.NewInfoAvailable);
+		Assert.False(logManager.HasAnyNewInfo());
+		Assert.False(gameState.progressionState.transposerLogProgressionState.tranposerLogEntries["Log_Transposer"].NewInfoAvailable);
+	}
+}
