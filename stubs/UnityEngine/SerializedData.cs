@@ -5,7 +5,7 @@
 // name, as a JSON object, what that object held: its "name" (a path of names, "Popup/Text", where it stands deeper under its owner), its "children"
 // (placeholders described the same way) and its values (the serialized fields of a component of the game's, which gets an object of its own; the
 // documented public members of the engine's and packages' types, such as a dropdown's "options"; a placeholder's engine component, such as a
-// "LineRenderer" with its "positions", under the component's name); an entry of art (a Sprite, a Texture2D...) is a
+// "LineRenderer" with its "positions", under the component's name; "activeSelf": false for an object the scene saved hidden); an entry of art (a Sprite, a Texture2D...) is a
 // blank placeholder of that "name". A reference to the scene's object of a type of the game's is the name of that type (such as "PatientsMenu"),
 // since a scene holds one of each here. Where one scene's object of a type holds other values than the rest,
 // Assets/Serialized/<SceneName>/<Type>.json, if there is one, is read for an object of that scene instead of <Type>.json.
@@ -180,6 +180,12 @@ namespace UnityEngine
                 Vector3[] positions = property.Value.Deserialize<Vector3[]>(options);
                 line.positionCount = positions.Length;
                 line.SetPositions(positions);
+                return;
+            }
+            if (made is GameObject saved && property.Name == "activeSelf")
+            {
+                // The state the scene saved the object in (a menu's panel hidden until the code shows it).
+                saved.SetActive(property.Value.GetBoolean());
                 return;
             }
             PropertyInfo member = made.GetType().GetProperty(property.Name, BindingFlags.Instance | BindingFlags.Public);

@@ -1,0 +1,202 @@
+using System;
+using System.Linq;
+using Mitevel.Basics;
+using Mitevel.Patterns;
+using Mitevel.Transposition;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
+using Xunit;
+
+// The tutorial's skip and the loss of a run, as the program joins them: the pause menu's skip button during the first
+// patient's transposition, then a run lost by the player's death and the death panel's give up, back to the Hub.
+public class TutorialSkipAndLossTests : IDisposable
+{
+	private readonly GameStart _start = new GameStart();
+
+	public void Dispose()
+	{
+		_start.Dispose();
+	}
+
+	private static TranspositionActor Player => Singleton<PlayerEntityAccessor>.Instance.GetPlayerEntity();
+
+	private static bool IsPlayersTurnOpen(TurnBasedEncounterManager tbeManager) => tbeManager.EntityInTurn == Player
+		&& ((PlayerEntityController)Player.Controller).isInTurn && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED;
+
+	private static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(owner);
+
+	// An input as the player gives it: the control that the action is bound to is pressed for a frame.
+	private static void Press(string action)
+	{
+		string path = InputSystem.actions.FindAction(action).bindings.First(x => !x.isComposite && !x.isPartOfComposite).path;
+		ButtonControl control = (ButtonControl)(path.StartsWith("<Mouse>") ? (InputDevice)Mouse.current : Keyboard.current)[path.Substring(path.IndexOf('/') + 1)];
+		control.Press();
+		EngineLoop.Step();
+		control.Release();
+		EngineLoop.Step();
+	}
+
+	// Runs frames, closing each enemy's intro panel as the player does, until done.
+	private static bool RunClosingIntros(Func<bool> done, int maxFrames) => EngineLoop.RunUntil(() =>
+	{
+		if (UIManager.Instance.enemyIntroPanel.IsUp)
+			UIManager.Instance.enemyIntroPanel.CloseButton();
+		return done();
+	}, maxFrames);
+
+	// The Hub's days passing as the player lets them (the dialogues read through, the new day's popup closed), until the
+	// Hub is open.
+	private static void RunThroughTheHubsStart(GameState gameState)
+	{
+		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Hub && SceneLoader.Instance.IsSceneLoaded, 200000));
+		DialogueManager dialogueManager = UnityEngine.Object.FindObjectOfType<DialogueManager>();
+		Field<Febucci.UI.TextAnimatorPlayer>(dialogueManager, "_textAnimator").onTextShowed.AddListener(dialogueManager.TypeWriterFinishedCallback);
+		TimeManager timeManager = UnityEngine.Object.FindObjectOfType<TimeManager>();
+		int frame = 0;
+		for (; frame < 40000 && (gameState.hubState.scheduledTimePass > 0 || GameFlowManager.Instance.InputLockLevel != InputLockLevel.UNLOCKED); frame++)
+		{
+			if (dialogueManager.dialogueActive)
+				Press("End turn");
+			else if (timeManager.TimePassagePopupUp)
+				timeManager.HideTimePassagePopup();
+			EngineLoop.Step();
+		}
+		Assert.True(frame < 40000);
+	}
+
+	// The cursor over a tile and the move confirmed as the player does it (the first confirmation previews it).
+	private static void MoveTo(TurnBasedEncounterManager tbeManager, Position2D tile)
+	{
+		Mouse.current.position.Set(Camera.main.WorldToScreenPoint(IsometricWorldManager.Instance.CoordinatesToIsometricPos(tile.x, tile.y, 1)));
+		EngineLoop.RunFrames(5);
+		Press("Confirm");
+		if (Player.Position != tile && ((PlayerEntityController)Player.Controller).RaycastedMovementTile == tile)
+			Press("Confirm");
+		EngineLoop.RunUntil(() => Player.Position == tile && IsPlayersTurnOpen(tbeManager), 2000);
+		EngineLoop.RunFrames(60);
+	}
+
+	// The end of the player's turn (with nothing spent, its confirmation popup takes a second press), until the
+	// player's next open turn or until done.
+	private static void EndTheTurn(TurnBasedEncounterManager tbeManager, Func<bool> done)
+	{
+		Press("End turn");
+		if (UIManager.Instance.GetEndTurnConfirmationPopup().IsActive())
+			Press("End turn");
+		Assert.True(RunClosingIntros(() => done() || IsPlayersTurnOpen(tbeManager) && tbeManager.CurrentTurn > 0, 200000));
+	}
+
+	// The patients menu, opened from the header, transposes the Hub's first patient, to the player's first open turn.
+	private static TurnBasedEncounterManager TransposeTheFirstPatient()
+	{
+		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
+		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
+		menuHeader.SwapToMenu((int)MenuHeader.eMenu.PATIENTS);
+		EngineLoop.RunFrames(30);
+		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
+		patientsMenu.TogglePatientIndex(0);
+		patientsMenu.TransposeButton();
+		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Transposition && SceneLoader.Instance.IsSceneLoaded, 200000));
+		TranspositionOrchestrator orchestrator = UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>();
+		Assert.True(RunClosingIntros(() => orchestrator.TBEManager?.EntityInTurn != null && IsPlayersTurnOpen(orchestrator.TBEManager), 200000));
+		return orchestrator.TBEManager;
+	}
+
+	// From a new game into the first patient's transposition, where the pause key shows the pause menu with its skip
+	// button, whose click skips the whole tutorial and loads the Hub, whose days pass to the third.
+	private GameState SkipTheTutorial()
+	{
+		_start.NewGameToHub(_start.ToMainMenu());
+		GameState gameState = UnityEngine.Object.FindObjectOfType<GameState>();
+		Assert.True(EngineLoop.RunUntil(() => gameState.hubState.scheduledTimePass == 0 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		TransposeTheFirstPatient();
+		Press("Pause");
+		PauseMenu pauseMenu = UnityEngine.Object.FindObjectOfType<PauseMenu>(true);
+		Assert.True(pauseMenu.IsUp);
+		Assert.True(Field<UnityEngine.UI.Button>(pauseMenu, "_skipFtueSectionButton").gameObject.activeSelf);
+		UnityEngine.Object.FindObjectOfType<FTUESkipper>().SkipAllTutorial();
+		RunThroughTheHubsStart(gameState);
+		return gameState;
+	}
+
+	// The tutorial skipped from the first patient: the Hub opens on day 3 with the tutorial's unlocks (give up among
+	// them), the area's reputation raised, the post-tutorial objective alone in progress, and the tutorial's synapses in
+	// the character's inventory.
+	[Fact]
+	public void SkippingTheTutorialFromTheFirstPatientUnlocksItsStepsAndGivesItsRewards()
+	{
+		GameState gameState = SkipTheTutorial();
+		Assert.Equal(3, gameState.hubState.timeState.currentDay);
+		Assert.Equal(5, gameState.hubState.areaStates[gameState.hubState.currentArea.Id].reputation);
+		Assert.True(gameState.progressionState.progressionUnlocks.HasCompleted("Give up"));
+		Assert.Equal("objective_ToleratedInDumpstead", Assert.Single(gameState.progressionState.objectivesInProgress).id);
+		string[] synapses = gameState.characterState.synapseInventory.ItemList.Select(x => x.GetDataId()).ToArray();
+		foreach (string id in new[] { "Aerial", "Strike I", "Duo-oscillation", "Shuddering", "Blunt I" })
+			Assert.Contains(id, synapses);
+	}
+
+	// The first patient's segment skipped: the pause menu's skip closes the pause menu, marks the segment's tutorial steps
+	// done and completes the run's main objective, whose closure menu shows the completion.
+	[Fact]
+	public void SkippingTheFirstPatientsSegmentCompletesItsObjective()
+	{
+		_start.NewGameToHub(_start.ToMainMenu());
+		GameState gameState = UnityEngine.Object.FindObjectOfType<GameState>();
+		Assert.True(EngineLoop.RunUntil(() => gameState.hubState.scheduledTimePass == 0 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		TransposeTheFirstPatient();
+		Press("Pause");
+		PauseMenu pauseMenu = UnityEngine.Object.FindObjectOfType<PauseMenu>(true);
+		Assert.True(pauseMenu.IsUp);
+		UnityEngine.Object.FindObjectOfType<FTUESkipper>().SkipCurrentTutorial();
+		Assert.False(pauseMenu.IsUp);
+		Assert.True(gameState.progressionState.progressionUnlocks.HasCompleted("Patient state"));
+		ObjectiveClosureMenu closureMenu = UIManager.Instance.objectiveClosureMenu;
+		Assert.True(EngineLoop.RunUntil(() => Field<GameObject>(closureMenu, "_menuPanel").activeSelf
+			&& Field<ObjectiveClosurePanel>(closureMenu, "_completionPanel").gameObject.activeSelf, 20000));
+	}
+
+	// A run lost: past the skip (which unlocks give up), the player leaves the start room for a combat room, strikes the
+	// nearest foe and lets the foes bring the player down; the death panel's give up ends the run, the victory menu shows
+	// its failure, and its proceed button, past the patient's panel, leads back to the Hub, where the run counts as
+	// concluded and failed: no run in progress, the day passed.
+	[Fact]
+	public void GivingUpAtTheDeathPanelLosesTheRunAndLeadsBackToTheHub()
+	{
+		GameState gameState = SkipTheTutorial();
+		TurnBasedEncounterManager tbeManager = TransposeTheFirstPatient();
+		MapManager mapManager = (MapManager)typeof(TranspositionOrchestrator).GetField("_mapManager", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+			.GetValue(UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>());
+		MapRoom startRoom = mapManager.GetCurrentRoom();
+		MoveTo(tbeManager, startRoom.GetExitTiles(startRoom.OutgoingExits.First(x => mapManager.GetRoom(x.Value).ExploreRoomEvents.Count == 0).Key)[0]);
+		Press("Leave room");
+		Assert.True(RunClosingIntros(() => mapManager.GetCurrentRoom() != startRoom && !tbeManager.IsOutOfCombat && IsPlayersTurnOpen(tbeManager), 200000));
+		TranspositionActor foe = tbeManager.GetEnemyActors().OrderBy(x => Math.Abs(x.Position.x - Player.Position.x) + Math.Abs(x.Position.y - Player.Position.y)).First();
+		MoveTo(tbeManager, new[] { new Position2D(foe.Position.x - 1, foe.Position.y), new Position2D(foe.Position.x, foe.Position.y - 1), new Position2D(foe.Position.x, foe.Position.y + 1),
+			new Position2D(foe.Position.x + 1, foe.Position.y) }.Where(x => x.x >= 0 && x.y >= 0 && tbeManager.GetAllEntities().All(e => e.Position != x))
+			.OrderBy(x => Math.Abs(x.x - Player.Position.x) + Math.Abs(x.y - Player.Position.y)).First());
+		Press("Use skill 1");
+		MoveTo(tbeManager, foe.Position);
+		DeathPanel deathPanel = UIManager.Instance.deathPanel;
+		Func<bool> deathPanelUp = () => Field<int>(deathPanel, "_lockId") >= 0;
+		for (int turn = 0; turn < 40 && !deathPanelUp(); turn++)
+			EndTheTurn(tbeManager, deathPanelUp);
+		Assert.True(deathPanelUp());
+		Assert.True(Field<UnityEngine.UI.Button>(deathPanel, "_giveUpButton").interactable);
+
+		deathPanel.GiveUp();
+		VictoryMenu victoryMenu = UIManager.Instance.victoryMenu;
+		foreach (string panel in new[] { "_rewardCg", "_patientCg" })
+		{
+			Assert.True(EngineLoop.RunUntil(() => victoryMenu.IsVictoryMenuUp && Field<CanvasGroup>(victoryMenu, panel).gameObject.activeInHierarchy
+				&& Field<CanvasGroup>(victoryMenu, "_buttonCg").interactable, 20000));
+			Assert.False(gameState.transpositionData.success);
+			victoryMenu.ProceedButton();
+		}
+		RunThroughTheHubsStart(gameState);
+		Assert.Equal(4, gameState.hubState.timeState.currentDay);
+		Assert.Null(gameState.progressionState.currentTranspositionData);
+		Assert.Equal(3, gameState.progressionState.playerStateMetadata.concludedTranspositions);
+		Assert.Contains("First failure", gameState.progressionState.completedEventIds);
+	}
+}
