@@ -18,15 +18,6 @@ public class AreaMapAndLogsTests : IDisposable
 		_start.Dispose();
 	}
 
-	// A new game's Hub once its first day has passed.
-	private GameState ToHubAfterFirstDay()
-	{
-		_start.NewGameToHub(_start.ToMainMenu());
-		GameState gameState = UnityEngine.Object.FindObjectOfType<GameState>();
-		Assert.True(EngineLoop.RunUntil(() => gameState.hubState.scheduledTimePass == 0 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
-		return gameState;
-	}
-
 	private static MenuHeader OpenMenu(MenuHeader.eMenu menu)
 	{
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
@@ -41,7 +32,7 @@ public class AreaMapAndLogsTests : IDisposable
 	[Fact]
 	public void TravellingToAnAreaMakesItCurrentAndPassesADay()
 	{
-		GameState gameState = ToHubAfterFirstDay();
+		GameState gameState = _start.NewGameToTheFirstDay();
 		// The navigation module made operational, as the time event that ends its maintenance does.
 		TimeManager timeManager = UnityEngine.Object.FindObjectOfType<TimeManager>();
 		timeManager.AddTimeEvent("Maintenance", TimeEvent.eEventTime.beforeNewDayPopup, 0, false, "",
@@ -73,7 +64,7 @@ public class AreaMapAndLogsTests : IDisposable
 	[Fact]
 	public void ReadingANewLogEntryClearsItsNewMark()
 	{
-		GameState gameState = ToHubAfterFirstDay();
+		GameState gameState = _start.NewGameToTheFirstDay();
 		TransposerLogManager logManager = UnityEngine.Object.FindObjectOfType<TransposerLogManager>();
 		TransposerLogEntry entry = logManager.GetLogEntryById("Log_Transposer");
 		Assert.True(entry.Unlocked);

@@ -2,12 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Mitevel.Basics;
-using Mitevel.Patterns;
 using Mitevel.Transposition;
 using UnityEngine;
-using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.Controls;
 using Xunit;
+using static RunPlayer;
 
 // A run as the program joins it: a new game reaches the Hub, the patients menu's transpose or the
 // skill simulator's loads the Transposition scene, whose orchestrator builds the encounter; the
@@ -21,14 +19,7 @@ public class CombatTests : IDisposable
 		_start.Dispose();
 	}
 
-	private static TranspositionActor Player => Singleton<PlayerEntityAccessor>.Instance.GetPlayerEntity();
-
-	private static PlayerEntityController PlayerController => (PlayerEntityController)Player.Controller;
-
 	private static long Ap(TranspositionActor actor) => actor.GetAttribute("Available instants").CurrentValue;
-
-	private static bool IsPlayersTurnOpen(TurnBasedEncounterManager tbeManager) =>
-		tbeManager.EntityInTurn == Player && PlayerController.isInTurn && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED;
 
 	// From the start to the simulator's first turn: a new game's Hub, then the skill menu's simulator,
 	// whose room is in combat from the start. The first sight of each enemy shows its intro panel,
@@ -46,12 +37,7 @@ public class CombatTests : IDisposable
 	{
 		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Transposition && SceneLoader.Instance.IsSceneLoaded, 200000));
 		TranspositionOrchestrator orchestrator = UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>();
-		Assert.True(EngineLoop.RunUntil(() =>
-		{
-			if (UIManager.Instance.enemyIntroPanel.IsUp)
-				UIManager.Instance.enemyIntroPanel.CloseButton();
-			return orchestrator.TBEManager?.EntityInTurn != null && IsPlayersTurnOpen(orchestrator.TBEManager);
-		}, 200000));
+		Assert.True(RunClosingIntros(() => orchestrator.TBEManager?.EntityInTurn != null && IsPlayersTurnOpen(orchestrator.TBEManager), 200000));
 		return orchestrator.TBEManager;
 	}
 
@@ -60,27 +46,6 @@ public class CombatTests : IDisposable
 	{
 		Assert.True(EngineLoop.RunUntil(() => done() && IsPlayersTurnOpen(tbeManager), 20000));
 		EngineLoop.RunFrames(60);
-	}
-
-	// An input as the player gives it: the control that the action is bound to is pressed for a frame.
-	private static void Press(string action)
-	{
-		InputBinding binding = InputSystem.actions.FindAction(action).bindings.First(x => !x.isComposite && !x.isPartOfComposite);
-		string path = binding.path;
-		InputDevice device = path.StartsWith("<Mouse>") ? Mouse.current : Keyboard.current;
-		ButtonControl control = (ButtonControl)device[path.Substring(path.IndexOf('/') + 1)];
-		control.Press();
-		EngineLoop.Step();
-		control.Release();
-		EngineLoop.Step();
-	}
-
-	// The cursor over a tile, long enough for the raycaster and the controller to rebuild the action.
-	private static void PointAt(Position2D tile)
-	{
-		Vector3 world = IsometricWorldManager.Instance.CoordinatesToIsometricPos(tile.x, tile.y, 1);
-		Mouse.current.position.Set(Camera.main.WorldToScreenPoint(world));
-		EngineLoop.RunFrames(5);
 	}
 
 	[Fact]
@@ -152,8 +117,7 @@ public class CombatTests : IDisposable
 		Assert.Same(patient, gameState.transpositionData.patient);
 		// The new game's one initial build was picked on the way: its skill stands in the first slot after the auto-attack's.
 		Assert.Contains(gameState.characterState.skillInventory.ItemList, x => x.StoredData.Id == "Strike" && x.equippedSlot == 1);
-		MindMap map = (MindMap)typeof(TranspositionOrchestrator).GetField("_mindMap", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-			.GetValue(UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>());
+		MindMap map = Field<MindMap>(UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>(), "_mindMap");
 		MapRoom startRoom = map.GetStartRoom();
 		Assert.Equal(RoomType.START, startRoom.RoomType);
 		Assert.True(tbeManager.IsOutOfCombat);
@@ -175,12 +139,7 @@ public class CombatTests : IDisposable
 			Press("Confirm");
 		RunUntilPlayersTurnIsOpen(tbeManager, () => Player.Position == exitTile);
 		Press("Leave room");
-		Assert.True(EngineLoop.RunUntil(() =>
-		{
-			if (UIManager.Instance.enemyIntroPanel.IsUp)
-				UIManager.Instance.enemyIntroPanel.CloseButton();
-			return !tbeManager.IsOutOfCombat && IsPlayersTurnOpen(tbeManager);
-		}, 200000));
+		Assert.True(RunClosingIntros(() => !tbeManager.IsOutOfCombat && IsPlayersTurnOpen(tbeManager), 200000));
 		Assert.NotEmpty(tbeManager.GetEnemyActors());
 	}
 

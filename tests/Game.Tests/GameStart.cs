@@ -47,4 +47,13 @@ public sealed class GameStart : IDisposable
 		mainMenu.ChooseSaveSlotButton(0);
 		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Hub && SceneLoader.Instance.IsSceneLoaded, 200000));
 	}
+
+	// A new game to the Hub, until its first day has passed and input is free: the game's state.
+	public GameState NewGameToTheFirstDay()
+	{
+		NewGameToHub(ToMainMenu());
+		GameState gameState = UnityEngine.Object.FindObjectOfType<GameState>();
+		Assert.True(EngineLoop.RunUntil(() => gameState.hubState.scheduledTimePass == 0 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		return gameState;
+	}
 }

@@ -15,15 +15,6 @@ public class GearMenuTests : IDisposable
 		_start.Dispose();
 	}
 
-	// A new game's Hub once its first day has passed.
-	private GameState ToTheHub()
-	{
-		_start.NewGameToHub(_start.ToMainMenu());
-		GameState gameState = UnityEngine.Object.FindObjectOfType<GameState>();
-		Assert.True(EngineLoop.RunUntil(() => gameState.hubState.scheduledTimePass == 0 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
-		return gameState;
-	}
-
 	// The gear menu (locked in a new game) unlocked as the day event that unlocks it does, then opened from the header.
 	private static GearMainMenu OpenGearMenu(GameState gameState)
 	{
@@ -66,7 +57,7 @@ public class GearMenuTests : IDisposable
 	[Fact]
 	public void ClickingACoatOfTheInventoryEquipsItInTheCoatSlot()
 	{
-		GameState gameState = ToTheHub();
+		GameState gameState = _start.NewGameToTheFirstDay();
 		GearItem coat = GiveGear(gameState, "Thin coat");
 		OpenGearMenu(gameState);
 		Assert.True(UnityEngine.Object.FindObjectOfType<GearMenu>().isUp);
@@ -84,7 +75,7 @@ public class GearMenuTests : IDisposable
 	[Fact]
 	public void EnhanceCookedOnAGearItemRaisesItsLevelForItsCost()
 	{
-		GameState gameState = ToTheHub();
+		GameState gameState = _start.NewGameToTheFirstDay();
 		GearItem coat = GiveGear(gameState, "Thin coat");
 		gameState.characterState.AddToCurrency(2500);
 		SimpleItemizable catalyst = UnityEngine.Object.FindObjectOfType<GameDataDatabase>().GetItemInstance("Silent catalyst");

@@ -13,15 +13,6 @@ public class NeuralShapingTests : IDisposable
 		_start.Dispose();
 	}
 
-	// A new game's Hub, after its first day pass.
-	private GameState ToHub()
-	{
-		_start.NewGameToHub(_start.ToMainMenu());
-		GameState gameState = UnityEngine.Object.FindObjectOfType<GameState>();
-		Assert.True(EngineLoop.RunUntil(() => gameState.hubState.scheduledTimePass == 0 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
-		return gameState;
-	}
-
 	// The neural shaping menu, opened from the header's toggle.
 	private static ForgeAndSkillMenu OpenNeuralShaping()
 	{
@@ -40,7 +31,7 @@ public class NeuralShapingTests : IDisposable
 	[Fact]
 	public void ASkillDraggedOntoAFreeSlotIsEquippedThere()
 	{
-		GameState gameState = ToHub();
+		GameState gameState = _start.NewGameToTheFirstDay();
 		// A starting build's skill, which the character owns but has not equipped.
 		InitialBuild build = UnityEngine.Object.FindObjectOfType<GameDataSaveManager>().GetDataFromFile<InitialBuild>().GetValues()[0];
 		SkillItem skill = new SkillItem(build.skills[0].StoredData, UnityEngine.Object.FindObjectOfType<GameDataDatabase>());
@@ -72,7 +63,7 @@ public class NeuralShapingTests : IDisposable
 	[Fact]
 	public void ARecycledSynapseIsConsumedForItsKnowledgeShards()
 	{
-		GameState gameState = ToHub();
+		GameState gameState = _start.NewGameToTheFirstDay();
 		// A synapse as a run's loot gives it.
 		SynapseItem synapse = new SynapseItem(UnityEngine.Object.FindObjectOfType<GameDataDatabase>().GetSynapseInstance("Effect_Wound"));
 		gameState.characterState.synapseInventory.AddItem(synapse);

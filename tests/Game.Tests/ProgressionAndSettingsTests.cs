@@ -19,9 +19,7 @@ public class ProgressionAndSettingsTests : IDisposable
 	[Fact]
 	public void UnlockingATreeNodeSpendsALearningPointAndRecordsTheUnlock()
 	{
-		_start.NewGameToHub(_start.ToMainMenu());
-		GameState gameState = UnityEngine.Object.FindObjectOfType<GameState>();
-		Assert.True(EngineLoop.RunUntil(() => gameState.hubState.scheduledTimePass == 0 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		GameState gameState = _start.NewGameToTheFirstDay();
 
 		// A level gained grants the point that the new game has none of.
 		CharacterData character = gameState.characterState.characterData;

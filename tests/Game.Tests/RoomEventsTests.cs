@@ -2,12 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Mitevel.Basics;
-using Mitevel.Patterns;
 using Mitevel.Transposition;
 using UnityEngine;
-using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.Controls;
 using Xunit;
+using static RunPlayer;
 
 // What happens in a run's rooms besides the fight itself, as the program joins it: the patients menu's transpose
 // reaches a generated map, the player leaves the start room for a combat room, and the rooms' rewards reach the run's bag.
@@ -18,34 +16,6 @@ public class RoomEventsTests : IDisposable
 	public void Dispose()
 	{
 		_start.Dispose();
-	}
-
-	private static TranspositionActor Player => Singleton<PlayerEntityAccessor>.Instance.GetPlayerEntity();
-
-	private static PlayerEntityController PlayerController => (PlayerEntityController)Player.Controller;
-
-	private static bool IsPlayersTurnOpen(TurnBasedEncounterManager tbeManager) =>
-		tbeManager.EntityInTurn == Player && PlayerController.isInTurn && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED;
-
-	// An input as the player gives it: the control that the action is bound to is pressed for a frame.
-	private static void Press(string action)
-	{
-		InputBinding binding = InputSystem.actions.FindAction(action).bindings.First(x => !x.isComposite && !x.isPartOfComposite);
-		string path = binding.path;
-		InputDevice device = path.StartsWith("<Mouse>") ? Mouse.current : Keyboard.current;
-		ButtonControl control = (ButtonControl)device[path.Substring(path.IndexOf('/') + 1)];
-		control.Press();
-		EngineLoop.Step();
-		control.Release();
-		EngineLoop.Step();
-	}
-
-	// The cursor over a tile, long enough for the raycaster and the controller to rebuild the action.
-	private static void PointAt(Position2D tile)
-	{
-		Vector3 world = IsometricWorldManager.Instance.CoordinatesToIsometricPos(tile.x, tile.y, 1);
-		Mouse.current.position.Set(Camera.main.WorldToScreenPoint(world));
-		EngineLoop.RunFrames(5);
 	}
 
 	// A move confirmed as the player does it (the first confirmation previews it), until the player stands there.
@@ -63,9 +33,7 @@ public class RoomEventsTests : IDisposable
 	// is complete (the state the first map's victory leaves), the next day's pass offers generated patients.
 	private TurnBasedEncounterManager TransposeToTheStartRoom(bool afterTheFirstPatient = false)
 	{
-		_start.NewGameToHub(_start.ToMainMenu());
-		GameState gameState = UnityEngine.Object.FindObjectOfType<GameState>();
-		Assert.True(EngineLoop.RunUntil(() => gameState.hubState.scheduledTimePass == 0 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		GameState gameState = _start.NewGameToTheFirstDay();
 		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
 		if (afterTheFirstPatient)
 		{
@@ -92,9 +60,7 @@ public class RoomEventsTests : IDisposable
 		return orchestrator.TBEManager;
 	}
 
-	private static MapManager CurrentMapManager() => (MapManager)typeof(TranspositionOrchestrator)
-		.GetField("_mapManager", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-		.GetValue(UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>());
+	private static MapManager CurrentMapManager() => Field<MapManager>(UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>(), "_mapManager");
 
 	// From the start room through the exit into the next floor's room that into picks, to the player's first open turn there.
 	private static MapRoom LeaveTheStartRoom(TurnBasedEncounterManager tbeManager, Func<MapRoom, bool> into)
@@ -103,12 +69,7 @@ public class RoomEventsTests : IDisposable
 		MapRoom startRoom = mapManager.GetCurrentRoom();
 		MoveTo(tbeManager, startRoom.GetExitTiles(startRoom.OutgoingExits.First(x => into(mapManager.GetRoom(x.Value))).Key)[0]);
 		Press("Leave room");
-		Assert.True(EngineLoop.RunUntil(() =>
-		{
-			if (UIManager.Instance.enemyIntroPanel.IsUp)
-				UIManager.Instance.enemyIntroPanel.CloseButton();
-			return mapManager.GetCurrentRoom() != startRoom && !tbeManager.IsOutOfCombat && IsPlayersTurnOpen(tbeManager);
-		}, 200000));
+		Assert.True(RunClosingIntros(() => mapManager.GetCurrentRoom() != startRoom && !tbeManager.IsOutOfCombat && IsPlayersTurnOpen(tbeManager), 200000));
 		return mapManager.GetCurrentRoom();
 	}
 

@@ -1,12 +1,10 @@
 using System;
 using System.Linq;
 using Mitevel.Basics;
-using Mitevel.Patterns;
 using Mitevel.Transposition;
 using UnityEngine;
-using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.Controls;
 using Xunit;
+using static RunPlayer;
 
 // How a run ends, as the program joins it: the patients menu's transpose on the new game's first patient, the
 // player's inputs through the input manager, then the objective closure and victory menus, whose buttons lead back
@@ -18,45 +16,6 @@ public class RunEndTests : IDisposable
 	public void Dispose()
 	{
 		_start.Dispose();
-	}
-
-	private static TranspositionActor Player => Singleton<PlayerEntityAccessor>.Instance.GetPlayerEntity();
-
-	private static PlayerEntityController PlayerController => (PlayerEntityController)Player.Controller;
-
-	private static bool IsPlayersTurnOpen(TurnBasedEncounterManager tbeManager) =>
-		tbeManager.EntityInTurn == Player && PlayerController.isInTurn && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED;
-
-	// An input as the player gives it: the control that the action is bound to is pressed for a frame.
-	private static void Press(string action)
-	{
-		InputBinding binding = InputSystem.actions.FindAction(action).bindings.First(x => !x.isComposite && !x.isPartOfComposite);
-		string path = binding.path;
-		InputDevice device = path.StartsWith("<Mouse>") ? Mouse.current : Keyboard.current;
-		ButtonControl control = (ButtonControl)device[path.Substring(path.IndexOf('/') + 1)];
-		control.Press();
-		EngineLoop.Step();
-		control.Release();
-		EngineLoop.Step();
-	}
-
-	// The cursor over a tile, long enough for the raycaster and the controller to rebuild the action.
-	private static void PointAt(Position2D tile)
-	{
-		Vector3 world = IsometricWorldManager.Instance.CoordinatesToIsometricPos(tile.x, tile.y, 1);
-		Mouse.current.position.Set(Camera.main.WorldToScreenPoint(world));
-		EngineLoop.RunFrames(5);
-	}
-
-	// Runs frames, closing each enemy's intro panel as the player does, until done.
-	private static bool RunClosingIntros(Func<bool> done, int maxFrames)
-	{
-		return EngineLoop.RunUntil(() =>
-		{
-			if (UIManager.Instance.enemyIntroPanel.IsUp)
-				UIManager.Instance.enemyIntroPanel.CloseButton();
-			return done();
-		}, maxFrames);
 	}
 
 	// From the new game's Hub to the first patient's first turn: the Hub's first day pass offers the first patient alone,
@@ -80,8 +39,7 @@ public class RunEndTests : IDisposable
 	}
 
 	// A part of the run that the orchestrator holds and hands to the others.
-	private static T Orchestrators<T>(string field) => (T)typeof(TranspositionOrchestrator).GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-		.GetValue(UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>());
+	private static T Orchestrators<T>(string field) => Field<T>(UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>(), field);
 
 	private static MapManager Map => Orchestrators<MapManager>("_mapManager");
 
@@ -169,8 +127,6 @@ public class RunEndTests : IDisposable
 		}
 		Assert.True(frame < 20000);
 	}
-
-	private static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(owner);
 
 	// The victory menu's panel (the rewards', then the patient's story) up, with its proceed button faded in and clickable.
 	private static bool IsProceedButtonUp(VictoryMenu victoryMenu, string panel)

@@ -20,9 +20,7 @@ public class ShopMenuTests : IDisposable
 	// leaves), the next day's pass restocks the shop and unlocks its menu; the shop opened from the header.
 	private GameState OpenShop(Action<GameState> beforeOpening)
 	{
-		_start.NewGameToHub(_start.ToMainMenu());
-		GameState gameState = UnityEngine.Object.FindObjectOfType<GameState>();
-		Assert.True(EngineLoop.RunUntil(() => gameState.hubState.scheduledTimePass == 0 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		GameState gameState = _start.NewGameToTheFirstDay();
 		Assert.False(gameState.hubState.isShopUp);
 		gameState.progressionState.CompleteEvent("FTUE_BackFromFirstTranspo");
 		UnityEngine.Object.FindObjectOfType<TimeManager>().PassDays(1);

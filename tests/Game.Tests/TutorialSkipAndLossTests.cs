@@ -1,12 +1,10 @@
 using System;
 using System.Linq;
 using Mitevel.Basics;
-using Mitevel.Patterns;
 using Mitevel.Transposition;
 using UnityEngine;
-using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.Controls;
 using Xunit;
+using static RunPlayer;
 
 // The tutorial's skip and the loss of a run, as the program joins them: the pause menu's skip button during the first
 // patient's transposition, then a run lost by the player's death and the death panel's give up, back to the Hub.
@@ -18,32 +16,6 @@ public class TutorialSkipAndLossTests : IDisposable
 	{
 		_start.Dispose();
 	}
-
-	private static TranspositionActor Player => Singleton<PlayerEntityAccessor>.Instance.GetPlayerEntity();
-
-	private static bool IsPlayersTurnOpen(TurnBasedEncounterManager tbeManager) => tbeManager.EntityInTurn == Player
-		&& ((PlayerEntityController)Player.Controller).isInTurn && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED;
-
-	private static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(owner);
-
-	// An input as the player gives it: the control that the action is bound to is pressed for a frame.
-	private static void Press(string action)
-	{
-		string path = InputSystem.actions.FindAction(action).bindings.First(x => !x.isComposite && !x.isPartOfComposite).path;
-		ButtonControl control = (ButtonControl)(path.StartsWith("<Mouse>") ? (InputDevice)Mouse.current : Keyboard.current)[path.Substring(path.IndexOf('/') + 1)];
-		control.Press();
-		EngineLoop.Step();
-		control.Release();
-		EngineLoop.Step();
-	}
-
-	// Runs frames, closing each enemy's intro panel as the player does, until done.
-	private static bool RunClosingIntros(Func<bool> done, int maxFrames) => EngineLoop.RunUntil(() =>
-	{
-		if (UIManager.Instance.enemyIntroPanel.IsUp)
-			UIManager.Instance.enemyIntroPanel.CloseButton();
-		return done();
-	}, maxFrames);
 
 	// The Hub's days passing as the player lets them (the dialogues read through, the new day's popup closed), until the
 	// Hub is open.
@@ -68,10 +40,9 @@ public class TutorialSkipAndLossTests : IDisposable
 	// The cursor over a tile and the move confirmed as the player does it (the first confirmation previews it).
 	private static void MoveTo(TurnBasedEncounterManager tbeManager, Position2D tile)
 	{
-		Mouse.current.position.Set(Camera.main.WorldToScreenPoint(IsometricWorldManager.Instance.CoordinatesToIsometricPos(tile.x, tile.y, 1)));
-		EngineLoop.RunFrames(5);
+		PointAt(tile);
 		Press("Confirm");
-		if (Player.Position != tile && ((PlayerEntityController)Player.Controller).RaycastedMovementTile == tile)
+		if (Player.Position != tile && PlayerController.RaycastedMovementTile == tile)
 			Press("Confirm");
 		EngineLoop.RunUntil(() => Player.Position == tile && IsPlayersTurnOpen(tbeManager), 2000);
 		EngineLoop.RunFrames(60);
@@ -107,9 +78,7 @@ public class TutorialSkipAndLossTests : IDisposable
 	// button, whose click skips the whole tutorial and loads the Hub, whose days pass to the third.
 	private GameState SkipTheTutorial()
 	{
-		_start.NewGameToHub(_start.ToMainMenu());
-		GameState gameState = UnityEngine.Object.FindObjectOfType<GameState>();
-		Assert.True(EngineLoop.RunUntil(() => gameState.hubState.scheduledTimePass == 0 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		GameState gameState = _start.NewGameToTheFirstDay();
 		TransposeTheFirstPatient();
 		Press("Pause");
 		PauseMenu pauseMenu = UnityEngine.Object.FindObjectOfType<PauseMenu>(true);
@@ -141,9 +110,7 @@ public class TutorialSkipAndLossTests : IDisposable
 	[Fact]
 	public void SkippingTheFirstPatientsSegmentCompletesItsObjective()
 	{
-		_start.NewGameToHub(_start.ToMainMenu());
-		GameState gameState = UnityEngine.Object.FindObjectOfType<GameState>();
-		Assert.True(EngineLoop.RunUntil(() => gameState.hubState.scheduledTimePass == 0 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		GameState gameState = _start.NewGameToTheFirstDay();
 		TransposeTheFirstPatient();
 		Press("Pause");
 		PauseMenu pauseMenu = UnityEngine.Object.FindObjectOfType<PauseMenu>(true);
@@ -165,8 +132,7 @@ public class TutorialSkipAndLossTests : IDisposable
 	{
 		GameState gameState = SkipTheTutorial();
 		TurnBasedEncounterManager tbeManager = TransposeTheFirstPatient();
-		MapManager mapManager = (MapManager)typeof(TranspositionOrchestrator).GetField("_mapManager", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-			.GetValue(UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>());
+		MapManager mapManager = Field<MapManager>(UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>(), "_mapManager");
 		MapRoom startRoom = mapManager.GetCurrentRoom();
 		MoveTo(tbeManager, startRoom.GetExitTiles(startRoom.OutgoingExits.First(x => mapManager.GetRoom(x.Value).ExploreRoomEvents.Count == 0).Key)[0]);
 		Press("Leave room");
