@@ -1,4 +1,4 @@
-// Empty declarations of the namespaces that the game's files import and use nothing from (../shared/GAPS.md section 2): Unity packages and plugins that aren't here,
+// Empty declarations of the namespaces that the game's files import and use nothing from: the game names them in using directives only. Unity packages and plugins that aren't here,
 // and roots left over from other projects. Declaring them lets those using directives resolve; nothing else stands behind them. They are compiled with the game,
 // not with the stand-ins in stubs/, since a namespace that holds no type does not reach another assembly.
 namespace BrewedInk.PrefabReference { }

@@ -54,7 +54,7 @@ public class FusionRecipeDislocate : IFusionRecipe
             return false;
 
 
-        // HOLLOW quality cannot be regenerated.
+        // NORMAL quality cannot be regenerated.
         if (synapses.Count != 1 || synapses[0].GetQuality() == Quality.NORMAL)
             return false;
 

@@ -9,7 +9,7 @@ public class PatientAffixTooltipWidget : TooltipWidget<PatientAffixData>
 
     protected override void DisplayTooltipInternal(PatientAffixData affix)
     {
-        // The patient description key is tried first, then the transposition key. A characteristic
+        // The patient description key is tried first, then the transposition key. An allRoomsHaveAffix
         // affix falls back to its room affix description. For any other type the previous text
         // stays.
         string locAssessmentPatientDesc = LocUtility.Instance.GetLocStringText($"patientAffixPatientDesc_{affix.Id}");
@@ -25,7 +25,7 @@ public class PatientAffixTooltipWidget : TooltipWidget<PatientAffixData>
         }
         else if (affix.affixType == PatientAffixData.PatientAffixType.allRoomsHaveAffix)
         {
-            // For this to work, a characteristic affix must store a string "affixId" that names an
+            // For this to work, an allRoomsHaveAffix affix must store a string "affixId" that names an
             // existing room affix.
             RoomAffixData roomAffix = _gameDataDb.GetRoomAffixInstance((string)affix.GetAffixValue("affixId").value);
             _affixText.text = roomAffix.description;

@@ -1,14 +1,16 @@
 using System.Collections.Generic;
-using Mitevel.Patterns;
+using System.Linq;
 using Mitevel.Transposition;
 using UnityEngine;
 using Xunit;
+using static RunPlayer;
 
-// The effect rules through EffectInterpreter as the combat builds it (constructed, then handed its
-// managers), on entities built from their data, with lasting effects counted down by the status
+// The effect rules through the EffectInterpreter of a run as the orchestrator builds it (constructed, then handed the
+// run's managers), on the player and a foe of the simulator's room, with lasting effects counted down by the status
 // component's turn flow.
 public class EffectsTests : System.IDisposable
 {
+	private readonly GameStart _start = new GameStart();
 	private readonly EffectInterpreter _interpreter;
 	private readonly TranspositionActor _player;
 	private readonly TranspositionActor _foe;
@@ -21,35 +23,27 @@ public class EffectsTests : System.IDisposable
 		public void Update(string tag, object subject, System.Action callback)
 		{
 			Received.Add((tag, subject));
-			callback?.Invoke();
 		}
 	}
 
+	// A new game's Hub, then the skill menu's simulator, to the player's first open turn.
 	public EffectsTests()
 	{
-		EngineLoop.Clear();
-		_interpreter = new EffectInterpreter(null, null, null);
-		_interpreter.Initialize(null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
-		_interpreter.Attach(_observer);
+		_start.NewGameToHub(_start.ToMainMenu());
+		Object.FindObjectOfType<SkillSubMenu>(true).EnterSimulator();
+		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Transposition && SceneLoader.Instance.IsSceneLoaded, 200000));
+		TranspositionOrchestrator orchestrator = Object.FindObjectOfType<TranspositionOrchestrator>();
+		Assert.True(RunClosingIntros(() => orchestrator.TBEManager?.EntityInTurn != null && IsPlayersTurnOpen(orchestrator.TBEManager), 200000));
 
-		_player = Actor(0);
-		Singleton<PlayerEntityAccessor>.Instance.SetPlayerEntity(_player);
-		_foe = Actor(1);
+		_interpreter = Field<EffectInterpreter>(orchestrator, "_effectInterpreter");
+		_interpreter.Attach(_observer);
+		_player = Player;
+		_foe = orchestrator.TBEManager.GetEnemyActors().First();
 	}
 
 	public void Dispose()
 	{
-		EngineLoop.Clear();
-	}
-
-	private TranspositionActor Actor(int team)
-	{
-		TranspositionEntityData data = new TranspositionEntityData();
-		data.maxAttributes["Hp"] = 100;
-		TranspositionActor actor = new TranspositionActor(data, new List<Skill>(), null, false, null);
-		actor.SetTeam(team);
-		actor.SetActorDependencies(_interpreter, null);
-		return actor;
+		_start.Dispose();
 	}
 
 	private static Effect MakeEffect(string method, EffectType type, int duration, params (int bucket, string attribute, object value)[] modifiers)
@@ -79,14 +73,15 @@ public class EffectsTests : System.IDisposable
 		_foe.SetAttribute("Pain res", 150, true);
 		_foe.SetAttribute("Pain res", 150, false);
 		_foe.GetAttribute("Shield").CurrentValue = 10;
+		long full = Hp(_foe);
 
 		Assert.True(_interpreter.InterpretEffect(painHit, _player, _foe));
 		Assert.Equal(0, _foe.GetAttribute("Shield").CurrentValue);
-		Assert.Equal(90, Hp(_foe));
+		Assert.Equal(full - 10, Hp(_foe));
 
 		Effect heal = MakeEffect(EffectInterpreter.INSTANT_HEAL, EffectType.Instant, 0, (0, "Hp", 25), (0, "Hp", 25));
 		_interpreter.InterpretEffect(heal, _player, _foe);
-		Assert.Equal(100, Hp(_foe));
+		Assert.Equal(full, Hp(_foe));
 	}
 
 	[Fact]
@@ -124,15 +119,15 @@ public class EffectsTests : System.IDisposable
 		Effect poison = MakeEffect(EffectInterpreter.POISON, EffectType.Ticking, 2, (2, "Hp", 7), (2, "Hp", 7));
 		_interpreter.InterpretEffect(poison, _player, _foe);
 		Assert.Equal(7, _foe.StatusComponent.PoisonValue);
-		Assert.Equal(100, Hp(_foe));
+		long hp = Hp(_foe);
 
 		EndTurns(_foe, 1);
-		Assert.Equal(93, Hp(_foe));
+		Assert.Equal(hp - 7, Hp(_foe));
 		EndTurns(_foe, 1);
-		Assert.Equal(86, Hp(_foe));
+		Assert.Equal(hp - 14, Hp(_foe));
 		Assert.Equal(0, _foe.StatusComponent.PoisonValue);
 		EndTurns(_foe, 1);
-		Assert.Equal(86, Hp(_foe));
+		Assert.Equal(hp - 14, Hp(_foe));
 	}
 
 	[Fact]

@@ -96,22 +96,4 @@ public class ModelTests
 		Assert.Equal(ActionValidity.VALID, move.Validity);
 		Assert.Equal(new Position2D(3, 0), move.Path.GetDestination());
 	}
-
-	[Fact]
-	public void EffectDataValuesReadAsTheEffectCodeReadsThem()
-	{
-		// JSON gives whole numbers as longs and decimals as doubles. Effect code casts whole
-		// numbers to long, switches on a damage type as an int, and reads ratios as floats.
-		EffectData data = new EffectData();
-		data.onApplicationModifiers.Add(new ModifierData("Move", -2L));
-		data.onApplicationModifiers.Add(new ModifierData("Dmg type", (long)DamageType.grief));
-		data.durationModifiers.Add(new ModifierData("Damage multiplier", 1.3));
-
-		Effect effect = new Effect(data, EffectTargetType.FOE);
-
-		Assert.Equal(-2L, (long)effect.GetOnApplicationModifiers("Move")[0].Value);
-		Assert.True(effect.GetOnApplicationModifiers("Move")[0].Value < 0);
-		Assert.Equal((object)(int)DamageType.grief, (object)effect.GetOnApplicationModifiers("Dmg type")[0].Value);
-		Assert.Equal(1.3f, (float)effect.GetDurationModifiers("Damage multiplier")[0].Value);
-	}
 }

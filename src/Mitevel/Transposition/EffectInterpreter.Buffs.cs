@@ -25,7 +25,7 @@ namespace Mitevel.Transposition
             {
                 float value = 1f + group.Sum(x => ToFloat(ValueOf(x)) - 1f);
                 float scaled = value;
-                if (_entityAttributeInterpreter != null && HasRealCaster(param))
+                if (HasRealCaster(param))
                 {
                     scaled += _entityAttributeInterpreter.ApplyMultiplicativeStatBuffOrDebuffModifiers(value, param);
                     scaled += _effectAttributeInterpreter.ApplyMultiplicativeStatBuffOrDebuffEffectAttributes(value, param);
@@ -52,7 +52,7 @@ namespace Mitevel.Transposition
             {
                 float value = group.Sum(x => ToFloat(ValueOf(x)));
                 float scaled = value;
-                if (_entityAttributeInterpreter != null && HasRealCaster(param))
+                if (HasRealCaster(param))
                 {
                     scaled += _entityAttributeInterpreter.ApplyAdditiveStatBuffOrDebuffModifiers(value, param);
                     scaled += _effectAttributeInterpreter.ApplyAdditiveStatBuffOrDebuffEffectAttributes(value, param);

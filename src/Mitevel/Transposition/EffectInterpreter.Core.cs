@@ -228,7 +228,7 @@ namespace Mitevel.Transposition
         /// </summary>
         public void SpreadEffect(Effect effect, EffectTargetType targetType, TranspositionEntity origin)
         {
-            if (effect == null || origin == null || _gridFunctions == null)
+            if (effect == null || origin == null)
                 return;
 
             effect.SetTargetType(targetType);
@@ -248,7 +248,7 @@ namespace Mitevel.Transposition
         /// </summary>
         public bool IsEntityAuraAffected(int range, TranspositionEntity entity)
         {
-            if (entity == null || _turnBasedEncounterManager == null)
+            if (entity == null)
                 return false;
             foreach (TranspositionEntity holder in _turnBasedEncounterManager.GetAllEntities())
             {
@@ -285,8 +285,6 @@ namespace Mitevel.Transposition
         /// </summary>
         public void UpdatePatienceStacks()
         {
-            if (_turnBasedEncounterManager == null)
-                return;
             TranspositionActor player = Singleton<PlayerEntityAccessor>.Instance.GetPlayerEntity();
             if (player == null || (player.TryGetAttribute("Has patience")?.CurrentValue ?? 0) <= 0)
                 return;
@@ -482,7 +480,7 @@ namespace Mitevel.Transposition
             if (effect.IsFromAura || caster != target || !_eirisBuffsAreAurasCompatibleMethods.ContainsKey(effect.MethodName))
                 return;
             TranspositionActor player = Singleton<PlayerEntityAccessor>.Instance.GetPlayerEntity();
-            if (player == null || target.EID != player.EID || _gridFunctions == null)
+            if (player == null || target.EID != player.EID)
                 return;
             int range = (int)(player.TryGetAttribute("Buffs are auras")?.CurrentValue ?? 0);
             if (range <= 0)
@@ -508,8 +506,6 @@ namespace Mitevel.Transposition
         private List<TranspositionEntity> GetEntitiesInRange(Position2D center, int range, bool useLineOfSight)
         {
             List<TranspositionEntity> entities = new List<TranspositionEntity>();
-            if (_gridFunctions == null || _turnBasedEncounterManager == null)
-                return entities;
             foreach (EntityID eid in _gridFunctions.ReturnEntitiesInRange(center, range, useLineOfSight))
             {
                 TranspositionEntity entity = _turnBasedEncounterManager.GetEntity(eid);
@@ -525,7 +521,7 @@ namespace Mitevel.Transposition
         /// </summary>
         private Effect TryGetEffectInstance(string id)
         {
-            if (_gameDb == null || string.IsNullOrEmpty(id))
+            if (string.IsNullOrEmpty(id))
                 return null;
             try
             {
@@ -540,7 +536,7 @@ namespace Mitevel.Transposition
 
         private TranspositionEntity GetEntity(string eidString)
         {
-            if (_turnBasedEncounterManager == null || string.IsNullOrEmpty(eidString))
+            if (string.IsNullOrEmpty(eidString))
                 return null;
             return _turnBasedEncounterManager.GetEntity(EntityID.FromString(eidString));
         }

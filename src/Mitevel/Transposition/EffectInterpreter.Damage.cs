@@ -242,7 +242,7 @@ namespace Mitevel.Transposition
             float damage = baseDamage;
             Dictionary<EntityID, EffectsSimulationResult> simulation = param.skillSimulationResult == null ? null
                 : best == true ? param.skillSimulationResult.BestResult : param.skillSimulationResult.WorstResult;
-            if (_entityAttributeInterpreter != null && HasRealCaster(param))
+            if (HasRealCaster(param))
             {
                 if (isHit)
                 {
@@ -327,7 +327,7 @@ namespace Mitevel.Transposition
 
             TranspositionActor player = Singleton<PlayerEntityAccessor>.Instance.GetPlayerEntity();
             if (player != null && param.caster != null && param.caster.EID == player.EID && target.Team != player.Team)
-                _gameState?.transpositionData?.damageDealtThisTurn?.Add((int)Math.Min(int.MaxValue, damage));
+                _gameState.transpositionData?.damageDealtThisTurn?.Add((int)Math.Min(int.MaxValue, damage));
             if (player != null && target.EID == player.EID)
                 Notify(ObserverEvent.EIRIS_DAMAGE_TAKEN, target);
 
@@ -404,7 +404,7 @@ namespace Mitevel.Transposition
         {
             foreach (EntityID victimId in struck.StatusComponent.HyperEmpathyTargets.ToArray())
             {
-                TranspositionEntity victim = _turnBasedEncounterManager?.GetEntity(victimId);
+                TranspositionEntity victim = _turnBasedEncounterManager.GetEntity(victimId);
                 if (victim == null || victim.IsDead || victim == struck)
                     continue;
                 long share = damage * victim.StatusComponent.GetHyperEmpathyValueFrom(struck.EID.ToString()) / 100;
@@ -460,10 +460,7 @@ namespace Mitevel.Transposition
             }
 
             hp.CurrentValue = 0;
-            if (_deathManager != null)
-                _deathManager.KillEntity(target, false);
-            else
-                target.SetIsDead();
+            _deathManager.KillEntity(target, false);
         }
 
         /// <summary>
@@ -549,7 +546,7 @@ namespace Mitevel.Transposition
         private long ComputeHeal(EffectParameterWrapper param, long baseHeal)
         {
             float heal = baseHeal;
-            if (_entityAttributeInterpreter != null && HasRealCaster(param))
+            if (HasRealCaster(param))
             {
                 heal += _entityAttributeInterpreter.ApplyAllyInstantHealModifiers(baseHeal, param);
                 heal += _effectAttributeInterpreter.ApplyInstantHealEffectAttributes(baseHeal, param);
@@ -563,7 +560,7 @@ namespace Mitevel.Transposition
         private long ComputeShield(EffectParameterWrapper param, long baseShield)
         {
             float shield = baseShield;
-            if (_entityAttributeInterpreter != null && HasRealCaster(param))
+            if (HasRealCaster(param))
             {
                 shield += _entityAttributeInterpreter.ApplyAllyInstantShieldModifiers(baseShield, param);
                 shield += _effectAttributeInterpreter.ApplyInstantShieldEffectAttributes(baseShield, param);

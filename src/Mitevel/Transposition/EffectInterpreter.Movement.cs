@@ -21,7 +21,7 @@ namespace Mitevel.Transposition
         /// </summary>
         private void Teleport(EffectParameterWrapper param)
         {
-            if (param.action == null || _positioningManager == null)
+            if (param.action == null)
                 return;
             Position2D destination = FreeTileAtOrNear(param.action.TargetPosition, param.caster);
             if (destination == Position2D.invalid || destination == param.caster.Position)
@@ -36,8 +36,6 @@ namespace Mitevel.Transposition
         /// </summary>
         private void TeleportToCenter(EffectParameterWrapper param)
         {
-            if (_gridFunctions == null || _positioningManager == null)
-                return;
             Position2D destination = _gridFunctions.ReturnEmptyTileClosestToCenter();
             if (destination == Position2D.invalid || destination == param.Target.Position)
                 return;
@@ -51,7 +49,7 @@ namespace Mitevel.Transposition
         /// </summary>
         private void PositionSwapApplication(EffectParameterWrapper param)
         {
-            if (_positioningManager == null || param.caster == param.Target || param.caster.IsNoTransformEntity)
+            if (param.caster == param.Target || param.caster.IsNoTransformEntity)
                 return;
             _positioningManager.SwapEntityPositions(param.caster, param.Target);
             param.caster.StatusComponent.SetRepositionedThisTurn();
@@ -68,7 +66,7 @@ namespace Mitevel.Transposition
         /// </summary>
         private void PushPullEntityApplication(EffectParameterWrapper param)
         {
-            if (_positioningManager == null || param.caster == param.Target)
+            if (param.caster == param.Target)
                 return;
             long move = FindLong(param.Effect, "Move", param.action?.PushPullValue ?? 0);
             Position2D start = param.Target.Position;
@@ -86,7 +84,7 @@ namespace Mitevel.Transposition
             CallbackNotify(AudioVisualEventOrchestrator.MOVE_EFFECT, new MoveEffectParameterWrapper(param, MovementType.pushPull, moved, interrupted), null);
             // A push stopped at once has no slide to end in an impact: the impact is struck here.
             if (!moved && move < 0)
-                _movementManager?.InterpretPushFinalImpact(param.caster, param.Target, param);
+                _movementManager.InterpretPushFinalImpact(param.caster, param.Target, param);
         }
 
         /// <summary>
@@ -94,7 +92,7 @@ namespace Mitevel.Transposition
         /// </summary>
         private void DashApplication(EffectParameterWrapper param)
         {
-            if (_positioningManager == null || param.action == null)
+            if (param.action == null)
                 return;
             TranspositionEntity dasher = param.Target;
             Position2D destination = param.action.TilesMovedThrough.Count > 0 ? param.action.TilesMovedThrough.Last() : param.action.TargetPosition;
@@ -115,7 +113,7 @@ namespace Mitevel.Transposition
         private Position2D SlideDestination(Position2D casterPos, Position2D start, long move, out bool interrupted)
         {
             interrupted = false;
-            if (move == 0 || _gridFunctions == null)
+            if (move == 0)
                 return start;
             Position2D delta = start - casterPos;
             Position2D step = Math.Abs(delta.x) >= Math.Abs(delta.y)
@@ -141,7 +139,7 @@ namespace Mitevel.Transposition
 
         private Position2D FreeTileAtOrNear(Position2D position, TranspositionEntity mover)
         {
-            if (_gridFunctions == null || position == Position2D.invalid)
+            if (position == Position2D.invalid)
                 return Position2D.invalid;
             if (position == mover.Position || _gridFunctions.IsTileWalkablePublic(position))
                 return position;
@@ -209,8 +207,6 @@ namespace Mitevel.Transposition
         /// </summary>
         private void ReplicateApplication(EffectParameterWrapper param)
         {
-            if (_entitySpawner == null || _gridFunctions == null)
-                return;
             TranspositionEntity replica = param.Target is TranspositionActor actor ? actor.Clone(false, true) : param.Target.Clone(false);
             replica.SetPosition(_gridFunctions.ReturnEmptyTileClosestToPos(param.Target.Position));
             Flag(replica, REPLICA).AddSource(REPLICATE);
@@ -223,7 +219,7 @@ namespace Mitevel.Transposition
         /// </summary>
         private void SummonDoppelApplication(EffectParameterWrapper param)
         {
-            if (_entitySpawner == null || _gridFunctions == null || !(param.caster is TranspositionActor caster))
+            if (!(param.caster is TranspositionActor caster))
                 return;
             TranspositionActor doppel = caster.Clone(false, true);
             Position2D aimed = param.action?.TargetPosition ?? caster.Position;
@@ -237,8 +233,6 @@ namespace Mitevel.Transposition
 
         private void Summon(EffectParameterWrapper param, List<(string id, bool isActor)> summons, SkillCustomSummonParameters custom)
         {
-            if (_entitySpawner == null || _gridFunctions == null)
-                return;
             List<Position2D> tiles = EffectTiles(param).Where(x => _gridFunctions.IsTileWalkablePublic(x)).ToList();
             List<Position2D> taken = new List<Position2D>();
             List<TranspositionEntity> entities = new List<TranspositionEntity>();
@@ -260,7 +254,7 @@ namespace Mitevel.Transposition
                 // A memory brought forth by an effect gets the interaction (and fading) of the
                 // memories the map places.
                 if (summoned.Tags.HasFlag(TranspositionEntity.EntityTags.memory) || summoned.Id.StartsWith("Memory_"))
-                    _patientMemoryManager?.SetupMemorySummonedFromEffect(summoned);
+                    _patientMemoryManager.SetupMemorySummonedFromEffect(summoned);
                 entities.Add(summoned);
             }
 

@@ -133,7 +133,7 @@ namespace Mitevel.Transposition
         private void ProvokeRemoval(EffectParameterWrapper param)
         {
             FlagRemoval(param, PROVOKE);
-            if (param.Target.StatusComponent.ProvokeValue || _turnBasedEncounterManager == null)
+            if (param.Target.StatusComponent.ProvokeValue)
                 return;
             foreach (TranspositionActor taunted in _turnBasedEncounterManager.EntitiesInTurnOrder.ToList())
             {
@@ -337,7 +337,7 @@ namespace Mitevel.Transposition
         {
             FlagApplication(param, TOWERING);
             param.Target.StatusComponent.SetTowering(true);
-            _positioningManager?.UpdateEntityBlocksLos(param.Target, true);
+            _positioningManager.UpdateEntityBlocksLos(param.Target, true);
         }
 
         private void ToweringRemoval(EffectParameterWrapper param)
@@ -345,14 +345,14 @@ namespace Mitevel.Transposition
             FlagRemoval(param, TOWERING);
             bool towering = param.Target.StatusComponent.ToweringValue;
             param.Target.StatusComponent.SetTowering(towering);
-            _positioningManager?.UpdateEntityBlocksLos(param.Target, towering);
+            _positioningManager.UpdateEntityBlocksLos(param.Target, towering);
         }
 
         /// <summary>
         /// A pacified entity stays out of the fight; the encounter recounts who is hostile.
         /// </summary>
-        private void PacifyApplication(EffectParameterWrapper param) { FlagApplication(param, "Pacified"); _turnBasedEncounterManager?.UpdatePacifiedStatus(); }
-        private void PacifyRemoval(EffectParameterWrapper param) { FlagRemoval(param, "Pacified"); _turnBasedEncounterManager?.UpdatePacifiedStatus(); }
+        private void PacifyApplication(EffectParameterWrapper param) { FlagApplication(param, "Pacified"); _turnBasedEncounterManager.UpdatePacifiedStatus(); }
+        private void PacifyRemoval(EffectParameterWrapper param) { FlagRemoval(param, "Pacified"); _turnBasedEncounterManager.UpdatePacifiedStatus(); }
 
         /// <summary>
         /// Ends a pacification at once, whatever duration it had left.
@@ -360,7 +360,7 @@ namespace Mitevel.Transposition
         private void UnpacifyApplication(EffectParameterWrapper param)
         {
             param.Target.StatusComponent.RemoveAnyEffect(PACIFY, false, false, true);
-            _turnBasedEncounterManager?.UpdatePacifiedStatus();
+            _turnBasedEncounterManager.UpdatePacifiedStatus();
         }
 
         /// <summary>
@@ -368,8 +368,6 @@ namespace Mitevel.Transposition
         /// </summary>
         private void ArenaUnpacifyApplication(EffectParameterWrapper param)
         {
-            if (_turnBasedEncounterManager == null)
-                return;
             foreach (TranspositionEntity entity in _turnBasedEncounterManager.GetAllEntities())
             {
                 if (entity.IsDead || !entity.StatusComponent.Pacified)
@@ -397,7 +395,7 @@ namespace Mitevel.Transposition
         {
             FlagRemoval(param, SIMULATED);
             if (!param.Target.StatusComponent.SimulatedValue && !param.Target.IsDead && param.Effect.Duration == 0)
-                _deathManager?.KillEntity(param.Target, true);
+                _deathManager.KillEntity(param.Target, true);
         }
 
         private void SimulatedTick(EffectParameterWrapper param)

@@ -34,7 +34,7 @@ namespace Mitevel.Transposition
                 return;
             CallbackNotify(AudioVisualEventOrchestrator.REMOVE_TILE_EFFECT, new TileEffectParameterWrapper(tile.Position, tEffect), null);
 
-            if (removeEmanation && tEffect.emanatedFrom != null && tEffect.emanatedFrom.IsReal() && _turnBasedEncounterManager != null)
+            if (removeEmanation && tEffect.emanatedFrom != null && tEffect.emanatedFrom.IsReal())
             {
                 TranspositionEntity emanator = _turnBasedEncounterManager.GetEntity(tEffect.emanatedFrom);
                 emanator?.StatusComponent.RemoveEmanateRelativePos(tEffect.id, tile.Position - emanator.Position);
@@ -47,7 +47,7 @@ namespace Mitevel.Transposition
         /// </summary>
         public void RemoveTileEffects(Tile tile, bool systemRemoval)
         {
-            TranspositionEntity occupant = tile.HeldEntity.IsReal() ? _turnBasedEncounterManager?.GetEntity(tile.HeldEntity) : null;
+            TranspositionEntity occupant = tile.HeldEntity.IsReal() ? _turnBasedEncounterManager.GetEntity(tile.HeldEntity) : null;
             foreach (TileEffect tEffect in tile.AppliedEffects.ToList())
             {
                 if (tEffect.unclearable && !systemRemoval)
@@ -145,7 +145,7 @@ namespace Mitevel.Transposition
             string tileEffectId = FirstString(param.Effect.GetOnApplicationModifiers("Tile effect"));
             if (param.Effect.HasAttribute(EffectApplicationAttributes.FLOW_USE_ALLY_ONLY_VERSION) && tileEffectId == TILE_EFFECT_FLOW)
                 tileEffectId += "_AllyOnly";
-            if (string.IsNullOrEmpty(tileEffectId) || _tileEffectManager == null)
+            if (string.IsNullOrEmpty(tileEffectId))
                 return;
             foreach (Position2D pos in EffectTiles(param))
                 _tileEffectManager.AddEffectToTile(tileEffectId, pos, param.caster);
@@ -158,8 +158,6 @@ namespace Mitevel.Transposition
         /// </summary>
         private void ClearTileEffectApplication(EffectParameterWrapper param)
         {
-            if (_tileEffectManager == null || _gridFunctions == null)
-                return;
             EffectApplicationAttributes attributes = param.Effect.EffectApplicationAttributes;
             int cleared = 0;
             foreach (Position2D pos in EffectTiles(param))
@@ -169,7 +167,7 @@ namespace Mitevel.Transposition
                     continue;
                 cleared += removed;
                 EntityID held = _gridFunctions.GetTilePublic(pos)?.HeldEntity;
-                TranspositionEntity standing = held != null && held.IsReal() ? _turnBasedEncounterManager?.GetEntity(held) : null;
+                TranspositionEntity standing = held != null && held.IsReal() ? _turnBasedEncounterManager.GetEntity(held) : null;
                 if (standing == null || standing.IsDead)
                     continue;
                 if (standing.Team != param.caster.Team && param.Effect.HasAttribute(EffectApplicationAttributes.ENEMY_ON_CLEARED_TILE_TAKES_DAMAGE))
@@ -208,8 +206,6 @@ namespace Mitevel.Transposition
         /// </summary>
         private void ExpandTileEffectApplication(EffectParameterWrapper param)
         {
-            if (_tileEffectManager == null || _gridFunctions == null)
-                return;
             foreach (Position2D pos in EffectTiles(param).ToList())
             {
                 Tile tile = _gridFunctions.GetTilePublic(pos);
@@ -232,8 +228,6 @@ namespace Mitevel.Transposition
         /// </summary>
         private void AnnihilateApplication(EffectParameterWrapper param)
         {
-            if (_tileRaisingManager == null)
-                return;
             foreach (Position2D pos in EffectTiles(param))
                 _tileRaisingManager.AnnihilateTile(pos);
         }
@@ -290,8 +284,6 @@ namespace Mitevel.Transposition
         {
             string tileEffectId = EmanatedTileEffectId(param.Effect);
             Strings(param.Target, EMANATE).AddSource(param.Effect.Tag, tileEffectId);
-            if (_gridFunctions == null)
-                return;
             int range = (int)FindLong(param.Effect, "Range", 1);
             List<Position2D> relative = _gridFunctions.ReturnTilesInRange(param.Target.Position, range, true)
                 .Select(x => x - param.Target.Position).ToList();
@@ -310,7 +302,7 @@ namespace Mitevel.Transposition
             Strings(param.Target, EMANATE).RemoveSource(param.Effect.Tag);
             List<Position2D> relative = param.Target.StatusComponent.GetEmanateRelativePosCopy(tileEffectId);
             param.Target.StatusComponent.RemoveEmanatedEffect(tileEffectId);
-            if (relative == null || _gridFunctions == null || _tileEffectManager == null)
+            if (relative == null)
                 return;
             foreach (Position2D offset in relative)
             {
@@ -323,7 +315,7 @@ namespace Mitevel.Transposition
         private void LayEmanation(TranspositionEntity emanator, string tileEffectId)
         {
             List<Position2D> relative = emanator.StatusComponent.GetEmanateRelativePosCopy(tileEffectId);
-            if (relative == null || _gridFunctions == null || _tileEffectManager == null || emanator.IsDead)
+            if (relative == null || emanator.IsDead)
                 return;
             foreach (Position2D offset in relative)
             {
@@ -533,7 +525,7 @@ namespace Mitevel.Transposition
         /// </summary>
         private void GroundTick(EffectParameterWrapper param)
         {
-            Tile tile = _gridFunctions?.GetTilePublic(param.Target.Position);
+            Tile tile = _gridFunctions.GetTilePublic(param.Target.Position);
             if (tile != null && !tile.AppliedEffects.Exists(x => x.effect?.MethodName == param.Effect.MethodName))
             {
                 param.Target.StatusComponent.RemoveLastingEffect(param.Effect.Tag);

@@ -117,7 +117,7 @@ namespace Mitevel.Transposition
         /// </summary>
         private void CastSkill(string skillId, TranspositionEntity caster, Position2D position, bool autoCast)
         {
-            if (_actionBuilder == null || _actionInterpreter == null || _gameDb == null || string.IsNullOrEmpty(skillId))
+            if (string.IsNullOrEmpty(skillId))
                 return;
             if (!_gameDb.GetSkillKeys().Contains(skillId))
             {
@@ -209,7 +209,7 @@ namespace Mitevel.Transposition
             string effectId = AuraEffectId(param.Effect);
             Strings(param.Target, "Effect aura").RemoveSource(param.Effect.Tag);
             Effect auraEffect = TryGetEffectInstance(effectId);
-            if (auraEffect == null || _turnBasedEncounterManager == null)
+            if (auraEffect == null)
                 return;
             foreach (TranspositionEntity entity in _turnBasedEncounterManager.GetAllEntities())
             {
