@@ -111,7 +111,7 @@ public class RoomEventsTests : IDisposable
 		Press("End turn");
 		if (UIManager.Instance.GetEndTurnConfirmationPopup().IsActive())
 			Press("End turn");
-		Assert.True(EngineLoop.RunUntil(() => tbeManager.EntityInTurn != Player, 20000));
+		Assert.True(EngineLoop.RunUntil(() => done() || tbeManager.EntityInTurn != Player, 20000));
 		Assert.True(EngineLoop.RunUntil(() => done() || IsPlayersTurnOpen(tbeManager), 200000));
 	}
 
