@@ -39,6 +39,9 @@ public class EffectsTests : System.IDisposable
 		_interpreter.Attach(_observer);
 		_player = Player;
 		_foe = orchestrator.TBEManager.GetEnemyActors().First();
+		// The foe stands the tests' hits and ticks.
+		_foe.SetAttribute("Hp", 100, true);
+		_foe.SetAttribute("Hp", 100, false);
 	}
 
 	public void Dispose()
@@ -73,15 +76,14 @@ public class EffectsTests : System.IDisposable
 		_foe.SetAttribute("Pain res", 150, true);
 		_foe.SetAttribute("Pain res", 150, false);
 		_foe.GetAttribute("Shield").CurrentValue = 10;
-		long full = Hp(_foe);
 
 		Assert.True(_interpreter.InterpretEffect(painHit, _player, _foe));
 		Assert.Equal(0, _foe.GetAttribute("Shield").CurrentValue);
-		Assert.Equal(full - 10, Hp(_foe));
+		Assert.Equal(90, Hp(_foe));
 
 		Effect heal = MakeEffect(EffectInterpreter.INSTANT_HEAL, EffectType.Instant, 0, (0, "Hp", 25), (0, "Hp", 25));
 		_interpreter.InterpretEffect(heal, _player, _foe);
-		Assert.Equal(full, Hp(_foe));
+		Assert.Equal(100, Hp(_foe));
 	}
 
 	[Fact]
@@ -119,15 +121,15 @@ public class EffectsTests : System.IDisposable
 		Effect poison = MakeEffect(EffectInterpreter.POISON, EffectType.Ticking, 2, (2, "Hp", 7), (2, "Hp", 7));
 		_interpreter.InterpretEffect(poison, _player, _foe);
 		Assert.Equal(7, _foe.StatusComponent.PoisonValue);
-		long hp = Hp(_foe);
+		Assert.Equal(100, Hp(_foe));
 
 		EndTurns(_foe, 1);
-		Assert.Equal(hp - 7, Hp(_foe));
+		Assert.Equal(93, Hp(_foe));
 		EndTurns(_foe, 1);
-		Assert.Equal(hp - 14, Hp(_foe));
+		Assert.Equal(86, Hp(_foe));
 		Assert.Equal(0, _foe.StatusComponent.PoisonValue);
 		EndTurns(_foe, 1);
-		Assert.Equal(hp - 14, Hp(_foe));
+		Assert.Equal(86, Hp(_foe));
 	}
 
 	[Fact]
