@@ -6,7 +6,8 @@
 // (placeholders described the same way) and its values (the serialized fields of a component of the game's, which gets an object of its own; the
 // documented public members of the engine's and packages' types, such as a dropdown's "options"; a placeholder's engine component, such as a
 // "LineRenderer" with its "positions", under the component's name; "activeSelf": false for an object the scene saved hidden); an entry of art (a Sprite, a Texture2D...) is a
-// blank placeholder of that "name". A reference to the scene's object of a type of the game's is the name of that type (such as "PatientsMenu"),
+// blank placeholder of that "name"; a component of the game's that such an object holds beside its own, under the component's type name, with its
+// values (a dropdown's "LocalizeDropdown"); "activeSelf" of a component's field is that of its object. A reference to the scene's object of a type of the game's is the name of that type (such as "PatientsMenu"),
 // since a scene holds one of each here. Where one scene's object of a type holds other values than the rest,
 // Assets/Serialized/<SceneName>/<Type>.json, if there is one, is read for an object of that scene instead of <Type>.json.
 using System;
@@ -162,6 +163,12 @@ namespace UnityEngine
                     foreach (JsonProperty value in property.Value.EnumerateObject())
                         SetMember(held, value, path);
                 }
+                else if (go != null && property.Value.ValueKind == JsonValueKind.Object && GameComponentType(property.Name) is Type gameType)
+                {
+                    // A component of the game's that the object holds beside its own (such as a dropdown's "LocalizeDropdown"), with its values.
+                    Component held = go.FindComponent(gameType) ?? Lifecycle.AddComponent(go, gameType, true);
+                    Set(held, property.Value, path, go);
+                }
                 else
                 {
                     SetMember(made, property, path);
@@ -170,6 +177,28 @@ namespace UnityEngine
             if (holder != null)
                 holder.SetActive(true);
             return made;
+        }
+
+        // The game's component type of that name, if any.
+        static Type GameComponentType(string name)
+        {
+            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+                if (assembly != typeof(Object).Assembly && !assembly.IsDynamic)
+                {
+                    Type[] types;
+                    try
+                    {
+                        types = assembly.GetTypes();
+                    }
+                    catch (ReflectionTypeLoadException e)
+                    {
+                        types = e.Types;
+                    }
+                    foreach (Type type in types)
+                        if (type != null && type.Name == name && typeof(Component).IsAssignableFrom(type) && !type.IsAbstract)
+                            return type;
+                }
+            return null;
         }
 
         // A documented public member of an engine's or package's object; a line's "positions" as SetPositions takes them.
@@ -182,9 +211,9 @@ namespace UnityEngine
                 line.SetPositions(positions);
                 return;
             }
-            if (made is GameObject saved && property.Name == "activeSelf")
+            if ((made as GameObject ?? (made as Component)?.gameObject) is GameObject saved && property.Name == "activeSelf")
             {
-                // The state the scene saved the object in (a menu's panel hidden until the code shows it).
+                // The state the scene saved the object in (a menu's panel hidden until the code shows it), also that of a component's object.
                 saved.SetActive(property.Value.GetBoolean());
                 return;
             }

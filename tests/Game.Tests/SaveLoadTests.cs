@@ -22,27 +22,13 @@ public class SaveLoadTests : IDisposable
 		Assert.True(EngineLoop.RunUntil(() => State.hubState.scheduledTimePass == 0 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
 	}
 
-	// A new game's Hub past its first patient (the state that the victory over the first map and the return from it
-	// leave: only then does the game write the whole save), then a day passed in the Hub, whose end saves the game; the
-	// new day's popup is closed as the player's click closes it.
+	// A new game's Hub past its first patient: the victory over the first map completes the patient's event and finishes the
+	// first map (only then does the game write the whole save), and the return from it passes a day, whose end saves the game.
 	private void PlayADayPastTheFirstPatient()
 	{
 		_start.NewGameToHub(_start.ToMainMenu());
+		RunPlayer.WinTheFirstPatient(State);
 		WaitForTheHub();
-		ProgressionState progression = State.progressionState;
-		progression.CompleteEvent("First patient complete");
-		progression.hasFinishedFirstMap = true;
-		progression.progressionUnlocks.Complete("Enable frequent saves");
-
-		TimeManager timeManager = UnityEngine.Object.FindObjectOfType<TimeManager>();
-		int day = State.hubState.timeState.currentDay;
-		timeManager.PassDays(1);
-		Assert.True(EngineLoop.RunUntil(() =>
-		{
-			if (timeManager.TimePassagePopupUp)
-				timeManager.HideTimePassagePopup();
-			return State.hubState.timeState.currentDay == day + 1 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED;
-		}, 20000));
 	}
 
 	// The pause menu's back to main menu (the Hub's pause key opens it, the Transposition's UI manager in a run).
