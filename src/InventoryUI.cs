@@ -73,6 +73,8 @@ public abstract class InventoryUI<TItem, TDraggable> : MonoBehaviour
 
     public virtual void ResetAndInstantiate()
     {
+        // A hidden menu's new draggables would find none of their children: the menu's display shows the inventory.
+        if (!gameObject.activeInHierarchy) return;
         Populate(GetItems());
     }
 

@@ -5,7 +5,7 @@
 // name, as a JSON object, what that object held: its "name" (a path of names, "Popup/Text", where it stands deeper under its owner), its "children"
 // (placeholders described the same way) and its values (the serialized fields of a component of the game's, which gets an object of its own; the
 // documented public members of the engine's and packages' types, such as a dropdown's "options"; a placeholder's engine component, such as a
-// "LineRenderer" with its "positions", under the component's name; "activeSelf": false for an object the scene saved hidden); an entry of art (a Sprite, a Texture2D...) is a
+// "LineRenderer" with its "positions", or component of the game's, under the component's name; "activeSelf": false for an object the scene saved hidden); an entry of art (a Sprite, a Texture2D...) is a
 // blank placeholder of that "name". A reference to the scene's object of a type of the game's is the name of that type (such as "PatientsMenu"),
 // since a scene holds one of each here. Where one scene's object of a type holds other values than the rest,
 // Assets/Serialized/<SceneName>/<Type>.json, if there is one, is read for an object of that scene instead of <Type>.json.
@@ -162,6 +162,11 @@ namespace UnityEngine
                     foreach (JsonProperty value in property.Value.EnumerateObject())
                         SetMember(held, value, path);
                 }
+                else if (made is GameObject holding && GameComponent(property.Name) is Type gameType)
+                {
+                    // A component of the game's that the object holds (one the fields of others find), with its values.
+                    Set(holding.GetComponent(gameType), property.Value, path, holding);
+                }
                 else
                 {
                     SetMember(made, property, path);
@@ -170,6 +175,14 @@ namespace UnityEngine
             if (holder != null)
                 holder.SetActive(true);
             return made;
+        }
+
+        static Type GameComponent(string typeName)
+        {
+            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+                if (assembly != typeof(Object).Assembly && assembly.GetType(typeName) is Type type && typeof(MonoBehaviour).IsAssignableFrom(type))
+                    return type;
+            return null;
         }
 
         // A documented public member of an engine's or package's object; a line's "positions" as SetPositions takes them.
@@ -182,7 +195,7 @@ namespace UnityEngine
                 line.SetPositions(positions);
                 return;
             }
-            if (made is GameObject saved && property.Name == "activeSelf")
+            if (property.Name == "activeSelf" && (made as GameObject ?? (made as Component)?.gameObject) is GameObject saved)
             {
                 // The state the scene saved the object in (a menu's panel hidden until the code shows it).
                 saved.SetActive(property.Value.GetBoolean());

@@ -75,8 +75,7 @@ public class NeuralShapingTests : IDisposable
 		menu.SwitchSubMenu(2);
 		NeuralFusionSubMenu fusionMenu = UnityEngine.Object.FindObjectOfType<NeuralFusionSubMenu>(true);
 		Assert.True(fusionMenu.isUp);
-		NeuralShapingSubMenu forge = UnityEngine.Object.FindObjectOfType<NeuralShapingSubMenu>(true);
-		SynapseInventoryUI inventory = forge.transform.Find("Synapse inventory").GetComponent<SynapseInventoryUI>();
+		SynapseInventoryUI inventory = menu.transform.Find("Synapse inventory").GetComponent<SynapseInventoryUI>();
 		inventory.SelectTab(SynapseType.EFFECT);
 		EngineLoop.RunFrames(10);
 
