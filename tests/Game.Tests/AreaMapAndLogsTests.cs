@@ -27,23 +27,16 @@ public class AreaMapAndLogsTests : IDisposable
 		return menuHeader;
 	}
 
-	// Travelling: the first day's pass opened travel out of the harbour, whose neighbour the map announces when it opens; a click on
-	// that area and the travel button move the ship there, make it the current area, close the menu and pass the trip's day.
+	// Travelling: the return from the first patient's run unlocks the map and enables travel out of the harbour, whose neighbour
+	// the map announces when it opens; a click on that area and the travel button move the ship there, make it the current area,
+	// close the menu and pass the trip's day; from there the harbour is reached back the same way.
 	[Fact]
 	public void TravellingToAnAreaMakesItCurrentAndPassesADay()
 	{
-		GameState gameState = _start.NewGameToTheFirstDay();
-		// The navigation module made operational, as the time event that ends its maintenance does.
-		TimeManager timeManager = UnityEngine.Object.FindObjectOfType<TimeManager>();
-		timeManager.AddTimeEvent("Maintenance", TimeEvent.eEventTime.beforeNewDayPopup, 0, false, "",
-			eventActions: new List<EventAction> { new EventAction(TimeManager.eEventType.ToggleTravel, null, 1) });
-		timeManager.PassDays(1);
-		Assert.True(EngineLoop.RunUntil(() => gameState.hubState.travelEnabled && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		GameState gameState = HubFlow.FirstRunSkippedBackToTheHub(_start);
+		Assert.True(gameState.hubState.travelEnabled);
 		int day = gameState.hubState.timeState.currentDay;
 
-		// The map, unlocked as the day event that unlocks it does, then opened from the header.
-		UnityEngine.Object.FindObjectOfType<MenuHeader>().SetMenuLock(MenuHeader.eMenu.MAP, false);
-		gameState.progressionState.UnlockMenu(MenuHeader.eMenu.MAP);
 		MenuHeader menuHeader = OpenMenu(MenuHeader.eMenu.MAP);
 		Assert.True(EngineLoop.RunUntil(() => GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
 		Assert.Contains(MARSH, gameState.progressionState.unlockedAreas);
@@ -57,6 +50,13 @@ public class AreaMapAndLogsTests : IDisposable
 		Assert.Equal(MenuHeader.eMenu.NONE, menuHeader.DisplayedMenu);
 		// The ship stands at the end of the link's line, on the marsh.
 		Assert.Equal(200f, gameState.hubState.mapShipPositionX);
+
+		OpenMenu(MenuHeader.eMenu.MAP);
+		Assert.True(EngineLoop.RunUntil(() => GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		areaMapMenu.OnNodeClick(HARBOUR);
+		areaMapMenu.TravelToSelectedArea();
+		Assert.True(EngineLoop.RunUntil(() => gameState.hubState.timeState.currentDay == day + 2 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		Assert.Equal(HARBOUR, gameState.hubState.currentArea.Id);
 	}
 
 	// Reading a log entry: the first day's game event unlocks the transposer's entry as new; a click on its row in the logs menu shows
