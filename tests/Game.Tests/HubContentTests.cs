@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using Mitevel.Basics;
+using Mitevel.Transposition;
 using UnityEngine;
 using Xunit;
 using static RunPlayer;
@@ -9,11 +12,9 @@ using static RunPlayer;
 // dialogues read through, the new day's popup closed).
 public static class HubFlow
 {
-	public static void TransposeTheFirstPatient()
+	public static TurnBasedEncounterManager TransposeTheFirstPatient()
 	{
-		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
-		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
-		menuHeader.SwapToMenu((int)MenuHeader.eMenu.PATIENTS);
+		OpenMenu(MenuHeader.eMenu.PATIENTS);
 		EngineLoop.RunFrames(30);
 		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
 		patientsMenu.TogglePatientIndex(0);
@@ -21,31 +22,52 @@ public static class HubFlow
 		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Transposition && SceneLoader.Instance.IsSceneLoaded, 200000));
 		TranspositionOrchestrator orchestrator = UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>();
 		Assert.True(RunClosingIntros(() => orchestrator.TBEManager?.EntityInTurn != null && IsPlayersTurnOpen(orchestrator.TBEManager), 200000));
+		return orchestrator.TBEManager;
 	}
 
-	public static void RunThroughTheHubsDays(GameState gameState)
+	// Runs frames, reading the Hub's dialogues through and closing the new day's popup as the player does, until done.
+	public static bool RunReadingThrough(Func<bool> done, int maxFrames)
 	{
-		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Hub && SceneLoader.Instance.IsSceneLoaded, 200000));
 		DialogueManager dialogueManager = UnityEngine.Object.FindObjectOfType<DialogueManager>();
+		Field<Febucci.UI.TextAnimatorPlayer>(dialogueManager, "_textAnimator").onTextShowed.RemoveListener(dialogueManager.TypeWriterFinishedCallback);
 		Field<Febucci.UI.TextAnimatorPlayer>(dialogueManager, "_textAnimator").onTextShowed.AddListener(dialogueManager.TypeWriterFinishedCallback);
 		TimeManager timeManager = UnityEngine.Object.FindObjectOfType<TimeManager>();
-		int frame = 0;
-		for (; frame < 40000 && (gameState.hubState.scheduledTimePass > 0 || GameFlowManager.Instance.InputLockLevel != InputLockLevel.UNLOCKED); frame++)
+		for (int frame = 0; frame < maxFrames; frame++)
 		{
+			if (done())
+				return true;
 			if (dialogueManager.dialogueActive)
 				Press("End turn");
 			else if (timeManager.TimePassagePopupUp)
 				timeManager.HideTimePassagePopup();
 			EngineLoop.Step();
 		}
-		Assert.True(frame < 40000);
+		return false;
+	}
+
+	public static void RunThroughTheHubsDays(GameState gameState)
+	{
+		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Hub && SceneLoader.Instance.IsSceneLoaded, 200000));
+		Assert.True(RunReadingThrough(() => gameState.hubState.scheduledTimePass == 0 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 40000));
+	}
+
+	public static MenuHeader OpenMenu(MenuHeader.eMenu menu)
+	{
+		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
+		menuHeader.ToggleMenuToggle((int)menu);
+		menuHeader.SwapToMenu((int)menu);
+		Assert.Equal(menu, menuHeader.DisplayedMenu);
+		Assert.True(RunReadingThrough(() => GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		return menuHeader;
 	}
 
 	// From a new game's first day through the first patient's run, its segment skipped, back to the Hub.
-	public static GameState FirstRunSkippedBackToTheHub(GameStart start)
+	public static GameState FirstRunSkippedBackToTheHub(GameStart start) => FirstRunSkippedBackToTheHub(start.NewGameToTheFirstDay(), _ => { });
+
+	// The same, with what the player does in the run before the skip.
+	public static GameState FirstRunSkippedBackToTheHub(GameState gameState, Action<TurnBasedEncounterManager> inTheRun)
 	{
-		GameState gameState = start.NewGameToTheFirstDay();
-		TransposeTheFirstPatient();
+		inTheRun(TransposeTheFirstPatient());
 		Press("Pause");
 		UnityEngine.Object.FindObjectOfType<FTUESkipper>().SkipCurrentTutorial();
 		ObjectiveClosureMenu closureMenu = UIManager.Instance.objectiveClosureMenu;
@@ -73,5 +95,104 @@ public class HubContentTests : IDisposable
 	public void Dispose()
 	{
 		_start.Dispose();
+	}
+
+	private const string MARSH = "8a4d7e23-1f6b-4f0e-b2c8-6e9a3d5c1b42";
+
+	// Broadcasts: the return from the first run unlocks the map's messages and its area events, one of which has spawned by itself
+	// on an area; in the map's broadcast tab, the message that needs a witness account is refused without one, and the free one,
+	// broadcast, starts its area event on an area.
+	[Fact]
+	public void AFreeBroadcastStartsItsAreaEventAndOneWithoutItsConsumableIsRefused()
+	{
+		GameState gameState = HubFlow.FirstRunSkippedBackToTheHub(_start);
+		Assert.Contains(gameState.hubState.areaStates.Values, x => x.currentAreaEvents.ContainsKey("Unrest"));
+
+		HubFlow.OpenMenu(MenuHeader.eMenu.MAP);
+		MapMainMenu mapMainMenu = UnityEngine.Object.FindObjectOfType<MapMainMenu>();
+		Field<UnityEngine.UI.Toggle>(mapMainMenu, "_broadcastToggle").isOn = true;
+		mapMainMenu.SwitchSubMenu(1);
+		BroadcastSubMenu broadcastSubMenu = UnityEngine.Object.FindObjectOfType<BroadcastSubMenu>();
+		Dictionary<BroadcastMessageData, BroadcastMessageItem> items = Field<Dictionary<BroadcastMessageData, BroadcastMessageItem>>(broadcastSubMenu, "_messageItems");
+		UnityEngine.UI.Button broadcastButton = Field<UnityEngine.UI.Button>(broadcastSubMenu, "_broadcastButton");
+
+		BroadcastMessageItem evidence = items.Single(x => x.Key.Id == "Broadcast_Evidence").Value;
+		Assert.True(evidence.gameObject.activeSelf);
+		Assert.False(evidence.IsAvailable);
+		evidence.OnMessageItemClicked();
+		Assert.False(broadcastButton.interactable);
+
+		items.Single(x => x.Key.Id == "Broadcast_Rumour").Value.OnMessageItemClicked();
+		Assert.True(broadcastButton.interactable);
+		broadcastSubMenu.BroadcastMessage();
+		Assert.Contains(gameState.hubState.areaStates.Values, x => x.currentAreaEvents.ContainsKey("Gathering"));
+		Assert.DoesNotContain(gameState.hubState.areaStates.Values, x => x.currentAreaEvents.ContainsKey("Investigation"));
+	}
+
+	// Storytelling: on the third day, once back from the first run (here the day of the trip to the marsh), the day's storytelling
+	// event plays its dialogue, which read through completes the day's event.
+	[Fact]
+	public void TheThirdDaysStorytellingEventPlaysItsDialogue()
+	{
+		GameState gameState = HubFlow.FirstRunSkippedBackToTheHub(_start);
+		HubFlow.OpenMenu(MenuHeader.eMenu.MAP);
+		AreaMapMenu areaMapMenu = UnityEngine.Object.FindObjectOfType<AreaMapMenu>();
+		areaMapMenu.OnNodeClick(MARSH);
+		areaMapMenu.TravelToSelectedArea();
+		DialogueManager dialogueManager = UnityEngine.Object.FindObjectOfType<DialogueManager>();
+		Assert.True(EngineLoop.RunUntil(() => dialogueManager.dialogueActive, 20000));
+		Assert.Equal(3, UnityEngine.Object.FindObjectOfType<TimeManager>().GetDay());
+		Assert.DoesNotContain("Day3Storytelling", gameState.progressionState.completedEventIds);
+		Assert.True(HubFlow.RunReadingThrough(() => !dialogueManager.dialogueActive && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		Assert.Contains("Day3Storytelling", gameState.progressionState.completedEventIds);
+	}
+
+	// The tutorial: opening the patients menu for the first time shows its tooltip, which the key that moves on closes, saving the
+	// step as done.
+	[Fact]
+	public void OpeningThePatientsMenuShowsItsTutorialTooltip()
+	{
+		GameState gameState = _start.NewGameToTheFirstDay();
+		FTUETooltip tooltip = UnityEngine.Object.FindObjectOfType<FTUETooltip>();
+		HubFlow.OpenMenu(MenuHeader.eMenu.PATIENTS);
+		Assert.True(EngineLoop.RunUntil(() => tooltip.IsDisplayed, 2000));
+		Assert.Equal("ftueTooltip_OpenedPatientsMenu_title", Field<TMPro.TextMeshProUGUI>(tooltip, "_titleTm").text);
+
+		Press("End turn");
+		Assert.True(EngineLoop.RunUntil(() => !tooltip.IsDisplayed, 2000));
+		Assert.Contains("Opened patients menu", gameState.progressionState.completedFTUEEvents);
+	}
+
+	// Research: the first Wretch met in the first run unlocks its log, whose first goal the run, won, reaches; back in the Hub, the logs' research update
+	// waits for its claim, which gives the goal's ankh.
+	[Fact]
+	public void AResearchGoalsRewardIsClaimedFromTheLogs()
+	{
+		GameState gameState = HubFlow.FirstRunSkippedBackToTheHub(_start.NewGameToTheFirstDay(), tbeManager =>
+		{
+			MapManager mapManager = Field<MapManager>(UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>(), "_mapManager");
+			MapRoom startRoom = mapManager.GetCurrentRoom();
+			Position2D exit = startRoom.GetExitTiles(startRoom.OutgoingExits.First(x => mapManager.GetRoom(x.Value).ExploreRoomEvents.Count == 0).Key)[0];
+			PointAt(exit);
+			Press("Confirm");
+			if (Player.Position != exit && PlayerController.RaycastedMovementTile == exit)
+				Press("Confirm");
+			Assert.True(EngineLoop.RunUntil(() => Player.Position == exit && IsPlayersTurnOpen(tbeManager), 20000));
+			EngineLoop.RunFrames(60);
+			Press("Leave room");
+			Assert.True(RunClosingIntros(() => mapManager.GetCurrentRoom() != startRoom && !tbeManager.IsOutOfCombat && IsPlayersTurnOpen(tbeManager), 200000));
+		});
+		TransposerLogManager logManager = UnityEngine.Object.FindObjectOfType<TransposerLogManager>();
+		TransposerLogEntry wretch = logManager.GetLogEntryById("Wretch");
+		Assert.Equal(1, wretch.CurrentResearchLevel);
+		int ankhs = gameState.characterState.ankhInventory.GetItemIdCount("Dull Ankh");
+
+		// The claim of the logs menu's research update panel.
+		Assert.True(logManager.HasNewResearchUnlock());
+		logManager.ClaimRewards();
+
+		Assert.Equal(ankhs + 1, gameState.characterState.ankhInventory.GetItemIdCount("Dull Ankh"));
+		Assert.Equal(1, wretch.LastResearchedLevel);
+		Assert.False(logManager.HasNewResearchUnlock());
 	}
 }
