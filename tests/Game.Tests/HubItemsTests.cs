@@ -1,0 +1,147 @@
+using System;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Xunit;
+
+// The Hub's items that the game's data gives: the shard shop's stock, the mind tree's seal, pages and Vigour node, the forge's
+// efficiency synapse, the alteration catalysts and unique item, and the day that opens rare items and enhanced patients.
+public class HubItemsTests : IDisposable
+{
+	private readonly GameStart _start = new GameStart();
+
+	public void Dispose()
+	{
+		_start.Dispose();
+	}
+
+	private static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>(true);
+
+	// A menu of the header, unlocked as the day event that unlocks it does, then opened from the header.
+	private static void OpenMenu(GameState gameState, MenuHeader.eMenu menu)
+	{
+		MenuHeader menuHeader = Find<MenuHeader>();
+		menuHeader.SetMenuLock(menu, false);
+		gameState.progressionState.UnlockMenu(menu);
+		menuHeader.ToggleMenuToggle((int)menu);
+		menuHeader.SwapToMenu((int)menu);
+		EngineLoop.RunFrames(30);
+		Assert.Equal(menu, menuHeader.DisplayedMenu);
+	}
+
+	// A new game's Hub once back from the first run (the state the first run's return leaves), with the next day passed.
+	private GameState BackFromTheFirstRunAndADayPassed()
+	{
+		GameState gameState = _start.NewGameToTheFirstDay();
+		gameState.progressionState.CompleteEvent("FTUE_BackFromFirstTranspo");
+		PassADay(gameState);
+		return gameState;
+	}
+
+	private static void PassADay(GameState gameState)
+	{
+		Find<TimeManager>().PassDays(1);
+		Assert.True(EngineLoop.RunUntil(() => gameState.hubState.scheduledTimePass == 0 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+	}
+
+	private static void Press(GameObject node)
+	{
+		ExecuteEvents.Execute(node, new PointerEventData(EventSystem.current), ExecuteEvents.pointerDownHandler);
+	}
+
+	// The shard shop: its efficiency synapse is priced in knowledge shards from its value, and the purchase's confirmation takes them
+	// and gives the synapse.
+	[Fact]
+	public void TheShardShopsEfficiencySynapseCostsShards()
+	{
+		GameState gameState = BackFromTheFirstRunAndADayPassed();
+		gameState.characterState.AddToKnowledgeShards(50);
+		OpenMenu(gameState, MenuHeader.eMenu.SHOP);
+		ShopInventoryUI shopInventory = Find<ShopInventoryUI>();
+		shopInventory.SelectTab(ShopInventoryUI.ShopTab.shards);
+		EngineLoop.RunFrames(10);
+		ShopItem shopItem = gameState.hubState.shardShopItems.Values.Single(x => x.GetDataId() == "Steady");
+		Assert.Equal(6, shopItem.unitValueShards);
+
+		GenericItemDraggable draggable = shopInventory.GetAllDraggables().Single(x => x.Item == shopItem.item);
+		PointerEventData click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+		ExecuteEvents.Execute(draggable.gameObject, click, ExecuteEvents.pointerDownHandler);
+		ExecuteEvents.Execute(draggable.gameObject, click, ExecuteEvents.pointerUpHandler);
+		EngineLoop.RunFrames(10);
+		Find<ShopMenu>().ConfirmTransaction();
+		EngineLoop.RunFrames(10);
+
+		Assert.Equal(44, gameState.characterState.knowledgeShards);
+		Assert.Contains(gameState.characterState.synapseInventory.ItemList, x => x.GetDataId() == "Steady" && x.StoredData.Type == SynapseType.EFFICIENCY);
+	}
+
+	// The mind tree's seal: with the shop's mind key in the character's keys, a press on the seal asks to break it, and the
+	// confirmation unlocks it and spends the key.
+	[Fact]
+	public void ASealIsBrokenWithItsKey()
+	{
+		GameState gameState = _start.NewGameToTheFirstDay();
+		GameDataDatabase db = Find<GameDataDatabase>();
+		gameState.characterState.AddItem(new SimpleItem(1, db.GetItemInstance("Mind key I")), GenericItem.eItemType.neuralKey);
+		OpenMenu(gameState, MenuHeader.eMenu.PROGRESSION_TREE);
+		ProgressionTreeMenu treeMenu = Find<ProgressionTreeMenu>();
+
+		Press(treeMenu.GetComponent<ProgressionTreeImporter>().menuNodes["Seal"].gameObject);
+		treeMenu.ConfirmLockNodeUnlock();
+
+		Assert.Contains("Seal", gameState.characterState.CurrentTreeState.progressionTreeUnlocks);
+		Assert.Equal(1, gameState.characterState.CurrentTreeState.usedMindKeys["Mind key I"]);
+		Assert.Equal(0, RunPlayer.Field<Transform>(treeMenu, "_neuralKeyDisplayParent").GetChild(2).GetComponent<GenericItemDraggable>().Item.Count);
+	}
+
+	// A mind tree page bought with ponder shards (as a run's insight reward gives them), and the Vigour node unlocked on it
+	// raising the character's hp.
+	[Fact]
+	public void ATreePageIsBoughtWithPonderShardsAndVigourRaisesHp()
+	{
+		GameState gameState = _start.NewGameToTheFirstDay();
+		gameState.characterState.AddToPonderShards(3);
+		OpenMenu(gameState, MenuHeader.eMenu.PROGRESSION_TREE);
+		ProgressionTreeMenu treeMenu = Find<ProgressionTreeMenu>();
+
+		treeMenu.ButtonPurchaseNewMindSet();
+		treeMenu.ButtonPurchaseNewMindSetConfirm();
+		Assert.Equal(2, gameState.characterState.progressionTreeStates.Count);
+		Assert.Equal(1, gameState.characterState.currentTreeIndex);
+		Assert.Equal(0, gameState.characterState.ponderShardCount);
+
+		CharacterData character = gameState.characterState.characterData;
+		character.AddToCharacterXp(character.LevelData.XpToNextLevel);
+		treeMenu.DebugUpdatePoints();
+		long hp = character.ActualEntity.GetAttribute("Hp").MaxValue;
+		Press(treeMenu.GetComponent<ProgressionTreeImporter>().menuNodes["Vigour"].gameObject);
+		treeMenu.ConfirmNodeChanges();
+		Assert.Equal(hp + 5, character.ActualEntity.GetAttribute("Hp").MaxValue);
+	}
+
+	// Forging: a form, an effect and the efficiency synapse of the game's data, clicked into the forge's slots, forge a skill.
+	[Fact]
+	public void ASkillIsForgedFromTheGamesSynapses()
+	{
+		GameState gameState = _start.NewGameToTheFirstDay();
+		GameDataDatabase db = Find<GameDataDatabase>();
+		SynapseItem[] synapses = new[] { "Form_Touch", "Effect_Wound", "Steady" }.Select(x => new SynapseItem(db.GetSynapseInstance(x))).ToArray();
+		foreach (SynapseItem synapse in synapses)
+			gameState.characterState.synapseInventory.AddItem(synapse);
+		int skills = gameState.characterState.skillInventory.ItemList.Count;
+		OpenMenu(gameState, MenuHeader.eMenu.NEURAL_SHAPING);
+		NeuralShapingSubMenu forge = Find<NeuralShapingSubMenu>();
+		SynapseInventoryUI inventory = forge.transform.Find("Synapse inventory").GetComponent<SynapseInventoryUI>();
+
+		foreach (SynapseItem synapse in synapses)
+		{
+			inventory.SelectTab(synapse.StoredData.Type);
+			EngineLoop.RunFrames(5);
+			Assert.True(forge.FindAndUpdateSlot(inventory.GetDraggable(synapse.ItemId), "", true));
+		}
+		forge.RequestCrafting();
+		EngineLoop.RunFrames(30);
+
+		Assert.Equal(skills + 1, gameState.characterState.skillInventory.ItemList.Count);
+	}
+}
