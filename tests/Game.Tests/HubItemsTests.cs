@@ -144,4 +144,39 @@ public class HubItemsTests : IDisposable
 
 		Assert.Equal(skills + 1, gameState.characterState.skillInventory.ItemList.Count);
 	}
+
+	// The day after the first run's return (three days on): rare items unlocked, challenge level 1 opened and the Dockhand, a
+	// patient that can be enhanced, arrived; the patients menu raises its challenge level to 1 and transposes it, into a map
+	// whose depth 1 holds the enhanced runs' explore event.
+	[Fact]
+	public void ALevelOneRunOfTheEnhancedPatientStarts()
+	{
+		GameState gameState = _start.NewGameToTheFirstDay();
+		gameState.progressionState.CompleteEvent("FTUE_BackFromFirstTranspo");
+		gameState.progressionState.hasFinishedFirstMap = true;
+		for (int day = 0; day < 4 && !gameState.progressionState.progressionUnlocks.HasCompleted("Rare items"); day++)
+			PassADay(gameState);
+		Assert.True(gameState.progressionState.progressionUnlocks.HasCompleted("Rare items"));
+		Assert.Equal(1, gameState.progressionState.neuralActivityEnhancerLevel);
+
+		OpenMenu(gameState, MenuHeader.eMenu.PATIENTS);
+		PatientsMenu patientsMenu = Find<PatientsMenu>();
+		int index = 0;
+		while (patientsMenu.GetPatient(index).Id != "Dockhand")
+			index++;
+		patientsMenu.TogglePatientIndex(index);
+		EngineLoop.RunFrames(10);
+		patientsMenu.ButtonEnhanceUp();
+		patientsMenu.TransposeButton();
+		if (RunPlayer.Field<GameObject>(patientsMenu, "_patientDifficultyWarningPopup").activeSelf)
+			patientsMenu.TransposeButton();
+		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Transposition && SceneLoader.Instance.IsSceneLoaded, 200000));
+
+		TranspositionOrchestrator orchestrator = Find<TranspositionOrchestrator>();
+		Assert.True(RunPlayer.RunClosingIntros(() => orchestrator.TBEManager?.EntityInTurn != null && RunPlayer.IsPlayersTurnOpen(orchestrator.TBEManager), 200000));
+
+		Assert.Equal(1, gameState.transpositionData.patient.MapData.neuralActivityEnhanceLevel);
+		MapManager mapManager = RunPlayer.Field<MapManager>(orchestrator, "_mapManager");
+		Assert.Contains(mapManager.GetMap().GetRooms(), x => x.ExploreRoomEvents.Any(e => e.Id == "Generic_EmotionTumor_1"));
+	}
 }
