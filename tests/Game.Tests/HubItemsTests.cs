@@ -179,4 +179,65 @@ public class HubItemsTests : IDisposable
 		MapManager mapManager = RunPlayer.Field<MapManager>(orchestrator, "_mapManager");
 		Assert.Contains(mapManager.GetMap().GetRooms(), x => x.ExploreRoomEvents.Any(e => e.Id == "Generic_EmotionTumor_1"));
 	}
+
+	// The alteration recipe that the tab lists for a recipe id, chosen as its click chooses it.
+	private static void ChooseAndCook(GearAlterationSubMenu alterationMenu, string recipeId)
+	{
+		GearAlterationRecipeItem recipe = UnityEngine.Object.FindObjectsOfType<GearAlterationRecipeItem>()
+			.Single(x => RunPlayer.Field<IAlterationRecipe>(x, "_trackedRecipe")?.GetRecipeId() == recipeId);
+		Assert.True(recipe.IsAvailable);
+		recipe.OnRecipeItemClicked();
+		alterationMenu.ConfirmAlteration();
+		EngineLoop.RunFrames(10);
+	}
+
+	// Alteration with the game's materials: on an uncommon coat (rolled once rare items are open), Engrave and Efface pick its
+	// modifier in the affix selection and Reforge rerolls it, for still catalysts (as a run's insight rewards give them); then
+	// Sanctify gives the Dockhand's unique coat (its run's reward) the coat's modifiers, consuming it.
+	[Fact]
+	public void AlterationRecipesCookWithStillCatalystsAndSanctifyTheUniqueCoat()
+	{
+		GameState gameState = _start.NewGameToTheFirstDay();
+		gameState.progressionState.progressionUnlocks.Complete("Rare items");
+		GameDataDatabase db = Find<GameDataDatabase>();
+		GearItem coat = (GearItem)db.proceduralGenerationSo.GenerateItemRewards(Tier.T0, 0, 1, GenericItem.eItemType.gear, -1, 0, 0, null, null,
+			new System.Collections.Generic.List<ConstrainedItemGenerationParams> { new ConstrainedItemGenerationParams(GenericItem.eItemType.gear, "Thin coat", 1) })[0].GetData();
+		Assert.Equal(Quality.UNCOMMON, coat.GetQuality());
+		Reward dockhandReward = db.GetPatientInstance("Dockhand").MapData.mapReward;
+		dockhandReward.InitializeUniqueItemData(gameState.progressionState, db, Find<AffixInterpreter>(), db.proceduralGenerationSo);
+		GearItem unique = (GearItem)dockhandReward.items.Single().GetData();
+		Assert.True(unique.IsUnique());
+		gameState.characterState.AddItem(coat, GenericItem.eItemType.gear);
+		gameState.characterState.AddItem(unique, GenericItem.eItemType.gear);
+		gameState.characterState.AddItem(new SimpleItem(5, db.GetItemInstance("Still catalyst")), GenericItem.eItemType.fusionCatalyst);
+		gameState.characterState.AddToCurrency(11000);
+		OpenMenu(gameState, MenuHeader.eMenu.GEAR);
+		GearMainMenu gearMainMenu = Find<GearMainMenu>();
+		gearMainMenu.ClickSubMenuTab(1);
+		gearMainMenu.SwitchSubMenu(1);
+		EngineLoop.RunFrames(10);
+		GearAlterationSubMenu alterationMenu = Find<GearAlterationSubMenu>();
+		PointerEventData click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+		GearItemDraggable coatDraggable = Array.Find(UnityEngine.Object.FindObjectsOfType<GearItemDraggable>(), x => x.Item == coat && !x.IsInSlot);
+		coatDraggable.OnPointerDown(click);
+		coatDraggable.OnPointerUp(click);
+		EngineLoop.RunFrames(10);
+
+		AffixData modifier = coat.StoredData.AffixData.First(x => x.displaysInTooltip);
+		ChooseAndCook(alterationMenu, "Engrave");
+		Assert.True(modifier.engraved);
+		ChooseAndCook(alterationMenu, "Efface");
+		Assert.False(modifier.engraved);
+		ChooseAndCook(alterationMenu, "Reforge");
+		Assert.DoesNotContain(modifier, coat.StoredData.AffixData);
+		Assert.Equal(11000 - 2500 - 1000 - 1250, gameState.characterState.currency);
+		Assert.Equal(1, gameState.characterState.fusionCatalystInventory.GetItemIdCount("Still catalyst"));
+
+		alterationMenu.SetGearToAlter(unique);
+		alterationMenu.SetGearToSanctify(coat);
+		ChooseAndCook(alterationMenu, "Sanctify");
+		Assert.Contains(unique.StoredData.AffixData, x => x.sanctified);
+		Assert.DoesNotContain(gameState.characterState.gearInventory.ItemList, x => x.ItemId == coat.ItemId);
+		Assert.Equal(0, gameState.characterState.fusionCatalystInventory.GetItemIdCount("Still catalyst"));
+	}
 }
