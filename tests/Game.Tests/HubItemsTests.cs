@@ -1,0 +1,243 @@
+using System;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using Xunit;
+
+// The Hub's items that the game's data gives: the shard shop's stock, the mind tree's seal, pages and Vigour node, the forge's
+// efficiency synapse, the alteration catalysts and unique item, and the day that opens rare items and enhanced patients.
+public class HubItemsTests : IDisposable
+{
+	private readonly GameStart _start = new GameStart();
+
+	public void Dispose()
+	{
+		_start.Dispose();
+	}
+
+	private static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>(true);
+
+	// A menu of the header, unlocked as the day event that unlocks it does, then opened from the header.
+	private static void OpenMenu(GameState gameState, MenuHeader.eMenu menu)
+	{
+		MenuHeader menuHeader = Find<MenuHeader>();
+		menuHeader.SetMenuLock(menu, false);
+		gameState.progressionState.UnlockMenu(menu);
+		menuHeader.ToggleMenuToggle((int)menu);
+		menuHeader.SwapToMenu((int)menu);
+		EngineLoop.RunFrames(30);
+		Assert.Equal(menu, menuHeader.DisplayedMenu);
+	}
+
+	// A new game's Hub once back from the first run (the state the first run's return leaves), with the next day passed.
+	private GameState BackFromTheFirstRunAndADayPassed()
+	{
+		GameState gameState = _start.NewGameToTheFirstDay();
+		gameState.progressionState.CompleteEvent("FTUE_BackFromFirstTranspo");
+		PassADay(gameState);
+		return gameState;
+	}
+
+	private static void PassADay(GameState gameState)
+	{
+		Find<TimeManager>().PassDays(1);
+		Assert.True(EngineLoop.RunUntil(() => gameState.hubState.scheduledTimePass == 0 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+	}
+
+	private static void Press(GameObject node)
+	{
+		ExecuteEvents.Execute(node, new PointerEventData(EventSystem.current), ExecuteEvents.pointerDownHandler);
+	}
+
+	// The shard shop: its efficiency synapse is priced in knowledge shards from its value, and the purchase's confirmation takes them
+	// and gives the synapse.
+	[Fact]
+	public void TheShardShopsEfficiencySynapseCostsShards()
+	{
+		GameState gameState = BackFromTheFirstRunAndADayPassed();
+		gameState.characterState.AddToKnowledgeShards(50);
+		OpenMenu(gameState, MenuHeader.eMenu.SHOP);
+		ShopInventoryUI shopInventory = Find<ShopInventoryUI>();
+		shopInventory.SelectTab(ShopInventoryUI.ShopTab.shards);
+		EngineLoop.RunFrames(10);
+		ShopItem shopItem = gameState.hubState.shardShopItems.Values.Single(x => x.GetDataId() == "Steady");
+		Assert.Equal(6, shopItem.unitValueShards);
+
+		GenericItemDraggable draggable = shopInventory.GetAllDraggables().Single(x => x.Item == shopItem.item);
+		PointerEventData click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+		ExecuteEvents.Execute(draggable.gameObject, click, ExecuteEvents.pointerDownHandler);
+		ExecuteEvents.Execute(draggable.gameObject, click, ExecuteEvents.pointerUpHandler);
+		EngineLoop.RunFrames(10);
+		Find<ShopMenu>().ConfirmTransaction();
+		EngineLoop.RunFrames(10);
+
+		Assert.Equal(44, gameState.characterState.knowledgeShards);
+		Assert.Contains(gameState.characterState.synapseInventory.ItemList, x => x.GetDataId() == "Steady" && x.StoredData.Type == SynapseType.EFFICIENCY);
+	}
+
+	// The mind tree's seal: with the shop's mind key in the character's keys, a press on the seal asks to break it, and the
+	// confirmation unlocks it and spends the key.
+	[Fact]
+	public void ASealIsBrokenWithItsKey()
+	{
+		GameState gameState = _start.NewGameToTheFirstDay();
+		GameDataDatabase db = Find<GameDataDatabase>();
+		gameState.characterState.AddItem(new SimpleItem(1, db.GetItemInstance("Mind key I")), GenericItem.eItemType.neuralKey);
+		OpenMenu(gameState, MenuHeader.eMenu.PROGRESSION_TREE);
+		ProgressionTreeMenu treeMenu = Find<ProgressionTreeMenu>();
+
+		Press(treeMenu.GetComponent<ProgressionTreeImporter>().menuNodes["Seal"].gameObject);
+		treeMenu.ConfirmLockNodeUnlock();
+
+		Assert.Contains("Seal", gameState.characterState.CurrentTreeState.progressionTreeUnlocks);
+		Assert.Equal(1, gameState.characterState.CurrentTreeState.usedMindKeys["Mind key I"]);
+		Assert.Equal(0, RunPlayer.Field<Transform>(treeMenu, "_neuralKeyDisplayParent").GetChild(2).GetComponent<GenericItemDraggable>().Item.Count);
+	}
+
+	// A mind tree page bought with ponder shards (as a run's insight reward gives them), and the Vigour node unlocked on it
+	// raising the character's hp.
+	[Fact]
+	public void ATreePageIsBoughtWithPonderShardsAndVigourRaisesHp()
+	{
+		GameState gameState = _start.NewGameToTheFirstDay();
+		gameState.characterState.AddToPonderShards(3);
+		OpenMenu(gameState, MenuHeader.eMenu.PROGRESSION_TREE);
+		ProgressionTreeMenu treeMenu = Find<ProgressionTreeMenu>();
+
+		treeMenu.ButtonPurchaseNewMindSet();
+		treeMenu.ButtonPurchaseNewMindSetConfirm();
+		Assert.Equal(2, gameState.characterState.progressionTreeStates.Count);
+		Assert.Equal(1, gameState.characterState.currentTreeIndex);
+		Assert.Equal(0, gameState.characterState.ponderShardCount);
+
+		CharacterData character = gameState.characterState.characterData;
+		character.AddToCharacterXp(character.LevelData.XpToNextLevel);
+		treeMenu.DebugUpdatePoints();
+		long hp = character.ActualEntity.GetAttribute("Hp").MaxValue;
+		Press(treeMenu.GetComponent<ProgressionTreeImporter>().menuNodes["Vigour"].gameObject);
+		treeMenu.ConfirmNodeChanges();
+		Assert.Equal(hp + 5, character.ActualEntity.GetAttribute("Hp").MaxValue);
+	}
+
+	// Forging: a form, an effect and the efficiency synapse of the game's data, clicked into the forge's slots, forge a skill.
+	[Fact]
+	public void ASkillIsForgedFromTheGamesSynapses()
+	{
+		GameState gameState = _start.NewGameToTheFirstDay();
+		GameDataDatabase db = Find<GameDataDatabase>();
+		SynapseItem[] synapses = new[] { "Form_Touch", "Effect_Wound", "Steady" }.Select(x => new SynapseItem(db.GetSynapseInstance(x))).ToArray();
+		foreach (SynapseItem synapse in synapses)
+			gameState.characterState.synapseInventory.AddItem(synapse);
+		int skills = gameState.characterState.skillInventory.ItemList.Count;
+		OpenMenu(gameState, MenuHeader.eMenu.NEURAL_SHAPING);
+		NeuralShapingSubMenu forge = Find<NeuralShapingSubMenu>();
+		SynapseInventoryUI inventory = forge.transform.Find("Synapse inventory").GetComponent<SynapseInventoryUI>();
+
+		foreach (SynapseItem synapse in synapses)
+		{
+			inventory.SelectTab(synapse.StoredData.Type);
+			EngineLoop.RunFrames(5);
+			Assert.True(forge.FindAndUpdateSlot(inventory.GetDraggable(synapse.ItemId), "", true));
+		}
+		forge.RequestCrafting();
+		EngineLoop.RunFrames(30);
+
+		Assert.Equal(skills + 1, gameState.characterState.skillInventory.ItemList.Count);
+	}
+
+	// The day after the first run's return (three days on): rare items unlocked, challenge level 1 opened and the Dockhand, a
+	// patient that can be enhanced, arrived; the patients menu raises its challenge level to 1 and transposes it, into a map
+	// whose depth 1 holds the enhanced runs' explore event.
+	[Fact]
+	public void ALevelOneRunOfTheEnhancedPatientStarts()
+	{
+		GameState gameState = _start.NewGameToTheFirstDay();
+		gameState.progressionState.CompleteEvent("FTUE_BackFromFirstTranspo");
+		gameState.progressionState.hasFinishedFirstMap = true;
+		for (int day = 0; day < 4 && !gameState.progressionState.progressionUnlocks.HasCompleted("Rare items"); day++)
+			PassADay(gameState);
+		Assert.True(gameState.progressionState.progressionUnlocks.HasCompleted("Rare items"));
+		Assert.Equal(1, gameState.progressionState.neuralActivityEnhancerLevel);
+
+		OpenMenu(gameState, MenuHeader.eMenu.PATIENTS);
+		PatientsMenu patientsMenu = Find<PatientsMenu>();
+		int index = 0;
+		while (patientsMenu.GetPatient(index).Id != "Dockhand")
+			index++;
+		patientsMenu.TogglePatientIndex(index);
+		EngineLoop.RunFrames(10);
+		patientsMenu.ButtonEnhanceUp();
+		patientsMenu.TransposeButton();
+		if (RunPlayer.Field<GameObject>(patientsMenu, "_patientDifficultyWarningPopup").activeSelf)
+			patientsMenu.TransposeButton();
+		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Transposition && SceneLoader.Instance.IsSceneLoaded, 200000));
+
+		TranspositionOrchestrator orchestrator = Find<TranspositionOrchestrator>();
+		Assert.True(RunPlayer.RunClosingIntros(() => orchestrator.TBEManager?.EntityInTurn != null && RunPlayer.IsPlayersTurnOpen(orchestrator.TBEManager), 200000));
+
+		Assert.Equal(1, gameState.transpositionData.patient.MapData.neuralActivityEnhanceLevel);
+		MapManager mapManager = RunPlayer.Field<MapManager>(orchestrator, "_mapManager");
+		Assert.Contains(mapManager.GetMap().GetRooms(), x => x.ExploreRoomEvents.Any(e => e.Id == "Generic_EmotionTumor_1"));
+	}
+
+	// The alteration recipe that the tab lists for a recipe id, chosen as its click chooses it.
+	private static void ChooseAndCook(GearAlterationSubMenu alterationMenu, string recipeId)
+	{
+		GearAlterationRecipeItem recipe = UnityEngine.Object.FindObjectsOfType<GearAlterationRecipeItem>()
+			.Single(x => RunPlayer.Field<IAlterationRecipe>(x, "_trackedRecipe")?.GetRecipeId() == recipeId);
+		Assert.True(recipe.IsAvailable);
+		recipe.OnRecipeItemClicked();
+		alterationMenu.ConfirmAlteration();
+		EngineLoop.RunFrames(10);
+	}
+
+	// Alteration with the game's materials: on an uncommon coat (rolled once rare items are open), Engrave and Efface pick its
+	// modifier in the affix selection and Reforge rerolls it, for still catalysts (as a run's insight rewards give them); then
+	// Sanctify gives the Dockhand's unique coat (its run's reward) the coat's modifiers, consuming it.
+	[Fact]
+	public void AlterationRecipesCookWithStillCatalystsAndSanctifyTheUniqueCoat()
+	{
+		GameState gameState = _start.NewGameToTheFirstDay();
+		gameState.progressionState.progressionUnlocks.Complete("Rare items");
+		GameDataDatabase db = Find<GameDataDatabase>();
+		GearItem coat = (GearItem)db.proceduralGenerationSo.GenerateItemRewards(Tier.T0, 0, 1, GenericItem.eItemType.gear, -1, 0, 0, null, null,
+			new System.Collections.Generic.List<ConstrainedItemGenerationParams> { new ConstrainedItemGenerationParams(GenericItem.eItemType.gear, "Thin coat", 1) })[0].GetData();
+		Assert.Equal(Quality.UNCOMMON, coat.GetQuality());
+		Reward dockhandReward = db.GetPatientInstance("Dockhand").MapData.mapReward;
+		dockhandReward.InitializeUniqueItemData(gameState.progressionState, db, Find<AffixInterpreter>(), db.proceduralGenerationSo);
+		GearItem unique = (GearItem)dockhandReward.items.Single().GetData();
+		Assert.True(unique.IsUnique());
+		gameState.characterState.AddItem(coat, GenericItem.eItemType.gear);
+		gameState.characterState.AddItem(unique, GenericItem.eItemType.gear);
+		gameState.characterState.AddItem(new SimpleItem(5, db.GetItemInstance("Still catalyst")), GenericItem.eItemType.fusionCatalyst);
+		gameState.characterState.AddToCurrency(11000);
+		OpenMenu(gameState, MenuHeader.eMenu.GEAR);
+		GearMainMenu gearMainMenu = Find<GearMainMenu>();
+		gearMainMenu.ClickSubMenuTab(1);
+		gearMainMenu.SwitchSubMenu(1);
+		EngineLoop.RunFrames(10);
+		GearAlterationSubMenu alterationMenu = Find<GearAlterationSubMenu>();
+		PointerEventData click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+		GearItemDraggable coatDraggable = Array.Find(UnityEngine.Object.FindObjectsOfType<GearItemDraggable>(), x => x.Item == coat && !x.IsInSlot);
+		coatDraggable.OnPointerDown(click);
+		coatDraggable.OnPointerUp(click);
+		EngineLoop.RunFrames(10);
+
+		AffixData modifier = coat.StoredData.AffixData.First(x => x.displaysInTooltip);
+		ChooseAndCook(alterationMenu, "Engrave");
+		Assert.True(modifier.engraved);
+		ChooseAndCook(alterationMenu, "Efface");
+		Assert.False(modifier.engraved);
+		ChooseAndCook(alterationMenu, "Reforge");
+		Assert.DoesNotContain(modifier, coat.StoredData.AffixData);
+		Assert.Equal(11000 - 2500 - 1000 - 1250, gameState.characterState.currency);
+		Assert.Equal(1, gameState.characterState.fusionCatalystInventory.GetItemIdCount("Still catalyst"));
+
+		alterationMenu.SetGearToAlter(unique);
+		alterationMenu.SetGearToSanctify(coat);
+		ChooseAndCook(alterationMenu, "Sanctify");
+		Assert.Contains(unique.StoredData.AffixData, x => x.sanctified);
+		Assert.DoesNotContain(gameState.characterState.gearInventory.ItemList, x => x.ItemId == coat.ItemId);
+		Assert.Equal(0, gameState.characterState.fusionCatalystInventory.GetItemIdCount("Still catalyst"));
+	}
+}
