@@ -258,6 +258,7 @@ public class FTUESkipper : MonoBehaviour
         var scheduledTimePass = (3 - _gameState.hubState.timeState.currentDay);
         
         _gameState.hubState.scheduledTimePass = scheduledTimePass;
+        _pauseMenu.Continue();
         SceneLoader.Instance.LoadScene(SceneLoader.eScene.Hub, true);
     }
 

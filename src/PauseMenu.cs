@@ -51,6 +51,13 @@ public class PauseMenu : Menu
         SceneLoader.Instance.LoadScene(SceneLoader.eScene.MainMenu);
     }
 
+    // The give up button's handler: the run in progress is abandoned as lost, through the death panel.
+    public void GiveUp()
+    {
+        Hide();
+        FindObjectOfType<DeathPanel>(true).GiveUpFromPauseMenu();
+    }
+
     public void ToggleSkipFtueSectionButton(bool isShown)
     {
         _skipFtueSectionButton.gameObject.SetActive(isShown);

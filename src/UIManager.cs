@@ -1345,6 +1345,7 @@ public class UIManager : Singleton<UIManager> {
         inspectEntityWidget.Initialize(transposerLogManager, uiGraphicsSo, aveo, EffectTooltipWidget, iconsSo, cameraMovementManager, gameDataDb, proceduralGenerationSo, gameState);
         merchantMenu.Initialize();
         objectiveClosureMenu.Initialize(gameState, postProcessManager, audioManager);
+        objectiveClosureMenu.Attach(aveo);
     }
 
     public void DisplayFailure() {
