@@ -8,6 +8,7 @@ using UnityEngine;
 /// </summary>
 public class TranspositionInventoryUI : InventoryUI<GenericItem, GenericItemDraggable>, ISubject, ICallbackSubject
 {
+    [SerializeField] private GameObject _menuObject;
     [SerializeField] private UIGraphicsScriptableObject _uiGraphics;
     [SerializeField] private RectTransform _synapseTooltipTransform;
     [SerializeField] private RectTransform _gearTooltipTransform;
@@ -18,6 +19,8 @@ public class TranspositionInventoryUI : InventoryUI<GenericItem, GenericItemDrag
     private GameState _gameState;
     private List<IObserver> _observers = new List<IObserver>();
     private ICallbackObserver _callbackObserver;
+
+    public bool IsUp => _menuObject.activeSelf;
 
     public SynapseTooltipWidget synapseTooltip { get; private set; }
     public GearTooltipWidget gearTooltip { get; private set; }
@@ -72,6 +75,26 @@ public class TranspositionInventoryUI : InventoryUI<GenericItem, GenericItemDrag
     {
         _gameState.transpositionData.transpositionInventoryState.RemoveItem(item);
         ResetAndInstantiate();
+    }
+
+    /// <summary>
+    /// Shows the bag, or hides it and its tooltips when it is up.
+    /// </summary>
+    public void Toggle()
+    {
+        if (IsUp)
+        {
+            Hide();
+            return;
+        }
+
+        _menuObject.SetActive(true);
+    }
+
+    public void Hide()
+    {
+        HideAllTooltips();
+        _menuObject.SetActive(false);
     }
 
     public List<GenericItemDraggable> GetInventoryLootDraggables()

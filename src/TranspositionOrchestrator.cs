@@ -361,14 +361,14 @@ public class TranspositionOrchestrator : MonoBehaviour, ICallbackSubject
     /// <summary>
     /// The player is a copy of the saved character, so what happens during the run does not
     /// change the saved one; it carries the equipped skills, and the awakened ones are kept aside
-    /// for the skill widget and the awakening toggle.
+    /// in the same order (an empty slot has neither) for the awakening toggle and the simulator.
     /// </summary>
     private TranspositionActor CreatePlayerEntity()
     {
         CharacterState characterState = _gameState.characterState;
         TranspositionActor playerEntity = characterState.characterData.ActualEntity.Clone(false, false);
         playerEntity.OverrideSkills(characterState.GetEntitySkills());
-        characterState.awakenedSkillsInTransposition = characterState.GetEntityAugmentedSkills();
+        characterState.awakenedSkillsInTransposition = characterState.GetEntityAugmentedSkills().FindAll(x => x != null);
         return playerEntity;
     }
 

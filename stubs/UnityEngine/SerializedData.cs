@@ -7,7 +7,7 @@
 // documented public members of the engine's and packages' types, such as a dropdown's "options"; a placeholder's engine component, such as a
 // "LineRenderer" with its "positions", under the component's name; "activeSelf": false for an object the scene saved hidden); an entry of art (a Sprite, a Texture2D...) is a
 // blank placeholder of that "name". A reference to the scene's object of a type of the game's is the name of that type (such as "PatientsMenu"),
-// since a scene holds one of each here. Where one scene's object of a type holds other values than the rest,
+// since a scene holds one of each here; a Transform or GameObject field named so gets that object's own. Where one scene's object of a type holds other values than the rest,
 // Assets/Serialized/<SceneName>/<Type>.json, if there is one, is read for an object of that scene instead of <Type>.json.
 using System;
 using System.Collections;
@@ -102,12 +102,14 @@ namespace UnityEngine
             return null;
         }
 
-        // The scene's object (or the shared asset) of the game's type of that name, as a scene holds one of each of those here.
+        // The scene's object (or the shared asset) of the game's type of that name, as a scene holds one of each of those here; for a Transform or
+        // GameObject field, that object's transform or GameObject.
         static Object Reference(Type type, string typeName, string path)
         {
-            foreach (Object o in EngineLoop.FindAll(type, true))
+            bool holder = type == typeof(Transform) || type == typeof(GameObject);
+            foreach (Object o in EngineLoop.FindAll(holder ? typeof(Component) : type, true))
                 if (o.GetType().Name == typeName)
-                    return o;
+                    return !holder ? o : type == typeof(Transform) ? ((Component)o).transform : ((Component)o).gameObject;
             Debug.LogWarning(path + ": no " + typeName + " for a reference to a " + type.Name);
             return null;
         }

@@ -234,7 +234,9 @@ namespace Mitevel.Transposition
 
         public Skill.SkillAvailability IsCurrentSkillCastable(int skillIndex, bool isLimitless = false)
         {
-            return IsCurrentSkillCastable(_skills[skillIndex], isLimitless);
+            // An empty slot (-1) holds no skill to cast.
+            Skill skill = GetSkill(skillIndex);
+            return skill == null ? Skill.SkillAvailability.inCooldown : IsCurrentSkillCastable(skill, isLimitless);
         }
 
         /// <summary>

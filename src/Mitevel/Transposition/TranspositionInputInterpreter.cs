@@ -219,6 +219,10 @@ namespace Mitevel.Transposition
             {
                 _glossaryMenu.Display();
             }
+            else if (input == _inputLabels["Inventory"])
+            {
+                _uiManager.transpositionInventoryUi.Toggle();
+            }
 
             // The player's own inputs only act while the game is unlocked and the tutorial allows
             // them; the controller itself ignores them out of its turn.

@@ -1,0 +1,111 @@
+using System;
+using System.IO;
+using System.Linq;
+using Mitevel.Basics;
+using Mitevel.Transposition;
+using UnityEngine;
+using Xunit;
+using static RunPlayer;
+
+// The run's tools as the program joins them: the skill keys, the inventory, the combat log, the simulator and the
+// prototype menu.
+public class RunToolsTests : IDisposable
+{
+	private readonly GameStart _start = new GameStart();
+
+	public void Dispose()
+	{
+		_start.Dispose();
+	}
+
+	// From a new game, the patients menu transposes the first patient; the player walks onto an exit of the start room
+	// and leaves it for the next room, whose fight starts, to the player's first open turn there.
+	private static TurnBasedEncounterManager IntoTheFirstPatientsFight()
+	{
+		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
+		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
+		menuHeader.SwapToMenu((int)MenuHeader.eMenu.PATIENTS);
+		EngineLoop.RunFrames(30);
+		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
+		patientsMenu.TogglePatientIndex(0);
+		patientsMenu.TransposeButton();
+		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Transposition && SceneLoader.Instance.IsSceneLoaded, 200000));
+		TranspositionOrchestrator orchestrator = UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>();
+		Assert.True(RunClosingIntros(() => orchestrator.TBEManager?.EntityInTurn != null && IsPlayersTurnOpen(orchestrator.TBEManager), 200000));
+		TurnBasedEncounterManager tbeManager = orchestrator.TBEManager;
+
+		MapManager mapManager = Field<MapManager>(orchestrator, "_mapManager");
+		MapRoom room = mapManager.GetCurrentRoom();
+		Position2D exitTile = room.GetExitTiles(room.OutgoingExits.Keys.First())[0];
+		PointAt(exitTile);
+		Press("Confirm");
+		if (Player.Position != exitTile && PlayerController.RaycastedMovementTile == exitTile)
+			Press("Confirm");
+		Assert.True(EngineLoop.RunUntil(() => Player.Position == exitTile && IsPlayersTurnOpen(tbeManager), 20000));
+		EngineLoop.RunFrames(60);
+		Press("Leave room");
+		Assert.True(RunClosingIntros(() => mapManager.GetCurrentRoom() != room && !tbeManager.IsOutOfCombat && IsPlayersTurnOpen(tbeManager), 200000));
+		return tbeManager;
+	}
+
+	// The key of an empty skill slot (the new game's build fills the first slots only) picks nothing and throws nothing;
+	// the first slot's key still picks its skill.
+	[Fact]
+	public void AnEmptySkillSlotsKeyPicksNoSkill()
+	{
+		_start.NewGameToTheFirstDay();
+		IntoTheFirstPatientsFight();
+		TextWriter console = Console.Error;
+		var log = new StringWriter();
+		Console.SetError(log);
+		try
+		{
+			Press("Use skill 11");
+		}
+		finally
+		{
+			Console.SetError(console);
+		}
+		Assert.DoesNotContain("Exception", log.ToString());
+		Assert.Equal(-1, PlayerController.CurrentSkillModifier);
+		Press("Use skill 1");
+		Assert.Equal(0, PlayerController.CurrentSkillModifier);
+	}
+
+	// The inventory's key shows the run's bag and hides it again; the HUD's inventory button does the same.
+	[Fact]
+	public void TheInventoryKeyAndButtonShowAndHideTheRunsBag()
+	{
+		_start.NewGameToTheFirstDay();
+		IntoTheFirstPatientsFight();
+		TranspositionInventoryUI inventory = UIManager.Instance.transpositionInventoryUi;
+		Assert.False(inventory.IsUp);
+		Press("Inventory");
+		Assert.True(inventory.IsUp);
+		Press("Inventory");
+		Assert.False(inventory.IsUp);
+		UIManager.Instance.OnToggleInventoryButtonClick();
+		Assert.True(inventory.IsUp);
+	}
+
+	// The combat log writes the fight's lines into its text, under the mask that its key hides and shows; on the player's
+	// death it stands under the death panel.
+	[Fact]
+	public void TheCombatLogShowsTheFightsLinesAndItsKeyHidesThem()
+	{
+		_start.NewGameToTheFirstDay();
+		IntoTheFirstPatientsFight();
+		CombatLog combatLog = UIManager.Instance.combatLog;
+		Transform mask = Field<Transform>(combatLog, "_mask");
+		Assert.NotEqual(Field<Transform>(combatLog, "_deadParent"), mask);
+		Assert.NotEmpty(Field<TMPro.TextMeshProUGUI>(combatLog, "_textMesh").text.Trim());
+		Assert.True(mask.gameObject.activeSelf);
+		Press("Combat log");
+		Assert.False(mask.gameObject.activeSelf);
+		Press("Combat log");
+		Assert.True(mask.gameObject.activeSelf);
+
+		combatLog.SetDeathParenting();
+		Assert.Same(UIManager.Instance.deathPanel.transform, combatLog.transform.parent);
+	}
+}
