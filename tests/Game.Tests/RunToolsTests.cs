@@ -108,4 +108,80 @@ public class RunToolsTests : IDisposable
 		combatLog.SetDeathParenting();
 		Assert.Same(UIManager.Instance.deathPanel.transform, combatLog.transform.parent);
 	}
+
+	// From a new game into the first patient's transposition, whose pause menu's skip skips the whole tutorial and loads
+	// the Hub, whose days pass (the dialogues read through, the new day's popup closed) until the Hub is open.
+	private GameState SkipTheTutorial()
+	{
+		GameState gameState = _start.NewGameToTheFirstDay();
+		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
+		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
+		menuHeader.SwapToMenu((int)MenuHeader.eMenu.PATIENTS);
+		EngineLoop.RunFrames(30);
+		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
+		patientsMenu.TogglePatientIndex(0);
+		patientsMenu.TransposeButton();
+		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Transposition && SceneLoader.Instance.IsSceneLoaded, 200000));
+		TranspositionOrchestrator orchestrator = UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>();
+		Assert.True(RunClosingIntros(() => orchestrator.TBEManager?.EntityInTurn != null && IsPlayersTurnOpen(orchestrator.TBEManager), 200000));
+		Press("Pause");
+		UnityEngine.Object.FindObjectOfType<FTUESkipper>().SkipAllTutorial();
+
+		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Hub && SceneLoader.Instance.IsSceneLoaded, 200000));
+		DialogueManager dialogueManager = UnityEngine.Object.FindObjectOfType<DialogueManager>();
+		Field<Febucci.UI.TextAnimatorPlayer>(dialogueManager, "_textAnimator").onTextShowed.AddListener(dialogueManager.TypeWriterFinishedCallback);
+		TimeManager timeManager = UnityEngine.Object.FindObjectOfType<TimeManager>();
+		int frame = 0;
+		for (; frame < 40000 && (gameState.hubState.scheduledTimePass > 0 || GameFlowManager.Instance.InputLockLevel != InputLockLevel.UNLOCKED); frame++)
+		{
+			if (dialogueManager.dialogueActive)
+				Press("End turn");
+			else if (timeManager.TimePassagePopupUp)
+				timeManager.HideTimePassagePopup();
+			EngineLoop.Step();
+		}
+		Assert.True(frame < 40000);
+		return gameState;
+	}
+
+	// Past the first patient (here by the tutorial's skip), the days' pass unlocks the simulator: the forge's skills tab
+	// shows its button clickable, whose click starts a simulation with the control panel up. Its limitless toggle takes
+	// the awakened skills off cooldown, its health buttons bring the player and the dummies to full health.
+	[Fact]
+	public void TheSimulatorUnlocksAfterTheFirstPatientAndItsToolsWork()
+	{
+		GameState gameState = SkipTheTutorial();
+		Assert.True(gameState.progressionState.progressionUnlocks.HasCompleted("Simulator"));
+		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
+		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.NEURAL_SHAPING);
+		menuHeader.SwapToMenu((int)MenuHeader.eMenu.NEURAL_SHAPING);
+		EngineLoop.RunFrames(30);
+		ForgeAndSkillMenu menu = UnityEngine.Object.FindObjectOfType<ForgeAndSkillMenu>(true);
+		menu.ClickSubMenuTab(1);
+		menu.SwitchSubMenu(1);
+		EngineLoop.RunFrames(10);
+		SkillSubMenu skillMenu = UnityEngine.Object.FindObjectOfType<SkillSubMenu>(true);
+		Assert.True(skillMenu.IsUp);
+		Assert.True(Field<UnityEngine.UI.Button>(skillMenu, "_simulatorButton").interactable);
+
+		skillMenu.EnterSimulator();
+		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Transposition && SceneLoader.Instance.IsSceneLoaded, 200000));
+		TurnBasedEncounterManager tbeManager = UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>().TBEManager;
+		Assert.True(RunClosingIntros(() => tbeManager?.EntityInTurn != null && IsPlayersTurnOpen(tbeManager), 200000));
+		SimulatorControlPanel panel = UnityEngine.Object.FindObjectOfType<SimulatorControlPanel>(true);
+		Assert.True(Field<GameObject>(panel, "_controlPanel").activeSelf);
+
+		panel.OnLimitlessToggled(true);
+		Assert.True(gameState.transpositionData.IsSimulatorLimitless());
+		Assert.All(gameState.characterState.awakenedSkillsInTransposition, x => Assert.Equal(0, x.CurrentCooldown));
+
+		panel.SetPlayerAt1HP();
+		var hp = Player.GetAttribute("Hp");
+		Assert.True(hp.CurrentValue < hp.MaxValue);
+		panel.SetPlayerToFullHealth();
+		Assert.Equal(hp.MaxValue, hp.CurrentValue);
+		TranspositionActor dummy = tbeManager.GetEnemyActors().First();
+		panel.SetDummiesToFullHealth();
+		Assert.Equal(dummy.GetAttribute("Hp").MaxValue, dummy.GetAttribute("Hp").CurrentValue);
+	}
 }
