@@ -227,7 +227,10 @@ public class TranspositionOrchestrator : MonoBehaviour, ICallbackSubject
             yield return new WaitUntil(() => hasPrototypeBeenValidated);
 
             _playerEntity = PlayerEntityAccessor.Instance.GetPlayerEntity();
-            _mindMap = _mapGenerationManager.GeneratePremadeMap();
+            string map = _mapGenerationManager.mapToInstantiate;
+            _mindMap = map.Contains(PrototypeMenu.PROCEDURAL)
+                ? _mapGenerationManager.GenerateProceduralMap(GeneratePrototypeMapInformation(map))
+                : _mapGenerationManager.GeneratePremadeMap();
         }
         else
         {
@@ -390,6 +393,30 @@ public class TranspositionOrchestrator : MonoBehaviour, ICallbackSubject
     }
 
     /// <summary>
+    /// The prototype menu's generated maps: easy, medium and hard take the first three tiers'
+    /// difficulty and, as the generation's debug maps do, a random objective of the tier (described
+    /// by its type), whose target's sub-biomes the map holds.
+    /// </summary>
+    private MapInformationData GeneratePrototypeMapInformation(string map)
+    {
+        Tier tier = map == PrototypeMenu.PROCEDURAL_HARD ? Tier.T2 : map == PrototypeMenu.PROCEDURAL_MEDIUM ? Tier.T1 : Tier.T0;
+        MapInformationData information = new MapInformationData();
+        information.averageDifficultyScore = _procGenSo.GetRandomTierDifficulty(tier);
+        information.hiddenDifficultyScore = information.averageDifficultyScore;
+        information.averageRewardScore = information.averageDifficultyScore;
+        information.factionCompatibility = Faction.other | Faction.scavengers | Faction.faceless | Faction.remnants | Faction.mushrooms | Faction.chimaera | Faction.constructs;
+        information.mapReward = new Reward();
+        information.mapName = map;
+        information.mapObjective = _mapGenerationManager.DebugGenerateRandomMapObjective(tier, information.biome);
+        information.mapObjective.objectiveDesc = LocUtility.Instance.GetLocStringText("objectiveDesc_" + information.mapObjective.objectiveType);
+        string target = information.mapObjective.objectiveType == TranspositionObjective.ObjectiveType.KillEntities
+            ? System.Linq.Enumerable.FirstOrDefault(information.mapObjective.targetEntities.Keys) : information.mapObjective.bossId;
+        information.subBiomes = string.IsNullOrEmpty(target) ? _biomeSo.GetRandomCompatibleSubBiomes(information.biome)
+            : _gameDataDatabase.GetEntityOrActorInstance(target).SignatureSubBiomes;
+        return information;
+    }
+
+    /// <summary>
     /// The plain managers take each other, so they are all initialized once all of them exist.
     /// </summary>
     private void InitializeManagers()
@@ -445,11 +472,12 @@ public class TranspositionOrchestrator : MonoBehaviour, ICallbackSubject
         _audioAmbientManager.Initialize(_audioManager, _mapManager, _gameDataDatabase, _transpositionObjectivesManager);
         _stuntPopup.Initialize(_gameState, _deathManager, TBEManager, _mapManager, _uiManager.InsightGaugeWidget, _transpositionObjectivesManager);
         _uiManager.InsightGaugeWidget.Initialize(_mapManager);
+        // The logs menu lists the manager's entries, which a run started without the Hub has yet to make.
+        _transposerLogManager.Initialize(_gameState, _affixInterpreter);
         _uiManager.transposerLogsMenu.Initialize(_transposerLogManager, _audioManager, _gameDataDatabase, null, _descriptionParser, null,
             _gameState, _mapManager);
 
         _descriptionParser.InitializeTranspositionManagers(TBEManager);
-        _transposerLogManager.Initialize(_gameState, _affixInterpreter);
         _ftueObserver.Initialize(null, _gameState, _storytellingEventManager, _mapManager, _transposerLogManager);
         _ftueSkipper.Initialize(_gameState, _transpositionObjectivesManager, _ftueTooltip, _gameDataDatabase);
     }

@@ -184,4 +184,35 @@ public class RunToolsTests : IDisposable
 		panel.SetDummiesToFullHealth();
 		Assert.Equal(dummy.GetAttribute("Hp").MaxValue, dummy.GetAttribute("Hp").CurrentValue);
 	}
+
+	// The Transposition scene started without a game (from the main menu, before any save) shows the prototype menu: it
+	// lists the maps and the builds that the data shows there with the generated maps and the custom build; a generated
+	// map and a custom build of two skills, picked and played, start a run on a generated map whose player holds them.
+	[Fact]
+	public void ThePrototypeMenuListsMapsAndBuildsAndStartsAGeneratedMapWithACustomBuild()
+	{
+		_start.ToMainMenu();
+		SceneLoader.Instance.LoadScene(SceneLoader.eScene.Transposition);
+		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Transposition && SceneLoader.Instance.IsSceneLoaded, 200000));
+		PrototypeMenu menu = UnityEngine.Object.FindObjectOfType<PrototypeMenu>(true);
+		Assert.True(EngineLoop.RunUntil(() => Field<GameObject>(menu, "menuObject").activeSelf, 20000));
+		var maps = Field<System.Collections.Generic.Dictionary<string, UnityEngine.UI.Toggle>>(menu, "mapToggles");
+		var builds = Field<System.Collections.Generic.Dictionary<string, UnityEngine.UI.Toggle>>(menu, "buildToggles");
+		Assert.Contains("Simulation", maps.Keys);
+		Assert.Contains(PrototypeMenu.PROCEDURAL_EASY, maps.Keys);
+		Assert.Contains("Eiris", builds.Keys);
+
+		maps[PrototypeMenu.PROCEDURAL_EASY].isOn = true;
+		builds["Custom"].isOn = true;
+		DebugSkillSelectionMenu skills = UnityEngine.Object.FindObjectOfType<DebugSkillSelectionMenu>(true);
+		skills.toggles["Auto-attack"].isOn = true;
+		skills.toggles["Strike"].isOn = true;
+		menu.OnPressingPlay();
+		TranspositionOrchestrator orchestrator = UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>();
+		Assert.True(RunClosingIntros(() => orchestrator.TBEManager?.EntityInTurn != null && IsPlayersTurnOpen(orchestrator.TBEManager), 200000));
+		Assert.False(Field<GameObject>(menu, "menuObject").activeSelf);
+		Assert.Equal("Player custom", Player.Id);
+		Assert.Equal(new[] { "Auto-attack", "Strike" }, Player.GetSkills().Select(x => x.Id).OrderBy(x => x));
+		Assert.True(Field<MapManager>(orchestrator, "_mapManager").GetMap().GetRooms().Count > 1);
+	}
 }
