@@ -1,0 +1,218 @@
+using System;
+using System.IO;
+using System.Linq;
+using Mitevel.Basics;
+using Mitevel.Transposition;
+using UnityEngine;
+using Xunit;
+using static RunPlayer;
+
+// The run's tools as the program joins them: the skill keys, the inventory, the combat log, the simulator and the
+// prototype menu.
+public class RunToolsTests : IDisposable
+{
+	private readonly GameStart _start = new GameStart();
+
+	public void Dispose()
+	{
+		_start.Dispose();
+	}
+
+	// From a new game, the patients menu transposes the first patient; the player walks onto an exit of the start room
+	// and leaves it for the next room, whose fight starts, to the player's first open turn there.
+	private static TurnBasedEncounterManager IntoTheFirstPatientsFight()
+	{
+		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
+		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
+		menuHeader.SwapToMenu((int)MenuHeader.eMenu.PATIENTS);
+		EngineLoop.RunFrames(30);
+		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
+		patientsMenu.TogglePatientIndex(0);
+		patientsMenu.TransposeButton();
+		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Transposition && SceneLoader.Instance.IsSceneLoaded, 200000));
+		TranspositionOrchestrator orchestrator = UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>();
+		Assert.True(RunClosingIntros(() => orchestrator.TBEManager?.EntityInTurn != null && IsPlayersTurnOpen(orchestrator.TBEManager), 200000));
+		TurnBasedEncounterManager tbeManager = orchestrator.TBEManager;
+
+		MapManager mapManager = Field<MapManager>(orchestrator, "_mapManager");
+		MapRoom room = mapManager.GetCurrentRoom();
+		Position2D exitTile = room.GetExitTiles(room.OutgoingExits.Keys.First())[0];
+		PointAt(exitTile);
+		Press("Confirm");
+		if (Player.Position != exitTile && PlayerController.RaycastedMovementTile == exitTile)
+			Press("Confirm");
+		Assert.True(EngineLoop.RunUntil(() => Player.Position == exitTile && IsPlayersTurnOpen(tbeManager), 20000));
+		EngineLoop.RunFrames(60);
+		Press("Leave room");
+		Assert.True(RunClosingIntros(() => mapManager.GetCurrentRoom() != room && !tbeManager.IsOutOfCombat && IsPlayersTurnOpen(tbeManager), 200000));
+		return tbeManager;
+	}
+
+	// The key of an empty skill slot (the new game's build fills the first slots only) picks nothing and throws nothing;
+	// the first slot's key still picks its skill.
+	[Fact]
+	public void AnEmptySkillSlotsKeyPicksNoSkill()
+	{
+		_start.NewGameToTheFirstDay();
+		IntoTheFirstPatientsFight();
+		TextWriter console = Console.Error;
+		var log = new StringWriter();
+		Console.SetError(log);
+		try
+		{
+			Press("Use skill 11");
+		}
+		finally
+		{
+			Console.SetError(console);
+		}
+		Assert.DoesNotContain("Exception", log.ToString());
+		Assert.Equal(-1, PlayerController.CurrentSkillModifier);
+		Press("Use skill 1");
+		Assert.Equal(0, PlayerController.CurrentSkillModifier);
+	}
+
+	// The inventory's key shows the run's bag and hides it again; the HUD's inventory button does the same.
+	[Fact]
+	public void TheInventoryKeyAndButtonShowAndHideTheRunsBag()
+	{
+		_start.NewGameToTheFirstDay();
+		IntoTheFirstPatientsFight();
+		TranspositionInventoryUI inventory = UIManager.Instance.transpositionInventoryUi;
+		Assert.False(inventory.IsUp);
+		Press("Inventory");
+		Assert.True(inventory.IsUp);
+		Press("Inventory");
+		Assert.False(inventory.IsUp);
+		UIManager.Instance.OnToggleInventoryButtonClick();
+		Assert.True(inventory.IsUp);
+	}
+
+	// The combat log writes the fight's lines into its text, under the mask that its key hides and shows; on the player's
+	// death it stands under the death panel.
+	[Fact]
+	public void TheCombatLogShowsTheFightsLinesAndItsKeyHidesThem()
+	{
+		_start.NewGameToTheFirstDay();
+		IntoTheFirstPatientsFight();
+		CombatLog combatLog = UIManager.Instance.combatLog;
+		Transform mask = Field<Transform>(combatLog, "_mask");
+		Assert.NotEqual(Field<Transform>(combatLog, "_deadParent"), mask);
+		Assert.NotEmpty(Field<TMPro.TextMeshProUGUI>(combatLog, "_textMesh").text.Trim());
+		Assert.True(mask.gameObject.activeSelf);
+		Press("Combat log");
+		Assert.False(mask.gameObject.activeSelf);
+		Press("Combat log");
+		Assert.True(mask.gameObject.activeSelf);
+
+		combatLog.SetDeathParenting();
+		Assert.Same(UIManager.Instance.deathPanel.transform, combatLog.transform.parent);
+	}
+
+	// From a new game into the first patient's transposition, whose pause menu's skip skips the whole tutorial and loads
+	// the Hub, whose days pass (the dialogues read through, the new day's popup closed) until the Hub is open.
+	private GameState SkipTheTutorial()
+	{
+		GameState gameState = _start.NewGameToTheFirstDay();
+		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
+		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
+		menuHeader.SwapToMenu((int)MenuHeader.eMenu.PATIENTS);
+		EngineLoop.RunFrames(30);
+		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
+		patientsMenu.TogglePatientIndex(0);
+		patientsMenu.TransposeButton();
+		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Transposition && SceneLoader.Instance.IsSceneLoaded, 200000));
+		TranspositionOrchestrator orchestrator = UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>();
+		Assert.True(RunClosingIntros(() => orchestrator.TBEManager?.EntityInTurn != null && IsPlayersTurnOpen(orchestrator.TBEManager), 200000));
+		Press("Pause");
+		UnityEngine.Object.FindObjectOfType<FTUESkipper>().SkipAllTutorial();
+
+		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Hub && SceneLoader.Instance.IsSceneLoaded, 200000));
+		DialogueManager dialogueManager = UnityEngine.Object.FindObjectOfType<DialogueManager>();
+		Field<Febucci.UI.TextAnimatorPlayer>(dialogueManager, "_textAnimator").onTextShowed.AddListener(dialogueManager.TypeWriterFinishedCallback);
+		TimeManager timeManager = UnityEngine.Object.FindObjectOfType<TimeManager>();
+		int frame = 0;
+		for (; frame < 40000 && (gameState.hubState.scheduledTimePass > 0 || GameFlowManager.Instance.InputLockLevel != InputLockLevel.UNLOCKED); frame++)
+		{
+			if (dialogueManager.dialogueActive)
+				Press("End turn");
+			else if (timeManager.TimePassagePopupUp)
+				timeManager.HideTimePassagePopup();
+			EngineLoop.Step();
+		}
+		Assert.True(frame < 40000);
+		return gameState;
+	}
+
+	// Past the first patient (here by the tutorial's skip), the days' pass unlocks the simulator: the forge's skills tab
+	// shows its button clickable, whose click starts a simulation with the control panel up. Its limitless toggle takes
+	// the awakened skills off cooldown, its health buttons bring the player and the dummies to full health.
+	[Fact]
+	public void TheSimulatorUnlocksAfterTheFirstPatientAndItsToolsWork()
+	{
+		GameState gameState = SkipTheTutorial();
+		Assert.True(gameState.progressionState.progressionUnlocks.HasCompleted("Simulator"));
+		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
+		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.NEURAL_SHAPING);
+		menuHeader.SwapToMenu((int)MenuHeader.eMenu.NEURAL_SHAPING);
+		EngineLoop.RunFrames(30);
+		ForgeAndSkillMenu menu = UnityEngine.Object.FindObjectOfType<ForgeAndSkillMenu>(true);
+		menu.ClickSubMenuTab(1);
+		menu.SwitchSubMenu(1);
+		EngineLoop.RunFrames(10);
+		SkillSubMenu skillMenu = UnityEngine.Object.FindObjectOfType<SkillSubMenu>(true);
+		Assert.True(skillMenu.IsUp);
+		Assert.True(Field<UnityEngine.UI.Button>(skillMenu, "_simulatorButton").interactable);
+
+		skillMenu.EnterSimulator();
+		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Transposition && SceneLoader.Instance.IsSceneLoaded, 200000));
+		TurnBasedEncounterManager tbeManager = UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>().TBEManager;
+		Assert.True(RunClosingIntros(() => tbeManager?.EntityInTurn != null && IsPlayersTurnOpen(tbeManager), 200000));
+		SimulatorControlPanel panel = UnityEngine.Object.FindObjectOfType<SimulatorControlPanel>(true);
+		Assert.True(Field<GameObject>(panel, "_controlPanel").activeSelf);
+
+		panel.OnLimitlessToggled(true);
+		Assert.True(gameState.transpositionData.IsSimulatorLimitless());
+		Assert.All(gameState.characterState.awakenedSkillsInTransposition, x => Assert.Equal(0, x.CurrentCooldown));
+
+		panel.SetPlayerAt1HP();
+		var hp = Player.GetAttribute("Hp");
+		Assert.True(hp.CurrentValue < hp.MaxValue);
+		panel.SetPlayerToFullHealth();
+		Assert.Equal(hp.MaxValue, hp.CurrentValue);
+		TranspositionActor dummy = tbeManager.GetEnemyActors().First();
+		panel.SetDummiesToFullHealth();
+		Assert.Equal(dummy.GetAttribute("Hp").MaxValue, dummy.GetAttribute("Hp").CurrentValue);
+	}
+
+	// The Transposition scene started without a game (from the main menu, before any save) shows the prototype menu: it
+	// lists the maps and the builds that the data shows there with the generated maps and the custom build; a generated
+	// map and a custom build of two skills, picked and played, start a run on a generated map whose player holds them.
+	[Fact]
+	public void ThePrototypeMenuListsMapsAndBuildsAndStartsAGeneratedMapWithACustomBuild()
+	{
+		_start.ToMainMenu();
+		SceneLoader.Instance.LoadScene(SceneLoader.eScene.Transposition);
+		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Transposition && SceneLoader.Instance.IsSceneLoaded, 200000));
+		PrototypeMenu menu = UnityEngine.Object.FindObjectOfType<PrototypeMenu>(true);
+		Assert.True(EngineLoop.RunUntil(() => Field<GameObject>(menu, "menuObject").activeSelf, 20000));
+		var maps = Field<System.Collections.Generic.Dictionary<string, UnityEngine.UI.Toggle>>(menu, "mapToggles");
+		var builds = Field<System.Collections.Generic.Dictionary<string, UnityEngine.UI.Toggle>>(menu, "buildToggles");
+		Assert.Contains("Simulation", maps.Keys);
+		Assert.Contains(PrototypeMenu.PROCEDURAL_EASY, maps.Keys);
+		Assert.Contains("Eiris", builds.Keys);
+
+		maps[PrototypeMenu.PROCEDURAL_EASY].isOn = true;
+		builds["Custom"].isOn = true;
+		DebugSkillSelectionMenu skills = UnityEngine.Object.FindObjectOfType<DebugSkillSelectionMenu>(true);
+		skills.toggles["Auto-attack"].isOn = true;
+		skills.toggles["Strike"].isOn = true;
+		menu.OnPressingPlay();
+		TranspositionOrchestrator orchestrator = UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>();
+		Assert.True(RunClosingIntros(() => orchestrator.TBEManager?.EntityInTurn != null && IsPlayersTurnOpen(orchestrator.TBEManager), 200000));
+		Assert.False(Field<GameObject>(menu, "menuObject").activeSelf);
+		Assert.Equal("Player custom", Player.Id);
+		Assert.Equal(new[] { "Auto-attack", "Strike" }, Player.GetSkills().Select(x => x.Id).OrderBy(x => x));
+		Assert.True(Field<MapManager>(orchestrator, "_mapManager").GetMap().GetRooms().Count > 1);
+	}
+}
