@@ -1,0 +1,178 @@
+using System;
+using System.Linq;
+using Mitevel.Basics;
+using Mitevel.Transposition;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using static RunPlayer;
+
+// The Hub's menus as their scene data holds them, from the start: the header's menus, the patients menu's generated
+// patients and the victory menu's rewards that a generated patient offers.
+public class HubMenusTests : IDisposable
+{
+	private readonly GameStart _start = new GameStart();
+
+	public void Dispose()
+	{
+		_start.Dispose();
+	}
+
+	// The Hub's start as the player lets it run (the dialogues read through, the new day's popup closed), until it is open.
+	private static void RunThroughTheHubsStart(GameState gameState)
+	{
+		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Hub && SceneLoader.Instance.IsSceneLoaded, 200000));
+		DialogueManager dialogueManager = UnityEngine.Object.FindObjectOfType<DialogueManager>();
+		Field<Febucci.UI.TextAnimatorPlayer>(dialogueManager, "_textAnimator").onTextShowed.AddListener(dialogueManager.TypeWriterFinishedCallback);
+		TimeManager timeManager = UnityEngine.Object.FindObjectOfType<TimeManager>();
+		int frame = 0;
+		for (; frame < 40000 && (gameState.hubState.scheduledTimePass > 0 || GameFlowManager.Instance.InputLockLevel != InputLockLevel.UNLOCKED); frame++)
+		{
+			if (dialogueManager.dialogueActive)
+				Press("End turn");
+			else if (timeManager.TimePassagePopupUp)
+				timeManager.HideTimePassagePopup();
+			EngineLoop.Step();
+		}
+		Assert.True(frame < 40000);
+	}
+
+	// The patients menu, opened from the header, transposes the patient its toggle picks, to the player's first open turn.
+	private static TurnBasedEncounterManager Transpose(int patient)
+	{
+		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
+		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
+		menuHeader.SwapToMenu((int)MenuHeader.eMenu.PATIENTS);
+		EngineLoop.RunFrames(30);
+		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
+		Assert.True(Field<GameObject>(patientsMenu, "_menuObject").activeInHierarchy);
+		patientsMenu.TogglePatientIndex(patient);
+		patientsMenu.TransposeButton();
+		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Transposition && SceneLoader.Instance.IsSceneLoaded, 200000));
+		TranspositionOrchestrator orchestrator = UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>();
+		Assert.True(RunClosingIntros(() => orchestrator.TBEManager?.EntityInTurn != null && IsPlayersTurnOpen(orchestrator.TBEManager), 200000));
+		return orchestrator.TBEManager;
+	}
+
+	private static int Distance(Position2D a, Position2D b) => Math.Abs(a.x - b.x) + Math.Abs(a.y - b.y);
+
+	// The cursor over a tile and the move confirmed as the player does it (the first confirmation previews it).
+	private static void MoveTo(TurnBasedEncounterManager tbeManager, Position2D tile)
+	{
+		PointAt(tile);
+		Press("Confirm");
+		if (Player.Position != tile && PlayerController.RaycastedMovementTile == tile)
+			Press("Confirm");
+		EngineLoop.RunUntil(() => Player.Position == tile && IsPlayersTurnOpen(tbeManager), 2000);
+		EngineLoop.RunFrames(60);
+	}
+
+	// One turn of the player's: beside the nearest foe, its two skills on it, then the end of the turn (confirmed when nothing was spent).
+	private static void PlayATurn(TurnBasedEncounterManager tbeManager)
+	{
+		EngineLoop.RunUntil(() => IsPlayersTurnOpen(tbeManager), 2000);
+		TranspositionActor foe = tbeManager.GetEnemyActors().Where(x => !x.IsDead).OrderBy(x => Distance(x.Position, Player.Position)).First();
+		Position2D[] sides = { new Position2D(foe.Position.x - 1, foe.Position.y), new Position2D(foe.Position.x, foe.Position.y - 1),
+			new Position2D(foe.Position.x, foe.Position.y + 1), new Position2D(foe.Position.x + 1, foe.Position.y) };
+		foreach (Position2D side in sides.Where(x => x.x >= 0 && x.y >= 0 && tbeManager.GetAllEntities().All(e => e.Position != x)).OrderBy(x => Distance(x, Player.Position)))
+			if (Distance(foe.Position, Player.Position) > 1 && IsPlayersTurnOpen(tbeManager))
+				MoveTo(tbeManager, side);
+		foreach (string skill in new[] { "Use skill 1", "Use skill 2" })
+		{
+			if (foe.IsDead || Distance(foe.Position, Player.Position) > 1 || !IsPlayersTurnOpen(tbeManager))
+				break;
+			long hp = foe.GetAttribute("Hp").CurrentValue;
+			Press(skill);
+			PointAt(foe.Position);
+			Press("Confirm");
+			EngineLoop.RunUntil(() => (foe.IsDead || foe.GetAttribute("Hp").CurrentValue < hp) && (IsPlayersTurnOpen(tbeManager) || tbeManager.IsOutOfCombat), 2000);
+			EngineLoop.RunFrames(60);
+		}
+		if (!IsPlayersTurnOpen(tbeManager))
+			return;
+		int turn = tbeManager.CurrentTurn;
+		Press("End turn");
+		if (UIManager.Instance.GetEndTurnConfirmationPopup().IsActive())
+			Press("End turn");
+		Assert.True(RunClosingIntros(() => tbeManager.IsOutOfCombat || tbeManager.CurrentTurn > turn && IsPlayersTurnOpen(tbeManager), 200000));
+	}
+
+	// A generated patient won: past the tutorial's skip the Hub offers generated patients, whose reward is as many items
+	// as the generator gives (five); the patients menu transposes the first, whose objective is fought to its end room
+	// after room; the victory menu shows every reward item on a toggle, the player's picks on those toggles bring up its
+	// proceed button, which pays the currency and the picked items, and, past the patient's story, leads back to the Hub.
+	[Fact]
+	public void AGeneratedPatientsVictoryPaysItsPickedRewardsAndLeadsBackToTheHub()
+	{
+		GameState gameState = _start.NewGameToTheFirstDay();
+		Transpose(0);
+		Press("Pause");
+		UnityEngine.Object.FindObjectOfType<FTUESkipper>().SkipAllTutorial();
+		RunThroughTheHubsStart(gameState);
+		Patient patient = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true).GetPatient(0);
+		Assert.False(patient.IsUnique);
+		Assert.Equal(5, patient.MapData.mapReward.items.Count);
+		int currency = gameState.characterState.currency;
+
+		TurnBasedEncounterManager tbeManager = Transpose(0);
+		TranspositionOrchestrator orchestrator = UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>();
+		MapManager map = Field<MapManager>(orchestrator, "_mapManager");
+		TranspositionObjectivesManager objectives = Field<TranspositionObjectivesManager>(orchestrator, "_transpositionObjectivesManager");
+		for (int rooms = 0; rooms < 6 && !objectives.IsTranspositionComplete; rooms++)
+		{
+			// Out of the cleared room by an exit without a room event, into the next room's fight.
+			MapRoom room = map.GetCurrentRoom();
+			Position2D exit = room.GetExitTiles(room.OutgoingExits.OrderBy(x => map.GetRoom(x.Value).ExploreRoomEvents.Count).First().Key)[0];
+			MoveTo(tbeManager, exit);
+			Press("Leave room");
+			Assert.True(RunClosingIntros(() => map.GetCurrentRoom() != room && !tbeManager.IsOutOfCombat && IsPlayersTurnOpen(tbeManager), 200000));
+			for (int turns = 0; turns < 12 && tbeManager.GetEnemyActors().Any(x => !x.IsDead); turns++)
+				PlayATurn(tbeManager);
+			if (!objectives.IsTranspositionComplete)
+			{
+				Assert.True(EngineLoop.RunUntil(() => UIManager.Instance.roomCompletionRewardPanel.IsUp, 20000));
+				EngineLoop.RunFrames(300);
+				UIManager.Instance.roomCompletionRewardPanel.ChooseCard(0);
+				Assert.True(EngineLoop.RunUntil(() => GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+			}
+		}
+		Assert.True(objectives.IsTranspositionComplete);
+
+		ObjectiveClosureMenu closureMenu = UIManager.Instance.objectiveClosureMenu;
+		ObjectiveClosurePanel completionPanel = Field<ObjectiveClosurePanel>(closureMenu, "_completionPanel");
+		Assert.True(EngineLoop.RunUntil(() => Field<GameObject>(closureMenu, "_menuPanel").activeSelf && completionPanel.gameObject.activeSelf
+			&& Field<CanvasGroup>(completionPanel, "_buttonPanelCg").blocksRaycasts, 20000));
+		closureMenu.ButtonEndTranspositionSuccess();
+		VictoryMenu victoryMenu = UIManager.Instance.victoryMenu;
+		CanvasGroup button = Field<CanvasGroup>(victoryMenu, "_buttonCg");
+		// The prowess panel first, whose proceed button leads to the rewards.
+		Assert.True(EngineLoop.RunUntil(() => victoryMenu.IsVictoryMenuUp && Field<CanvasGroup>(victoryMenu, "_prowessCg").gameObject.activeInHierarchy
+			&& button.alpha == 1f && button.interactable, 20000));
+		victoryMenu.ProceedButton();
+		// The patient's rewards, faded in once their items are on the toggles.
+		Assert.True(EngineLoop.RunUntil(() => Field<CanvasGroup>(victoryMenu, "_rewardCg").gameObject.activeInHierarchy
+			&& Field<CanvasGroup>(victoryMenu, "_patientRewardCg").alpha == 1f, 20000));
+		System.Collections.Generic.List<Toggle> toggles = Field<System.Collections.Generic.List<Toggle>>(victoryMenu, "_rewardToggles");
+		Assert.Equal(5, toggles.Count);
+		Assert.All(toggles, x => Assert.True(x.gameObject.activeInHierarchy));
+		Reward reward = gameState.transpositionData.patient.MapData.mapReward;
+		// The player's picks, one click a toggle, as many as the menu shows to choose.
+		int picks = int.Parse(Field<TMPro.TextMeshProUGUI>(victoryMenu, "_rewardCount").text);
+		Assert.InRange(picks, 1, 5);
+		for (int i = 0; i < picks; i++)
+			toggles[i].isOn = true;
+		string[] picked = reward.GetSelectedRewards().Select(x => x.GetDataId()).ToArray();
+		Assert.Equal(picks, picked.Length);
+		Assert.True(EngineLoop.RunUntil(() => button.alpha == 1f && button.interactable, 20000));
+		victoryMenu.ProceedButton();
+		Assert.True(gameState.characterState.currency >= currency + reward.currency);
+		CharacterState character = gameState.characterState;
+		string[] owned = character.synapseInventory.ItemList.Select(x => x.GetDataId()).Concat(character.gearInventory.ItemList.Select(x => x.GetDataId()))
+			.Concat(character.ankhInventory.ItemList.Select(x => x.GetDataId())).Concat(character.fusionCatalystInventory.ItemList.Select(x => x.GetDataId())).ToArray();
+		Assert.All(picked, id => Assert.Contains(id, owned));
+		Assert.True(EngineLoop.RunUntil(() => Field<CanvasGroup>(victoryMenu, "_patientCg").gameObject.activeInHierarchy && button.alpha == 1f && button.interactable, 20000));
+		victoryMenu.ProceedButton();
+		RunThroughTheHubsStart(gameState);
+		Assert.Null(gameState.progressionState.currentTranspositionData);
+	}
+}
