@@ -147,13 +147,15 @@ public class HubItemsTests : IDisposable
 
 	// The day after the first run's return (three days on): rare items unlocked, challenge level 1 opened and the Dockhand, a
 	// patient that can be enhanced, arrived; the patients menu raises its challenge level to 1 and transposes it, into a map
-	// whose depth 1 holds the enhanced runs' explore event.
+	// whose depth 1 holds the enhanced runs' explore event, with an insight gauge that rewards ponder shards and catalysts.
 	[Fact]
 	public void ALevelOneRunOfTheEnhancedPatientStarts()
 	{
 		GameState gameState = _start.NewGameToTheFirstDay();
 		gameState.progressionState.CompleteEvent("FTUE_BackFromFirstTranspo");
 		gameState.progressionState.hasFinishedFirstMap = true;
+		// The tutorial's insight, which its end (or its skip) unlocks.
+		gameState.progressionState.progressionUnlocks.Complete("Insight");
 		for (int day = 0; day < 4 && !gameState.progressionState.progressionUnlocks.HasCompleted("Rare items"); day++)
 			PassADay(gameState);
 		Assert.True(gameState.progressionState.progressionUnlocks.HasCompleted("Rare items"));
@@ -178,6 +180,10 @@ public class HubItemsTests : IDisposable
 		Assert.Equal(1, gameState.transpositionData.patient.MapData.neuralActivityEnhanceLevel);
 		MapManager mapManager = RunPlayer.Field<MapManager>(orchestrator, "_mapManager");
 		Assert.Contains(mapManager.GetMap().GetRooms(), x => x.ExploreRoomEvents.Any(e => e.Id == "Generic_EmotionTumor_1"));
+		// The run's insight gauge (shown for this patient) offers the ponder shards and catalysts that its thresholds reward.
+		InsightThreshold[] thresholds = UIManager.Instance.InsightGaugeWidget.actualThresholds.ToArray();
+		Assert.Contains(thresholds, x => x.rewards.Any(r => r.itemType == GenericItem.eItemType.ponderShard && r.itemQty > 0));
+		Assert.Contains(thresholds, x => x.rewards.Any(r => r.itemId == "Still catalyst"));
 	}
 
 	// The alteration recipe that the tab lists for a recipe id, chosen as its click chooses it.
