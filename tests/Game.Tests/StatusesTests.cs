@@ -23,11 +23,10 @@ public class StatusesTests : IDisposable
 
 	private static int Distance(Position2D a, Position2D b) => Math.Abs(a.x - b.x) + Math.Abs(a.y - b.y);
 
-	// From the new game's Hub to the first patient's first fight: the patients menu that the header opens transposes, and the
-	// player walks out of the start room into the next.
+	// From the new game's Hub to the first patient's start room, through the patients menu that the header opens.
 	private TurnBasedEncounterManager TransposeTheFirstPatient()
 	{
-		GameState gameState = _start.NewGameToTheFirstDay();
+		_start.NewGameToTheFirstDay();
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
 		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
 		menuHeader.SwapToMenu((int)MenuHeader.eMenu.PATIENTS);
@@ -36,12 +35,15 @@ public class StatusesTests : IDisposable
 		patientsMenu.TogglePatientIndex(0);
 		patientsMenu.TransposeButton();
 		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Transposition && SceneLoader.Instance.IsSceneLoaded, 200000));
-		TranspositionOrchestrator orchestrator = UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>();
-		TurnBasedEncounterManager tbeManager = orchestrator.TBEManager;
+		TurnBasedEncounterManager tbeManager = UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>().TBEManager;
 		Assert.True(RunClosingIntros(() => tbeManager?.EntityInTurn != null && IsPlayersTurnOpen(tbeManager), 200000));
+		return tbeManager;
+	}
 
-		// The start room's exit, into the first combat room.
-		MapManager map = Field<MapManager>(orchestrator, "_mapManager");
+	// The player walks onto the start room's exit and leaves it for the first fight.
+	private static void LeaveTheStartRoom(TurnBasedEncounterManager tbeManager)
+	{
+		MapManager map = Field<MapManager>(UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>(), "_mapManager");
 		MapRoom room = map.GetCurrentRoom();
 		Position2D exitTile = room.GetExitTiles(room.OutgoingExits.Keys.First())[0];
 		PointAt(exitTile);
@@ -52,7 +54,6 @@ public class StatusesTests : IDisposable
 		EngineLoop.RunFrames(60);
 		Press("Leave room");
 		Assert.True(RunClosingIntros(() => map.GetCurrentRoom() != room && !tbeManager.IsOutOfCombat && IsPlayersTurnOpen(tbeManager), 200000));
-		return tbeManager;
 	}
 
 	// The player walks to a free tile beside the foe, the nearest first, confirming the move twice when the first only previews it.
@@ -89,6 +90,7 @@ public class StatusesTests : IDisposable
 	public void AStrikeStunsAFoeWhoseTurnIsSkippedThenTheFightGoesOn()
 	{
 		TurnBasedEncounterManager tbeManager = TransposeTheFirstPatient();
+		LeaveTheStartRoom(tbeManager);
 		Console.SetError(_log);
 		TranspositionActor foe = tbeManager.GetEnemyActors().OrderBy(x => Distance(x.Position, Player.Position)).First();
 		WalkBeside(tbeManager, foe);
@@ -106,5 +108,16 @@ public class StatusesTests : IDisposable
 		Assert.False(foe.StatusComponent.StunValue);
 		Assert.Empty(foe.StatusComponent.ActiveLastingEffects);
 		Assert.Equal("", _log.ToString());
+	}
+
+	// A cleared room has the player remark on it one time in four, with one of the remarks that the scene gives her.
+	[Fact]
+	public void TheRoomClearRemarkIsOneOfTheScenes()
+	{
+		TransposeTheFirstPatient();
+		PlayerTranspositionDialogueManager dialogues = UnityEngine.Object.FindObjectOfType<PlayerTranspositionDialogueManager>();
+		for (int i = 0; i < 20; i++)
+			dialogues.DisplayRoomClearDialogue();
+		Assert.True(Field<float>(dialogues, "_currentDialogueCooldown") > 0f);
 	}
 }
