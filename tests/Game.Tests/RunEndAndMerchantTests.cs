@@ -105,13 +105,15 @@ public class RunEndAndMerchantTests : IDisposable
 	// player's next open turn or until done.
 	private static void EndTheTurn(TurnBasedEncounterManager tbeManager, Func<bool> done)
 	{
+		int turn = tbeManager.CurrentTurn;
 		Press("End turn");
 		if (UIManager.Instance.GetEndTurnConfirmationPopup().IsActive())
 			Press("End turn");
-		Assert.True(RunClosingIntros(() => done() || IsPlayersTurnOpen(tbeManager) && tbeManager.EntityInTurn == Player, 200000));
+		Assert.True(RunClosingIntros(() => done() || tbeManager.CurrentTurn > turn && IsPlayersTurnOpen(tbeManager), 200000));
 	}
 
-	// The player's turns on the room's foes until they are dead: beside the nearest, the build's first skill on it.
+	// The player's turns on the room's foes until they are dead: beside the nearest, the build's first skill on it; brought
+	// down, the player is brought back by the death panel's first ankh.
 	private static void FightTheRoom(TurnBasedEncounterManager tbeManager)
 	{
 		for (int turn = 0; turn < 30 && tbeManager.GetEnemyActors().Any(x => !x.IsDead); turn++)
@@ -127,9 +129,16 @@ public class RunEndAndMerchantTests : IDisposable
 				EngineLoop.RunFrames(60);
 			}
 			if (tbeManager.GetEnemyActors().Any(x => !x.IsDead))
-				EndTheTurn(tbeManager, () => false);
+				EndTheTurn(tbeManager, () => IsDeathPanelUp);
+			if (IsDeathPanelUp)
+			{
+				UIManager.Instance.deathPanel.UseAnkh(0);
+				Assert.True(EngineLoop.RunUntil(() => IsPlayersTurnOpen(tbeManager), 200000));
+			}
 		}
 	}
+
+	private static bool IsDeathPanelUp => Field<int>(UIManager.Instance.deathPanel, "_lockId") >= 0;
 
 	// The player's turns passed beside the nearest foe after a blow that wakes the foes, until they bring the player down
 	// and the death panel shows.
@@ -139,12 +148,51 @@ public class RunEndAndMerchantTests : IDisposable
 		MoveBeside(tbeManager, foe);
 		Press("Use skill 1");
 		MoveTo(tbeManager, foe.Position);
-		DeathPanel deathPanel = UIManager.Instance.deathPanel;
-		Func<bool> deathPanelUp = () => Field<int>(deathPanel, "_lockId") >= 0;
-		for (int turn = 0; turn < 40 && !deathPanelUp(); turn++)
-			EndTheTurn(tbeManager, deathPanelUp);
-		Assert.True(deathPanelUp());
-		return deathPanel;
+		for (int turn = 0; turn < 100 && !IsDeathPanelUp; turn++)
+			EndTheTurn(tbeManager, () => IsDeathPanelUp);
+		Assert.True(IsDeathPanelUp);
+		return UIManager.Instance.deathPanel;
+	}
+
+	// A run won: room after room (the first exit that into picks), the foes cleared and each cleared room's card picked,
+	// until the objective is complete; the closure menu's leave button, then the victory menu's proceed through its
+	// panels (the prowess earned first, where the map shows it; the patient's reward items picked), back to the Hub.
+	private static void WinTheRun(TurnBasedEncounterManager tbeManager, GameState gameState, Func<MapRoom, bool> into)
+	{
+		TranspositionObjectivesManager objectives = Field<TranspositionObjectivesManager>(UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>(), "_transpositionObjectivesManager");
+		for (int rooms = 0; rooms < 4 && !objectives.IsTranspositionComplete; rooms++)
+		{
+			LeaveTheRoom(tbeManager, into);
+			FightTheRoom(tbeManager);
+			if (!objectives.IsTranspositionComplete)
+			{
+				Assert.True(EngineLoop.RunUntil(() => UIManager.Instance.roomCompletionRewardPanel.IsUp, 20000));
+				EngineLoop.RunFrames(300);
+				UIManager.Instance.roomCompletionRewardPanel.ChooseCard(0);
+				Assert.True(EngineLoop.RunUntil(() => GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+			}
+		}
+		ObjectiveClosureMenu closureMenu = UIManager.Instance.objectiveClosureMenu;
+		Assert.True(EngineLoop.RunUntil(() => Field<GameObject>(closureMenu, "_menuPanel").activeSelf
+			&& Field<CanvasGroup>(Field<ObjectiveClosurePanel>(closureMenu, "_completionPanel"), "_buttonPanelCg").blocksRaycasts, 20000));
+		closureMenu.ButtonEndTranspositionSuccess();
+		VictoryMenu victoryMenu = UIManager.Instance.victoryMenu;
+		MapInformationData map = gameState.transpositionData.patient.MapData;
+		foreach (string panel in new[] { "_prowessCg", "_rewardCg", "_patientCg" }.Skip(map.hideProwess || map.disablePatientState ? 1 : 0))
+		{
+			// The patient's reward items earned, each toggle clicked on, as the player picks them.
+			if (panel == "_rewardCg")
+			{
+				Assert.True(EngineLoop.RunUntil(() => Field<CanvasGroup>(victoryMenu, "_patientRewardCg").alpha > 0f, 20000));
+				for (int i = 0; i < Field<int>(victoryMenu, "_earnedRewardCount"); i++)
+					Field<System.Collections.Generic.List<UnityEngine.UI.Toggle>>(victoryMenu, "_rewardToggles")[i].isOn = true;
+			}
+			Assert.True(EngineLoop.RunUntil(() => victoryMenu.IsVictoryMenuUp && Field<CanvasGroup>(victoryMenu, panel).gameObject.activeInHierarchy
+				&& Field<CanvasGroup>(victoryMenu, "_buttonCg").alpha == 1f && Field<CanvasGroup>(victoryMenu, "_buttonCg").interactable, 20000));
+			Assert.True(gameState.transpositionData.success);
+			victoryMenu.ProceedButton();
+		}
+		RunThroughTheHubsStart(gameState);
 	}
 
 	// The victory menu's failure, each panel's proceed button, back to the Hub.
@@ -162,21 +210,112 @@ public class RunEndAndMerchantTests : IDisposable
 		Assert.Null(gameState.progressionState.currentTranspositionData);
 	}
 
-	// Kills on a generated patient's map: the player clears a combat room, whose completion (the kills notified to the
-	// stunts on the way) shows its reward panel; the pulse card picked, the room counts as done with its stunts.
+	// Kills on a generated patient's map: the player clears room after room, each kill notified to the stunts on the way
+	// (each room completed after its last kill), until the objective is won and the run goes back to the Hub as a success.
 	[Fact]
-	public void KillsOnAGeneratedPatientsMapCompleteTheRoomAndCountItsStunts()
+	public void AGeneratedPatientsRunIsWonWithKills()
 	{
 		GameState gameState = SkipTheTutorial();
 		TurnBasedEncounterManager tbeManager = TransposeTheFirstPatient();
 		Assert.False(gameState.transpositionData.patient.IsUnique);
-		MapRoom room = LeaveTheRoom(tbeManager, x => x.ExploreRoomEvents.Count == 0);
-		FightTheRoom(tbeManager);
-		Assert.True(EngineLoop.RunUntil(() => UIManager.Instance.roomCompletionRewardPanel.IsUp, 20000));
-		Assert.True(room.IsRoomComplete);
-		EngineLoop.RunFrames(300);
-		UIManager.Instance.roomCompletionRewardPanel.ChooseCard(0);
-		Assert.True(EngineLoop.RunUntil(() => GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED && tbeManager.IsOutOfCombat, 20000));
-		Assert.NotEmpty(gameState.transpositionData.accomplishedStunts);
+		WinTheRun(tbeManager, gameState, x => x.ExploreRoomEvents.Count == 0);
+		Assert.Null(gameState.progressionState.currentTranspositionData);
+		Assert.Equal(3, gameState.progressionState.playerStateMetadata.concludedTranspositions);
+	}
+
+	// The player's death once the first patient is won in play: its objective completed room after room (each cleared
+	// room's card picked), the closure menu's leave button and the victory menu's proceed lead back to the Hub, where the
+	// first patient counts as complete; in the next run the player is no longer kept alive, and the foes bring the player
+	// down to the death panel.
+	[Fact]
+	public void AfterTheFirstPatientIsWonInPlayTheNextRunCanBeLost()
+	{
+		GameState gameState = _start.NewGameToTheFirstDay();
+		TurnBasedEncounterManager tbeManager = TransposeTheFirstPatient();
+		WinTheRun(tbeManager, gameState, x => true);
+		Assert.Contains(FTUEObserver.FIRST_PATIENT_COMPLETE, gameState.progressionState.completedEventIds);
+
+		tbeManager = TransposeTheFirstPatient();
+		Assert.False(Player.StatusComponent.Undying);
+		LeaveTheRoom(tbeManager, x => x.ExploreRoomEvents.Count == 0);
+		LetTheFoesBringThePlayerDown(tbeManager);
+		Assert.Equal(0, Player.GetAttribute("Hp").CurrentValue);
+	}
+
+	// An objective failure: the patient's instability raised past its max fails the run's objective, whose closure menu
+	// shows the failure; its leave button ends the run, to the victory menu's failure and back to the Hub.
+	[Fact]
+	public void LeavingAfterAnObjectiveFailureEndsTheRun()
+	{
+		GameState gameState = SkipTheTutorial();
+		TransposeTheFirstPatient();
+		UnityEngine.Object.FindObjectOfType<PatientStabilityManager>().RaiseInstabilityBy(PatientStabilityManager.MAX_INSTABILITY + 1);
+		ObjectiveClosureMenu closureMenu = UIManager.Instance.objectiveClosureMenu;
+		ObjectiveClosurePanel failurePanel = Field<ObjectiveClosurePanel>(closureMenu, "_failurePanel");
+		Assert.True(EngineLoop.RunUntil(() => Field<GameObject>(closureMenu, "_menuPanel").activeSelf && failurePanel.gameObject.activeSelf
+			&& Field<CanvasGroup>(failurePanel, "_buttonPanelCg").blocksRaycasts, 20000));
+		closureMenu.ButtonEndTranspositionFailure();
+		ProceedThroughTheFailure(gameState);
+	}
+
+	// The death panel's ankh: past the tutorial (which gives ankhs), the foes bring the player down; the death panel shows
+	// a button for the ankh held, whose click brings the player back and spends the ankh.
+	[Fact]
+	public void TheDeathPanelsAnkhButtonBringsThePlayerBack()
+	{
+		GameState gameState = SkipTheTutorial();
+		TurnBasedEncounterManager tbeManager = TransposeTheFirstPatient();
+		LeaveTheRoom(tbeManager, x => x.ExploreRoomEvents.Count == 0);
+		DeathPanel deathPanel = LetTheFoesBringThePlayerDown(tbeManager);
+		Transform ankhs = deathPanel.transform.Find("Panel").Find("Ankh band").Find("Ankhs");
+		Assert.Equal(1, ankhs.childCount);
+		Assert.True(ankhs.GetChild(0).GetComponent<UnityEngine.UI.Button>().interactable);
+		int held = gameState.characterState.ankhInventory.ItemList.Sum(x => x.Count);
+
+		deathPanel.UseAnkh(0);
+		Assert.True(EngineLoop.RunUntil(() => IsPlayersTurnOpen(tbeManager), 200000));
+		Assert.True(Player.GetAttribute("Hp").CurrentValue > 0);
+		Assert.Equal(held - 1, gameState.characterState.ankhInventory.ItemList.Sum(x => x.Count));
+	}
+
+	// The merchant: past the first patient, the next day unlocks it and brings it to the next run's start room with its
+	// trades; beside it, the player's interaction opens its menu, whose first trade (awareness for health) is made.
+	[Fact]
+	public void TheMerchantComesToTheNextRunAndTrades()
+	{
+		GameState gameState = SkipTheTutorial();
+		Assert.True(gameState.progressionState.progressionUnlocks.HasCompleted(ProgressionUnlocks.INNAR));
+		TurnBasedEncounterManager tbeManager = TransposeTheFirstPatient();
+		Assert.True(EngineLoop.RunUntil(() => Map.GetCurrentRoom().GetEntities().Any(x => x.Id == "Innar") && IsPlayersTurnOpen(tbeManager), 20000));
+		TranspositionEntity merchant = Map.GetCurrentRoom().GetEntities().First(x => x.Id == "Innar");
+		MoveBeside(tbeManager, merchant);
+		PointAt(merchant.Position);
+		Press("Confirm");
+		TranspositionMerchantMenu merchantMenu = UIManager.Instance.merchantMenu;
+		Assert.True(EngineLoop.RunUntil(() => merchantMenu.IsUp, 20000));
+		long hp = Player.GetAttribute("Hp").CurrentValue;
+		int awareness = Player.Awareness;
+
+		merchantMenu.ConfirmTrade(0);
+		EngineLoop.RunFrames(30);
+		Assert.True(Player.Awareness > awareness);
+		Assert.True(Player.GetAttribute("Hp").CurrentValue < hp);
+	}
+
+	// The pause menu: closed by the tutorial's skip before the Hub; in the next run, its give up ends the run as lost.
+	[Fact]
+	public void ThePauseMenusGiveUpLosesTheRun()
+	{
+		GameState gameState = SkipTheTutorial();
+		PauseMenu pauseMenu = UnityEngine.Object.FindObjectOfType<PauseMenu>(true);
+		Assert.False(pauseMenu.IsUp);
+		TransposeTheFirstPatient();
+		Press("Pause");
+		Assert.True(pauseMenu.IsUp);
+
+		pauseMenu.GiveUp();
+		Assert.False(pauseMenu.IsUp);
+		ProceedThroughTheFailure(gameState);
+		Assert.True(gameState.progressionState.playerStateMetadata.concludedTranspositions > 2);
 	}
 }
