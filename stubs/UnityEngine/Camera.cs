@@ -155,6 +155,12 @@ namespace UnityEngine
         {
             SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
         }
+
+        // A new start's screen (EngineLoop.Clear).
+        internal static void Reset()
+        {
+            SetResolution(1920, 1080, FullScreenMode.FullScreenWindow);
+        }
     }
 
     public enum CursorLockMode
@@ -184,5 +190,12 @@ namespace UnityEngine
     {
         public static int vSyncCount { get; set; } = 1;
         public static int masterTextureLimit { get; set; }
+
+        // A new start's quality settings (EngineLoop.Clear).
+        internal static void Reset()
+        {
+            vSyncCount = 1;
+            masterTextureLimit = 0;
+        }
     }
 }

@@ -118,6 +118,8 @@ namespace UnityEngine
             SceneFill.Reset();
             SceneManager.Reset();
             Time.Reset();
+            QualitySettings.Reset();
+            Screen.Reset();
             try
             {
                 Cleared?.Invoke();

@@ -1,7 +1,8 @@
 // Stand-in-only (no Unity counterpart): the data of the game's scenes and assets (.unity and .asset files), which are not in the source. A file
 // Assets/Serialized/<Type>.json beside the program, if there is one, gives each scene object or shared asset of that type the serialized values it
 // names (field name to value, as Unity's serializer writes them: enums by name or number, [Serializable] classes and lists as objects and arrays,
-// serializable dictionaries as objects), before the fields it leaves null are filled with placeholders. A field that holds another scene object may
+// serializable dictionaries as objects, an event's saved listeners as an array, see AddListeners), before the fields it leaves null are filled
+// with placeholders. A field that holds another scene object may
 // name, as a JSON object, what that object held: its "name" (a path of names, "Popup/Text", where it stands deeper under its owner), its "children"
 // (placeholders described the same way) and its values (the serialized fields of a component of the game's, which gets an object of its own; the
 // documented public members of the engine's and packages' types, such as a dropdown's "options"; a placeholder's engine component, such as a
@@ -15,6 +16,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Text.Json;
+using UnityEngine.Events;
 
 namespace UnityEngine
 {
@@ -56,6 +58,12 @@ namespace UnityEngine
         {
             if (json.ValueKind == JsonValueKind.Null)
                 return null;
+            if (typeof(UnityEventBase).IsAssignableFrom(type))
+            {
+                var unityEvent = (UnityEventBase)Activator.CreateInstance(type, true);
+                AddListeners(unityEvent, json, owner);
+                return unityEvent;
+            }
             if (typeof(Object).IsAssignableFrom(type) && json.ValueKind == JsonValueKind.Object)
                 return Describe(type, owner, name, json, path);
             if (typeof(Object).IsAssignableFrom(type) && json.ValueKind == JsonValueKind.String)
@@ -172,6 +180,20 @@ namespace UnityEngine
             return made;
         }
 
+        // An event's listeners as the scene saved them (persistent calls): [{ "target": the type of the scene's object, "method": its public method's
+        // name, "argument": the value passed, where the scene set one in place of the event's own arguments }].
+        static void AddListeners(UnityEventBase unityEvent, JsonElement json, GameObject owner)
+        {
+            foreach (JsonElement call in json.EnumerateArray())
+                unityEvent.persistentCalls.Add(new PersistentCall
+                {
+                    targetType = call.GetProperty("target").GetString(),
+                    methodName = call.GetProperty("method").GetString(),
+                    argument = call.TryGetProperty("argument", out JsonElement argument) ? argument.GetRawText() : null,
+                    owner = owner
+                });
+        }
+
         // A documented public member of an engine's or package's object; a line's "positions" as SetPositions takes them.
         static void SetMember(Object made, JsonProperty property, string path)
         {
@@ -190,7 +212,9 @@ namespace UnityEngine
             }
             PropertyInfo member = made.GetType().GetProperty(property.Name, BindingFlags.Instance | BindingFlags.Public);
             FieldInfo field = made.GetType().GetField(property.Name, BindingFlags.Instance | BindingFlags.Public);
-            if (member != null && member.CanWrite)
+            if ((member != null ? member.GetValue(made) : field?.GetValue(made)) is UnityEventBase unityEvent)
+                AddListeners(unityEvent, property.Value, made is Component component ? component.gameObject : made as GameObject);
+            else if (member != null && member.CanWrite)
                 member.SetValue(made, property.Value.Deserialize(member.PropertyType, options));
             else if (field != null)
                 field.SetValue(made, property.Value.Deserialize(field.FieldType, options));

@@ -22,7 +22,6 @@ public class AreaMapAndLogsTests : IDisposable
 	{
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
 		menuHeader.ToggleMenuToggle((int)menu);
-		menuHeader.SwapToMenu((int)menu);
 		Assert.Equal(menu, menuHeader.DisplayedMenu);
 		return menuHeader;
 	}

@@ -107,7 +107,6 @@ public class CombatTests : IDisposable
 		Assert.True(EngineLoop.RunUntil(() => GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED && !patientsMenu.GetPatient(0).IsUnique, 20000));
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
 		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
-		menuHeader.SwapToMenu((int)MenuHeader.eMenu.PATIENTS);
 		EngineLoop.RunFrames(30);
 		Patient patient = patientsMenu.GetPatient(0);
 		patientsMenu.TogglePatientIndex(0);

@@ -22,7 +22,6 @@ public class GearMenuTests : IDisposable
 		menuHeader.SetMenuLock(MenuHeader.eMenu.GEAR, false);
 		gameState.progressionState.UnlockMenu(MenuHeader.eMenu.GEAR);
 		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.GEAR);
-		menuHeader.SwapToMenu((int)MenuHeader.eMenu.GEAR);
 		EngineLoop.RunFrames(30);
 		Assert.Equal(MenuHeader.eMenu.GEAR, menuHeader.DisplayedMenu);
 		return UnityEngine.Object.FindObjectOfType<GearMainMenu>();
@@ -84,7 +83,6 @@ public class GearMenuTests : IDisposable
 
 		// The alteration tab as the player clicks it (the scene hands the toggle's change to SwitchSubMenu).
 		gearMainMenu.ClickSubMenuTab(1);
-		gearMainMenu.SwitchSubMenu(1);
 		EngineLoop.RunFrames(10);
 		GearAlterationSubMenu alterationMenu = UnityEngine.Object.FindObjectOfType<GearAlterationSubMenu>();
 		Assert.NotNull(alterationMenu);

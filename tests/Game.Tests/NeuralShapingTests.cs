@@ -20,7 +20,6 @@ public class NeuralShapingTests : IDisposable
 		// A new game holds the menu locked until the tutorial's time event unlocks it, as here.
 		menuHeader.SetMenuLock(MenuHeader.eMenu.NEURAL_SHAPING, false);
 		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.NEURAL_SHAPING);
-		menuHeader.SwapToMenu((int)MenuHeader.eMenu.NEURAL_SHAPING);
 		EngineLoop.RunFrames(30);
 		Assert.Equal(MenuHeader.eMenu.NEURAL_SHAPING, menuHeader.DisplayedMenu);
 		return UnityEngine.Object.FindObjectOfType<ForgeAndSkillMenu>(true);
@@ -40,7 +39,6 @@ public class NeuralShapingTests : IDisposable
 
 		// The skills tab, as its toggle hands its change to the menu.
 		menu.ClickSubMenuTab(1);
-		menu.SwitchSubMenu(1);
 		EngineLoop.RunFrames(10);
 		SkillSubMenu skillMenu = UnityEngine.Object.FindObjectOfType<SkillSubMenu>(true);
 		Assert.True(skillMenu.IsUp);
@@ -72,7 +70,6 @@ public class NeuralShapingTests : IDisposable
 
 		// The fusion tab, as its toggle hands its change to the menu; the synapse inventory on its effect tab.
 		menu.ClickSubMenuTab(2);
-		menu.SwitchSubMenu(2);
 		NeuralFusionSubMenu fusionMenu = UnityEngine.Object.FindObjectOfType<NeuralFusionSubMenu>(true);
 		Assert.True(fusionMenu.isUp);
 		NeuralShapingSubMenu forge = UnityEngine.Object.FindObjectOfType<NeuralShapingSubMenu>(true);

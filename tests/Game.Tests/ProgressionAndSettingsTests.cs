@@ -32,7 +32,6 @@ public class ProgressionAndSettingsTests : IDisposable
 		menuHeader.SetMenuLock(MenuHeader.eMenu.PROGRESSION_TREE, false);
 		gameState.progressionState.UnlockMenu(MenuHeader.eMenu.PROGRESSION_TREE);
 		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PROGRESSION_TREE);
-		menuHeader.SwapToMenu((int)MenuHeader.eMenu.PROGRESSION_TREE);
 		EngineLoop.RunFrames(30);
 		Assert.Equal(MenuHeader.eMenu.PROGRESSION_TREE, menuHeader.DisplayedMenu);
 
@@ -63,8 +62,8 @@ public class ProgressionAndSettingsTests : IDisposable
 		SettingsMenu settingsMenu = UnityEngine.Object.FindObjectOfType<SettingsMenu>();
 		Assert.True(settingsMenu.IsUp);
 
-		// The slider's change, which the scene hands to the menu.
-		settingsMenu.SoundTab_SetMasterVolume(40f);
+		// The slider moved as the player drags it; the scene hands its change to the menu.
+		RunPlayer.Field<UnityEngine.UI.Slider>(RunPlayer.Field<Utilities.Localization.SettingsSlider>(settingsMenu, "_masterVolumeSlider"), "_slider").value = 40f;
 		Assert.Equal(0.4f, MasterBusVolume(), 5);
 		settingsMenu.Hide();
 

@@ -50,7 +50,6 @@ public class RoomEventsTests : IDisposable
 		}
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
 		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
-		menuHeader.SwapToMenu((int)MenuHeader.eMenu.PATIENTS);
 		EngineLoop.RunFrames(30);
 		patientsMenu.TogglePatientIndex(0);
 		patientsMenu.TransposeButton();

@@ -26,7 +26,6 @@ public class RunEndTests : IDisposable
 		Assert.True(EngineLoop.RunUntil(() => gameState.hubState.scheduledTimePass == 0 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
 		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
-		menuHeader.SwapToMenu((int)MenuHeader.eMenu.PATIENTS);
 		EngineLoop.RunFrames(30);
 		Assert.Equal(PatientGenerator.FIRST_PATIENT_ID, patientsMenu.GetPatient(0).Id);
 		patientsMenu.TogglePatientIndex(0);
@@ -114,7 +113,6 @@ public class RunEndTests : IDisposable
 	{
 		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Hub && SceneLoader.Instance.IsSceneLoaded, 200000));
 		DialogueManager dialogueManager = UnityEngine.Object.FindObjectOfType<DialogueManager>();
-		Field<Febucci.UI.TextAnimatorPlayer>(dialogueManager, "_textAnimator").onTextShowed.AddListener(dialogueManager.TypeWriterFinishedCallback);
 		TimeManager timeManager = UnityEngine.Object.FindObjectOfType<TimeManager>();
 		int frame = 0;
 		for (; frame < 20000 && (gameState.hubState.scheduledTimePass > 0 || GameFlowManager.Instance.InputLockLevel != InputLockLevel.UNLOCKED); frame++)

@@ -79,7 +79,6 @@ public class SaveLoadTests : IDisposable
 		Assert.True(State.progressionState.hasFinishedFirstMap);
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
 		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
-		menuHeader.SwapToMenu((int)MenuHeader.eMenu.PATIENTS);
 		EngineLoop.RunFrames(30);
 		Assert.Equal(MenuHeader.eMenu.PATIENTS, menuHeader.DisplayedMenu);
 		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
@@ -96,7 +95,6 @@ public class SaveLoadTests : IDisposable
 		int day = State.hubState.timeState.currentDay;
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
 		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
-		menuHeader.SwapToMenu((int)MenuHeader.eMenu.PATIENTS);
 		EngineLoop.RunFrames(30);
 		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
 		Patient patient = patientsMenu.GetPatient(0);

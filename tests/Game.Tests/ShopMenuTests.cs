@@ -29,7 +29,6 @@ public class ShopMenuTests : IDisposable
 
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
 		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.SHOP);
-		menuHeader.SwapToMenu((int)MenuHeader.eMenu.SHOP);
 		EngineLoop.RunFrames(30);
 		Assert.Equal(MenuHeader.eMenu.SHOP, menuHeader.DisplayedMenu);
 		return gameState;

@@ -38,7 +38,6 @@ public class StartTests : IDisposable
 		// The header's patients toggle as the player turns it on (the scene hands its change to SwapToMenu), then the back button.
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
 		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
-		menuHeader.SwapToMenu((int)MenuHeader.eMenu.PATIENTS);
 		EngineLoop.RunFrames(30);
 		Assert.Equal(MenuHeader.eMenu.PATIENTS, menuHeader.DisplayedMenu);
 		menuHeader.CloseCurrentMenu(false);

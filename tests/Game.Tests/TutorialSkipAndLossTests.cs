@@ -23,7 +23,6 @@ public class TutorialSkipAndLossTests : IDisposable
 	{
 		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Hub && SceneLoader.Instance.IsSceneLoaded, 200000));
 		DialogueManager dialogueManager = UnityEngine.Object.FindObjectOfType<DialogueManager>();
-		Field<Febucci.UI.TextAnimatorPlayer>(dialogueManager, "_textAnimator").onTextShowed.AddListener(dialogueManager.TypeWriterFinishedCallback);
 		TimeManager timeManager = UnityEngine.Object.FindObjectOfType<TimeManager>();
 		int frame = 0;
 		for (; frame < 40000 && (gameState.hubState.scheduledTimePass > 0 || GameFlowManager.Instance.InputLockLevel != InputLockLevel.UNLOCKED); frame++)
@@ -63,7 +62,6 @@ public class TutorialSkipAndLossTests : IDisposable
 	{
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
 		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
-		menuHeader.SwapToMenu((int)MenuHeader.eMenu.PATIENTS);
 		EngineLoop.RunFrames(30);
 		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
 		patientsMenu.TogglePatientIndex(0);

@@ -1,6 +1,9 @@
-// Stand-in for Unity's UnityEngine.Events (UnityAction, UnityEvent, UnityEvent<T...>): callbacks added at run time, called in the order added.
+// Stand-in for Unity's UnityEngine.Events (UnityAction, UnityEvent, UnityEvent<T...>): the listeners a scene saved (persistent calls, which the engine
+// stand-in adds from the scene data and RemoveAllListeners leaves), then the callbacks added at run time, called in the order added.
 using System;
 using System.Collections.Generic;
+using System.Reflection;
+using System.Text.Json;
 
 namespace UnityEngine.Events
 {
@@ -14,6 +17,8 @@ namespace UnityEngine.Events
     public abstract class UnityEventBase
     {
         internal readonly List<Delegate> engineListeners = new List<Delegate>();
+
+        [SerializeField] internal List<PersistentCall> persistentCalls = new List<PersistentCall>();
 
         protected void AddDelegate(Delegate call)
         {
@@ -36,6 +41,8 @@ namespace UnityEngine.Events
         // Each listener is called; one that throws is logged and the others still run, as in Unity.
         protected void InvokeAll(object[] args)
         {
+            foreach (PersistentCall call in persistentCalls.ToArray())
+                call.Invoke(args ?? new object[0]);
             foreach (Delegate call in engineListeners.ToArray())
             {
                 try
@@ -47,6 +54,59 @@ namespace UnityEngine.Events
                     Debug.LogException(e.InnerException);
                 }
             }
+        }
+    }
+
+    // A listener a scene saved (Unity's PersistentCall): a public method of the scene's object of a type (found by the type's name when first called,
+    // in the hierarchy of the event's owner first), given the argument saved with it (JSON) if there is one, else the event's own arguments, or
+    // none for a method that takes none.
+    [Serializable]
+    internal class PersistentCall
+    {
+        [SerializeField] internal Object target;
+        [SerializeField] internal string targetType;
+        [SerializeField] internal string methodName;
+        [SerializeField] internal string argument;
+        [NonSerialized] internal GameObject owner;
+
+        internal void Invoke(object[] args)
+        {
+            if (target == null)
+                foreach (Object o in EngineLoop.FindAll(typeof(Object), true))
+                    if (o.GetType().Name == targetType)
+                    {
+                        if (target == null)
+                            target = o;
+                        if (owner != null && o is Component c && c.transform.root == owner.transform.root)
+                        {
+                            target = o;
+                            break;
+                        }
+                    }
+            if (target == null)
+            {
+                Debug.LogWarning("No " + targetType + " for a listener calling " + methodName);
+                return;
+            }
+            // The method that takes the event's arguments comes before one of the same name that takes none.
+            foreach (MethodInfo method in System.Linq.Enumerable.OrderByDescending(target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public), m => m.GetParameters().Length))
+            {
+                ParameterInfo[] parameters = method.GetParameters();
+                if (method.Name != methodName || parameters.Length != (argument != null ? 1 : Math.Min(args.Length, parameters.Length))
+                    || argument == null && parameters.Length > 0 && !parameters[0].ParameterType.IsInstanceOfType(args[0]))
+                    continue;
+                try
+                {
+                    method.Invoke(target, argument != null ? new[] { JsonSerializer.Deserialize(argument, parameters[0].ParameterType) }
+                        : parameters.Length > 0 ? args : null);
+                }
+                catch (TargetInvocationException e)
+                {
+                    Debug.LogException(e.InnerException);
+                }
+                return;
+            }
+            Debug.LogWarning(target.GetType().Name + " has no public method " + methodName + " for a listener");
         }
     }
 
