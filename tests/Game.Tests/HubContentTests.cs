@@ -29,8 +29,6 @@ public static class HubFlow
 	public static bool RunReadingThrough(Func<bool> done, int maxFrames)
 	{
 		DialogueManager dialogueManager = UnityEngine.Object.FindObjectOfType<DialogueManager>();
-		Field<Febucci.UI.TextAnimatorPlayer>(dialogueManager, "_textAnimator").onTextShowed.RemoveListener(dialogueManager.TypeWriterFinishedCallback);
-		Field<Febucci.UI.TextAnimatorPlayer>(dialogueManager, "_textAnimator").onTextShowed.AddListener(dialogueManager.TypeWriterFinishedCallback);
 		TimeManager timeManager = UnityEngine.Object.FindObjectOfType<TimeManager>();
 		for (int frame = 0; frame < maxFrames; frame++)
 		{
@@ -55,7 +53,6 @@ public static class HubFlow
 	{
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
 		menuHeader.ToggleMenuToggle((int)menu);
-		menuHeader.SwapToMenu((int)menu);
 		Assert.Equal(menu, menuHeader.DisplayedMenu);
 		Assert.True(RunReadingThrough(() => GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
 		return menuHeader;
@@ -111,7 +108,6 @@ public class HubContentTests : IDisposable
 		HubFlow.OpenMenu(MenuHeader.eMenu.MAP);
 		MapMainMenu mapMainMenu = UnityEngine.Object.FindObjectOfType<MapMainMenu>();
 		Field<UnityEngine.UI.Toggle>(mapMainMenu, "_broadcastToggle").isOn = true;
-		mapMainMenu.SwitchSubMenu(1);
 		BroadcastSubMenu broadcastSubMenu = UnityEngine.Object.FindObjectOfType<BroadcastSubMenu>();
 		Dictionary<BroadcastMessageData, BroadcastMessageItem> items = Field<Dictionary<BroadcastMessageData, BroadcastMessageItem>>(broadcastSubMenu, "_messageItems");
 		UnityEngine.UI.Button broadcastButton = Field<UnityEngine.UI.Button>(broadcastSubMenu, "_broadcastButton");

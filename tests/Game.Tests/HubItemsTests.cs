@@ -24,7 +24,6 @@ public class HubItemsTests : IDisposable
 		menuHeader.SetMenuLock(menu, false);
 		gameState.progressionState.UnlockMenu(menu);
 		menuHeader.ToggleMenuToggle((int)menu);
-		menuHeader.SwapToMenu((int)menu);
 		EngineLoop.RunFrames(30);
 		Assert.Equal(menu, menuHeader.DisplayedMenu);
 	}
@@ -220,7 +219,6 @@ public class HubItemsTests : IDisposable
 		OpenMenu(gameState, MenuHeader.eMenu.GEAR);
 		GearMainMenu gearMainMenu = Find<GearMainMenu>();
 		gearMainMenu.ClickSubMenuTab(1);
-		gearMainMenu.SwitchSubMenu(1);
 		EngineLoop.RunFrames(10);
 		GearAlterationSubMenu alterationMenu = Find<GearAlterationSubMenu>();
 		PointerEventData click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };

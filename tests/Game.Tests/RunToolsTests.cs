@@ -24,7 +24,6 @@ public class RunToolsTests : IDisposable
 	{
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
 		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
-		menuHeader.SwapToMenu((int)MenuHeader.eMenu.PATIENTS);
 		EngineLoop.RunFrames(30);
 		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
 		patientsMenu.TogglePatientIndex(0);
@@ -116,7 +115,6 @@ public class RunToolsTests : IDisposable
 		GameState gameState = _start.NewGameToTheFirstDay();
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
 		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
-		menuHeader.SwapToMenu((int)MenuHeader.eMenu.PATIENTS);
 		EngineLoop.RunFrames(30);
 		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
 		patientsMenu.TogglePatientIndex(0);
@@ -129,7 +127,6 @@ public class RunToolsTests : IDisposable
 
 		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Hub && SceneLoader.Instance.IsSceneLoaded, 200000));
 		DialogueManager dialogueManager = UnityEngine.Object.FindObjectOfType<DialogueManager>();
-		Field<Febucci.UI.TextAnimatorPlayer>(dialogueManager, "_textAnimator").onTextShowed.AddListener(dialogueManager.TypeWriterFinishedCallback);
 		TimeManager timeManager = UnityEngine.Object.FindObjectOfType<TimeManager>();
 		int frame = 0;
 		for (; frame < 40000 && (gameState.hubState.scheduledTimePass > 0 || GameFlowManager.Instance.InputLockLevel != InputLockLevel.UNLOCKED); frame++)
@@ -154,11 +151,9 @@ public class RunToolsTests : IDisposable
 		Assert.True(gameState.progressionState.progressionUnlocks.HasCompleted("Simulator"));
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
 		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.NEURAL_SHAPING);
-		menuHeader.SwapToMenu((int)MenuHeader.eMenu.NEURAL_SHAPING);
 		EngineLoop.RunFrames(30);
 		ForgeAndSkillMenu menu = UnityEngine.Object.FindObjectOfType<ForgeAndSkillMenu>(true);
 		menu.ClickSubMenuTab(1);
-		menu.SwitchSubMenu(1);
 		EngineLoop.RunFrames(10);
 		SkillSubMenu skillMenu = UnityEngine.Object.FindObjectOfType<SkillSubMenu>(true);
 		Assert.True(skillMenu.IsUp);

@@ -65,7 +65,6 @@ public class SaveLoadTests : IDisposable
 		Assert.True(State.progressionState.hasFinishedFirstMap);
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
 		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
-		menuHeader.SwapToMenu((int)MenuHeader.eMenu.PATIENTS);
 		EngineLoop.RunFrames(30);
 		Assert.Equal(MenuHeader.eMenu.PATIENTS, menuHeader.DisplayedMenu);
 		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
@@ -82,7 +81,6 @@ public class SaveLoadTests : IDisposable
 		int day = State.hubState.timeState.currentDay;
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
 		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
-		menuHeader.SwapToMenu((int)MenuHeader.eMenu.PATIENTS);
 		EngineLoop.RunFrames(30);
 		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
 		Patient patient = patientsMenu.GetPatient(0);
