@@ -97,18 +97,85 @@ public class HubMenusTests : IDisposable
 		Assert.True(RunClosingIntros(() => tbeManager.IsOutOfCombat || tbeManager.CurrentTurn > turn && IsPlayersTurnOpen(tbeManager), 200000));
 	}
 
-	// A generated patient won: past the tutorial's skip the Hub offers generated patients, whose reward is as many items
-	// as the generator gives (five); the patients menu transposes the first, whose objective is fought to its end room
-	// after room; the victory menu shows every reward item on a toggle, the player's picks on those toggles bring up its
-	// proceed button, which pays the currency and the picked items, and, past the patient's story, leads back to the Hub.
-	[Fact]
-	public void AGeneratedPatientsVictoryPaysItsPickedRewardsAndLeadsBackToTheHub()
+	// From a new game into the first patient's transposition, whose pause menu's skip skips the whole tutorial and loads
+	// the Hub, whose days pass to the third.
+	private GameState SkipTheTutorial()
 	{
 		GameState gameState = _start.NewGameToTheFirstDay();
 		Transpose(0);
 		Press("Pause");
 		UnityEngine.Object.FindObjectOfType<FTUESkipper>().SkipAllTutorial();
 		RunThroughTheHubsStart(gameState);
+		return gameState;
+	}
+
+	// The header's menus: none is up when the Hub loads; each, unlocked as the tutorial's events unlock it, opens from its
+	// toggle with its own panel alone, and the pause key closes it whole at the first press (the forge's crafted skill
+	// panel is not up); the logs menu stays locked in a new game.
+	[Fact]
+	public void EachHeaderMenuOpensAloneAndClosesAtTheFirstPause()
+	{
+		_start.NewGameToTheFirstDay();
+		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
+		var menus = new System.Collections.Generic.Dictionary<MenuHeader.eMenu, Menu>
+		{
+			{ MenuHeader.eMenu.PATIENTS, UnityEngine.Object.FindObjectOfType<PatientsMenu>(true) },
+			{ MenuHeader.eMenu.NEURAL_SHAPING, UnityEngine.Object.FindObjectOfType<ForgeAndSkillMenu>(true) },
+			{ MenuHeader.eMenu.GEAR, UnityEngine.Object.FindObjectOfType<GearMainMenu>(true) },
+			{ MenuHeader.eMenu.PROGRESSION_TREE, UnityEngine.Object.FindObjectOfType<ProgressionTreeMenu>(true) },
+			{ MenuHeader.eMenu.MAP, UnityEngine.Object.FindObjectOfType<MapMainMenu>(true) },
+			{ MenuHeader.eMenu.TRANSPOSER_LOGS, UnityEngine.Object.FindObjectOfType<TransposerLogsMenu>(true) },
+		};
+		Func<MenuHeader.eMenu[]> up = () => menus.Where(x => Field<GameObject>(x.Value, "_menuObject").activeInHierarchy).Select(x => x.Key).ToArray();
+		Assert.Empty(up());
+
+		foreach (MenuHeader.eMenu menu in menus.Keys.Where(x => x != MenuHeader.eMenu.TRANSPOSER_LOGS))
+		{
+			menuHeader.SetMenuLock(menu, false);
+			menuHeader.ToggleMenuToggle((int)menu);
+			menuHeader.SwapToMenu((int)menu);
+			EngineLoop.RunFrames(30);
+			Assert.Equal(new[] { menu }, up());
+			Assert.True(EngineLoop.RunUntil(() => GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 2000));
+			Press("Pause");
+			Assert.True(EngineLoop.RunUntil(() => menuHeader.DisplayedMenu == MenuHeader.eMenu.NONE && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 2000));
+			EngineLoop.RunFrames(60);
+			Assert.Empty(up());
+		}
+
+		menuHeader.SetMenuLock(MenuHeader.eMenu.TRANSPOSER_LOGS, false);
+		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.TRANSPOSER_LOGS);
+		menuHeader.SwapToMenu((int)MenuHeader.eMenu.TRANSPOSER_LOGS);
+		EngineLoop.RunFrames(30);
+		Assert.Equal(MenuHeader.eMenu.NONE, menuHeader.DisplayedMenu);
+		Assert.Empty(up());
+	}
+
+	// A generated patient won: past the tutorial's skip the Hub offers generated patients, whose reward is as many items
+	// as the generator gives (five); a mind tree node is unlocked with a level's point, then the patients menu transposes
+	// the first patient, whose objective is fought to its end room after room; the victory menu shows every reward item
+	// on a toggle, the player's picks on those toggles bring up its proceed button, which pays the currency and the picked
+	// items, and, past the patient's story, leads back to the Hub; quit to the main menu and loaded again, the game keeps
+	// the tree's node and the skills.
+	[Fact]
+	public void AGeneratedPatientsVictoryPaysItsPickedRewardsAndALoadKeepsTheMindTree()
+	{
+		GameState gameState = SkipTheTutorial();
+		CharacterData character = gameState.characterState.characterData;
+		character.AddToCharacterXp(character.LevelData.XpToNextLevel);
+		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
+		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PROGRESSION_TREE);
+		menuHeader.SwapToMenu((int)MenuHeader.eMenu.PROGRESSION_TREE);
+		EngineLoop.RunFrames(30);
+		ProgressionTreeMenu treeMenu = UnityEngine.Object.FindObjectOfType<ProgressionTreeMenu>();
+		ProgressionTreeMenuNode vigour = treeMenu.GetComponent<ProgressionTreeImporter>().menuNodes["Vigour"];
+		UnityEngine.EventSystems.ExecuteEvents.Execute(vigour.gameObject, new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current),
+			UnityEngine.EventSystems.ExecuteEvents.pointerDownHandler);
+		treeMenu.ConfirmNodeChanges();
+		Assert.Contains("Vigour", gameState.characterState.CurrentTreeState.progressionTreeUnlocks);
+		string[] skills = gameState.characterState.skillInventory.ItemList.Select(x => x.ItemId).ToArray();
+		Press("Pause");
+		Assert.True(EngineLoop.RunUntil(() => menuHeader.DisplayedMenu == MenuHeader.eMenu.NONE && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 2000));
 		Patient patient = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true).GetPatient(0);
 		Assert.False(patient.IsUnique);
 		Assert.Equal(5, patient.MapData.mapReward.items.Count);
@@ -166,13 +233,26 @@ public class HubMenusTests : IDisposable
 		Assert.True(EngineLoop.RunUntil(() => button.alpha == 1f && button.interactable, 20000));
 		victoryMenu.ProceedButton();
 		Assert.True(gameState.characterState.currency >= currency + reward.currency);
-		CharacterState character = gameState.characterState;
-		string[] owned = character.synapseInventory.ItemList.Select(x => x.GetDataId()).Concat(character.gearInventory.ItemList.Select(x => x.GetDataId()))
-			.Concat(character.ankhInventory.ItemList.Select(x => x.GetDataId())).Concat(character.fusionCatalystInventory.ItemList.Select(x => x.GetDataId())).ToArray();
+		CharacterState state = gameState.characterState;
+		string[] owned = state.synapseInventory.ItemList.Select(x => x.GetDataId()).Concat(state.gearInventory.ItemList.Select(x => x.GetDataId()))
+			.Concat(state.ankhInventory.ItemList.Select(x => x.GetDataId())).Concat(state.fusionCatalystInventory.ItemList.Select(x => x.GetDataId())).ToArray();
 		Assert.All(picked, id => Assert.Contains(id, owned));
 		Assert.True(EngineLoop.RunUntil(() => Field<CanvasGroup>(victoryMenu, "_patientCg").gameObject.activeInHierarchy && button.alpha == 1f && button.interactable, 20000));
 		victoryMenu.ProceedButton();
 		RunThroughTheHubsStart(gameState);
 		Assert.Null(gameState.progressionState.currentTranspositionData);
+
+		// Back to the main menu from the Hub's pause menu, and the slot loaded again.
+		UnityEngine.Object.FindObjectOfType<HUBOrchestrator>().DisplayPauseMenu();
+		UnityEngine.Object.FindObjectOfType<PauseMenu>().BackToMainMenu();
+		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.MainMenu && SceneLoader.Instance.IsSceneLoaded, 200000));
+		MainMenu mainMenu = UnityEngine.Object.FindObjectOfType<MainMenu>();
+		mainMenu.ShowPlayPanel();
+		EngineLoop.RunFrames(30);
+		mainMenu.ChooseSaveSlotButton(0);
+		RunThroughTheHubsStart(gameState);
+		Assert.False(UnityEngine.Object.FindObjectOfType<ProgressionTreeMenu>(true).HasTreeBeenReset);
+		Assert.Contains("Vigour", gameState.characterState.CurrentTreeState.progressionTreeUnlocks);
+		Assert.Equal(skills, gameState.characterState.skillInventory.ItemList.Select(x => x.ItemId).ToArray());
 	}
 }
