@@ -36,7 +36,7 @@ public static class Program
 		typeof(HUBOrchestrator), typeof(UICameraMovementManager), typeof(TimeManager), typeof(AreaEventManager), typeof(HubRoomManager),
 		typeof(HubBarManager), typeof(OnScreenEventManager), typeof(InitialBuildPickerPanel), typeof(HubBarEventHandlerActivator),
 		typeof(ParticleManager), typeof(FTUETooltip), typeof(MenuMark), typeof(MenuHeader), typeof(ObjectivesManager),
-		typeof(LineRenderingManager), typeof(ReputationUpPopup), typeof(ErrorWidget), typeof(AreaMapMenu), typeof(BroadcastSubMenu),
+		typeof(LineRenderingManager), typeof(ReputationUpPopup), typeof(ErrorWidget), typeof(FormPreviewObjectPool), typeof(AreaMapMenu), typeof(BroadcastSubMenu),
 		typeof(EndgameAnnouncementPopup), typeof(GameStateChangePopup), typeof(OutOfFocusMarksManager), typeof(FTUEActionManager),
 		typeof(FTUESkipper), typeof(CursorManager), typeof(MapMainMenu), typeof(PostProcessManager), typeof(DialogueManager),
 		typeof(ThoughtTextManager), typeof(CurrencyDisplay), typeof(KnowledgeShardsDisplay), typeof(ReputationDisplay),

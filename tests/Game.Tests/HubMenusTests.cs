@@ -151,6 +151,59 @@ public class HubMenusTests : IDisposable
 		Assert.Empty(up());
 	}
 
+	// A refused action: a mind tree node pressed with no learning point shows the Hub's error widget with its message,
+	// which hides itself once read.
+	[Fact]
+	public void ANodePressedWithoutAPointShowsTheErrorThenHidesIt()
+	{
+		_start.NewGameToTheFirstDay();
+		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
+		menuHeader.SetMenuLock(MenuHeader.eMenu.PROGRESSION_TREE, false);
+		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PROGRESSION_TREE);
+		menuHeader.SwapToMenu((int)MenuHeader.eMenu.PROGRESSION_TREE);
+		EngineLoop.RunFrames(30);
+		ProgressionTreeMenu treeMenu = UnityEngine.Object.FindObjectOfType<ProgressionTreeMenu>();
+		ProgressionTreeMenuNode vigour = treeMenu.GetComponent<ProgressionTreeImporter>().menuNodes["Vigour"];
+		UnityEngine.EventSystems.ExecuteEvents.Execute(vigour.gameObject, new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current),
+			UnityEngine.EventSystems.ExecuteEvents.pointerDownHandler);
+
+		GameObject widget = Field<GameObject>(Field<ErrorWidget>(treeMenu, "_errorWidget"), "_widgetGo");
+		TMPro.TextMeshProUGUI text = widget.GetComponentInChildren<TMPro.TextMeshProUGUI>();
+		Assert.True(widget.activeInHierarchy);
+		Assert.True(EngineLoop.RunUntil(() => text.text == LocUtility.Instance.GetLocStringText("mindTree_error_NotEnoughPoints"), 600));
+		Assert.True(EngineLoop.RunUntil(() => !widget.activeSelf, 600));
+	}
+
+	// A skill's tooltip: the cursor over a skill of the skills tab's inventory opens the tooltip, whose form preview draws
+	// the skill's area.
+	[Fact]
+	public void HoveringASkillOpensItsTooltipWithItsArea()
+	{
+		GameState gameState = _start.NewGameToTheFirstDay();
+		InitialBuild build = UnityEngine.Object.FindObjectOfType<GameDataSaveManager>().GetDataFromFile<InitialBuild>().GetValues()[0];
+		SkillItem skill = new SkillItem(build.skills[0].StoredData, UnityEngine.Object.FindObjectOfType<GameDataDatabase>());
+		gameState.characterState.skillInventory.AddItem(skill);
+		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
+		menuHeader.SetMenuLock(MenuHeader.eMenu.NEURAL_SHAPING, false);
+		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.NEURAL_SHAPING);
+		menuHeader.SwapToMenu((int)MenuHeader.eMenu.NEURAL_SHAPING);
+		EngineLoop.RunFrames(30);
+		ForgeAndSkillMenu menu = UnityEngine.Object.FindObjectOfType<ForgeAndSkillMenu>(true);
+		menu.ClickSubMenuTab(1);
+		menu.SwitchSubMenu(1);
+		EngineLoop.RunFrames(10);
+		SkillItemDraggable draggable = UnityEngine.Object.FindObjectOfType<SkillInventoryUI>(true).GetDraggable(skill.ItemId);
+
+		UnityEngine.EventSystems.ExecuteEvents.Execute(draggable.gameObject, new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current),
+			UnityEngine.EventSystems.ExecuteEvents.pointerEnterHandler);
+		EngineLoop.RunFrames(10);
+
+		SkillItemTooltipWidget tooltip = UnityEngine.Object.FindObjectOfType<SkillSubMenu>(true).SkillTooltip;
+		Assert.True(tooltip.RectTransform.gameObject.activeInHierarchy);
+		Assert.Same(draggable, tooltip.AssociatedSkillDraggable);
+		Assert.NotEmpty(Field<System.Collections.IList>(Field<FormPreviewManager>(tooltip, "_formPreviewManager"), "_displayedObjs"));
+	}
+
 	// A generated patient won: past the tutorial's skip the Hub offers generated patients, whose reward is as many items
 	// as the generator gives (five); a mind tree node is unlocked with a level's point, then the patients menu transposes
 	// the first patient, whose objective is fought to its end room after room; the victory menu shows every reward item
