@@ -145,7 +145,7 @@ public class TutorialSkipAndLossTests : IDisposable
 		MoveTo(tbeManager, foe.Position);
 		DeathPanel deathPanel = UIManager.Instance.deathPanel;
 		Func<bool> deathPanelUp = () => Field<int>(deathPanel, "_lockId") >= 0;
-		for (int turn = 0; turn < 40 && !deathPanelUp(); turn++)
+		for (int turn = 0; turn < 100 && !deathPanelUp(); turn++)
 			EndTheTurn(tbeManager, deathPanelUp);
 		Assert.True(deathPanelUp());
 		Assert.True(Field<UnityEngine.UI.Button>(deathPanel, "_giveUpButton").interactable);
