@@ -131,7 +131,6 @@ public class HubMenusTests : IDisposable
 		{
 			menuHeader.SetMenuLock(menu, false);
 			menuHeader.ToggleMenuToggle((int)menu);
-			menuHeader.SwapToMenu((int)menu);
 			EngineLoop.RunFrames(30);
 			Assert.Equal(new[] { menu }, up());
 			Assert.True(EngineLoop.RunUntil(() => GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 2000));
@@ -143,7 +142,6 @@ public class HubMenusTests : IDisposable
 
 		menuHeader.SetMenuLock(MenuHeader.eMenu.TRANSPOSER_LOGS, false);
 		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.TRANSPOSER_LOGS);
-		menuHeader.SwapToMenu((int)MenuHeader.eMenu.TRANSPOSER_LOGS);
 		EngineLoop.RunFrames(30);
 		Assert.Equal(MenuHeader.eMenu.NONE, menuHeader.DisplayedMenu);
 		Assert.Empty(up());
@@ -158,7 +156,6 @@ public class HubMenusTests : IDisposable
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
 		menuHeader.SetMenuLock(MenuHeader.eMenu.PROGRESSION_TREE, false);
 		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PROGRESSION_TREE);
-		menuHeader.SwapToMenu((int)MenuHeader.eMenu.PROGRESSION_TREE);
 		EngineLoop.RunFrames(30);
 		ProgressionTreeMenu treeMenu = UnityEngine.Object.FindObjectOfType<ProgressionTreeMenu>();
 		ProgressionTreeMenuNode vigour = treeMenu.GetComponent<ProgressionTreeImporter>().menuNodes["Vigour"];
@@ -184,11 +181,9 @@ public class HubMenusTests : IDisposable
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
 		menuHeader.SetMenuLock(MenuHeader.eMenu.NEURAL_SHAPING, false);
 		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.NEURAL_SHAPING);
-		menuHeader.SwapToMenu((int)MenuHeader.eMenu.NEURAL_SHAPING);
 		EngineLoop.RunFrames(30);
 		ForgeAndSkillMenu menu = UnityEngine.Object.FindObjectOfType<ForgeAndSkillMenu>(true);
 		menu.ClickSubMenuTab(1);
-		menu.SwitchSubMenu(1);
 		EngineLoop.RunFrames(10);
 		SkillItemDraggable draggable = UnityEngine.Object.FindObjectOfType<SkillInventoryUI>(true).GetDraggable(skill.ItemId);
 
@@ -216,7 +211,6 @@ public class HubMenusTests : IDisposable
 		character.AddToCharacterXp(character.LevelData.XpToNextLevel);
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
 		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PROGRESSION_TREE);
-		menuHeader.SwapToMenu((int)MenuHeader.eMenu.PROGRESSION_TREE);
 		EngineLoop.RunFrames(30);
 		ProgressionTreeMenu treeMenu = UnityEngine.Object.FindObjectOfType<ProgressionTreeMenu>();
 		ProgressionTreeMenuNode vigour = treeMenu.GetComponent<ProgressionTreeImporter>().menuNodes["Vigour"];
