@@ -246,7 +246,7 @@ public class HubMenusTests : IDisposable
 			MoveTo(tbeManager, exit);
 			Press("Leave room");
 			Assert.True(RunClosingIntros(() => map.GetCurrentRoom() != room && !tbeManager.IsOutOfCombat && IsPlayersTurnOpen(tbeManager), 200000));
-			for (int turns = 0; turns < 12 && tbeManager.GetEnemyActors().Any(x => !x.IsDead); turns++)
+			for (int turns = 0; turns < 30 && tbeManager.GetEnemyActors().Any(x => !x.IsDead); turns++)
 				PlayATurn(tbeManager);
 			if (!objectives.IsTranspositionComplete)
 			{
