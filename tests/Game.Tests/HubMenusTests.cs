@@ -204,6 +204,33 @@ public class HubMenusTests : IDisposable
 		Assert.NotEmpty(Field<System.Collections.IList>(Field<FormPreviewManager>(tooltip, "_formPreviewManager"), "_displayedObjs"));
 	}
 
+	// A skill that reaches the character while the skills tab is hidden (as a forged one does, the forge tab up): the
+	// skills tab's inventory waits for the tab, which shows it once opened.
+	[Fact]
+	public void ASkillGainedWhileTheSkillsTabIsHiddenShowsWhenItOpens()
+	{
+		GameState gameState = _start.NewGameToTheFirstDay();
+		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
+		menuHeader.SetMenuLock(MenuHeader.eMenu.NEURAL_SHAPING, false);
+		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.NEURAL_SHAPING);
+		menuHeader.SwapToMenu((int)MenuHeader.eMenu.NEURAL_SHAPING);
+		EngineLoop.RunFrames(30);
+		SkillSubMenu skillMenu = UnityEngine.Object.FindObjectOfType<SkillSubMenu>(true);
+		Assert.False(skillMenu.IsUp);
+		InitialBuild build = UnityEngine.Object.FindObjectOfType<GameDataSaveManager>().GetDataFromFile<InitialBuild>().GetValues()[0];
+		SkillItem skill = new SkillItem(build.skills[0].StoredData, UnityEngine.Object.FindObjectOfType<GameDataDatabase>());
+		gameState.characterState.skillInventory.AddItem(skill);
+		skillMenu.UpdateSkillInventory();
+
+		ForgeAndSkillMenu menu = UnityEngine.Object.FindObjectOfType<ForgeAndSkillMenu>(true);
+		menu.ClickSubMenuTab(1);
+		menu.SwitchSubMenu(1);
+		EngineLoop.RunFrames(10);
+		SkillItemDraggable draggable = UnityEngine.Object.FindObjectOfType<SkillInventoryUI>(true).GetDraggable(skill.ItemId);
+		Assert.True(draggable.gameObject.activeInHierarchy);
+		Assert.NotNull(draggable.IconComponent);
+	}
+
 	// A generated patient won: past the tutorial's skip the Hub offers generated patients, whose reward is as many items
 	// as the generator gives (five); a mind tree node is unlocked with a level's point, then the patients menu transposes
 	// the first patient, whose objective is fought to its end room after room; the victory menu shows every reward item
