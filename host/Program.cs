@@ -68,7 +68,7 @@ public static class Program
 		typeof(HallucinationManager), typeof(GlitchManager), typeof(PatientThoughtTextManager), typeof(TranspositionDecorMaterialManager),
 		typeof(TranspositionSkinSwapper), typeof(BiomeGraphicsManager), typeof(UnlockConditionManagerWidget), typeof(TextObjectPool),
 		typeof(TranspositionAudioAmbientManager), typeof(StuntPopup), typeof(SimulatorControlPanel), typeof(PrototypeMenu),
-		typeof(DebugSkillSelectionMenu),
+		typeof(DebugSkillSelectionMenu), typeof(FormPreviewObjectPool),
 		typeof(FTUETooltip), typeof(FTUESkipper), typeof(FTUEActionManager), typeof(DescriptionParser), typeof(ObjectivesManager),
 		typeof(InsightGaugeWidget), typeof(PatientStateWidget), typeof(MapAnnouncementWidget), typeof(TranspositionObjectivesWidget),
 		typeof(GameSpeedWidget), typeof(HoverTooltip), typeof(IsometricWorldManager),
