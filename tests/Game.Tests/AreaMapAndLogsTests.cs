@@ -43,7 +43,7 @@ public class AreaMapAndLogsTests : IDisposable
 		AreaMapMenu areaMapMenu = UnityEngine.Object.FindObjectOfType<AreaMapMenu>();
 		areaMapMenu.OnNodeClick(MARSH);
 		areaMapMenu.TravelToSelectedArea();
-		Assert.True(HubFlow.RunReadingThrough(() => gameState.hubState.timeState.currentDay == day + 1 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		Assert.True(RunPlayer.RunReadingThrough(() => gameState.hubState.timeState.currentDay == day + 1 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
 
 		Assert.Equal(MARSH, gameState.hubState.currentArea.Id);
 		Assert.Equal(MenuHeader.eMenu.NONE, menuHeader.DisplayedMenu);
@@ -54,7 +54,7 @@ public class AreaMapAndLogsTests : IDisposable
 		Assert.True(EngineLoop.RunUntil(() => GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
 		areaMapMenu.OnNodeClick(HARBOUR);
 		areaMapMenu.TravelToSelectedArea();
-		Assert.True(HubFlow.RunReadingThrough(() => gameState.hubState.timeState.currentDay == day + 2 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		Assert.True(RunPlayer.RunReadingThrough(() => gameState.hubState.timeState.currentDay == day + 2 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
 		Assert.Equal(HARBOUR, gameState.hubState.currentArea.Id);
 	}
 

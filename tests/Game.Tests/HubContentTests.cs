@@ -25,30 +25,6 @@ public static class HubFlow
 		return orchestrator.TBEManager;
 	}
 
-	// Runs frames, reading the Hub's dialogues through and closing the new day's popup as the player does, until done.
-	public static bool RunReadingThrough(Func<bool> done, int maxFrames)
-	{
-		DialogueManager dialogueManager = UnityEngine.Object.FindObjectOfType<DialogueManager>();
-		TimeManager timeManager = UnityEngine.Object.FindObjectOfType<TimeManager>();
-		for (int frame = 0; frame < maxFrames; frame++)
-		{
-			if (done())
-				return true;
-			if (dialogueManager.dialogueActive)
-				Press("End turn");
-			else if (timeManager.TimePassagePopupUp)
-				timeManager.HideTimePassagePopup();
-			EngineLoop.Step();
-		}
-		return false;
-	}
-
-	public static void RunThroughTheHubsDays(GameState gameState)
-	{
-		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Hub && SceneLoader.Instance.IsSceneLoaded, 200000));
-		Assert.True(RunReadingThrough(() => gameState.hubState.scheduledTimePass == 0 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 40000));
-	}
-
 	public static MenuHeader OpenMenu(MenuHeader.eMenu menu)
 	{
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
@@ -79,7 +55,7 @@ public static class HubFlow
 				&& Field<CanvasGroup>(victoryMenu, "_buttonCg").interactable, 20000));
 			victoryMenu.ProceedButton();
 		}
-		RunThroughTheHubsDays(gameState);
+		RunThroughTheHubsStart(gameState);
 		return gameState;
 	}
 }
@@ -126,7 +102,7 @@ public class HubContentTests : IDisposable
 	}
 
 	// Storytelling: on the third day, once back from the first run (here the day of the trip to the marsh), the day's storytelling
-	// event plays its dialogue, which read through completes the day's event.
+	// event plays its dialogue once the new day's popup is closed, which read through completes the day's event.
 	[Fact]
 	public void TheThirdDaysStorytellingEventPlaysItsDialogue()
 	{
@@ -136,10 +112,10 @@ public class HubContentTests : IDisposable
 		areaMapMenu.OnNodeClick(MARSH);
 		areaMapMenu.TravelToSelectedArea();
 		DialogueManager dialogueManager = UnityEngine.Object.FindObjectOfType<DialogueManager>();
-		Assert.True(EngineLoop.RunUntil(() => dialogueManager.dialogueActive, 20000));
+		Assert.True(RunReadingThrough(() => dialogueManager.dialogueActive, 20000));
 		Assert.Equal(3, UnityEngine.Object.FindObjectOfType<TimeManager>().GetDay());
 		Assert.DoesNotContain("Day3Storytelling", gameState.progressionState.completedEventIds);
-		Assert.True(HubFlow.RunReadingThrough(() => !dialogueManager.dialogueActive && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		Assert.True(RunReadingThrough(() => !dialogueManager.dialogueActive && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
 		Assert.Contains("Day3Storytelling", gameState.progressionState.completedEventIds);
 	}
 

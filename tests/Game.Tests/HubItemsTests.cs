@@ -37,10 +37,11 @@ public class HubItemsTests : IDisposable
 		return gameState;
 	}
 
+	// A day passed, its dialogues read through as the player reads them.
 	private static void PassADay(GameState gameState)
 	{
 		Find<TimeManager>().PassDays(1);
-		Assert.True(EngineLoop.RunUntil(() => gameState.hubState.scheduledTimePass == 0 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		Assert.True(RunPlayer.RunReadingThrough(() => gameState.hubState.scheduledTimePass == 0 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
 	}
 
 	private static void Press(GameObject node)

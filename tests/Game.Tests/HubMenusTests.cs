@@ -18,24 +18,6 @@ public class HubMenusTests : IDisposable
 		_start.Dispose();
 	}
 
-	// The Hub's start as the player lets it run (the dialogues read through, the new day's popup closed), until it is open.
-	private static void RunThroughTheHubsStart(GameState gameState)
-	{
-		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Hub && SceneLoader.Instance.IsSceneLoaded, 200000));
-		DialogueManager dialogueManager = UnityEngine.Object.FindObjectOfType<DialogueManager>();
-		TimeManager timeManager = UnityEngine.Object.FindObjectOfType<TimeManager>();
-		int frame = 0;
-		for (; frame < 40000 && (gameState.hubState.scheduledTimePass > 0 || GameFlowManager.Instance.InputLockLevel != InputLockLevel.UNLOCKED); frame++)
-		{
-			if (dialogueManager.dialogueActive)
-				Press("End turn");
-			else if (timeManager.TimePassagePopupUp)
-				timeManager.HideTimePassagePopup();
-			EngineLoop.Step();
-		}
-		Assert.True(frame < 40000);
-	}
-
 	// The patients menu, opened from the header, transposes the patient its toggle picks, to the player's first open turn.
 	private static TurnBasedEncounterManager Transpose(int patient)
 	{

@@ -22,25 +22,6 @@ public class RunEndAndMerchantTests : IDisposable
 
 	private static MapManager Map => Field<MapManager>(UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>(), "_mapManager");
 
-	// The Hub's days passing as the player lets them (the dialogues read through, the new day's popup closed), until the
-	// Hub is open.
-	private static void RunThroughTheHubsStart(GameState gameState)
-	{
-		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Hub && SceneLoader.Instance.IsSceneLoaded, 200000));
-		DialogueManager dialogueManager = UnityEngine.Object.FindObjectOfType<DialogueManager>();
-		TimeManager timeManager = UnityEngine.Object.FindObjectOfType<TimeManager>();
-		int frame = 0;
-		for (; frame < 40000 && (gameState.hubState.scheduledTimePass > 0 || GameFlowManager.Instance.InputLockLevel != InputLockLevel.UNLOCKED); frame++)
-		{
-			if (dialogueManager.dialogueActive)
-				Press("End turn");
-			else if (timeManager.TimePassagePopupUp)
-				timeManager.HideTimePassagePopup();
-			EngineLoop.Step();
-		}
-		Assert.True(frame < 40000);
-	}
-
 	// The patients menu, opened from the header, transposes the Hub's first patient, to the player's first open turn.
 	private static TurnBasedEncounterManager TransposeTheFirstPatient()
 	{

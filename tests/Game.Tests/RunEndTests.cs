@@ -38,7 +38,7 @@ public class RunEndTests : IDisposable
 		Assert.True(EngineLoop.RunUntil(() => IsProceedButtonUp(victoryMenu, "_patientCg"), 20000));
 		victoryMenu.ProceedButton();
 
-		RunThroughTheReturnToTheHub(gameState);
+		RunThroughTheHubsStart(gameState);
 		Assert.Equal(2, gameState.hubState.timeState.currentDay);
 		Assert.False(UnityEngine.Object.FindObjectOfType<PatientsMenu>(true).GetPatient(0).IsUnique);
 	}

@@ -143,24 +143,32 @@ public static class RunPlayer
 		Assert.True(RunClosingIntros(() => tbeManager.CurrentTurn > turn && IsPlayersTurnOpen(tbeManager), 200000));
 	}
 
-	// The Hub's start on the way back from a run: its dialogue read through with the key that moves it on (the scene has
-	// the typewriter tell the dialogue manager when a line is shown), the day's pass and the new day's popup closed as the
-	// player's click closes it.
-	public static void RunThroughTheReturnToTheHub(GameState gameState)
+	// Runs frames as the player lets the Hub run, until done: its dialogues read through with the key that moves them on (the
+	// scene has the typewriter tell the dialogue manager when a line is shown), the new day's popup closed as the player's click
+	// closes it.
+	public static bool RunReadingThrough(Func<bool> done, int maxFrames)
 	{
-		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Hub && SceneLoader.Instance.IsSceneLoaded, 200000));
 		DialogueManager dialogueManager = UnityEngine.Object.FindObjectOfType<DialogueManager>();
 		TimeManager timeManager = UnityEngine.Object.FindObjectOfType<TimeManager>();
-		int frame = 0;
-		for (; frame < 20000 && (gameState.hubState.scheduledTimePass > 0 || GameFlowManager.Instance.InputLockLevel != InputLockLevel.UNLOCKED); frame++)
+		for (int frame = 0; frame < maxFrames; frame++)
 		{
+			if (done())
+				return true;
 			if (dialogueManager.dialogueActive)
 				Press("End turn");
 			else if (timeManager.TimePassagePopupUp)
 				timeManager.HideTimePassagePopup();
 			EngineLoop.Step();
 		}
-		Assert.True(frame < 20000);
+		return false;
+	}
+
+	// The Hub's start (on the way back from a run): its scene loaded, then run through as the player lets it until its days
+	// have passed and it is open.
+	public static void RunThroughTheHubsStart(GameState gameState)
+	{
+		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Hub && SceneLoader.Instance.IsSceneLoaded, 200000));
+		Assert.True(RunReadingThrough(() => gameState.hubState.scheduledTimePass == 0 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 40000));
 	}
 
 	// The victory menu's panel (the rewards', then the patient's story) up, with its proceed button faded in and clickable.
@@ -210,6 +218,6 @@ public static class RunPlayer
 		victoryMenu.ProceedButton();
 		Assert.True(EngineLoop.RunUntil(() => IsProceedButtonUp(victoryMenu, "_patientCg"), 20000));
 		victoryMenu.ProceedButton();
-		RunThroughTheReturnToTheHub(gameState);
+		RunThroughTheHubsStart(gameState);
 	}
 }

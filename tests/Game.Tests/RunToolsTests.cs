@@ -125,19 +125,7 @@ public class RunToolsTests : IDisposable
 		Press("Pause");
 		UnityEngine.Object.FindObjectOfType<FTUESkipper>().SkipAllTutorial();
 
-		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Hub && SceneLoader.Instance.IsSceneLoaded, 200000));
-		DialogueManager dialogueManager = UnityEngine.Object.FindObjectOfType<DialogueManager>();
-		TimeManager timeManager = UnityEngine.Object.FindObjectOfType<TimeManager>();
-		int frame = 0;
-		for (; frame < 40000 && (gameState.hubState.scheduledTimePass > 0 || GameFlowManager.Instance.InputLockLevel != InputLockLevel.UNLOCKED); frame++)
-		{
-			if (dialogueManager.dialogueActive)
-				Press("End turn");
-			else if (timeManager.TimePassagePopupUp)
-				timeManager.HideTimePassagePopup();
-			EngineLoop.Step();
-		}
-		Assert.True(frame < 40000);
+		RunThroughTheHubsStart(gameState);
 		return gameState;
 	}
 

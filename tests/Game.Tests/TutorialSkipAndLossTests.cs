@@ -17,25 +17,6 @@ public class TutorialSkipAndLossTests : IDisposable
 		_start.Dispose();
 	}
 
-	// The Hub's days passing as the player lets them (the dialogues read through, the new day's popup closed), until the
-	// Hub is open.
-	private static void RunThroughTheHubsStart(GameState gameState)
-	{
-		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Hub && SceneLoader.Instance.IsSceneLoaded, 200000));
-		DialogueManager dialogueManager = UnityEngine.Object.FindObjectOfType<DialogueManager>();
-		TimeManager timeManager = UnityEngine.Object.FindObjectOfType<TimeManager>();
-		int frame = 0;
-		for (; frame < 40000 && (gameState.hubState.scheduledTimePass > 0 || GameFlowManager.Instance.InputLockLevel != InputLockLevel.UNLOCKED); frame++)
-		{
-			if (dialogueManager.dialogueActive)
-				Press("End turn");
-			else if (timeManager.TimePassagePopupUp)
-				timeManager.HideTimePassagePopup();
-			EngineLoop.Step();
-		}
-		Assert.True(frame < 40000);
-	}
-
 	// The cursor over a tile and the move confirmed as the player does it (the first confirmation previews it).
 	private static void MoveTo(TurnBasedEncounterManager tbeManager, Position2D tile)
 	{
