@@ -155,6 +155,8 @@ public class TransposerLogUpdateDisplay : MonoBehaviour
             {
                 GameObject slot = _genericItemSlotFactory.Get();
                 slot.transform.SetParent(_lootContentParent);
+                // Shown before its draggable is set up, which looks for the slot's icon among its active children.
+                slot.gameObject.SetActive(true);
                 GenericItemDraggable gID = slot.GetComponentInChildren<GenericItemDraggable>(true);
                 // A pooled slot keeps its draggable set up, so it is initialized only the first
                 // time the slot is handed out.
@@ -169,7 +171,6 @@ public class TransposerLogUpdateDisplay : MonoBehaviour
                 // effects on the draggable return to 0.65 rather than to full size.
                 gID.BaseGameObject.transform.localScale = cellScale;
                 gID.SetBaseScale(cellScale);
-                slot.gameObject.SetActive(true);
                 _itemSlots.Add(slot);
             }
         }

@@ -183,12 +183,17 @@ public class HubContentTests : IDisposable
 		Assert.Equal(1, wretch.CurrentResearchLevel);
 		int ankhs = gameState.characterState.ankhInventory.GetItemIdCount("Dull Ankh");
 
-		// The claim of the logs menu's research update panel.
+		// The logs menu opens on its research update panel, whose button claims the goal's reward.
 		Assert.True(logManager.HasNewResearchUnlock());
-		logManager.ClaimRewards();
+		UnityEngine.Object.FindObjectOfType<TransposerLogsMenu>(true).Display();
+		TransposerLogUpdateDisplay updatePanel = UnityEngine.Object.FindObjectOfType<TransposerLogUpdateDisplay>();
+		Assert.True(updatePanel.gameObject.activeInHierarchy);
+		Assert.Equal("Dull Ankh", Field<List<GameObject>>(updatePanel, "_itemSlots").Single().GetComponentInChildren<GenericItemDraggable>().Item.GetDataId());
+		updatePanel.ClaimRewards();
 
 		Assert.Equal(ankhs + 1, gameState.characterState.ankhInventory.GetItemIdCount("Dull Ankh"));
 		Assert.Equal(1, wretch.LastResearchedLevel);
 		Assert.False(logManager.HasNewResearchUnlock());
+		Assert.False(updatePanel.gameObject.activeSelf);
 	}
 }
