@@ -62,6 +62,8 @@ public class TransposerLogUpdateDisplay : MonoBehaviour
     /// </summary>
     public void Display()
     {
+        // Shown first: the reward slots' draggables look for their icons among active objects.
+        gameObject.SetActive(true);
         // get tl entries
         List<TransposerLogEntry> newTLEntries = _transposerLogManager.GetEntryWithNewResearchUnlock();
         foreach(TransposerLogEntry entry in newTLEntries)
@@ -136,8 +138,6 @@ public class TransposerLogUpdateDisplay : MonoBehaviour
             // Larger spacer separating consecutive entries.
             SpawnCustomEmptyText(20);
         }
-
-        gameObject.SetActive(true);
     }
 
     /// <summary>
@@ -155,7 +155,6 @@ public class TransposerLogUpdateDisplay : MonoBehaviour
             {
                 GameObject slot = _genericItemSlotFactory.Get();
                 slot.transform.SetParent(_lootContentParent);
-                // Shown before its draggable is set up, which looks for the slot's icon among its active children.
                 slot.gameObject.SetActive(true);
                 GenericItemDraggable gID = slot.GetComponentInChildren<GenericItemDraggable>(true);
                 // A pooled slot keeps its draggable set up, so it is initialized only the first

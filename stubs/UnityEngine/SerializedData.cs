@@ -144,9 +144,12 @@ namespace UnityEngine
             if (made == null)
                 return null;
             GameObject go = made is Component component ? component.gameObject : made as GameObject;
+            bool saveActive = true;
             foreach (JsonProperty property in json.EnumerateObject())
             {
-                if (property.Name == "name")
+                if (property.Name == "activeSelf" && holder != null)
+                    saveActive = property.Value.GetBoolean();
+                else if (property.Name == "name")
                 {
                     // A path of names ("Popup/Panel/Text"): the object stands that deep under the owner, below the owner's children of those names
                     // (placeholders, added when missing).
@@ -185,7 +188,7 @@ namespace UnityEngine
                 }
             }
             if (holder != null)
-                holder.SetActive(true);
+                holder.SetActive(saveActive);
             return made;
         }
 

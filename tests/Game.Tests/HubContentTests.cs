@@ -185,8 +185,9 @@ public class HubContentTests : IDisposable
 
 		// The logs menu opens on its research update panel, whose button claims the goal's reward.
 		Assert.True(logManager.HasNewResearchUnlock());
+		TransposerLogUpdateDisplay updatePanel = UnityEngine.Object.FindObjectOfType<TransposerLogUpdateDisplay>(true);
+		Assert.False(updatePanel.gameObject.activeSelf);
 		UnityEngine.Object.FindObjectOfType<TransposerLogsMenu>(true).Display();
-		TransposerLogUpdateDisplay updatePanel = UnityEngine.Object.FindObjectOfType<TransposerLogUpdateDisplay>();
 		Assert.True(updatePanel.gameObject.activeInHierarchy);
 		Assert.Equal("Dull Ankh", Field<List<GameObject>>(updatePanel, "_itemSlots").Single().GetComponentInChildren<GenericItemDraggable>().Item.GetDataId());
 		updatePanel.ClaimRewards();
