@@ -183,7 +183,8 @@ public class HubContentTests : IDisposable
 		Assert.Equal(1, wretch.CurrentResearchLevel);
 		int ankhs = gameState.characterState.ankhInventory.GetItemIdCount("Dull Ankh");
 
-		// The logs menu opens on its research update panel, whose button claims the goal's reward.
+		// The logs menu (its own display: no data yet unlocks its header toggle) opens on its research update panel, whose button claims
+		// the goal's reward.
 		Assert.True(logManager.HasNewResearchUnlock());
 		TransposerLogUpdateDisplay updatePanel = UnityEngine.Object.FindObjectOfType<TransposerLogUpdateDisplay>(true);
 		Assert.False(updatePanel.gameObject.activeSelf);
