@@ -62,6 +62,8 @@ public class TransposerLogUpdateDisplay : MonoBehaviour
     /// </summary>
     public void Display()
     {
+        // Shown first: the reward slots' draggables look for their icons among active objects.
+        gameObject.SetActive(true);
         // get tl entries
         List<TransposerLogEntry> newTLEntries = _transposerLogManager.GetEntryWithNewResearchUnlock();
         foreach(TransposerLogEntry entry in newTLEntries)
@@ -136,8 +138,6 @@ public class TransposerLogUpdateDisplay : MonoBehaviour
             // Larger spacer separating consecutive entries.
             SpawnCustomEmptyText(20);
         }
-
-        gameObject.SetActive(true);
     }
 
     /// <summary>
@@ -155,6 +155,7 @@ public class TransposerLogUpdateDisplay : MonoBehaviour
             {
                 GameObject slot = _genericItemSlotFactory.Get();
                 slot.transform.SetParent(_lootContentParent);
+                slot.gameObject.SetActive(true);
                 GenericItemDraggable gID = slot.GetComponentInChildren<GenericItemDraggable>(true);
                 // A pooled slot keeps its draggable set up, so it is initialized only the first
                 // time the slot is handed out.
@@ -169,7 +170,6 @@ public class TransposerLogUpdateDisplay : MonoBehaviour
                 // effects on the draggable return to 0.65 rather than to full size.
                 gID.BaseGameObject.transform.localScale = cellScale;
                 gID.SetBaseScale(cellScale);
-                slot.gameObject.SetActive(true);
                 _itemSlots.Add(slot);
             }
         }
