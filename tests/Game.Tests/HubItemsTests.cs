@@ -130,7 +130,7 @@ public class HubItemsTests : IDisposable
 		int skills = gameState.characterState.skillInventory.ItemList.Count;
 		OpenMenu(gameState, MenuHeader.eMenu.NEURAL_SHAPING);
 		NeuralShapingSubMenu forge = Find<NeuralShapingSubMenu>();
-		SynapseInventoryUI inventory = forge.transform.Find("Synapse inventory").GetComponent<SynapseInventoryUI>();
+		SynapseInventoryUI inventory = RunPlayer.Field<SynapseInventoryUI>(forge, "_synapseInventory");
 
 		foreach (SynapseItem synapse in synapses)
 		{
