@@ -110,11 +110,14 @@ public class RunEndAndMerchantTests : IDisposable
 		Assert.True(RunClosingIntros(() => done() || tbeManager.CurrentTurn > turn && IsPlayersTurnOpen(tbeManager), 200000));
 	}
 
-	// The player's turns on the room's foes until they are dead: beside the nearest, the build's first skill on it; brought
-	// down, the player is brought back by the death panel's first ankh.
+	private static TranspositionObjectivesManager Objectives => Field<TranspositionObjectivesManager>(UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>(), "_transpositionObjectivesManager");
+
+	// The player's turns on the room's foes until they are dead or the run's objective is complete (its closure menu then
+	// takes over, whatever foes are left): beside the nearest, the build's first skill on it; brought down, the player is
+	// brought back by the death panel's first ankh.
 	private static void FightTheRoom(TurnBasedEncounterManager tbeManager)
 	{
-		for (int turn = 0; turn < 30 && tbeManager.GetEnemyActors().Any(x => !x.IsDead); turn++)
+		for (int turn = 0; turn < 30 && tbeManager.GetEnemyActors().Any(x => !x.IsDead) && !Objectives.IsTranspositionComplete; turn++)
 		{
 			TranspositionActor foe = tbeManager.GetEnemyActors().Where(x => !x.IsDead).OrderBy(x => Distance(x.Position, Player.Position)).First();
 			MoveBeside(tbeManager, foe);
@@ -123,11 +126,11 @@ public class RunEndAndMerchantTests : IDisposable
 				Press("Use skill 1");
 				PointAt(foe.Position);
 				Press("Confirm");
-				EngineLoop.RunUntil(() => IsPlayersTurnOpen(tbeManager) || tbeManager.IsOutOfCombat, 20000);
+				EngineLoop.RunUntil(() => IsPlayersTurnOpen(tbeManager) || tbeManager.IsOutOfCombat || Objectives.IsTranspositionComplete, 20000);
 				EngineLoop.RunFrames(60);
 			}
-			if (tbeManager.GetEnemyActors().Any(x => !x.IsDead))
-				EndTheTurn(tbeManager, () => IsDeathPanelUp);
+			if (tbeManager.GetEnemyActors().Any(x => !x.IsDead) && !Objectives.IsTranspositionComplete)
+				EndTheTurn(tbeManager, () => IsDeathPanelUp || Objectives.IsTranspositionComplete);
 			if (IsDeathPanelUp)
 			{
 				UIManager.Instance.deathPanel.UseAnkh(0);
@@ -157,7 +160,7 @@ public class RunEndAndMerchantTests : IDisposable
 	// panels (the prowess earned first, where the map shows it; the patient's reward items picked), back to the Hub.
 	private static void WinTheRun(TurnBasedEncounterManager tbeManager, GameState gameState, Func<MapRoom, bool> into)
 	{
-		TranspositionObjectivesManager objectives = Field<TranspositionObjectivesManager>(UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>(), "_transpositionObjectivesManager");
+		TranspositionObjectivesManager objectives = Objectives;
 		for (int rooms = 0; rooms < 4 && !objectives.IsTranspositionComplete; rooms++)
 		{
 			LeaveTheRoom(tbeManager, into);
