@@ -18,24 +18,6 @@ public class HubMenusTests : IDisposable
 		_start.Dispose();
 	}
 
-	// The patients menu, opened from the header, transposes the patient its toggle picks, to the player's first open turn.
-	private static TurnBasedEncounterManager Transpose(int patient)
-	{
-		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
-		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
-		EngineLoop.RunFrames(30);
-		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
-		Assert.True(Field<GameObject>(patientsMenu, "_menuObject").activeInHierarchy);
-		patientsMenu.TogglePatientIndex(patient);
-		patientsMenu.TransposeButton();
-		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Transposition && SceneLoader.Instance.IsSceneLoaded, 200000));
-		TranspositionOrchestrator orchestrator = UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>();
-		Assert.True(RunClosingIntros(() => orchestrator.TBEManager?.EntityInTurn != null && IsPlayersTurnOpen(orchestrator.TBEManager), 200000));
-		return orchestrator.TBEManager;
-	}
-
-	private static int Distance(Position2D a, Position2D b) => Math.Abs(a.x - b.x) + Math.Abs(a.y - b.y);
-
 	// The cursor over a tile and the move confirmed as the player does it (the first confirmation previews it).
 	private static void MoveTo(TurnBasedEncounterManager tbeManager, Position2D tile)
 	{

@@ -18,31 +18,14 @@ public class RunEndAndMerchantTests : IDisposable
 		_start.Dispose();
 	}
 
-	private static int Distance(Position2D a, Position2D b) => Math.Abs(a.x - b.x) + Math.Abs(a.y - b.y);
-
 	private static MapManager Map => Field<MapManager>(UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>(), "_mapManager");
-
-	// The patients menu, opened from the header, transposes the Hub's first patient, to the player's first open turn.
-	private static TurnBasedEncounterManager TransposeTheFirstPatient()
-	{
-		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
-		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
-		EngineLoop.RunFrames(30);
-		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
-		patientsMenu.TogglePatientIndex(0);
-		patientsMenu.TransposeButton();
-		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Transposition && SceneLoader.Instance.IsSceneLoaded, 200000));
-		TranspositionOrchestrator orchestrator = UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>();
-		Assert.True(RunClosingIntros(() => orchestrator.TBEManager?.EntityInTurn != null && IsPlayersTurnOpen(orchestrator.TBEManager), 200000));
-		return orchestrator.TBEManager;
-	}
 
 	// From a new game into the first patient, whose pause menu's skip button skips the whole tutorial and loads the Hub,
 	// whose days pass; then the patients menu transposes the first patient of those generated.
 	private GameState SkipTheTutorial()
 	{
 		GameState gameState = _start.NewGameToTheFirstDay();
-		TransposeTheFirstPatient();
+		Transpose(0);
 		Press("Pause");
 		UnityEngine.Object.FindObjectOfType<FTUESkipper>().SkipAllTutorial();
 		RunThroughTheHubsStart(gameState);
@@ -198,7 +181,7 @@ public class RunEndAndMerchantTests : IDisposable
 	public void AGeneratedPatientsRunIsWonWithKills()
 	{
 		GameState gameState = SkipTheTutorial();
-		TurnBasedEncounterManager tbeManager = TransposeTheFirstPatient();
+		TurnBasedEncounterManager tbeManager = Transpose(0);
 		Assert.False(gameState.transpositionData.patient.IsUnique);
 		WinTheRun(tbeManager, gameState, x => x.ExploreRoomEvents.Count == 0);
 		Assert.Null(gameState.progressionState.currentTranspositionData);
@@ -213,11 +196,11 @@ public class RunEndAndMerchantTests : IDisposable
 	public void AfterTheFirstPatientIsWonInPlayTheNextRunCanBeLost()
 	{
 		GameState gameState = _start.NewGameToTheFirstDay();
-		TurnBasedEncounterManager tbeManager = TransposeTheFirstPatient();
+		TurnBasedEncounterManager tbeManager = Transpose(0);
 		WinTheRun(tbeManager, gameState, x => true);
 		Assert.Contains(FTUEObserver.FIRST_PATIENT_COMPLETE, gameState.progressionState.completedEventIds);
 
-		tbeManager = TransposeTheFirstPatient();
+		tbeManager = Transpose(0);
 		Assert.False(Player.StatusComponent.Undying);
 		LeaveTheRoom(tbeManager, x => x.ExploreRoomEvents.Count == 0);
 		LetTheFoesBringThePlayerDown(tbeManager);
@@ -230,7 +213,7 @@ public class RunEndAndMerchantTests : IDisposable
 	public void LeavingAfterAnObjectiveFailureEndsTheRun()
 	{
 		GameState gameState = SkipTheTutorial();
-		TransposeTheFirstPatient();
+		Transpose(0);
 		UnityEngine.Object.FindObjectOfType<PatientStabilityManager>().RaiseInstabilityBy(PatientStabilityManager.MAX_INSTABILITY + 1);
 		ObjectiveClosureMenu closureMenu = UIManager.Instance.objectiveClosureMenu;
 		ObjectiveClosurePanel failurePanel = Field<ObjectiveClosurePanel>(closureMenu, "_failurePanel");
@@ -246,7 +229,7 @@ public class RunEndAndMerchantTests : IDisposable
 	public void TheDeathPanelsAnkhButtonBringsThePlayerBack()
 	{
 		GameState gameState = SkipTheTutorial();
-		TurnBasedEncounterManager tbeManager = TransposeTheFirstPatient();
+		TurnBasedEncounterManager tbeManager = Transpose(0);
 		LeaveTheRoom(tbeManager, x => x.ExploreRoomEvents.Count == 0);
 		DeathPanel deathPanel = LetTheFoesBringThePlayerDown(tbeManager);
 		Transform ankhs = deathPanel.transform.Find("Panel").Find("Ankh band").Find("Ankhs");
@@ -267,7 +250,7 @@ public class RunEndAndMerchantTests : IDisposable
 	{
 		GameState gameState = SkipTheTutorial();
 		Assert.True(gameState.progressionState.progressionUnlocks.HasCompleted(ProgressionUnlocks.INNAR));
-		TurnBasedEncounterManager tbeManager = TransposeTheFirstPatient();
+		TurnBasedEncounterManager tbeManager = Transpose(0);
 		Assert.True(EngineLoop.RunUntil(() => Map.GetCurrentRoom().GetEntities().Any(x => x.Id == "Innar") && IsPlayersTurnOpen(tbeManager), 20000));
 		TranspositionEntity merchant = Map.GetCurrentRoom().GetEntities().First(x => x.Id == "Innar");
 		MoveBeside(tbeManager, merchant);
@@ -291,7 +274,7 @@ public class RunEndAndMerchantTests : IDisposable
 		GameState gameState = SkipTheTutorial();
 		PauseMenu pauseMenu = UnityEngine.Object.FindObjectOfType<PauseMenu>(true);
 		Assert.False(pauseMenu.IsUp);
-		TransposeTheFirstPatient();
+		Transpose(0);
 		Press("Pause");
 		Assert.True(pauseMenu.IsUp);
 

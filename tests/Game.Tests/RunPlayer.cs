@@ -55,6 +55,22 @@ public static class RunPlayer
 	public static T Field<T>(object owner, string name) =>
 		(T)owner.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(owner);
 
+	// The patients menu, opened from the header, transposes the patient its toggle picks, to the player's first open turn.
+	public static TurnBasedEncounterManager Transpose(int patient)
+	{
+		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
+		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
+		EngineLoop.RunFrames(30);
+		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
+		Assert.True(Field<GameObject>(patientsMenu, "_menuObject").activeInHierarchy);
+		patientsMenu.TogglePatientIndex(patient);
+		patientsMenu.TransposeButton();
+		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Transposition && SceneLoader.Instance.IsSceneLoaded, 200000));
+		TranspositionOrchestrator orchestrator = UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>();
+		Assert.True(RunClosingIntros(() => orchestrator.TBEManager?.EntityInTurn != null && IsPlayersTurnOpen(orchestrator.TBEManager), 200000));
+		return orchestrator.TBEManager;
+	}
+
 	// From the new game's Hub to the first patient's first turn: the Hub's first day pass offers the first patient alone,
 	// whom the patients menu, opened from the header, transposes.
 	public static TurnBasedEncounterManager TransposeTheFirstPatient(GameState gameState)

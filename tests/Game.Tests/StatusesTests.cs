@@ -21,22 +21,11 @@ public class StatusesTests : IDisposable
 		_start.Dispose();
 	}
 
-	private static int Distance(Position2D a, Position2D b) => Math.Abs(a.x - b.x) + Math.Abs(a.y - b.y);
-
 	// From the new game's Hub to the first patient's start room, through the patients menu that the header opens.
 	private TurnBasedEncounterManager TransposeTheFirstPatient()
 	{
 		_start.NewGameToTheFirstDay();
-		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
-		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
-		EngineLoop.RunFrames(30);
-		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
-		patientsMenu.TogglePatientIndex(0);
-		patientsMenu.TransposeButton();
-		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Transposition && SceneLoader.Instance.IsSceneLoaded, 200000));
-		TurnBasedEncounterManager tbeManager = UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>().TBEManager;
-		Assert.True(RunClosingIntros(() => tbeManager?.EntityInTurn != null && IsPlayersTurnOpen(tbeManager), 200000));
-		return tbeManager;
+		return Transpose(0);
 	}
 
 	// The player walks onto the start room's exit and leaves it for the first fight.

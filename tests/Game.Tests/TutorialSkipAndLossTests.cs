@@ -38,27 +38,12 @@ public class TutorialSkipAndLossTests : IDisposable
 		Assert.True(RunClosingIntros(() => done() || IsPlayersTurnOpen(tbeManager) && tbeManager.CurrentTurn > 0, 200000));
 	}
 
-	// The patients menu, opened from the header, transposes the Hub's first patient, to the player's first open turn.
-	private static TurnBasedEncounterManager TransposeTheFirstPatient()
-	{
-		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
-		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
-		EngineLoop.RunFrames(30);
-		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
-		patientsMenu.TogglePatientIndex(0);
-		patientsMenu.TransposeButton();
-		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Transposition && SceneLoader.Instance.IsSceneLoaded, 200000));
-		TranspositionOrchestrator orchestrator = UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>();
-		Assert.True(RunClosingIntros(() => orchestrator.TBEManager?.EntityInTurn != null && IsPlayersTurnOpen(orchestrator.TBEManager), 200000));
-		return orchestrator.TBEManager;
-	}
-
 	// From a new game into the first patient's transposition, where the pause key shows the pause menu with its skip
 	// button, whose click skips the whole tutorial and loads the Hub, whose days pass to the third.
 	private GameState SkipTheTutorial()
 	{
 		GameState gameState = _start.NewGameToTheFirstDay();
-		TransposeTheFirstPatient();
+		Transpose(0);
 		Press("Pause");
 		PauseMenu pauseMenu = UnityEngine.Object.FindObjectOfType<PauseMenu>(true);
 		Assert.True(pauseMenu.IsUp);
@@ -90,7 +75,7 @@ public class TutorialSkipAndLossTests : IDisposable
 	public void SkippingTheFirstPatientsSegmentCompletesItsObjective()
 	{
 		GameState gameState = _start.NewGameToTheFirstDay();
-		TransposeTheFirstPatient();
+		Transpose(0);
 		Press("Pause");
 		PauseMenu pauseMenu = UnityEngine.Object.FindObjectOfType<PauseMenu>(true);
 		Assert.True(pauseMenu.IsUp);
@@ -110,7 +95,7 @@ public class TutorialSkipAndLossTests : IDisposable
 	public void GivingUpAtTheDeathPanelLosesTheRunAndLeadsBackToTheHub()
 	{
 		GameState gameState = SkipTheTutorial();
-		TurnBasedEncounterManager tbeManager = TransposeTheFirstPatient();
+		TurnBasedEncounterManager tbeManager = Transpose(0);
 		MapManager mapManager = Field<MapManager>(UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>(), "_mapManager");
 		MapRoom startRoom = mapManager.GetCurrentRoom();
 		MoveTo(tbeManager, startRoom.GetExitTiles(startRoom.OutgoingExits.First(x => mapManager.GetRoom(x.Value).ExploreRoomEvents.Count == 0).Key)[0]);
