@@ -112,13 +112,9 @@ public static class RunPlayer
 
 	public static int Distance(Position2D a, Position2D b) => Math.Abs(a.x - b.x) + Math.Abs(a.y - b.y);
 
-	// One turn of the player's on a foe (one beside the player first, else the nearest Wretch): to its side, the auto-attack
-	// and Strike on it, then the end of the turn, confirmed when nothing was spent.
-	public static void PlayATurn(TurnBasedEncounterManager tbeManager)
+	// The player walks to a free tile beside the foe, the nearest first, confirming the move twice when the first only previews it.
+	public static void WalkBeside(TurnBasedEncounterManager tbeManager, TranspositionActor foe)
 	{
-		TranspositionActor foe = tbeManager.GetEnemyActors().Where(x => !x.IsDead).OrderBy(x => Distance(x.Position, Player.Position) > 1)
-			.ThenBy(x => x.Id != "Wretch").ThenBy(x => Distance(x.Position, Player.Position)).First();
-		EngineLoop.RunUntil(() => IsPlayersTurnOpen(tbeManager), 2000);
 		Position2D start = Player.Position;
 		foreach (Position2D destination in new[] { new Position2D(foe.Position.x - 1, foe.Position.y), new Position2D(foe.Position.x, foe.Position.y - 1),
 				new Position2D(foe.Position.x, foe.Position.y + 1), new Position2D(foe.Position.x + 1, foe.Position.y) }
@@ -133,6 +129,16 @@ public static class RunPlayer
 			EngineLoop.RunUntil(() => Player.Position == destination && IsPlayersTurnOpen(tbeManager), 2000);
 			EngineLoop.RunFrames(60);
 		}
+	}
+
+	// One turn of the player's on a foe (one beside the player first, else the nearest Wretch): to its side, the auto-attack
+	// and Strike on it, then the end of the turn, confirmed when nothing was spent.
+	public static void PlayATurn(TurnBasedEncounterManager tbeManager)
+	{
+		TranspositionActor foe = tbeManager.GetEnemyActors().Where(x => !x.IsDead).OrderBy(x => Distance(x.Position, Player.Position) > 1)
+			.ThenBy(x => x.Id != "Wretch").ThenBy(x => Distance(x.Position, Player.Position)).First();
+		EngineLoop.RunUntil(() => IsPlayersTurnOpen(tbeManager), 2000);
+		WalkBeside(tbeManager, foe);
 		foreach (string skill in new[] { "Use skill 1", "Use skill 2" })
 		{
 			if (foe.IsDead || Distance(foe.Position, Player.Position) > 1 || !IsPlayersTurnOpen(tbeManager))

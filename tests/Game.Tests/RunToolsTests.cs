@@ -22,28 +22,8 @@ public class RunToolsTests : IDisposable
 	// and leaves it for the next room, whose fight starts, to the player's first open turn there.
 	private static TurnBasedEncounterManager IntoTheFirstPatientsFight()
 	{
-		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
-		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
-		EngineLoop.RunFrames(30);
-		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
-		patientsMenu.TogglePatientIndex(0);
-		patientsMenu.TransposeButton();
-		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Transposition && SceneLoader.Instance.IsSceneLoaded, 200000));
-		TranspositionOrchestrator orchestrator = UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>();
-		Assert.True(RunClosingIntros(() => orchestrator.TBEManager?.EntityInTurn != null && IsPlayersTurnOpen(orchestrator.TBEManager), 200000));
-		TurnBasedEncounterManager tbeManager = orchestrator.TBEManager;
-
-		MapManager mapManager = Field<MapManager>(orchestrator, "_mapManager");
-		MapRoom room = mapManager.GetCurrentRoom();
-		Position2D exitTile = room.GetExitTiles(room.OutgoingExits.Keys.First())[0];
-		PointAt(exitTile);
-		Press("Confirm");
-		if (Player.Position != exitTile && PlayerController.RaycastedMovementTile == exitTile)
-			Press("Confirm");
-		Assert.True(EngineLoop.RunUntil(() => Player.Position == exitTile && IsPlayersTurnOpen(tbeManager), 20000));
-		EngineLoop.RunFrames(60);
-		Press("Leave room");
-		Assert.True(RunClosingIntros(() => mapManager.GetCurrentRoom() != room && !tbeManager.IsOutOfCombat && IsPlayersTurnOpen(tbeManager), 200000));
+		TurnBasedEncounterManager tbeManager = Transpose(0);
+		LeaveTheRoom(tbeManager);
 		return tbeManager;
 	}
 
@@ -113,15 +93,7 @@ public class RunToolsTests : IDisposable
 	private GameState SkipTheTutorial()
 	{
 		GameState gameState = _start.NewGameToTheFirstDay();
-		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
-		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
-		EngineLoop.RunFrames(30);
-		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
-		patientsMenu.TogglePatientIndex(0);
-		patientsMenu.TransposeButton();
-		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Transposition && SceneLoader.Instance.IsSceneLoaded, 200000));
-		TranspositionOrchestrator orchestrator = UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>();
-		Assert.True(RunClosingIntros(() => orchestrator.TBEManager?.EntityInTurn != null && IsPlayersTurnOpen(orchestrator.TBEManager), 200000));
+		Transpose(0);
 		Press("Pause");
 		UnityEngine.Object.FindObjectOfType<FTUESkipper>().SkipAllTutorial();
 

@@ -28,41 +28,6 @@ public class StatusesTests : IDisposable
 		return Transpose(0);
 	}
 
-	// The player walks onto the start room's exit and leaves it for the first fight.
-	private static void LeaveTheStartRoom(TurnBasedEncounterManager tbeManager)
-	{
-		MapManager map = Field<MapManager>(UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>(), "_mapManager");
-		MapRoom room = map.GetCurrentRoom();
-		Position2D exitTile = room.GetExitTiles(room.OutgoingExits.Keys.First())[0];
-		PointAt(exitTile);
-		Press("Confirm");
-		if (Player.Position != exitTile && PlayerController.RaycastedMovementTile == exitTile)
-			Press("Confirm");
-		Assert.True(EngineLoop.RunUntil(() => Player.Position == exitTile && IsPlayersTurnOpen(tbeManager), 20000));
-		EngineLoop.RunFrames(60);
-		Press("Leave room");
-		Assert.True(RunClosingIntros(() => map.GetCurrentRoom() != room && !tbeManager.IsOutOfCombat && IsPlayersTurnOpen(tbeManager), 200000));
-	}
-
-	// The player walks to a free tile beside the foe, the nearest first, confirming the move twice when the first only previews it.
-	private static void WalkBeside(TurnBasedEncounterManager tbeManager, TranspositionActor foe)
-	{
-		Position2D start = Player.Position;
-		foreach (Position2D destination in new[] { new Position2D(foe.Position.x - 1, foe.Position.y), new Position2D(foe.Position.x, foe.Position.y - 1),
-				new Position2D(foe.Position.x, foe.Position.y + 1), new Position2D(foe.Position.x + 1, foe.Position.y) }
-			.Where(x => x.x >= 0 && x.y >= 0 && tbeManager.GetAllEntities().All(e => e.Position != x)).OrderBy(x => Distance(x, start)))
-		{
-			if (Distance(foe.Position, Player.Position) <= 1)
-				break;
-			PointAt(destination);
-			Press("Confirm");
-			if (Player.Position == start && PlayerController.RaycastedMovementTile == destination)
-				Press("Confirm");
-			EngineLoop.RunUntil(() => Player.Position == destination && IsPlayersTurnOpen(tbeManager), 2000);
-			EngineLoop.RunFrames(60);
-		}
-	}
-
 	private static void Cast(TurnBasedEncounterManager tbeManager, string skill, Position2D target, Func<bool> done)
 	{
 		Press(skill);
@@ -78,7 +43,7 @@ public class StatusesTests : IDisposable
 	public void AStrikeStunsAFoeWhoseTurnIsSkippedThenTheFightGoesOn()
 	{
 		TurnBasedEncounterManager tbeManager = TransposeTheFirstPatient();
-		LeaveTheStartRoom(tbeManager);
+		LeaveTheRoom(tbeManager);
 		Console.SetError(_log);
 		TranspositionActor foe = tbeManager.GetEnemyActors().OrderBy(x => Distance(x.Position, Player.Position)).First();
 		WalkBeside(tbeManager, foe);
