@@ -244,6 +244,12 @@ namespace UnityEngine
                 saved.SetActive(property.Value.GetBoolean());
                 return;
             }
+            if (made is GameObject layered && property.Name == "layer" && property.Value.ValueKind == JsonValueKind.String)
+            {
+                // A layer by its name, as the project's settings (not in the source) would number it.
+                layered.layer = LayerMask.NameToLayer(property.Value.GetString());
+                return;
+            }
             PropertyInfo member = made.GetType().GetProperty(property.Name, BindingFlags.Instance | BindingFlags.Public);
             FieldInfo field = made.GetType().GetField(property.Name, BindingFlags.Instance | BindingFlags.Public);
             if ((member != null ? member.GetValue(made) : field?.GetValue(made)) is UnityEventBase unityEvent)

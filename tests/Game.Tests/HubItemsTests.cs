@@ -87,7 +87,9 @@ public class HubItemsTests : IDisposable
 		ProgressionTreeMenu treeMenu = Find<ProgressionTreeMenu>();
 
 		Press(treeMenu.GetComponent<ProgressionTreeImporter>().menuNodes["Seal"].gameObject);
+		Assert.True(RunPlayer.Field<GameObject>(treeMenu, "_mindSealBreakConfirmationPopup").activeInHierarchy);
 		treeMenu.ConfirmLockNodeUnlock();
+		Assert.False(RunPlayer.Field<GameObject>(treeMenu, "_mindSealBreakConfirmationPopup").activeInHierarchy);
 
 		Assert.Contains("Seal", gameState.characterState.CurrentTreeState.progressionTreeUnlocks);
 		Assert.Equal(1, gameState.characterState.CurrentTreeState.usedMindKeys["Mind key I"]);
@@ -197,9 +199,22 @@ public class HubItemsTests : IDisposable
 		EngineLoop.RunFrames(10);
 	}
 
+	// The gear's draggable in the inventory dragged onto a drop zone of the alteration menu and released there, as the player does.
+	private static void DragOnto(GearItem gear, string dropZone)
+	{
+		GearItemDraggable draggable = Array.Find(UnityEngine.Object.FindObjectsOfType<GearItemDraggable>(), x => x.Item == gear && !x.IsInSlot);
+		PointerEventData drag = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+		ExecuteEvents.Execute(draggable.gameObject, drag, ExecuteEvents.beginDragHandler);
+		UnityEngine.InputSystem.Mouse.current.position.Set(Camera.main.WorldToScreenPoint(Find<GearAlterationSubMenu>().transform.Find(dropZone).position));
+		ExecuteEvents.Execute(draggable.gameObject, drag, ExecuteEvents.dragHandler);
+		ExecuteEvents.Execute(draggable.gameObject, drag, ExecuteEvents.endDragHandler);
+		EngineLoop.RunFrames(10);
+	}
+
 	// Alteration with the game's materials: on an uncommon coat (rolled once rare items are open), Engrave and Efface pick its
 	// modifier in the affix selection and Reforge rerolls it, for still catalysts (as a run's insight rewards give them); then
-	// Sanctify gives the Dockhand's unique coat (its run's reward) the coat's modifiers, consuming it.
+	// Sanctify gives the Dockhand's unique coat (its run's reward), dragged onto the alteration slot, the modifiers of the coat dragged onto
+	// its partner slot, consuming it.
 	[Fact]
 	public void AlterationRecipesCookWithStillCatalystsAndSanctifyTheUniqueCoat()
 	{
@@ -238,8 +253,8 @@ public class HubItemsTests : IDisposable
 		Assert.Equal(11000 - 2500 - 1000 - 1250, gameState.characterState.currency);
 		Assert.Equal(1, gameState.characterState.fusionCatalystInventory.GetItemIdCount("Still catalyst"));
 
-		alterationMenu.SetGearToAlter(unique);
-		alterationMenu.SetGearToSanctify(coat);
+		DragOnto(unique, "Gear to alter slot/Drop zone");
+		DragOnto(coat, "Sanctify slot/Drop zone");
 		ChooseAndCook(alterationMenu, "Sanctify");
 		Assert.Contains(unique.StoredData.AffixData, x => x.sanctified);
 		Assert.DoesNotContain(gameState.characterState.gearInventory.ItemList, x => x.ItemId == coat.ItemId);
