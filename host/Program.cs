@@ -12,11 +12,12 @@ public static class Program
 {
 	// Scene 0's persistent object, in the order its components wake (SceneLoader and the managers it
 	// finds before InitializationSceneReloader, which loads the main menu; AudioManager after GameState,
-	// whose loaded settings give it its volumes).
+	// whose loaded settings give it its volumes; the post-process manager of every scene before GameState,
+	// which applies the saved brightness on it).
 	static readonly Type[] GameManagerComponents =
 	{
 		typeof(WLog), typeof(Mitevel.Coroutines.CoroutineManager), typeof(GameFlowManager),
-		typeof(AffixInterpreter), typeof(GameDataSaveManager), typeof(SaveStateValidator),
+		typeof(AffixInterpreter), typeof(GameDataSaveManager), typeof(SaveStateValidator), typeof(PostProcessManager),
 		typeof(GameState), typeof(AudioManager), typeof(GameDataDatabase), typeof(Mitevel.InputManaging.InputManager), typeof(LoadingScreen),
 		typeof(CanvasScalerSettings), typeof(FTUEObserver), typeof(DebugPanel), typeof(AnalyticsManager),
 		typeof(TransposerLogManager), typeof(SceneLoader), typeof(InitializationSceneReloader),
@@ -38,7 +39,7 @@ public static class Program
 		typeof(ParticleManager), typeof(FTUETooltip), typeof(MenuMark), typeof(MenuHeader), typeof(ObjectivesManager),
 		typeof(LineRenderingManager), typeof(ReputationUpPopup), typeof(ErrorWidget), typeof(FormPreviewObjectPool), typeof(AreaMapMenu), typeof(BroadcastSubMenu),
 		typeof(EndgameAnnouncementPopup), typeof(GameStateChangePopup), typeof(OutOfFocusMarksManager), typeof(FTUEActionManager),
-		typeof(FTUESkipper), typeof(CursorManager), typeof(MapMainMenu), typeof(PostProcessManager), typeof(DialogueManager),
+		typeof(FTUESkipper), typeof(CursorManager), typeof(MapMainMenu), typeof(DialogueManager),
 		typeof(ThoughtTextManager), typeof(CurrencyDisplay), typeof(KnowledgeShardsDisplay), typeof(ReputationDisplay),
 		typeof(DescriptionParser), typeof(PatientsMenu), typeof(ShopMenu), typeof(ForgeAndSkillMenu), typeof(NeuralShapingSubMenu),
 		typeof(NeuralFusionSubMenu), typeof(SkillSubMenu), typeof(GearMenu), typeof(GearAlterationSubMenu), typeof(ProgressionTreeMenu),
@@ -61,7 +62,7 @@ public static class Program
 		typeof(LineRenderingManager), typeof(Mitevel.TurnBasedEncounter.LightManager), typeof(RoomReinforcementManager),
 		typeof(TranspositionMerchantManager), typeof(PatientStabilityManager), typeof(PatientMemoryManager), typeof(TileRaisingManager),
 		typeof(CameraMovementManager), typeof(TileVisualEffectManager), typeof(OnScreenEventManager), typeof(EntityHighlightManager),
-		typeof(ParticleManager), typeof(DialogueManager), typeof(ThoughtTextManager), typeof(PostProcessManager),
+		typeof(ParticleManager), typeof(DialogueManager), typeof(ThoughtTextManager),
 		typeof(PlayerTranspositionDialogueManager), typeof(CombatLog), typeof(PathLineRenderer), typeof(TranspositionIconDisplayManager),
 		typeof(EffectFeedbackManager), typeof(GhostEntityManager), typeof(CursorManager), typeof(GlossaryMenu),
 		typeof(TranspositionEntityTextManager), typeof(OutOfFocusMarksManager), typeof(Mitevel.Transposition.TranspositionCursorRaycaster),
@@ -90,7 +91,7 @@ public static class Program
 	public static GameObject Boot(string analyticsUrl)
 	{
 		EngineLoop.RegisterScene("Initialization", 0);
-		EngineLoop.RegisterScene("MainMenu", 1, typeof(MainMenu), typeof(PostProcessManager));
+		EngineLoop.RegisterScene("MainMenu", 1, typeof(MainMenu));
 		EngineLoop.RegisterScene("HUB", 2, HubComponents, HubHiddenComponents);
 		EngineLoop.RegisterScene("Transposition", 3, TranspositionComponents);
 		// The Hub holds the forge menu's tabs under the forge menu's object, where they look for it.

@@ -72,4 +72,39 @@ public class ProgressionAndSettingsTests : IDisposable
 		Assert.Equal(0.4f, UnityEngine.Object.FindObjectOfType<GameState>().settingsState.masterVolume, 5);
 		Assert.Equal(0.4f, MasterBusVolume(), 5);
 	}
+
+	// The brightness volume's weight, which the settings' brightness sets.
+	private static float Brightness() => RunPlayer.Field<UnityEngine.Rendering.Volume>(UnityEngine.Object.FindObjectOfType<PostProcessManager>(), "_brightnessPostProcess").weight;
+
+	// A key rebound and a brightness set in the settings menu: after a restart the rebound action's item shows its new key when the
+	// menu opens, and the saved brightness is applied in the main menu, the Hub and a run.
+	[Fact]
+	public void AReboundKeyAndABrightnessAreKeptAcrossARestart()
+	{
+		_start.ToMainMenu().SettingsButton();
+		SettingsMenu settingsMenu = UnityEngine.Object.FindObjectOfType<SettingsMenu>();
+		InputRebidingItem endTurn = Array.Find(RunPlayer.Field<InputRebidingItem[]>(settingsMenu, "_inputRebidingItems"), x => RunPlayer.Field<string>(x, "_inputId") == "End turn");
+		endTurn.RebindInput();
+		var k = (UnityEngine.InputSystem.Controls.ButtonControl)UnityEngine.InputSystem.Keyboard.current["k"];
+		k.Press();
+		EngineLoop.Step();
+		k.Release();
+		settingsMenu.SaveInputSettings();
+		RunPlayer.Field<UnityEngine.UI.Slider>(RunPlayer.Field<Utilities.Localization.SettingsSlider>(settingsMenu, "_brightnessSlider"), "_slider").value = 30f;
+		settingsMenu.Hide();
+
+		EngineLoop.Clear();
+		MainMenu mainMenu = _start.ToMainMenu();
+		Assert.Equal(0.3f, Brightness(), 5);
+		mainMenu.SettingsButton();
+		settingsMenu = UnityEngine.Object.FindObjectOfType<SettingsMenu>();
+		endTurn = Array.Find(RunPlayer.Field<InputRebidingItem[]>(settingsMenu, "_inputRebidingItems"), x => RunPlayer.Field<string>(x, "_inputId") == "End turn");
+		Assert.Equal("K", RunPlayer.Field<TMPro.TextMeshProUGUI>(endTurn, "_inputKeybindText").text);
+		settingsMenu.Hide();
+
+		_start.NewGameToHub(mainMenu);
+		Assert.Equal(0.3f, Brightness(), 5);
+		RunPlayer.TransposeTheFirstPatient(UnityEngine.Object.FindObjectOfType<GameState>());
+		Assert.Equal(0.3f, Brightness(), 5);
+	}
 }
