@@ -43,11 +43,6 @@ public static class HubFlow
 		inTheRun(TransposeTheFirstPatient());
 		Press("Pause");
 		UnityEngine.Object.FindObjectOfType<FTUESkipper>().SkipCurrentTutorial();
-		ObjectiveClosureMenu closureMenu = UIManager.Instance.objectiveClosureMenu;
-		ObjectiveClosurePanel completionPanel = Field<ObjectiveClosurePanel>(closureMenu, "_completionPanel");
-		Assert.True(EngineLoop.RunUntil(() => Field<GameObject>(closureMenu, "_menuPanel").activeSelf && completionPanel.gameObject.activeSelf
-			&& Field<CanvasGroup>(completionPanel, "_buttonPanelCg").blocksRaycasts, 20000));
-		closureMenu.ButtonEndTranspositionSuccess();
 		VictoryMenu victoryMenu = UIManager.Instance.victoryMenu;
 		foreach (string panel in new[] { "_rewardCg", "_patientCg" })
 		{
@@ -73,7 +68,7 @@ public class HubContentTests : IDisposable
 	private const string MARSH = "8a4d7e23-1f6b-4f0e-b2c8-6e9a3d5c1b42";
 
 	// Broadcasts: the return from the first run unlocks the map's messages and its area events, one of which has spawned by itself
-	// on an area; in the map's broadcast tab, the message that needs a witness account is refused without one, and the free one,
+	// on an area, whose panel the area map's toggle shows at its first click; in the map's broadcast tab, the message that needs a witness account is refused without one, and the free one,
 	// broadcast, starts its area event on an area.
 	[Fact]
 	public void AFreeBroadcastStartsItsAreaEventAndOneWithoutItsConsumableIsRefused()
@@ -82,6 +77,9 @@ public class HubContentTests : IDisposable
 		Assert.Contains(gameState.hubState.areaStates.Values, x => x.currentAreaEvents.ContainsKey("Unrest"));
 
 		HubFlow.OpenMenu(MenuHeader.eMenu.MAP);
+		AreaMapMenu areaMapMenu = UnityEngine.Object.FindObjectOfType<AreaMapMenu>();
+		Field<UnityEngine.UI.Toggle>(areaMapMenu, "_showAreaEventsToggle").isOn = true;
+		Assert.True(EngineLoop.RunUntil(() => Field<GameObject>(areaMapMenu, "_areaEventPanel").activeInHierarchy && Field<CanvasGroup>(areaMapMenu, "_areaEventPanelCg").alpha == 1, 60));
 		MapMainMenu mapMainMenu = UnityEngine.Object.FindObjectOfType<MapMainMenu>();
 		Field<UnityEngine.UI.Toggle>(mapMainMenu, "_broadcastToggle").isOn = true;
 		BroadcastSubMenu broadcastSubMenu = UnityEngine.Object.FindObjectOfType<BroadcastSubMenu>();

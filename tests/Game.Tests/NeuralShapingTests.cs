@@ -76,16 +76,20 @@ public class NeuralShapingTests : IDisposable
 		inventory.SelectTab(SynapseType.EFFECT);
 		EngineLoop.RunFrames(10);
 
-		// A click on the synapse slots it; a click on the recipe selects it, then the fuse button and its confirmation.
+		// A click on the synapse slots it; a click on the recipe selects it, then the fuse button, whose confirmation shows only then, and its confirm.
 		Assert.True(fusionMenu.FindAndUpdateFirstFreeSlot(inventory.GetDraggable(synapse.ItemId)));
 		string recycle = LocUtility.Instance.GetLocStringText("fusionRecipe_Recycle");
 		NeuralFusionRecipeItem recipeItem = Array.Find(UnityEngine.Object.FindObjectsOfType<NeuralFusionRecipeItem>(true),
 			x => Array.Exists(x.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true), t => t.text == recycle));
 		Assert.True(recipeItem.IsAvailable);
+		GameObject confirmation = RunPlayer.Field<GameObject>(fusionMenu, "_fuseConfirmationPopup");
+		Assert.False(confirmation.activeInHierarchy);
 		recipeItem.OnRecipeItemClicked();
 		fusionMenu.FuseRecipe();
+		Assert.True(confirmation.activeInHierarchy);
 		fusionMenu.ConfirmFuseRecipe();
 		Assert.True(EngineLoop.RunUntil(() => GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 2000));
+		Assert.False(confirmation.activeInHierarchy);
 
 		Assert.False(gameState.characterState.synapseInventory.ItemsPerItemId.ContainsKey(synapse.ItemId));
 		// A tier 0, normal quality synapse: 5 shards.

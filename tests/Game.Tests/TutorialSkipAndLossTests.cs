@@ -70,7 +70,7 @@ public class TutorialSkipAndLossTests : IDisposable
 	}
 
 	// The first patient's segment skipped: the pause menu's skip closes the pause menu, marks the segment's tutorial steps
-	// done and completes the run's main objective, whose closure menu shows the completion.
+	// done and completes the run's main objective, which goes to the victory menu with no closure menu.
 	[Fact]
 	public void SkippingTheFirstPatientsSegmentCompletesItsObjective()
 	{
@@ -82,9 +82,8 @@ public class TutorialSkipAndLossTests : IDisposable
 		UnityEngine.Object.FindObjectOfType<FTUESkipper>().SkipCurrentTutorial();
 		Assert.False(pauseMenu.IsUp);
 		Assert.True(gameState.progressionState.progressionUnlocks.HasCompleted("Patient state"));
-		ObjectiveClosureMenu closureMenu = UIManager.Instance.objectiveClosureMenu;
-		Assert.True(EngineLoop.RunUntil(() => Field<GameObject>(closureMenu, "_menuPanel").activeSelf
-			&& Field<ObjectiveClosurePanel>(closureMenu, "_completionPanel").gameObject.activeSelf, 20000));
+		Assert.True(EngineLoop.RunUntil(() => UIManager.Instance.victoryMenu.IsVictoryMenuUp, 20000));
+		Assert.False(Field<GameObject>(UIManager.Instance.objectiveClosureMenu, "_menuPanel").activeSelf);
 	}
 
 	// A run lost: past the skip (which unlocks give up), the player leaves the start room for a combat room, strikes the
