@@ -31,7 +31,7 @@ namespace UnityEngine.UI
             set
             {
                 m_Group = value;
-                SetToggleGroup(value, true);
+                SetToggleGroup(value);
             }
         }
 
@@ -48,7 +48,8 @@ namespace UnityEngine.UI
             Set(value, false);
         }
 
-        private void SetToggleGroup(ToggleGroup newGroup, bool setMemberValue)
+        // A toggle that joins its group on, set or enabled, turns the group's others off.
+        private void SetToggleGroup(ToggleGroup newGroup)
         {
             if (m_RegisteredGroup != null)
                 m_RegisteredGroup.UnregisterToggle(this);
@@ -58,7 +59,7 @@ namespace UnityEngine.UI
             {
                 newGroup.RegisterToggle(this);
                 m_RegisteredGroup = newGroup;
-                if (setMemberValue && m_IsOn)
+                if (m_IsOn)
                     newGroup.NotifyToggleOn(this);
             }
         }
@@ -95,12 +96,12 @@ namespace UnityEngine.UI
         protected override void OnEnable()
         {
             base.OnEnable();
-            SetToggleGroup(m_Group, false);
+            SetToggleGroup(m_Group);
         }
 
         protected override void OnDisable()
         {
-            SetToggleGroup(null, false);
+            SetToggleGroup(null);
             base.OnDisable();
         }
     }

@@ -170,21 +170,20 @@ namespace UnityEngine
 
         public Component GetComponentInChildren(Type type, bool includeInactive)
         {
-            if (!includeInactive && !activeInHierarchy)
-                return null;
             return FindInChildren(type, includeInactive) ?? Supply(type);
         }
 
+        // The object's own component whatever its state (Unity always searches the object it is called on), else its children's, depth first, the
+        // inactive ones' only when asked.
         internal Component FindInChildren(Type type, bool includeInactive)
         {
-            if (!includeInactive && !activeInHierarchy)
-                return null;
             Component own = FindComponent(type);
             if (own != null)
                 return own;
             for (int i = 0; i < engineTransform.childCount; i++)
             {
-                Component found = engineTransform.GetChild(i).gameObject.FindInChildren(type, includeInactive);
+                GameObject child = engineTransform.GetChild(i).gameObject;
+                Component found = includeInactive || child.activeInHierarchy ? child.FindInChildren(type, includeInactive) : null;
                 if (found != null)
                     return found;
             }
@@ -209,15 +208,15 @@ namespace UnityEngine
             CollectInChildren(includeInactive, result);
         }
 
+        // The object's own components whatever its state, then its children's, the inactive ones' only when asked.
         void CollectInChildren<T>(bool includeInactive, List<T> result)
         {
-            if (!includeInactive && !activeInHierarchy)
-                return;
             foreach (Component c in engineComponents)
                 if (!c.engineDestroyed && c is T t)
                     result.Add(t);
             for (int i = 0; i < engineTransform.childCount; i++)
-                engineTransform.GetChild(i).gameObject.CollectInChildren(includeInactive, result);
+                if (includeInactive || engineTransform.GetChild(i).gameObject.activeInHierarchy)
+                    engineTransform.GetChild(i).gameObject.CollectInChildren(includeInactive, result);
         }
 
         public T GetComponentInParent<T>()

@@ -8,7 +8,9 @@
 // documented public members of the engine's and packages' types, such as a dropdown's "options"; a placeholder's engine component, such as a
 // "LineRenderer" with its "positions", under the component's name; "activeSelf": false for an object the scene saved hidden); an entry of art (a Sprite, a Texture2D...) is a
 // blank placeholder of that "name"; a component of the game's that such an object holds beside its own, under the component's type name, with its
-// values (a dropdown's "LocalizeDropdown"); "activeSelf" of a component's field is that of its object. A reference to the scene's object of a type of the game's is the name of that type (such as "PatientsMenu"),
+// values (a dropdown's "LocalizeDropdown"); "activeSelf" of a component's field is that of its object; an engine component that a member of the engine's holds (a toggle's "group") is named
+// by the path of names of its object under the object whose file it is (a placeholder, which adds the component), as is a scene object that a saved
+// listener passes. A reference to the scene's object of a type of the game's is the name of that type (such as "PatientsMenu"),
 // since a scene holds one of each here; a Transform or GameObject field named so gets that object's own. Where one scene's object of a type holds other values than the rest,
 // Assets/Serialized/<SceneName>/<Type>.json, if there is one, is read for an object of that scene instead of <Type>.json.
 using System;
@@ -25,6 +27,10 @@ namespace UnityEngine
     {
         static readonly JsonSerializerOptions options = new JsonSerializerOptions { IncludeFields = true };
 
+        // The object whose file is being read: a path of names that the file gives for another of its objects (a toggle's group, a listener's
+        // object argument) starts there.
+        static GameObject scope;
+
         internal static void Load(object target, GameObject owner)
         {
             string directory = Path.Combine(AppContext.BaseDirectory, "Assets", "Serialized");
@@ -33,8 +39,26 @@ namespace UnityEngine
                 path = Path.Combine(directory, target.GetType().Name + ".json");
             if (!File.Exists(path))
                 return;
-            using (JsonDocument document = JsonDocument.Parse(File.ReadAllText(path)))
-                Set(target, document.RootElement, path, owner);
+            GameObject outer = scope;
+            scope = owner;
+            try
+            {
+                using (JsonDocument document = JsonDocument.Parse(File.ReadAllText(path)))
+                    Set(target, document.RootElement, path, owner);
+            }
+            finally
+            {
+                scope = outer;
+            }
+        }
+
+        // The object at a path of names under the one whose file named it, or the component of that type that it holds (a placeholder adds it).
+        internal static Object Named(GameObject scope, string names, Type type)
+        {
+            Transform found = scope == null ? null : scope.transform.Find(names);
+            if (found == null)
+                Debug.LogWarning("No object " + names + " under " + (scope == null ? "an asset" : scope.name) + " for a " + type.Name);
+            return found == null ? null : type == typeof(GameObject) ? found.gameObject : found.GetComponent(type);
         }
 
         static void Set(object target, JsonElement json, string path, GameObject owner)
@@ -215,7 +239,7 @@ namespace UnityEngine
         }
 
         // An event's listeners as the scene saved them (persistent calls): [{ "target": the type of the scene's object, "method": its public method's
-        // name, "argument": the value passed, where the scene set one in place of the event's own arguments }].
+        // name, "argument": the value passed, where the scene set one in place of the event's own arguments (a scene object by its path, see Named) }].
         static void AddListeners(UnityEventBase unityEvent, JsonElement json, GameObject owner)
         {
             foreach (JsonElement call in json.EnumerateArray())
@@ -224,7 +248,8 @@ namespace UnityEngine
                     targetType = call.GetProperty("target").GetString(),
                     methodName = call.GetProperty("method").GetString(),
                     argument = call.TryGetProperty("argument", out JsonElement argument) ? argument.GetRawText() : null,
-                    owner = owner
+                    owner = owner,
+                    scope = scope
                 });
         }
 
@@ -248,6 +273,8 @@ namespace UnityEngine
             FieldInfo field = made.GetType().GetField(property.Name, BindingFlags.Instance | BindingFlags.Public);
             if ((member != null ? member.GetValue(made) : field?.GetValue(made)) is UnityEventBase unityEvent)
                 AddListeners(unityEvent, property.Value, made is Component component ? component.gameObject : made as GameObject);
+            else if (member != null && member.CanWrite && typeof(Component).IsAssignableFrom(member.PropertyType) && property.Value.ValueKind == JsonValueKind.String)
+                member.SetValue(made, Named(scope, property.Value.GetString(), member.PropertyType));
             else if (member != null && member.CanWrite)
                 member.SetValue(made, property.Value.Deserialize(member.PropertyType, options));
             else if (field != null)

@@ -61,9 +61,9 @@ public class HubMenusTests : IDisposable
 
 	// From a new game into the first patient's transposition, whose pause menu's skip skips the whole tutorial and loads
 	// the Hub, whose days pass to the third.
-	private GameState SkipTheTutorial()
+	internal static GameState SkipTheTutorial(GameStart start)
 	{
-		GameState gameState = _start.NewGameToTheFirstDay();
+		GameState gameState = start.NewGameToTheFirstDay();
 		Transpose(0);
 		Press("Pause");
 		UnityEngine.Object.FindObjectOfType<FTUESkipper>().SkipAllTutorial();
@@ -181,7 +181,6 @@ public class HubMenusTests : IDisposable
 
 		ForgeAndSkillMenu menu = UnityEngine.Object.FindObjectOfType<ForgeAndSkillMenu>(true);
 		menu.ClickSubMenuTab(1);
-		menu.SwitchSubMenu(1);
 		EngineLoop.RunFrames(10);
 		SkillItemDraggable draggable = UnityEngine.Object.FindObjectOfType<SkillInventoryUI>(true).GetDraggable(skill.ItemId);
 		Assert.True(draggable.gameObject.activeInHierarchy);
@@ -197,7 +196,7 @@ public class HubMenusTests : IDisposable
 	[Fact]
 	public void AGeneratedPatientsVictoryPaysItsPickedRewardsAndALoadKeepsTheMindTree()
 	{
-		GameState gameState = SkipTheTutorial();
+		GameState gameState = SkipTheTutorial(_start);
 		CharacterData character = gameState.characterState.characterData;
 		character.AddToCharacterXp(character.LevelData.XpToNextLevel);
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();

@@ -54,7 +54,7 @@ public class RunEndAndMerchantTests : IDisposable
 	}
 
 	// Through an exit of the room that into picks, to the player's first open turn in the next floor's room.
-	private static MapRoom LeaveTheRoom(TurnBasedEncounterManager tbeManager, Func<MapRoom, bool> into)
+	internal static MapRoom LeaveTheRoom(TurnBasedEncounterManager tbeManager, Func<MapRoom, bool> into)
 	{
 		MapRoom room = Map.GetCurrentRoom();
 		MoveTo(tbeManager, room.GetExitTiles(room.OutgoingExits.First(x => into(Map.GetRoom(x.Value))).Key)[0]);

@@ -58,8 +58,9 @@ namespace UnityEngine.Events
     }
 
     // A listener a scene saved (Unity's PersistentCall): a public method of the scene's object of a type (found by the type's name when first called,
-    // in the hierarchy of the event's owner first), given the argument saved with it (JSON) if there is one, else the event's own arguments, or
-    // none for a method that takes none.
+    // in the hierarchy of the event's owner first), given the argument saved with it (JSON; for a method that takes a scene object, the path of
+    // names of that object under the one whose data saved the call) if there is one, else the event's own arguments, or none for a method that
+    // takes none.
     [Serializable]
     internal class PersistentCall
     {
@@ -68,6 +69,7 @@ namespace UnityEngine.Events
         [SerializeField] internal string methodName;
         [SerializeField] internal string argument;
         [NonSerialized] internal GameObject owner;
+        [NonSerialized] internal GameObject scope;
 
         internal void Invoke(object[] args)
         {
@@ -97,8 +99,10 @@ namespace UnityEngine.Events
                     continue;
                 try
                 {
-                    method.Invoke(target, argument != null ? new[] { JsonSerializer.Deserialize(argument, parameters[0].ParameterType) }
-                        : parameters.Length > 0 ? args : null);
+                    Type type = parameters.Length > 0 ? parameters[0].ParameterType : null;
+                    method.Invoke(target, argument == null ? parameters.Length > 0 ? args : null
+                        : new[] { typeof(Object).IsAssignableFrom(type) ? SerializedData.Named(scope, JsonSerializer.Deserialize<string>(argument), type)
+                            : JsonSerializer.Deserialize(argument, type) });
                 }
                 catch (TargetInvocationException e)
                 {
