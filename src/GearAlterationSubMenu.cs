@@ -133,7 +133,7 @@ public class GearAlterationSubMenu : MonoBehaviour, ISubject {
 	/// The partner of a unique gear item for Sanctify: a non-unique item of its type.
 	/// </summary>
 	public void SetGearToSanctify(GearItem item) {
-		if (_gearToAlter == null || !_gearToAlter.IsUnique() || item == _gearToAlter) return;
+		if (_gearToAlter == null || !_gearToAlter.IsUnique() || item == _gearToAlter || item.StoredData.Type != _gearToAlter.StoredData.Type) return;
 
 		_gearToSanctify = item;
 		_gearToSanctifyDraggable.AssignNewObject(_procGenSo.TransformGearItemIntoGenericItem(item));
@@ -212,8 +212,8 @@ public class GearAlterationSubMenu : MonoBehaviour, ISubject {
 	}
 
 	/// <summary>
-	/// Shows what the selected recipe would make, and lets it be cooked when the tokens and
-	/// catalysts are there.
+	/// Shows what the selected recipe would make, and lets it be cooked when it makes something
+	/// and the tokens and catalysts are there.
 	/// </summary>
 	private void UpdatePreview() {
 		_previewItemDraggable.ClearItem();
@@ -229,7 +229,7 @@ public class GearAlterationSubMenu : MonoBehaviour, ISubject {
 			_previewItemDraggable.AssignNewObject(preview);
 		}
 
-		_alterButton.interactable = HasResources(_selectedRecipe, gear);
+		_alterButton.interactable = preview != null && HasResources(_selectedRecipe, gear);
 	}
 
 	private bool HasResources(IAlterationRecipe recipe, List<GearItem> gear) {

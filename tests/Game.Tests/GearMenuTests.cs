@@ -1,7 +1,9 @@
 using System;
-using System.Reflection;
+using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.UI;
 using Xunit;
 
 // The Hub's gear menu as the program joins it: a new game's Hub, the header's gear toggle, then the loadout
@@ -51,6 +53,12 @@ public class GearMenuTests : IDisposable
 		EngineLoop.RunFrames(10);
 	}
 
+	// The recipe item of the alteration tab that tracks a recipe.
+	private static GearAlterationRecipeItem Recipe(string recipeId)
+	{
+		return Array.Find(UnityEngine.Object.FindObjectsOfType<GearAlterationRecipeItem>(), x => RunPlayer.Field<IAlterationRecipe>(x, "_trackedRecipe")?.GetRecipeId() == recipeId);
+	}
+
 	// Equipping: a click on a coat of the gear inventory puts it in the coat slot, where the character's gear
 	// inventory records it.
 	[Fact]
@@ -87,8 +95,7 @@ public class GearMenuTests : IDisposable
 		GearAlterationSubMenu alterationMenu = UnityEngine.Object.FindObjectOfType<GearAlterationSubMenu>();
 		Assert.NotNull(alterationMenu);
 		ClickLeft(InventoryDraggable(coat));
-		GearAlterationRecipeItem enhance = Array.Find(UnityEngine.Object.FindObjectsOfType<GearAlterationRecipeItem>(),
-			x => typeof(GearAlterationRecipeItem).GetField("_trackedRecipe", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(x) is AlterationRecipeEnhance);
+		GearAlterationRecipeItem enhance = Recipe("Enhance");
 		Assert.True(enhance.IsAvailable);
 		enhance.OnRecipeItemClicked();
 		alterationMenu.ConfirmAlteration();
@@ -98,5 +105,38 @@ public class GearMenuTests : IDisposable
 		Assert.Same(coat, gameState.characterState.gearInventory.ItemsPerItemId[coat.ItemId]);
 		Assert.Equal(500, gameState.characterState.currency);
 		Assert.Equal(0, gameState.characterState.fusionCatalystInventory.GetItemIdCount("Silent catalyst"));
+	}
+
+	// Sanctify on the Dockhand's unique coat (its run's reward): the alter button stays off while the recipe makes nothing, with
+	// no partner in the sanctify slot, comes on with an uncommon coat there, and stays so when gloves, which the slot refuses,
+	// are dropped on it.
+	[Fact]
+	public void SanctifysAlterButtonWaitsForAPartnerOfTheUniquesType()
+	{
+		GameState gameState = _start.NewGameToTheFirstDay();
+		gameState.progressionState.progressionUnlocks.Complete("Rare items");
+		GameDataDatabase db = UnityEngine.Object.FindObjectOfType<GameDataDatabase>();
+		Reward dockhandReward = db.GetPatientInstance("Dockhand").MapData.mapReward;
+		dockhandReward.InitializeUniqueItemData(gameState.progressionState, db, UnityEngine.Object.FindObjectOfType<AffixInterpreter>(), db.proceduralGenerationSo);
+		GearItem unique = (GearItem)dockhandReward.items.Single().GetData();
+		gameState.characterState.AddItem(unique, GenericItem.eItemType.gear);
+		GearItem coat = (GearItem)db.proceduralGenerationSo.GenerateItemRewards(Tier.T0, 0, 1, GenericItem.eItemType.gear, -1, 0, 0, null, null,
+			new List<ConstrainedItemGenerationParams> { new ConstrainedItemGenerationParams(GenericItem.eItemType.gear, "Thin coat", 1) })[0].GetData();
+		gameState.characterState.AddItem(coat, GenericItem.eItemType.gear);
+		GearItem gloves = GiveGear(gameState, "Simple gloves");
+		gameState.characterState.AddToCurrency(6250);
+		gameState.characterState.AddItem(new SimpleItem(1, db.GetItemInstance("Still catalyst")), GenericItem.eItemType.fusionCatalyst);
+		OpenGearMenu(gameState).ClickSubMenuTab(1);
+		EngineLoop.RunFrames(10);
+		GearAlterationSubMenu alterationMenu = UnityEngine.Object.FindObjectOfType<GearAlterationSubMenu>();
+		Button alterButton = RunPlayer.Field<Button>(alterationMenu, "_alterButton");
+
+		ClickLeft(InventoryDraggable(unique));
+		Recipe("Sanctify").OnRecipeItemClicked();
+		Assert.False(alterButton.interactable);
+		alterationMenu.SetGearToSanctify(coat);
+		Assert.True(alterButton.interactable);
+		alterationMenu.SetGearToSanctify(gloves);
+		Assert.True(alterButton.interactable);
 	}
 }
