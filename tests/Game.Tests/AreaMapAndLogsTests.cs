@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 // The Hub's map and transposer logs menus as the program joins them: a new game's Hub once its first day has passed, the header's
@@ -26,14 +27,23 @@ public class AreaMapAndLogsTests : IDisposable
 		return menuHeader;
 	}
 
-	// Travelling: the return from the first patient's run unlocks the map and enables travel out of the harbour, whose neighbour
-	// the map announces when it opens; a click on that area and the travel button move the ship there, make it the current area,
-	// close the menu and pass the trip's day; from there the harbour is reached back the same way.
+	// A click on an area, then on the travel button where the click turns it on.
+	private static void TravelTo(AreaMapMenu areaMapMenu, string area)
+	{
+		areaMapMenu.OnNodeClick(area);
+		Assert.True(RunPlayer.Field<Button>(areaMapMenu, "_travelButton").interactable);
+		areaMapMenu.TravelToSelectedArea();
+	}
+
+	// Travelling: with the tutorial skipped, the return from the next run unlocks the map and enables travel out of the harbour,
+	// whose neighbour the map announces when it opens; a click on that area and the travel button, which the click turns on, move
+	// the ship there, make it the current area, close the menu and pass the trip's day. The ship's maintenance then keeps the
+	// button off until its days have passed (here with runs given up, a day each), and the harbour is reached back the same way.
 	[Fact]
 	public void TravellingToAnAreaMakesItCurrentAndPassesADay()
 	{
-		GameState gameState = HubFlow.FirstRunSkippedBackToTheHub(_start);
-		Assert.True(gameState.hubState.travelEnabled);
+		GameState gameState = RunPlayer.SkipTheTutorial(_start);
+		RunPlayer.GiveUpARun(gameState);
 		int day = gameState.hubState.timeState.currentDay;
 
 		MenuHeader menuHeader = OpenMenu(MenuHeader.eMenu.MAP);
@@ -41,8 +51,7 @@ public class AreaMapAndLogsTests : IDisposable
 		Assert.Contains(MARSH, gameState.progressionState.unlockedAreas);
 
 		AreaMapMenu areaMapMenu = UnityEngine.Object.FindObjectOfType<AreaMapMenu>();
-		areaMapMenu.OnNodeClick(MARSH);
-		areaMapMenu.TravelToSelectedArea();
+		TravelTo(areaMapMenu, MARSH);
 		Assert.True(RunPlayer.RunReadingThrough(() => gameState.hubState.timeState.currentDay == day + 1 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
 
 		Assert.Equal(MARSH, gameState.hubState.currentArea.Id);
@@ -53,8 +62,15 @@ public class AreaMapAndLogsTests : IDisposable
 		OpenMenu(MenuHeader.eMenu.MAP);
 		Assert.True(EngineLoop.RunUntil(() => GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
 		areaMapMenu.OnNodeClick(HARBOUR);
-		areaMapMenu.TravelToSelectedArea();
-		Assert.True(RunPlayer.RunReadingThrough(() => gameState.hubState.timeState.currentDay == day + 2 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		Assert.False(RunPlayer.Field<Button>(areaMapMenu, "_travelButton").interactable);
+		while (!gameState.hubState.travelEnabled)
+			RunPlayer.GiveUpARun(gameState);
+		Assert.Equal(day + 4, gameState.hubState.timeState.currentDay);
+
+		OpenMenu(MenuHeader.eMenu.MAP);
+		Assert.True(EngineLoop.RunUntil(() => GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		TravelTo(UnityEngine.Object.FindObjectOfType<AreaMapMenu>(), HARBOUR);
+		Assert.True(RunPlayer.RunReadingThrough(() => gameState.hubState.timeState.currentDay == day + 5 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
 		Assert.Equal(HARBOUR, gameState.hubState.currentArea.Id);
 	}
 

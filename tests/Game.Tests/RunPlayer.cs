@@ -122,13 +122,20 @@ public static class RunPlayer
 		{
 			if (Distance(foe.Position, Player.Position) <= 1)
 				break;
-			PointAt(destination);
-			Press("Confirm");
-			if (Player.Position == start && PlayerController.RaycastedMovementTile == destination)
-				Press("Confirm");
-			EngineLoop.RunUntil(() => Player.Position == destination && IsPlayersTurnOpen(tbeManager), 2000);
-			EngineLoop.RunFrames(60);
+			WalkTo(tbeManager, destination);
 		}
+	}
+
+	// The player walks to a tile, confirming the move twice when the first only previews it.
+	public static void WalkTo(TurnBasedEncounterManager tbeManager, Position2D destination)
+	{
+		Position2D start = Player.Position;
+		PointAt(destination);
+		Press("Confirm");
+		if (Player.Position == start && PlayerController.RaycastedMovementTile == destination)
+			Press("Confirm");
+		EngineLoop.RunUntil(() => Player.Position == destination && IsPlayersTurnOpen(tbeManager), 2000);
+		EngineLoop.RunFrames(60);
 	}
 
 	// One turn of the player's on a foe (one beside the player first, else the nearest Wretch): to its side, the auto-attack
@@ -191,6 +198,33 @@ public static class RunPlayer
 	{
 		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Hub && SceneLoader.Instance.IsSceneLoaded, 200000));
 		Assert.True(RunReadingThrough(() => gameState.hubState.scheduledTimePass == 0 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 40000));
+	}
+
+	// From a new game's first run, the whole tutorial skipped from the pause menu, back to the Hub at its third day.
+	public static GameState SkipTheTutorial(GameStart start)
+	{
+		GameState gameState = start.NewGameToTheFirstDay();
+		Transpose(0);
+		Press("Pause");
+		UnityEngine.Object.FindObjectOfType<FTUESkipper>().SkipAllTutorial();
+		RunThroughTheHubsStart(gameState);
+		return gameState;
+	}
+
+	// A run of the patients menu's first patient given up from the pause menu, through the victory menu's failure back to the
+	// Hub, a day later.
+	public static void GiveUpARun(GameState gameState)
+	{
+		Transpose(0);
+		Press("Pause");
+		UnityEngine.Object.FindObjectOfType<PauseMenu>(true).GiveUp();
+		VictoryMenu victoryMenu = UIManager.Instance.victoryMenu;
+		foreach (string panel in new[] { "_rewardCg", "_patientCg" })
+		{
+			Assert.True(EngineLoop.RunUntil(() => IsProceedButtonUp(victoryMenu, panel), 20000));
+			victoryMenu.ProceedButton();
+		}
+		RunThroughTheHubsStart(gameState);
 	}
 
 	// The victory menu's panel (the rewards', then the patient's story) up, with its proceed button faded in and clickable.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Mitevel.Basics;
@@ -28,35 +29,38 @@ public class StatusesTests : IDisposable
 		return Transpose(0);
 	}
 
-	private static void Cast(TurnBasedEncounterManager tbeManager, string skill, Position2D target, Func<bool> done)
-	{
-		Press(skill);
-		PointAt(target);
-		Press("Confirm");
-		Assert.True(EngineLoop.RunUntil(() => done() && IsPlayersTurnOpen(tbeManager), 20000));
-		EngineLoop.RunFrames(60);
-	}
-
 	// The new game's Strike stuns and pushes the foe it hits: the foe is moved a tile away, its next turn is skipped, the stun
-	// ends with that turn, and the fight goes on to the player's next turn, with nothing logged on the way.
+	// ends with that turn, and the fight goes on to the player's next turn, with nothing logged on the way. The foe is the
+	// Husk (20 Hp), which the Strike (8 to 12) can't kill, reached on a side whose opposite tile is free for the push: as far
+	// along the way as leaves the Strike's 2 instants, the turn ended while it is out of reach.
 	[Fact]
 	public void AStrikeStunsAFoeWhoseTurnIsSkippedThenTheFightGoesOn()
 	{
 		TurnBasedEncounterManager tbeManager = TransposeTheFirstPatient();
 		LeaveTheRoom(tbeManager);
 		Console.SetError(_log);
-		TranspositionActor foe = tbeManager.GetEnemyActors().OrderBy(x => Distance(x.Position, Player.Position)).First();
-		WalkBeside(tbeManager, foe);
+		TranspositionActor foe = tbeManager.GetEnemyActors().Single(x => x.Id == "Husk");
+		GridFunctions grid = Orchestrators<GridFunctions>("_gridFunctions");
+		Func<Position2D, bool> free = x => grid.IsTileWithinBoundariesPublic(x) && grid.IsTileWalkablePublic(x);
+		while (Distance(foe.Position, Player.Position) > 1 || !free(foe.Position + foe.Position - Player.Position))
+		{
+			List<Position2D> way = new[] { new Position2D(1, 0), new Position2D(-1, 0), new Position2D(0, 1), new Position2D(0, -1) }
+				.Where(x => free(foe.Position + x) && free(foe.Position - x)).Select(x => grid.ReturnPath(Player.Position, foe.Position + x).GetPositions())
+				.Where(x => x?.Count > 1).OrderBy(x => x.Count).FirstOrDefault();
+			if (way != null)
+				WalkTo(tbeManager, way[Math.Min(way.Count - 1, Field<int>(PlayerController, "remainingAp") - 2)]);
+			if (way == null || Player.Position != way.Last())
+				EndTheTurn(tbeManager);
+		}
 		long hp = foe.GetAttribute("Hp").CurrentValue;
-		Cast(tbeManager, "Use skill 2", foe.Position, () => foe.GetAttribute("Hp").CurrentValue < hp);
+		Press("Use skill 2");
+		PointAt(foe.Position);
+		Press("Confirm");
+		Assert.True(EngineLoop.RunUntil(() => foe.GetAttribute("Hp").CurrentValue < hp && !Field<bool>(PlayerController, "isWaiting") && IsPlayersTurnOpen(tbeManager), 20000));
 		Assert.True(foe.StatusComponent.StunValue);
 		Assert.Equal(2, Distance(foe.Position, Player.Position));
 
-		int turn = tbeManager.CurrentTurn;
-		Press("End turn");
-		if (UIManager.Instance.GetEndTurnConfirmationPopup().IsActive())
-			Press("End turn");
-		Assert.True(RunClosingIntros(() => tbeManager.CurrentTurn > turn && IsPlayersTurnOpen(tbeManager), 200000));
+		EndTheTurn(tbeManager);
 		Assert.Equal(0, foe.Controller.ApSpentThisTurn);
 		Assert.False(foe.StatusComponent.StunValue);
 		Assert.Empty(foe.StatusComponent.ActiveLastingEffects);
