@@ -32,7 +32,8 @@ public class StatusesTests : IDisposable
 	// The new game's Strike stuns and pushes the foe it hits: the foe is moved a tile away, its next turn is skipped, the stun
 	// ends with that turn, and the fight goes on to the player's next turn, with nothing logged on the way. The foe is the
 	// Husk (20 Hp), which the Strike (8 to 12) can't kill, reached on a side whose opposite tile is free for the push: as far
-	// along the way as leaves the Strike's 2 instants, the turn ended while it is out of reach.
+	// along the way as leaves the Strike's 2 instants and one more (a turn with none left ends by itself), the turn ended while
+	// it is out of reach.
 	[Fact]
 	public void AStrikeStunsAFoeWhoseTurnIsSkippedThenTheFightGoesOn()
 	{
@@ -48,7 +49,7 @@ public class StatusesTests : IDisposable
 				.Where(x => free(foe.Position + x) && free(foe.Position - x)).Select(x => grid.ReturnPath(Player.Position, foe.Position + x).GetPositions())
 				.Where(x => x?.Count > 1).OrderBy(x => x.Count).FirstOrDefault();
 			if (way != null)
-				WalkTo(tbeManager, way[Math.Min(way.Count - 1, Field<int>(PlayerController, "remainingAp") - 2)]);
+				WalkTo(tbeManager, way[Math.Min(way.Count - 1, Field<int>(PlayerController, "remainingAp") - 3)]);
 			if (way == null || Player.Position != way.Last())
 				EndTheTurn(tbeManager);
 		}
