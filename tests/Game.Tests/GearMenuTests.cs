@@ -134,9 +134,9 @@ public class GearMenuTests : IDisposable
 		ClickLeft(InventoryDraggable(unique));
 		Recipe("Sanctify").OnRecipeItemClicked();
 		Assert.False(alterButton.interactable);
-		alterationMenu.SetGearToSanctify(coat);
+		HubItemsTests.DragOnto(coat, "Sanctify slot/Drop zone");
 		Assert.True(alterButton.interactable);
-		alterationMenu.SetGearToSanctify(gloves);
+		HubItemsTests.DragOnto(gloves, "Sanctify slot/Drop zone");
 		Assert.True(alterButton.interactable);
 	}
 }

@@ -200,7 +200,7 @@ public class HubItemsTests : IDisposable
 	}
 
 	// The gear's draggable in the inventory dragged onto a drop zone of the alteration menu and released there, as the player does.
-	private static void DragOnto(GearItem gear, string dropZone)
+	internal static void DragOnto(GearItem gear, string dropZone)
 	{
 		GearItemDraggable draggable = Array.Find(UnityEngine.Object.FindObjectsOfType<GearItemDraggable>(), x => x.Item == gear && !x.IsInSlot);
 		PointerEventData drag = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };

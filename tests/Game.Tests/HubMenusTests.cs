@@ -18,17 +18,6 @@ public class HubMenusTests : IDisposable
 		_start.Dispose();
 	}
 
-	// The cursor over a tile and the move confirmed as the player does it (the first confirmation previews it).
-	private static void MoveTo(TurnBasedEncounterManager tbeManager, Position2D tile)
-	{
-		PointAt(tile);
-		Press("Confirm");
-		if (Player.Position != tile && PlayerController.RaycastedMovementTile == tile)
-			Press("Confirm");
-		EngineLoop.RunUntil(() => Player.Position == tile && IsPlayersTurnOpen(tbeManager), 2000);
-		EngineLoop.RunFrames(60);
-	}
-
 	// One turn of the player's: beside the nearest foe, its two skills on it, then the end of the turn (confirmed when nothing was spent).
 	private static void PlayATurn(TurnBasedEncounterManager tbeManager)
 	{
@@ -38,7 +27,7 @@ public class HubMenusTests : IDisposable
 			new Position2D(foe.Position.x, foe.Position.y + 1), new Position2D(foe.Position.x + 1, foe.Position.y) };
 		foreach (Position2D side in sides.Where(x => x.x >= 0 && x.y >= 0 && tbeManager.GetAllEntities().All(e => e.Position != x)).OrderBy(x => Distance(x, Player.Position)))
 			if (Distance(foe.Position, Player.Position) > 1 && IsPlayersTurnOpen(tbeManager))
-				MoveTo(tbeManager, side);
+				WalkTo(tbeManager, side);
 		foreach (string skill in new[] { "Use skill 1", "Use skill 2" })
 		{
 			if (foe.IsDead || Distance(foe.Position, Player.Position) > 1 || !IsPlayersTurnOpen(tbeManager))
@@ -57,18 +46,6 @@ public class HubMenusTests : IDisposable
 		if (UIManager.Instance.GetEndTurnConfirmationPopup().IsActive())
 			Press("End turn");
 		Assert.True(RunClosingIntros(() => tbeManager.IsOutOfCombat || tbeManager.CurrentTurn > turn && IsPlayersTurnOpen(tbeManager), 200000));
-	}
-
-	// From a new game into the first patient's transposition, whose pause menu's skip skips the whole tutorial and loads
-	// the Hub, whose days pass to the third.
-	internal static GameState SkipTheTutorial(GameStart start)
-	{
-		GameState gameState = start.NewGameToTheFirstDay();
-		Transpose(0);
-		Press("Pause");
-		UnityEngine.Object.FindObjectOfType<FTUESkipper>().SkipAllTutorial();
-		RunThroughTheHubsStart(gameState);
-		return gameState;
 	}
 
 	// The header's menus: none is up when the Hub loads; each, unlocked as the tutorial's events unlock it, opens from its
@@ -225,7 +202,7 @@ public class HubMenusTests : IDisposable
 			// Out of the cleared room by an exit without a room event, into the next room's fight.
 			MapRoom room = map.GetCurrentRoom();
 			Position2D exit = room.GetExitTiles(room.OutgoingExits.OrderBy(x => map.GetRoom(x.Value).ExploreRoomEvents.Count).First().Key)[0];
-			MoveTo(tbeManager, exit);
+			WalkTo(tbeManager, exit);
 			Press("Leave room");
 			Assert.True(RunClosingIntros(() => map.GetCurrentRoom() != room && !tbeManager.IsOutOfCombat && IsPlayersTurnOpen(tbeManager), 200000));
 			for (int turns = 0; turns < 30 && tbeManager.GetEnemyActors().Any(x => !x.IsDead); turns++)

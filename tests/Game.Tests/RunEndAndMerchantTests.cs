@@ -20,35 +20,12 @@ public class RunEndAndMerchantTests : IDisposable
 
 	private static MapManager Map => Field<MapManager>(UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>(), "_mapManager");
 
-	// From a new game into the first patient, whose pause menu's skip button skips the whole tutorial and loads the Hub,
-	// whose days pass; then the patients menu transposes the first patient of those generated.
-	private GameState SkipTheTutorial()
-	{
-		GameState gameState = _start.NewGameToTheFirstDay();
-		Transpose(0);
-		Press("Pause");
-		UnityEngine.Object.FindObjectOfType<FTUESkipper>().SkipAllTutorial();
-		RunThroughTheHubsStart(gameState);
-		return gameState;
-	}
-
-	// A move confirmed as the player does it (the first confirmation previews it), until the player stands there.
-	private static void MoveTo(TurnBasedEncounterManager tbeManager, Position2D tile)
-	{
-		PointAt(tile);
-		Press("Confirm");
-		if (Player.Position != tile && PlayerController.RaycastedMovementTile == tile)
-			Press("Confirm");
-		EngineLoop.RunUntil(() => Player.Position == tile && IsPlayersTurnOpen(tbeManager), 2000);
-		EngineLoop.RunFrames(60);
-	}
-
 	// To a free tile beside an entity, the nearest to the player.
 	private static void MoveBeside(TurnBasedEncounterManager tbeManager, TranspositionEntity entity)
 	{
 		if (Distance(entity.Position, Player.Position) <= 1)
 			return;
-		MoveTo(tbeManager, new[] { new Position2D(entity.Position.x - 1, entity.Position.y), new Position2D(entity.Position.x, entity.Position.y - 1),
+		WalkTo(tbeManager, new[] { new Position2D(entity.Position.x - 1, entity.Position.y), new Position2D(entity.Position.x, entity.Position.y - 1),
 				new Position2D(entity.Position.x, entity.Position.y + 1), new Position2D(entity.Position.x + 1, entity.Position.y) }
 			.Where(x => x.x >= 0 && x.y >= 0 && tbeManager.GetAllEntities().All(e => e.Position != x)).OrderBy(x => Distance(x, Player.Position)).First());
 	}
@@ -57,7 +34,7 @@ public class RunEndAndMerchantTests : IDisposable
 	internal static MapRoom LeaveTheRoom(TurnBasedEncounterManager tbeManager, Func<MapRoom, bool> into)
 	{
 		MapRoom room = Map.GetCurrentRoom();
-		MoveTo(tbeManager, room.GetExitTiles(room.OutgoingExits.First(x => into(Map.GetRoom(x.Value))).Key)[0]);
+		WalkTo(tbeManager, room.GetExitTiles(room.OutgoingExits.First(x => into(Map.GetRoom(x.Value))).Key)[0]);
 		Press("Leave room");
 		Assert.True(RunClosingIntros(() => Map.GetCurrentRoom() != room && !tbeManager.IsOutOfCombat && IsPlayersTurnOpen(tbeManager), 200000));
 		return Map.GetCurrentRoom();
@@ -112,7 +89,7 @@ public class RunEndAndMerchantTests : IDisposable
 		TranspositionActor foe = tbeManager.GetEnemyActors().OrderBy(x => Distance(x.Position, Player.Position)).First();
 		MoveBeside(tbeManager, foe);
 		Press("Use skill 1");
-		MoveTo(tbeManager, foe.Position);
+		WalkTo(tbeManager, foe.Position);
 		for (int turn = 0; turn < 100 && !IsDeathPanelUp; turn++)
 			EndTheTurn(tbeManager, () => IsDeathPanelUp);
 		Assert.True(IsDeathPanelUp);
@@ -180,7 +157,7 @@ public class RunEndAndMerchantTests : IDisposable
 	[Fact]
 	public void AGeneratedPatientsRunIsWonWithKills()
 	{
-		GameState gameState = SkipTheTutorial();
+		GameState gameState = SkipTheTutorial(_start);
 		TurnBasedEncounterManager tbeManager = Transpose(0);
 		Assert.False(gameState.transpositionData.patient.IsUnique);
 		WinTheRun(tbeManager, gameState, x => x.ExploreRoomEvents.Count == 0);
@@ -212,7 +189,7 @@ public class RunEndAndMerchantTests : IDisposable
 	[Fact]
 	public void LeavingAfterAnObjectiveFailureEndsTheRun()
 	{
-		GameState gameState = SkipTheTutorial();
+		GameState gameState = SkipTheTutorial(_start);
 		Transpose(0);
 		UnityEngine.Object.FindObjectOfType<PatientStabilityManager>().RaiseInstabilityBy(PatientStabilityManager.MAX_INSTABILITY + 1);
 		ObjectiveClosureMenu closureMenu = UIManager.Instance.objectiveClosureMenu;
@@ -228,7 +205,7 @@ public class RunEndAndMerchantTests : IDisposable
 	[Fact]
 	public void TheDeathPanelsAnkhButtonBringsThePlayerBack()
 	{
-		GameState gameState = SkipTheTutorial();
+		GameState gameState = SkipTheTutorial(_start);
 		TurnBasedEncounterManager tbeManager = Transpose(0);
 		LeaveTheRoom(tbeManager, x => x.ExploreRoomEvents.Count == 0);
 		DeathPanel deathPanel = LetTheFoesBringThePlayerDown(tbeManager);
@@ -248,7 +225,7 @@ public class RunEndAndMerchantTests : IDisposable
 	[Fact]
 	public void TheMerchantComesToTheNextRunAndTrades()
 	{
-		GameState gameState = SkipTheTutorial();
+		GameState gameState = SkipTheTutorial(_start);
 		Assert.True(gameState.progressionState.progressionUnlocks.HasCompleted(ProgressionUnlocks.INNAR));
 		TurnBasedEncounterManager tbeManager = Transpose(0);
 		Assert.True(EngineLoop.RunUntil(() => Map.GetCurrentRoom().GetEntities().Any(x => x.Id == "Innar") && IsPlayersTurnOpen(tbeManager), 20000));
@@ -271,7 +248,7 @@ public class RunEndAndMerchantTests : IDisposable
 	[Fact]
 	public void ThePauseMenusGiveUpLosesTheRun()
 	{
-		GameState gameState = SkipTheTutorial();
+		GameState gameState = SkipTheTutorial(_start);
 		PauseMenu pauseMenu = UnityEngine.Object.FindObjectOfType<PauseMenu>(true);
 		Assert.False(pauseMenu.IsUp);
 		Transpose(0);

@@ -88,26 +88,13 @@ public class RunToolsTests : IDisposable
 		Assert.Same(UIManager.Instance.deathPanel.transform, combatLog.transform.parent);
 	}
 
-	// From a new game into the first patient's transposition, whose pause menu's skip skips the whole tutorial and loads
-	// the Hub, whose days pass (the dialogues read through, the new day's popup closed) until the Hub is open.
-	private GameState SkipTheTutorial()
-	{
-		GameState gameState = _start.NewGameToTheFirstDay();
-		Transpose(0);
-		Press("Pause");
-		UnityEngine.Object.FindObjectOfType<FTUESkipper>().SkipAllTutorial();
-
-		RunThroughTheHubsStart(gameState);
-		return gameState;
-	}
-
 	// Past the first patient (here by the tutorial's skip), the days' pass unlocks the simulator: the forge's skills tab
 	// shows its button clickable, whose click starts a simulation with the control panel up. Its limitless toggle takes
 	// the awakened skills off cooldown, its health buttons bring the player and the dummies to full health.
 	[Fact]
 	public void TheSimulatorUnlocksAfterTheFirstPatientAndItsToolsWork()
 	{
-		GameState gameState = SkipTheTutorial();
+		GameState gameState = SkipTheTutorial(_start);
 		Assert.True(gameState.progressionState.progressionUnlocks.HasCompleted("Simulator"));
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
 		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.NEURAL_SHAPING);

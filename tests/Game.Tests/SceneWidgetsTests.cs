@@ -35,7 +35,7 @@ public class SceneWidgetsTests : IDisposable
 	[Fact]
 	public void ASaveWithNoVersionShowsAsIncompatibleWhileTheMenuWorks()
 	{
-		HubMenusTests.SkipTheTutorial(_start);
+		SkipTheTutorial(_start);
 		File.Delete(Directory.GetFiles(Application.persistentDataPath, "Version.json", SearchOption.AllDirectories).Single());
 
 		EngineLoop.Clear();
@@ -61,7 +61,7 @@ public class SceneWidgetsTests : IDisposable
 	[Fact]
 	public void AGeneratedPatientsBossRunLogsNothingFromTheBosssWidgets()
 	{
-		GameState gameState = HubMenusTests.SkipTheTutorial(_start);
+		GameState gameState = SkipTheTutorial(_start);
 		TurnBasedEncounterManager tbeManager = Transpose(gameState.hubState.currentPatients.FindIndex(x => x.MapData.mapObjective.objectiveType == TranspositionObjective.ObjectiveType.KillBossEntity));
 		TextWriter console = Console.Error;
 		var log = new StringWriter();

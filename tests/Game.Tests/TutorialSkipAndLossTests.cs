@@ -17,17 +17,6 @@ public class TutorialSkipAndLossTests : IDisposable
 		_start.Dispose();
 	}
 
-	// The cursor over a tile and the move confirmed as the player does it (the first confirmation previews it).
-	private static void MoveTo(TurnBasedEncounterManager tbeManager, Position2D tile)
-	{
-		PointAt(tile);
-		Press("Confirm");
-		if (Player.Position != tile && PlayerController.RaycastedMovementTile == tile)
-			Press("Confirm");
-		EngineLoop.RunUntil(() => Player.Position == tile && IsPlayersTurnOpen(tbeManager), 2000);
-		EngineLoop.RunFrames(60);
-	}
-
 	// The end of the player's turn (with nothing spent, its confirmation popup takes a second press), until the
 	// player's next open turn or until done.
 	private static void EndTheTurn(TurnBasedEncounterManager tbeManager, Func<bool> done)
@@ -97,15 +86,15 @@ public class TutorialSkipAndLossTests : IDisposable
 		TurnBasedEncounterManager tbeManager = Transpose(0);
 		MapManager mapManager = Field<MapManager>(UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>(), "_mapManager");
 		MapRoom startRoom = mapManager.GetCurrentRoom();
-		MoveTo(tbeManager, startRoom.GetExitTiles(startRoom.OutgoingExits.First(x => mapManager.GetRoom(x.Value).ExploreRoomEvents.Count == 0).Key)[0]);
+		WalkTo(tbeManager, startRoom.GetExitTiles(startRoom.OutgoingExits.First(x => mapManager.GetRoom(x.Value).ExploreRoomEvents.Count == 0).Key)[0]);
 		Press("Leave room");
 		Assert.True(RunClosingIntros(() => mapManager.GetCurrentRoom() != startRoom && !tbeManager.IsOutOfCombat && IsPlayersTurnOpen(tbeManager), 200000));
 		TranspositionActor foe = tbeManager.GetEnemyActors().OrderBy(x => Math.Abs(x.Position.x - Player.Position.x) + Math.Abs(x.Position.y - Player.Position.y)).First();
-		MoveTo(tbeManager, new[] { new Position2D(foe.Position.x - 1, foe.Position.y), new Position2D(foe.Position.x, foe.Position.y - 1), new Position2D(foe.Position.x, foe.Position.y + 1),
+		WalkTo(tbeManager, new[] { new Position2D(foe.Position.x - 1, foe.Position.y), new Position2D(foe.Position.x, foe.Position.y - 1), new Position2D(foe.Position.x, foe.Position.y + 1),
 			new Position2D(foe.Position.x + 1, foe.Position.y) }.Where(x => x.x >= 0 && x.y >= 0 && tbeManager.GetAllEntities().All(e => e.Position != x))
 			.OrderBy(x => Math.Abs(x.x - Player.Position.x) + Math.Abs(x.y - Player.Position.y)).First());
 		Press("Use skill 1");
-		MoveTo(tbeManager, foe.Position);
+		WalkTo(tbeManager, foe.Position);
 		DeathPanel deathPanel = UIManager.Instance.deathPanel;
 		Func<bool> deathPanelUp = () => Field<int>(deathPanel, "_lockId") >= 0;
 		for (int turn = 0; turn < 100 && !deathPanelUp(); turn++)
