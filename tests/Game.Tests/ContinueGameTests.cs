@@ -1,5 +1,7 @@
 using System;
+using System.Linq;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 
 // A saved game continued from the main menu as the program joins it: a new game in the first slot, its first patient won,
@@ -17,7 +19,9 @@ public class ContinueGameTests : IDisposable
 
 	// The victory over the first patient completes its event, so the return to the Hub writes the whole save and its
 	// quicksave; after a restart the main menu, its popups hidden, shows the slot as a saved game, Escape closes the play
-	// panel at once, and the slot's button continues the game on its day, with its currency and unlocks.
+	// panel at once, and the slot's button continues the game on its day, with its currency and unlocks. Its mind tree, opened
+	// from the header, reforges the skills from their synapses on a node's confirm (the first patient's learning point) and on
+	// the refund of every point: the starting build's Strike and Mend stay each time.
 	[Fact]
 	public void AGameWonInTheFirstSlotContinuesAfterARestart()
 	{
@@ -49,5 +53,18 @@ public class ContinueGameTests : IDisposable
 		Assert.Equal(currency, State.characterState.currency);
 		Assert.True(State.progressionState.hasFinishedFirstMap);
 		Assert.True(State.progressionState.progressionUnlocks.HasCompleted("Enable frequent saves"));
+
+		UnityEngine.Object.FindObjectOfType<MenuHeader>().ToggleMenuToggle((int)MenuHeader.eMenu.PROGRESSION_TREE);
+		EngineLoop.RunFrames(30);
+		ProgressionTreeMenu treeMenu = UnityEngine.Object.FindObjectOfType<ProgressionTreeMenu>();
+		ExecuteEvents.Execute(treeMenu.GetComponent<ProgressionTreeImporter>().menuNodes["Vigour"].gameObject, new PointerEventData(EventSystem.current),
+			ExecuteEvents.pointerDownHandler);
+		treeMenu.ConfirmNodeChanges();
+		Assert.Contains("Vigour", State.characterState.CurrentTreeState.progressionTreeUnlocks);
+		Assert.Equal(new[] { "Auto-attack", "Strike", "Mend" }, State.characterState.skillInventory.ItemList.Select(x => x.GetDataName()));
+		treeMenu.ButtonRefundAll();
+		treeMenu.ButtonRefundAllConfirm();
+		Assert.DoesNotContain("Vigour", State.characterState.CurrentTreeState.progressionTreeUnlocks);
+		Assert.Equal(new[] { "Auto-attack", "Strike", "Mend" }, State.characterState.skillInventory.ItemList.Select(x => x.GetDataName()));
 	}
 }
