@@ -119,13 +119,18 @@ public class HubItemsTests : IDisposable
 		Assert.Equal(hp + 5, character.ActualEntity.GetAttribute("Hp").MaxValue);
 	}
 
-	// Forging: a form, an effect and the efficiency synapse of the game's data, clicked into the forge's slots, forge a skill.
+	// Forging: a form, an effect and the efficiency synapse of the game's data, clicked into the forge's slots, forge a skill. The
+	// effect is an uncommon Strike I as a reward rolls it, whose modifiers hold its damage type beside the rolled one.
 	[Fact]
 	public void ASkillIsForgedFromTheGamesSynapses()
 	{
 		GameState gameState = _start.NewGameToTheFirstDay();
 		GameDataDatabase db = Find<GameDataDatabase>();
-		SynapseItem[] synapses = new[] { "Form_Touch", "Effect_Wound", "Steady" }.Select(x => new SynapseItem(db.GetSynapseInstance(x))).ToArray();
+		SynapseItem strike = (SynapseItem)db.proceduralGenerationSo.GenerateItemRewards(Tier.T0, 0, 1, GenericItem.eItemType.synapse, -1, 0, 0, null, null,
+			new System.Collections.Generic.List<ConstrainedItemGenerationParams> { new ConstrainedItemGenerationParams(GenericItem.eItemType.synapse, "Strike I") },
+			false, false, (int)Quality.UNCOMMON)[0].GetData();
+		Assert.Equal(Quality.UNCOMMON, strike.GetQuality());
+		SynapseItem[] synapses = new[] { new SynapseItem(db.GetSynapseInstance("Form_Touch")), strike, new SynapseItem(db.GetSynapseInstance("Steady")) };
 		foreach (SynapseItem synapse in synapses)
 			gameState.characterState.synapseInventory.AddItem(synapse);
 		int skills = gameState.characterState.skillInventory.ItemList.Count;
