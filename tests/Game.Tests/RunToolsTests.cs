@@ -140,34 +140,54 @@ public class RunToolsTests : IDisposable
 		Assert.Equal(dummy.GetAttribute("Hp").MaxValue, dummy.GetAttribute("Hp").CurrentValue);
 	}
 
-	// The Transposition scene started without a game (from the main menu, before any save) shows the prototype menu: it
-	// lists the maps and the builds that the data shows there with the generated maps and the custom build; a generated
-	// map and a custom build of two skills, picked and played, start a run on a generated map whose player holds them.
-	[Fact]
-	public void ThePrototypeMenuListsMapsAndBuildsAndStartsAGeneratedMapWithACustomBuild()
+	// The Transposition scene loaded without a game (from the main menu, before any save) shows the prototype menu, once it is up.
+	private static PrototypeMenu LoadThePrototypeMenu()
 	{
-		_start.ToMainMenu();
 		SceneLoader.Instance.LoadScene(SceneLoader.eScene.Transposition);
 		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Transposition && SceneLoader.Instance.IsSceneLoaded, 200000));
 		PrototypeMenu menu = UnityEngine.Object.FindObjectOfType<PrototypeMenu>(true);
 		Assert.True(EngineLoop.RunUntil(() => Field<GameObject>(menu, "menuObject").activeSelf, 20000));
-		var maps = Field<System.Collections.Generic.Dictionary<string, UnityEngine.UI.Toggle>>(menu, "mapToggles");
-		var builds = Field<System.Collections.Generic.Dictionary<string, UnityEngine.UI.Toggle>>(menu, "buildToggles");
-		Assert.Contains("Simulation", maps.Keys);
-		Assert.Contains(PrototypeMenu.PROCEDURAL_EASY, maps.Keys);
-		Assert.Contains("Eiris", builds.Keys);
+		return menu;
+	}
 
-		maps[PrototypeMenu.PROCEDURAL_EASY].isOn = true;
-		builds["Custom"].isOn = true;
-		DebugSkillSelectionMenu skills = UnityEngine.Object.FindObjectOfType<DebugSkillSelectionMenu>(true);
-		skills.toggles["Auto-attack"].isOn = true;
-		skills.toggles["Strike"].isOn = true;
+	// A map and the custom build of the skills given, picked on their toggles and played: the menu hides and a run starts on a
+	// generated map, to the player's first open turn.
+	private static void PlayAGeneratedMap(PrototypeMenu menu, string map, params string[] skills)
+	{
+		Field<System.Collections.Generic.Dictionary<string, UnityEngine.UI.Toggle>>(menu, "mapToggles")[map].isOn = true;
+		Field<System.Collections.Generic.Dictionary<string, UnityEngine.UI.Toggle>>(menu, "buildToggles")["Custom"].isOn = true;
+		DebugSkillSelectionMenu skillSelection = UnityEngine.Object.FindObjectOfType<DebugSkillSelectionMenu>(true);
+		foreach (string skill in skills)
+			skillSelection.toggles[skill].isOn = true;
 		menu.OnPressingPlay();
 		TranspositionOrchestrator orchestrator = UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>();
 		Assert.True(RunClosingIntros(() => orchestrator.TBEManager?.EntityInTurn != null && IsPlayersTurnOpen(orchestrator.TBEManager), 200000));
 		Assert.False(Field<GameObject>(menu, "menuObject").activeSelf);
+		Assert.True(Field<MapManager>(orchestrator, "_mapManager").GetMap().GetRooms().Count > 1);
+	}
+
+	// The prototype menu lists the maps and the builds that the data shows there with the generated maps and the custom build;
+	// the easy generated map and a custom build of two skills start a run whose player holds them. The medium and hard
+	// generated maps, each from the menu loaded again, start a run as well, on maps of their tiers.
+	[Fact]
+	public void ThePrototypeMenuListsMapsAndBuildsAndStartsEachGeneratedMapWithACustomBuild()
+	{
+		_start.ToMainMenu();
+		PrototypeMenu menu = LoadThePrototypeMenu();
+		var maps = Field<System.Collections.Generic.Dictionary<string, UnityEngine.UI.Toggle>>(menu, "mapToggles");
+		Assert.Contains("Simulation", maps.Keys);
+		Assert.Contains(PrototypeMenu.PROCEDURAL_EASY, maps.Keys);
+		Assert.Contains("Eiris", Field<System.Collections.Generic.Dictionary<string, UnityEngine.UI.Toggle>>(menu, "buildToggles").Keys);
+
+		PlayAGeneratedMap(menu, PrototypeMenu.PROCEDURAL_EASY, "Auto-attack", "Strike");
 		Assert.Equal("Player custom", Player.Id);
 		Assert.Equal(new[] { "Auto-attack", "Strike" }, Player.GetSkills().Select(x => x.Id).OrderBy(x => x));
-		Assert.True(Field<MapManager>(orchestrator, "_mapManager").GetMap().GetRooms().Count > 1);
+
+		foreach ((string map, Tier tier) in new[] { (PrototypeMenu.PROCEDURAL_MEDIUM, Tier.T1), (PrototypeMenu.PROCEDURAL_HARD, Tier.T2) })
+		{
+			PlayAGeneratedMap(LoadThePrototypeMenu(), map, "Auto-attack");
+			MapObjective objective = Field<MapInformationData>(UnityEngine.Object.FindObjectOfType<MapGenerationManager>(), "_mapInformationData").mapObjective;
+			Assert.Equal(tier, UnityEngine.Object.FindObjectOfType<GameDataDatabase>().GetMapObjectiveData(objective.objectiveDataId).tier);
+		}
 	}
 }
