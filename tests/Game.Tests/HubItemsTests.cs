@@ -62,6 +62,7 @@ public class HubItemsTests : IDisposable
 		EngineLoop.RunFrames(10);
 		ShopItem shopItem = gameState.hubState.shardShopItems.Values.Single(x => x.GetDataId() == "Steady");
 		Assert.Equal(6, shopItem.unitValueShards);
+		int steadies = gameState.characterState.synapseInventory.ItemList.Count(x => x.GetDataId() == "Steady");
 
 		GenericItemDraggable draggable = shopInventory.GetAllDraggables().Single(x => x.Item == shopItem.item);
 		PointerEventData click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
@@ -72,7 +73,7 @@ public class HubItemsTests : IDisposable
 		EngineLoop.RunFrames(10);
 
 		Assert.Equal(44, gameState.characterState.knowledgeShards);
-		Assert.Contains(gameState.characterState.synapseInventory.ItemList, x => x.GetDataId() == "Steady" && x.StoredData.Type == SynapseType.EFFICIENCY);
+		Assert.Equal(steadies + 1, gameState.characterState.synapseInventory.ItemList.Count(x => x.GetDataId() == "Steady" && x.StoredData.Type == SynapseType.EFFICIENCY));
 	}
 
 	// The mind tree's seal: with the shop's mind key in the character's keys, a press on the seal asks to break it, and the

@@ -54,6 +54,7 @@ public class ShopMenuTests : IDisposable
 		// The area's default synapse, which every restock puts in the currency tab.
 		ShopItem shopItem = gameState.hubState.currencyShopItems.Values.Single(x => x.isDefault);
 		int synapses = gameState.characterState.synapseInventory.ItemList.Count;
+		int touches = gameState.characterState.synapseInventory.ItemList.Count(x => x.GetDataId() == "Form_Touch");
 
 		Click(shopInventory.GetAllDraggables().Single(x => x.Item == shopItem.item));
 		Assert.True(shopMenu.IsTransactionInProgress);
@@ -63,7 +64,7 @@ public class ShopMenuTests : IDisposable
 		Assert.False(shopMenu.IsTransactionInProgress);
 		Assert.Equal(1000 - shopItem.unitValue, gameState.characterState.currency);
 		Assert.Equal(synapses + 1, gameState.characterState.synapseInventory.ItemList.Count);
-		Assert.Contains(gameState.characterState.synapseInventory.ItemList, x => x.GetDataId() == "Form_Touch");
+		Assert.Equal(touches + 1, gameState.characterState.synapseInventory.ItemList.Count(x => x.GetDataId() == "Form_Touch"));
 		Assert.DoesNotContain(gameState.hubState.currencyShopItems.Values, x => x == shopItem);
 	}
 

@@ -54,8 +54,9 @@ public class TutorialSkipAndLossTests : IDisposable
 		Assert.True(gameState.progressionState.progressionUnlocks.HasCompleted("Give up"));
 		Assert.Equal("objective_ToleratedInDumpstead", Assert.Single(gameState.progressionState.objectivesInProgress).id);
 		string[] synapses = gameState.characterState.synapseInventory.ItemList.Select(x => x.GetDataId()).ToArray();
+		// The tutorial's synapses, a Strike I beside the starting build's.
 		foreach (string id in new[] { "Aerial", "Strike I", "Duo-oscillation", "Shuddering", "Blunt I" })
-			Assert.Contains(id, synapses);
+			Assert.Equal(id == "Strike I" ? 2 : 1, synapses.Count(x => x == id));
 	}
 
 	// The first patient's segment skipped: the pause menu's skip closes the pause menu, marks the segment's tutorial steps
