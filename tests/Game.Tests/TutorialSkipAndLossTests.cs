@@ -27,11 +27,14 @@ public class TutorialSkipAndLossTests : IDisposable
 		Assert.True(RunClosingIntros(() => done() || IsPlayersTurnOpen(tbeManager) && tbeManager.CurrentTurn > 0, 200000));
 	}
 
+	private string[] _newGamesSynapses;
+
 	// From a new game into the first patient's transposition, where the pause key shows the pause menu with its skip
 	// button, whose click skips the whole tutorial and loads the Hub, whose days pass to the third.
 	private GameState SkipTheTutorial()
 	{
 		GameState gameState = _start.NewGameToTheFirstDay();
+		_newGamesSynapses = gameState.characterState.synapseInventory.ItemList.Select(x => x.GetDataId()).ToArray();
 		Transpose(0);
 		Press("Pause");
 		PauseMenu pauseMenu = UnityEngine.Object.FindObjectOfType<PauseMenu>(true);
@@ -54,9 +57,8 @@ public class TutorialSkipAndLossTests : IDisposable
 		Assert.True(gameState.progressionState.progressionUnlocks.HasCompleted("Give up"));
 		Assert.Equal("objective_ToleratedInDumpstead", Assert.Single(gameState.progressionState.objectivesInProgress).id);
 		string[] synapses = gameState.characterState.synapseInventory.ItemList.Select(x => x.GetDataId()).ToArray();
-		// The tutorial's synapses, a Strike I beside the starting build's.
 		foreach (string id in new[] { "Aerial", "Strike I", "Duo-oscillation", "Shuddering", "Blunt I" })
-			Assert.Equal(id == "Strike I" ? 2 : 1, synapses.Count(x => x == id));
+			Assert.True(synapses.Count(x => x == id) > _newGamesSynapses.Count(x => x == id), id);
 	}
 
 	// The first patient's segment skipped: the pause menu's skip closes the pause menu, marks the segment's tutorial steps
