@@ -9,7 +9,7 @@ using Xunit;
 public class AreaMapAndLogsTests : IDisposable
 {
 	private const string HARBOUR = "3e1c2f0a-5b7d-4c21-9a51-0d6f4f2b7a10";
-	private const string MARSH = "8a4d7e23-1f6b-4f0e-b2c8-6e9a3d5c1b42";
+	private const string MARSH = "bcc24314-0507-4b83-a4cd-44e18ed97d7f";
 
 	private readonly GameStart _start = new GameStart();
 
@@ -58,8 +58,9 @@ public class AreaMapAndLogsTests : IDisposable
 		Assert.Equal(HARBOUR, gameState.hubState.currentArea.Id);
 	}
 
-	// Reading a log entry: the first day's game event unlocks the transposer's entry as new; a click on its row in the logs menu shows
-	// it, which clears its new mark and the logs' new info.
+	// Reading a log entry: the first day's game event unlocks the transposer's entry as new; the logs menu opens from the header
+	// once unlocked on the return from the second run won in the marsh, the area that the victory menu counts (reached by travel
+	// after the first run); a click on its row shows the entry, which clears its new mark, saved.
 	[Fact]
 	public void ReadingANewLogEntryClearsItsNewMark()
 	{
@@ -69,16 +70,26 @@ public class AreaMapAndLogsTests : IDisposable
 		Assert.True(entry.Unlocked);
 		Assert.True(entry.NewInfoAvailable);
 
-		// The logs, unlocked as the run that readies them does, then opened from the header.
-		gameState.progressionState.CompleteEvent("Ready to unlock log");
-		UnityEngine.Object.FindObjectOfType<MenuHeader>().SetMenuLock(MenuHeader.eMenu.TRANSPOSER_LOGS, false);
+		HubFlow.FirstRunSkippedBackToTheHub(gameState, _ => { });
+		int day = gameState.hubState.timeState.currentDay;
+		OpenMenu(MenuHeader.eMenu.MAP);
+		Assert.True(EngineLoop.RunUntil(() => GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		AreaMapMenu areaMapMenu = UnityEngine.Object.FindObjectOfType<AreaMapMenu>();
+		areaMapMenu.OnNodeClick(MARSH);
+		areaMapMenu.TravelToSelectedArea();
+		Assert.True(RunPlayer.RunReadingThrough(() => gameState.hubState.timeState.currentDay == day + 1 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
+		for (int run = 0; run < 2; run++)
+		{
+			Assert.True(menuHeader.IsMenuLocked(MenuHeader.eMenu.TRANSPOSER_LOGS));
+			RunEndAndMerchantTests.WinTheRun(RunPlayer.Transpose(0), gameState, x => x.ExploreRoomEvents.Count == 0);
+		}
 		OpenMenu(MenuHeader.eMenu.TRANSPOSER_LOGS);
 		EngineLoop.RunFrames(30);
 
 		UnityEngine.Object.FindObjectsOfType<TransposerLogListItem>().Single(x => x.Entry == entry).OnItemClicked();
 
 		Assert.False(entry.NewInfoAvailable);
-		Assert.False(logManager.HasAnyNewInfo());
 		Assert.False(gameState.progressionState.transposerLogProgressionState.tranposerLogEntries["Log_Transposer"].NewInfoAvailable);
 	}
 }

@@ -70,7 +70,7 @@ public class HubContentTests : IDisposable
 		_start.Dispose();
 	}
 
-	private const string MARSH = "8a4d7e23-1f6b-4f0e-b2c8-6e9a3d5c1b42";
+	private const string MARSH = "bcc24314-0507-4b83-a4cd-44e18ed97d7f";
 
 	// Broadcasts: the return from the first run unlocks the map's messages and its area events, one of which has spawned by itself
 	// on an area; in the map's broadcast tab, the message that needs a witness account is refused without one, and the free one,

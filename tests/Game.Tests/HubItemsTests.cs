@@ -151,11 +151,8 @@ public class HubItemsTests : IDisposable
 	[Fact]
 	public void ALevelOneRunOfTheEnhancedPatientStarts()
 	{
-		GameState gameState = _start.NewGameToTheFirstDay();
-		gameState.progressionState.CompleteEvent("FTUE_BackFromFirstTranspo");
-		gameState.progressionState.hasFinishedFirstMap = true;
-		// The tutorial's insight, which its end (or its skip) unlocks.
-		gameState.progressionState.progressionUnlocks.Complete("Insight");
+		// Back from the first run, whose return unlocks the tutorial's insight.
+		GameState gameState = HubFlow.FirstRunSkippedBackToTheHub(_start);
 		for (int day = 0; day < 4 && !gameState.progressionState.progressionUnlocks.HasCompleted("Rare items"); day++)
 			PassADay(gameState);
 		Assert.True(gameState.progressionState.progressionUnlocks.HasCompleted("Rare items"));

@@ -54,7 +54,7 @@ public class RunEndAndMerchantTests : IDisposable
 	}
 
 	// Through an exit of the room that into picks, to the player's first open turn in the next floor's room.
-	private static MapRoom LeaveTheRoom(TurnBasedEncounterManager tbeManager, Func<MapRoom, bool> into)
+	internal static MapRoom LeaveTheRoom(TurnBasedEncounterManager tbeManager, Func<MapRoom, bool> into)
 	{
 		MapRoom room = Map.GetCurrentRoom();
 		MoveTo(tbeManager, room.GetExitTiles(room.OutgoingExits.First(x => into(Map.GetRoom(x.Value))).Key)[0]);
@@ -79,7 +79,7 @@ public class RunEndAndMerchantTests : IDisposable
 	// The player's turns on the room's foes until they are dead or the run's objective is complete (its closure menu then
 	// takes over, whatever foes are left): beside the nearest, the build's first skill on it; brought down, the player is
 	// brought back by the death panel's first ankh.
-	private static void FightTheRoom(TurnBasedEncounterManager tbeManager)
+	internal static void FightTheRoom(TurnBasedEncounterManager tbeManager)
 	{
 		for (int turn = 0; turn < 30 && tbeManager.GetEnemyActors().Any(x => !x.IsDead) && !Objectives.IsTranspositionComplete; turn++)
 		{
@@ -122,7 +122,7 @@ public class RunEndAndMerchantTests : IDisposable
 	// A run won: room after room (the first exit that into picks), the foes cleared and each cleared room's card picked,
 	// until the objective is complete; the closure menu's leave button, then the victory menu's proceed through its
 	// panels (the prowess earned first, where the map shows it; the patient's reward items picked), back to the Hub.
-	private static void WinTheRun(TurnBasedEncounterManager tbeManager, GameState gameState, Func<MapRoom, bool> into)
+	internal static void WinTheRun(TurnBasedEncounterManager tbeManager, GameState gameState, Func<MapRoom, bool> into)
 	{
 		TranspositionObjectivesManager objectives = Objectives;
 		for (int rooms = 0; rooms < 4 && !objectives.IsTranspositionComplete; rooms++)
@@ -145,10 +145,10 @@ public class RunEndAndMerchantTests : IDisposable
 		MapInformationData map = gameState.transpositionData.patient.MapData;
 		foreach (string panel in new[] { "_prowessCg", "_rewardCg", "_patientCg" }.Skip(map.hideProwess || map.disablePatientState ? 1 : 0))
 		{
-			// The patient's reward items earned, each toggle clicked on, as the player picks them.
+			// The patient's reward items earned, each toggle clicked on, as the player picks them, while the panel fades them in.
 			if (panel == "_rewardCg")
 			{
-				Assert.True(EngineLoop.RunUntil(() => Field<CanvasGroup>(victoryMenu, "_patientRewardCg").alpha > 0f, 20000));
+				Assert.True(EngineLoop.RunUntil(() => Field<CanvasGroup>(victoryMenu, "_patientRewardCg").alpha is > 0f and < 1f, 20000));
 				for (int i = 0; i < Field<int>(victoryMenu, "_earnedRewardCount"); i++)
 					Field<System.Collections.Generic.List<UnityEngine.UI.Toggle>>(victoryMenu, "_rewardToggles")[i].isOn = true;
 			}
