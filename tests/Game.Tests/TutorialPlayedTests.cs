@@ -53,7 +53,7 @@ public class TutorialPlayedTests : IDisposable
 
 	// Insight: the first patient's run ended by its segment's skip (which gives no insight), whose return unlocks it, then the
 	// second patient's run won, whose return unlocks depth 2; in the next run, whose map shows insight, a cleared room of
-	// depth 1 fills the gauge once its card is picked, with nothing logged.
+	// depth 1 fills the gauge once its card is picked, with no exception logged.
 	[Fact]
 	public void AClearedRoomOfDepthOneFillsTheInsightGauge()
 	{
@@ -66,6 +66,12 @@ public class TutorialPlayedTests : IDisposable
 		Console.SetError(_log);
 		RunEndAndMerchantTests.LeaveTheRoom(tbeManager, x => x.RoomDepth == 1);
 		RunEndAndMerchantTests.FightTheRoom(tbeManager);
+		// Where the room's kills complete the run's objective, the closure menu's stay button goes on with the run.
+		ObjectiveClosureMenu closureMenu = UIManager.Instance.objectiveClosureMenu;
+		Assert.True(EngineLoop.RunUntil(() => UIManager.Instance.roomCompletionRewardPanel.IsUp || Field<GameObject>(closureMenu, "_menuPanel").activeSelf
+			&& Field<CanvasGroup>(Field<ObjectiveClosurePanel>(closureMenu, "_completionPanel"), "_buttonPanelCg").blocksRaycasts, 20000));
+		if (!UIManager.Instance.roomCompletionRewardPanel.IsUp)
+			closureMenu.ButtonContinueTransposition();
 		Assert.True(EngineLoop.RunUntil(() => UIManager.Instance.roomCompletionRewardPanel.IsUp, 20000));
 		EngineLoop.RunFrames(300);
 		UIManager.Instance.roomCompletionRewardPanel.ChooseCard(0);
