@@ -90,21 +90,18 @@ public class CombatTests : IDisposable
 	}
 
 	// The patients menu's transpose button on a patient that the Hub's day pass generates: the new game's first day offers
-	// the first patient alone; once the first map is won (the state VictoryMenu leaves), the next day's pass generates
+	// the first patient alone; back from its run (its segment skipped, then the victory menu), the return's day pass generates
 	// patients. SceneLoader loads the Transposition scene, whose orchestrator generates the patient's map: a start room
 	// on floor 0, then floors of up to four rooms, each room leading into the next floor through the exits the generator
 	// gives it. The player walks onto an exit of the start room and leaves it for a combat room, whose encounter starts.
 	[Fact]
 	public void ThePatientsMenusTransposeReachesAGeneratedMapsEncounter()
 	{
-		_start.NewGameToHub(_start.ToMainMenu());
-		GameState gameState = UnityEngine.Object.FindObjectOfType<GameState>();
+		GameState gameState = _start.NewGameToTheFirstDay();
+		Assert.Equal(PatientGenerator.FIRST_PATIENT_ID, UnityEngine.Object.FindObjectOfType<PatientsMenu>(true).GetPatient(0).Id);
+		HubFlow.FirstRunSkippedBackToTheHub(gameState, _ => { });
 		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
-		Assert.True(EngineLoop.RunUntil(() => gameState.hubState.scheduledTimePass == 0 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
-		Assert.Equal(PatientGenerator.FIRST_PATIENT_ID, patientsMenu.GetPatient(0).Id);
-		gameState.progressionState.hasFinishedFirstMap = true;
-		UnityEngine.Object.FindObjectOfType<TimeManager>().PassDays(1);
-		Assert.True(EngineLoop.RunUntil(() => GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED && !patientsMenu.GetPatient(0).IsUnique, 20000));
+		Assert.False(patientsMenu.GetPatient(0).IsUnique);
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
 		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
 		EngineLoop.RunFrames(30);

@@ -6,8 +6,8 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
-// The Hub's gear menu as the program joins it: a new game's Hub, the header's gear toggle, then the loadout
-// tab's gear inventory and slots, and the alteration tab's recipes.
+// The Hub's gear menu as the program joins it: a new game's Hub back from the first run, whose return unlocks the menu, the
+// header's gear toggle, then the loadout tab's gear inventory and slots, and the alteration tab's recipes.
 public class GearMenuTests : IDisposable
 {
 	private readonly GameStart _start = new GameStart();
@@ -17,15 +17,10 @@ public class GearMenuTests : IDisposable
 		_start.Dispose();
 	}
 
-	// The gear menu (locked in a new game) unlocked as the day event that unlocks it does, then opened from the header.
-	private static GearMainMenu OpenGearMenu(GameState gameState)
+	// The gear menu, opened from the header.
+	private static GearMainMenu OpenGearMenu()
 	{
-		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
-		menuHeader.SetMenuLock(MenuHeader.eMenu.GEAR, false);
-		gameState.progressionState.UnlockMenu(MenuHeader.eMenu.GEAR);
-		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.GEAR);
-		EngineLoop.RunFrames(30);
-		Assert.Equal(MenuHeader.eMenu.GEAR, menuHeader.DisplayedMenu);
+		HubFlow.OpenMenu(MenuHeader.eMenu.GEAR);
 		return UnityEngine.Object.FindObjectOfType<GearMainMenu>();
 	}
 
@@ -64,9 +59,9 @@ public class GearMenuTests : IDisposable
 	[Fact]
 	public void ClickingACoatOfTheInventoryEquipsItInTheCoatSlot()
 	{
-		GameState gameState = _start.NewGameToTheFirstDay();
+		GameState gameState = HubFlow.FirstRunSkippedBackToTheHub(_start);
 		GearItem coat = GiveGear(gameState, "Thin coat");
-		OpenGearMenu(gameState);
+		OpenGearMenu();
 		Assert.True(UnityEngine.Object.FindObjectOfType<GearMenu>().isUp);
 
 		GearItemDraggable draggable = InventoryDraggable(coat);
@@ -82,12 +77,13 @@ public class GearMenuTests : IDisposable
 	[Fact]
 	public void EnhanceCookedOnAGearItemRaisesItsLevelForItsCost()
 	{
-		GameState gameState = _start.NewGameToTheFirstDay();
+		GameState gameState = HubFlow.FirstRunSkippedBackToTheHub(_start);
 		GearItem coat = GiveGear(gameState, "Thin coat");
 		gameState.characterState.AddToCurrency(2500);
+		int currency = gameState.characterState.currency;
 		SimpleItemizable catalyst = UnityEngine.Object.FindObjectOfType<GameDataDatabase>().GetItemInstance("Silent catalyst");
 		gameState.characterState.AddItem(new SimpleItem(1, catalyst), GenericItem.eItemType.fusionCatalyst);
-		GearMainMenu gearMainMenu = OpenGearMenu(gameState);
+		GearMainMenu gearMainMenu = OpenGearMenu();
 
 		// The alteration tab as the player clicks it (the scene hands the toggle's change to SwitchSubMenu).
 		gearMainMenu.ClickSubMenuTab(1);
@@ -103,7 +99,7 @@ public class GearMenuTests : IDisposable
 
 		Assert.Equal(1, coat.StoredData.EnhanceLevel);
 		Assert.Same(coat, gameState.characterState.gearInventory.ItemsPerItemId[coat.ItemId]);
-		Assert.Equal(500, gameState.characterState.currency);
+		Assert.Equal(currency - 2000, gameState.characterState.currency);
 		Assert.Equal(0, gameState.characterState.fusionCatalystInventory.GetItemIdCount("Silent catalyst"));
 	}
 
@@ -113,8 +109,7 @@ public class GearMenuTests : IDisposable
 	[Fact]
 	public void SanctifysAlterButtonWaitsForAPartnerOfTheUniquesType()
 	{
-		GameState gameState = _start.NewGameToTheFirstDay();
-		gameState.progressionState.progressionUnlocks.Complete("Rare items");
+		GameState gameState = HubItemsTests.RareItemsOpened(_start);
 		GameDataDatabase db = UnityEngine.Object.FindObjectOfType<GameDataDatabase>();
 		Reward dockhandReward = db.GetPatientInstance("Dockhand").MapData.mapReward;
 		dockhandReward.InitializeUniqueItemData(gameState.progressionState, db, UnityEngine.Object.FindObjectOfType<AffixInterpreter>(), db.proceduralGenerationSo);
@@ -126,7 +121,7 @@ public class GearMenuTests : IDisposable
 		GearItem gloves = GiveGear(gameState, "Simple gloves");
 		gameState.characterState.AddToCurrency(6250);
 		gameState.characterState.AddItem(new SimpleItem(1, db.GetItemInstance("Still catalyst")), GenericItem.eItemType.fusionCatalyst);
-		OpenGearMenu(gameState).ClickSubMenuTab(1);
+		OpenGearMenu().ClickSubMenuTab(1);
 		EngineLoop.RunFrames(10);
 		GearAlterationSubMenu alterationMenu = UnityEngine.Object.FindObjectOfType<GearAlterationSubMenu>();
 		Button alterButton = RunPlayer.Field<Button>(alterationMenu, "_alterButton");

@@ -17,31 +17,24 @@ public class HubItemsTests : IDisposable
 
 	private static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>(true);
 
-	// A menu of the header, unlocked as the day event that unlocks it does, then opened from the header.
-	private static void OpenMenu(GameState gameState, MenuHeader.eMenu menu)
-	{
-		MenuHeader menuHeader = Find<MenuHeader>();
-		menuHeader.SetMenuLock(menu, false);
-		gameState.progressionState.UnlockMenu(menu);
-		menuHeader.ToggleMenuToggle((int)menu);
-		EngineLoop.RunFrames(30);
-		Assert.Equal(menu, menuHeader.DisplayedMenu);
-	}
+	private const string MARSH = "bcc24314-0507-4b83-a4cd-44e18ed97d7f";
 
-	// A new game's Hub once back from the first run (the state the first run's return leaves), with the next day passed.
-	private GameState BackFromTheFirstRunAndADayPassed()
+	// The day that opens rare items, as the player reaches it: back from the first run (its segment skipped), then a day's travel
+	// to the marsh on the area map, its popup closed and its dialogues read through; that day's "Rare items" event opens rare items
+	// and challenge level 1 and brings the Dockhand.
+	internal static GameState RareItemsOpened(GameStart start)
 	{
-		GameState gameState = _start.NewGameToTheFirstDay();
-		gameState.progressionState.CompleteEvent("FTUE_BackFromFirstTranspo");
-		PassADay(gameState);
+		GameState gameState = HubFlow.FirstRunSkippedBackToTheHub(start);
+		int day = gameState.hubState.timeState.currentDay;
+		HubFlow.OpenMenu(MenuHeader.eMenu.MAP);
+		AreaMapMenu areaMapMenu = Find<AreaMapMenu>();
+		areaMapMenu.OnNodeClick(MARSH);
+		areaMapMenu.TravelToSelectedArea();
+		DialogueManager dialogueManager = Find<DialogueManager>();
+		Assert.True(RunPlayer.RunReadingThrough(() => gameState.hubState.timeState.currentDay > day && !dialogueManager.dialogueActive
+			&& GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 40000));
+		Assert.True(gameState.progressionState.progressionUnlocks.HasCompleted("Rare items"));
 		return gameState;
-	}
-
-	// A day passed, its dialogues read through as the player reads them.
-	private static void PassADay(GameState gameState)
-	{
-		Find<TimeManager>().PassDays(1);
-		Assert.True(RunPlayer.RunReadingThrough(() => gameState.hubState.scheduledTimePass == 0 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
 	}
 
 	private static void Press(GameObject node)
@@ -54,15 +47,17 @@ public class HubItemsTests : IDisposable
 	[Fact]
 	public void TheShardShopsEfficiencySynapseCostsShards()
 	{
-		GameState gameState = BackFromTheFirstRunAndADayPassed();
+		// Back from the first run, whose return opens the shop and stocks it.
+		GameState gameState = HubFlow.FirstRunSkippedBackToTheHub(_start);
 		gameState.characterState.AddToKnowledgeShards(50);
-		OpenMenu(gameState, MenuHeader.eMenu.SHOP);
+		HubFlow.OpenMenu(MenuHeader.eMenu.SHOP);
 		ShopInventoryUI shopInventory = Find<ShopInventoryUI>();
 		shopInventory.SelectTab(ShopInventoryUI.ShopTab.shards);
 		EngineLoop.RunFrames(10);
 		ShopItem shopItem = gameState.hubState.shardShopItems.Values.Single(x => x.GetDataId() == "Steady");
 		Assert.Equal(6, shopItem.unitValueShards);
 		int steadies = gameState.characterState.synapseInventory.ItemList.Count(x => x.GetDataId() == "Steady");
+		int shards = gameState.characterState.knowledgeShards;
 
 		GenericItemDraggable draggable = shopInventory.GetAllDraggables().Single(x => x.Item == shopItem.item);
 		PointerEventData click = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
@@ -72,19 +67,19 @@ public class HubItemsTests : IDisposable
 		Find<ShopMenu>().ConfirmTransaction();
 		EngineLoop.RunFrames(10);
 
-		Assert.Equal(44, gameState.characterState.knowledgeShards);
+		Assert.Equal(shards - 6, gameState.characterState.knowledgeShards);
 		Assert.Equal(steadies + 1, gameState.characterState.synapseInventory.ItemList.Count(x => x.GetDataId() == "Steady" && x.StoredData.Type == SynapseType.EFFICIENCY));
 	}
 
-	// The mind tree's seal: with the shop's mind key in the character's keys, a press on the seal asks to break it, and the
-	// confirmation unlocks it and spends the key.
+	// The mind tree's seal: back from the first run, whose return unlocks the tree, with the shop's mind key in the character's
+	// keys, a press on the seal asks to break it, and the confirmation unlocks it and spends the key.
 	[Fact]
 	public void ASealIsBrokenWithItsKey()
 	{
-		GameState gameState = _start.NewGameToTheFirstDay();
+		GameState gameState = HubFlow.FirstRunSkippedBackToTheHub(_start);
 		GameDataDatabase db = Find<GameDataDatabase>();
 		gameState.characterState.AddItem(new SimpleItem(1, db.GetItemInstance("Mind key I")), GenericItem.eItemType.neuralKey);
-		OpenMenu(gameState, MenuHeader.eMenu.PROGRESSION_TREE);
+		HubFlow.OpenMenu(MenuHeader.eMenu.PROGRESSION_TREE);
 		ProgressionTreeMenu treeMenu = Find<ProgressionTreeMenu>();
 
 		Press(treeMenu.GetComponent<ProgressionTreeImporter>().menuNodes["Seal"].gameObject);
@@ -97,14 +92,15 @@ public class HubItemsTests : IDisposable
 		Assert.Equal(0, RunPlayer.Field<Transform>(treeMenu, "_neuralKeyDisplayParent").GetChild(2).GetComponent<GenericItemDraggable>().Item.Count);
 	}
 
-	// A mind tree page bought with ponder shards (as a run's insight reward gives them), and the Vigour node unlocked on it
+	// Back from the first run, whose return unlocks the mind tree, a tree page bought with ponder shards (as a run's insight reward
+	// gives them), and the Vigour node unlocked on it, for the learning point that the page gets from the character's level,
 	// raising the character's hp.
 	[Fact]
 	public void ATreePageIsBoughtWithPonderShardsAndVigourRaisesHp()
 	{
-		GameState gameState = _start.NewGameToTheFirstDay();
+		GameState gameState = HubFlow.FirstRunSkippedBackToTheHub(_start);
 		gameState.characterState.AddToPonderShards(3);
-		OpenMenu(gameState, MenuHeader.eMenu.PROGRESSION_TREE);
+		HubFlow.OpenMenu(MenuHeader.eMenu.PROGRESSION_TREE);
 		ProgressionTreeMenu treeMenu = Find<ProgressionTreeMenu>();
 
 		treeMenu.ButtonPurchaseNewMindSet();
@@ -114,20 +110,20 @@ public class HubItemsTests : IDisposable
 		Assert.Equal(0, gameState.characterState.ponderShardCount);
 
 		CharacterData character = gameState.characterState.characterData;
-		character.AddToCharacterXp(character.LevelData.XpToNextLevel);
-		treeMenu.DebugUpdatePoints();
+		Assert.Equal(1, gameState.characterState.CurrentTreeState.availablePoints);
 		long hp = character.ActualEntity.GetAttribute("Hp").MaxValue;
 		Press(treeMenu.GetComponent<ProgressionTreeImporter>().menuNodes["Vigour"].gameObject);
 		treeMenu.ConfirmNodeChanges();
 		Assert.Equal(hp + 5, character.ActualEntity.GetAttribute("Hp").MaxValue);
 	}
 
-	// Forging: a form, an effect and the efficiency synapse of the game's data, clicked into the forge's slots, forge a skill. The
-	// effect is an uncommon Strike I as a reward rolls it, whose modifiers hold its damage type beside the rolled one.
+	// Forging, back from the first run, whose return unlocks the forge: a form, an effect and the efficiency synapse of the game's
+	// data, clicked into the forge's slots, forge a skill. The effect is an uncommon Strike I as a reward rolls it, whose modifiers
+	// hold its damage type beside the rolled one.
 	[Fact]
 	public void ASkillIsForgedFromTheGamesSynapses()
 	{
-		GameState gameState = _start.NewGameToTheFirstDay();
+		GameState gameState = HubFlow.FirstRunSkippedBackToTheHub(_start);
 		GameDataDatabase db = Find<GameDataDatabase>();
 		SynapseItem strike = (SynapseItem)db.proceduralGenerationSo.GenerateItemRewards(Tier.T0, 0, 1, GenericItem.eItemType.synapse, -1, 0, 0, null, null,
 			new System.Collections.Generic.List<ConstrainedItemGenerationParams> { new ConstrainedItemGenerationParams(GenericItem.eItemType.synapse, "Strike I") },
@@ -137,7 +133,7 @@ public class HubItemsTests : IDisposable
 		foreach (SynapseItem synapse in synapses)
 			gameState.characterState.synapseInventory.AddItem(synapse);
 		int skills = gameState.characterState.skillInventory.ItemList.Count;
-		OpenMenu(gameState, MenuHeader.eMenu.NEURAL_SHAPING);
+		HubFlow.OpenMenu(MenuHeader.eMenu.NEURAL_SHAPING);
 		NeuralShapingSubMenu forge = Find<NeuralShapingSubMenu>();
 		SynapseInventoryUI inventory = RunPlayer.Field<SynapseInventoryUI>(forge, "_synapseInventory");
 
@@ -159,14 +155,11 @@ public class HubItemsTests : IDisposable
 	[Fact]
 	public void ALevelOneRunOfTheEnhancedPatientStarts()
 	{
-		// Back from the first run, whose return unlocks the tutorial's insight.
-		GameState gameState = HubFlow.FirstRunSkippedBackToTheHub(_start);
-		for (int day = 0; day < 4 && !gameState.progressionState.progressionUnlocks.HasCompleted("Rare items"); day++)
-			PassADay(gameState);
-		Assert.True(gameState.progressionState.progressionUnlocks.HasCompleted("Rare items"));
+		// Back from the first run (whose return unlocks the tutorial's insight), on to the day that opens rare items.
+		GameState gameState = RareItemsOpened(_start);
 		Assert.Equal(1, gameState.progressionState.neuralActivityEnhancerLevel);
 
-		OpenMenu(gameState, MenuHeader.eMenu.PATIENTS);
+		HubFlow.OpenMenu(MenuHeader.eMenu.PATIENTS);
 		PatientsMenu patientsMenu = Find<PatientsMenu>();
 		int index = 0;
 		while (patientsMenu.GetPatient(index).Id != "Dockhand")
@@ -221,8 +214,7 @@ public class HubItemsTests : IDisposable
 	[Fact]
 	public void AlterationRecipesCookWithStillCatalystsAndSanctifyTheUniqueCoat()
 	{
-		GameState gameState = _start.NewGameToTheFirstDay();
-		gameState.progressionState.progressionUnlocks.Complete("Rare items");
+		GameState gameState = RareItemsOpened(_start);
 		GameDataDatabase db = Find<GameDataDatabase>();
 		GearItem coat = (GearItem)db.proceduralGenerationSo.GenerateItemRewards(Tier.T0, 0, 1, GenericItem.eItemType.gear, -1, 0, 0, null, null,
 			new System.Collections.Generic.List<ConstrainedItemGenerationParams> { new ConstrainedItemGenerationParams(GenericItem.eItemType.gear, "Thin coat", 1) })[0].GetData();
@@ -235,7 +227,8 @@ public class HubItemsTests : IDisposable
 		gameState.characterState.AddItem(unique, GenericItem.eItemType.gear);
 		gameState.characterState.AddItem(new SimpleItem(5, db.GetItemInstance("Still catalyst")), GenericItem.eItemType.fusionCatalyst);
 		gameState.characterState.AddToCurrency(11000);
-		OpenMenu(gameState, MenuHeader.eMenu.GEAR);
+		int currency = gameState.characterState.currency;
+		HubFlow.OpenMenu(MenuHeader.eMenu.GEAR);
 		GearMainMenu gearMainMenu = Find<GearMainMenu>();
 		gearMainMenu.ClickSubMenuTab(1);
 		EngineLoop.RunFrames(10);
@@ -253,7 +246,7 @@ public class HubItemsTests : IDisposable
 		Assert.False(modifier.engraved);
 		ChooseAndCook(alterationMenu, "Reforge");
 		Assert.DoesNotContain(modifier, coat.StoredData.AffixData);
-		Assert.Equal(11000 - 2500 - 1000 - 1250, gameState.characterState.currency);
+		Assert.Equal(currency - 2500 - 1000 - 1250, gameState.characterState.currency);
 		Assert.Equal(1, gameState.characterState.fusionCatalystInventory.GetItemIdCount("Still catalyst"));
 
 		DragOnto(unique, "Gear to alter slot/Drop zone");

@@ -48,13 +48,13 @@ public class HubMenusTests : IDisposable
 		Assert.True(RunClosingIntros(() => tbeManager.IsOutOfCombat || tbeManager.CurrentTurn > turn && IsPlayersTurnOpen(tbeManager), 200000));
 	}
 
-	// The header's menus: none is up when the Hub loads; each, unlocked as the tutorial's events unlock it, opens from its
+	// The header's menus: none is up when the Hub loads; back from the first run, whose return unlocks them, each opens from its
 	// toggle with its own panel alone, and the pause key closes it whole at the first press (the forge's crafted skill
-	// panel is not up); the logs menu stays locked in a new game.
+	// panel is not up); the logs menu stays locked.
 	[Fact]
 	public void EachHeaderMenuOpensAloneAndClosesAtTheFirstPause()
 	{
-		_start.NewGameToTheFirstDay();
+		HubFlow.FirstRunSkippedBackToTheHub(_start);
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
 		var menus = new System.Collections.Generic.Dictionary<MenuHeader.eMenu, Menu>
 		{
@@ -70,7 +70,6 @@ public class HubMenusTests : IDisposable
 
 		foreach (MenuHeader.eMenu menu in menus.Keys.Where(x => x != MenuHeader.eMenu.TRANSPOSER_LOGS))
 		{
-			menuHeader.SetMenuLock(menu, false);
 			menuHeader.ToggleMenuToggle((int)menu);
 			EngineLoop.RunFrames(30);
 			Assert.Equal(new[] { menu }, up());
@@ -81,27 +80,27 @@ public class HubMenusTests : IDisposable
 			Assert.Empty(up());
 		}
 
-		menuHeader.SetMenuLock(MenuHeader.eMenu.TRANSPOSER_LOGS, false);
 		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.TRANSPOSER_LOGS);
 		EngineLoop.RunFrames(30);
 		Assert.Equal(MenuHeader.eMenu.NONE, menuHeader.DisplayedMenu);
 		Assert.Empty(up());
 	}
 
-	// A refused action: a mind tree node pressed with no learning point shows the Hub's error widget with its message,
-	// which hides itself once read.
+	// A refused action: back from the first run, whose return unlocks the mind tree, its learning point spent on Vigour, the node
+	// after it pressed with no learning point shows the Hub's error widget with its message, which hides itself once read.
 	[Fact]
 	public void ANodePressedWithoutAPointShowsTheErrorThenHidesIt()
 	{
-		_start.NewGameToTheFirstDay();
-		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
-		menuHeader.SetMenuLock(MenuHeader.eMenu.PROGRESSION_TREE, false);
-		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PROGRESSION_TREE);
-		EngineLoop.RunFrames(30);
+		HubFlow.FirstRunSkippedBackToTheHub(_start);
+		HubFlow.OpenMenu(MenuHeader.eMenu.PROGRESSION_TREE);
 		ProgressionTreeMenu treeMenu = UnityEngine.Object.FindObjectOfType<ProgressionTreeMenu>();
-		ProgressionTreeMenuNode vigour = treeMenu.GetComponent<ProgressionTreeImporter>().menuNodes["Vigour"];
-		UnityEngine.EventSystems.ExecuteEvents.Execute(vigour.gameObject, new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current),
-			UnityEngine.EventSystems.ExecuteEvents.pointerDownHandler);
+		foreach (string node in new[] { "Vigour", "Vigour II" })
+		{
+			UnityEngine.EventSystems.ExecuteEvents.Execute(treeMenu.GetComponent<ProgressionTreeImporter>().menuNodes[node].gameObject,
+				new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current), UnityEngine.EventSystems.ExecuteEvents.pointerDownHandler);
+			if (node == "Vigour")
+				treeMenu.ConfirmNodeChanges();
+		}
 
 		GameObject widget = Field<GameObject>(Field<ErrorWidget>(treeMenu, "_errorWidget"), "_widgetGo");
 		TMPro.TextMeshProUGUI text = widget.GetComponentInChildren<TMPro.TextMeshProUGUI>();
@@ -110,17 +109,16 @@ public class HubMenusTests : IDisposable
 		Assert.True(EngineLoop.RunUntil(() => !widget.activeSelf, 600));
 	}
 
-	// A skill's tooltip: the cursor over a skill of the skills tab's inventory opens the tooltip, whose form preview draws
-	// the skill's area.
+	// A skill's tooltip, back from the first run, whose return unlocks the neural shaping menu: the cursor over a skill of the skills
+	// tab's inventory opens the tooltip, whose form preview draws the skill's area.
 	[Fact]
 	public void HoveringASkillOpensItsTooltipWithItsArea()
 	{
-		GameState gameState = _start.NewGameToTheFirstDay();
+		GameState gameState = HubFlow.FirstRunSkippedBackToTheHub(_start);
 		InitialBuild build = UnityEngine.Object.FindObjectOfType<GameDataSaveManager>().GetDataFromFile<InitialBuild>().GetValues()[0];
 		SkillItem skill = new SkillItem(build.skills[0].StoredData, UnityEngine.Object.FindObjectOfType<GameDataDatabase>());
 		gameState.characterState.skillInventory.AddItem(skill);
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
-		menuHeader.SetMenuLock(MenuHeader.eMenu.NEURAL_SHAPING, false);
 		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.NEURAL_SHAPING);
 		EngineLoop.RunFrames(30);
 		ForgeAndSkillMenu menu = UnityEngine.Object.FindObjectOfType<ForgeAndSkillMenu>(true);
@@ -138,14 +136,13 @@ public class HubMenusTests : IDisposable
 		Assert.NotEmpty(Field<System.Collections.IList>(Field<FormPreviewManager>(tooltip, "_formPreviewManager"), "_displayedObjs"));
 	}
 
-	// A skill that reaches the character while the skills tab is hidden (as a forged one does, the forge tab up): the
-	// skills tab's inventory waits for the tab, which shows it once opened.
+	// A skill that reaches the character while the skills tab is hidden (as a forged one does, the forge tab up, back from the
+	// first run, whose return unlocks the menu): the skills tab's inventory waits for the tab, which shows it once opened.
 	[Fact]
 	public void ASkillGainedWhileTheSkillsTabIsHiddenShowsWhenItOpens()
 	{
-		GameState gameState = _start.NewGameToTheFirstDay();
+		GameState gameState = HubFlow.FirstRunSkippedBackToTheHub(_start);
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
-		menuHeader.SetMenuLock(MenuHeader.eMenu.NEURAL_SHAPING, false);
 		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.NEURAL_SHAPING);
 		menuHeader.SwapToMenu((int)MenuHeader.eMenu.NEURAL_SHAPING);
 		EngineLoop.RunFrames(30);
@@ -165,8 +162,8 @@ public class HubMenusTests : IDisposable
 	}
 
 	// A generated patient won: past the tutorial's skip the Hub offers generated patients, whose reward is as many items
-	// as the generator gives (five); a mind tree node is unlocked with a level's point, then the patients menu transposes
-	// the first patient, whose objective is fought to its end room after room; the victory menu shows every reward item
+	// as the generator gives (five); a mind tree node is unlocked with the point of the level that the skip gives, then the
+	// patients menu transposes the first patient, whose objective is fought to its end room after room; the victory menu shows every reward item
 	// on a toggle, the player's picks on those toggles bring up its proceed button, which pays the currency and the picked
 	// items, and, past the patient's story, leads back to the Hub; quit to the main menu and loaded again, the game keeps
 	// the tree's node and the skills.
@@ -174,8 +171,6 @@ public class HubMenusTests : IDisposable
 	public void AGeneratedPatientsVictoryPaysItsPickedRewardsAndALoadKeepsTheMindTree()
 	{
 		GameState gameState = SkipTheTutorial(_start);
-		CharacterData character = gameState.characterState.characterData;
-		character.AddToCharacterXp(character.LevelData.XpToNextLevel);
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
 		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PROGRESSION_TREE);
 		EngineLoop.RunFrames(30);

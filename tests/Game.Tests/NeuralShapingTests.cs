@@ -3,7 +3,8 @@ using Mitevel.Transposition;
 using UnityEngine;
 using Xunit;
 
-// The Hub's neural shaping menu (the forge, skills and fusion tabs) as the player uses it: reached from the header's toggle after a new game.
+// The Hub's neural shaping menu (the forge, skills and fusion tabs) as the player uses it: reached from the header's toggle after a new
+// game's first run, whose return unlocks it.
 public class NeuralShapingTests : IDisposable
 {
 	private readonly GameStart _start = new GameStart();
@@ -16,12 +17,7 @@ public class NeuralShapingTests : IDisposable
 	// The neural shaping menu, opened from the header's toggle.
 	private static ForgeAndSkillMenu OpenNeuralShaping()
 	{
-		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
-		// A new game holds the menu locked until the tutorial's time event unlocks it, as here.
-		menuHeader.SetMenuLock(MenuHeader.eMenu.NEURAL_SHAPING, false);
-		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.NEURAL_SHAPING);
-		EngineLoop.RunFrames(30);
-		Assert.Equal(MenuHeader.eMenu.NEURAL_SHAPING, menuHeader.DisplayedMenu);
+		HubFlow.OpenMenu(MenuHeader.eMenu.NEURAL_SHAPING);
 		return UnityEngine.Object.FindObjectOfType<ForgeAndSkillMenu>(true);
 	}
 
@@ -30,7 +26,7 @@ public class NeuralShapingTests : IDisposable
 	[Fact]
 	public void ASkillDraggedOntoAFreeSlotIsEquippedThere()
 	{
-		GameState gameState = _start.NewGameToTheFirstDay();
+		GameState gameState = HubFlow.FirstRunSkippedBackToTheHub(_start);
 		// A starting build's skill, which the character owns but has not equipped.
 		InitialBuild build = UnityEngine.Object.FindObjectOfType<GameDataSaveManager>().GetDataFromFile<InitialBuild>().GetValues()[0];
 		SkillItem skill = new SkillItem(build.skills[0].StoredData, UnityEngine.Object.FindObjectOfType<GameDataDatabase>());
@@ -45,12 +41,14 @@ public class NeuralShapingTests : IDisposable
 		SkillItemDraggable draggable = UnityEngine.Object.FindObjectOfType<SkillInventoryUI>(true).GetDraggable(skill.ItemId);
 		Assert.NotNull(draggable);
 
-		// The drop on the loadout's second slot, where the drag's raycast finds it.
-		skillMenu.FindAndUpdateEquippedSkill(skillMenu.transform.Find("Equipped skills").GetChild(1), draggable);
+		// The drop on the loadout's first free slot (past the starting build's Strike and Mend), where the drag's raycast finds it.
+		int slot = gameState.characterState.skillInventory.equippedSkillItemIds.IndexOf("");
+		Assert.True(slot > 2);
+		skillMenu.FindAndUpdateEquippedSkill(skillMenu.transform.Find("Equipped skills").GetChild(slot), draggable);
 		EngineLoop.RunFrames(10);
 
-		Assert.Equal(skill.ItemId, gameState.characterState.skillInventory.equippedSkillItemIds[1]);
-		Assert.Equal(1, skill.equippedSlot);
+		Assert.Equal(skill.ItemId, gameState.characterState.skillInventory.equippedSkillItemIds[slot]);
+		Assert.Equal(slot, skill.equippedSlot);
 		Assert.True(draggable.IsInSlot);
 		// The auto-attack keeps its slot.
 		Assert.Equal("Auto-attack", gameState.characterState.skillInventory.equippedSkillItemIds[0]);
@@ -61,7 +59,7 @@ public class NeuralShapingTests : IDisposable
 	[Fact]
 	public void ARecycledSynapseIsConsumedForItsKnowledgeShards()
 	{
-		GameState gameState = _start.NewGameToTheFirstDay();
+		GameState gameState = HubFlow.FirstRunSkippedBackToTheHub(_start);
 		// A synapse as a run's loot gives it.
 		SynapseItem synapse = new SynapseItem(UnityEngine.Object.FindObjectOfType<GameDataDatabase>().GetSynapseInstance("Effect_Wound"));
 		gameState.characterState.synapseInventory.AddItem(synapse);

@@ -19,21 +19,12 @@ public class ProgressionAndSettingsTests : IDisposable
 	[Fact]
 	public void UnlockingATreeNodeSpendsALearningPointAndRecordsTheUnlock()
 	{
-		GameState gameState = _start.NewGameToTheFirstDay();
-
-		// A level gained grants the point that the new game has none of.
-		CharacterData character = gameState.characterState.characterData;
-		character.AddToCharacterXp(character.LevelData.XpToNextLevel);
+		// Back from the first run, whose level grants the point that the new game has none of, and whose return unlocks the tree,
+		// opened from the header.
+		GameState gameState = HubFlow.FirstRunSkippedBackToTheHub(_start);
 		ProgressionTreeState treeState = gameState.characterState.CurrentTreeState;
 		Assert.Equal(1, treeState.availablePoints);
-
-		// The tree unlocked as the day event that unlocks it does, then opened from the header.
-		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
-		menuHeader.SetMenuLock(MenuHeader.eMenu.PROGRESSION_TREE, false);
-		gameState.progressionState.UnlockMenu(MenuHeader.eMenu.PROGRESSION_TREE);
-		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PROGRESSION_TREE);
-		EngineLoop.RunFrames(30);
-		Assert.Equal(MenuHeader.eMenu.PROGRESSION_TREE, menuHeader.DisplayedMenu);
+		HubFlow.OpenMenu(MenuHeader.eMenu.PROGRESSION_TREE);
 
 		// The press on the node, which its event trigger hands to the menu.
 		ProgressionTreeMenu treeMenu = UnityEngine.Object.FindObjectOfType<ProgressionTreeMenu>();

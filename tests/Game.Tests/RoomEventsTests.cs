@@ -29,25 +29,21 @@ public class RoomEventsTests : IDisposable
 		EngineLoop.RunFrames(60);
 	}
 
-	// The patients menu's transpose on the first patient the Hub offers, to the run's start room. Once the first patient
-	// is complete (the state the first map's victory leaves), the next day's pass offers generated patients.
+	// The patients menu's transpose on the first patient the Hub offers, to the run's start room. Back from the first patient's
+	// run (its segment skipped), the Hub offers generated patients; there the ankh that the first patient gives is sold at the
+	// shop (a click on it in the sell panel, then the confirmation), so that the player holds none.
 	private TurnBasedEncounterManager TransposeToTheStartRoom(bool afterTheFirstPatient = false)
 	{
 		GameState gameState = _start.NewGameToTheFirstDay();
-		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
 		if (afterTheFirstPatient)
 		{
-			gameState.progressionState.hasFinishedFirstMap = true;
-			gameState.progressionState.CompleteEvent(FTUEObserver.FIRST_PATIENT_COMPLETE);
-			TimeManager timeManager = UnityEngine.Object.FindObjectOfType<TimeManager>();
-			timeManager.PassDays(1);
-			Assert.True(EngineLoop.RunUntil(() =>
-			{
-				if (timeManager.TimePassagePopupUp)
-					timeManager.HideTimePassagePopup();
-				return GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED && !patientsMenu.GetPatient(0).IsUnique;
-			}, 20000));
+			HubFlow.FirstRunSkippedBackToTheHub(gameState, _ => { });
+			HubFlow.OpenMenu(MenuHeader.eMenu.SHOP);
+			ShopMenuTests.Click(UnityEngine.Object.FindObjectOfType<SellInventoryUI>(true).GetAllDraggables().Single(x => x.Item.ItemType == GenericItem.eItemType.ankh));
+			UnityEngine.Object.FindObjectOfType<ShopMenu>(true).ConfirmTransaction();
+			Assert.True(EngineLoop.RunUntil(() => gameState.characterState.ankhInventory.ItemList.Count == 0, 600));
 		}
+		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
 		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
 		EngineLoop.RunFrames(30);

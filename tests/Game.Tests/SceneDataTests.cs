@@ -19,8 +19,9 @@ public class SceneDataTests : IDisposable
 
 	private static bool IsShown<T>(string field) where T : UnityEngine.Object => Field<GameObject>(UnityEngine.Object.FindObjectOfType<T>(true), field).activeSelf;
 
-	// The Hub loads with none of its popups up; the mind tree, opened from its header, shows its refund-all popup only when its
-	// button asks for it. A run loads with its logs menu, closure menu and victory menu hidden.
+	// The Hub loads with none of its popups up; a run loads with its logs menu, closure menu and victory menu hidden. Back from
+	// the run, whose return unlocks the mind tree, the tree, opened from its header, shows its refund-all popup only when its
+	// button asks for it.
 	[Fact]
 	public void TheHubAndARunLoadWithOnlyWhatTheCodeShows()
 	{
@@ -31,9 +32,14 @@ public class SceneDataTests : IDisposable
 		Assert.False(IsShown<PatientsMenu>("_patientDifficultyWarningPopup"));
 		Assert.False(IsShown<NeuralFusionSubMenu>("_raycastBlocker"));
 
-		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
-		menuHeader.SetMenuLock(MenuHeader.eMenu.PROGRESSION_TREE, false);
-		gameState.progressionState.UnlockMenu(MenuHeader.eMenu.PROGRESSION_TREE);
+		HubFlow.FirstRunSkippedBackToTheHub(gameState, _ =>
+		{
+			Assert.False(UnityEngine.Object.FindObjectOfType<TransposerLogsMenu>(true).IsUp);
+			Assert.False(Field<GameObject>(UIManager.Instance.objectiveClosureMenu, "_menuPanel").activeSelf);
+			Assert.False(UIManager.Instance.victoryMenu.IsVictoryMenuUp || Field<GameObject>(UIManager.Instance.victoryMenu, "_menuObject").activeSelf);
+			Assert.False(IsShown<TranspositionMerchantMenu>("_menuObject"));
+		});
+
 		HubFlow.OpenMenu(MenuHeader.eMenu.PROGRESSION_TREE);
 		ProgressionTreeMenu treeMenu = UnityEngine.Object.FindObjectOfType<ProgressionTreeMenu>();
 		Assert.DoesNotContain(new[] { "_refundConfirmationPopup", "_mindSealBreakConfirmationPopup", "_mindSetPurchasePopup", "_mindSetRenamePopup" },
@@ -42,15 +48,6 @@ public class SceneDataTests : IDisposable
 		Assert.True(Field<GameObject>(treeMenu, "_refundConfirmationPopup").activeInHierarchy);
 		treeMenu.ButtonRefundAllCancel();
 		Assert.False(Field<GameObject>(treeMenu, "_refundConfirmationPopup").activeInHierarchy);
-		Press("Pause");
-		Assert.True(EngineLoop.RunUntil(() => menuHeader.DisplayedMenu == MenuHeader.eMenu.NONE && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 2000));
-		EngineLoop.RunFrames(60);
-
-		Transpose(0);
-		Assert.False(UnityEngine.Object.FindObjectOfType<TransposerLogsMenu>(true).IsUp);
-		Assert.False(Field<GameObject>(UIManager.Instance.objectiveClosureMenu, "_menuPanel").activeSelf);
-		Assert.False(UIManager.Instance.victoryMenu.IsVictoryMenuUp || Field<GameObject>(UIManager.Instance.victoryMenu, "_menuObject").activeSelf);
-		Assert.False(IsShown<TranspositionMerchantMenu>("_menuObject"));
 	}
 
 	// An exit refused at the patient's highest instability glitches the camera for its short time, with one of its sounds,

@@ -99,14 +99,13 @@ public class SceneWidgetsTests : IDisposable
 		}
 	}
 
-	// Engrave on a rare coat (two modifiers, as a run's loot gives it once rare items are open), in the alteration tab: the
-	// affix selection lists both, the first on; the second clicked turns the first off, the selection reopened keeps it, and
-	// the alteration engraves it.
+	// Engrave on a rare coat (two modifiers, as a run's loot gives it once rare items are open, on the day that opens them), in the
+	// alteration tab: the affix selection lists both, the first on; the second clicked turns the first off, the selection reopened
+	// keeps it, and the alteration engraves it.
 	[Fact]
 	public void EngraveActsOnTheModifierThePlayerPicked()
 	{
-		GameState gameState = HubFlow.FirstRunSkippedBackToTheHub(_start);
-		gameState.progressionState.progressionUnlocks.Complete("Rare items");
+		GameState gameState = HubItemsTests.RareItemsOpened(_start);
 		GameDataDatabase db = Find<GameDataDatabase>();
 		GearItem coat = (GearItem)db.proceduralGenerationSo.GenerateItemRewards(Tier.T0, 0, 1, GenericItem.eItemType.gear, -1, 0, 0, null, null,
 			new List<ConstrainedItemGenerationParams> { new ConstrainedItemGenerationParams(GenericItem.eItemType.gear, "Thin coat", (int)Quality.RARE) })[0].GetData();

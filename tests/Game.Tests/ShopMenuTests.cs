@@ -16,26 +16,21 @@ public class ShopMenuTests : IDisposable
 		_start.Dispose();
 	}
 
-	// A new game's Hub once its first day has passed; once back from the first run (the state the first run's return
-	// leaves), the next day's pass restocks the shop and unlocks its menu; the shop opened from the header.
+	// A new game's Hub once its first day has passed, with no shop; back from the first run, the return's day pass restocks the
+	// shop and its return unlocks the menu; the shop opened from the header.
 	private GameState OpenShop(Action<GameState> beforeOpening)
 	{
 		GameState gameState = _start.NewGameToTheFirstDay();
 		Assert.False(gameState.hubState.isShopUp);
-		gameState.progressionState.CompleteEvent("FTUE_BackFromFirstTranspo");
-		UnityEngine.Object.FindObjectOfType<TimeManager>().PassDays(1);
-		Assert.True(EngineLoop.RunUntil(() => gameState.hubState.isShopUp && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		HubFlow.FirstRunSkippedBackToTheHub(gameState, _ => { });
+		Assert.True(gameState.hubState.isShopUp);
 		beforeOpening(gameState);
-
-		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
-		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.SHOP);
-		EngineLoop.RunFrames(30);
-		Assert.Equal(MenuHeader.eMenu.SHOP, menuHeader.DisplayedMenu);
+		HubFlow.OpenMenu(MenuHeader.eMenu.SHOP);
 		return gameState;
 	}
 
 	// A click on an item tile, as the pointer gives it.
-	private static void Click(GenericItemDraggable draggable)
+	internal static void Click(GenericItemDraggable draggable)
 	{
 		ExecuteEvents.Execute(draggable.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, ExecuteEvents.pointerDownHandler);
 		ExecuteEvents.Execute(draggable.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, ExecuteEvents.pointerUpHandler);
@@ -48,6 +43,7 @@ public class ShopMenuTests : IDisposable
 	public void BuyingAnItemTakesItsPriceAndGivesItToTheCharacter()
 	{
 		GameState gameState = OpenShop(x => x.characterState.AddToCurrency(1000));
+		int currency = gameState.characterState.currency;
 		ShopMenu shopMenu = UnityEngine.Object.FindObjectOfType<ShopMenu>(true);
 		ShopInventoryUI shopInventory = UnityEngine.Object.FindObjectOfType<ShopInventoryUI>(true);
 		Assert.Equal(ShopInventoryUI.ShopTab.currency, shopInventory.SelectedTab);
@@ -62,7 +58,7 @@ public class ShopMenuTests : IDisposable
 		EngineLoop.RunFrames(10);
 
 		Assert.False(shopMenu.IsTransactionInProgress);
-		Assert.Equal(1000 - shopItem.unitValue, gameState.characterState.currency);
+		Assert.Equal(currency - shopItem.unitValue, gameState.characterState.currency);
 		Assert.Equal(synapses + 1, gameState.characterState.synapseInventory.ItemList.Count);
 		Assert.Equal(touches + 1, gameState.characterState.synapseInventory.ItemList.Count(x => x.GetDataId() == "Form_Touch"));
 		Assert.DoesNotContain(gameState.hubState.currencyShopItems.Values, x => x == shopItem);
