@@ -19,14 +19,6 @@ public class AreaMapAndLogsTests : IDisposable
 		_start.Dispose();
 	}
 
-	private static MenuHeader OpenMenu(MenuHeader.eMenu menu)
-	{
-		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
-		menuHeader.ToggleMenuToggle((int)menu);
-		Assert.Equal(menu, menuHeader.DisplayedMenu);
-		return menuHeader;
-	}
-
 	// A click on an area, then on the travel button where the click turns it on.
 	private static void TravelTo(AreaMapMenu areaMapMenu, string area)
 	{
@@ -46,8 +38,7 @@ public class AreaMapAndLogsTests : IDisposable
 		RunPlayer.GiveUpARun(gameState);
 		int day = gameState.hubState.timeState.currentDay;
 
-		MenuHeader menuHeader = OpenMenu(MenuHeader.eMenu.MAP);
-		Assert.True(EngineLoop.RunUntil(() => GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		MenuHeader menuHeader = HubFlow.OpenMenu(MenuHeader.eMenu.MAP);
 		Assert.Contains(MARSH, gameState.progressionState.unlockedAreas);
 
 		AreaMapMenu areaMapMenu = UnityEngine.Object.FindObjectOfType<AreaMapMenu>();
@@ -59,16 +50,14 @@ public class AreaMapAndLogsTests : IDisposable
 		// The ship stands at the end of the link's line, on the marsh.
 		Assert.Equal(200f, gameState.hubState.mapShipPositionX);
 
-		OpenMenu(MenuHeader.eMenu.MAP);
-		Assert.True(EngineLoop.RunUntil(() => GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		HubFlow.OpenMenu(MenuHeader.eMenu.MAP);
 		areaMapMenu.OnNodeClick(HARBOUR);
 		Assert.False(RunPlayer.Field<Button>(areaMapMenu, "_travelButton").interactable);
 		while (!gameState.hubState.travelEnabled)
 			RunPlayer.GiveUpARun(gameState);
 		Assert.Equal(day + 4, gameState.hubState.timeState.currentDay);
 
-		OpenMenu(MenuHeader.eMenu.MAP);
-		Assert.True(EngineLoop.RunUntil(() => GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
+		HubFlow.OpenMenu(MenuHeader.eMenu.MAP);
 		TravelTo(UnityEngine.Object.FindObjectOfType<AreaMapMenu>(), HARBOUR);
 		Assert.True(RunPlayer.RunReadingThrough(() => gameState.hubState.timeState.currentDay == day + 5 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
 		Assert.Equal(HARBOUR, gameState.hubState.currentArea.Id);
@@ -88,19 +77,16 @@ public class AreaMapAndLogsTests : IDisposable
 
 		HubFlow.FirstRunSkippedBackToTheHub(gameState, _ => { });
 		int day = gameState.hubState.timeState.currentDay;
-		OpenMenu(MenuHeader.eMenu.MAP);
-		Assert.True(EngineLoop.RunUntil(() => GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
-		AreaMapMenu areaMapMenu = UnityEngine.Object.FindObjectOfType<AreaMapMenu>();
-		areaMapMenu.OnNodeClick(MARSH);
-		areaMapMenu.TravelToSelectedArea();
+		HubFlow.OpenMenu(MenuHeader.eMenu.MAP);
+		TravelTo(UnityEngine.Object.FindObjectOfType<AreaMapMenu>(), MARSH);
 		Assert.True(RunPlayer.RunReadingThrough(() => gameState.hubState.timeState.currentDay == day + 1 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
 		for (int run = 0; run < 2; run++)
 		{
 			Assert.True(menuHeader.IsMenuLocked(MenuHeader.eMenu.TRANSPOSER_LOGS));
-			RunEndAndMerchantTests.WinTheRun(RunPlayer.Transpose(0), gameState, x => x.ExploreRoomEvents.Count == 0);
+			RunPlayer.WinTheRun(gameState, RunPlayer.Transpose(0));
 		}
-		OpenMenu(MenuHeader.eMenu.TRANSPOSER_LOGS);
+		HubFlow.OpenMenu(MenuHeader.eMenu.TRANSPOSER_LOGS);
 		EngineLoop.RunFrames(30);
 
 		UnityEngine.Object.FindObjectsOfType<TransposerLogListItem>().Single(x => x.Entry == entry).OnItemClicked();

@@ -29,16 +29,7 @@ public class CombatTests : IDisposable
 		_start.NewGameToHub(_start.ToMainMenu());
 
 		UnityEngine.Object.FindObjectOfType<SkillSubMenu>(true).EnterSimulator();
-		return RunToThePlayersFirstTurn();
-	}
-
-	// From the Transposition scene's load to the encounter's first open turn of the player's, closing each enemy's intro panel.
-	private static TurnBasedEncounterManager RunToThePlayersFirstTurn()
-	{
-		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Transposition && SceneLoader.Instance.IsSceneLoaded, 200000));
-		TranspositionOrchestrator orchestrator = UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>();
-		Assert.True(RunClosingIntros(() => orchestrator.TBEManager?.EntityInTurn != null && IsPlayersTurnOpen(orchestrator.TBEManager), 200000));
-		return orchestrator.TBEManager;
+		return ToThePlayersFirstTurn();
 	}
 
 	// Runs until the player can act again; the controller takes a few frames after an action ends.
@@ -64,11 +55,7 @@ public class CombatTests : IDisposable
 			.Where(x => x.x >= 0 && x.y >= 0 && tbeManager.GetAllEntities().All(e => e.Position != x))
 			.OrderBy(x => Math.Abs(x.x - start.x) + Math.Abs(x.y - start.y)).First();
 		long apBeforeMove = Ap(Player);
-		PointAt(destination);
-		Press("Confirm");
-		if (Player.Position == start && PlayerController.RaycastedMovementTile == destination)
-			Press("Confirm");
-		RunUntilPlayersTurnIsOpen(tbeManager, () => Player.Position == destination);
+		Assert.True(WalkTo(tbeManager, destination));
 		Assert.True(Ap(Player) < apBeforeMove);
 
 		// The first skill (the auto-attack), cast on the foe: its damage lands and its AP are spent.
@@ -112,7 +99,7 @@ public class CombatTests : IDisposable
 		patientsMenu.TogglePatientIndex(0);
 		patientsMenu.TransposeButton();
 
-		TurnBasedEncounterManager tbeManager = RunToThePlayersFirstTurn();
+		TurnBasedEncounterManager tbeManager = ToThePlayersFirstTurn();
 		Assert.Same(patient, gameState.transpositionData.patient);
 		// The new game's one initial build was picked on the way: its skill stands in the first slot after the auto-attack's.
 		Assert.Contains(gameState.characterState.skillInventory.ItemList, x => x.StoredData.Id == "Strike" && x.equippedSlot == 1);
@@ -131,14 +118,7 @@ public class CombatTests : IDisposable
 		}
 		Assert.All(map.GetRooms().Where(x => x.Floor > 0), x => Assert.Contains(x.GetEntities(), e => e.IsControlled));
 
-		Position2D exitTile = startRoom.GetExitTiles(startRoom.OutgoingExits.Keys.First())[0];
-		PointAt(exitTile);
-		Press("Confirm");
-		if (Player.Position != exitTile && PlayerController.RaycastedMovementTile == exitTile)
-			Press("Confirm");
-		RunUntilPlayersTurnIsOpen(tbeManager, () => Player.Position == exitTile);
-		Press("Leave room");
-		Assert.True(RunClosingIntros(() => !tbeManager.IsOutOfCombat && IsPlayersTurnOpen(tbeManager), 200000));
+		LeaveTheRoom(tbeManager);
 		Assert.NotEmpty(tbeManager.GetEnemyActors());
 	}
 

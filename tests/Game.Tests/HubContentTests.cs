@@ -8,23 +8,10 @@ using Xunit;
 using static RunPlayer;
 
 // The Hub's way back from the first patient's run as the player takes it: the run entered from the patients menu, its tutorial
-// segment skipped from the pause menu, the objective closure's leave and the victory menu's proceed, then the Hub's return (its
-// dialogues read through, the new day's popup closed).
+// segment skipped from the pause menu, the victory menu's proceed, then the Hub's return (its dialogues read through, the new
+// day's popup closed).
 public static class HubFlow
 {
-	public static TurnBasedEncounterManager TransposeTheFirstPatient()
-	{
-		OpenMenu(MenuHeader.eMenu.PATIENTS);
-		EngineLoop.RunFrames(30);
-		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
-		patientsMenu.TogglePatientIndex(0);
-		patientsMenu.TransposeButton();
-		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Transposition && SceneLoader.Instance.IsSceneLoaded, 200000));
-		TranspositionOrchestrator orchestrator = UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>();
-		Assert.True(RunClosingIntros(() => orchestrator.TBEManager?.EntityInTurn != null && IsPlayersTurnOpen(orchestrator.TBEManager), 200000));
-		return orchestrator.TBEManager;
-	}
-
 	public static MenuHeader OpenMenu(MenuHeader.eMenu menu)
 	{
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
@@ -40,17 +27,10 @@ public static class HubFlow
 	// The same, with what the player does in the run before the skip.
 	public static GameState FirstRunSkippedBackToTheHub(GameState gameState, Action<TurnBasedEncounterManager> inTheRun)
 	{
-		inTheRun(TransposeTheFirstPatient());
+		inTheRun(Transpose(0));
 		Press("Pause");
 		UnityEngine.Object.FindObjectOfType<FTUESkipper>().SkipCurrentTutorial();
-		VictoryMenu victoryMenu = UIManager.Instance.victoryMenu;
-		foreach (string panel in new[] { "_rewardCg", "_patientCg" })
-		{
-			Assert.True(EngineLoop.RunUntil(() => victoryMenu.IsVictoryMenuUp && Field<CanvasGroup>(victoryMenu, panel).gameObject.activeInHierarchy
-				&& Field<CanvasGroup>(victoryMenu, "_buttonCg").interactable, 20000));
-			victoryMenu.ProceedButton();
-		}
-		RunThroughTheHubsStart(gameState);
+		ProceedToTheHub(gameState, true, "_rewardCg", "_patientCg");
 		return gameState;
 	}
 }
@@ -67,14 +47,20 @@ public class HubContentTests : IDisposable
 
 	private const string MARSH = "bcc24314-0507-4b83-a4cd-44e18ed97d7f";
 
-	// Broadcasts: the return from the first run unlocks the map's messages and its area events, one of which has spawned by itself
-	// on an area, whose panel the area map's toggle shows at its first click; in the map's broadcast tab, the message that needs a witness account is refused without one, and the free one,
+	// Broadcasts: the return from the first run unlocks the map's messages and its area events, one of which spawns by itself on an
+	// area as a day passes, whose panel the area map's toggle shows at its first click; in the map's broadcast tab, the message that needs a witness account is refused without one, and the free one,
 	// broadcast, starts its area event on an area.
 	[Fact]
 	public void AFreeBroadcastStartsItsAreaEventAndOneWithoutItsConsumableIsRefused()
 	{
 		GameState gameState = HubFlow.FirstRunSkippedBackToTheHub(_start);
-		Assert.Contains(gameState.hubState.areaStates.Values, x => x.currentAreaEvents.ContainsKey("Unrest"));
+		Assert.True(gameState.progressionState.progressionUnlocks.HasCompleted("Area events"));
+		// Each day's pass rolls the events' spawns, which may spawn none: a run won passes another day, until one has spawned.
+		for (int run = 0; !gameState.hubState.areaStates.Values.Any(x => x.currentAreaEvents.ContainsKey("Unrest")); run++)
+		{
+			Assert.True(run < 10);
+			WinTheRun(gameState, Transpose(0));
+		}
 
 		HubFlow.OpenMenu(MenuHeader.eMenu.MAP);
 		AreaMapMenu areaMapMenu = UnityEngine.Object.FindObjectOfType<AreaMapMenu>();
@@ -138,20 +124,7 @@ public class HubContentTests : IDisposable
 	[Fact]
 	public void AResearchGoalsRewardIsClaimedFromTheLogs()
 	{
-		GameState gameState = HubFlow.FirstRunSkippedBackToTheHub(_start.NewGameToTheFirstDay(), tbeManager =>
-		{
-			MapManager mapManager = Field<MapManager>(UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>(), "_mapManager");
-			MapRoom startRoom = mapManager.GetCurrentRoom();
-			Position2D exit = startRoom.GetExitTiles(startRoom.OutgoingExits.First(x => mapManager.GetRoom(x.Value).ExploreRoomEvents.Count == 0).Key)[0];
-			PointAt(exit);
-			Press("Confirm");
-			if (Player.Position != exit && PlayerController.RaycastedMovementTile == exit)
-				Press("Confirm");
-			Assert.True(EngineLoop.RunUntil(() => Player.Position == exit && IsPlayersTurnOpen(tbeManager), 20000));
-			EngineLoop.RunFrames(60);
-			Press("Leave room");
-			Assert.True(RunClosingIntros(() => mapManager.GetCurrentRoom() != startRoom && !tbeManager.IsOutOfCombat && IsPlayersTurnOpen(tbeManager), 200000));
-		});
+		GameState gameState = HubFlow.FirstRunSkippedBackToTheHub(_start.NewGameToTheFirstDay(), tbeManager => LeaveTheRoom(tbeManager, x => x.ExploreRoomEvents.Count == 0));
 		TransposerLogManager logManager = UnityEngine.Object.FindObjectOfType<TransposerLogManager>();
 		TransposerLogEntry wretch = logManager.GetLogEntryById("Wretch");
 		Assert.Equal(1, wretch.CurrentResearchLevel);

@@ -18,36 +18,6 @@ public class HubMenusTests : IDisposable
 		_start.Dispose();
 	}
 
-	// One turn of the player's: beside the nearest foe, its two skills on it, then the end of the turn (confirmed when nothing was spent).
-	private static void PlayATurn(TurnBasedEncounterManager tbeManager)
-	{
-		EngineLoop.RunUntil(() => IsPlayersTurnOpen(tbeManager), 2000);
-		TranspositionActor foe = tbeManager.GetEnemyActors().Where(x => !x.IsDead).OrderBy(x => Distance(x.Position, Player.Position)).First();
-		Position2D[] sides = { new Position2D(foe.Position.x - 1, foe.Position.y), new Position2D(foe.Position.x, foe.Position.y - 1),
-			new Position2D(foe.Position.x, foe.Position.y + 1), new Position2D(foe.Position.x + 1, foe.Position.y) };
-		foreach (Position2D side in sides.Where(x => x.x >= 0 && x.y >= 0 && tbeManager.GetAllEntities().All(e => e.Position != x)).OrderBy(x => Distance(x, Player.Position)))
-			if (Distance(foe.Position, Player.Position) > 1 && IsPlayersTurnOpen(tbeManager))
-				WalkTo(tbeManager, side);
-		foreach (string skill in new[] { "Use skill 1", "Use skill 2" })
-		{
-			if (foe.IsDead || Distance(foe.Position, Player.Position) > 1 || !IsPlayersTurnOpen(tbeManager))
-				break;
-			long hp = foe.GetAttribute("Hp").CurrentValue;
-			Press(skill);
-			PointAt(foe.Position);
-			Press("Confirm");
-			EngineLoop.RunUntil(() => (foe.IsDead || foe.GetAttribute("Hp").CurrentValue < hp) && (IsPlayersTurnOpen(tbeManager) || tbeManager.IsOutOfCombat), 2000);
-			EngineLoop.RunFrames(60);
-		}
-		if (!IsPlayersTurnOpen(tbeManager))
-			return;
-		int turn = tbeManager.CurrentTurn;
-		Press("End turn");
-		if (UIManager.Instance.GetEndTurnConfirmationPopup().IsActive())
-			Press("End turn");
-		Assert.True(RunClosingIntros(() => tbeManager.IsOutOfCombat || tbeManager.CurrentTurn > turn && IsPlayersTurnOpen(tbeManager), 200000));
-	}
-
 	// The header's menus: none is up when the Hub loads; each, unlocked as the tutorial's events unlock it, opens from its
 	// toggle with its own panel alone, and the pause key closes it whole at the first press (the forge's crafted skill
 	// panel is not up); the logs menu stays locked in a new game.
@@ -193,40 +163,10 @@ public class HubMenusTests : IDisposable
 		Assert.Equal(5, patient.MapData.mapReward.items.Count);
 		int currency = gameState.characterState.currency;
 
-		TurnBasedEncounterManager tbeManager = Transpose(0);
-		TranspositionOrchestrator orchestrator = UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>();
-		MapManager map = Field<MapManager>(orchestrator, "_mapManager");
-		TranspositionObjectivesManager objectives = Field<TranspositionObjectivesManager>(orchestrator, "_transpositionObjectivesManager");
-		for (int rooms = 0; rooms < 6 && !objectives.IsTranspositionComplete; rooms++)
-		{
-			// Out of the cleared room by an exit without a room event, into the next room's fight.
-			MapRoom room = map.GetCurrentRoom();
-			Position2D exit = room.GetExitTiles(room.OutgoingExits.OrderBy(x => map.GetRoom(x.Value).ExploreRoomEvents.Count).First().Key)[0];
-			WalkTo(tbeManager, exit);
-			Press("Leave room");
-			Assert.True(RunClosingIntros(() => map.GetCurrentRoom() != room && !tbeManager.IsOutOfCombat && IsPlayersTurnOpen(tbeManager), 200000));
-			for (int turns = 0; turns < 30 && tbeManager.GetEnemyActors().Any(x => !x.IsDead); turns++)
-				PlayATurn(tbeManager);
-			if (!objectives.IsTranspositionComplete)
-			{
-				Assert.True(EngineLoop.RunUntil(() => UIManager.Instance.roomCompletionRewardPanel.IsUp, 20000));
-				EngineLoop.RunFrames(300);
-				UIManager.Instance.roomCompletionRewardPanel.ChooseCard(0);
-				Assert.True(EngineLoop.RunUntil(() => GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
-			}
-		}
-		Assert.True(objectives.IsTranspositionComplete);
-
-		ObjectiveClosureMenu closureMenu = UIManager.Instance.objectiveClosureMenu;
-		ObjectiveClosurePanel completionPanel = Field<ObjectiveClosurePanel>(closureMenu, "_completionPanel");
-		Assert.True(EngineLoop.RunUntil(() => Field<GameObject>(closureMenu, "_menuPanel").activeSelf && completionPanel.gameObject.activeSelf
-			&& Field<CanvasGroup>(completionPanel, "_buttonPanelCg").blocksRaycasts, 20000));
-		closureMenu.ButtonEndTranspositionSuccess();
-		VictoryMenu victoryMenu = UIManager.Instance.victoryMenu;
+		VictoryMenu victoryMenu = WinTheMap(Transpose(0));
 		CanvasGroup button = Field<CanvasGroup>(victoryMenu, "_buttonCg");
 		// The prowess panel first, whose proceed button leads to the rewards.
-		Assert.True(EngineLoop.RunUntil(() => victoryMenu.IsVictoryMenuUp && Field<CanvasGroup>(victoryMenu, "_prowessCg").gameObject.activeInHierarchy
-			&& button.alpha == 1f && button.interactable, 20000));
+		Assert.True(EngineLoop.RunUntil(() => IsProceedButtonUp(victoryMenu, "_prowessCg"), 20000));
 		victoryMenu.ProceedButton();
 		// The patient's rewards, faded in once their items are on the toggles.
 		Assert.True(EngineLoop.RunUntil(() => Field<CanvasGroup>(victoryMenu, "_rewardCg").gameObject.activeInHierarchy
@@ -249,9 +189,7 @@ public class HubMenusTests : IDisposable
 		string[] owned = state.synapseInventory.ItemList.Select(x => x.GetDataId()).Concat(state.gearInventory.ItemList.Select(x => x.GetDataId()))
 			.Concat(state.ankhInventory.ItemList.Select(x => x.GetDataId())).Concat(state.fusionCatalystInventory.ItemList.Select(x => x.GetDataId())).ToArray();
 		Assert.All(picked, id => Assert.Contains(id, owned));
-		Assert.True(EngineLoop.RunUntil(() => Field<CanvasGroup>(victoryMenu, "_patientCg").gameObject.activeInHierarchy && button.alpha == 1f && button.interactable, 20000));
-		victoryMenu.ProceedButton();
-		RunThroughTheHubsStart(gameState);
+		ProceedToTheHub(gameState, true, "_patientCg");
 		Assert.Null(gameState.progressionState.currentTranspositionData);
 
 		// Back to the main menu from the Hub's pause menu, and the slot loaded again.

@@ -18,137 +18,10 @@ public class RunEndAndMerchantTests : IDisposable
 		_start.Dispose();
 	}
 
-	private static MapManager Map => Field<MapManager>(UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>(), "_mapManager");
-
-	// To a free tile beside an entity, the nearest to the player.
-	private static void MoveBeside(TurnBasedEncounterManager tbeManager, TranspositionEntity entity)
-	{
-		if (Distance(entity.Position, Player.Position) <= 1)
-			return;
-		WalkTo(tbeManager, new[] { new Position2D(entity.Position.x - 1, entity.Position.y), new Position2D(entity.Position.x, entity.Position.y - 1),
-				new Position2D(entity.Position.x, entity.Position.y + 1), new Position2D(entity.Position.x + 1, entity.Position.y) }
-			.Where(x => x.x >= 0 && x.y >= 0 && tbeManager.GetAllEntities().All(e => e.Position != x)).OrderBy(x => Distance(x, Player.Position)).First());
-	}
-
-	// Through an exit of the room that into picks, to the player's first open turn in the next floor's room.
-	internal static MapRoom LeaveTheRoom(TurnBasedEncounterManager tbeManager, Func<MapRoom, bool> into)
-	{
-		MapRoom room = Map.GetCurrentRoom();
-		WalkTo(tbeManager, room.GetExitTiles(room.OutgoingExits.First(x => into(Map.GetRoom(x.Value))).Key)[0]);
-		Press("Leave room");
-		Assert.True(RunClosingIntros(() => Map.GetCurrentRoom() != room && !tbeManager.IsOutOfCombat && IsPlayersTurnOpen(tbeManager), 200000));
-		return Map.GetCurrentRoom();
-	}
-
-	// The end of the player's turn (with nothing spent, its confirmation popup takes a second press), until the
-	// player's next open turn or until done.
-	private static void EndTheTurn(TurnBasedEncounterManager tbeManager, Func<bool> done)
-	{
-		int turn = tbeManager.CurrentTurn;
-		Press("End turn");
-		if (UIManager.Instance.GetEndTurnConfirmationPopup().IsActive())
-			Press("End turn");
-		Assert.True(RunClosingIntros(() => done() || tbeManager.CurrentTurn > turn && IsPlayersTurnOpen(tbeManager), 200000));
-	}
-
-	private static TranspositionObjectivesManager Objectives => Field<TranspositionObjectivesManager>(UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>(), "_transpositionObjectivesManager");
-
-	// The player's turns on the room's foes until they are dead or the run's objective is complete (its closure menu then
-	// takes over, whatever foes are left): beside the nearest, the build's first skill on it; brought down, the player is
-	// brought back by the death panel's first ankh.
-	internal static void FightTheRoom(TurnBasedEncounterManager tbeManager)
-	{
-		for (int turn = 0; turn < 30 && tbeManager.GetEnemyActors().Any(x => !x.IsDead) && !Objectives.IsTranspositionComplete; turn++)
-		{
-			TranspositionActor foe = tbeManager.GetEnemyActors().Where(x => !x.IsDead).OrderBy(x => Distance(x.Position, Player.Position)).First();
-			MoveBeside(tbeManager, foe);
-			if (Distance(foe.Position, Player.Position) <= 1 && IsPlayersTurnOpen(tbeManager))
-			{
-				Press("Use skill 1");
-				PointAt(foe.Position);
-				Press("Confirm");
-				EngineLoop.RunUntil(() => IsPlayersTurnOpen(tbeManager) || tbeManager.IsOutOfCombat || Objectives.IsTranspositionComplete, 20000);
-				EngineLoop.RunFrames(60);
-			}
-			if (tbeManager.GetEnemyActors().Any(x => !x.IsDead) && !Objectives.IsTranspositionComplete)
-				EndTheTurn(tbeManager, () => IsDeathPanelUp || Objectives.IsTranspositionComplete);
-			if (IsDeathPanelUp)
-			{
-				UIManager.Instance.deathPanel.UseAnkh(0);
-				Assert.True(EngineLoop.RunUntil(() => IsPlayersTurnOpen(tbeManager), 200000));
-			}
-		}
-	}
-
-	private static bool IsDeathPanelUp => Field<int>(UIManager.Instance.deathPanel, "_lockId") >= 0;
-
-	// The player's turns passed beside the nearest foe after a blow that wakes the foes, until they bring the player down
-	// and the death panel shows.
-	private static DeathPanel LetTheFoesBringThePlayerDown(TurnBasedEncounterManager tbeManager)
-	{
-		TranspositionActor foe = tbeManager.GetEnemyActors().OrderBy(x => Distance(x.Position, Player.Position)).First();
-		MoveBeside(tbeManager, foe);
-		Press("Use skill 1");
-		WalkTo(tbeManager, foe.Position);
-		for (int turn = 0; turn < 100 && !IsDeathPanelUp; turn++)
-			EndTheTurn(tbeManager, () => IsDeathPanelUp);
-		Assert.True(IsDeathPanelUp);
-		return UIManager.Instance.deathPanel;
-	}
-
-	// A run won: room after room (the first exit that into picks), the foes cleared and each cleared room's card picked,
-	// until the objective is complete; the closure menu's leave button, then the victory menu's proceed through its
-	// panels (the prowess earned first, where the map shows it; the patient's reward items picked), back to the Hub.
-	internal static void WinTheRun(TurnBasedEncounterManager tbeManager, GameState gameState, Func<MapRoom, bool> into)
-	{
-		TranspositionObjectivesManager objectives = Objectives;
-		for (int rooms = 0; rooms < 4 && !objectives.IsTranspositionComplete; rooms++)
-		{
-			LeaveTheRoom(tbeManager, into);
-			FightTheRoom(tbeManager);
-			if (!objectives.IsTranspositionComplete)
-			{
-				Assert.True(EngineLoop.RunUntil(() => UIManager.Instance.roomCompletionRewardPanel.IsUp, 20000));
-				EngineLoop.RunFrames(300);
-				UIManager.Instance.roomCompletionRewardPanel.ChooseCard(0);
-				Assert.True(EngineLoop.RunUntil(() => GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
-			}
-		}
-		ObjectiveClosureMenu closureMenu = UIManager.Instance.objectiveClosureMenu;
-		Assert.True(EngineLoop.RunUntil(() => Field<GameObject>(closureMenu, "_menuPanel").activeSelf
-			&& Field<CanvasGroup>(Field<ObjectiveClosurePanel>(closureMenu, "_completionPanel"), "_buttonPanelCg").blocksRaycasts, 20000));
-		closureMenu.ButtonEndTranspositionSuccess();
-		VictoryMenu victoryMenu = UIManager.Instance.victoryMenu;
-		MapInformationData map = gameState.transpositionData.patient.MapData;
-		foreach (string panel in new[] { "_prowessCg", "_rewardCg", "_patientCg" }.Skip(map.hideProwess || map.disablePatientState ? 1 : 0))
-		{
-			// The patient's reward items earned, each toggle clicked on, as the player picks them, while the panel fades them in.
-			if (panel == "_rewardCg")
-			{
-				Assert.True(EngineLoop.RunUntil(() => Field<CanvasGroup>(victoryMenu, "_patientRewardCg").alpha is > 0f and < 1f, 20000));
-				for (int i = 0; i < Field<int>(victoryMenu, "_earnedRewardCount"); i++)
-					Field<System.Collections.Generic.List<UnityEngine.UI.Toggle>>(victoryMenu, "_rewardToggles")[i].isOn = true;
-			}
-			Assert.True(EngineLoop.RunUntil(() => victoryMenu.IsVictoryMenuUp && Field<CanvasGroup>(victoryMenu, panel).gameObject.activeInHierarchy
-				&& Field<CanvasGroup>(victoryMenu, "_buttonCg").alpha == 1f && Field<CanvasGroup>(victoryMenu, "_buttonCg").interactable, 20000));
-			Assert.True(gameState.transpositionData.success);
-			victoryMenu.ProceedButton();
-		}
-		RunThroughTheHubsStart(gameState);
-	}
-
 	// The victory menu's failure, each panel's proceed button, back to the Hub.
 	private static void ProceedThroughTheFailure(GameState gameState)
 	{
-		VictoryMenu victoryMenu = UIManager.Instance.victoryMenu;
-		foreach (string panel in new[] { "_rewardCg", "_patientCg" })
-		{
-			Assert.True(EngineLoop.RunUntil(() => victoryMenu.IsVictoryMenuUp && Field<CanvasGroup>(victoryMenu, panel).gameObject.activeInHierarchy
-				&& Field<CanvasGroup>(victoryMenu, "_buttonCg").interactable, 20000));
-			Assert.False(gameState.transpositionData.success);
-			victoryMenu.ProceedButton();
-		}
-		RunThroughTheHubsStart(gameState);
+		ProceedToTheHub(gameState, false, "_rewardCg", "_patientCg");
 		Assert.Null(gameState.progressionState.currentTranspositionData);
 	}
 
@@ -160,7 +33,7 @@ public class RunEndAndMerchantTests : IDisposable
 		GameState gameState = SkipTheTutorial(_start);
 		TurnBasedEncounterManager tbeManager = Transpose(0);
 		Assert.False(gameState.transpositionData.patient.IsUnique);
-		WinTheRun(tbeManager, gameState, x => x.ExploreRoomEvents.Count == 0);
+		WinTheRun(gameState, tbeManager);
 		Assert.Null(gameState.progressionState.currentTranspositionData);
 		Assert.Equal(3, gameState.progressionState.playerStateMetadata.concludedTranspositions);
 	}
@@ -173,11 +46,10 @@ public class RunEndAndMerchantTests : IDisposable
 	public void AfterTheFirstPatientIsWonInPlayTheNextRunCanBeLost()
 	{
 		GameState gameState = _start.NewGameToTheFirstDay();
-		TurnBasedEncounterManager tbeManager = Transpose(0);
-		WinTheRun(tbeManager, gameState, x => true);
+		WinTheFirstPatient(gameState);
 		Assert.Contains(FTUEObserver.FIRST_PATIENT_COMPLETE, gameState.progressionState.completedEventIds);
 
-		tbeManager = Transpose(0);
+		TurnBasedEncounterManager tbeManager = Transpose(0);
 		Assert.False(Player.StatusComponent.Undying);
 		LeaveTheRoom(tbeManager, x => x.ExploreRoomEvents.Count == 0);
 		LetTheFoesBringThePlayerDown(tbeManager);
@@ -230,7 +102,7 @@ public class RunEndAndMerchantTests : IDisposable
 		TurnBasedEncounterManager tbeManager = Transpose(0);
 		Assert.True(EngineLoop.RunUntil(() => Map.GetCurrentRoom().GetEntities().Any(x => x.Id == "Innar") && IsPlayersTurnOpen(tbeManager), 20000));
 		TranspositionEntity merchant = Map.GetCurrentRoom().GetEntities().First(x => x.Id == "Innar");
-		MoveBeside(tbeManager, merchant);
+		WalkBeside(tbeManager, merchant);
 		PointAt(merchant.Position);
 		Press("Confirm");
 		TranspositionMerchantMenu merchantMenu = UIManager.Instance.merchantMenu;

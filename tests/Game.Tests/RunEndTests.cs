@@ -35,10 +35,7 @@ public class RunEndTests : IDisposable
 		Assert.True(gameState.characterState.characterData.LevelData.TotalXp >= xp + reward.experience);
 		victoryMenu.ProceedButton();
 		Assert.True(gameState.progressionState.hasFinishedFirstMap);
-		Assert.True(EngineLoop.RunUntil(() => IsProceedButtonUp(victoryMenu, "_patientCg"), 20000));
-		victoryMenu.ProceedButton();
-
-		RunThroughTheHubsStart(gameState);
+		ProceedToTheHub(gameState, true, "_patientCg");
 		Assert.Equal(2, gameState.hubState.timeState.currentDay);
 		Assert.False(UnityEngine.Object.FindObjectOfType<PatientsMenu>(true).GetPatient(0).IsUnique);
 	}

@@ -68,7 +68,7 @@ public class SceneWidgetsTests : IDisposable
 		Console.SetError(log);
 		try
 		{
-			RunEndAndMerchantTests.LeaveTheRoom(tbeManager, x => x.RoomType == RoomType.BOSS);
+			LeaveTheRoom(tbeManager, x => x.RoomType == RoomType.BOSS);
 			Assert.Contains(tbeManager.GetEnemyActors(), x => x.IsObjective);
 			EndTheTurn(tbeManager);
 		}

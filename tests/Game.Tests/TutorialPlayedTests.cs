@@ -58,23 +58,17 @@ public class TutorialPlayedTests : IDisposable
 	public void AClearedRoomOfDepthOneFillsTheInsightGauge()
 	{
 		GameState gameState = HubFlow.FirstRunSkippedBackToTheHub(_start);
-		RunEndAndMerchantTests.WinTheRun(Transpose(0), gameState, x => x.ExploreRoomEvents.Count == 0);
+		WinTheRun(gameState, Transpose(0));
 		Assert.Equal(2, gameState.progressionState.unlockedTranspositionDepth);
 		TurnBasedEncounterManager tbeManager = Transpose(0);
 		Assert.False(gameState.transpositionData.patient.MapData.hideProwess);
 
 		Console.SetError(_log);
-		RunEndAndMerchantTests.LeaveTheRoom(tbeManager, x => x.RoomDepth == 1);
-		RunEndAndMerchantTests.FightTheRoom(tbeManager);
+		LeaveTheRoom(tbeManager, x => x.RoomDepth == 1);
 		// Where the room's kills complete the run's objective, the closure menu's stay button goes on with the run.
-		ObjectiveClosureMenu closureMenu = UIManager.Instance.objectiveClosureMenu;
-		Assert.True(EngineLoop.RunUntil(() => UIManager.Instance.roomCompletionRewardPanel.IsUp || Field<GameObject>(closureMenu, "_menuPanel").activeSelf
-			&& Field<CanvasGroup>(Field<ObjectiveClosurePanel>(closureMenu, "_completionPanel"), "_buttonPanelCg").blocksRaycasts, 20000));
-		if (!UIManager.Instance.roomCompletionRewardPanel.IsUp)
-			closureMenu.ButtonContinueTransposition();
-		Assert.True(EngineLoop.RunUntil(() => UIManager.Instance.roomCompletionRewardPanel.IsUp, 20000));
-		EngineLoop.RunFrames(300);
-		UIManager.Instance.roomCompletionRewardPanel.ChooseCard(0);
+		if (FightTheRoom(tbeManager))
+			UIManager.Instance.objectiveClosureMenu.ButtonContinueTransposition();
+		PickTheRoomsCard();
 		int insight = (int)Map.GetCurrentRoom().InsightValue;
 		Assert.True(EngineLoop.RunUntil(() => Field<TMPro.TextMeshProUGUI>(UIManager.Instance.InsightGaugeWidget, "_currentInsightTm").text == insight.ToString(), 20000));
 		Assert.True(insight > 0 && Field<UnityEngine.UI.Image>(UIManager.Instance.InsightGaugeWidget, "_currentCommitmentGraphics").fillAmount > 0f);

@@ -17,16 +17,6 @@ public class TutorialSkipAndLossTests : IDisposable
 		_start.Dispose();
 	}
 
-	// The end of the player's turn (with nothing spent, its confirmation popup takes a second press), until the
-	// player's next open turn or until done.
-	private static void EndTheTurn(TurnBasedEncounterManager tbeManager, Func<bool> done)
-	{
-		Press("End turn");
-		if (UIManager.Instance.GetEndTurnConfirmationPopup().IsActive())
-			Press("End turn");
-		Assert.True(RunClosingIntros(() => done() || IsPlayersTurnOpen(tbeManager) && tbeManager.CurrentTurn > 0, 200000));
-	}
-
 	private string[] _newGamesSynapses;
 
 	// From a new game into the first patient's transposition, where the pause key shows the pause menu with its skip
@@ -87,34 +77,12 @@ public class TutorialSkipAndLossTests : IDisposable
 	{
 		GameState gameState = SkipTheTutorial();
 		TurnBasedEncounterManager tbeManager = Transpose(0);
-		MapManager mapManager = Field<MapManager>(UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>(), "_mapManager");
-		MapRoom startRoom = mapManager.GetCurrentRoom();
-		WalkTo(tbeManager, startRoom.GetExitTiles(startRoom.OutgoingExits.First(x => mapManager.GetRoom(x.Value).ExploreRoomEvents.Count == 0).Key)[0]);
-		Press("Leave room");
-		Assert.True(RunClosingIntros(() => mapManager.GetCurrentRoom() != startRoom && !tbeManager.IsOutOfCombat && IsPlayersTurnOpen(tbeManager), 200000));
-		TranspositionActor foe = tbeManager.GetEnemyActors().OrderBy(x => Math.Abs(x.Position.x - Player.Position.x) + Math.Abs(x.Position.y - Player.Position.y)).First();
-		WalkTo(tbeManager, new[] { new Position2D(foe.Position.x - 1, foe.Position.y), new Position2D(foe.Position.x, foe.Position.y - 1), new Position2D(foe.Position.x, foe.Position.y + 1),
-			new Position2D(foe.Position.x + 1, foe.Position.y) }.Where(x => x.x >= 0 && x.y >= 0 && tbeManager.GetAllEntities().All(e => e.Position != x))
-			.OrderBy(x => Math.Abs(x.x - Player.Position.x) + Math.Abs(x.y - Player.Position.y)).First());
-		Press("Use skill 1");
-		WalkTo(tbeManager, foe.Position);
-		DeathPanel deathPanel = UIManager.Instance.deathPanel;
-		Func<bool> deathPanelUp = () => Field<int>(deathPanel, "_lockId") >= 0;
-		for (int turn = 0; turn < 100 && !deathPanelUp(); turn++)
-			EndTheTurn(tbeManager, deathPanelUp);
-		Assert.True(deathPanelUp());
+		LeaveTheRoom(tbeManager, x => x.ExploreRoomEvents.Count == 0);
+		DeathPanel deathPanel = LetTheFoesBringThePlayerDown(tbeManager);
 		Assert.True(Field<UnityEngine.UI.Button>(deathPanel, "_giveUpButton").interactable);
 
 		deathPanel.GiveUp();
-		VictoryMenu victoryMenu = UIManager.Instance.victoryMenu;
-		foreach (string panel in new[] { "_rewardCg", "_patientCg" })
-		{
-			Assert.True(EngineLoop.RunUntil(() => victoryMenu.IsVictoryMenuUp && Field<CanvasGroup>(victoryMenu, panel).gameObject.activeInHierarchy
-				&& Field<CanvasGroup>(victoryMenu, "_buttonCg").interactable, 20000));
-			Assert.False(gameState.transpositionData.success);
-			victoryMenu.ProceedButton();
-		}
-		RunThroughTheHubsStart(gameState);
+		ProceedToTheHub(gameState, false, "_rewardCg", "_patientCg");
 		Assert.Equal(4, gameState.hubState.timeState.currentDay);
 		Assert.Null(gameState.progressionState.currentTranspositionData);
 		Assert.Equal(3, gameState.progressionState.playerStateMetadata.concludedTranspositions);
