@@ -32,13 +32,6 @@ public class CombatTests : IDisposable
 		return ToThePlayersFirstTurn();
 	}
 
-	// Runs until the player can act again; the controller takes a few frames after an action ends.
-	private static void RunUntilPlayersTurnIsOpen(TurnBasedEncounterManager tbeManager, Func<bool> done)
-	{
-		Assert.True(EngineLoop.RunUntil(() => done() && IsPlayersTurnOpen(tbeManager), 20000));
-		EngineLoop.RunFrames(60);
-	}
-
 	[Fact]
 	public void APlayersTurnMovesCastsThenTheEnemiesActAndHandTheTurnBack()
 	{
@@ -64,7 +57,7 @@ public class CombatTests : IDisposable
 		Press("Use skill 1");
 		PointAt(foe.Position);
 		Press("Confirm");
-		RunUntilPlayersTurnIsOpen(tbeManager, () => foe.IsDead || foe.GetAttribute("Hp").CurrentValue < foeHp);
+		Assert.True(EngineLoop.RunUntil(() => (foe.IsDead || foe.GetAttribute("Hp").CurrentValue < foeHp) && IsPlayersTurnOpen(tbeManager), 20000));
 		Assert.True(Ap(Player) < apBeforeCast);
 
 		// Ending the turn hands it to the enemies, who act in turn and hand it back.

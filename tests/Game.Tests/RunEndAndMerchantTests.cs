@@ -111,8 +111,7 @@ public class RunEndAndMerchantTests : IDisposable
 		int awareness = Player.Awareness;
 
 		merchantMenu.ConfirmTrade(0);
-		EngineLoop.RunFrames(30);
-		Assert.True(Player.Awareness > awareness);
+		Assert.True(EngineLoop.RunUntil(() => Player.Awareness > awareness, 600));
 		Assert.True(Player.GetAttribute("Hp").CurrentValue < hp);
 	}
 

@@ -17,8 +17,10 @@ public static class RunPlayer
 
 	public static PlayerEntityController PlayerController => (PlayerEntityController)Player.Controller;
 
+	// The player's turn open to input: the player's controller in turn, waiting on no action of its own, input unlocked.
 	public static bool IsPlayersTurnOpen(TurnBasedEncounterManager tbeManager) =>
-		tbeManager.EntityInTurn == Player && PlayerController.isInTurn && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED;
+		tbeManager.EntityInTurn == Player && PlayerController.isInTurn && !Field<bool>(PlayerController, "isWaiting")
+		&& GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED;
 
 	// An input as the player gives it: the control that the action is bound to is pressed for a frame.
 	public static void Press(string action)
@@ -70,9 +72,8 @@ public static class RunPlayer
 	{
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
 		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
-		EngineLoop.RunFrames(30);
 		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
-		Assert.True(Field<GameObject>(patientsMenu, "_menuObject").activeInHierarchy);
+		Assert.True(EngineLoop.RunUntil(() => Field<GameObject>(patientsMenu, "_menuObject").activeInHierarchy && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 2000));
 		patientsMenu.TogglePatientIndex(patient);
 		patientsMenu.TransposeButton();
 		return ToThePlayersFirstTurn();
@@ -109,9 +110,7 @@ public static class RunPlayer
 				return false;
 			Press("Confirm");
 		}
-		bool there = EngineLoop.RunUntil(() => Player.Position == destination && IsPlayersTurnOpen(tbeManager), 20000);
-		EngineLoop.RunFrames(60);
-		return there;
+		return EngineLoop.RunUntil(() => Player.Position == destination && IsPlayersTurnOpen(tbeManager), 20000);
 	}
 
 	// The player walks towards an entity, by the shortest way to a free tile beside it: all the way where the turn's instants
@@ -172,25 +171,27 @@ public static class RunPlayer
 		tbeManager.IsOutOfCombat || Objectives.IsTranspositionComplete || IsDeathPanelUp || Field<GameObject>(UIManager.Instance.objectiveClosureMenu, "_menuPanel").activeSelf;
 
 	// One turn of the player's on a foe (one beside the player first, then the objective's, then a Wretch, then the nearest):
-	// beside it with the instants of both skills kept, the auto-attack and Strike on it while it stands there, then the end of
-	// the turn, until the next turn or the fight's end.
+	// beside it with the instants of both skills kept, the auto-attack and Strike on it while it stands there and the turn is
+	// open, then the end of the turn (where the instants spent have not ended it), until the next turn or the fight's end.
 	public static void PlayATurn(TurnBasedEncounterManager tbeManager)
 	{
+		int turn = tbeManager.CurrentTurn;
+		Func<bool> open = () => tbeManager.CurrentTurn == turn && IsPlayersTurnOpen(tbeManager) && !IsTheFightOver(tbeManager);
 		TranspositionActor foe = tbeManager.GetEnemyActors().Where(x => !x.IsDead).OrderBy(x => Distance(x.Position, Player.Position) > 1)
 			.ThenBy(x => !x.IsObjective).ThenBy(x => x.Id != "Wretch").ThenBy(x => Distance(x.Position, Player.Position)).First();
 		WalkBeside(tbeManager, foe, 4);
 		foreach (string skill in new[] { "Use skill 1", "Use skill 2" })
 		{
-			if (foe.IsDead || Distance(foe.Position, Player.Position) > 1 || !IsPlayersTurnOpen(tbeManager))
+			if (foe.IsDead || Distance(foe.Position, Player.Position) > 1 || !open())
 				break;
 			long hp = foe.GetAttribute("Hp").CurrentValue;
 			Press(skill);
 			PointAt(foe.Position);
 			Press("Confirm");
-			EngineLoop.RunUntil(() => (foe.IsDead || foe.GetAttribute("Hp").CurrentValue < hp) && (IsPlayersTurnOpen(tbeManager) || IsTheFightOver(tbeManager)), 2000);
-			EngineLoop.RunFrames(60);
+			EngineLoop.RunUntil(() => (foe.IsDead || foe.GetAttribute("Hp").CurrentValue < hp)
+				&& (IsPlayersTurnOpen(tbeManager) || tbeManager.CurrentTurn != turn || IsTheFightOver(tbeManager)), 2000);
 		}
-		if (IsPlayersTurnOpen(tbeManager) && !IsTheFightOver(tbeManager))
+		if (open())
 			EndTheTurn(tbeManager, () => IsTheFightOver(tbeManager));
 	}
 
@@ -205,7 +206,10 @@ public static class RunPlayer
 				|| Objectives.HasObjectiveFailed || IsPlayersTurnOpen(tbeManager) && !IsTheFightOver(tbeManager), 200000));
 			Assert.False(Objectives.HasObjectiveFailed);
 			if (IsDeathPanelUp)
+			{
 				UIManager.Instance.deathPanel.UseAnkh(0);
+				Assert.True(EngineLoop.RunUntil(() => !IsDeathPanelUp, 200000));
+			}
 			else if (UIManager.Instance.roomCompletionRewardPanel.IsUp || IsObjectiveCompletionUp)
 				return IsObjectiveCompletionUp;
 			else

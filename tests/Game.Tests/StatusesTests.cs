@@ -57,7 +57,7 @@ public class StatusesTests : IDisposable
 		Press("Use skill 2");
 		PointAt(foe.Position);
 		Press("Confirm");
-		Assert.True(EngineLoop.RunUntil(() => foe.GetAttribute("Hp").CurrentValue < hp && !Field<bool>(PlayerController, "isWaiting") && IsPlayersTurnOpen(tbeManager), 20000));
+		Assert.True(EngineLoop.RunUntil(() => foe.GetAttribute("Hp").CurrentValue < hp && IsPlayersTurnOpen(tbeManager), 20000));
 		Assert.True(foe.StatusComponent.StunValue);
 		Assert.Equal(2, Distance(foe.Position, Player.Position));
 
