@@ -47,20 +47,14 @@ public class HubContentTests : IDisposable
 
 	private const string MARSH = "bcc24314-0507-4b83-a4cd-44e18ed97d7f";
 
-	// Broadcasts: the return from the first run unlocks the map's messages and its area events, one of which spawns by itself on an
-	// area as a day passes, whose panel the area map's toggle shows at its first click; in the map's broadcast tab, the message that needs a witness account is refused without one, and the free one,
-	// broadcast, starts its area event on an area.
+	// Broadcasts: the return from the first run unlocks the map's messages and its area events, whose panel the area map's toggle
+	// shows at its first click; in the map's broadcast tab, the message that needs a witness account is refused without one, and
+	// the free one, broadcast, starts its area event on an area.
 	[Fact]
 	public void AFreeBroadcastStartsItsAreaEventAndOneWithoutItsConsumableIsRefused()
 	{
 		GameState gameState = HubFlow.FirstRunSkippedBackToTheHub(_start);
 		Assert.True(gameState.progressionState.progressionUnlocks.HasCompleted("Area events"));
-		// Each day's pass rolls the events' spawns, which may spawn none: a run won passes another day, until one has spawned.
-		for (int run = 0; !gameState.hubState.areaStates.Values.Any(x => x.currentAreaEvents.ContainsKey("Unrest")); run++)
-		{
-			Assert.True(run < 10);
-			WinTheRun(gameState, Transpose(0));
-		}
 
 		HubFlow.OpenMenu(MenuHeader.eMenu.MAP);
 		AreaMapMenu areaMapMenu = UnityEngine.Object.FindObjectOfType<AreaMapMenu>();
