@@ -87,6 +87,6 @@ public class TutorialPlayedTests : IDisposable
 		Assert.True(EngineLoop.RunUntil(() => GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
 		Press("Pause");
 		UnityEngine.Object.FindObjectOfType<PauseMenu>(true).GiveUp();
-		Assert.True(EngineLoop.RunUntil(() => IsProceedButtonUp(UIManager.Instance.victoryMenu, "_rewardCg"), 20000));
+		Assert.True(EngineLoop.RunUntil(() => UIManager.Instance.victoryMenu.IsVictoryMenuUp, 20000));
 	}
 }
