@@ -30,6 +30,7 @@ public class SceneDataTests : IDisposable
 		Assert.False(IsShown<AreaMapMenu>("_areaEventPanel"));
 		Assert.False(IsShown<PatientsMenu>("_patientDifficultyWarningPopup"));
 		Assert.False(IsShown<NeuralFusionSubMenu>("_raycastBlocker"));
+		Assert.False(IsShown<BroadcastPopup>("_go"));
 
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
 		menuHeader.SetMenuLock(MenuHeader.eMenu.PROGRESSION_TREE, false);
