@@ -96,8 +96,8 @@ namespace UnityEngine
                 object value = field.GetValue(target);
                 if (value == null)
                 {
-                    // A reference hidden from the inspector was never set in a scene.
-                    if (typeof(Object).IsAssignableFrom(field.FieldType) && field.IsDefined(typeof(HideInInspector), false))
+                    // A reference hidden from the inspector was never set in a scene; one that the scene's data names null was saved empty.
+                    if (typeof(Object).IsAssignableFrom(field.FieldType) && (field.IsDefined(typeof(HideInInspector), false) || SerializedData.IsSavedEmpty(target, field)))
                         continue;
                     value = Make(field.FieldType, owner, field.Name);
                     if (value != null)

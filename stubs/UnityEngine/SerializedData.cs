@@ -6,7 +6,7 @@
 // name, as a JSON object, what that object held: its "name" (a path of names, "Popup/Text", where it stands deeper under its owner), its "children"
 // (placeholders described the same way) and its values (the serialized fields of a component of the game's, which gets an object of its own; the
 // documented public members of the engine's and packages' types, such as a dropdown's "options"; a placeholder's engine component, such as a
-// "LineRenderer" with its "positions", under the component's name; "activeSelf": false for an object the scene saved hidden); an entry of art (a Sprite, a Texture2D...) is a
+// "LineRenderer" with its "positions", under the component's name; "activeSelf": false for an object the scene saved hidden), or null where the scene saved none; an entry of art (a Sprite, a Texture2D...) is a
 // blank placeholder of that "name"; a component of the game's that such an object holds beside its own, under the component's type name, with its
 // values (a dropdown's "LocalizeDropdown"); "activeSelf" of a component's field is that of its object; an engine component that a member of the engine's holds (a toggle's "group") is named
 // by the path of names of its object under the object whose file it is (a placeholder, which adds the component), as is a scene object that a saved
@@ -30,6 +30,11 @@ namespace UnityEngine
         // The object whose file is being read: a path of names that the file gives for another of its objects (a toggle's group, a listener's
         // object argument) starts there.
         static GameObject scope;
+
+        // The reference fields that a file names null: the scene saved them empty, and they are not filled.
+        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<object, HashSet<string>> empty = new System.Runtime.CompilerServices.ConditionalWeakTable<object, HashSet<string>>();
+
+        internal static bool IsSavedEmpty(object target, FieldInfo field) => empty.TryGetValue(target, out HashSet<string> names) && names.Contains(field.Name);
 
         internal static void Load(object target, GameObject owner)
         {
@@ -76,7 +81,11 @@ namespace UnityEngine
             if (field == null)
                 Debug.LogWarning(path + ": " + target.GetType().Name + " has no serialized field " + property.Name);
             else
+            {
+                if (property.Value.ValueKind == JsonValueKind.Null && typeof(Object).IsAssignableFrom(field.FieldType))
+                    empty.GetOrCreateValue(target).Add(field.Name);
                 field.SetValue(target, Read(field.FieldType, property.Value, path, owner, field.Name));
+            }
         }
 
         static object Read(Type type, JsonElement json, string path, GameObject owner, string name)

@@ -1,6 +1,8 @@
 using System;
+using System.Linq;
 using Mitevel.Transposition;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 
 // The Hub's neural shaping menu (the forge, skills and fusion tabs) as the player uses it: reached from the header's toggle after a new game.
@@ -94,5 +96,35 @@ public class NeuralShapingTests : IDisposable
 		Assert.False(gameState.characterState.synapseInventory.ItemsPerItemId.ContainsKey(synapse.ItemId));
 		// A tier 0, normal quality synapse: 5 shards.
 		Assert.Equal(shards + 5, gameState.characterState.knowledgeShards);
+	}
+
+	// A synapse's skill highlighted: once the mind tree's confirm has reforged the starting build from its synapses, the pointer over
+	// the Strike's effect synapse in the forge's inventory highlights the Strike among the forge's equipped skills, and leaving it
+	// takes the highlight off.
+	[Fact]
+	public void HoveringASynapseOfAnEquippedSkillHighlightsTheSkillInTheForge()
+	{
+		GameState gameState = RunPlayer.SkipTheTutorial(_start);
+		MenuHeader menuHeader = HubFlow.OpenMenu(MenuHeader.eMenu.PROGRESSION_TREE);
+		Assert.True(EngineLoop.RunUntil(() => !menuHeader.IsHeaderLocked, 2000));
+		ProgressionTreeMenu treeMenu = UnityEngine.Object.FindObjectOfType<ProgressionTreeMenu>();
+		ExecuteEvents.Execute(treeMenu.GetComponent<ProgressionTreeImporter>().menuNodes["Vigour"].gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerDownHandler);
+		treeMenu.ConfirmNodeChanges();
+		RunPlayer.Press("Pause");
+		Assert.True(EngineLoop.RunUntil(() => menuHeader.DisplayedMenu == MenuHeader.eMenu.NONE, 2000));
+		HubFlow.OpenMenu(MenuHeader.eMenu.NEURAL_SHAPING);
+		ForgeAndSkillMenu menu = UnityEngine.Object.FindObjectOfType<ForgeAndSkillMenu>();
+		SynapseInventoryUI inventory = menu.transform.Find("Synapse inventory").GetComponent<SynapseInventoryUI>();
+		inventory.SelectTab(SynapseType.EFFECT);
+		EngineLoop.RunFrames(10);
+		string strike = gameState.characterState.skillInventory.equippedSkillItemIds[1];
+		SynapseItemDraggable synapse = inventory.GetAllDraggables().First(x => x.Item.ComposingSkillId == strike);
+		GameObject highlight = UnityEngine.Object.FindObjectOfType<NeuralShapingSubMenu>().transform.Find("Equipped skills").GetChild(1)
+			.GetComponentInChildren<SkillItemDraggable>().transform.Find("Highlight").gameObject;
+
+		ExecuteEvents.Execute(synapse.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerExitHandler);
+		Assert.False(highlight.activeSelf);
+		ExecuteEvents.Execute(synapse.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerEnterHandler);
+		Assert.True(highlight.activeSelf);
 	}
 }
