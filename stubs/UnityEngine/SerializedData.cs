@@ -3,7 +3,7 @@
 // names (field name to value, as Unity's serializer writes them: enums by name or number, [Serializable] classes and lists as objects and arrays,
 // serializable dictionaries as objects, an event's saved listeners as an array, see AddListeners), before the fields it leaves null are filled
 // with placeholders. A field that holds another scene object may
-// name, as a JSON object, what that object held: its "name" (a path of names, "Popup/Text", where it stands deeper under its owner), its "children"
+// name, as a JSON object, what that object held: its "name" (a path of names, "Popup/Text", where it stands deeper under its owner, "../Notice" beside it), its "children"
 // (placeholders described the same way) and its values (the serialized fields of a component of the game's, which gets an object of its own; the
 // documented public members of the engine's and packages' types, such as a dropdown's "options"; a placeholder's engine component, such as a
 // "LineRenderer" with its "positions", under the component's name; "activeSelf": false for an object the scene saved hidden), or null where the scene saved none; an entry of art (a Sprite, a Texture2D...) is a
@@ -185,11 +185,14 @@ namespace UnityEngine
                 else if (property.Name == "name")
                 {
                     // A path of names ("Popup/Panel/Text"): the object stands that deep under the owner, below the owner's children of those names
-                    // (placeholders, added when missing).
+                    // (placeholders, added when missing); each leading "../" starts one level above the owner, beside it.
                     string names = property.Value.GetString();
+                    Transform under = owner?.transform;
+                    for (; names.StartsWith("../", StringComparison.Ordinal) && under?.parent != null; names = names.Substring(3))
+                        under = under.parent;
                     int slash = names.LastIndexOf('/');
-                    if (slash >= 0 && go != null && owner != null)
-                        go.transform.SetParent(owner.transform.Find(names.Substring(0, slash)), false);
+                    if (go != null && under != null && (slash >= 0 || under != owner.transform))
+                        go.transform.SetParent(slash >= 0 ? under.Find(names.Substring(0, slash)) : under, false);
                     (go ?? made).name = names.Substring(slash + 1);
                 }
                 else if (property.Name == "children" && go != null)
