@@ -31,6 +31,7 @@ public class SceneDataTests : IDisposable
 		Assert.False(IsShown<AreaMapMenu>("_areaEventPanel"));
 		Assert.False(IsShown<PatientsMenu>("_patientDifficultyWarningPopup"));
 		Assert.False(IsShown<NeuralFusionSubMenu>("_raycastBlocker"));
+		Assert.False(IsShown<BroadcastPopup>("_go"));
 
 		HubFlow.FirstRunSkippedBackToTheHub(gameState, _ =>
 		{
