@@ -169,7 +169,7 @@ public class SellInventoryUI : InventoryUI<GenericItem, GenericItemDraggable>
                 SimpleItem simpleItem = (SimpleItem)item;
                 SimpleItemInventoryState inventory = simpleItem.GetItemType() == GenericItem.eItemType.ankh ?
                     _gameState.characterState.ankhInventory : _gameState.characterState.fusionCatalystInventory;
-                inventory.RemoveItem(simpleItem, false);
+                inventory.RemoveItem(simpleItem, true);
             }
 
             ResetAndInstantiate();
