@@ -149,8 +149,16 @@ public static class RunPlayer
 		Press("End turn");
 		if (UIManager.Instance.GetEndTurnConfirmationPopup().IsActive())
 			Press("End turn");
-		Assert.True(RunClosingIntros(() => done?.Invoke() == true || tbeManager.CurrentTurn > turn && IsPlayersTurnOpen(tbeManager), 200000));
+		Assert.True(RunClosingIntros(() => done?.Invoke() == true || tbeManager.CurrentTurn > turn && IsPlayersTurnOpen(tbeManager), 200000), Describe(tbeManager));
 	}
+
+	// What the run stands at, for a wait that failed.
+	public static string Describe(TurnBasedEncounterManager tbeManager) =>
+		$"turn {tbeManager.CurrentTurn}, in turn {tbeManager.EntityInTurn?.Id}, player in turn {PlayerController.isInTurn}, waiting {Field<bool>(PlayerController, "isWaiting")}, "
+		+ $"lock {GameFlowManager.Instance.InputLockLevel}, out of combat {tbeManager.IsOutOfCombat}, complete {Objectives.IsTranspositionComplete}, death {IsDeathPanelUp}, "
+		+ $"room panel {UIManager.Instance.roomCompletionRewardPanel.IsUp}, closure {Field<GameObject>(UIManager.Instance.objectiveClosureMenu, "_menuPanel").activeSelf}, "
+		+ "foes " + string.Join(", ", tbeManager.GetEnemyActors().Select(x => $"{x.Id} {x.GetAttribute("Hp").CurrentValue} {x.Position.x},{x.Position.y}"))
+		+ $", player {Player.GetAttribute("Hp").CurrentValue} {Player.Position.x},{Player.Position.y}";
 
 	public static bool IsDeathPanelUp => Field<int>(UIManager.Instance.deathPanel, "_lockId") >= 0;
 
@@ -166,9 +174,10 @@ public static class RunPlayer
 		}
 	}
 
-	// Whether the room's fight is over: its foes dead, its kills the run's objective, or the player brought down.
+	// Whether the room's fight is over: its foes dead, its kills the run's objective (unless the player chose to stay), or the
+	// player brought down.
 	private static bool IsTheFightOver(TurnBasedEncounterManager tbeManager) =>
-		tbeManager.IsOutOfCombat || Objectives.IsTranspositionComplete || IsDeathPanelUp || Field<GameObject>(UIManager.Instance.objectiveClosureMenu, "_menuPanel").activeSelf;
+		tbeManager.IsOutOfCombat || Objectives.IsTranspositionComplete && !Objectives.GameState.transpositionData.isMainObjectiveComplete || IsDeathPanelUp || Field<GameObject>(UIManager.Instance.objectiveClosureMenu, "_menuPanel").activeSelf;
 
 	// One turn of the player's on a foe (one beside the player first, then the objective's, then a Wretch, then the nearest):
 	// beside it with the instants of both skills kept, the auto-attack and Strike on it while it stands there and the turn is
@@ -196,19 +205,24 @@ public static class RunPlayer
 	}
 
 	// The room's fight played turn after turn until the room is cleared (its completion panel up) or its kills complete the
-	// run's objective (its closure menu up, whatever foes are left); brought down, the player is brought back by the death
-	// panel's first ankh. Whether the objective is complete.
-	public static bool FightTheRoom(TurnBasedEncounterManager tbeManager)
+	// run's objective (its closure menu up, whatever foes are left; where the player stays, its stay button, and the fight goes
+	// on); brought down, the player is brought back by the death panel's first ankh. Whether the objective is complete.
+	public static bool FightTheRoom(TurnBasedEncounterManager tbeManager, bool stay = false)
 	{
 		for (int turn = 0; ; turn++)
 		{
 			Assert.True(RunClosingIntros(() => IsDeathPanelUp || UIManager.Instance.roomCompletionRewardPanel.IsUp || IsObjectiveCompletionUp
-				|| Objectives.HasObjectiveFailed || IsPlayersTurnOpen(tbeManager) && !IsTheFightOver(tbeManager), 200000));
+				|| Objectives.HasObjectiveFailed || IsPlayersTurnOpen(tbeManager) && !IsTheFightOver(tbeManager), 200000), Describe(tbeManager));
 			Assert.False(Objectives.HasObjectiveFailed);
 			if (IsDeathPanelUp)
 			{
 				UIManager.Instance.deathPanel.UseAnkh(0);
 				Assert.True(EngineLoop.RunUntil(() => !IsDeathPanelUp, 200000));
+			}
+			else if (IsObjectiveCompletionUp && stay)
+			{
+				UIManager.Instance.objectiveClosureMenu.ButtonContinueTransposition();
+				Assert.True(EngineLoop.RunUntil(() => !Field<GameObject>(UIManager.Instance.objectiveClosureMenu, "_menuPanel").activeSelf, 20000));
 			}
 			else if (UIManager.Instance.roomCompletionRewardPanel.IsUp || IsObjectiveCompletionUp)
 				return IsObjectiveCompletionUp;

@@ -71,8 +71,7 @@ public class TutorialPlayedTests : IDisposable
 		Console.SetError(_log);
 		LeaveTheRoom(tbeManager, x => x.RoomDepth == 1);
 		// Where the room's kills complete the run's objective, the closure menu's stay button goes on with the run.
-		if (FightTheRoom(tbeManager))
-			UIManager.Instance.objectiveClosureMenu.ButtonContinueTransposition();
+		FightTheRoom(tbeManager, true);
 		PickTheRoomsCard();
 		int insight = (int)Map.GetCurrentRoom().InsightValue;
 		Assert.True(EngineLoop.RunUntil(() => Field<TMPro.TextMeshProUGUI>(UIManager.Instance.InsightGaugeWidget, "_currentInsightTm").text == insight.ToString(), 20000));
