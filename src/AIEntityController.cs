@@ -63,9 +63,11 @@ public class AIEntityController : EntityController, ICallbackSubject
         // Durations tick first, so a disable that runs out now no longer skips the turn.
         DecreaseTurn(true);
 
+        // An actor killed by its lasting effects stays in turn, for the death manager to hand the turn
+        // on, unless it is an objective.
         if (entity.IsDead)
         {
-            isInTurn = false;
+            isInTurn = !entity.IsObjective;
             yield break;
         }
 
@@ -141,10 +143,9 @@ public class AIEntityController : EntityController, ICallbackSubject
         testedAction = null;
 
         // The death manager hands the turn on when the actor in turn dies, unless it is an
-        // objective.
+        // objective; it does so only while the actor is still in turn.
         if (entity.IsDead && !entity.IsObjective)
         {
-            isInTurn = false;
             yield break;
         }
 

@@ -306,7 +306,7 @@ namespace Mitevel.Transposition
         /// </summary>
         public void DealUnalteredDamage(long damage, TranspositionEntity target)
         {
-            if (target == null || target.IsDead || damage <= 0)
+            if (target == null || target.IsDead || damage <= 0 || target.GetAttribute("Hp").CurrentValue <= 0)
                 return;
 
             Effect damageEffect = GenericClonedDamageEffect;

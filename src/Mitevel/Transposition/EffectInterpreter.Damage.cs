@@ -293,7 +293,8 @@ namespace Mitevel.Transposition
         private long ApplyDamage(EffectParameterWrapper param, long damage, DamageType type, bool isHit)
         {
             TranspositionEntity target = param.Target;
-            if (damage <= 0 || target.IsDead)
+            // A target down at 0 Hp (the player, until the death panel brings it back) takes no more: it is brought down once.
+            if (damage <= 0 || target.IsDead || target.GetAttribute("Hp").CurrentValue <= 0)
                 return 0;
 
             damage = RedirectDamage(param, damage, type, "Flesh bond protected");
