@@ -10,21 +10,12 @@ using Xunit;
 public class AreaMapAndLogsTests : IDisposable
 {
 	private const string HARBOUR = "3e1c2f0a-5b7d-4c21-9a51-0d6f4f2b7a10";
-	private const string MARSH = "bcc24314-0507-4b83-a4cd-44e18ed97d7f";
 
 	private readonly GameStart _start = new GameStart();
 
 	public void Dispose()
 	{
 		_start.Dispose();
-	}
-
-	// A click on an area, then on the travel button where the click turns it on.
-	private static void TravelTo(AreaMapMenu areaMapMenu, string area)
-	{
-		areaMapMenu.OnNodeClick(area);
-		Assert.True(RunPlayer.Field<Button>(areaMapMenu, "_travelButton").interactable);
-		areaMapMenu.TravelToSelectedArea();
 	}
 
 	// Travelling: with the tutorial skipped, the return from the next run unlocks the map and enables travel out of the harbour,
@@ -39,13 +30,13 @@ public class AreaMapAndLogsTests : IDisposable
 		int day = gameState.hubState.timeState.currentDay;
 
 		MenuHeader menuHeader = HubFlow.OpenMenu(MenuHeader.eMenu.MAP);
-		Assert.Contains(MARSH, gameState.progressionState.unlockedAreas);
+		Assert.Contains(HubFlow.MARSH, gameState.progressionState.unlockedAreas);
 
 		AreaMapMenu areaMapMenu = UnityEngine.Object.FindObjectOfType<AreaMapMenu>();
-		TravelTo(areaMapMenu, MARSH);
+		HubFlow.TravelTo(areaMapMenu, HubFlow.MARSH);
 		Assert.True(RunPlayer.RunReadingThrough(() => gameState.hubState.timeState.currentDay == day + 1 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
 
-		Assert.Equal(MARSH, gameState.hubState.currentArea.Id);
+		Assert.Equal(HubFlow.MARSH, gameState.hubState.currentArea.Id);
 		Assert.Equal(MenuHeader.eMenu.NONE, menuHeader.DisplayedMenu);
 		// The ship stands at the end of the link's line, on the marsh.
 		Assert.Equal(200f, gameState.hubState.mapShipPositionX);
@@ -58,7 +49,7 @@ public class AreaMapAndLogsTests : IDisposable
 		Assert.Equal(day + 4, gameState.hubState.timeState.currentDay);
 
 		HubFlow.OpenMenu(MenuHeader.eMenu.MAP);
-		TravelTo(UnityEngine.Object.FindObjectOfType<AreaMapMenu>(), HARBOUR);
+		HubFlow.TravelTo(UnityEngine.Object.FindObjectOfType<AreaMapMenu>(), HARBOUR);
 		Assert.True(RunPlayer.RunReadingThrough(() => gameState.hubState.timeState.currentDay == day + 5 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
 		Assert.Equal(HARBOUR, gameState.hubState.currentArea.Id);
 	}
@@ -78,7 +69,7 @@ public class AreaMapAndLogsTests : IDisposable
 		HubFlow.FirstRunSkippedBackToTheHub(gameState, _ => { });
 		int day = gameState.hubState.timeState.currentDay;
 		HubFlow.OpenMenu(MenuHeader.eMenu.MAP);
-		TravelTo(UnityEngine.Object.FindObjectOfType<AreaMapMenu>(), MARSH);
+		HubFlow.TravelTo(UnityEngine.Object.FindObjectOfType<AreaMapMenu>(), HubFlow.MARSH);
 		Assert.True(RunPlayer.RunReadingThrough(() => gameState.hubState.timeState.currentDay == day + 1 && GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 20000));
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
 		for (int run = 0; run < 2; run++)

@@ -82,14 +82,8 @@ public class CombatTests : IDisposable
 		HubFlow.FirstRunSkippedBackToTheHub(gameState, _ => { });
 		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
 		Assert.False(patientsMenu.GetPatient(0).IsUnique);
-		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
-		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
-		EngineLoop.RunFrames(30);
 		Patient patient = patientsMenu.GetPatient(0);
-		patientsMenu.TogglePatientIndex(0);
-		patientsMenu.TransposeButton();
-
-		TurnBasedEncounterManager tbeManager = ToThePlayersFirstTurn();
+		TurnBasedEncounterManager tbeManager = Transpose(0);
 		Assert.Same(patient, gameState.transpositionData.patient);
 		// The new game's one initial build was picked on the way: its skill stands in the first slot after the auto-attack's.
 		Assert.Contains(gameState.characterState.skillInventory.ItemList, x => x.StoredData.Id == "Strike" && x.equippedSlot == 1);

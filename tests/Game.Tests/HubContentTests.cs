@@ -12,6 +12,16 @@ using static RunPlayer;
 // day's popup closed).
 public static class HubFlow
 {
+	public const string MARSH = "bcc24314-0507-4b83-a4cd-44e18ed97d7f";
+
+	// A click on an area of the area map, then on the travel button where the click turns it on.
+	public static void TravelTo(AreaMapMenu areaMapMenu, string area)
+	{
+		areaMapMenu.OnNodeClick(area);
+		Assert.True(Field<UnityEngine.UI.Button>(areaMapMenu, "_travelButton").interactable);
+		areaMapMenu.TravelToSelectedArea();
+	}
+
 	public static MenuHeader OpenMenu(MenuHeader.eMenu menu)
 	{
 		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
@@ -44,8 +54,6 @@ public class HubContentTests : IDisposable
 	{
 		_start.Dispose();
 	}
-
-	private const string MARSH = "bcc24314-0507-4b83-a4cd-44e18ed97d7f";
 
 	// Broadcasts: the return from the first run unlocks the map's messages and its area events, whose panel the area map's toggle
 	// shows at its first click; in the map's broadcast tab, the message that needs a witness account is refused without one, and
@@ -87,8 +95,7 @@ public class HubContentTests : IDisposable
 		GameState gameState = HubFlow.FirstRunSkippedBackToTheHub(_start);
 		HubFlow.OpenMenu(MenuHeader.eMenu.MAP);
 		AreaMapMenu areaMapMenu = UnityEngine.Object.FindObjectOfType<AreaMapMenu>();
-		areaMapMenu.OnNodeClick(MARSH);
-		areaMapMenu.TravelToSelectedArea();
+		HubFlow.TravelTo(areaMapMenu, HubFlow.MARSH);
 		DialogueManager dialogueManager = UnityEngine.Object.FindObjectOfType<DialogueManager>();
 		Assert.True(RunReadingThrough(() => dialogueManager.dialogueActive, 20000));
 		Assert.Equal(3, UnityEngine.Object.FindObjectOfType<TimeManager>().GetDay());

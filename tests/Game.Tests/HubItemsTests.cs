@@ -17,8 +17,6 @@ public class HubItemsTests : IDisposable
 
 	private static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>(true);
 
-	private const string MARSH = "bcc24314-0507-4b83-a4cd-44e18ed97d7f";
-
 	// The day that opens rare items, as the player reaches it: back from the first run (its segment skipped), then a day's travel
 	// to the marsh on the area map, its popup closed and its dialogues read through; that day's "Rare items" event opens rare items
 	// and challenge level 1 and brings the Dockhand.
@@ -28,8 +26,7 @@ public class HubItemsTests : IDisposable
 		int day = gameState.hubState.timeState.currentDay;
 		HubFlow.OpenMenu(MenuHeader.eMenu.MAP);
 		AreaMapMenu areaMapMenu = Find<AreaMapMenu>();
-		areaMapMenu.OnNodeClick(MARSH);
-		areaMapMenu.TravelToSelectedArea();
+		HubFlow.TravelTo(areaMapMenu, HubFlow.MARSH);
 		DialogueManager dialogueManager = Find<DialogueManager>();
 		Assert.True(RunPlayer.RunReadingThrough(() => gameState.hubState.timeState.currentDay > day && !dialogueManager.dialogueActive
 			&& GameFlowManager.Instance.InputLockLevel == InputLockLevel.UNLOCKED, 40000));

@@ -32,16 +32,7 @@ public class RoomEventsTests : IDisposable
 			UnityEngine.Object.FindObjectOfType<ShopMenu>(true).ConfirmTransaction();
 			Assert.True(EngineLoop.RunUntil(() => gameState.characterState.ankhInventory.ItemList.Count == 0, 600));
 		}
-		PatientsMenu patientsMenu = UnityEngine.Object.FindObjectOfType<PatientsMenu>(true);
-		MenuHeader menuHeader = UnityEngine.Object.FindObjectOfType<MenuHeader>();
-		menuHeader.ToggleMenuToggle((int)MenuHeader.eMenu.PATIENTS);
-		EngineLoop.RunFrames(30);
-		patientsMenu.TogglePatientIndex(0);
-		patientsMenu.TransposeButton();
-		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Transposition && SceneLoader.Instance.IsSceneLoaded, 200000));
-		TranspositionOrchestrator orchestrator = UnityEngine.Object.FindObjectOfType<TranspositionOrchestrator>();
-		Assert.True(EngineLoop.RunUntil(() => orchestrator.TBEManager?.EntityInTurn != null && IsPlayersTurnOpen(orchestrator.TBEManager), 200000));
-		return orchestrator.TBEManager;
+		return Transpose(0);
 	}
 
 	// An explore-room event: on the new game's first floor, the second room rolls the unstable memory's encounter (the
