@@ -31,7 +31,7 @@ public static class Program
 	};
 
 	// The Hub scene: its orchestrator and the managers, menus and widgets that the orchestrator finds in it, then those that they find or
-	// hold (the gear menu of the menu header).
+	// hold (the gear menu of the menu header), and the debug panel's tools for the Hub.
 	static readonly Type[] HubComponents =
 	{
 		typeof(HUBOrchestrator), typeof(UICameraMovementManager), typeof(TimeManager), typeof(AreaEventManager), typeof(HubRoomManager),
@@ -45,6 +45,7 @@ public static class Program
 		typeof(NeuralFusionSubMenu), typeof(SkillSubMenu), typeof(GearMenu), typeof(GearAlterationSubMenu), typeof(ProgressionTreeMenu),
 		typeof(StatsMenuDisplay), typeof(TransposerLogsMenu), typeof(GlossaryMenu), typeof(GearMainMenu), typeof(AreaMapImporter),
 		typeof(ObjectiveHubDisplay), typeof(DeelerDisappearsWhenShopIsLocked),
+		typeof(DebugMindTree), typeof(DebugItemGenerator), typeof(DebugNavigation), typeof(DebugGeneratePatient),
 	};
 
 	// The Hub's second tabs, which show and hide their own object and wait for their menu to show them: hidden when the scene loads (the

@@ -37,6 +37,8 @@ public class DebugPanel : MonoBehaviour
         if (IsUp)
         {
             TextUpdateCurrentTimescale();
+            GameFlowManager.Instance.DebugLockLevelQueue();
+            FindObjectOfType<DebugMindTree>()?.UpdateDebugPanelPoints();
         }
     }
 
