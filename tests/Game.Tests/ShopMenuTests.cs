@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using UnityEngine.UI;
 using Xunit;
+using static RunPlayer;
 
 // The Hub's shop menu as the program joins it: a new game's Hub whose time manager restocks the shop on a day pass,
 // the header's shop toggle, then the shop's stock and the sell panel, whose items the player clicks, and the popup's
@@ -90,5 +93,46 @@ public class ShopMenuTests : IDisposable
 		Assert.DoesNotContain(gameState.characterState.gearInventory.ItemList, x => x.ItemId == coat.ItemId);
 		Assert.Contains(gameState.hubState.buybackShopItems.Values, x => x.GetDataId() == coat.GetDataId());
 		Assert.Null(sellInventory.GetDraggable(coat.ItemId));
+	}
+
+	// A click on a tab's toggle, as the pointer gives it.
+	private static void Click(Toggle toggle)
+	{
+		ExecuteEvents.Execute(toggle.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, ExecuteEvents.pointerClickHandler);
+		EngineLoop.RunFrames(10);
+	}
+
+	// The tabs and the buy count: the shop's shards tab, opened by its toggle, shows the shard stock; the ten dull ankhs that the
+	// first patient pays, found in the sell panel's items tab and sold as one stack, come back whole from the buyback tab in one
+	// popup, its slider dragged to ten.
+	[Fact]
+	public void TheTabsTogglesOpenTheirTabsAndTheSliderBuysBackAWholeStack()
+	{
+		GameState gameState = OpenShop(x => x.characterState.AddToCurrency(1000));
+		ShopMenu shopMenu = UnityEngine.Object.FindObjectOfType<ShopMenu>(true);
+		ShopInventoryUI shopInventory = UnityEngine.Object.FindObjectOfType<ShopInventoryUI>(true);
+		SellInventoryUI sellInventory = UnityEngine.Object.FindObjectOfType<SellInventoryUI>(true);
+		List<Toggle> shopTabs = Field<List<Toggle>>(shopInventory, "_tabToggles");
+		Assert.Equal(10, gameState.characterState.ankhInventory.GetItemIdCount("Dull Ankh"));
+
+		Click(shopTabs[(int)ShopInventoryUI.ShopTab.shards]);
+		Assert.Equal(ShopInventoryUI.ShopTab.shards, shopInventory.SelectedTab);
+		Assert.Equal(gameState.hubState.shardShopItems.Count, shopInventory.GetAllDraggables().Count);
+
+		Click(Field<List<Toggle>>(sellInventory, "_tabToggles")[3]);
+		Click(Assert.Single(sellInventory.GetAllDraggables()));
+		shopMenu.ConfirmTransaction();
+		Assert.True(EngineLoop.RunUntil(() => gameState.characterState.ankhInventory.ItemList.Count == 0, 600));
+
+		Click(shopTabs[(int)ShopInventoryUI.ShopTab.buyback]);
+		Assert.Equal(ShopInventoryUI.ShopTab.buyback, shopInventory.SelectedTab);
+		Click(Assert.Single(shopInventory.GetAllDraggables()));
+		int currency = gameState.characterState.currency;
+		Field<Slider>(shopMenu, "_buyCountSlider").value = 10;
+		shopMenu.ConfirmTransaction();
+		Assert.True(EngineLoop.RunUntil(() => !shopMenu.IsTransactionInProgress, 600));
+		Assert.Equal(10, gameState.characterState.ankhInventory.GetItemIdCount("Dull Ankh"));
+		Assert.Empty(gameState.hubState.buybackShopItems);
+		Assert.Equal(currency - 10 * gameState.characterState.ankhInventory.ItemList.Single().GetValue(), gameState.characterState.currency);
 	}
 }
