@@ -73,6 +73,7 @@ public static class Program
 		typeof(FTUETooltip), typeof(FTUESkipper), typeof(FTUEActionManager), typeof(DescriptionParser), typeof(ObjectivesManager),
 		typeof(InsightGaugeWidget), typeof(PatientStateWidget), typeof(MapAnnouncementWidget), typeof(TranspositionObjectivesWidget),
 		typeof(GameSpeedWidget), typeof(HoverTooltip), typeof(IsometricWorldManager),
+		typeof(DebugTranspositionGameplay), typeof(DebugTranspositionEditMode), typeof(DebugTranspositionUI),
 	};
 
 	public static int Main(string[] args)

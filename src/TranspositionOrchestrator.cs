@@ -478,6 +478,8 @@ public class TranspositionOrchestrator : MonoBehaviour, ICallbackSubject
             _gameState, _mapManager);
 
         _descriptionParser.InitializeTranspositionManagers(TBEManager);
+        FindObjectOfType<DebugTranspositionGameplay>().Initialize(_effectInterpreter);
+        FindObjectOfType<DebugTranspositionEditMode>().Initialize(_gridFunctions, _entitySpawner, _deathManager, TBEManager);
         _ftueObserver.Initialize(null, _gameState, _storytellingEventManager, _mapManager, _transposerLogManager);
         _ftueSkipper.Initialize(_gameState, _transpositionObjectivesManager, _ftueTooltip, _gameDataDatabase);
     }
