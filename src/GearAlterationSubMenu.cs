@@ -305,7 +305,6 @@ public class GearAlterationSubMenu : MonoBehaviour, ISubject {
 	/// first one starts selected.
 	/// </summary>
 	private void DisplayAffixSelectionPopup(bool dataMustBeEngraved) {
-		bool isFirst = true;
 		foreach (AffixData data in _gearToAlter.StoredData.AffixData) {
 			if (data.engraved != dataMustBeEngraved || !data.displaysInTooltip) continue;
 
@@ -314,11 +313,8 @@ public class GearAlterationSubMenu : MonoBehaviour, ISubject {
 
 			available.gameObject.SetActive(true);
 			available.SetData(data, _gearToAlter);
-			if (isFirst) {
-				available.Select();
-				isFirst = false;
-			}
 		}
+		_affixSelectionItems.FirstOrDefault(x => x.gameObject.activeSelf)?.Select();
 
 		_header.SetHeaderLock(true);
 		_affixSelectionPopup.SetActive(true);

@@ -101,9 +101,9 @@ public class SceneWidgetsTests : IDisposable
 
 	// Engrave on a rare coat (two modifiers, as a run's loot gives it once rare items are open, on the day that opens them), in the
 	// alteration tab: the affix selection lists both, the first on; the second clicked turns the first off, the selection reopened
-	// keeps it, and the alteration engraves it.
+	// starts on the first again, and the alteration, the selection untouched, engraves the first.
 	[Fact]
-	public void EngraveActsOnTheModifierThePlayerPicked()
+	public void EngraveActsOnTheSelectedModifierAndTheSelectionReopensOnTheFirst()
 	{
 		GameState gameState = HubItemsTests.RareItemsOpened(_start);
 		GameDataDatabase db = Find<GameDataDatabase>();
@@ -128,9 +128,9 @@ public class SceneWidgetsTests : IDisposable
 		Click(Field<Toggle>(items[1], "_selectionToggle"));
 		Assert.Equal(new[] { false, true }, items.Where(x => x.gameObject.activeSelf).Select(x => x.IsSelected()));
 		engrave.OnRecipeItemClicked();
-		Assert.Equal(new[] { false, true }, items.Where(x => x.gameObject.activeSelf).Select(x => x.IsSelected()));
+		Assert.Equal(new[] { true, false }, items.Where(x => x.gameObject.activeSelf).Select(x => x.IsSelected()));
 		alterationMenu.ConfirmAlteration();
-		Assert.Equal(new[] { false, true }, new[] { items[0].Affix.engraved, items[1].Affix.engraved });
+		Assert.Equal(new[] { true, false }, new[] { items[0].Affix.engraved, items[1].Affix.engraved });
 	}
 
 	// The glossary, opened in a run with its key: typed into its search field, a word that no entry holds lists none, and the
