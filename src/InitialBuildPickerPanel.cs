@@ -149,6 +149,14 @@ public class InitialBuildPickerPanel : MonoBehaviour
             _gameState.characterState.skillInventory.AddItem(build.skills[i]);
             // Equip slots are numbered from 1, so skill i goes into slot i+1.
             _gameState.characterState.skillInventory.EquipItem(i+1, build.skills[i]);
+            // The skill's synapses are used and linked to it, as the save validator links them.
+            foreach (string id in build.skills[i].composingSynapseItemIds)
+            {
+                SynapseItem synapse = _gameState.characterState.synapseInventory.ItemsPerItemId[id];
+                synapse.SetIsUsed(true);
+                synapse.SetComposingSkillId(build.skills[i].ItemId);
+                synapse.SetComposingSkillName(build.skills[i].StoredData.name);
+            }
         }
 
         // The flag is set before saving, so the choice is saved and the picker is skipped next

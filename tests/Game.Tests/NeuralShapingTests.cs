@@ -57,7 +57,7 @@ public class NeuralShapingTests : IDisposable
 	}
 
 	// Fusing: a synapse of the character's, clicked into the fusion tab's slots and recycled by the Recycle recipe, is consumed and
-	// its knowledge shards given.
+	// its knowledge shards given. The starting build's Strike I shows there as in use by the Strike since the build's pick, not free.
 	[Fact]
 	public void ARecycledSynapseIsConsumedForItsKnowledgeShards()
 	{
@@ -75,6 +75,9 @@ public class NeuralShapingTests : IDisposable
 		SynapseInventoryUI inventory = menu.transform.Find("Synapse inventory").GetComponent<SynapseInventoryUI>();
 		inventory.SelectTab(SynapseType.EFFECT);
 		EngineLoop.RunFrames(10);
+		SynapseItemDraggable strikeI = inventory.GetAllDraggables().Single(x => x.Item.GetDataId() == "Strike I");
+		Assert.Equal(gameState.characterState.skillInventory.equippedSkillItemIds[1], strikeI.Item.ComposingSkillId);
+		Assert.True(RunPlayer.Field<GameObject>(strikeI, "_isInUseFeedback").activeSelf);
 
 		// A click on the synapse slots it; a click on the recipe selects it, then the fuse button, whose confirmation shows only then, and its confirm.
 		Assert.True(fusionMenu.FindAndUpdateFirstFreeSlot(inventory.GetDraggable(synapse.ItemId)));
