@@ -48,8 +48,7 @@ public class GameStateChangePopup: MonoBehaviour
         if(characterStateValidatorResultInfo.ItemPersistenceResult.RemovedSkills.Count > 0)
         {
             TextMeshProUGUI textInstance = Instantiate<TextMeshProUGUI>(_textTemplate, _textTemplate.transform.parent);
-            // This heading uses GetLocString while every other line uses GetLocStringText.
-            textInstance.text = "\n\n" + LocUtility.Instance.GetLocString("gameStateChangePopup_skillDisassembled") + "\n";
+            textInstance.text = "\n\n" + LocUtility.Instance.GetLocStringText("gameStateChangePopup_skillDisassembled") + "\n";
             textInstance.gameObject.SetActive(true);
 
             foreach(string skill in characterStateValidatorResultInfo.ItemPersistenceResult.RemovedSkills)

@@ -99,6 +99,28 @@ public class SaveLoadTests : IDisposable
 		Assert.False(State.hubState.scheduledBackFromTranspoEvents);
 	}
 
+	// A save whose Strike I the game's data no longer holds (renamed in the saved character, as a later version may drop a
+	// synapse): loading its slot removes the synapse and the Strike made of it, and the Hub's popup lists them under their
+	// headings' text.
+	[Fact]
+	public void ASynapseGoneFromTheDataIsListedWithItsSkillInTheHubsPopup()
+	{
+		RunPlayer.SkipTheTutorial(_start);
+		UnityEngine.Object.FindObjectOfType<HUBOrchestrator>().DisplayPauseMenu();
+		MainMenu mainMenu = QuitToTheMainMenu();
+		string save = System.IO.Path.Combine(Application.persistentDataPath, "Save_0", "CHARACTER_STATE.json");
+		System.IO.File.WriteAllText(save, System.IO.File.ReadAllText(save).Replace("\"Strike I\"", "\"Gone I\""));
+
+		mainMenu.ShowPlayPanel();
+		EngineLoop.RunFrames(30);
+		mainMenu.ChooseSaveSlotButton(0);
+		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Hub
+			&& UnityEngine.Object.FindObjectOfType<GameStateChangePopup>() is GameStateChangePopup popup && RunPlayer.Field<GameObject>(popup, "_go").activeSelf, 200000));
+		string[] lines = UnityEngine.Object.FindObjectsOfType<TMPro.TextMeshProUGUI>(true).Select(x => x.text).ToArray();
+		Assert.Contains("\n\n" + LocUtility.Instance.GetLocStringText("gameStateChangePopup_skillDisassembled") + "\n", lines);
+		Assert.Contains("Strike\n", lines);
+	}
+
 	// The main menu's delete button on a saved slot, then the popup's confirm: the slot's files are gone, the slot shows as
 	// available, and choosing it starts a new game.
 	[Fact]
