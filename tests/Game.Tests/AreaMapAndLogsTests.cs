@@ -66,6 +66,54 @@ public class AreaMapAndLogsTests : IDisposable
 		Assert.True(entry.Unlocked);
 		Assert.True(entry.NewInfoAvailable);
 
+		ToTheLogsUnlock(gameState);
+		HubFlow.OpenMenu(MenuHeader.eMenu.TRANSPOSER_LOGS);
+		EngineLoop.RunFrames(30);
+
+		UnityEngine.Object.FindObjectsOfType<TransposerLogListItem>().Single(x => x.Entry == entry).OnItemClicked();
+
+		Assert.False(entry.NewInfoAvailable);
+		Assert.False(gameState.progressionState.transposerLogProgressionState.tranposerLogEntries["Log_Transposer"].NewInfoAvailable);
+	}
+
+	// The logs in a run: once unlocked, the logs key in a generated patient's run of either biome (a patient of each picked from
+	// the Hub's, days passed until it offers one) shows the biome's entities, and the key again closes them, input unlocked, so
+	// the run goes on (the player walks out of the start room into the next); the run is then given up back to the Hub.
+	[Fact]
+	public void TheLogsKeyInARunOfEitherBiomeOpensAndClosesTheLogs()
+	{
+		GameState gameState = _start.NewGameToTheFirstDay();
+		ToTheLogsUnlock(gameState);
+		foreach (Biome biome in new[] { Biome.DesolateNightmares, Biome.TwistedDream })
+		{
+			Func<int> offered = () => gameState.hubState.currentPatients.FindIndex(x => x.MapData.biome == biome && !x.IsUnique);
+			for (int day = 0; offered() < 0; day++)
+			{
+				Assert.True(day < 10, "The Hub offered no patient of " + biome + " for 10 days");
+				RunPlayer.GiveUpARun(gameState);
+			}
+			TurnBasedEncounterManager tbeManager = RunPlayer.Transpose(offered());
+			Assert.Equal(biome, gameState.transpositionData.patient.MapData.biome);
+			TransposerLogsMenu logsMenu = UIManager.Instance.transposerLogsMenu;
+
+			RunPlayer.Press("Transposer log");
+			Assert.True(logsMenu.IsUp);
+			Assert.NotEmpty(UnityEngine.Object.FindObjectsOfType<TransposerLogMosaicItem>());
+			RunPlayer.Press("Transposer log");
+			Assert.False(logsMenu.IsUp);
+			Assert.True(RunPlayer.IsPlayersTurnOpen(tbeManager));
+			RunPlayer.LeaveTheRoom(tbeManager);
+
+			RunPlayer.Press("Pause");
+			UnityEngine.Object.FindObjectOfType<PauseMenu>(true).GiveUp();
+			RunPlayer.ProceedToTheHub(gameState, false, "_rewardCg", "_patientCg");
+		}
+	}
+
+	// From the new game's first day: the first run skipped back to the Hub, travel to the marsh, then two runs won there, the
+	// logs menu locked until their return unlocks the logs.
+	private static void ToTheLogsUnlock(GameState gameState)
+	{
 		HubFlow.FirstRunSkippedBackToTheHub(gameState, _ => { });
 		int day = gameState.hubState.timeState.currentDay;
 		HubFlow.OpenMenu(MenuHeader.eMenu.MAP);
@@ -77,12 +125,5 @@ public class AreaMapAndLogsTests : IDisposable
 			Assert.True(menuHeader.IsMenuLocked(MenuHeader.eMenu.TRANSPOSER_LOGS));
 			RunPlayer.WinTheRun(gameState, RunPlayer.Transpose(0));
 		}
-		HubFlow.OpenMenu(MenuHeader.eMenu.TRANSPOSER_LOGS);
-		EngineLoop.RunFrames(30);
-
-		UnityEngine.Object.FindObjectsOfType<TransposerLogListItem>().Single(x => x.Entry == entry).OnItemClicked();
-
-		Assert.False(entry.NewInfoAvailable);
-		Assert.False(gameState.progressionState.transposerLogProgressionState.tranposerLogEntries["Log_Transposer"].NewInfoAvailable);
 	}
 }
