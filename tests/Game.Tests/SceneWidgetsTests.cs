@@ -56,27 +56,38 @@ public class SceneWidgetsTests : IDisposable
 		Assert.True(EngineLoop.RunUntil(() => SceneLoader.Instance.LoadedScene == SceneLoader.eScene.Hub && SceneLoader.Instance.IsSceneLoaded, 200000));
 	}
 
-	// A generated patient's boss run: the boss's widgets, shown in the boss panel that the scene holds hidden until the boss's
-	// introduction, follow its instants through its turn with nothing logged from them.
+	// A generated patient's boss run: the Husks of an ordinary room are no objective, and killed they leave it open; the boss
+	// stands alone in the next floor's boss room, its widgets shown in the boss panel that the scene holds hidden until its
+	// introduction, and killed there it completes the objective; staying on, the next room plays, with no exception logged.
 	[Fact]
-	public void AGeneratedPatientsBossRunLogsNothingFromTheBosssWidgets()
+	public void AGeneratedPatientsBossIsKilledInItsBossRoomAndTheRunPlaysOnWithNoExceptionLogged()
 	{
 		GameState gameState = SkipTheTutorial(_start);
-		TurnBasedEncounterManager tbeManager = Transpose(gameState.hubState.currentPatients.FindIndex(x => x.MapData.mapObjective.objectiveType == TranspositionObjective.ObjectiveType.KillBossEntity));
+		Patient patient = gameState.hubState.currentPatients.Find(x => x.MapData.mapObjective.objectiveType == TranspositionObjective.ObjectiveType.KillBossEntity);
+		TurnBasedEncounterManager tbeManager = Transpose(gameState.hubState.currentPatients.IndexOf(patient));
 		TextWriter console = Console.Error;
 		var log = new StringWriter();
 		Console.SetError(log);
 		try
 		{
+			LeaveTheRoom(tbeManager, x => x.RoomType != RoomType.BOSS && x.GetEntities().Any(e => e.Id == "Husk")
+				&& x.OutgoingExits.Values.Any(i => Map.GetRoom(i).RoomType == RoomType.BOSS));
+			Assert.DoesNotContain(tbeManager.GetEnemyActors(), x => x.IsObjective);
+			Assert.False(FightTheRoom(tbeManager));
+			PickTheRoomsCard();
 			LeaveTheRoom(tbeManager, x => x.RoomType == RoomType.BOSS);
-			Assert.Contains(tbeManager.GetEnemyActors(), x => x.IsObjective);
-			EndTheTurn(tbeManager);
+			Assert.Equal(patient.MapData.mapObjective.bossId, tbeManager.GetEnemyActors().Single(x => x.IsObjective).Id);
+			Assert.True(FightTheRoom(tbeManager));
+			UIManager.Instance.objectiveClosureMenu.ButtonContinueTransposition();
+			PickTheRoomsCard();
+			LeaveTheRoom(tbeManager, x => x.RoomType != RoomType.BOSS);
+			EndTheTurn(tbeManager, () => IsDeathPanelUp);
 		}
 		finally
 		{
 			Console.SetError(console);
 		}
-		Assert.DoesNotContain("APWidget", log.ToString());
+		Assert.DoesNotContain("Exception", log.ToString());
 	}
 
 	// The forge's, gear's and map's tabs: each opens with one click from any other, its toggle alone on.
