@@ -58,7 +58,7 @@ public class SceneWidgetsTests : IDisposable
 
 	// A generated patient's boss run: the Husks of an ordinary room are no objective, and killed they leave it open; the boss
 	// stands alone in the next floor's boss room, its widgets shown in the boss panel that the scene holds hidden until its
-	// introduction, and killed there it completes the objective; staying on, the next room plays, with no exception logged.
+	// introduction, its log entry unlocked as it is met, and killed there it completes the objective; staying on, the next room plays, with no exception logged.
 	[Fact]
 	public void AGeneratedPatientsBossIsKilledInItsBossRoomAndTheRunPlaysOnWithNoExceptionLogged()
 	{
@@ -77,6 +77,7 @@ public class SceneWidgetsTests : IDisposable
 			PickTheRoomsCard();
 			LeaveTheRoom(tbeManager, x => x.RoomType == RoomType.BOSS);
 			Assert.Equal(patient.MapData.mapObjective.bossId, tbeManager.GetEnemyActors().Single(x => x.IsObjective).Id);
+			Assert.True(gameState.progressionState.transposerLogProgressionState.tranposerLogEntries[patient.MapData.mapObjective.bossId].Unlocked);
 			Assert.True(FightTheRoom(tbeManager));
 			UIManager.Instance.objectiveClosureMenu.ButtonContinueTransposition();
 			PickTheRoomsCard();
