@@ -23,7 +23,7 @@ public class SceneWidgetsTests : IDisposable
 	private static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>(true);
 
 	// A left click on a widget as the event system hands it over.
-	private static void Click(Component widget)
+	internal static void Click(Component widget)
 	{
 		ExecuteEvents.Execute(widget.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, ExecuteEvents.pointerClickHandler);
 		EngineLoop.RunFrames(10);

@@ -95,13 +95,6 @@ public class ShopMenuTests : IDisposable
 		Assert.Null(sellInventory.GetDraggable(coat.ItemId));
 	}
 
-	// A click on a tab's toggle, as the pointer gives it.
-	private static void Click(Toggle toggle)
-	{
-		ExecuteEvents.Execute(toggle.gameObject, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, ExecuteEvents.pointerClickHandler);
-		EngineLoop.RunFrames(10);
-	}
-
 	// The tabs and the buy count: the shop's shards tab, opened by its toggle, shows the shard stock; the ten dull ankhs that the
 	// first patient pays, found in the sell panel's items tab and sold as one stack, come back whole from the buyback tab in one
 	// popup, its slider dragged to ten.
@@ -115,16 +108,16 @@ public class ShopMenuTests : IDisposable
 		List<Toggle> shopTabs = Field<List<Toggle>>(shopInventory, "_tabToggles");
 		Assert.Equal(10, gameState.characterState.ankhInventory.GetItemIdCount("Dull Ankh"));
 
-		Click(shopTabs[(int)ShopInventoryUI.ShopTab.shards]);
+		SceneWidgetsTests.Click(shopTabs[(int)ShopInventoryUI.ShopTab.shards]);
 		Assert.Equal(ShopInventoryUI.ShopTab.shards, shopInventory.SelectedTab);
 		Assert.Equal(gameState.hubState.shardShopItems.Count, shopInventory.GetAllDraggables().Count);
 
-		Click(Field<List<Toggle>>(sellInventory, "_tabToggles")[3]);
+		SceneWidgetsTests.Click(Field<List<Toggle>>(sellInventory, "_tabToggles")[3]);
 		Click(Assert.Single(sellInventory.GetAllDraggables()));
 		shopMenu.ConfirmTransaction();
 		Assert.True(EngineLoop.RunUntil(() => gameState.characterState.ankhInventory.ItemList.Count == 0, 600));
 
-		Click(shopTabs[(int)ShopInventoryUI.ShopTab.buyback]);
+		SceneWidgetsTests.Click(shopTabs[(int)ShopInventoryUI.ShopTab.buyback]);
 		Assert.Equal(ShopInventoryUI.ShopTab.buyback, shopInventory.SelectedTab);
 		Click(Assert.Single(shopInventory.GetAllDraggables()));
 		int currency = gameState.characterState.currency;
