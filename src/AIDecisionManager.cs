@@ -1486,7 +1486,7 @@ public class AIDecisionManager
         // if we require a specific tile effect on the destination tile, verify that it has that one
         else
         {
-            return tile.AppliedEffects.Find(x => x.id == tileTargetingHeuristics.requiredTargetTileEffect) != null;
+            return tile.AppliedEffects != null && tile.AppliedEffects.Find(x => x.id == tileTargetingHeuristics.requiredTargetTileEffect) != null;
         }
     }
 
