@@ -234,6 +234,17 @@ public class APWidget : EntityBoundWidget
                 true,
                 _uiGraphicsSo.instantWidgetActivityDuration);
 
+        // Slots are added when the maximum has grown since initialization.
+        var spacing = IsObjectiveEntity ? SPACE_BETWEEN_WIDGETS_OBJECTIVE : SPACE_BETWEEN_WIDGETS;
+        for (int i = _instants.Count; i < newMaxInstants; i++)
+        {
+            var instantT = UnityEngine.Object.Instantiate(_instantsObjectTemplate, graphicTransform).GetComponent<Image>();
+            var uiInstant = new UIWidgetInstant(instantT);
+            uiInstant.image.rectTransform.anchoredPosition = new Vector2(-0.13f + spacing * i, 0);
+            _instants.Add(uiInstant);
+            uiInstant.ChangeState(UIWidgetInstant.InstantState.Unavailable, _uiGraphicsSo, true, false);
+        }
+
         // Use both for loop to animate iconic changes using both ends.
         int tmpUsedInstants = 0;
         var playSound = false;
