@@ -85,7 +85,7 @@ public class ActionValidityWidget : Widget
       {
          // A pending update is stopped and the label hidden without animation before the new
          // target is shown, so a label never keeps stale text or a stale position.
-         Hide();
+         Hide(false, true);
       }
       coroutineInProgress = CoroutineManager.Instance.CallCoroutine(UpdateRoutine(action, targetEntity, isConfirmation, isOutOfCombat, heightOffset));
    }
