@@ -409,7 +409,7 @@ public class AffixDescriptionParser
 				case AffixModifier.AffixModifierType.EffectChangeOnApplicationDamageType:
 				case AffixModifier.AffixModifierType.SummonAddPassiveEffect:
 				case AffixModifier.AffixModifierType.SummonAddAutoCastOnSummoner:
-					text = "";
+					text = text.Substring(0, text.Length - "\n<color=#A6A6A6>".Length);
 					break;
 				case AffixModifier.AffixModifierType.SynapseDisciplineCostReductionForEffect:
 				case AffixModifier.AffixModifierType.SynapseSynapseDisciplineMult:
