@@ -36,7 +36,7 @@ public class AlterationRecipeSanctify : IAlterationRecipe
     {
         // Quality 1 or lower on the second item uses the base price; quality 3 costs 6250 * 8 =
         // 50000.
-        if (gearItem.NullOrEmpty() || gearItem[0] == null || gearItem[1] == null || (int)gearItem[1].GetQuality() <= 1)
+        if (gearItem.NullOrEmpty() || gearItem[0] == null || gearItem.Count <= 1 || gearItem[1] == null || (int)gearItem[1].GetQuality() <= 1)
         {
             return 6250;
         }
@@ -46,7 +46,7 @@ public class AlterationRecipeSanctify : IAlterationRecipe
 
     public Dictionary<string, int> GetRequiredConsumables(List<GearItem> gearItem)
     {
-        if (gearItem.NullOrEmpty() || gearItem[0] == null || gearItem[1] == null || (int)gearItem[1].GetQuality() <= 1)
+        if (gearItem.NullOrEmpty() || gearItem[0] == null || gearItem.Count <= 1 || gearItem[1] == null || (int)gearItem[1].GetQuality() <= 1)
         {
             return new Dictionary<string, int> { { "Still catalyst", 1 } };
         }
