@@ -35,7 +35,7 @@ public class AlterthoughtState
     [JsonConstructor()]
     public AlterthoughtState(Dictionary<string, Mitevel.Attribute> alterthoughtAttributes)
     {
-        this.alterthoughtAttributes = alterthoughtAttributes;
+        this.alterthoughtAttributes = alterthoughtAttributes ?? new Dictionary<string, Mitevel.Attribute>();
 
         _defaultAlterthoughtAttributes = new()
         {
