@@ -148,7 +148,7 @@ public class AnimationManager
 			if (skeletonAnimation.timeScale != 0)
 			{
 				// For example, a base of 1.2 and a global scale of 2 give 2.4.
-				skeletonAnimation.timeScale = e.BaseTimescale * currentTimeScale;
+				skeletonAnimation.timeScale = e.GetEntityTimescale() * currentTimeScale;
 			}
 		}
 	}
@@ -688,7 +688,11 @@ public class EntityAnimation
 
 	public Color GetEmissionColor()
 	{
-		return MeshRenderer.material.GetVector(EMISSION_COLOR);
+		if (_blockProperties.Contains(EMISSION_COLOR))
+		{
+			return block.GetVector(EMISSION_COLOR);
+		}
+		return MeshRenderer.sharedMaterial.GetVector(EMISSION_COLOR);
 	}
 
 	public void SetWetness(float value)
