@@ -287,7 +287,10 @@ public class AreaMapImporter : MonoBehaviour
             foreach (string incomingId in nodeToRemove.incomingLinks.Keys)
             {
                 areaNodes[incomingId].outgoingLinks.Remove(id);
-                DestroyImmediate(nodeToRemove.incomingLinks[incomingId].gameObject);
+                if (nodeToRemove.incomingLinks[incomingId] != null)
+                {
+                    DestroyImmediate(nodeToRemove.incomingLinks[incomingId].gameObject);
+                }
             }
         }
 
