@@ -337,9 +337,11 @@ public class AreaMapMenu : MonoBehaviour, ISubject, ICallbackSubject
             var areaState = _gameState.hubState.areaStates[areaId];
             var areaData = _areaMap.Areas[areaId];
 
-            // Add throws if an area is dequeued twice. That happens when two areas both enqueue
-            // the same neighbour; the check below only skips a link back to an area that already
-            // links here.
+            // An area can be enqueued by more than one neighbour; it is processed only the first
+            // time it is dequeued.
+            if (areaConnections.ContainsKey(areaId))
+                continue;
+
             areaConnections.Add(areaId, new List<string>());
 
             // tell the current area unlock its control & reputation tracker
