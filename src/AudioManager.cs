@@ -302,22 +302,16 @@ public class AudioManager : MonoBehaviour
         }
 
         /// <summary>
-        /// The unscaled fixed step keeps this running while Time.timeScale is zero.
+        /// Entries whose window, measured in unscaled time as in PlaySound, has passed are dropped.
         /// </summary>
         private void FixedUpdate()
         {
                 foreach (var key in _recentlyPlayedSfx.Keys)
                 {
                         var sfx = _recentlyPlayedSfx[key];
-                        if (sfx.lastPlayed >= AudioManager.RECENTLY_PLAYED_SFX_DUR)
+                        if (Time.unscaledTime - sfx.lastPlayed >= AudioManager.RECENTLY_PLAYED_SFX_DUR)
                         {
                                 _recentlyPlayedMarkedForDestruction.Add(key);
-                        }
-                        else
-                        {
-                                // RecentlyPlayedSfx is a class, so this updates the stored entry
-                                // without writing it back into the dictionary.
-                                sfx.lastPlayed += Time.fixedUnscaledDeltaTime;
                         }
                 }
 
@@ -343,7 +337,6 @@ public class AudioManager : MonoBehaviour
                 var foundAudioData = _sfxSo.GetSFX(type, soundId);
                 if (foundAudioData == null) return null;
                 
-                volumeMultiplier *= _sfxSo.generalVolumeMultiplier;
                 // Looping sounds skip the repeat dampening and return a handle the caller must
                 // later pass to ReleaseSoundObject. One-shots always return null.
                 if (foundAudioData.loops)
@@ -385,7 +378,19 @@ public class AudioManager : MonoBehaviour
 
         private void PlayOneShot(SoundData soundData, float volumeMultiplier)
         {
-                RuntimeManager.PlayOneShot(soundData.fmodEvent, soundData.volume * volumeMultiplier * _sfxSo.generalVolumeMultiplier);
+                // An instance carries the volume, which FMOD's PlayOneShot takes no argument for; a
+                // missing event is only warned about, as PlayOneShot does.
+                try
+                {
+                        EventInstance instance = RuntimeManager.CreateInstance(soundData.fmodEvent);
+                        instance.setVolume(soundData.volume * volumeMultiplier * _sfxSo.generalVolumeMultiplier);
+                        instance.start();
+                        instance.release();
+                }
+                catch (EventNotFoundException)
+                {
+                        WLog.LogWarning("[AudioManager] " + soundData.id + " : fmod event not found " + Time.time, WLog.LogLevel.verbose);
+                }
         }
 
         #region LOOPS AND SOUND OBJECT
@@ -659,7 +664,7 @@ public class SoundObject
 }
 
 /// <summary>
-/// This is a class, not a struct, so PlaySound and FixedUpdate change the entry stored in the
+/// This is a class, not a struct, so PlaySound changes the entry stored in the
 /// dictionary in place.
 /// </summary>
 public class RecentlyPlayedSfx

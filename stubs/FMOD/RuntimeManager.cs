@@ -54,13 +54,12 @@ namespace FMODUnity
             }
         }
 
-        // A fire-and-forget instance at the given volume, played through at once since nothing is heard; a missing event is only warned about, as FMOD's PlayOneShot does.
-        public static void PlayOneShot(EventReference eventReference, float volume = 1f)
+        // A fire-and-forget instance, played through at once since nothing is heard; a missing event is only warned about, as FMOD's PlayOneShot does.
+        public static void PlayOneShot(EventReference eventReference)
         {
             try
             {
                 EventInstance instance = CreateInstance(eventReference);
-                instance.setVolume(volume);
                 instance.start();
                 instance.release();
                 instance.stop(STOP_MODE.IMMEDIATE);
