@@ -1547,11 +1547,17 @@ public class AudioVisualEventOrchestrator : ICallbackObserver, ISubject
     /// </summary>
     private System.Collections.IEnumerator EntityFirstTimeEncounterRoutine(TranspositionEntity entity, System.Action callback)
     {
-        // A dead entity returns without dequeuing, which leaves its entry at the head of the
-        // queue.
+        // A dead entity shows no panel. Its entry is dequeued and the next queued entry is
+        // started.
         if (entity.IsDead)
         {
             callback?.Invoke();
+            _firstEncountersQueuing.Dequeue();
+            if (_firstEncountersQueuing.Count > 0)
+            {
+                (TranspositionEntity entity, System.Action callback) nextQueued = _firstEncountersQueuing.Peek();
+                Singleton<CoroutineManager>.Instance.CallCoroutine(EntityFirstTimeEncounterRoutine(nextQueued.entity, nextQueued.callback));
+            }
             yield break;
         }
         int lockId = Singleton<GameFlowManager>.Instance.SetLockLevel(InputLockLevel.SOFT_LOCKED);
@@ -1945,14 +1951,18 @@ public class AudioVisualEventOrchestrator : ICallbackObserver, ISubject
         }
         Position2D targetPos = parameters.pos;
         int range = 1;
-        // Re-rolls a random tile within range 1 until a walkable one is found. The range never
-        // grows, so if no walkable neighbour exists this loops forever.
+        // Re-rolls a random tile within range until a walkable one is found. The range grows
+        // when no tile is returned.
         while (!_gridFunctions.GetTilePublic(targetPos).IsWalkable(false, false, true))
         {
             List<Position2D> tilesInRange = _gridFunctions.ReturnTilesInRange(targetPos, range, false, range, false, false, false, true, false, false, false, false, false);
             if (tilesInRange.Count > 0)
             {
                 targetPos = CollectionsUtility.GetRandom(tilesInRange);
+            }
+            else
+            {
+                range++;
             }
         }
         // The logical position is set first. TeleportEntity then moves the visual to the entity's
@@ -2123,9 +2133,9 @@ public class AudioVisualEventOrchestrator : ICallbackObserver, ISubject
         entityAVState.OnActorSetupBeforeSpawn();
         if (spawnParameters.triggerCameraMovement)
         {
-            // This iterator is created but never run, so no camera move happens here. The later
-            // RecoverFreeControl still runs.
-            YieldForCameraMovement(entityAVState.ReturnEntityWorldPosition(true), _aveoSo.entitySpawnCameraMovementDuration, true, Ease.InOutExpo);
+            // The camera moves to the entity before it spawns. The later RecoverFreeControl
+            // restores control.
+            yield return YieldForCameraMovement(entityAVState.ReturnEntityWorldPosition(true), _aveoSo.entitySpawnCameraMovementDuration, true, Ease.InOutExpo);
         }
         yield return entityAVState.OnActorSpawn(spawnParameters.silentSpawn);
         if (entity.IsControlled)
