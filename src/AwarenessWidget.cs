@@ -182,6 +182,7 @@ public class AwarenessWidget : Widget
             if (valueMod == 0)
             {
                 _gaugeOperationQueue.Dequeue();
+                _coroutineInProgress = false;
 
                 if (_gaugeOperationQueue.Count > 0)
                     yield return Singleton<CoroutineManager>.Instance.CallCoroutine(UpdateAwarenessRoutine(_gaugeOperationQueue.Peek()));
@@ -210,6 +211,7 @@ public class AwarenessWidget : Widget
         // Dequeue happens only after the animation, so the queue stays non-empty while this entry
         // plays. UpdateAwareness depends on that to avoid starting a second routine.
         _gaugeOperationQueue.Dequeue();
+        _coroutineInProgress = false;
 
         if (_gaugeOperationQueue.Count > 0)
             yield return Singleton<CoroutineManager>.Instance.CallCoroutine(UpdateAwarenessRoutine(_gaugeOperationQueue.Peek()));

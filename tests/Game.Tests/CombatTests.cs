@@ -106,6 +106,22 @@ public class CombatTests : IDisposable
 		Assert.NotEmpty(tbeManager.GetEnemyActors());
 	}
 
+	// Two awareness gains in a row, as two kills bring when the second falls while the first gain still plays: the awareness
+	// widget plays one after the other and ends on the player's count.
+	[Fact]
+	public void TwoAwarenessGainsInARowBothReachTheAwarenessWidget()
+	{
+		StartARun();
+		DeathManager deathManager = Orchestrators<DeathManager>("_deathManager");
+		for (int i = 0; i < 2; i++)
+		{
+			Player.AddToAwarenessGauge(100);
+			deathManager.CallbackNotify(AudioVisualEventOrchestrator.AWARENESS_CHANGE, Player, null);
+		}
+		TMPro.TextMeshProUGUI count = Field<TMPro.TextMeshProUGUI>(UIManager.Instance.AwarenessWidget, "_currentAwarenessText");
+		Assert.True(EngineLoop.RunUntil(() => count.text == Player.Awareness.ToString(), 20000));
+	}
+
 	[Fact]
 	public void AnEffectTakesOnTheSidesItsTargetTypeNames()
 	{
