@@ -63,6 +63,7 @@ public class BinaryPopup : MonoBehaviour
     {
         // Hide runs first to release any lock still held from an earlier display, so each display
         // holds at most one lock.
+        _cg.DOKill();
         Hide();
 
         if (_doesLockInput)
@@ -106,6 +107,8 @@ public class BinaryPopup : MonoBehaviour
 
     public void ButtonOptionA(System.Action callback)
     {
+        _cg.blocksRaycasts = false;
+
         if (_fadeOutDur > 0)
         {
             // Hide releases the input lock only when the fade ends. The callback below runs right
@@ -124,6 +127,8 @@ public class BinaryPopup : MonoBehaviour
 
     public void ButtonOptionB(System.Action callback)
     {
+        _cg.blocksRaycasts = false;
+
         if (_fadeOutDur > 0)
         {
             _cg.DOFade(0f, _fadeOutDur).OnKill(Hide);

@@ -69,6 +69,15 @@ namespace DG.Tweening
         public static Tweener To(DOGetter<Color> getter, DOSetter<Color> setter, Color endValue, float duration)
             => Make(null, getter, setter, (s, p) => s + (endValue - s) * p, duration);
 
+        // Kills the tweens set on this target (SetTarget, or the object a shortcut tweens).
+        public static int Kill(object targetOrId, bool complete = false)
+        {
+            Tween[] targeted = tweens.FindAll(t => t.active && Equals(t.target, targetOrId)).ToArray();
+            foreach (Tween tween in targeted)
+                tween.KillInternal(complete);
+            return targeted.Length;
+        }
+
         public static int KillAll(bool complete = false)
         {
             Tween[] all = tweens.ToArray();

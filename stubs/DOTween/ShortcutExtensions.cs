@@ -1,4 +1,4 @@
-// Stand-in for DOTween's (DG.Tweening) ShortcutExtensions: the DO* tweens the game starts on Transform and Camera (move, scale, rotate, punch, shake, jump, ortho size).
+// Stand-in for DOTween's (DG.Tweening) ShortcutExtensions: the DO* tweens the game starts on Transform and Camera (move, scale, rotate, punch, shake, jump, ortho size), and DOKill.
 using System;
 using UnityEngine;
 
@@ -41,6 +41,8 @@ namespace DG.Tweening
 
     public static class ShortcutExtensions
     {
+        public static int DOKill(this Component target, bool complete = false) => DOTween.Kill(target, complete);
+
         public static Tweener DOMove(this Transform target, Vector3 endValue, float duration, bool snapping = false)
             => DOTween.Make(target, () => target.position, v => target.position = v, (s, p) => Shortcuts.Snap(s + (endValue - s) * p, snapping), duration);
 
