@@ -30,11 +30,13 @@ public class BroadcastPopup : MonoBehaviour
 
     public void Display(string text)
     {
-        // Each Display overwrites _lockId, so only the most recent lock is released by Hide.
-        _lockId = Singleton<GameFlowManager>.Instance.SetLockLevel(InputLockLevel.HARD_LOCKED);
+        // A new lock is taken only when none is held, so Hide releases the one lock.
+        if (_lockId == -1)
+            _lockId = Singleton<GameFlowManager>.Instance.SetLockLevel(InputLockLevel.HARD_LOCKED);
 
         _go.SetActive(true);
 
+        _cg.DOKill();
         _cg.alpha = 0f;
         _cg.DOFade(1f, _fadeInDur);
         _tm.text = text;
