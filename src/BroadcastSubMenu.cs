@@ -225,10 +225,12 @@ public class BroadcastSubMenu : MonoBehaviour
                 _errorWidget.DisplayError("error_broadcast_noCompatibleArea");
             }
         }
-        // Reached even when no area was chosen; selectedArea is then empty and looked up in the
-        // area map as is.
-        string reputationColor = _uiGraphicsSo.ColoredText(Singleton<LocUtility>.Instance.GetLocStringText(DescriptionParser.GetNameLocKeyFromArea(_gameState.areaMap.Areas[selectedArea].Name)), _uiGraphicsSo.chargedInstant);
-        _broadcastPopup.Display(Singleton<LocUtility>.Instance.GetLocStringText("broadcastMessageSpawnText_" + _selectedMessage.Id).Replace("{area}", reputationColor));
+        // The spawn popup is only shown when an area was chosen.
+        if (!string.IsNullOrEmpty(selectedArea))
+        {
+            string reputationColor = _uiGraphicsSo.ColoredText(Singleton<LocUtility>.Instance.GetLocStringText(DescriptionParser.GetNameLocKeyFromArea(_gameState.areaMap.Areas[selectedArea].Name)), _uiGraphicsSo.chargedInstant);
+            _broadcastPopup.Display(Singleton<LocUtility>.Instance.GetLocStringText("broadcastMessageSpawnText_" + _selectedMessage.Id).Replace("{area}", reputationColor));
+        }
         _messageItems[_selectedMessage].SetSelected(false);
         _selectedMessage = null;
         _broadcastButton.interactable = false;
