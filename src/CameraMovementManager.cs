@@ -285,19 +285,19 @@ public class CameraMovementManager : MonoBehaviour, ICallbackSubject
     }
 
     /// <summary>
-    /// Unlike the enum overload, this adds without checking for bits already set, so calling it
-    /// twice in a frame corrupts the flag set (RIGHT + RIGHT becomes UP).
+    /// Like the enum overload, a direction already pending stays set only once, so the flag set
+    /// remains a valid bitmask.
     /// </summary>
     public void AddMovementDirection(Vector2 direction)
     {
         if (direction.x > 0)
-            movementDirection += (int)CameraDirection.RIGHT;
+            movementDirection |= CameraDirection.RIGHT;
         if (direction.x < 0)
-            movementDirection += (int)CameraDirection.LEFT;
+            movementDirection |= CameraDirection.LEFT;
         if (direction.y > 0)
-            movementDirection += (int)CameraDirection.UP;
+            movementDirection |= CameraDirection.UP;
         if (direction.y < 0)
-            movementDirection += (int)CameraDirection.DOWN;
+            movementDirection |= CameraDirection.DOWN;
 
         if (FTUEActionManager.CurrentClosureEvent != null && FTUEActionManager.CurrentClosureEvent.ID == "FTUE Move camera")
         {
@@ -421,9 +421,9 @@ public class CameraMovementManager : MonoBehaviour, ICallbackSubject
             //invoke callback
             callback?.Invoke();
             latestZoomCallback = null;
-            // Overshoot option
+            // Overshoot option: overshootValue is an absolute size, as in the tweened path
             if (overshootValue != 0f && overshootDuration != 0f)
-                zoomTween = mainCamera.DOOrthoSize(value + overshootValue, overshootDuration);
+                zoomTween = mainCamera.DOOrthoSize(overshootValue, overshootDuration);
         }
         else
         {
@@ -546,12 +546,18 @@ public class CameraMovementManager : MonoBehaviour, ICallbackSubject
             return;
         }
 
+        latestMovementCallback = callback;
+
         currentMoveInDirLockControl = doesLockControl;
 
         if (doesLockControl)
             freeControlMode = false;
 
-        moveInDirTween = wrapperTransform.DOMove(dir, 100000000000000 / speed);
+        moveInDirTween = wrapperTransform.DOMove(dir, 100000000000000 / speed).OnComplete(() =>
+        {
+            callback?.Invoke();
+            latestMovementCallback = null;
+        });
     }
 
     public void CenterCameraOnPlayer()
