@@ -159,8 +159,9 @@ public class CharacterData
             return;
 
         GearPassiveEffects.Remove(gearPassiveId);
-        // This removes the shared effect even if another source still holds the same effectId.
-        RemovePassiveEffect(effectId);
+        // The shared effect is kept while another source still holds the same effectId.
+        if (!GearPassiveEffects.ContainsValue(effectId) && (MindTreePassiveEffects == null || !MindTreePassiveEffects.ContainsValue(effectId)))
+            RemovePassiveEffect(effectId);
     }
 
     public void RemoveMindTreePassiveEffect(string id, string effectId)
