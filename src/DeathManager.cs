@@ -400,7 +400,7 @@ public class DeathManager : ICallbackSubject, ISubject
         // If the actor was involved in combat, remove it from combat
         _tbeManager.RemoveFromTurnBasedCombat(entity.EID);
 
-        if (entity.Interaction.HasInteraction && (entity.Interaction.TriggerConditions & InteractionTriggerConditions.death) != 0)
+        if (entity.Interaction != null && entity.Interaction.HasInteraction && (entity.Interaction.TriggerConditions & InteractionTriggerConditions.death) != 0)
         {
             // Delay will give time for the player to breathe after an encounter ends
             yield return new WaitForSeconds(DEATH_CAST_DELAY);
