@@ -144,9 +144,8 @@ public class DeathPanel : MonoBehaviour, ICallbackSubject
 			{
 				if (item == null)
 				{
-					// A null entry ends Display early, before the animator trigger, so the panel
-					// is never shown although the lock is already held.
-					return;
+					// A null entry is an empty slot and is skipped.
+					continue;
 				}
 
 				ankhCount += item.Count;
@@ -198,7 +197,7 @@ public class DeathPanel : MonoBehaviour, ICallbackSubject
 			// same ankh type.
 			SimpleItemizable ankhType = _ankhTypes[i];
 			int count = 0;
-			SimpleItem ankhFromPlayerState = playerAnkhs.Find(x => x.ItemId == ankhType.Id);
+			SimpleItem ankhFromPlayerState = playerAnkhs.Find(x => x != null && x.ItemId == ankhType.Id);
 			if (ankhFromPlayerState != null)
 			{
 				count += ankhFromPlayerState.Count;
