@@ -1183,8 +1183,8 @@ public partial class DescriptionParser : MonoBehaviour
         {
             Effect effect = skill.Effects[i];
 
-            // showAffix is true, so ParseEffect already appends this effect's affix text.
-            desc += "    - " + ParseEffect(effect, showAffix: true);
+            // showAffix is false, so this effect's affix text is appended below.
+            desc += "    - " + ParseEffect(effect, showAffix: false);
            if (effect.EffectApplicationAttributes.effectAttributes != null && effect.EffectApplicationAttributes.effectAttributes.Keys.Count > 0)
            {
                desc += NEWLINE;
