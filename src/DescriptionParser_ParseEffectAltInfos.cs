@@ -226,7 +226,7 @@ public partial class DescriptionParser
                 break;
 
             case "Healing down":
-                AppendAffixRollRange(1, "Healing multiplier", "DebuffMultiplier", true, false, 1f, true);
+                AppendAffixRollRange(1, "Healing multiplier", "DebuffMultiplier", true, false, 1f, false);
                 break;
 
             case "Blood burst":
