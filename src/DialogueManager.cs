@@ -233,8 +233,11 @@ public class DialogueManager : MonoBehaviour, ICallbackSubject
 
     dialogueActive = true;
 
-    // Overwritten without releasing the previous value; a held lock is only released in
-    // ResetParameters.
+    // A lock still held by the cancelled dialogue is released before the id is overwritten.
+    if (_lockId != -1)
+    {
+      GameFlowManager.Instance.ReleaseLockLevel(_lockId);
+    }
     _lockId = -1;
     if (lockInput)
     {
