@@ -54,8 +54,8 @@ public class DialogueScriptableObject : ScriptableObject
 			for (int i = 0; i < tempData.dialogueLines.Count; i++)
 			{
 				// Keys are dialogue_<key>_<line index>; newlines become a literal \n so each entry
-				// stays on one CSV row. Quotes inside text are not escaped.
-				csvString += "dialogue_" + key + "_" + i + ",0,\"" + tempData.dialogueLines[i].enhancedText.text.Replace("\n", "\\n") + "\"\n";
+				// stays on one CSV row. Quotes inside text are doubled.
+				csvString += "dialogue_" + key + "_" + i + ",0,\"" + tempData.dialogueLines[i].enhancedText.text.Replace("\n", "\\n").Replace("\"", "\"\"") + "\"\n";
 
 				// allSpeakers spans all dialogues, so a speaker row appears only at its first use;
 				// unknown speakers get no row.
