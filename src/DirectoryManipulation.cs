@@ -8,7 +8,7 @@ public class DirectoryManipulation
     {
         // The whole destination tree is deleted before copying, including files absent from the
         // source.
-        if (overridesExisting)
+        if (overridesExisting && Directory.Exists(sourceDirName))
         {
             DirectoryInfo directoryToDestroy = new DirectoryInfo(destDirName);
             if (directoryToDestroy.Exists)
@@ -18,8 +18,8 @@ public class DirectoryManipulation
         //  Get the subdirectories for the specified directory.
         DirectoryInfo dir = new DirectoryInfo(sourceDirName);
 
-        // This check runs after the delete, so a missing source still leaves the destination
-        // removed.
+        // This check runs after the delete, which is skipped when the source is missing, so the
+        // destination is kept.
         if (!dir.Exists)
             throw new DirectoryNotFoundException("Source directory does not exist or could not be found: " + sourceDirName);
 
