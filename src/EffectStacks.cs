@@ -100,7 +100,7 @@ public class EffectStacks
     {
         return new EffectStacks
         {
-            _stackValues = this._stackValues.ToList(),
+            _stackValues = this._stackValues?.ToList(),
             CurrentTotalValue = this.CurrentTotalValue
         };
     }
