@@ -96,6 +96,14 @@ public class EirisSkinDisplay : MonoBehaviour
                 return;
             }
 
+            if (loadedAssetInMemory.Status != AsyncOperationStatus.Succeeded)
+            {
+                _eirisSpawnedPrefab = null;
+                Addressables.Release(loadedAssetInMemory);
+                loaded = true;
+                return;
+            }
+
             _eirisSpawnedPrefab = Instantiate(loadedAssetInMemory.Result, _eirisSpawnPoint.position, Quaternion.Euler(0f, 0f, 0f), _eirisSpawnPoint);
             // Kept inactive until the fade-in properties are ready, so it never appears for a
             // frame at full opacity.
@@ -127,6 +135,14 @@ public class EirisSkinDisplay : MonoBehaviour
 
         if(_eirisSpawnPoint == null)
         {
+            yield break;
+        }
+
+        if (_eirisSpawnedPrefab == null)
+        {
+            _changeInProgress = false;
+            if (_skinQueue.Count > 0)
+                Singleton<CoroutineManager>.Instance.CallCoroutine(SetSkinRoutine(_skinQueue.Dequeue()));
             yield break;
         }
 

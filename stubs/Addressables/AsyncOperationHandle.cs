@@ -1,9 +1,16 @@
-// Stand-in for Unity's ResourceManagement package (UnityEngine.ResourceManagement): AsyncOperationHandle<T> over an operation that the Addressables stand-in finishes on the engine stand-in's frame loop, and SceneInstance.
+// Stand-in for Unity's ResourceManagement package (UnityEngine.ResourceManagement): AsyncOperationHandle<T> (with its status) over an operation that the Addressables stand-in finishes on the engine stand-in's frame loop, and SceneInstance.
 using System;
 using UnityEngine.SceneManagement;
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
+    public enum AsyncOperationStatus
+    {
+        None,
+        Succeeded,
+        Failed
+    }
+
     public struct AsyncOperationHandle<TObject>
     {
         internal sealed class Operation
@@ -45,6 +52,9 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 
         public bool IsDone => operation != null && operation.isDone;
         public TObject Result => operation != null ? operation.result : default;
+        // A finished load that found nothing has failed.
+        public AsyncOperationStatus Status => !IsDone ? AsyncOperationStatus.None
+            : operation.result != null ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.Failed;
 
         // A handler added once the operation is done is called at once.
         public event Action<AsyncOperationHandle<TObject>> Completed
