@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
 using UnityEngine;
 
-[SerializeField]
+[System.Serializable]
 public class EnhancedText
 {
     public string text;
