@@ -334,8 +334,8 @@ public class EntityAttributeInterpreter
         var manhattanDist = GridUtility.GetManhattanDistance(param.caster.Position, targetPosition);
 
         // hit dmg is 1
-        if (hitDmgIs1) return 0;
-        if (meleeDmgIs1 && manhattanDist == 1) return 0;
+        if (hitDmgIs1) return 1;
+        if (meleeDmgIs1 && manhattanDist == 1) return 1;
         // Halving applies only beyond one tile, so at distance 0 the damage is left unchanged.
         if (shootingDmgHalved && manhattanDist > 1) return damage * 0.5f;
 
@@ -751,11 +751,11 @@ public class EntityAttributeInterpreter
             // exactly 1 gives 0 on both branches.
             if (baseVal > 1)
             {
-                value += (1f + (baseVal - 1f) * (1f + powerIncrease * 0.01f)) - baseVal;
+                value += (1f + (baseVal - 1f) * (1f + powerIncrease)) - baseVal;
             }
             else
             {
-                value += (1f - (1f - baseVal) * (1f + powerIncrease * 0.01f)) - baseVal;
+                value += (1f - (1f - baseVal) * (1f + powerIncrease)) - baseVal;
             }
         }
 
@@ -874,11 +874,11 @@ public class EntityAttributeInterpreter
 
             if (baseVal > 1)
             {
-                value += (1f + (baseVal - 1f) * (1f + (morePowerPerEntityAffected * 0.01f) * numOfTargetedFriendlies)) - baseVal;
+                value += (1f + (baseVal - 1f) * (1f + morePowerPerEntityAffected * numOfTargetedFriendlies)) - baseVal;
             }
             else
             {
-                value += (1f - (1f - baseVal) * (1f + (morePowerPerEntityAffected * 0.01f) * numOfTargetedFriendlies)) - baseVal;
+                value += (1f - (1f - baseVal) * (1f + morePowerPerEntityAffected * numOfTargetedFriendlies)) - baseVal;
             }
         }
 
