@@ -412,10 +412,11 @@ public class EntitySpawner : ICallbackSubject
             // The entity counts as spawned only after its feedback and intro have finished.
             entity.StatusComponent.SetIsSpawnInProgress(false);
 
-            // outOfCombatMimic is never reset, so once set, every later entity in the list also
+            // outOfCombatMimic is reset once used, so only the entity that started combat
             // unpauses and advances the turn.
             if (outOfCombatMimic)
             {
+                outOfCombatMimic = false;
                 _tbeManager.SetPaused(false);
                 _tbeManager.ProceedToNextTurn();
             }
