@@ -695,9 +695,9 @@ public class EntityStatusComponent : ICallbackSubject
         }
         else if (isTurnStart)
         {
-            // At turn start the on-death power multiplier goes to 0. Any code that reads it later
-            // in the turn sees 0 unless something sets it again.
-            OnDeathEffectPowerMult = 0f;
+            // At turn start the on-death power multiplier resets to 1. Any code that reads it later
+            // in the turn sees 1 unless something sets it again.
+            OnDeathEffectPowerMult = 1f;
         }
         CallbackNotify(AudioVisualEventOrchestrator.EFFECT_TURN_DECREASED, _entity, null);
     }
