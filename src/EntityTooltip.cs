@@ -391,7 +391,7 @@ public class EntityTooltip : TooltipBase<TranspositionEntity> {
             // entity do not remain.
             for (int i = 0; i < _entityTooltipAbilities.Count; i++) {
                 if (i < skillToDisplayIndex) {
-                    if (_displayDetails) { 
+                    if (_displayDetails && !entity.StatusComponent.ScrambledValue) { 
                         _entityTooltipAbilities[i].DisplayDetails();
                     }
                     else {
@@ -473,7 +473,7 @@ public class EntityTooltip : TooltipBase<TranspositionEntity> {
 
                     // Timed effects show their remaining turns, and passives show "Passive".
                     _entityTooltipEffects[i].Display(effect, name, effect.Duration != -1 ? effect.Duration + " turn(s)" : "Passive", _iconsSo.GetEffectIcon(effect.MethodName), true);
-                    if (_displayDetails) {
+                    if (_displayDetails && !entity.StatusComponent.ScrambledValue) {
                         _entityTooltipEffects[i].DisplayDetails(_descriptionParser.ParsePersistentEffect(effect, _displayedEntity));
                     }
                     else {
