@@ -25,8 +25,8 @@ public class ErrorWidget : MonoBehaviour
     {
         // Components are looked up among children of the widget object, so they are found even
         // while it starts inactive.
-        _tm = _widgetGo.GetComponentInChildren<TextMeshProUGUI>();
-        _textAnimator = _widgetGo.GetComponentInChildren<Febucci.UI.TextAnimatorPlayer>();
+        _tm = _widgetGo.GetComponentInChildren<TextMeshProUGUI>(true);
+        _textAnimator = _widgetGo.GetComponentInChildren<Febucci.UI.TextAnimatorPlayer>(true);
         _audioManager = FindObjectOfType<AudioManager>(true);
         // Auto-hide only starts once the typewriter finishes, so the hide delay counts from full
         // text display, not from the call.
