@@ -671,6 +671,11 @@ public class FTUETooltip : MonoBehaviour
 		else
 		{
 			_nextPageButtonTm.text = Singleton<LocUtility>.Instance.GetLocStringText(NEXT_BUTTON);
+			if (_pageIndexNextGlowTween.IsActive())
+			{
+				_pageIndexNextGlowTween.Kill();
+			}
+
 			_pageIndexNextGlowTween = _pageIndexNextGlow
 				.DOFade(1f, 1f)
 				.SetLoops(-1, LoopType.Yoyo)
