@@ -62,6 +62,6 @@ public class FormPreviewObjectPool : ObjectPool<RtAndImg>
     /// Returns an object to the pool.
     /// </summary>
     public void ReleaseObject(RtAndImg instance)
-        => ReleaseInstanceInternal(instance);
+        => ReleaseInstance(instance);
     #endregion
 }
