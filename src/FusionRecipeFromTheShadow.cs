@@ -82,7 +82,10 @@ public class FusionRecipeFromTheShadow : IFusionRecipe
             }
 
             // Randomly choose dmg type
-            ((SynapseItem)newSynapseItem[0].GetData()).StoredData.AffixData.Find(x => x.affixId == "DamageType").affixModifiers[0].chosenValue = possibleOptions[UnityEngine.Random.Range(0, possibleOptions.Count)];
+            if (possibleOptions.Count > 0)
+            {
+                ((SynapseItem)newSynapseItem[0].GetData()).StoredData.AffixData.Find(x => x.affixId == "DamageType").affixModifiers[0].chosenValue = possibleOptions[UnityEngine.Random.Range(0, possibleOptions.Count)];
+            }
         }
 
         return newSynapseItem[0];
@@ -114,7 +117,10 @@ public class FusionRecipeFromTheShadow : IFusionRecipe
             }
 
             // Randomly choose dmg type
-            ((SynapseItem)newSynapseItem[0].GetData()).StoredData.AffixData.Find(x => x.affixId == "DamageType").affixModifiers[0].chosenValue = possibleOptions[UnityEngine.Random.Range(0, possibleOptions.Count)];
+            if (possibleOptions.Count > 0)
+            {
+                ((SynapseItem)newSynapseItem[0].GetData()).StoredData.AffixData.Find(x => x.affixId == "DamageType").affixModifiers[0].chosenValue = possibleOptions[UnityEngine.Random.Range(0, possibleOptions.Count)];
+            }
         }
 
         return newSynapseItem[0];
