@@ -61,7 +61,12 @@ public class FusionRecipePurify : IFusionRecipe
 
         bool hasNonEngravedAffix = false;
 
-        // Unlike the other recipes, a null affix list is not checked before this loop.
+        // Like the other recipes, a null affix list is checked before this loop.
+        if (synapses[0].StoredData.AffixData == null)
+        {
+            return false;
+        }
+
         foreach (AffixData affix in synapses[0].StoredData.AffixData)
         {
             if (!affix.engraved && affix.displaysInTooltip)
