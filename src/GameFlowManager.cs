@@ -17,13 +17,14 @@ public class GameFlowManager : Singleton<GameFlowManager>, ICallbackSubject
 
 	public float TranspositionTimeFlowMultiplier { get; private set; } = 1;
 	public float TimeFlowMultiplier { get; private set; } = DEFAULT_TIMESCALE;
+	private float timersFlowMultiplier = DEFAULT_TIMESCALE;
 	public const float DEFAULT_TIMESCALE = 1;
 	protected GameFlowManager()
 	{
 	}
 
 	/// Custom Time.deltatime that take flow multiplier into account
-	public float DeltaTime { get { return Time.deltaTime * TimeFlowMultiplier; } }
+	public float DeltaTime { get { return Time.deltaTime; } }
 
 	#region Input Lock Management
 	/// This class manages input locks. 
@@ -98,7 +99,7 @@ public class GameFlowManager : Singleton<GameFlowManager>, ICallbackSubject
 		// Removing inside the loop, so the index steps back to avoid skipping the next timer.
 		for (int i = 0; i < gameTimers.Count; i++)
 		{
-			gameTimers[i].Update(DeltaTime);
+			gameTimers[i].Update(DeltaTime / TimeFlowMultiplier);
 			if (gameTimers[i].IsDone)
 			{
 				gameTimers.RemoveAt(i);
@@ -157,8 +158,9 @@ public class GameFlowManager : Singleton<GameFlowManager>, ICallbackSubject
 		{
 			foreach (GameTimer timer in gameTimers)
 			{
-				timer.TimeScale(flowMultiplier);
+				timer.TimeScale(flowMultiplier / timersFlowMultiplier);
 			}
+			timersFlowMultiplier = flowMultiplier;
 		}
 
 		_debugPanel.TextUpdateCurrentTimescale();
