@@ -157,6 +157,7 @@ public class GameState : DontDestroyOnLoad<GameState>
         progressionState = new ProgressionState();
         transpositionData = new TranspositionData();
         areaMap = null;
+        SaveStateValidatorResult = null;
         
         if (!Application.isEditor)
         {
@@ -267,9 +268,11 @@ public class GameState : DontDestroyOnLoad<GameState>
             }
             catch (Exception e)
             {
-                // A failure here is only logged, and loading goes on with whatever deserialized
-                // before the exception.
+                // A failure here is logged and loading stops before the state is marked
+                // initialized, so the slot files are not overwritten.
                 WLog.LogError($"Failure to deserialize character state or hub state:\n{e?.Message}: {e?.StackTrace}; {e?.InnerException}", WLog.LogLevel.fundamental);
+                isInitialized = false;
+                yield break;
             }
         }
         else
