@@ -29,6 +29,12 @@ public class GameStateChangePopup: MonoBehaviour
         // exactly this lock.
         _lockId = GameFlowManager.Instance.SetLockLevel(InputLockLevel.HARD_LOCKED);
 
+        foreach (Transform child in _textTemplate.transform.parent)
+        {
+            if (child != _textTemplate.transform)
+                Destroy(child.gameObject);
+        }
+
         if(characterStateValidatorResultInfo.ItemPersistenceResult.RemovedSynapse.Count > 0)
         {
             // Every line is a clone of the template under the template's own parent, so the
