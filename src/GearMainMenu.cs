@@ -38,13 +38,10 @@ public class GearMainMenu : Menu, ICallbackSubject {
 	public override void Display() {
 		_menuObject.SetActive(true);
 
-		// The remembered tab is opened first, then the index is reset, so the next Display opens
-		// the loadout tab.
+		// The remembered tab is selected and opened; Hide resets the index, so the next Display
+		// opens the loadout tab.
+		ClickSubMenuTab(_currentSubMenu);
 		SwitchSubMenu(_currentSubMenu);
-
-		if (_currentSubMenu != 0) {
-			_currentSubMenu = 0;
-		}
 	}
 
 	/// <summary>
@@ -57,6 +54,10 @@ public class GearMainMenu : Menu, ICallbackSubject {
 			_gearSubMenu.Hide();
 		} else if (_currentSubMenu == 1) {
 			_gearAlterationSubMenu.Hide();
+		}
+
+		if (_currentSubMenu != 0) {
+			_currentSubMenu = 0;
 		}
 
 		_menuObject.SetActive(false);
