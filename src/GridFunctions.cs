@@ -127,8 +127,8 @@ public class GridFunctions : TileReader
 
         // currentRange has already been stepped past the last tried range here. When the loop runs
         // out, it is one beyond limitRange going up, or equal to limitRange going down, so the
-        // exact-equality test only catches some cases.
-        if (currentRange == limitRange && isBestPathFound == false)
+        // test relies on isBestPathFound alone.
+        if (isBestPathFound == false)
         {
             WLog.Log("ReturnBestFollowPathDestination() - Limit range found", WLog.LogLevel.fundamental);
             return Position2D.invalid;
@@ -619,7 +619,7 @@ public class GridFunctions : TileReader
     public Position2D ReturnEmptyTileClosestToPos(Position2D targetPos, bool ignoreObstucted = false, List<Position2D> excludedPositions = null)
     {
 
-        if ((this.gridManager.IsTileFree(targetPos) || (ignoreObstucted && this.gridManager.IsTileTraversable(targetPos))))
+        if ((this.gridManager.IsTileFree(targetPos) || (ignoreObstucted && this.gridManager.IsTileTraversable(targetPos))) && (excludedPositions == null || !excludedPositions.Contains(targetPos)))
         {
             return targetPos;
         }
@@ -709,11 +709,12 @@ public class GridFunctions : TileReader
                     }
                 }
 
-                // Flood-fills outward over walkable tiles from the random seed until it finds a
-                // tile that qualifies or the region is used up.
+                // Flood-fills outward over walkable tiles, without tile effects when those are
+                // avoided, from the random seed until it finds a tile that qualifies or the region
+                // is used up.
                 foreach (Position2D adjacent in adjacentTiles)
                 {
-                    if (!visitedPositions.Contains(adjacent) && GetTile(adjacent).IsWalkable())
+                    if (!visitedPositions.Contains(adjacent) && GetTile(adjacent).IsWalkable() && (!avoidTileEffects || GetTile(adjacent).AppliedEffects == null || GetTile(adjacent).AppliedEffects.Count == 0))
                     {
                         openPositions.Enqueue(adjacent);
                     }
@@ -739,12 +740,13 @@ public class GridFunctions : TileReader
     /// <returns></returns>
     public List<Position2D> ReturnFullLineOfSight(Position2D from, bool hasLoS = true, int range = -1)
     {
-        // -1 means unlimited, and is treated as 99 rings.
+        // -1 means unlimited, and is treated as 99 rings; past ring 30, the cap of
+        // ReturnTilesInRange, no ring is scanned.
         if (range == -1) range = 99;
 
         List<Position2D> listPositions = new List<Position2D>();
 
-        for (int r = 1; r <= range; r++)
+        for (int r = 1; r <= range && r <= 30; r++)
         {
             List<Position2D> nextBatchCandidates = ReturnTilesInRange(from, r, false, 1, false).Where(x => HasClearLineOfSight(from, x) == hasLoS).ToList();
             
