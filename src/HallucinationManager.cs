@@ -9,6 +9,7 @@ public class HallucinationManager : MonoBehaviour
     public void FadeInHallucination(float duration)
     {
         // Resetting alpha makes every fade-in start from fully transparent.
+        _hallucinationCg.DOKill();
         _hallucinationCg.alpha = 0;
         _hallucinationCg.gameObject.SetActive(true);
         _hallucinationCg.DOFade(1, duration);
