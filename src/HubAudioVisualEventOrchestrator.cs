@@ -83,6 +83,7 @@ public class HubAudioVisualEventOrchestrator : ICallbackObserver
                 // again from a fresh sound object.
                 previousMusicId = _musicSoundObject?.id;
                 _audioManager.ReleaseSoundObject(_musicSoundObject, .5f);
+                _musicSoundObject = null;
             }
             thoughtMusicObject = _audioManager.PlaySound(AudioManager.SFXType.music, "Thought music");
         }
@@ -99,7 +100,7 @@ public class HubAudioVisualEventOrchestrator : ICallbackObserver
                 _audioManager.ReleaseSoundObject(thoughtMusicObject, .5f);
                 // An empty id means no music was playing before the thought, so nothing is
                 // resumed.
-                if (!string.IsNullOrEmpty(previousMusicId)) _audioManager.PlaySound(AudioManager.SFXType.music, previousMusicId, 1f);
+                if (!string.IsNullOrEmpty(previousMusicId)) _musicSoundObject = _audioManager.PlaySound(AudioManager.SFXType.music, previousMusicId, 1f);
             }
         });
         _audioManager.PlaySound(AudioManager.SFXType.menuSFX, "Enter thought");
