@@ -53,8 +53,8 @@ public class InputRebidingItem : MonoBehaviour {
     public void RebindInput() {
         var action = _playerInput.actions.FindAction(_inputId);
         if (action == null) return;
-        // The action is disabled before the interactive rebind and re-enabled only in
-        // RebindComplete. After a cancel it stays disabled.
+        // The action is disabled before the interactive rebind and re-enabled in
+        // RebindComplete or RebindCanceled.
         action.Disable();
         _pressKeyPanel.SetActive(true);
 
@@ -82,9 +82,9 @@ public class InputRebidingItem : MonoBehaviour {
     }
 
     /// <summary>
-    /// Only hides the prompt. The action is not re-enabled here, and the display is not refreshed.
+    /// Hides the prompt and re-enables the action; the display is not refreshed.
     /// </summary>
-    public void RebindCanceled() { _pressKeyPanel.SetActive(false); }
+    public void RebindCanceled() { _pressKeyPanel.SetActive(false); _playerInput.actions.FindAction(_inputId)?.Enable(); }
 
     public void RebindComplete() {
         _pressKeyPanel.SetActive(false);

@@ -64,6 +64,23 @@ public class ProgressionAndSettingsTests : IDisposable
 		Assert.Equal(0.4f, MasterBusVolume(), 5);
 	}
 
+	// A rebind cancelled with Escape: the action keeps its key and still follows it.
+	[Fact]
+	public void ARebindCancelledWithEscapeLeavesTheActionWorking()
+	{
+		_start.ToMainMenu().SettingsButton();
+		SettingsMenu settingsMenu = UnityEngine.Object.FindObjectOfType<SettingsMenu>();
+		InputRebidingItem endTurn = Array.Find(RunPlayer.Field<InputRebidingItem[]>(settingsMenu, "_inputRebidingItems"), x => RunPlayer.Field<string>(x, "_inputId") == "End turn");
+		endTurn.RebindInput();
+		RunPlayer.Press("Pause");
+
+		var e = (UnityEngine.InputSystem.Controls.ButtonControl)UnityEngine.InputSystem.Keyboard.current["e"];
+		e.Press();
+		EngineLoop.Step();
+		Assert.True(UnityEngine.InputSystem.InputSystem.actions.FindAction("End turn").IsPressed());
+		e.Release();
+	}
+
 	// The brightness volume's weight, which the settings' brightness sets.
 	private static float Brightness() => RunPlayer.Field<UnityEngine.Rendering.Volume>(UnityEngine.Object.FindObjectOfType<PostProcessManager>(), "_brightnessPostProcess").weight;
 
