@@ -403,9 +403,9 @@ public class InsightGaugeWidget : MonoBehaviour
         _currentInsightTm.text = insight.ToString();
         _currentInsightVictoryMenuTm.text = insight.ToString();
 
-        // The float per-insight value is truncated before multiplying, while the displayed text
-        // below uses the untruncated product, so the two can differ.
-        CurrentKnowledgeShards = (int)_tierInformation.knowledgeShardsPerInsight * insight;
+        // The product is truncated to a whole shard count, while the displayed text below uses the
+        // untruncated product.
+        CurrentKnowledgeShards = (int)(_tierInformation.knowledgeShardsPerInsight * insight);
 
         // Base 2% plus per-insight points. Example: 1.5 per insight at 4 insight gives 0.02 + 0.06
         // = 0.08, shown as 8.
