@@ -174,14 +174,22 @@ public class InspectEntityWidget : MonoBehaviour
                     GetPlayerEntity().TryGetAttribute("Awareness gain mult").CurrentValue * .01f);
             _entityAwarenessText.text = displayAwareness.ToString() + "%";
 
-            // XP and awareness are only shown for team 1; they are also only refreshed inside the
-            // controlled branch, so an uncontrolled entity keeps whatever visibility and text the
-            // previous call left.
+            // XP and awareness are only shown for team 1; for an uncontrolled entity they are
+            // hidden and the resistances cleared in the branch below.
             bool isPlayer = entity.Team == 1;
             _entityXPText.gameObject.SetActive(isPlayer);
             _entityAwarenessText.gameObject.SetActive(isPlayer);
             _xpIcon.gameObject.SetActive(isPlayer);
             _awarenessIcon.gameObject.SetActive(isPlayer);
+        }
+        else
+        {
+            _entityHitResistanceText.text = _entityAfflictionResistanceText.text = _entityPainResistanceText.text = string.Empty;
+            _entityFearResistanceText.text = _entityGriefResistanceText.text = _entityPureResistanceText.text = string.Empty;
+            _entityXPText.gameObject.SetActive(false);
+            _entityAwarenessText.gameObject.SetActive(false);
+            _xpIcon.gameObject.SetActive(false);
+            _awarenessIcon.gameObject.SetActive(false);
         }
 
         // TRANSPOSER LOG TIPS
