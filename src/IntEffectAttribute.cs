@@ -88,9 +88,8 @@ public class IntEffectAttribute: IEffectAttribute
       if (Sources.ContainsKey(sourceName))
       {
          var stackedEffect = Sources[sourceName];
-         // Asking for more stacks than exist removes the whole source. Asking for exactly the
-         // count leaves an empty source in place.
-         if (count > stackedEffect.GetStackCount())
+         // Asking for as many stacks as exist, or more, removes the whole source.
+         if (count >= stackedEffect.GetStackCount())
             RemoveSource(sourceName, calculationMethod);
          else 
             stackedEffect.RemoveLastXStacks(count);
@@ -131,7 +130,7 @@ public class IntEffectAttribute: IEffectAttribute
             break;
 
          case CalculationMethod.LOWEST_VALUE:
-            // With no sources this leaves Value at long.MaxValue, not 0, so HasValue stays true.
+            // With no sources Value is 0.
             long lowestValue = long.MaxValue;
             foreach (var source in Sources.Values)
             {
@@ -139,7 +138,7 @@ public class IntEffectAttribute: IEffectAttribute
                   lowestValue = source.CurrentTotalValue;
             }
 
-            Value = lowestValue;
+            Value = Sources.Count == 0 ? 0 : lowestValue;
             break;
 
          case CalculationMethod.ADD:
