@@ -115,7 +115,10 @@ public class InteractionInterpreter : ISubject, ICallbackSubject
         // current room is looked up by EID and triggered too, keeping both trigger counts in step.
         TranspositionEntity normalEntity = _mapManager.GetCurrentRoom().GetEntities().Find(x => x.EID == interaction.ReferenceEntity.EID);
 
-        normalEntity?.Interaction.TriggerInteraction();
+        if (normalEntity != null && !ReferenceEquals(normalEntity.Interaction, interaction))
+        {
+            normalEntity.Interaction.TriggerInteraction();
+        }
 
         // Effects
         if (interaction.Effects?.Count > 0)
