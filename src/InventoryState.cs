@@ -119,18 +119,21 @@ public class InventoryState<T> where T : IItem, new()
   }
 
   /// <summary>
-  /// Duplicate ids in the list are merged into the first entry's Count, but the duplicate stays in
-  /// the list, so the counts differ afterward and AddItem rebuilds again.
+  /// Duplicate ids in the list are merged into the first entry's Count and removed from the list,
+  /// so the list and the dictionary hold the same entries afterward.
   /// </summary>
   public void UpdateItemDictionary()
   {
     ItemsPerItemId = new Dictionary<string, T>();
-    foreach (var item in ItemList)
+    for (int i = 0; i < ItemList.Count; i++)
     {
+      var item = ItemList[i];
       if (ItemsPerItemId.ContainsKey(item.ItemId))
       {
         WLog.LogWarning("InventoryState:UpdateItemDictionary() - ItemList had a duplicate for item id " + item.ItemId + ", merging it", WLog.LogLevel.fundamental);
         ItemsPerItemId[item.ItemId].Count += item.Count;
+        ItemList.RemoveAt(i);
+        i--;
       }
       else
       {
