@@ -3,7 +3,7 @@ using System;
 
 /// <summary>
 /// With CanWrite false the serializer writes values itself and never calls WriteJson. Integers
-/// become Int32; Convert.ToInt32 throws OverflowException outside that range.
+/// become Int32 unless the target is Int64; Convert.ToInt32 throws OverflowException outside that range.
 /// </summary>
 public class JsonInt32Converter : JsonConverter
 {
@@ -21,6 +21,10 @@ public class JsonInt32Converter : JsonConverter
     {
         if (reader.TokenType == JsonToken.Integer)
         {
+            if (objectType == typeof(Int64))
+            {
+                return Convert.ToInt64(reader.Value);
+            }
             return Convert.ToInt32(reader.Value);
         }
 
