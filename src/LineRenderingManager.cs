@@ -115,6 +115,8 @@ public class LineRenderingManager : MonoBehaviour
             lr.SetPositions(path);
         }
 
+        lrWrapper.lineRendererMove.enabled = true;
+
         // Ids only ever grow and are never reused, so an id kept after HideLine can't reach a line
         // that has since been reused.
         _currentId++;
@@ -185,6 +187,7 @@ public class LineRenderingManager : MonoBehaviour
 
         // Base parameters are applied after the positions here. DisplayPath applies them before.
         SetupLineRendererBaseParameters(lr, widthCurve, color, gradient, textureMode, matOverride, sortingOrder, sortingLayerOverride);
+        lrWrapper.lineRendererMove.enabled = true;
 
         _currentId++;
         _activeLineRenderers.Add(_currentId, lrWrapper);
