@@ -51,15 +51,17 @@ public class LocUtility : Mitevel.Patterns.Singleton<LocUtility>
     #region Local Methods
 
     /// <summary>
-    /// French puts the subject first and the adjective after it. Unlike the English builder, this
-    /// throws when the adjective text is empty, since First() needs a character, and the subject is
-    /// used as stored rather than looked up.
+    /// French puts the subject first and the adjective after it. Like the English builder, an empty
+    /// adjective text is left as is, and the subject is looked up in the table.
     /// </summary>
     private string GeneratePatientNameFR(Patient patient)
     {
         string adjective = GetLocStringText(patient.GenNameAdjective);
-        adjective = adjective.First().ToString().ToUpper() + adjective.Substring(1);
-        return patient.GenNameSubject + " " + adjective;
+        if (!string.IsNullOrEmpty(adjective))
+        {
+            adjective = adjective.First().ToString().ToUpper() + adjective.Substring(1);
+        }
+        return GetLocStringText(patient.GenNameSubject) + " " + adjective;
     }
 
     private string GeneratePatientName(Patient patient)
@@ -121,6 +123,14 @@ public class LocUtility : Mitevel.Patterns.Singleton<LocUtility>
         }
         else
         {
+            var existing = locString.Arguments?.OfType<Dictionary<string, T>>().FirstOrDefault(d => d.ContainsKey(variableName));
+            if (existing != null)
+            {
+                existing[variableName] = value;
+                locString.RefreshString();
+                return;
+            }
+
             // Otherwise the value is passed as a named argument dictionary appended to the
             // arguments list.
             var arg = new Dictionary<string, T>() { { variableName, value } };
