@@ -447,9 +447,9 @@ public class MapManager : ICallbackSubject, IObserver, ISubject
 
         List<TranspositionEntity> newRoomEntities = new List<TranspositionEntity>();
 
-        // GetEntities may return the room's own list, in which case memories are appended to it
-        // directly.
-        List<TranspositionEntity> entities = newRoom.GetEntities();
+        // A copy of the room's entity list is used, so memories are not appended to the room's own
+        // list.
+        List<TranspositionEntity> entities = new List<TranspositionEntity>(newRoom.GetEntities());
         if (newRoom.GetMemories() != null)
         {
             entities.AddRange(newRoom.GetMemories());
@@ -629,7 +629,7 @@ public class MapManager : ICallbackSubject, IObserver, ISubject
                 //safety net. If we don't find a valid location with the initial search distance scale it down a bit and search again
                 int initialSearchDistance = Random.Range(7, 15);
                 List<Position2D> tilesForBadThoughts = null;
-                while (tilesForBadThoughts == null || tilesForBadThoughts.Count < randomBadThoughts.Count)
+                while ((tilesForBadThoughts == null || tilesForBadThoughts.Count < randomBadThoughts.Count) && initialSearchDistance > 0)
                 {
                     tilesForBadThoughts = _gridFunctions.ReturnTilesInRange(playerEntity.Position, initialSearchDistance, false, 1, false, false, false, true, false, false, false, false, false);
                     initialSearchDistance--;
@@ -637,6 +637,10 @@ public class MapManager : ICallbackSubject, IObserver, ISubject
                 List<string> badThoughtIds = new List<string>();
                 for (int i = 0; i < randomBadThoughts.Count; i++)
                 {
+                    if (tilesForBadThoughts.Count == 0)
+                    {
+                        break;
+                    }
                     TranspositionEntity badThought = randomBadThoughts[i].Clone(true);
                     badThought.SetTeam(2);
                     Position2D tile = tilesForBadThoughts.GetRandom();
@@ -823,7 +827,7 @@ public class MapManager : ICallbackSubject, IObserver, ISubject
         {
             foreach (string effect in newRoom.RoomLastingEffects)
             {
-                if (!playerEntity.PassiveEffects.Contains(effect))
+                if (playerEntity.PassiveEffects == null || !playerEntity.PassiveEffects.Contains(effect))
                 {
                     Effect effectInstance = _gameDataDatabase.GetEffectInstance(effect);
                     effectInstance.SetIsPassive(true);
