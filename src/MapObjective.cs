@@ -25,9 +25,9 @@ public class MapObjective {
     /// the constructor.
     /// </summary>
     public string GetBaseDesc(bool localize = false) {
-        string desc = objectiveDesc;
+        string desc = objectiveDesc ?? "";
         // Strips the placeholders {0} through {9}, so "Kill {0} of {1}" becomes "Kill  of ".
-        // Indices of 10 and above are left in place, and a null objectiveDesc would throw here.
+        // Indices of 10 and above are left in place, and a null objectiveDesc gives an empty string.
         for (int i = 0; i < 10; i++) {
             desc = desc.Replace("{" + i + "}", "");
         }
