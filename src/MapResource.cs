@@ -120,7 +120,7 @@ public class AreaEventAction
 
     public AreaEventAction Clone()
     {
-        return new AreaEventAction(patientGenerationOverrideParams, shopGenerationOverrideParams);
+        return new AreaEventAction(patientGenerationOverrideParams?.Clone(), shopGenerationOverrideParams?.Clone());
     }
 
     [JsonConstructor]
@@ -212,6 +212,7 @@ public class PatientGenerationOverrideParams
     public PatientGenerationOverrideParams Clone()
     {
         PatientGenerationOverrideParams clone = new PatientGenerationOverrideParams();
+        clone.uniquePatientId = uniquePatientId;
         clone.replaceCount = replaceCount;
         clone.addCount = addCount;
         clone.forcedQuality = forcedQuality;
@@ -393,12 +394,12 @@ public class AreaLink
     /// </summary>
     public static bool operator ==(AreaLink a, AreaLink b)
     {
-        return a.targetArea == b.targetArea;
+        return ReferenceEquals(a, b) || (!ReferenceEquals(a, null) && !ReferenceEquals(b, null) && a.targetArea == b.targetArea);
     }
 
     public static bool operator !=(AreaLink a, AreaLink b)
     {
-        return a.targetArea != b.targetArea;
+        return !(a == b);
     }
     /// <summary>
     /// Equals and GetHashCode keep reference semantics, so collections that rely on them do not use
