@@ -157,6 +157,7 @@ namespace Mitevel.Transposition
         {
             SkillInventoryState newInventoryState = new SkillInventoryState();
             newInventoryState.SortMode = SortMode;
+            newInventoryState.skillsetId = skillsetId;
             foreach (SkillItem skill in ItemList)
             {
                 newInventoryState.ItemList.Add((SkillItem)skill.Clone());
