@@ -100,7 +100,7 @@ namespace Mitevel.Transposition
             {
                 WLog.LogWarning("SkillItem " + GetDataName() + "_" + ItemId + " cannot have a count of " + Count.ToString(), WLog.LogLevel.fundamental);
             }
-            Count = 1;
+            this.Count = 1;
             this.composingSynapseItemIds = composingSynapseItemIds;
             this.equippedSlot = equippedSlot;
             IsInvalid = isValid;
