@@ -584,7 +584,7 @@ public class NeuralFusionSubMenu : MonoBehaviour, ISubject
 
 		LayoutRebuilder.ForceRebuildLayoutImmediate(_affixSelectionPopup.transform as RectTransform);
 		// The popup is activated after 0.1 s, once the forced layout rebuilds have settled.
-		Utility.Invoke(this, () => _affixSelectionPopup.SetActive(true), 0.1f);
+		Utility.Invoke(this, () => { if (_fuseButton.transform.parent == _affixSelectionPopup.transform) _affixSelectionPopup.SetActive(true); }, 0.1f);
 	} 
 
 	/// <summary>
@@ -594,7 +594,7 @@ public class NeuralFusionSubMenu : MonoBehaviour, ISubject
 	{
 		// The early return makes a second hide call harmless and avoids reparenting the button
 		// twice.
-		if (!_affixSelectionPopup.activeInHierarchy) return;
+		if (!_affixSelectionPopup.activeInHierarchy && _fuseButton.transform.parent != _affixSelectionPopup.transform) return;
 		_fuseButton.transform.SetParent(_fuseButtonParent, true);
 		_fuseButton.transform.SetSiblingIndex(_fuseButtonChildIndex);
 		_header.SetHeaderLock(false);
@@ -853,6 +853,7 @@ public class NeuralFusionSubMenu : MonoBehaviour, ISubject
 		GenericItem previewItem = recipe.PreviewResult(_proceduralGenerationSO, GetListOfSlottedSynapseItems());
 
 		_repeatCountSlider.gameObject.SetActive(false);
+		_repeatCountSlider.SetValueWithoutNotify(1f);
 		if (_selectedRecipe.GetRecipeId() == "Transform" || _selectedRecipe.GetRecipeId() == "ReverseTransform")
 		{
 			// Integer division gives how many full batches the stock pays for. For example, 7

@@ -99,6 +99,46 @@ public class NeuralShapingTests : IDisposable
 		Assert.Equal(shards + 5, gameState.characterState.knowledgeShards);
 	}
 
+	// Another recipe chosen at once after Engrave: Engrave's affix selection, which opens a moment later, stays closed and the
+	// header unlocked. The synapse is an uncommon Strike I as a reward rolls it, one whose rolled modifier shows, for Engrave to list.
+	[Fact]
+	public void AnotherRecipeChosenRightAfterEngraveLeavesItsAffixSelectionClosed()
+	{
+		GameState gameState = HubFlow.FirstRunSkippedBackToTheHub(_start);
+		GameDataDatabase db = UnityEngine.Object.FindObjectOfType<GameDataDatabase>();
+		SynapseItem strike;
+		do
+			strike = (SynapseItem)db.proceduralGenerationSo.GenerateItemRewards(Tier.T0, 0, 1, GenericItem.eItemType.synapse, -1, 0, 0, null, null,
+				new System.Collections.Generic.List<ConstrainedItemGenerationParams> { new ConstrainedItemGenerationParams(GenericItem.eItemType.synapse, "Strike I") },
+				false, false, (int)Quality.UNCOMMON)[0].GetData();
+		while (!strike.StoredData.AffixData.Any(x => x.displaysInTooltip));
+		gameState.characterState.synapseInventory.AddItem(strike);
+		ForgeAndSkillMenu menu = OpenNeuralShaping();
+		menu.ClickSubMenuTab(2);
+		NeuralFusionSubMenu fusionMenu = UnityEngine.Object.FindObjectOfType<NeuralFusionSubMenu>(true);
+		SynapseInventoryUI inventory = menu.transform.Find("Synapse inventory").GetComponent<SynapseInventoryUI>();
+		inventory.SelectTab(SynapseType.EFFECT);
+		EngineLoop.RunFrames(10);
+		Assert.True(fusionMenu.FindAndUpdateFirstFreeSlot(inventory.GetDraggable(strike.ItemId)));
+		NeuralFusionRecipeItem engrave = Recipe("fusionRecipe_Engrave");
+		Assert.True(engrave.IsAvailable);
+
+		engrave.OnRecipeItemClicked();
+		Recipe("fusionRecipe_Recycle").OnRecipeItemClicked();
+		float clicked = Time.time;
+		Assert.True(EngineLoop.RunUntil(() => Time.time > clicked + 0.5f, 600));
+		Assert.False(RunPlayer.Field<GameObject>(fusionMenu, "_affixSelectionPopup").activeSelf);
+		Assert.False(UnityEngine.Object.FindObjectOfType<MenuHeader>().IsHeaderLocked);
+	}
+
+	// The fusion tab's recipe item of the recipe named by the key.
+	private static NeuralFusionRecipeItem Recipe(string nameKey)
+	{
+		string name = LocUtility.Instance.GetLocStringText(nameKey);
+		return Array.Find(UnityEngine.Object.FindObjectsOfType<NeuralFusionRecipeItem>(true),
+			x => Array.Exists(x.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true), t => t.text == name));
+	}
+
 	// A synapse's skill highlighted: once the mind tree's confirm has reforged the starting build from its synapses, the pointer over
 	// the Strike's effect synapse in the forge's inventory highlights the Strike among the forge's equipped skills, and leaving it
 	// takes the highlight off.
