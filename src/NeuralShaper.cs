@@ -82,7 +82,7 @@ public class NeuralShaper
             0.01f;
 
         // An attribute value of 100 means no change, so the affix is left as loaded.
-        if (powerReductionModifier != 1f)
+        if (affix != null && powerReductionModifier != 1f)
         {
             foreach (var tier in affix.affixTiers)
             {
@@ -376,11 +376,11 @@ public class NeuralShaper
                 // power mult", and delayed ones are further scaled by "Delayed summon power mult".
                 // Both attributes are percentages.
                 float summonPowerMult =
-                    formSynapse.SynapseTags.HasFlag(ItemAffix.SynapseTags.SummonImpulse) ? 1f : (actor
-                        .TryGetAttribute("Instant summon power mult").CurrentValue * 0.01f);
+                    formSynapse.SynapseTags.HasFlag(ItemAffix.SynapseTags.SummonImpulse) ? 1f : ((actor
+                        .TryGetAttribute("Instant summon power mult")?.CurrentValue ?? 100) * 0.01f);
                 
-                float delayedSummonPowerMult = delayedSummon ? (actor.TryGetAttribute("Delayed summon power mult")
-                    .CurrentValue * 0.01f) : 1f;
+                float delayedSummonPowerMult = delayedSummon ? ((actor.TryGetAttribute("Delayed summon power mult")
+                    ?.CurrentValue ?? 100) * 0.01f) : 1f;
 
                 foreach (var synapseTag in applicableSynapseTags)
                 {
