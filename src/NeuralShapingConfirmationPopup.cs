@@ -95,11 +95,14 @@ public class NeuralShapingConfirmationPopup : MonoBehaviour
     {
         _skillName.text = skillName;
         _parentGO.SetActive(true);
-        // An empty or null warning leaves the previous warning text on screen, so the label keeps
-        // whatever the last call with a warning set.
+        // An empty or null warning clears the warning text, so no earlier warning stays on screen.
         if (!string.IsNullOrEmpty(warning))
         {
             _warningText.text = warning;
+        }
+        else
+        {
+            _warningText.text = string.Empty;
         }
         // The header stays locked until Disable releases it, so each Display call needs a matching
         // Disable.
