@@ -596,7 +596,7 @@ public class NeuralShapingSubMenu : MonoBehaviour, ICallbackSubject, ISubject
                                 // This reads the damage type from the first affix that carries an
                                 // EffectChangeOnApplicationDamageType modifier. Find returns null
                                 // when no affix has one.
-                                switch ((DamageType) currentSynapse.Synapse.AffixData.Find(x => x.affixModifiers != null && x.affixModifiers.Find(y=>y.aMod != null && y.aMod.ModifierType == AffixModifier.AffixModifierType.EffectChangeOnApplicationDamageType) != null).affixModifiers.Find(x=>x.aMod.ModifierType == AffixModifier.AffixModifierType.EffectChangeOnApplicationDamageType).chosenValue)
+                                switch ((DamageType?) currentSynapse.Synapse.AffixData.Find(x => x.affixModifiers != null && x.affixModifiers.Find(y=>y.aMod != null && y.aMod.ModifierType == AffixModifier.AffixModifierType.EffectChangeOnApplicationDamageType) != null)?.affixModifiers.Find(x=>x.aMod.ModifierType == AffixModifier.AffixModifierType.EffectChangeOnApplicationDamageType).chosenValue)
                                 {
                                     case DamageType.pain:
                                         addDamageType = "Instant damage pain";
@@ -2363,6 +2363,10 @@ public class NeuralShapingSubMenu : MonoBehaviour, ICallbackSubject, ISubject
         {
             targetSlot = _efficiencySlot;
         }
+        if (targetSlot == null)
+        {
+            return false;
+        }
         UpdateSlot(targetSlot, newSynapseItemDraggable);
         return true;
     }
@@ -2391,7 +2395,7 @@ public class NeuralShapingSubMenu : MonoBehaviour, ICallbackSubject, ISubject
         }
         
         // If an effect is hovered outside any named slot, targetSlot stays null here.
-        targetSlot.SetProperHoverFeedback(true);
+        targetSlot?.SetProperHoverFeedback(true);
     }
 
     public void SetSynapseSearchField(SynapseItemDraggable synapseItemDraggable)
