@@ -25,11 +25,12 @@ public class ObjectiveNotification : MonoBehaviour
     [SerializeField] private Ease _easeOutType;
 
     private Queue<Objective> _queuedNotifs;
+    private bool _isShowing;
 
     public void NewObjective(Objective objective) {
-        // Nonzero alpha is taken to mean a toast is showing, so during the fade-out tail new ones
-        // still queue.
-        if (_cg.alpha > 0f) {
+        // A toast counts as showing until its fade-out has finished, so during the fade-out tail new
+        // ones still queue.
+        if (_isShowing) {
             if (_queuedNotifs == null) {
                 _queuedNotifs = new Queue<Objective>();
             }
@@ -45,6 +46,7 @@ public class ObjectiveNotification : MonoBehaviour
 
         // Runs through CoroutineManager, so the sequence does not depend on this object staying
         // active.
+        _isShowing = true;
         CoroutineManager.Instance.CallCoroutine(NewObjectiveAnimation());
     }
 
@@ -60,8 +62,9 @@ public class ObjectiveNotification : MonoBehaviour
 
         yield return new WaitForSeconds(_fadeOutDur);
 
-        // Alpha is back to 0 here, so the dequeued objective shows right away instead of
+        // The toast is no longer showing here, so the dequeued objective shows right away instead of
         // re-queueing.
+        _isShowing = false;
         NotificationCallback();
     }
 
