@@ -47,8 +47,8 @@ public class OldCommitmentManager : ICallbackSubject, ISubject
         CallbackNotify(AudioVisualEventOrchestrator.UPDATE_COMMITMENT_GAUGE, new Position2D(_currentCommitment, _maxCommitment));
 
         // Thresholds are checked in order from just past the last one reached. The final entry is
-        // never checked because the loop stops at Length - 1, so 200 never sends a notice.
-        for (int i = _currentThresholdIndex+1; i < _thresholdValues.Length - 1; i++)
+        // checked too, so reaching 200 sends a notice as well.
+        for (int i = _currentThresholdIndex+1; i < _thresholdValues.Length; i++)
         {
             if(_currentCommitment >= _thresholdValues[i])
             {
