@@ -135,9 +135,8 @@ public class OnScreenEventManager : MonoBehaviour
         }
 
         _isFading = true;
-        // Only a target of exactly 0 takes the branch that unblocks clicks. A small nonzero target
-        // such as 0.3 never turns raycastTarget off.
-        if (alpha > 0)
+        // Only a target below the clickable threshold takes the branch that unblocks clicks.
+        if (alpha >= CLICKABLE_ALPHA_THRESHOLD)
         {
             _faderTween = _overlayFader.DOColor(toColor, duration)
                 .OnComplete(() => FadeComplete(callback, false));
