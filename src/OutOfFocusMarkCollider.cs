@@ -12,7 +12,7 @@ public class OutOfFocusMarkCollider : MonoBehaviour
 
     private void Awake()
     {
-        if (_parentCanvasRt is null)
+        if (_parentCanvasRt == null)
         {
             _parentCanvasRt = (RectTransform)GetComponentInParent<Canvas>().transform;
         }
