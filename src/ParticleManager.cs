@@ -279,8 +279,8 @@ public class ParticleManager : MonoBehaviour
 
         public void Restart()
         {
-            // The ParticleSystem is looked up once and kept for later restarts.
-            if (_particleSystem == null)
+            // The ParticleSystem is looked up once per displayed object and kept for later restarts.
+            if (_particleSystem == null || _particleSystem.gameObject != this.mainObject)
                 _particleSystem = this.mainObject.GetComponent<ParticleSystem>();
 
             _particleSystem.Play();
