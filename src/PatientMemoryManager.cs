@@ -196,6 +196,7 @@ public class PatientMemoryManager : MonoBehaviour, IObserver, ISubject
     public IEnumerator FadeOutAllMemories()
     {
         isInstabilityActive = false;
+        _memoryEntities ??= new List<TranspositionEntity>();
 
         int memoriesLost = 0;
         foreach (TranspositionEntity entity in _memoryEntities)
