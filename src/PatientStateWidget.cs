@@ -125,7 +125,7 @@ public class PatientStateWidget : MonoBehaviour
         _permanentInstabilityGauge.fillAmount = 0f;
         // Hides the whole widget until the progression unlock is completed; EnableMenu turns it
         // back on.
-        if (_gameState.progressionState != null)
+        if (_gameState?.progressionState != null)
         {
             if (!_gameState.progressionState.progressionUnlocks.HasCompleted("Patient state"))
             {
