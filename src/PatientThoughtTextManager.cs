@@ -154,9 +154,9 @@ public class PatientThoughtTextManager : ObjectPool<PatientThought>, IObserver
                 break;
         }
 
-        // The spawn point is passed as the final position and the center as the origin, so
-        // thoughts start at the center and drift outward.
-        instance.SpawnThought(text, finalPos, spawnPos, _thoughtDuration, _targetScale, _posEase, _scaleEase, _alphaEase, _corruptionLevel);
+        // The spawn point is passed as the origin and the center as the final position, so
+        // thoughts start off-grid and drift inward.
+        instance.SpawnThought(text, spawnPos, finalPos, _thoughtDuration, _targetScale, _posEase, _scaleEase, _alphaEase, _corruptionLevel);
     }
 
     public void ReceiveNotification(string tag, object subject)
