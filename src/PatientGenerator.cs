@@ -249,9 +249,10 @@ public class PatientGenerator
         }
 
         // Rolls one of 5 quality levels minus the excluded count, so the roll range shrinks as
-        // exclusions grow. With two excluded levels the roll covers 3 values, which only works if
-        // excluded levels sit at the top of the Quality enum.
-        return (Quality)_proceduralGenerationSo.RandomRoll(currentAreaReputationLevelData.patientQualityProbabiltyFactor, 5 - (currentAreaReputationLevelData.excludedPatientQualityLevels?.Count ?? 0));
+        // exclusions grow. The roll counts the levels left, in enum order: with the lowest level
+        // excluded, a roll of 0 gives the second one.
+        int roll = _proceduralGenerationSo.RandomRoll(currentAreaReputationLevelData.patientQualityProbabiltyFactor, 5 - (currentAreaReputationLevelData.excludedPatientQualityLevels?.Count ?? 0));
+        return Enumerable.Range(0, 5).Select(x => (Quality)x).Where(x => excludedQualities == null || !excludedQualities.Contains(x)).ElementAt(roll);
     }
 
     private Dictionary<string, Tier> GeneratePatientAffixes(Quality quality, Biome biome, Tier patientTier, List<PatientAffixData> patientAffixDb, MapObjective mapObjective)

@@ -1255,14 +1255,16 @@ public class PatientsMenu : Menu, ICallbackSubject, ISubject {
          reputationData.patientQualityProbabiltyFactor,
          5 - (reputationData.excludedPatientQualityLevels?.Count ?? 0));
 
-      // percents is indexed by quality slot i, even though excluded slots shrink the count passed
-      // above. Guaranteed qualities show "100%" whatever their probability.
+      // percents holds one entry per non-excluded quality slot, in slot order. Guaranteed
+      // qualities show "100%" whatever their probability.
+      int percentIndex = 0;
       for (int i = 0; i < 5; i++) {
          int index = i;
          Quality quality = (Quality) index;
          if (reputationData.minimumPatientCountPerQuality != null && reputationData.minimumPatientCountPerQuality.ContainsKey(quality)) {
             _qualityProbTms[i].text = "100%";
             _qualityProbTms[i].color = Color.white;
+            percentIndex++;
          }
          else if (reputationData.excludedPatientQualityLevels != null && reputationData.excludedPatientQualityLevels.Contains(quality)) {
             _qualityProbTms[i].text = "-";
@@ -1270,12 +1272,13 @@ public class PatientsMenu : Menu, ICallbackSubject, ISubject {
          }
          else {
             // Values at or above 100% show as exactly "100%" rather than, for example, "100.0%".
-            if (percents[i] * 100 >= 100) {
+            if (percents[percentIndex] * 100 >= 100) {
                _qualityProbTms[i].text = "100%";
             }
             else {
-               _qualityProbTms[i].text = (percents[i] * 100).ToString("F1") + "%";
+               _qualityProbTms[i].text = (percents[percentIndex] * 100).ToString("F1") + "%";
             }
+            percentIndex++;
 
             _qualityProbTms[i].color = Color.white;
          }
