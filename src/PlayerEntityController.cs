@@ -575,7 +575,7 @@ public class PlayerEntityController : EntityController, ICallbackSubject, IObser
                 // Awareness is charged unless this is the first awareness skill and the free-first
                 // attribute is above 0. The use counter still increments, so only the first one is
                 // free.
-                if (entity.StatusComponent.AwarenessSkillUseCount > 0 || entity.TryGetAttribute("First awareness skill is free")?.CurrentValue <= 0)
+                if (entity.StatusComponent.AwarenessSkillUseCount > 0 || (entity.TryGetAttribute("First awareness skill is free")?.CurrentValue ?? 0) <= 0)
                 {
                     // With the Darkness attribute, lacking awareness applies Darkness instead of
                     // spending awareness.
@@ -605,6 +605,7 @@ public class PlayerEntityController : EntityController, ICallbackSubject, IObser
         // executed.
         if (tbeManager.IsOutOfCombat && skillModifier != -1)
         {
+            isWaiting = false;
             ApplySkillChangeInput(-1);
             return;
         }
