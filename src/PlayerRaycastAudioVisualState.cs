@@ -574,8 +574,8 @@ public class PlayerRaycastAudioVisualState : ISubject {
             // Eiris backstepping and looking towards it. This is why we must anticipate on a looking direction flip compared to
             // base, recorded sprite
             if (pathLength > 1) {
-                if (!_eirisAVState.IsEntityFacingTarget(pathPositions[1])) {
-                    _eirisAVState.TryFlipEntityTowardTarget(pathPositions[1]);
+                if (!EirisAudioVisualState.IsEntityFacingTarget(pathPositions[1])) {
+                    EirisAudioVisualState.TryFlipEntityTowardTarget(pathPositions[1]);
                     // Flipping the x scale mirrors the ghost when the player is turned to face the
                     // first step. Otherwise Abs forces the unflipped orientation.
                     _eirisMovementEntityObj.transform.localScale = new Vector3(-_eirisMovementEntityObj.transform.localScale.x,
