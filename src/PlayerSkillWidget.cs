@@ -667,7 +667,7 @@ public class PlayerSkillWidget : Widget
             }
 
             // In limitless simulator mode, cooldowns are never shown.
-            if (_gameState.transpositionData.IsSimulatorLimitless())
+            if (_gameState.transpositionData?.IsSimulatorLimitless() ?? false)
             {
                 _currentCooldownText.text = "";
             }
