@@ -75,6 +75,9 @@ public class PostProcessManager : MonoBehaviour
     /// </summary>
     public void EnablePostProcess(string id, float duration = 0f)
     {
+        if (_activePostProcessAnim != null)
+            _activePostProcessAnim.KillAll();
+
         // Zero or negative duration sets the weight straight to 1 with no tween.
         if (duration <= 0)
         {
@@ -154,18 +157,27 @@ public class PostProcessManager : MonoBehaviour
     {
         if (_activePostProcess != null)
         {
+            Volume otherVolume = (_activePostProcess == _postProcessVolumeA) ? _postProcessVolumeB : _postProcessVolumeA;
             if (duration <= 0)
             {
+                otherVolume.gameObject.SetActive(false);
                 DisablePostProcessInternal();
                 return;
             }
 
 
+            if (_activePostProcessAnim != null)
+                _activePostProcessAnim.KillAll();
+
             PostProcessAnimation ppAnim = new PostProcessAnimation();
+
+            if (otherVolume.gameObject.activeSelf)
+                ppAnim.AddTween(DOTween.To(() => otherVolume.weight, x => otherVolume.weight = x, 0f, duration).SetUpdate(true));
 
             // Runs on unscaled time, so the fade finishes even when Time.timeScale is 0.
             Tween fadeTween = DOTween.To(() => _activePostProcess.weight, x => _activePostProcess.weight = x, 0f, duration)
             .OnComplete(() => {
+                otherVolume.gameObject.SetActive(false);
                 DisablePostProcessInternal();
             }).SetUpdate(true);
             fadeTween.timeScale = 1f;
