@@ -128,6 +128,8 @@ public class PreserveMemoriesObjective : TranspositionObjective
 
         // The check uses only the first entry; when the dictionary is empty, state is null.
         var state = EntitiesToPreserve.FirstOrDefault().Value;
+        if (state == null)
+            return;
         Debug.Log("RemainingMemoryNumber = " + RemainingMemoryNumber + "; state.targetCount - state.killCount = " + (state.targetCount - state.killCount));
         // Fails when the interactions still needed exceed the memories left, for example 2 left
         // against 5 − 2 = 3 needed.
