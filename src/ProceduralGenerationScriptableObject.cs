@@ -87,11 +87,28 @@ public class ProceduralGenerationScriptableObject : ScriptableObject
 
     public NeuralActivityEnhancerParams GetNeuralEnhanceParams(int enhanceLvl, bool isAlly = false)
     {
-        // Levels from 1 up to the list count read the authored entry directly. Level 0 or below
-        // would index out of range, so callers must pass at least 1.
+        // Levels from 1 up to the list count read the authored entry, with ally multipliers copied
+        // in for allies. Level 0 or below would index out of range, so callers must pass at least 1.
         if(enhanceLvl <= neuralActivityEnhancerParams.Count)
         {
-            return neuralActivityEnhancerParams[enhanceLvl - 1];
+            var authored = neuralActivityEnhancerParams[enhanceLvl - 1];
+            if(!isAlly)
+            {
+                return authored;
+            }
+            var allyParams = new NeuralActivityEnhancerParams();
+            allyParams.hpMult = authored.allyHpMult;
+            allyParams.damageMult = authored.allyDamageMult;
+            allyParams.healMult = authored.allyHealMult;
+            allyParams.damageTypeResMult = authored.allyDamageTypeResMult;
+            allyParams.xpMult = authored.xpMult;
+            allyParams.currencyMult = authored.currencyMult;
+            allyParams.knowledgeShardsMult = authored.knowledgeShardsMult;
+            allyParams.bonusRarity = authored.bonusRarity;
+            allyParams.mult = authored.mult;
+            allyParams.gearMult = authored.gearMult;
+            allyParams.chanceToDropEnhancedItems = authored.chanceToDropEnhancedItems;
+            return allyParams;
         }
 
         // Above the authored levels, hp, damage and heal multipliers grow geometrically from the
@@ -664,11 +681,13 @@ public class ProceduralGenerationScriptableObject : ScriptableObject
 
         ((Synapse)newItem.GetItemizable()).AffixData.Clear();
 
-        foreach(var affix in ((Synapse)baseItemToTransferTo.GetItemizable()).AffixData)
+        foreach(var affix in ((Synapse)uniqueItem.GetItemizable()).AffixData)
         {
             var realAffix = _gameDataDatabase.GetAffixInstance(affix.affixId);
-            _affixInterpreter.InterpretSynapseAffixOnGeneration(((Synapse)newItem.GetItemizable()), realAffix, ((Synapse)newItem.GetItemizable()).Tier + 2, false, this);
+            _affixInterpreter.InterpretSynapseAffixOnGeneration(((Synapse)newItem.GetItemizable()), realAffix, ((Synapse)newItem.GetItemizable()).Tier + 2, false, this, overrideAffixTier: affix.affixTier);
         }
+
+        newItem.RestoreSavedData(_gameDataDatabase, _affixInterpreter);
 
         return newItem;
     }
@@ -678,7 +697,10 @@ public class ProceduralGenerationScriptableObject : ScriptableObject
         if(item == null) return null;
         var newItem = CloneSynapseItemIntoGenericItem(item);
 
-        ((SynapseItem)newItem.GetData()).StoredData.UpdateQuality(item.GetQuality()+1, _gameDataDatabase);
+        if(updateQuality)
+        {
+            ((SynapseItem)newItem.GetData()).StoredData.UpdateQuality(item.GetQuality()+1, _gameDataDatabase);
+        }
 
         ItemAffix itemAffix = null;
 
