@@ -105,8 +105,8 @@ public class ProceduralItemGenerator
 
         for (int i = 0; i < quantity; i++)
         {
-            // Stops once every remaining key is excluded; an exhausted pool returns an empty list
-            // rather than a partial one, discarding items already rolled this call.
+            // Stops once every remaining key is excluded; an exhausted pool returns the items
+            // already rolled this call, an empty list when none were.
             if (rollWeight.GetWeightsDict().Count <= countToBeExcluded)
             {
                 string excludedItemIdsStr = "";
@@ -127,20 +127,21 @@ public class ProceduralItemGenerator
                     }
                 }
                 Debug.LogWarning($"GenerateItems - empty weights dict with the following params: tier = {tier}; typeConstraints = {typeConstraints}; subTypeConstraint = {subTypeConstraint}; noDuplicates = {noDuplicates}; excludedItemIds = {excludedItemIdsStr}; typeWeightsMultipliers = {typeWeightsMultipliersStr}");
-                return new List<TypedItemId>();
+                return generatedItems;
             }
             
             // Passing no exclusions skips building a filtered copy of the table on each roll.
             TypedItemId itemId = excludedItemIds == null ? rollWeight.GetRoll() : rollWeight.GetRollParameterized(excludedItemIds, null, 0);
             generatedItems.Add(itemId);
             
-            // Each pick added here raises the exclusion count only implicitly: countToBeExcluded
-            // is not incremented, so the loop check above sees the count fixed before the loop.
+            // Each pick added here also raises countToBeExcluded, so the loop check above sees
+            // the pool shrink as items are rolled.
             if (noDuplicates || GenericItem.IsFungibleType(itemId.type))
             {
                 // Creates the list lazily so later rolls in this call take the filtered path.
                 excludedItemIds ??= new List<TypedItemId>();
                 excludedItemIds.Add(itemId);
+                countToBeExcluded++;
             }
         }
 
