@@ -578,6 +578,7 @@ public class ProgressionState
 
         playerStateMetadata = new PlayerStateMetadata();
         metaProgressionStats = new MetaProgressionStats();
+        progressionUnlocks = new ProgressionUnlocks();
 
         nextPatientRewardOverrides = new List<PatientCharacteristicsOverride>();
         nextPatientBatchBiomeConstraint = 0;
