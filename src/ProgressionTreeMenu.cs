@@ -1160,7 +1160,10 @@ public class ProgressionTreeMenu : Menu, ISubject
         string nodeId = _gameState.characterState.CurrentTreeState.progressionTreeUnlocks[_gameState.characterState.CurrentTreeState.progressionTreeUnlocks.Count - 1];
         RefundRevertModifiersInternal(nodeId);
 
-        _gameState.characterState.CurrentTreeState.availablePoints += 1;
+        if (!_progressionTree.nodesPerId.ContainsKey(nodeId) || _progressionTree.nodesPerId[nodeId].data.type != ProgressionTreeNodeType.LOCK)
+        {
+            _gameState.characterState.CurrentTreeState.availablePoints += 1;
+        }
         _cachedPoints = _gameState.characterState.CurrentTreeState.availablePoints;
 
         _gameState.characterState.CurrentTreeState.progressionTreeHash = _progressionTree.hash;

@@ -87,6 +87,14 @@ public class HubItemsTests : IDisposable
 		Assert.Contains("Seal", gameState.characterState.CurrentTreeState.progressionTreeUnlocks);
 		Assert.Equal(1, gameState.characterState.CurrentTreeState.usedMindKeys["Mind key I"]);
 		Assert.Equal(0, RunPlayer.Field<Transform>(treeMenu, "_neuralKeyDisplayParent").GetChild(2).GetComponent<GenericItemDraggable>().Item.Count);
+
+		// Refunding the seal, the last unlock, for a ponder shard gives the key back and no learning point, since the seal took none.
+		gameState.characterState.AddToPonderShards(1);
+		int points = gameState.characterState.CurrentTreeState.availablePoints;
+		treeMenu.RefundLastPoint();
+		Assert.DoesNotContain("Seal", gameState.characterState.CurrentTreeState.progressionTreeUnlocks);
+		Assert.False(gameState.characterState.CurrentTreeState.usedMindKeys.ContainsKey("Mind key I"));
+		Assert.Equal(points, gameState.characterState.CurrentTreeState.availablePoints);
 	}
 
 	// Back from the first run, whose return unlocks the mind tree, a tree page bought with ponder shards (as a run's insight reward
