@@ -6,13 +6,15 @@ public class RoomCommitmentInfo
     public int latestTurnForMaxCommitment;
 
     /// <summary>
-    /// Copies go through the three-argument constructor, which sets maxCommitmentValue from
-    /// currentCommitmentValue, so a copy made after the current value has dropped reports that
-    /// dropped value as its maximum.
+    /// Copies go through the three-argument constructor and then take this instance's
+    /// maxCommitmentValue, so a copy made after the current value has dropped keeps the
+    /// original maximum.
     /// </summary>
     public RoomCommitmentInfo Clone()
     {
-        return new RoomCommitmentInfo(currentCommitmentValue, reducedCommitmentPerExtraTurn, latestTurnForMaxCommitment);
+        RoomCommitmentInfo copy = new RoomCommitmentInfo(currentCommitmentValue, reducedCommitmentPerExtraTurn, latestTurnForMaxCommitment);
+        copy.maxCommitmentValue = maxCommitmentValue;
+        return copy;
     }
     
     /// <summary>
