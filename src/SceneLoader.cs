@@ -107,6 +107,7 @@ public class SceneLoader : Singleton<SceneLoader>
 
     public void RestartScene()
     {
+        _previouslyLoadedScene = LoadedScene;
         IsSceneLoaded = false;
         CleanScene();
         // The active build index goes through the same switch, so any index other than 0, 2 or 3
