@@ -114,10 +114,10 @@ public class SettingsMenu : MonoBehaviour
         _ambientVolumeSlider.SetValueWithSliderModify(_gameState.settingsState.ambientVolume * 100);
         _sfxVolumeSlider.SetValueWithSliderModify(_gameState.settingsState.sfxVolume * 100);
 
-        _fullscreenDropdown.value = (int)_gameState.settingsState.fullscreenMode;
+        _fullscreenDropdown.value = DisplayModeToIndex(_gameState.settingsState.fullscreenMode);
         // LocalizeDropdown keeps its own selected index beside the dropdown value. Both are set so
         // the localized labels keep to the saved choice.
-        _fullscreenDropdown.GetComponent<LocalizeDropdown>().selectedOptionIndex = (int)_gameState.settingsState.fullscreenMode;
+        _fullscreenDropdown.GetComponent<LocalizeDropdown>().selectedOptionIndex = DisplayModeToIndex(_gameState.settingsState.fullscreenMode);
 
         _resolutionDropdown.value = _gameState.settingsState.resolutionIndex;
         _brightnessSlider.SetValueWithSliderModify(_gameState.settingsState.brightness);
@@ -363,7 +363,7 @@ public class SettingsMenu : MonoBehaviour
 
         // The change is skipped when both the size and the mode already match, so the window is
         // not reset for nothing and the collider is not rebuilt.
-        if (Screen.currentResolution.width == newRes.width && Screen.currentResolution.height == newRes.height && Screen.fullScreenMode == _gameState.settingsState.fullscreenMode)
+        if (Screen.width == newRes.width && Screen.height == newRes.height && Screen.fullScreenMode == _gameState.settingsState.fullscreenMode)
         {
             return;
         }
@@ -512,6 +512,11 @@ public class SettingsMenu : MonoBehaviour
         var newRes = GetResolutions()[index];
         _gameState.settingsState.resolution = new Position2D(newRes.width, newRes.height);
         _gameState.settingsState.resolutionIndex = index;
+    }
+    private int DisplayModeToIndex(FullScreenMode mode)
+    {
+        var index = mode == FullScreenMode.Windowed ? 2 : mode == FullScreenMode.FullScreenWindow ? 1 : 0;
+        return _fullscreenDropdown.options.Count == 2 ? Mathf.Max(index - 1, 0) : index;
     }
     private string ResolutionToString(Resolution res)
     {

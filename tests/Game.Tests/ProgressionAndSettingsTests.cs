@@ -64,6 +64,27 @@ public class ProgressionAndSettingsTests : IDisposable
 		Assert.Equal(0.4f, MasterBusVolume(), 5);
 	}
 
+	// A resolution picked in windowed mode: the display mode's dropdown sets the window, a smaller resolution shrinks it,
+	// and the desktop-sized one picked next sizes the window back and is the one kept in the settings.
+	[Fact]
+	public void TheDesktopSizedResolutionPickedInAWindowIsKept()
+	{
+		_start.ToMainMenu().SettingsButton();
+		SettingsMenu settingsMenu = UnityEngine.Object.FindObjectOfType<SettingsMenu>();
+		GameState gameState = UnityEngine.Object.FindObjectOfType<GameState>();
+		RunPlayer.Field<TMPro.TMP_Dropdown>(settingsMenu, "_fullscreenDropdown").value = 2;
+		Assert.Equal(FullScreenMode.Windowed, gameState.settingsState.fullscreenMode);
+		TMPro.TMP_Dropdown resolutions = RunPlayer.Field<TMPro.TMP_Dropdown>(settingsMenu, "_resolutionDropdown");
+		int small = settingsMenu.GetResolutions().FindIndex(x => x.width == 1280 && x.height == 720);
+		int desktop = settingsMenu.GetResolutions().FindIndex(x => x.width == Screen.currentResolution.width && x.height == Screen.currentResolution.height);
+		resolutions.value = small;
+		Assert.Equal(1280, Screen.width);
+		resolutions.value = desktop;
+
+		Assert.Equal(Screen.currentResolution.width, Screen.width);
+		Assert.Equal(desktop, gameState.settingsState.resolutionIndex);
+	}
+
 	// A rebind cancelled with Escape: the action keeps its key and still follows it.
 	[Fact]
 	public void ARebindCancelledWithEscapeLeavesTheActionWorking()
