@@ -194,10 +194,10 @@ public class SkillAttributeInterpreter
                 IEffectAttribute targetEffectAttribute = param.Target.StatusComponent.EffectAttributes[effect];
                 if (multFactor != 1 && targetEffectAttribute.HasValue())
                 {
-                    if (isMultiplicativeBuffOrDebuff && (input > 1 && multFactor > 1 || input < 1 && multFactor < 1))
+                    if (isMultiplicativeBuffOrDebuff && (input > 0 && multFactor > 1 || input < 0 && multFactor < 1))
                     {
                         // if same sign,
-                        value += 1 + ((input - 1) * multFactor) - input;
+                        value += input * multFactor - input;
                     }
                     else
                     {
@@ -324,9 +324,8 @@ public class SkillAttributeInterpreter
         {
             turnLeft = (long)Mathf.Max(turnLeft, param.Target.StatusComponent.ActiveLastingEffects["temp_Unyielding"].Parameters.Effect.Duration);
         }
-        // Here 1 is subtracted before the 0.01 scaling, so an attribute of 110 gives 1.09 per
-        // turn, not 0.1.
-        value = input * (param.action.Skill.SkillApplicationAttributes.GetSkillAttribute("Skill power mult per alert or unyielding turns") - 1) * .01f
+        // The attribute is a percentage, so an attribute of 110 gives 0.1 per turn.
+        value = input * (param.action.Skill.SkillApplicationAttributes.GetSkillAttribute("Skill power mult per alert or unyielding turns") * .01f - 1)
             * turnLeft;
         return value;
     }
