@@ -82,6 +82,8 @@ public class SkillItemDraggable : ItemDraggable<SkillItem>
     // Drag functions
     protected override void OnBeginDrag()
     {
+        if(DraggableBehavior == SkillItemDraggableBehavior.FORGE_MENU)
+            return;
         if(FTUEActionManager.IsFtueActionLocked(new FTUEActionCheckParam("Equipped skill", Item.equippedSlot != -1)))
             return;
         
@@ -121,6 +123,8 @@ public class SkillItemDraggable : ItemDraggable<SkillItem>
     }
     protected override void OnDrop()
     {
+        if(DraggableBehavior == SkillItemDraggableBehavior.FORGE_MENU)
+            return;
         if(FTUEActionManager.IsFtueActionLocked(new FTUEActionCheckParam("Equipped skill", Item.equippedSlot != -1)))
             return;
 
