@@ -283,7 +283,7 @@ public class UniqueSynapseData : UniqueItemData
     }
 
     /// <summary>
-    /// MaxEnhance is not copied here, so clones keep the default value.
+    /// MaxEnhance is copied along with the other values.
     /// </summary>
     public override IGameData Clone()
     {
@@ -297,6 +297,7 @@ public class UniqueSynapseData : UniqueItemData
         clone.Quality = Quality;
         clone.Value = Value;
         clone.IconId = IconId;
+        clone.MaxEnhance = MaxEnhance;
         clone.synapseType = synapseType;
         clone.minCooldown = minCooldown;
         clone.effectTargetType = effectTargetType;
