@@ -204,7 +204,7 @@ public class DespawnSpecialEntityParameters
     public static DespawnSpecialEntityParameters FromJson(string id, string[] stringParams)
     {
         if (stringParams == null) { return null; }
-        float duration = Utility.IntFromStringParam("duration", stringParams);
+        float duration = Utility.FloatFromStringParam("duration", stringParams);
         bool fadeOut = Utility.BoolFromStringParam("fadeOut", stringParams);
         bool dissolveOut = Utility.BoolFromStringParam("dissolveOut", stringParams);
         return new DespawnSpecialEntityParameters(id, duration, fadeOut, dissolveOut);
