@@ -472,6 +472,12 @@ public class Synapse : IItemizable
     {
         Synapse copyFromStaticDB = gameDatabase.GetSynapseInstance(Id);
         copyFromStaticDB.UpdateQuality(Quality, gameDatabase);
+        // A unique synapse's minimum cooldown is set before the affix mods add to it, as in
+        // ApplyUniqueItemStats.
+        if (!string.IsNullOrEmpty(UniqueItemId) && gameDatabase.GetUniqueItemDataInstance(UniqueItemId) is UniqueSynapseData uniqueMinCooldownData)
+        {
+            copyFromStaticDB.MinimumCooldownIfNoAwareness = uniqueMinCooldownData.minCooldown;
+        }
         // The affix list is shared with the saved instance rather than cloned.
         copyFromStaticDB.AffixData = AffixData;
 
@@ -511,7 +517,7 @@ public class Synapse : IItemizable
                 copyFromStaticDB.Value = uniqueSynapseData.Value;
 
                 EffectTargetType effectSynapseTargetType = uniqueSynapseData.effectTargetType;
-                if ((int)effectSynapseTargetType > 0)
+                if ((int)effectSynapseTargetType > 0 && OverridedEffectTargetType == null)
                 {
                     copyFromStaticDB.EffectSynapseTargetType = effectSynapseTargetType;
                 }
