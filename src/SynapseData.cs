@@ -156,7 +156,7 @@ public class SynapseData : IGameData, IItemizable
 
     /// <summary>
     /// Defaults for a new definition. Unlike the JSON constructor, every string and the affix list
-    /// are non-null here, which the string Clone calls in Clone depend on.
+    /// are non-null here.
     /// </summary>
     public SynapseData()
     {
@@ -216,11 +216,11 @@ public class SynapseData : IGameData, IItemizable
         newData.costFactor = this.costFactor;
         newData.onlyDropsInItsOwnTier = this.onlyDropsInItsOwnTier;
         newData.canDrop = this.canDrop;
-        // Throws if IconId, aoeId or effectId is null, as can happen with data that came through
-        // the JSON constructor.
-        newData.IconId = (string)this.IconId.Clone();
+        // IconId, aoeId or effectId may be null, as can happen with data that came through
+        // the JSON constructor; a null value is carried over.
+        newData.IconId = (string)this.IconId?.Clone();
         newData.effectSlotNumber = this.effectSlotNumber;
-        newData.aoeId = (string)this.aoeId.Clone();
+        newData.aoeId = (string)this.aoeId?.Clone();
         newData.range = this.range;
         newData.doesRequireUnobstructed = this.doesRequireUnobstructed;
         newData.doesFollowAoeOrientation = this.doesFollowAoeOrientation;
@@ -229,7 +229,7 @@ public class SynapseData : IGameData, IItemizable
         newData.summonedEntityBaseDuration = this.summonedEntityBaseDuration;
         newData.minimumAwarenessCost = this.minimumAwarenessCost;
         newData.minimumCooldownIfNoAwareness = this.minimumCooldownIfNoAwareness;
-        newData.effectId = (string)this.effectId.Clone();
+        newData.effectId = (string)this.effectId?.Clone();
         newData.compatibleTargetTypes = this.compatibleTargetTypes;
         newData.effectTargetType = this.effectTargetType;
         newData.instantCost = this.instantCost;
