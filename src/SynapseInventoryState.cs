@@ -107,7 +107,7 @@ public class SynapseInventoryState : InventoryState<SynapseItem>
                 ItemList = ItemList
                     .OrderBy(x => x.StoredData.SynapseTags)
                     .ToList();
-                return;
+                break;
             case InventorySortingMode.Name:
                 ItemList = ItemList
                     .OrderBy(x => x.GetDataName())
