@@ -84,7 +84,7 @@ public class SynapseItem : Item<Synapse>
             WLog.LogWarning("SynapseItem " + GetDataId() + "_" + ItemId + " cannot have a count of " + Count, WLog.LogLevel.fundamental);
         }
         // Synapses never stack.
-        Count = 1;
+        this.Count = 1;
 
         this.IsUsed = IsUsed;
         this.HasUnique = HasUnique;
