@@ -226,13 +226,15 @@ public class GearItemDraggable : ItemDraggable<GearItem> {
 			// A unique item with at least one sanctified affix gets the sacred colours; a null
 			// affix list falls through to the plain unique colours.
 			if (item.StoredData.AffixData?.Find(x => x.sanctified) != null) { // sacred gear
-				// In the unique branch the outline image is written without the null check that
-				// the regular quality branches use.
 				QualityImage.color = _uiGraphicsSo.itemQualityBgSacred;
-				QualityOutlineImage.color = _uiGraphicsSo.itemQualityOutlineSacred;
+				if (QualityOutlineImage != null) {
+					QualityOutlineImage.color = _uiGraphicsSo.itemQualityOutlineSacred;
+				}
 			} else { // unique gear
 				QualityImage.color = _uiGraphicsSo.itemQualityBgUnique;
-				QualityOutlineImage.color = _uiGraphicsSo.itemQualityOutlineUnique;
+				if (QualityOutlineImage != null) {
+					QualityOutlineImage.color = _uiGraphicsSo.itemQualityOutlineUnique;
+				}
 			}
 			// Regular gear
 		} else {

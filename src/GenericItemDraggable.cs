@@ -417,19 +417,21 @@ public class GenericItemDraggable : ItemDraggable<GenericItem>
                 if (isSacred)
                 {
                     QualityImage.color = _uiGraphicsSo.itemQualityBgSacred;
-                    // Unlike the quality branch, unique colours assume QualityOutlineImage is set.
-                    QualityOutlineImage.color = _uiGraphicsSo.itemQualityOutlineSacred;
+                    if (QualityOutlineImage != null)
+                        QualityOutlineImage.color = _uiGraphicsSo.itemQualityOutlineSacred;
                 }
                 else
                 {
                     QualityImage.color = _uiGraphicsSo.itemQualityBgUnique;
-                    QualityOutlineImage.color = _uiGraphicsSo.itemQualityOutlineUnique;
+                    if (QualityOutlineImage != null)
+                        QualityOutlineImage.color = _uiGraphicsSo.itemQualityOutlineUnique;
                 }
             }
             else
             {
                 QualityImage.color = _uiGraphicsSo.itemQualityBgUnique;
-                QualityOutlineImage.color = _uiGraphicsSo.itemQualityOutlineUnique;
+                if (QualityOutlineImage != null)
+                    QualityOutlineImage.color = _uiGraphicsSo.itemQualityOutlineUnique;
             }
 
         }

@@ -355,7 +355,9 @@ public class SynapseItemDraggable : ItemDraggable<SynapseItem> {
 
         if (item.IsUnique()) {
             QualityImage.color = _uiGraphicsSo.itemQualityBgUnique;
-            QualityOutlineImage.color = _uiGraphicsSo.itemQualityOutlineUnique;
+            if (QualityOutlineImage != null) {
+                QualityOutlineImage.color = _uiGraphicsSo.itemQualityOutlineUnique;
+            }
         }
         else {
             switch (item.GetQuality()) {
