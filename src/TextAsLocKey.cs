@@ -9,6 +9,7 @@ public class TextAsLocKey : MonoBehaviour
 {
     private TextMeshProUGUI _tm;
     private LocalizeStringEvent _ls;
+    private string _key;
 
     private void OnEnable()
     {
@@ -17,10 +18,11 @@ public class TextAsLocKey : MonoBehaviour
         {
             _tm = GetComponent<TextMeshProUGUI>();
             _ls = GetComponent<LocalizeStringEvent>();
+            _key = _tm.text;
         }
 
         // The text already in the TextMeshPro component is used as the localization key, so this
         // reads it before anything overwrites it.
-        Singleton<LocUtility>.Instance.UpdateLocKey(_ls, _tm.text);
+        Singleton<LocUtility>.Instance.UpdateLocKey(_ls, _key);
     }
 }
