@@ -33,7 +33,7 @@ public class TextLinkDetailsHandler : MonoBehaviour, IPointerEnterHandler, IPoin
             return;
         // Acts only when the wanted state differs from the tooltip's current state, so the text is
         // rebuilt once per key press and not every frame.
-        if(DescriptionParser.ShowAltInfos != Singleton<TextLinkTooltip>.Instance.IsUp)
+        if(DescriptionParser.ShowAltInfos != isTooltipUp)
         {
             isTooltipUp = DescriptionParser.ShowAltInfos;
             if(isTooltipUp)
@@ -108,6 +108,7 @@ public class TextLinkDetailsHandler : MonoBehaviour, IPointerEnterHandler, IPoin
     {
         if(Singleton<TextLinkTooltip>.Instance.IsUp)
             Singleton<TextLinkTooltip>.Instance?.Hide();
+        isTooltipUp = false;
         StopAllCoroutines();
     }
 
