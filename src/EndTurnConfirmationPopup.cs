@@ -20,12 +20,12 @@ public class EndTurnConfirmationPopup : MonoBehaviour
 
 	private void Start()
 	{
-		if (_endTurnConfirmationPopupCanvas is null)
+		if (_endTurnConfirmationPopupCanvas == null)
 		{
 			_endTurnConfirmationPopupCanvas = GetComponent<Canvas>();
 		}
 
-		if (_endTurnConfirmationPopupGR is null)
+		if (_endTurnConfirmationPopupGR == null)
 		{
 			_endTurnConfirmationPopupGR = GetComponent<GraphicRaycaster>();
 		}
@@ -33,12 +33,12 @@ public class EndTurnConfirmationPopup : MonoBehaviour
 
 	private void OnValidate()
 	{
-		if (_endTurnConfirmationPopupCanvas is null)
+		if (_endTurnConfirmationPopupCanvas == null)
 		{
 			_endTurnConfirmationPopupCanvas = GetComponent<Canvas>();
 		}
 
-		if (_endTurnConfirmationPopupGR is null)
+		if (_endTurnConfirmationPopupGR == null)
 		{
 			_endTurnConfirmationPopupGR = GetComponent<GraphicRaycaster>();
 		}

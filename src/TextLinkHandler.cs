@@ -31,7 +31,7 @@ public class TextLinkHandler : MonoBehaviour, IPointerEnterHandler, IPointerExit
 
     private void Awake()
     {
-        if(_textMeshProComponent is null)
+        if(_textMeshProComponent == null)
             _textMeshProComponent = GetComponent<TextMeshProUGUI>();
 
         _alignement = new UIUtility.AlignementAxisGroup(horizontalAlignement, verticalAlignement);
@@ -99,7 +99,7 @@ public class TextLinkHandler : MonoBehaviour, IPointerEnterHandler, IPointerExit
 
     private void OnValidate()
     {
-        if(_textMeshProComponent is null)
+        if(_textMeshProComponent == null)
             _textMeshProComponent = GetComponent<TextMeshProUGUI>();
         return;
     }
