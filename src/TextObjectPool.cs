@@ -38,6 +38,7 @@ public class TextObjectPool : MonoBehaviour
         instantiatedObjects = new Stack<TextObject>();
         parentTransform = transform;
         activeObjectsCount = 0;
+        instantiatedObjectsCount = 0;
         currentId = 0;
 
         for(int i = 0; i < INITIAL_INSTANCE_NUMBER; i++)
