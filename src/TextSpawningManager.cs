@@ -427,6 +427,7 @@ public class TextSpawningManager
                 {
                     activeTweeners.Remove(moveTweener);
                 });
+            activeTweeners.Add(moveTweener);
         }
 
         textObject.RectTransform.gameObject.SetActive(true);
@@ -485,12 +486,11 @@ public class TextSpawningManager
     public void HideAllText()
     {
         // Killing a fade-out runs OnKill, which removes entries from activeTweeners and
-        // activeTextObjects while they are being walked. The bound check guards the shrinking
-        // tweener list.
-        for(int i = 0; i < activeTweeners.Count; i++)
+        // activeTextObjects while they are being walked. A copy of the tweener list is walked so
+        // every tween is reached.
+        foreach(Tweener tweener in activeTweeners.ToList())
         {
-            if(i < activeTweeners.Count)
-                activeTweeners[i].TryKillTween();
+            tweener.TryKillTween();
         }
         foreach(TextObject to in activeTextObjects)
         {
