@@ -176,6 +176,11 @@ public class ThoughtTextManager : MonoBehaviour
     {
         _currentThoughtCallback = callback;
         CancelCurrentThought();
+        if (_lockId >= 0)
+        {
+            Singleton<GameFlowManager>.Instance.ReleaseLockLevel(_lockId);
+            _lockId = -1;
+        }
 
         if (_textRt == null)
             _textRt = _textMesh.GetComponent<RectTransform>();
@@ -288,9 +293,14 @@ public class ThoughtTextManager : MonoBehaviour
         // screen is fully covered, before the reveal.
         if (callbackBeforeFadeOut)
         {
+            var routine = _currentThoughtRoutine;
+            _currentThoughtCallback = null;
+            _lockId = -1;
             if (lockId >= 0)
                 Singleton<GameFlowManager>.Instance.ReleaseLockLevel(lockId);
             callback?.Invoke();
+            if (_currentThoughtRoutine != routine)
+                yield break;
         }
         
         _thoughtBackground.enabled = false;
@@ -307,18 +317,19 @@ public class ThoughtTextManager : MonoBehaviour
         WLog.Log("Post thought tween thing");
 
         _thoughtGo.SetActive(false);
-        // Clears the tweens this routine created; the routine field is nulled separately at the
-        // end.
+        // Clears the tweens this routine created; the routine field is nulled separately before
+        // the callback runs.
         CancelCurrentThought();
+        _currentThoughtCallback = null;
+        _currentThoughtRoutine = null;
 
         if (!callbackBeforeFadeOut)
         {
+            _lockId = -1;
             if (lockId >= 0)
                 Singleton<GameFlowManager>.Instance.ReleaseLockLevel(lockId);
             callback?.Invoke();
         }
-        _currentThoughtCallback = null;
-        _currentThoughtRoutine = null;
     }
 
     /// <summary>
