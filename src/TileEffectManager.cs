@@ -23,8 +23,8 @@ public class TileEffectManager : IObserver
     GameDataDatabase _gameDataDb;
 
     /// <summary>
-    /// May list a tile more than once, since each added effect appends its tile without checking
-    /// for it.
+    /// Lists each tile once, since an added effect appends its tile only when it is not already
+    /// listed.
     /// </summary>
     List<Tile> _tilesWithTileEffects;
 
@@ -71,7 +71,7 @@ public class TileEffectManager : IObserver
             }
 
             _effectInterpreter.AddEffectToTile(tile, tEffect, useMoveVfx);
-            _tilesWithTileEffects.Add(tile);
+            if (!_tilesWithTileEffects.Contains(tile)) _tilesWithTileEffects.Add(tile);
 
             // An occupant receives the effect immediately rather than waiting to step onto the
             // tile.
@@ -178,9 +178,9 @@ public class TileEffectManager : IObserver
                     if (tileEffect.currentDuration == 0)
                     {
                         RemoveSingleTileEffect(tile, tileEffect, true);
-                        // Steps the tile index back after a removal, since the tile may have left
-                        // the tracked list.
-                        i--;
+                        j--;
+                        // Steps the tile index back when the tile has left the tracked list.
+                        if (!_tilesWithTileEffects.Contains(tile)) i--;
                     }
                 }
             }
