@@ -258,7 +258,8 @@ public class TooltipWidget<T> where T : new()
         {
             _displayedAltInfos = DescriptionParser.ShowAltInfos || DescriptionParser.AlwaysShowItemRolls;
             Debug.Log("Update Display");
-            DisplayTooltip(DisplayedObject);
+            if (_ownCanvas != null ? _ownCanvas.enabled : _rectTransform.gameObject.activeSelf)
+                DisplayTooltip(DisplayedObject);
         }
     }
 }
