@@ -81,6 +81,7 @@ public class TransposerLogEntityEntryDisplay : TransposerLogEntryDisplay
     AsyncOperationHandle<GameObject> _previewEntityHandle;
     private GameObject _tmpSpawnedEntity;
     private AsyncOperationHandle<GameObject> _tmpHandle;
+    private int _previewLoadId;
 
     private TranspositionEntity _displayedEntity;
 
@@ -168,9 +169,15 @@ public class TransposerLogEntityEntryDisplay : TransposerLogEntryDisplay
 
             // The address is built as AssetId + "_" + SkinId + ".prefab" under Prefabs/Entities;
             // if that asset is missing, the load fails.
+            int loadId = ++_previewLoadId;
             Addressables.LoadAssetAsync<GameObject>("Prefabs/Entities/" + _displayedEntity.GraphicsComponent.AssetId + "_" + _displayedEntity.GraphicsComponent.SkinId + ".prefab")
             .Completed += loadedAssetInMemory =>
             {
+                if (loadId != _previewLoadId)
+                {
+                    Addressables.Release(loadedAssetInMemory);
+                    return;
+                }
                 // Runs at completion time, so the entity destroyed here is whichever preview is
                 // current when this load finishes.
                 if(_spawnedEntity != null)
