@@ -85,11 +85,15 @@ public class TransposerLogEntry
             _transposerLogManager.RegisterLogEntryResearchTrigger(this, Data.initialUnlock.trigger);
         }
         
-        // Clamps a saved level that exceeds the current goal count, so the goal index below stays
-        // in range.
+        // Clamps a saved level that exceeds the current goal count, and starts an unlocked entry
+        // at level 0 at least, so the goal index below stays in range.
         if(Data.researchData != null && CurrentResearchLevel > Data.researchData.goals.Count)
         {
             CurrentResearchLevel = Data.researchData.goals.Count;
+        }
+        else if(Data.researchData != null && Unlocked && CurrentResearchLevel < 0)
+        {
+            CurrentResearchLevel = 0;
         }
 
         if(Data.researchData != null && CurrentResearchLevel != Data.researchData.goals.Count)
