@@ -177,7 +177,7 @@ public class TransposerLogList : MonoBehaviour
 
         for (int i = 0; i < item.Entry.ChildEntries.Count; i++)
         {
-            if (item.Entry.ChildEntries[i].ChildEntries.Count > 0)
+            if (item.Entry.ChildEntries[i].ChildEntries.Count > 0 && _enabledListItem.ContainsKey(item.Entry.ChildEntries[i]))
             {
                 // Nested categories are closed first so their own children are released before the
                 // nested row itself goes back to the pool.
@@ -233,6 +233,7 @@ public class TransposerLogList : MonoBehaviour
     {
         _logListItemCategoryPool.ReleaseAllInstances();
         _logListItemEntryPool.ReleaseAllInstances();
+        _currentEntrySelected = null;
     }
     public void TryRemoveFromEnabledList(TransposerLogEntry entry)
     {
