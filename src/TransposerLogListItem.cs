@@ -47,7 +47,7 @@ public class TransposerLogListItem : MonoBehaviour
         Entry.OnNewInfoAvailableChange += OnNewInfoAvailableChanged;
         
         // Indent grows 0.05 per level, from GetItemParentLogCount: depth 1 gives 0.05 and 0.95,
-        // but depth 2 returns 3 (0.15) because the recursion adds the running sum twice.
+        // and depth 2 gives 0.10 and 0.90.
         float displacementLength = GetItemParentLogCount(Entry) * 0.05f;
         
         _emptyElementLayout.flexibleWidth = displacementLength;
@@ -75,7 +75,7 @@ public class TransposerLogListItem : MonoBehaviour
     }
     private int GetItemParentLogCount(TransposerLogEntry entry, int recursiveSum = 0)
     {
-        return entry.ParentEntry == null? recursiveSum : recursiveSum + GetItemParentLogCount(entry.ParentEntry, recursiveSum + 1);
+        return entry.ParentEntry == null? recursiveSum : GetItemParentLogCount(entry.ParentEntry, recursiveSum + 1);
     }
 
     public void OnItemClicked()
