@@ -270,7 +270,7 @@ public class TransposerLogManager : MonoBehaviour
 
     private void ClaimGoalRewards(ResearchGoalData goalToClaim)
     {
-        if (goalToClaim.claimableRewards == null)
+        if (goalToClaim?.claimableRewards == null)
         {
             return;
         }
@@ -341,7 +341,7 @@ public class TransposerLogManager : MonoBehaviour
                 // Replica entities do not count toward research.
                 if (entity.StatusComponent.ReplicaValue)
                 {
-                    break;
+                    return;
                 }
 
                 
