@@ -164,7 +164,10 @@ public class TransposerLogMosaic : MonoBehaviour
         {
             for (int i = 0; i < entry.ChildEntries.Count; i++)
             {
-                AddEntryToMosaic(entry.ChildEntries[i]);
+                if (ShowLocked || entry.ChildEntries[i].Unlocked)
+                {
+                    AddEntryToMosaic(entry.ChildEntries[i]);
+                }
             }
 
             return;
