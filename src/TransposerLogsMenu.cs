@@ -85,7 +85,7 @@ public class TransposerLogsMenu : Menu
         _transposerLogMosaic.Initialize(transposerLogManager, this, _iconsSo, _patientSo, _dialogueSo);
         // In the hub locked entries are hidden, while transposition display sets ShowLocked again
         // itself.
-        _transposerLogMosaic.ShowLocked = !_inTranspositionFormat;
+        _transposerLogMosaic.ShowLocked = _inTranspositionFormat;
         _transposerLogUpdate.Initialize(transposerLogManager, gameDB, _synapseTooltip, _skillTooltip, _currencyTooltip, _simpleItemTooltip, _gearTooltip, _equippedGearTooltip, _audioManager, _gameState);
 
         _entityTypeDisplay.Initialize(gameDB, gameState, _synapseTooltip, _skillTooltip, _currencyTooltip, _simpleItemTooltip, _gearTooltip, _iconsSo, _uiGraphicsSo, _procGenSo, _biomeSo, _audioManager);
