@@ -151,20 +151,26 @@ public class TranspositionDecorMaterialManager : MonoBehaviour
 
         foreach (var propSr in propSrs)
         {
+            Material mat;
             if (!useOverrideMat)
             {
-                // A renderer whose material name is not among the known materials gets a null
-                // material; SetMaterialFloat then skips it.
-                propSr.sharedMaterial = _sortedPropMaterials.ContainsKey(propSr.sharedMaterial.name) ?
+                // A renderer whose material name is not among the known materials keeps its
+                // material and is skipped.
+                mat = _sortedPropMaterials.ContainsKey(propSr.sharedMaterial.name) ?
                            _sortedPropMaterials[propSr.sharedMaterial.name] :
                            null;
             }
             else
             {
-                propSr.sharedMaterial = _sortedPropOverrideMaterials.ContainsKey(propSr.sharedMaterial.name) ?
+                mat = _sortedPropOverrideMaterials.ContainsKey(propSr.sharedMaterial.name) ?
                             _sortedPropOverrideMaterials[propSr.sharedMaterial.name] :
                             null;
             }
+            if (mat == null)
+            {
+                continue;
+            }
+            propSr.sharedMaterial = mat;
             // This call reads back the material just assigned, so the switch to the shared or
             // override set must happen first.
             SetMaterialFloat(propSr.sharedMaterial, id, value, duration);
@@ -194,18 +200,24 @@ public class TranspositionDecorMaterialManager : MonoBehaviour
             value = _defaultEnvSaturation;
         }
 
+        Material mat;
         if (!useOverrideMat)
         {
-            tileSr.sharedMaterial = _sortedTileMaterials.ContainsKey(tileSr.sharedMaterial.name) ?
+            mat = _sortedTileMaterials.ContainsKey(tileSr.sharedMaterial.name) ?
                                _sortedTileMaterials[tileSr.sharedMaterial.name] :
                                null;
         }
         else
         {
-            tileSr.sharedMaterial = _sortedTileOverrideMaterials.ContainsKey(tileSr.sharedMaterial.name) ?
+            mat = _sortedTileOverrideMaterials.ContainsKey(tileSr.sharedMaterial.name) ?
                             _sortedTileOverrideMaterials[tileSr.sharedMaterial.name] :
                             null;
         }
+        if (mat == null)
+        {
+            return;
+        }
+        tileSr.sharedMaterial = mat;
 
         SetMaterialFloat(tileSr.sharedMaterial, id, value, duration);
     }
