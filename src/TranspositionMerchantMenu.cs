@@ -102,9 +102,8 @@ public class TranspositionMerchantMenu : MonoBehaviour
     {
         bool result = true;
 
-        // The loop starts at index 1, so slot 0 is never consulted. If there are 0 or 1 slots, the
-        // result stays true.
-        for (int i = 1; i < _tradeObjects.Count; ++i)
+        // The loop checks every slot. If there are no slots, the result stays true.
+        for (int i = 0; i < _tradeObjects.Count; ++i)
         {
             if (!_tradeObjects[i].IsDisabled())
             {
