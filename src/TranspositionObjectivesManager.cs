@@ -106,9 +106,12 @@ public class TranspositionObjectivesManager : IObserver, ICallbackSubject
     {
         yield return new WaitUntil(() => !PlayerEntityAccessor.Instance.GetPlayerEntity().IsDead && !PlayerEntityAccessor.Instance.isPlayerResurrecting);
 
+        if (HasObjectiveFailed)
+            yield break;
+
         TbeManager.SetPaused(true);
         // Set only after the wait, so several FailObjective calls made during the wait can each
-        // start a routine.
+        // start a routine; the check above lets only the first of them go on.
         HasObjectiveFailed = true;
         _uiManager.deathPanel.IsObjectiveFailure = true;
         _uiManager.deathPanel.ObjectiveFailure = motive;
