@@ -8,21 +8,23 @@ public class TranspositionRewardSO : ScriptableObject
     public List<RoomCompletionPulse> supportRoomCompletionPulses;
     public float pulseCardXOffset;
     /// <summary>
-    /// Private, non-serialized caches built on first request and kept for the lifetime of this
-    /// asset instance.
+    /// Private, non-serialized caches built on request and kept for the lifetime of this
+    /// asset instance; the reward cache is rebuilt when a different tier is requested.
     /// </summary>
     private Dictionary<int, float> _rewardPulseProbabilities;
+    private Tier _rewardPulseTier;
     private Dictionary<int, float> _supportPulseProbabilities;
     /// <summary>
     /// Keys are indices into rewardRoomCompletionPulses and values are their probabilityFactor
-    /// weights. Only pulses whose minTier is at or below tier are included. The tier is read only
-    /// when the cache is empty, so later calls return the set filtered by the first tier requested.
+    /// weights. Only pulses whose minTier is at or below tier are included. The cache is rebuilt
+    /// whenever the requested tier differs from the one it was built for.
     /// </summary>
     public Dictionary<int, float> GetRewardPulseProbabilityDict(Tier tier)
     {
-        if (_rewardPulseProbabilities == null)
+        if (_rewardPulseProbabilities == null || _rewardPulseTier != tier)
         {
             _rewardPulseProbabilities = new Dictionary<int, float>();
+            _rewardPulseTier = tier;
 
             for (int i = 0; i < rewardRoomCompletionPulses.Count; i++)
             {
