@@ -446,6 +446,7 @@ public class TurnInformationWidget : Widget {
                 if (_entityPortraits[i].ReferenceEntity != null)
                 {
                     portrait.SwapReferenceEntity(_entityPortraits[i].ReferenceEntity);
+                    _entityPortraitIndexes[portrait.ReferenceEntity.EID] = _entityPortraits.Count - 1;
                 }
 
                 _entityPortraits[i].SwapReferenceEntity(actor);
