@@ -351,12 +351,13 @@ public class UICameraMovementManager : MonoBehaviour
         if (duration == 0)
         {
             mainCamera.transform.position = position;
+            _latestMovementCallback = null;
             callback?.Invoke();
             return;
         }
 
         _moveTween = mainCamera.transform.DOMove(position, duration)
-            .OnComplete(() => { callback?.Invoke(); })
+            .OnComplete(() => { _latestMovementCallback = null; callback?.Invoke(); })
             .SetEase(ease);
     }
 
