@@ -93,7 +93,12 @@ public static class UIUtility
 
         if (alsoSetPivot)
         {
+            Vector3[] cornersBefore = new Vector3[4];
+            transform.GetWorldCorners(cornersBefore);
             transform.pivot = UIAnchorToVector[anchor];
+            Vector3[] cornersAfter = new Vector3[4];
+            transform.GetWorldCorners(cornersAfter);
+            transform.position += cornersBefore[0] - cornersAfter[0];
         }
     }
     /// <summary>
