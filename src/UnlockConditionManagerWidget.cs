@@ -86,7 +86,10 @@ public class UnlockConditionManagerWidget : MonoBehaviour, ICallbackSubject
     {
         _mainCg.interactable = false;
         _unlockableEntities = new List<TranspositionEntity>();
-        _unlockableEntities.AddRange(unlockableEntities);
+        if (unlockableEntities != null)
+        {
+            _unlockableEntities.AddRange(unlockableEntities);
+        }
         
         if (unlockableEntities.NullOrEmpty())
         {
