@@ -33,6 +33,8 @@ public class VFXManager : MonoBehaviour {
 
         public float remainingDuration;
 
+        public int id;
+
         public void Display(string vfxType, Vector2 position, bool loops, int layer, float duration) {
             this.vfxType = vfxType;
             vfxObject.transform.position  = position;
@@ -66,6 +68,7 @@ public class VFXManager : MonoBehaviour {
         }
 
         void Hide(TrackEntry trackEntry) {
+            vfxManager.activeVFX.Remove(id);
             Hide();
         }
 
@@ -129,15 +132,25 @@ public class VFXManager : MonoBehaviour {
     }
 
     private void Update() {
-        foreach (var vfx in activeVFX.Values) {
+        List<int> expired = null;
+        foreach (var pair in activeVFX) {
+            var vfx = pair.Value;
             // A duration of -1 means loop until released. Non-looping effects are ended by their
             // animation, not by this timer.
             if (vfx.Loops && vfx.Duration != -1) {
                 vfx.remainingDuration -= Time.deltaTime;
 
-                if (vfx.remainingDuration <= 0)
-                    vfx.Hide();
+                if (vfx.remainingDuration <= 0) {
+                    if (expired == null)
+                        expired = new List<int>();
+                    expired.Add(pair.Key);
+                }
             }
+        }
+
+        if (expired != null) {
+            foreach (var id in expired)
+                ReleaseVFX(id);
         }
     }
 
@@ -146,6 +159,7 @@ public class VFXManager : MonoBehaviour {
     public void DisplaVFX(string vfxType, Vector2 position, bool loops, int layer, float duration = -1) {
         var vfx = GetVFXInstance();
         // Ids start at 0 and increase by one per call. They are never reused.
+        vfx.id = currentId;
         activeVFX.Add(currentId, vfx);
         currentId++;
         vfx.Display(vfxType, position, loops, layer, duration);
