@@ -1571,7 +1571,7 @@ public class VictoryMenu : MonoBehaviour, ICallbackSubject, ISubject
 
         if (reputationBeforeChange + repChange  < repThreshold)
         {
-            repChange = reputationBeforeChange - repThreshold;
+            repChange = repThreshold - reputationBeforeChange;
         }
         else if (reputationBeforeChange + repChange > 500)
         {
