@@ -123,6 +123,22 @@ public class VictoryMenuAnimation : MonoBehaviour
     private void SkipAnimation()
     {
         _animating = false;
+        _coroutineInProgress = null;
+        DOTween.Kill(this);
+        DOTween.Kill(_backgroundGradientCg);
+        DOTween.Kill(_titleRt);
+        DOTween.Kill(_diamondsAndBlackHoleParent);
+        DOTween.Kill(_beaconsCg);
+        DOTween.Kill(_blackFaderImg);
+        foreach (var diamond in _rotatingDiamonds)
+        {
+            DOTween.Kill(diamond.diamondRt);
+            DOTween.Kill(diamond.diamongCg);
+        }
+        foreach (var beacon in _beaconParameters)
+        {
+            DOTween.Kill(beacon.beaconInnerLink);
+        }
         _callbackForCoroutineInProgress?.Invoke();
         _callbackForCoroutineInProgress = null;
 
@@ -244,11 +260,11 @@ public class VictoryMenuAnimation : MonoBehaviour
 
         Tween diamondsSpeedRotTween = DOTween.To(() => _rotatingDiamondsCurrentRotationSpeed,
                 x => _rotatingDiamondsCurrentRotationSpeed = x, _rotatingDiamondMaxRotationSpeed,
-                _rotatingDiamondTimeToMaxRotationSpeed).SetUpdate(true)
+                _rotatingDiamondTimeToMaxRotationSpeed).SetUpdate(true).SetTarget(this)
             .SetEase(_rotatingDiamondRotationSpeedAccelEase);
 
         Tween blackHoleGradientOffsetTween = DOTween.To(() => _blackHoleGradient.Offset,
-            x => _blackHoleGradient.Offset = x, _blackHoleMaxOffset, _blackHoleOffsetDur).SetUpdate(true).SetEase(_blackHoleOffsetEase);
+            x => _blackHoleGradient.Offset = x, _blackHoleMaxOffset, _blackHoleOffsetDur).SetUpdate(true).SetEase(_blackHoleOffsetEase).SetTarget(this);
         
         for (int i = 0; i < _rotatingDiamonds.Length; i++)
         {
@@ -386,6 +402,7 @@ public class VictoryMenuAnimation : MonoBehaviour
 
         // Cleared last, so the diamonds keep spinning through the callback.
         _animating = false;
+        _coroutineInProgress = null;
     }
 }
 
