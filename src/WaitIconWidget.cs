@@ -23,6 +23,7 @@ public class WaitIconWidget : Widget
         // scale.
         _waitIcon.DOFade(.5f, 1f).SetLoops(-1, LoopType.Yoyo);
         _waitGlow.DOScale(GLOW_SCALE, 2f).SetLoops(-1, LoopType.Yoyo);
+        isCurrentlyOn = true;
         ToggleDisplay(false);
     }
 
