@@ -118,7 +118,7 @@ public class TimePassagePopup
 }
 
 [Serializable]
-public class TimeEvent : GameEvent
+public class TimeEvent : GameEvent, IGameData
 {
 	public enum eEventTime
 	{
@@ -406,8 +406,9 @@ public class TimeState
 			int actualEventIndex = timeEvents.FindIndex(x=>x.Id == tEvent.Id);
 			if (actualEventIndex == -1)
 			{
-				// The database instance itself is added, not a clone, so later countdown changes
-				// on it also change the database entry.
+				// The list passed in holds copies (GetTimeEvents clones each database entry), so
+				// the instance itself is added; later countdown changes on it leave the database
+				// entry untouched.
 				timeEvents.Add(tEvent);
 			}
 			else
