@@ -141,9 +141,9 @@ public class EffectAttributeInterpreter
             float valueToEvaluate = param.Effect.EffectApplicationAttributes.GetEffectAttribute("Dmg mult per dist") * 0.01f - 1;
             if (valueToEvaluate != 0 && distance > 1)
             {
-                // The total multiplier is capped by "Max dmg mult per dist". If that attribute is
-                // absent and reads as 0, the multiplier clamps to 0 and the result is a penalty of
-                // -pureDamage. E.g. 110 at distance 4 with max 150 gives 1.3, so the bonus is 30.
+                // The total multiplier is capped by "Max dmg mult per dist". An absent attribute
+                // reads as 100, so the cap is 1 and no bonus is added. E.g. 110 at distance 4 with
+                // max 150 gives 1.3, so the bonus is 30.
                 var multiplier = Mathf.Clamp(1 + valueToEvaluate * (distance - 1), 0, param.Effect.EffectApplicationAttributes.GetEffectAttribute("Max dmg mult per dist") * 0.01f);
                 damage += pureDamage * (multiplier - 1);
             }

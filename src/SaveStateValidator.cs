@@ -1356,8 +1356,8 @@ public class SaveStateValidator : DontDestroyOnLoad<SaveStateValidator>
 
 
 
-        // This reverses the pause set above when the completion event is present, so it depends on
-        // running after it.
+        // The pause is lifted only for a completed save still in area 1aa33818; a save that the
+        // migration above moved to the new area keeps the pause it was given there.
         if (progressionState.isEarlyAccess)
         {
             //verify early access endgame pause bypass
