@@ -40,13 +40,13 @@ public class BiomeGraphicsManager : MonoBehaviour {
         // intensity.
         _globalLight.intensity  = graphicParametersOverride?.lightIntensityOverride != null && graphicParametersOverride.lightIntensityOverride > 0 ? graphicParametersOverride.lightIntensityOverride : data.ambientLightIntensity;
         
-        GameObject particleXSESystem = data.environmentParticles;
+        GameObject particlesPrefab = data.environmentParticles;
         // Index 0 counts as no override, so the first ambient prefab can never be picked this way.
         if (graphicParametersOverride != null && graphicParametersOverride.particlesOverride > 0) {
-            particleXSESystem = _ambientPrefabs[(int)graphicParametersOverride.particlesOverride];
+            particlesPrefab = _ambientPrefabs[(int)graphicParametersOverride.particlesOverride];
         }
         // Parented to the camera so the particles follow the view.
-        _particlesObject                  = Instantiate(particleXSESystem, _mainCamera.transform);
+        _particlesObject                  = Instantiate(particlesPrefab, _mainCamera.transform);
         _particlesObject.transform.localPosition = new Vector3(-7.5f, 0, 1000);
         // First sibling keeps the particles ahead of the camera's other children in the hierarchy
         // order.

@@ -653,8 +653,8 @@ public class EntityMovementManager : ISubject, ICallbackSubject
             // attribute form. Status light-footedness also clears sediment on the final tile.
             bool isLightFooted = castingEntity.StatusComponent.LightFootedValue || (castingEntity.TryGetAttribute("Light-footed when moving")?.CurrentValue ?? 0) > 0 && path.GetDestination() != pos; //Last pos does not negate sediment
             
-            Tile tyle = _gridFunctions.GetTilePublic(pos);
-            foreach (TileEffect effect in tyle.AppliedEffects)
+            Tile tile = _gridFunctions.GetTilePublic(pos);
+            foreach (TileEffect effect in tile.AppliedEffects)
             {
                 switch (effect.id)
                 {

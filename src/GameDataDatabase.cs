@@ -1606,9 +1606,9 @@ public class GameDataDatabase : DontDestroyOnLoad<GameDataDatabase>
     {
         _glossaryData = new Dictionary<string, GlossaryData>();
 
-        foreach (var bmd in database.GetValues())
+        foreach (var glossaryEntry in database.GetValues())
         {
-            _glossaryData.Add(bmd.Id, bmd);
+            _glossaryData.Add(glossaryEntry.Id, glossaryEntry);
         }
     }
     #endregion

@@ -688,14 +688,14 @@ public class NeuralShapingSubMenu : MonoBehaviour, ICallbackSubject, ISubject
             // This sums the discipline cost of equipped skills that already use any of the slotted
             // synapses, counting each skill once. Forging will dismantle those skills, so their
             // cost is passed to ShapeSkill and to the tooltip as a discount.
-            var ahh = 0;
+            var dismantledSkillsDisciplineCost = 0;
             var slottedSynapseItems = new List<string>();
             foreach (var slottedSynapse in GetAllSlottedSynapseItems())
             {
                 var slotSynapseSkill = GameState.characterState.skillInventory.GetSkillItemFromSynapse(slottedSynapse.ItemId);
                 if (slotSynapseSkill != null && !slottedSynapseItems.Contains(slotSynapseSkill.ItemId) && slotSynapseSkill.equippedSlot >= 0)
                 {
-                    ahh += slotSynapseSkill.StoredData.disciplineCost;
+                    dismantledSkillsDisciplineCost += slotSynapseSkill.StoredData.disciplineCost;
                     slottedSynapseItems.Add(slotSynapseSkill.ItemId);
                 }
                 
@@ -705,7 +705,7 @@ public class NeuralShapingSubMenu : MonoBehaviour, ICallbackSubject, ISubject
                 effectSynapses, 
                 _efficiencySlot.Synapse, 
                 _currentAwareness,
-                ahh);
+                dismantledSkillsDisciplineCost);
             if (!result.success)
             {
                 _skillPreviewAnimator.SetBool("show", false);
@@ -779,7 +779,7 @@ public class NeuralShapingSubMenu : MonoBehaviour, ICallbackSubject, ISubject
                 // The Skill built here is not kept.
                 new Skill(_previewedShapedSkill, _gameDatabase);
 
-                _skillTooltipWidget.SetDismantledSkillItemDiscount(ahh);
+                _skillTooltipWidget.SetDismantledSkillItemDiscount(dismantledSkillsDisciplineCost);
                 _skillTooltipWidget.DisplayTooltip(new Skill(_previewedShapedSkill, _gameDatabase), Vector2.zero, true);
 
                 _skillPreviewDiscipline.color = GetModifiedSkillTextColor(result.disciplineMod, true, false);

@@ -877,8 +877,8 @@ public class ProceduralGenerationScriptableObject : ScriptableObject
                 case GenericItem.eItemType.ankh:
                     var aItem = _gameDataDatabase.GetItemInstance(drawnItemId.id);
                     // Random.Range with ints excludes the max, hence the + 1.
-                    int cewQty = globalFungibleQty > 0 ? globalFungibleQty : UnityEngine.Random.Range(ankhLootQtyRange.x, ankhLootQtyRange.y + 1);
-                    var aGenericItem = new GenericItem(aItem, _gameDataDatabase, cewQty);
+                    int ankhQty = globalFungibleQty > 0 ? globalFungibleQty : UnityEngine.Random.Range(ankhLootQtyRange.x, ankhLootQtyRange.y + 1);
+                    var aGenericItem = new GenericItem(aItem, _gameDataDatabase, ankhQty);
                     generatedItems.Add(aGenericItem);
                     break;
                 case GenericItem.eItemType.ponderShard:

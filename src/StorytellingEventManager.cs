@@ -236,12 +236,12 @@ public class StorytellingEventManager : ICallbackSubject
                     yield return new WaitUntil(() => isStepComplete);
                     break;
                 case StorytellingEventStep.eStorylineStepType.forceEntityTimescale:
-                    TranspositionEntity etose = _tbeManager.GetEntityByStringId(step.id);
-                    _animationManager.ForceEntityTimescale(step.floatParam, etose.EID);
+                    TranspositionEntity timescaleForcedEntity = _tbeManager.GetEntityByStringId(step.id);
+                    _animationManager.ForceEntityTimescale(step.floatParam, timescaleForcedEntity.EID);
                     break;
                 case StorytellingEventStep.eStorylineStepType.restoreEntityTimescale:
-                    TranspositionEntity etre = _tbeManager.GetEntityByStringId(step.id);
-                    _animationManager.RestoreEntityTimescale(etre.EID);
+                    TranspositionEntity timescaleRestoredEntity = _tbeManager.GetEntityByStringId(step.id);
+                    _animationManager.RestoreEntityTimescale(timescaleRestoredEntity.EID);
                     break;
                 case StorytellingEventStep.eStorylineStepType.fadePostProcess:
                     _postProcessManager.FadeFromTo("", step.id, step.floatParam);
