@@ -29,7 +29,7 @@ public class ActionBuilder : TileReader
 		Position2D targetCastingPosition, Skill testedSkill = null,
 		bool       onDeathSkill = false, bool ignoreInvisibleEntities = false, bool autoCast = false)
 		=> testedSkill == null 
-			? (Action)ReturnMovementAction((TranspositionActor)(object)caster, availableInstants, originPosition, targetCastingPosition)
+			? ReturnMovementAction((TranspositionActor)(object)caster, availableInstants, originPosition, targetCastingPosition)
 			: ReturnSkillAction(caster, availableInstants, originPosition, targetCastingPosition, testedSkill, onDeathSkill, ignoreInvisibleEntities, autoCast);
  
 	/// <summary>
@@ -468,7 +468,7 @@ public class ActionBuilder : TileReader
 			if (testedSkill.HasAttribute("Reduce ap cost under hp"))
 			{
 				int percentCondition = testedSkill.SkillApplicationAttributes.GetSkillAttribute("Reduce ap cost under hp");
-				float healthLeftPercent = ( (float)caster.GetAttribute("Hp").CurrentValue / (float)caster.GetAttribute("Hp").MaxValue );
+				float healthLeftPercent = (caster.GetAttribute("Hp").CurrentValue / (float)caster.GetAttribute("Hp").MaxValue );
                 if(healthLeftPercent <= percentCondition * 0.01f)
 				{
 					// Being at or under the HP percentage takes exactly 1 AP off the cost. For

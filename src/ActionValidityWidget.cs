@@ -190,7 +190,7 @@ public class ActionValidityWidget : Widget
       // The third argument of 1 is passed unchanged to CoordinatesToIsometricPos for the target
       // tile before the offsets are added.
       Vector2 pos = IsometricWorldManager.Instance.CoordinatesToIsometricPos(action.TargetPosition.x, action.TargetPosition.y, 1);
-      pos += (Vector2)_uiGraphicsSo.actionValidityWidgetOffset;
+      pos += _uiGraphicsSo.actionValidityWidgetOffset;
       if (heightOffset != 0)
       {
          pos += new Vector2(0, heightOffset);
@@ -201,21 +201,21 @@ public class ActionValidityWidget : Widget
       {
          if (!targetEntity.IsObjective)
          {
-            pos += (Vector2)_uiGraphicsSo.extraActionValidityWidgetOffsetIfRaycastingEntity;
+            pos += _uiGraphicsSo.extraActionValidityWidgetOffsetIfRaycastingEntity;
          }
 
          // The target is cast to TranspositionActor here; a controlled entity that is not one
          // would throw.
          if (((TranspositionActor)targetEntity).Controller.PendingDelayedAction != null)
          {
-            pos += (Vector2)_uiGraphicsSo.extraActionValidityWidgetOffsetIfRaycastingDelayedCharged;
+            pos += _uiGraphicsSo.extraActionValidityWidgetOffsetIfRaycastingDelayedCharged;
          }
       }
 
       // Unlockable targets get one more offset, added on top of any offsets already applied above.
       if (targetEntity != null && targetEntity.StatusComponent.UnlockCondition != null)
       {
-         pos += (Vector2)_uiGraphicsSo.extraActionValidityWidgetOffsetIfRaycastingUnlockable;
+         pos += _uiGraphicsSo.extraActionValidityWidgetOffsetIfRaycastingUnlockable;
       }
       graphicTransform.position = pos;
    }

@@ -485,7 +485,7 @@ public class AffixDescriptionParser
 					case "Dmg mult per missing hp":
 					case "Heal mult per missing hp":
 						// These values are stored in thousandths, so 1500 is shown as 1.50.
-						text = text + rangeLabel + ((float)num7 * 0.001f).ToString("0.00") + " - " + ((float)num8 * 0.001f).ToString("0.00") + ")</color>";
+						text = text + rangeLabel + (num7 * 0.001f).ToString("0.00") + " - " + (num8 * 0.001f).ToString("0.00") + ")</color>";
 						break;
 					default:
 						text = text + rangeLabel + (num7 - 100) + " - " + (num8 - 100) + ")</color>";
@@ -555,18 +555,18 @@ public class AffixDescriptionParser
 		case ItemAffix.EnhanceMethod.MaxRangeAndMult:
 			if (isMult)
 			{
-				return (Mathf.RoundToInt(100f + ((float)max - 100f) * mult), Mathf.RoundToInt(100f + ((float)max - 100f) * mult));
+				return (Mathf.RoundToInt(100f + (max - 100f) * mult), Mathf.RoundToInt(100f + (max - 100f) * mult));
 			}
-			return (Mathf.RoundToInt((float)max * mult), Mathf.RoundToInt((float)max * mult));
+			return (Mathf.RoundToInt(max * mult), Mathf.RoundToInt(max * mult));
 		case ItemAffix.EnhanceMethod.MinRangeAndDivide:
 			// Reductions scale their distance below 100: a min of 80 with a mult of 1.5 gives 70.
-			return (Mathf.RoundToInt(100f - (100f - (float)min) * mult), Mathf.RoundToInt(100f - (100f - (float)min) * mult));
+			return (Mathf.RoundToInt(100f - (100f - min) * mult), Mathf.RoundToInt(100f - (100f - min) * mult));
 		case ItemAffix.EnhanceMethod.Mult:
 			if (isMult)
 			{
-				return (Mathf.RoundToInt(100f + ((float)max - 100f) * mult), Mathf.RoundToInt(100f + ((float)max - 100f) * mult));
+				return (Mathf.RoundToInt(100f + (max - 100f) * mult), Mathf.RoundToInt(100f + (max - 100f) * mult));
 			}
-			return (Mathf.RoundToInt((float)max * mult), Mathf.RoundToInt((float)max * mult));
+			return (Mathf.RoundToInt(max * mult), Mathf.RoundToInt(max * mult));
 		case ItemAffix.EnhanceMethod.MaxRangeAndAddOne:
 			// The enhancement adds exactly one to the max, regardless of mult.
 			return (max + 1, max + 1);
@@ -584,19 +584,19 @@ public class AffixDescriptionParser
 		switch (method)
 		{
 		case ItemAffix.EnhanceMethod.MaxRangeAndMult:
-			if ((float)max > 100f)
+			if (max > 100f)
 			{
-				return (Mathf.RoundToInt(100f + ((float)max - 100f) * mult), Mathf.RoundToInt(100f + ((float)max - 100f) * mult));
+				return (Mathf.RoundToInt(100f + (max - 100f) * mult), Mathf.RoundToInt(100f + (max - 100f) * mult));
 			}
-			return (Mathf.RoundToInt((float)max * mult), Mathf.RoundToInt((float)max * mult));
+			return (Mathf.RoundToInt(max * mult), Mathf.RoundToInt(max * mult));
 		case ItemAffix.EnhanceMethod.MinRangeAndDivide:
-			return (Mathf.RoundToInt(100f - (100f - (float)min) * mult), Mathf.RoundToInt(100f - (100f - (float)min) * mult));
+			return (Mathf.RoundToInt(100f - (100f - min) * mult), Mathf.RoundToInt(100f - (100f - min) * mult));
 		case ItemAffix.EnhanceMethod.Mult:
-			if ((float)max > 100f)
+			if (max > 100f)
 			{
-				return (Mathf.RoundToInt(100f + ((float)max - 100f) * mult), Mathf.RoundToInt(100f + ((float)max - 100f) * mult));
+				return (Mathf.RoundToInt(100f + (max - 100f) * mult), Mathf.RoundToInt(100f + (max - 100f) * mult));
 			}
-			return (Mathf.RoundToInt((float)max * mult), Mathf.RoundToInt((float)max * mult));
+			return (Mathf.RoundToInt(max * mult), Mathf.RoundToInt(max * mult));
 		case ItemAffix.EnhanceMethod.MaxRangeAndAddOne:
 			return (max + 1, max + 1);
 		default:
@@ -815,7 +815,7 @@ public class AffixDescriptionParser
 		case "Dmg mult per missing hp":
 			// This is shown in thousandths, so the offset is added back first. For example, a
 			// stored 1500 gives 1.50.
-			text = text.Replace("{value}", isDummy ? "x" : ((float)(value + 100) * 0.001f).ToString("0.00"));
+			text = text.Replace("{value}", isDummy ? "x" : ((value + 100) * 0.001f).ToString("0.00"));
 			return text;
 		case "Dmg mult per dist":
 		case "Dmg mult per skill usage":
@@ -847,7 +847,7 @@ public class AffixDescriptionParser
 			text = text.Replace("{value}", isDummy ? "x" : (value + 100).ToString());
 			return text;
 		case "Heal mult per missing hp":
-			text = text.Replace("{value}", isDummy ? "x" : ((float)(value + 100) * 0.001f).ToString("0.00"));
+			text = text.Replace("{value}", isDummy ? "x" : ((value + 100) * 0.001f).ToString("0.00"));
 			return text;
 		case "Mult":
 		case "Explosive dmg mult on push":

@@ -2849,11 +2849,11 @@ public class AudioVisualEventOrchestrator : ICallbackObserver, ISubject
             FTUEAction ftueAction = (FTUEAction)subject;
             if (ftueAction.Vector3Parameter != Vector3.zero)
             {
-                FtueObjectiveHighlightDoor(ftueAction.Vector3Parameter, (System.Action)null);
+                FtueObjectiveHighlightDoor(ftueAction.Vector3Parameter, null);
             }
             else
             {
-                FtueObjectiveHighlightDoor(ftueAction.IntParameter, (System.Action)null);
+                FtueObjectiveHighlightDoor(ftueAction.IntParameter, null);
             }
         }
         else if (tag == UPDATE_EFFECTS_WIDGET)

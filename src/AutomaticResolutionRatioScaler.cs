@@ -24,7 +24,7 @@ public class AutomaticResolutionRatioScaler : MonoBehaviour
 
         // Example: a 16:9 reference on a 4:3 screen gives a ratio of 1.333, and the scale shrinks
         // to 0.75.
-        float ratio = _baseRatio / ((float)Screen.width / (float)Screen.height);
+        float ratio = _baseRatio / (Screen.width / (float)Screen.height);
 
         transform.localScale = new Vector3(_baseScale.x / ratio, _baseScale.y / ratio, _baseScale.z / ratio);
 

@@ -909,7 +909,7 @@ public partial class DescriptionParser : MonoBehaviour
                 {
                     bodyEntity = _gameDataDb.GetActorInstance(containingSkill.SkillCustomSummonParameters.summonId);
                     skillOnDeath = ((TranspositionActor) bodyEntity).GetSkills().Find(
-                        (Predicate<Skill>) (x => x.SkillAIInformation.SkillAiGoal != AIGoal.STOCKPILE));
+                         x => x.SkillAIInformation.SkillAiGoal != AIGoal.STOCKPILE);
                 }
                 else
                 {
@@ -995,7 +995,7 @@ public partial class DescriptionParser : MonoBehaviour
             desc += NEWLINE + Singleton<LocUtility>.Instance.GetLocStringText("parseEffectLabel_Targets") + " ";
             // A zero optionalTargetType means "not given", so the effect's own target flags are
             // used.
-            var targetType = (int) optionalTargetType == 0 ? effect.TargetType : optionalTargetType;
+            var targetType = optionalTargetType == 0 ? effect.TargetType : optionalTargetType;
             var writtenSomething = false;
             // The target flags combine as a bitmask. Each set flag appends its label,
             // comma-separated, in the order foe, ally, self.

@@ -40,14 +40,14 @@ public class EntityAttributeInterpreter
         damage = 0;
 
         // power increase
-        var powerIncrease = ((float?)param.caster.TryGetAttribute("Effect power multiplier")?.CurrentValue * 0.01f - 1f) ?? 0f;
+        var powerIncrease = (param.caster.TryGetAttribute("Effect power multiplier")?.CurrentValue * 0.01f - 1f) ?? 0f;
         if (powerIncrease != 0)
         {
             damage += baseDmg * powerIncrease;
         }
 
         // melee hit bonus
-        var meleeHitMult = ((float?)param.caster.TryGetAttribute("Melee dmg mult")?.CurrentValue * 0.01f - 1f) ?? 0f;
+        var meleeHitMult = (param.caster.TryGetAttribute("Melee dmg mult")?.CurrentValue * 0.01f - 1f) ?? 0f;
         // When a skill simulation is present, the target's simulated new position is used, so a
         // push or pull changes whether the hit counts as melee or ranged. Position2D.invalid means
         // the target did not move, and its current position is used.
@@ -64,7 +64,7 @@ public class EntityAttributeInterpreter
             WLog.Log($"Melee dmg mult: {meleeHitMult}", WLog.LogLevel.fundamental);
 
         // ranged hit bonus
-        var rangedHitMult = ((float?)param.caster.TryGetAttribute("Ranged dmg mult")?.CurrentValue * 0.01f - 1f) ?? 0f;
+        var rangedHitMult = (param.caster.TryGetAttribute("Ranged dmg mult")?.CurrentValue * 0.01f - 1f) ?? 0f;
         if (rangedHitMult != 0 && manhattanDist > 1)
         {
             damage += baseDmg * rangedHitMult;
@@ -74,7 +74,7 @@ public class EntityAttributeInterpreter
             WLog.Log($"Ranged dmg mult: {rangedHitMult}", WLog.LogLevel.fundamental);
 
         // area hit bonus
-        var areaHitMult = ((float?)param.caster.TryGetAttribute("Area dmg mult")?.CurrentValue * 0.01f - 1f) ?? 0f;
+        var areaHitMult = (param.caster.TryGetAttribute("Area dmg mult")?.CurrentValue * 0.01f - 1f) ?? 0f;
         // With no action, the hit counts as a single target, so the area and per-target bonuses
         // below do not apply.
         var numOfTargetedFoes = param.action == null ? 1 : param.action.AffectedEntities.Count;
@@ -88,7 +88,7 @@ public class EntityAttributeInterpreter
 
         // With 110 and 3 targets, this adds 10% for each target after the first, which is +20% of
         // the base.
-        var extraHitMult = ((float?)param.caster.TryGetAttribute("Dmg mult per extra foe hit")?.CurrentValue * 0.01f - 1f) ?? 0f;
+        var extraHitMult = (param.caster.TryGetAttribute("Dmg mult per extra foe hit")?.CurrentValue * 0.01f - 1f) ?? 0f;
         if (extraHitMult != 0 && numOfTargetedFoes > 1)
         {
             // count extra number of foes
@@ -99,7 +99,7 @@ public class EntityAttributeInterpreter
             WLog.Log($"Dmg mult per extra foe hit: {1 + extraHitMult * (numOfTargetedFoes - 1)}", WLog.LogLevel.fundamental);
 
         // more power per entity affected
-        var morePowerPerEntityAffected = ((float?)param.caster.TryGetAttribute("More power per entity affected")?.CurrentValue * 0.01f - 1f) ?? 0f;
+        var morePowerPerEntityAffected = (param.caster.TryGetAttribute("More power per entity affected")?.CurrentValue * 0.01f - 1f) ?? 0f;
         if (morePowerPerEntityAffected != 0)
         {
             // Unlike the extra-foe bonus, this counts every affected entity, the first one
@@ -111,7 +111,7 @@ public class EntityAttributeInterpreter
 
         // all modifier
         // distance
-        var dmgMultPerDist = ((float?)param.caster.TryGetAttribute("Dmg mult per dist")?.CurrentValue * 0.01f - 1f) ?? 0f;
+        var dmgMultPerDist = (param.caster.TryGetAttribute("Dmg mult per dist")?.CurrentValue * 0.01f - 1f) ?? 0f;
         if (dmgMultPerDist != 0 && manhattanDist > 1)
         {
             // The total multiplier grows by the attribute for each tile beyond the first and is
@@ -119,7 +119,7 @@ public class EntityAttributeInterpreter
             // distance 4, the total is 1.3; a maximum of 120 clamps it to 1.2, which adds 20% of
             // the base. GetAttribute is used here, so the caster needs a maximum attribute
             // whenever the per-tile attribute is not neutral.
-            var totalMult = Mathf.Clamp(1 + dmgMultPerDist * (manhattanDist - 1), 0, ((float)param.caster.GetAttribute("Max dmg mult per dist").CurrentValue * 0.01f));
+            var totalMult = Mathf.Clamp(1 + dmgMultPerDist * (manhattanDist - 1), 0, (param.caster.GetAttribute("Max dmg mult per dist").CurrentValue * 0.01f));
             damage += baseDmg * (totalMult - 1);
 
             if (_enableDebugLogs)
@@ -128,7 +128,7 @@ public class EntityAttributeInterpreter
 
 
         // no foe nearby - also checks for enemies of other factions
-        var dmgMultNoFoeWithin1 = ((float?)param.caster.TryGetAttribute("Dmg mult if no foe within 1")?.CurrentValue * 0.01f - 1f) ?? 0f;
+        var dmgMultNoFoeWithin1 = (param.caster.TryGetAttribute("Dmg mult if no foe within 1")?.CurrentValue * 0.01f - 1f) ?? 0f;
         if (dmgMultNoFoeWithin1 != 0)
         {
             var reach1Entities = _gridFunctions.ReturnEntitiesInRange(param.caster.Position, 1, false);
@@ -143,7 +143,7 @@ public class EntityAttributeInterpreter
             WLog.Log($"Dmg mult if no foe within 3 range: {dmgMultNoFoeWithin1}", WLog.LogLevel.fundamental);
 
         // dmg vs poison
-        var dmgMultVsPoison = ((float?)param.caster.TryGetAttribute("Dmg mult on poisoned")?.CurrentValue * 0.01f - 1f) ?? 0f;
+        var dmgMultVsPoison = (param.caster.TryGetAttribute("Dmg mult on poisoned")?.CurrentValue * 0.01f - 1f) ?? 0f;
         // The indexer expects a "Poison" entry on every target and casts it to IntEffectAttribute.
         // This lookup runs even when the caster has no poison bonus.
         var poisonAttribute = (IntEffectAttribute)param.Target.StatusComponent.EffectAttributes["Poison"];
@@ -200,7 +200,7 @@ public class EntityAttributeInterpreter
 
 
         // power per hp lost
-        var powerPerMissingHpBonus = ((float?)param.caster.TryGetAttribute("Power per 100 hp missing")?.CurrentValue * 0.01f) ?? 0f;
+        var powerPerMissingHpBonus = (param.caster.TryGetAttribute("Power per 100 hp missing")?.CurrentValue * 0.01f) ?? 0f;
         if (powerPerMissingHpBonus != 0 && param.caster.GetAttribute("Hp").CurrentValue < param.caster.GetAttribute("Hp").MaxValue)
         {
             var hpAttr = param.caster.GetAttribute("Hp");
@@ -214,7 +214,7 @@ public class EntityAttributeInterpreter
         }
 
         // power per ap
-        var powerPerApBonus = ((float?)param.caster.TryGetAttribute("Effect power per ap cost")?.CurrentValue * 0.01f) ?? 0f;
+        var powerPerApBonus = (param.caster.TryGetAttribute("Effect power per ap cost")?.CurrentValue * 0.01f) ?? 0f;
         if (powerPerApBonus != 0 && param.action != null)
         {
             var apCostOfCurrentAction = param.action.APCost;
@@ -222,7 +222,7 @@ public class EntityAttributeInterpreter
         }
 
         // power toa 3s
-        var powerTo3s = ((float?)param.caster.TryGetAttribute("More power if at least 3 target")?.CurrentValue * 0.01f) ?? 0f;
+        var powerTo3s = (param.caster.TryGetAttribute("More power if at least 3 target")?.CurrentValue * 0.01f) ?? 0f;
         // This is the same count as numOfTargetedFoes. With no action it is 1, so the bonus below
         // needs a real action with at least 3 affected entities.
         var targetCount = param.action == null ? 1 : param.action.AffectedEntities.Count;
@@ -252,7 +252,7 @@ public class EntityAttributeInterpreter
 
 
         // dmg per ap spent
-        var dmgPerApBonus = ((float?)param.caster.TryGetAttribute("Dmg per ap cost")?.CurrentValue * 0.01f) ?? 0f;
+        var dmgPerApBonus = (param.caster.TryGetAttribute("Dmg per ap cost")?.CurrentValue * 0.01f) ?? 0f;
         if (dmgPerApBonus != 0 && param.action != null)
         {
             var apCostOfCurrentAction = param.action.APCost;
@@ -324,9 +324,9 @@ public class EntityAttributeInterpreter
         }
 
         // melee dmg is 1
-        bool meleeDmgIs1 = ((long?)param.caster.TryGetAttribute("Melee dmg is 1")?.CurrentValue ?? 0) > 0;
-        bool shootingDmgHalved = ((long?)param.caster.TryGetAttribute("Ranged dmg is halved")?.CurrentValue ?? 0) > 0;
-        bool hitDmgIs1 = ((long?)param.caster.TryGetAttribute("Hit dmg is 1")?.CurrentValue ?? 0) > 0;
+        bool meleeDmgIs1 = (param.caster.TryGetAttribute("Melee dmg is 1")?.CurrentValue ?? 0) > 0;
+        bool shootingDmgHalved = (param.caster.TryGetAttribute("Ranged dmg is halved")?.CurrentValue ?? 0) > 0;
+        bool hitDmgIs1 = (param.caster.TryGetAttribute("Hit dmg is 1")?.CurrentValue ?? 0) > 0;
 
         // This uses the same rule for the simulated position as the hit modifiers, so melee and
         // ranged are judged the same way there.
@@ -362,7 +362,7 @@ public class EntityAttributeInterpreter
         var player = PlayerEntityAccessor.Instance.GetPlayerEntity();
 
         // power increase
-        var powerIncrease = ((float?)param.caster.TryGetAttribute("Effect power multiplier")?.CurrentValue * 0.01f - 1f) ?? 0f;
+        var powerIncrease = (param.caster.TryGetAttribute("Effect power multiplier")?.CurrentValue * 0.01f - 1f) ?? 0f;
         if (powerIncrease != 0)
         {
             heal += baseHeal * powerIncrease;
@@ -391,7 +391,7 @@ public class EntityAttributeInterpreter
         }
 
         // power per hp missing (500 hp based)
-        var powerPerMissingHpBonus = ((float?)param.caster.TryGetAttribute("Power per 100 hp missing")?.CurrentValue * 0.01f) ?? 0f;
+        var powerPerMissingHpBonus = (param.caster.TryGetAttribute("Power per 100 hp missing")?.CurrentValue * 0.01f) ?? 0f;
         if (powerPerMissingHpBonus != 0 && param.caster.GetAttribute("Hp").CurrentValue < param.caster.GetAttribute("Hp").MaxValue)
         {
             var hpAttr = param.caster.GetAttribute("Hp");
@@ -403,7 +403,7 @@ public class EntityAttributeInterpreter
         }
 
         // power per ap
-        var powerPerApBonus = ((float?)param.caster.TryGetAttribute("Effect power per ap cost")?.CurrentValue * 0.01f) ?? 0f;
+        var powerPerApBonus = (param.caster.TryGetAttribute("Effect power per ap cost")?.CurrentValue * 0.01f) ?? 0f;
         if (powerPerApBonus != 0 && param.action != null)
         {
             var apCostOfCurrentAction = param.action.APCost;
@@ -413,7 +413,7 @@ public class EntityAttributeInterpreter
         }
 
         // power toa 3s
-        var powerTo3s = ((float?)param.caster.TryGetAttribute("More power if at least 3 target")?.CurrentValue * 0.01f) ?? 0f;
+        var powerTo3s = (param.caster.TryGetAttribute("More power if at least 3 target")?.CurrentValue * 0.01f) ?? 0f;
         // This needs a real action, unlike the hit damage version, which counts a missing action
         // as one target.
         if (powerTo3s != 0 && param.action != null && param.action.AffectedEntities.Count >= 3)
@@ -431,7 +431,7 @@ public class EntityAttributeInterpreter
 
         // power per extra target
         var numOfTargetedFriendlies = numOfExtraTargets;
-        var morePowerPerEntityAffected = ((float?)param.caster.TryGetAttribute("More power per entity affected")?.CurrentValue * 0.01f - 1f) ?? 0f;
+        var morePowerPerEntityAffected = (param.caster.TryGetAttribute("More power per entity affected")?.CurrentValue * 0.01f - 1f) ?? 0f;
         if (morePowerPerEntityAffected != 0)
         {
             heal += baseHeal * morePowerPerEntityAffected * numOfTargetedFriendlies;
@@ -472,7 +472,7 @@ public class EntityAttributeInterpreter
         var player = PlayerEntityAccessor.Instance.GetPlayerEntity();
 
         // power increase
-        var powerIncrease = ((float?)param.caster.TryGetAttribute("Effect power multiplier")?.CurrentValue * 0.01f - 1f) ?? 0f;
+        var powerIncrease = (param.caster.TryGetAttribute("Effect power multiplier")?.CurrentValue * 0.01f - 1f) ?? 0f;
         if (powerIncrease != 0)
         {
             shield += baseShield * powerIncrease;
@@ -511,7 +511,7 @@ public class EntityAttributeInterpreter
         }
 
         // power per hp missing (500 hp based)
-        var powerPerMissingHpBonus = ((float?)param.caster.TryGetAttribute("Power per 100 hp missing")?.CurrentValue * 0.01f) ?? 0f;
+        var powerPerMissingHpBonus = (param.caster.TryGetAttribute("Power per 100 hp missing")?.CurrentValue * 0.01f) ?? 0f;
         if (powerPerMissingHpBonus != 0 && param.caster.GetAttribute("Hp").CurrentValue < param.caster.GetAttribute("Hp").MaxValue)
         {
             var hpAttr = param.caster.GetAttribute("Hp");
@@ -523,7 +523,7 @@ public class EntityAttributeInterpreter
         }
 
         // power per ap
-        var powerPerApBonus = ((float?)param.caster.TryGetAttribute("Effect power per ap cost")?.CurrentValue * 0.01f) ?? 0f;
+        var powerPerApBonus = (param.caster.TryGetAttribute("Effect power per ap cost")?.CurrentValue * 0.01f) ?? 0f;
         if (powerPerApBonus != 0 && param.action != null)
         {
             var apCostOfCurrentAction = param.action.APCost;
@@ -531,7 +531,7 @@ public class EntityAttributeInterpreter
         }
 
         // power toa 3s
-        var powerTo3s = ((float?)param.caster.TryGetAttribute("More power if at least 3 target")?.CurrentValue * 0.01f) ?? 0f;
+        var powerTo3s = (param.caster.TryGetAttribute("More power if at least 3 target")?.CurrentValue * 0.01f) ?? 0f;
         if (powerTo3s != 0 && param.action != null && param.action.AffectedEntities.Count >= 3)
         {
             shield += baseShield * powerTo3s;
@@ -547,7 +547,7 @@ public class EntityAttributeInterpreter
 
         // power per extra target
         var numOfTargetedFriendlies = numOfExtraTargets;
-        var morePowerPerEntityAffected = ((float?)param.caster.TryGetAttribute("More power per entity affected")?.CurrentValue * 0.01f - 1f) ?? 0f;
+        var morePowerPerEntityAffected = (param.caster.TryGetAttribute("More power per entity affected")?.CurrentValue * 0.01f - 1f) ?? 0f;
         if (morePowerPerEntityAffected != 0)
         {
             shield += baseShield * morePowerPerEntityAffected * numOfTargetedFriendlies;
@@ -588,7 +588,7 @@ public class EntityAttributeInterpreter
         var player = PlayerEntityAccessor.Instance.GetPlayerEntity();
 
         // power increase
-        var powerIncrease = ((float?)param.caster.TryGetAttribute("Effect power multiplier")?.CurrentValue * 0.01f - 1f) ?? 0f;
+        var powerIncrease = (param.caster.TryGetAttribute("Effect power multiplier")?.CurrentValue * 0.01f - 1f) ?? 0f;
         if (powerIncrease != 0)
         {
             damage += baseDmg * powerIncrease;
@@ -617,7 +617,7 @@ public class EntityAttributeInterpreter
         }
 
         // power per hp missing (500 hp based)
-        var powerPerMissingHpBonus = ((float?)param.caster.TryGetAttribute("Power per 100 hp missing")?.CurrentValue * 0.01f) ?? 0f;
+        var powerPerMissingHpBonus = (param.caster.TryGetAttribute("Power per 100 hp missing")?.CurrentValue * 0.01f) ?? 0f;
         if (powerPerMissingHpBonus != 0 && param.caster.GetAttribute("Hp").CurrentValue < param.caster.GetAttribute("Hp").MaxValue)
         {
             var hpAttr = param.caster.GetAttribute("Hp");
@@ -629,7 +629,7 @@ public class EntityAttributeInterpreter
         }
 
         // power per ap
-        var powerPerApBonus = ((float?)param.caster.TryGetAttribute("Effect power per ap cost")?.CurrentValue * 0.01f) ?? 0f;
+        var powerPerApBonus = (param.caster.TryGetAttribute("Effect power per ap cost")?.CurrentValue * 0.01f) ?? 0f;
         if (powerPerApBonus != 0 && param.action != null)
         {
             var apCostOfCurrentAction = param.action.APCost;
@@ -637,14 +637,14 @@ public class EntityAttributeInterpreter
         }
 
         // power toa 3s
-        var powerTo3s = ((float?)param.caster.TryGetAttribute("More power if at least 3 target")?.CurrentValue * 0.01f) ?? 0f;
+        var powerTo3s = (param.caster.TryGetAttribute("More power if at least 3 target")?.CurrentValue * 0.01f) ?? 0f;
         if (powerTo3s != 0 && param.action != null && param.action.AffectedEntities.Count >= 3)
         {
             damage += baseDmg * powerTo3s;
         }
 
         // dmg per ap spent
-        var dmgPerApBonus = ((float?)param.caster.TryGetAttribute("Dmg per ap cost")?.CurrentValue * 0.01f) ?? 0f;
+        var dmgPerApBonus = (param.caster.TryGetAttribute("Dmg per ap cost")?.CurrentValue * 0.01f) ?? 0f;
         if (dmgPerApBonus != 0 && param.action != null)
         {
             var apCostOfCurrentAction = param.action.APCost;
@@ -697,7 +697,7 @@ public class EntityAttributeInterpreter
 
         // power per extra target
         var numOfTargetedFriendlies = numOfExtraTargets;
-        var morePowerPerEntityAffected = ((float?)param.caster.TryGetAttribute("More power per entity affected")?.CurrentValue * 0.01f - 1f) ?? 0f;
+        var morePowerPerEntityAffected = (param.caster.TryGetAttribute("More power per entity affected")?.CurrentValue * 0.01f - 1f) ?? 0f;
         if (morePowerPerEntityAffected != 0)
         {
             damage += baseDmg * morePowerPerEntityAffected * numOfTargetedFriendlies;
@@ -742,7 +742,7 @@ public class EntityAttributeInterpreter
         value = 0;
 
         // power increase
-        var powerIncrease = ((float?)param.caster.TryGetAttribute("Effect power multiplier")?.CurrentValue * 0.01f - 1f) ?? 0f;
+        var powerIncrease = (param.caster.TryGetAttribute("Effect power multiplier")?.CurrentValue * 0.01f - 1f) ?? 0f;
 
         if (powerIncrease != 0)
         {
@@ -798,7 +798,7 @@ public class EntityAttributeInterpreter
         }
 
         // power per hp missing (500 hp based)
-        var powerPerMissingHpBonus = ((float?)param.caster.TryGetAttribute("Power per 100 hp missing")?.CurrentValue * 0.01f) ?? 0f;
+        var powerPerMissingHpBonus = (param.caster.TryGetAttribute("Power per 100 hp missing")?.CurrentValue * 0.01f) ?? 0f;
         if (powerPerMissingHpBonus != 0 && param.caster.GetAttribute("Hp").CurrentValue < param.caster.GetAttribute("Hp").MaxValue)
         {
             var hpAttr = param.caster.GetAttribute("Hp");
@@ -817,7 +817,7 @@ public class EntityAttributeInterpreter
         }
 
         // power per ap
-        var powerPerApBonus = ((float?)param.caster.TryGetAttribute("Effect power per ap cost")?.CurrentValue * 0.01f) ?? 0f;
+        var powerPerApBonus = (param.caster.TryGetAttribute("Effect power per ap cost")?.CurrentValue * 0.01f) ?? 0f;
         if (powerPerApBonus != 0 && param.action != null)
         {
             var apCostOfCurrentAction = param.action.APCost;
@@ -849,7 +849,7 @@ public class EntityAttributeInterpreter
         }
 
         // power toa 3s
-        var powerTo3s = ((float?)param.caster.TryGetAttribute("More power if at least 3 target")?.CurrentValue * 0.01f) ?? 0f;
+        var powerTo3s = (param.caster.TryGetAttribute("More power if at least 3 target")?.CurrentValue * 0.01f) ?? 0f;
         if (powerTo3s != 0 && param.action != null && param.action.AffectedEntities.Count >= 3)
         {
 
@@ -867,7 +867,7 @@ public class EntityAttributeInterpreter
 
         // power per extra target
         var moreBuffPowerOnMultiTarget = (param.caster.TryGetAttribute("More power per entity affected")?.CurrentValue - 100);
-        var morePowerPerEntityAffected = ((float?)moreBuffPowerOnMultiTarget * 0.01f) ?? 0f;
+        var morePowerPerEntityAffected = (moreBuffPowerOnMultiTarget * 0.01f) ?? 0f;
         if (morePowerPerEntityAffected != 0)
         {
             long numOfTargetedFriendlies = param.action == null ? 1 : param.action.AffectedEntities.Count;
@@ -926,7 +926,7 @@ public class EntityAttributeInterpreter
         value = 0;
 
         // power increase
-        var powerIncrease = ((float?)param.caster.TryGetAttribute("Effect power multiplier")?.CurrentValue * 0.01f - 1f) ?? 0f;
+        var powerIncrease = (param.caster.TryGetAttribute("Effect power multiplier")?.CurrentValue * 0.01f - 1f) ?? 0f;
 
         if (powerIncrease != 0)
         {
@@ -958,7 +958,7 @@ public class EntityAttributeInterpreter
         }
 
         // power per hp missing (500 hp based)
-        var powerPerMissingHpBonus = ((float?)param.caster.TryGetAttribute("Power per 100 hp missing")?.CurrentValue * 0.01f) ?? 0f;
+        var powerPerMissingHpBonus = (param.caster.TryGetAttribute("Power per 100 hp missing")?.CurrentValue * 0.01f) ?? 0f;
         if (powerPerMissingHpBonus != 0 && param.caster.GetAttribute("Hp").CurrentValue < param.caster.GetAttribute("Hp").MaxValue)
         {
             var hpAttr = param.caster.GetAttribute("Hp");
@@ -970,7 +970,7 @@ public class EntityAttributeInterpreter
         }
 
         // power per ap
-        var powerPerApBonus = ((float?)param.caster.TryGetAttribute("Effect power per ap cost")?.CurrentValue * 0.01f) ?? 0f;
+        var powerPerApBonus = (param.caster.TryGetAttribute("Effect power per ap cost")?.CurrentValue * 0.01f) ?? 0f;
         if (powerPerApBonus != 0 && param.action != null)
         {
             var apCostOfCurrentAction = param.action.APCost;
@@ -978,7 +978,7 @@ public class EntityAttributeInterpreter
         }
 
         // power toa 3s
-        var powerTo3s = ((float?)param.caster.TryGetAttribute("More power if at least 3 target")?.CurrentValue * 0.01f) ?? 0f;
+        var powerTo3s = (param.caster.TryGetAttribute("More power if at least 3 target")?.CurrentValue * 0.01f) ?? 0f;
         if (powerTo3s != 0 && param.action != null && param.action.AffectedEntities.Count >= 3)
         {
             value += baseVal * powerTo3s;
@@ -993,7 +993,7 @@ public class EntityAttributeInterpreter
         }
 
         // power per extra target
-        var morePowerPerEntityAffected = ((float?)param.caster.TryGetAttribute("More power per entity affected")?.CurrentValue * 0.01f - 1f) ?? 0f;
+        var morePowerPerEntityAffected = (param.caster.TryGetAttribute("More power per entity affected")?.CurrentValue * 0.01f - 1f) ?? 0f;
         if (morePowerPerEntityAffected != 0)
         {
             long numOfTargetedFriendlies = param.action == null ? 1 : param.action.AffectedEntities.Count;

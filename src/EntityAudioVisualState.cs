@@ -751,7 +751,7 @@ public class EntityAudioVisualState
 				}
 				else
 				{
-					for (int i = 0; i < Mathf.Abs((float)growthStacks); i++)
+					for (int i = 0; i < Mathf.Abs(growthStacks); i++)
 					{
 						parameterWrapper.Target.GraphicsComponent.SetSpriteHeight(parameterWrapper.Target.GraphicsComponent.SpriteHeight / _aveoSo.growthSpriteHeightScaleFactor);
 						_transform.localScale /= _aveoSo.growthEffectScaleFactor;

@@ -699,14 +699,14 @@ public class EntityMovementManager : ISubject, ICallbackSubject
             // Positive move speed: the first path entry costs nothing, and the rest are paid in
             // batches of moveSpeed tiles, rounded up. Length 5, speed 2 gives ceil(4/2) = 2 AP.
             // The clamp then forces at least 1 AP and at most 99.
-            moveAPCost = Mathf.CeilToInt(((float)length - 1) / ((float)moveSpeed));
+            moveAPCost = Mathf.CeilToInt(((float)length - 1) / moveSpeed);
             moveAPCost = Mathf.Clamp(moveAPCost, 1, 99);
         }
         else
         { 
             // Negative or zero move speed takes the other branch: cost grows with slowness,
             // (length-1)*(2-speed). Speed 0, length 4 gives 3*2 = 6 AP; speed -1 gives 3*3 = 9.
-            moveAPCost = Mathf.RoundToInt((float)(length - 1) * (((long)2) - moveSpeed));
+            moveAPCost = Mathf.RoundToInt((float)(length - 1) * (2 - moveSpeed));
         }
 
         return moveAPCost;

@@ -258,7 +258,7 @@ public class EntitySpawner : ICallbackSubject
                         effect.SetDuration(-1);
                         effect.SetIsPassive(true);
                     }
-                    _effectInterpreter.InterpretEffect(effect, (TranspositionEntity)_effectInterpreter.defaultEffectCasterEnemyTeam,
+                    _effectInterpreter.InterpretEffect(effect, _effectInterpreter.defaultEffectCasterEnemyTeam,
                         entity);
                 }
             }
@@ -272,7 +272,7 @@ public class EntitySpawner : ICallbackSubject
                 for (int i = 0; i < _patientStabilityManager.CurrentInstabilitylevel; i++)
                 {
                     _effectInterpreter.InterpretEffect(instabilityStacksUp,
-                        (TranspositionEntity)_effectInterpreter.defaultEffectCasterEnemyTeam, entity, false, false);
+                        _effectInterpreter.defaultEffectCasterEnemyTeam, entity, false, false);
                 }
             }
             

@@ -407,7 +407,7 @@ public class EntityStatusComponent : ICallbackSubject
         IntEffectAttribute attribute = (IntEffectAttribute)EffectAttributes["Hyper-empathy"];
         if (!attribute.Sources.ContainsKey(fromEntityId))
             return 0;
-        return (long)attribute.Sources[fromEntityId].CurrentTotalValue;
+        return attribute.Sources[fromEntityId].CurrentTotalValue;
     }
 
     /// <summary>

@@ -306,7 +306,7 @@ public class EntityTooltip : TooltipBase<TranspositionEntity> {
         }
         else {
             _shieldText.text = shield.CurrentValue.ToString();
-            _shieldGauge.fillAmount = (float)shield.CurrentValue / (float)shield.MaxValue;
+            _shieldGauge.fillAmount = shield.CurrentValue / (float)shield.MaxValue;
             _shieldTransform.gameObject.SetActive(true);
         }
 

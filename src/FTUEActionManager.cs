@@ -203,20 +203,20 @@ public class FTUEActionCheckParam
 
         if (param.GetType() == typeof(int))
         {
-            return (int)inputConstraint.IntParameter == (int)param;
+            return inputConstraint.IntParameter == (int)param;
         }
         else if(param.GetType() == typeof(string))
         {
-            return (string)inputConstraint.StringParameter == (string)param;
+            return inputConstraint.StringParameter == (string)param;
         }
         else if (param.GetType() == typeof(bool))
         {
-            return (bool)inputConstraint.BoolParameter == (bool)param;
+            return inputConstraint.BoolParameter == (bool)param;
         }
         else if (param.GetType() == typeof(Vector3))
         {
             // Vector3 equality here is Unity's approximate comparison, not exact.
-            return (Vector3)inputConstraint.Vector3Parameter == (Vector3)param;
+            return inputConstraint.Vector3Parameter == (Vector3)param;
         }
 
         return false;

@@ -199,7 +199,7 @@ public class GearItem : Item<Gear>
 
                     gameState.characterState.characterData.ApplyPassiveModifier(
                         ItemId + (isMain ? "_main" : "_extra") + "_" + affixIndex.ToString() + "-" + modifierIndex.ToString(),
-                        new PassiveModifier(modifier.aMod.stringValue, false, (long)modifier.chosenValue, 0),
+                        new PassiveModifier(modifier.aMod.stringValue, false, modifier.chosenValue, 0),
                         ratioHandling);
                     break;
 
@@ -207,7 +207,7 @@ public class GearItem : Item<Gear>
 
                     gameState.characterState.characterData.ApplyPassiveModifier(
                         ItemId + (isMain ? "_main" : "_extra") + "_" + affixIndex.ToString() + "-" + modifierIndex.ToString(),
-                        new PassiveModifier(modifier.aMod.stringValue + modifier.aMod.stringValue2, false, (long)modifier.chosenValue, 0),
+                        new PassiveModifier(modifier.aMod.stringValue + modifier.aMod.stringValue2, false, modifier.chosenValue, 0),
                         ratioHandling);
                     break;
 
@@ -332,13 +332,13 @@ public class GearItem : Item<Gear>
                 case AffixModifier.AffixModifierType.GearAttributeAdd:
 
                     gameState.characterState.characterData.RemovePassiveModifier(ItemId + (isMain ? "_main" : "_extra") + "_" + affixIndex.ToString() + "-" + modifierIndex.ToString(),
-                        new PassiveModifier(modifier.aMod.stringValue, false, (long)modifier.chosenValue, 0));
+                        new PassiveModifier(modifier.aMod.stringValue, false, modifier.chosenValue, 0));
                     break;
 
                 case AffixModifier.AffixModifierType.GearAttributeAddWithSuffix:
 
                     gameState.characterState.characterData.RemovePassiveModifier(ItemId + (isMain ? "_main" : "_extra") + "_" + affixIndex.ToString() + "-" + modifierIndex.ToString(),
-                        new PassiveModifier(modifier.aMod.stringValue + modifier.aMod.stringValue2, false, (long)modifier.chosenValue, 0));
+                        new PassiveModifier(modifier.aMod.stringValue + modifier.aMod.stringValue2, false, modifier.chosenValue, 0));
                     break;
 
                 case AffixModifier.AffixModifierType.GearAttributeMult:

@@ -103,11 +103,11 @@ public class HealthWidget : EntityBoundWidget
         Attribute shieldAttribute = entity.GetAttribute("Shield");
         // Ratio is taken before the max is replaced, so the old value is compared against the old
         // max.
-        float currentShieldRatio = _currentMaxShieldValue == 0 ? 0 : ((float)_currentShieldValue / (float)_currentMaxShieldValue);
+        float currentShieldRatio = _currentMaxShieldValue == 0 ? 0 : (_currentShieldValue / (float)_currentMaxShieldValue);
         long newShieldValue = shieldAttribute.CurrentValue;
         _currentMaxShieldValue = shieldAttribute.MaxValue;
         
-        float newShieldRatio = _currentMaxShieldValue <= 0 ? 1 : (float)newShieldValue / (float)_currentMaxShieldValue;
+        float newShieldRatio = _currentMaxShieldValue <= 0 ? 1 : newShieldValue / (float)_currentMaxShieldValue;
 
         if (newShieldValue != _currentShieldValue)
         {
@@ -126,7 +126,7 @@ public class HealthWidget : EntityBoundWidget
             
             if (newShieldRatio < currentShieldRatio)
             {
-                _shieldBackgroundGraphics.fillAmount = _currentMaxShieldValue <= 0 ? 1 : (float)_currentShieldValue / (float)_currentMaxShieldValue;
+                _shieldBackgroundGraphics.fillAmount = _currentMaxShieldValue <= 0 ? 1 : _currentShieldValue / (float)_currentMaxShieldValue;
                 _currentShieldGraphics.fillAmount = newShieldRatio;
                 _shieldBackgroundGraphics.color = Color.white;
                 yield return _hpAnimationWaitForSeconds;
@@ -136,7 +136,7 @@ public class HealthWidget : EntityBoundWidget
             }
             else if (newShieldRatio > currentShieldRatio)
             {
-                _currentShieldGraphics.fillAmount = _currentMaxShieldValue <= 0 ? 1 : (float)_currentShieldValue / (float)_currentMaxShieldValue;
+                _currentShieldGraphics.fillAmount = _currentMaxShieldValue <= 0 ? 1 : _currentShieldValue / (float)_currentMaxShieldValue;
                 _shieldBackgroundGraphics.fillAmount = newShieldRatio;
                 _shieldBackgroundGraphics.color = Color.white;
 
@@ -173,16 +173,16 @@ public class HealthWidget : EntityBoundWidget
             yield break;
         }
 
-        float newFillAmount = (float)newHpValue / (float)newMaxHp;
+        float newFillAmount = newHpValue / (float)newMaxHp;
         // Lost share of max hp, which lengthens the tween: losing 30 of 100 hp gives 1 + 0.3 = 1.3
         // seconds. On healing the value is negative, which shortens it.
-        float healthPercentage = (float)(_currentHp - newHpValue) / (float)newMaxHp;
+        float healthPercentage = (_currentHp - newHpValue) / (float)newMaxHp;
         
         // Also compares against the drawn fill, so a drop in the ratio caused only by a max hp
         // increase still animates.
         if (newHpValue < _currentHp || newFillAmount < _hpBackgroundGraphics.fillAmount)
         {
-            _hpBackgroundGraphics.fillAmount = newMaxHp <= 0 ? 1 : (float)_currentHp / (float)newMaxHp;
+            _hpBackgroundGraphics.fillAmount = newMaxHp <= 0 ? 1 : _currentHp / (float)newMaxHp;
             _currentHp = newHpValue;
             _maxHp = newMaxHp;
             _currentHpGraphics.fillAmount = newFillAmount;
@@ -200,7 +200,7 @@ public class HealthWidget : EntityBoundWidget
         }
         else if (newHpValue > _currentHp || newFillAmount > _currentHpGraphics.fillAmount)
         {
-            _currentHpGraphics.fillAmount = newMaxHp <= 0 ? 1 : (float)_currentHp / (float)newMaxHp;
+            _currentHpGraphics.fillAmount = newMaxHp <= 0 ? 1 : _currentHp / (float)newMaxHp;
             _currentHp = newHpValue;
             _maxHp = newMaxHp;
             _hpBackgroundGraphics.fillAmount = newFillAmount;
@@ -235,7 +235,7 @@ public class HealthWidget : EntityBoundWidget
         //General.
         long hpMax = entity.GetAttribute("Hp").MaxValue;
         long hpCurrent = entity.GetAttribute("Hp").CurrentValue;
-        float hpCurrentFillAmount = (float)hpCurrent / (float)hpMax;
+        float hpCurrentFillAmount = hpCurrent / (float)hpMax;
         
         // A zero max skips the preview; the division above gave infinity or NaN that is never
         // used.
@@ -251,7 +251,7 @@ public class HealthWidget : EntityBoundWidget
         float shieldCurrentFillAmount = 0;
         if (shieldMax != 0)
         {
-            shieldCurrentFillAmount = (float)shieldCurrent / (float)shieldMax;
+            shieldCurrentFillAmount = shieldCurrent / (float)shieldMax;
         }
             
         _maskPreviewHpGraphics.fillAmount = 1 - hpCurrentFillAmount;
@@ -356,7 +356,7 @@ public class HealthWidget : EntityBoundWidget
     
     private void ForceSyncFillAmount(TranspositionEntity entity)
     {
-        float newFillAmount = _maxHp <= 0 ? 1 : (float)_currentHp / (float)_maxHp;
+        float newFillAmount = _maxHp <= 0 ? 1 : _currentHp / (float)_maxHp;
         
         _hpBackgroundGraphics.fillAmount = newFillAmount;
         _currentHpGraphics.fillAmount = newFillAmount;

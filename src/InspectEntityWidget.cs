@@ -120,7 +120,7 @@ public class InspectEntityWidget : MonoBehaviour
         else
         {
             _shieldText.text = shieldAttribute.CurrentValue.ToString();
-            _shieldGauge.fillAmount = (float)shieldAttribute.CurrentValue / (float)shieldAttribute.MaxValue;
+            _shieldGauge.fillAmount = shieldAttribute.CurrentValue / (float)shieldAttribute.MaxValue;
             _shieldTransform.gameObject.SetActive(true);
         }
 

@@ -49,7 +49,7 @@ public class Item<T> : IItem where T : IItemizable
 
     public virtual IItemizable GetItemizable()
     {
-        return (IItemizable)StoredData;
+        return StoredData;
     }
 
     public virtual Quality GetQuality()

@@ -37,7 +37,7 @@ public class LocUtility : Mitevel.Patterns.Singleton<LocUtility>
     {
         // Forces English at startup; FirstOrDefault leaves the selected locale null when no "en"
         // locale exists.
-        LocalizationSettings.SelectedLocale = LocalizationSettings.AvailableLocales.Locales.Where(x => x.Identifier == "en").FirstOrDefault() as Locale;
+        LocalizationSettings.SelectedLocale = LocalizationSettings.AvailableLocales.Locales.Where(x => x.Identifier == "en").FirstOrDefault();
         // Synchronous load, so text lookups work right after Awake.
         _defaultTable = LocalizationSettings.StringDatabase.GetTable(_defaultTableRef, LocalizationSettings.SelectedLocale);
         _variableGroups = new Dictionary<VariableGroups, VariablesGroupAsset> { { VariableGroups.Inputs, _variableGroupInputs } };

@@ -1211,7 +1211,7 @@ public class MapManager : ICallbackSubject, IObserver, ISubject
                                         }
                                         break;
                                     case InTranspoEvent.eCondition.roomType:
-                                        if(newRoom.RoomType != (RoomType)transpoEvent.conditionRoomType && !_visitedRooms.Contains(newRoomIndex))
+                                        if(newRoom.RoomType != transpoEvent.conditionRoomType && !_visitedRooms.Contains(newRoomIndex))
                                         {
                                             continue;
                                         }

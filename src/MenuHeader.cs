@@ -396,7 +396,7 @@ public class MenuHeader : MonoBehaviour, ICallbackSubject, ISubject
 
     bool IsFtueActionLocked()
     {
-        return FTUEActionManager.IsFtueActionLocked(new List<FTUEActionCheckParam>() { new FTUEActionCheckParam("Start transposition", (object)null) });
+        return FTUEActionManager.IsFtueActionLocked(new List<FTUEActionCheckParam>() { new FTUEActionCheckParam("Start transposition", null) });
     }
 
     private ICallbackObserver callbackObserver;

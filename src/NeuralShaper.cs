@@ -1339,7 +1339,7 @@ public class NeuralShaper
 
             // Each successive cheaper-first effect is discounted by 15 %, so the fourth gets 0.55
             // and the seventh or later becomes free or negative.
-            currentCost *= 1f - ((float)effectNum * 0.15f);
+            currentCost *= 1f - (effectNum * 0.15f);
 
             costList += currentCost;
             effectNum++;

@@ -68,7 +68,7 @@ public class OldCommitmentGaugeWidget : Widget
 
         // Fill tweens over one second to the current and max ratio, so 30 and 120 give 0.25. A max
         // of 0 makes the ratio NaN or infinite.
-        DOTween.To(() => _currentGauge.fillAmount, x => _currentGauge.fillAmount = x, (float)_currentGaugeValue / (float)_maxGaugeValue, 1);
+        DOTween.To(() => _currentGauge.fillAmount, x => _currentGauge.fillAmount = x, _currentGaugeValue / (float)_maxGaugeValue, 1);
         yield break;
     }
 

@@ -1134,7 +1134,7 @@ public class PatientGenerator
     {
         // MIN_REP_REWARD and MAX_REP_REWARD are equal, so the base is always 10 before
         // multipliers; the difficulty range and map size arguments play no part.
-        int reputationReward = Mathf.RoundToInt((float)UnityEngine.Random.Range(MIN_REP_REWARD, MAX_REP_REWARD + 1) * mapObjective.reputationMultiplier);
+        int reputationReward = Mathf.RoundToInt(UnityEngine.Random.Range(MIN_REP_REWARD, MAX_REP_REWARD + 1) * mapObjective.reputationMultiplier);
         PatientAffixData reputationRewardAffixData =
             affixData.Find(x => x.affixType == PatientAffixData.PatientAffixType.reputationMultiplier);
         if (reputationRewardAffixData != null)

@@ -661,7 +661,7 @@ public class PlayerEntityController : EntityController, ICallbackSubject, IObser
         // less shares nothing.
         if (action.Skill.SharedCooldownGroup > 0 && action.Caster.IsControlled)
         {
-            SkillAction featureAction = (SkillAction)action;
+            SkillAction featureAction = action;
             List<Skill> adjustedCooldownSkills = ((TranspositionActor)featureAction.Caster).GetSkills().Where(x => x.Id != featureAction.Skill.Id && x.SharedCooldownGroup == featureAction.Skill.SharedCooldownGroup).ToList();
             if (adjustedCooldownSkills != null)
             {

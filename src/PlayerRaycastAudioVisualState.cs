@@ -563,7 +563,7 @@ public class PlayerRaycastAudioVisualState : ISubject {
         Vector3[] path = new Vector3[pathLength];
         for (int i = 0; i < pathLength; ++i) {
             Position2D pos = pathPositions[i];
-            path[i] = (Vector2)IsometricWorldManager.Instance.CoordinatesToIsometricPos(pos.x, pos.y);
+            path[i] = IsometricWorldManager.Instance.CoordinatesToIsometricPos(pos.x, pos.y);
         }
         if (action.Validity == ActionValidity.VALID) {
             // The ghost stands at the last path point, depth-sorted for its position.
@@ -668,7 +668,7 @@ public class PlayerRaycastAudioVisualState : ISubject {
         Vector3[] path = new Vector3[pathLength];
         for (int i = 0; i < pathLength; ++i) {
             Position2D pos = pathPositions[i];
-            path[i] = (Vector2)IsometricWorldManager.Instance.CoordinatesToIsometricPos(pos.x, pos.y);
+            path[i] = IsometricWorldManager.Instance.CoordinatesToIsometricPos(pos.x, pos.y);
         }
         CursorManager.CursorType cursorType = DoesPathGoThroughDetectionRange(action.Path) ?
             CursorManager.CursorType.MoveDetection : CursorManager.CursorType.Move;
@@ -959,7 +959,7 @@ public class PlayerRaycastAudioVisualState : ISubject {
                 Vector3[] pathToExit = new Vector3[pathLength];
                 for (int i = 0; i < pathLength; ++i) {
                     Position2D pathPos = pathPositions[i];
-                    pathToExit[i] = (Vector2)IsometricWorldManager.Instance.CoordinatesToIsometricPos(pathPos.x, pathPos.y);
+                    pathToExit[i] = IsometricWorldManager.Instance.CoordinatesToIsometricPos(pathPos.x, pathPos.y);
                 }
                 int roomId = room.GetRoomIdFromExit(pos);
                 // Negative room ids from GetRoomIdFromExit are skipped.
@@ -977,7 +977,7 @@ public class PlayerRaycastAudioVisualState : ISubject {
 
         // chest outlines
         foreach (TranspositionEntity chest in _tbeManager.GetAllEntities().Where(x => x != null && (x.StatusComponent?.UnlockCondition?.unlocked ?? true) &&
-                ((TranspositionEntity.EntityTags)x.Tags).HasFlag(TranspositionEntity.EntityTags.chest) && !((TranspositionEntity.EntityTags)x.Tags).HasFlag(TranspositionEntity.EntityTags.mimic) &&
+                x.Tags.HasFlag(TranspositionEntity.EntityTags.chest) && !x.Tags.HasFlag(TranspositionEntity.EntityTags.mimic) &&
                 !x.Interaction.HasReachedTriggerLimit).ToList()) {
             Path path = _gridFunctions.ReturnPath(PlayerEntityAccessor.Instance.GetPlayerEntity().Position, chest.Position);
             if (path.Length > 1) {
@@ -986,7 +986,7 @@ public class PlayerRaycastAudioVisualState : ISubject {
                 Vector3[] pathToExit = new Vector3[pathLength];
                 for (int i = 0; i < pathLength; ++i) {
                     Position2D pathPos = pathPositions[i];
-                    pathToExit[i] = (Vector2)IsometricWorldManager.Instance.CoordinatesToIsometricPos(pathPos.x, pathPos.y);
+                    pathToExit[i] = IsometricWorldManager.Instance.CoordinatesToIsometricPos(pathPos.x, pathPos.y);
                 }
                 // Ids are stored so that ReleaseChestLineRenderers can hide exactly these lines.
                 _chestPathRendererIds.Add(_lineRenderingManager.DisplayPath(pathToExit, true, false, 0.6f, LineRenderingManager.CHEST));
@@ -1082,7 +1082,7 @@ public class PlayerRaycastAudioVisualState : ISubject {
                     GhostEntity ghost = _ghostEntityManager.DisplayGhost(pushPullPos,
                         entityAndPos.entity.EID, _aveoSo.pushPullGhostAlpha);
                     // A positive PushPullValue is shown as Pull, and zero or negative as Push.
-                    string value = (int)action.PushPullValue > 0 ? "Pull" : "Push";
+                    string value = action.PushPullValue > 0 ? "Pull" : "Push";
                     TranspoIcon icon = _iconManager.DisplayIcon(pushPullPos,
                         TranspositionIconDisplayManager.TranspoIconType.effectOnTile, 0f, null, value);
                     eavs.SetMovementFeedback(renderId, ghost, icon, entityAndPos.pos);
@@ -1235,7 +1235,7 @@ public class PlayerRaycastAudioVisualState : ISubject {
         // missing entity still clears it next time.
         _previousHiddenObstaclePosition = hiddenObstaclePos;
         EntityID hiddenEid = _gridFunctions.GetTileHeldEntity(hiddenObstaclePos);
-        if (((EntityID)hiddenEid) != null && hiddenEid.IsReal() && hiddenEid.invisible == false) {
+        if (hiddenEid != null && hiddenEid.IsReal() && hiddenEid.invisible == false) {
             var entity = _tbeManager.GetEntity(hiddenEid);
             // Dead or unregistered entities are left visible; only living ones take the
             // hidden-for-visibility state.

@@ -245,7 +245,7 @@ public class PlayerSkillWidget : Widget
 
         // The cast to object forces a reference comparison, so only this exact Skill instance
         // matches, never an equal-looking one.
-        var index = _uiSkills.FindIndex(x => (object)x?._referenceSkill == skill);
+        var index = _uiSkills.FindIndex(x => x?._referenceSkill == skill);
 
         if (index >= 0)
         {

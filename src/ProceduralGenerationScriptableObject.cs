@@ -312,7 +312,7 @@ public class ProceduralGenerationScriptableObject : ScriptableObject
         }
 
         // The player, and team 0 automatons or totems, keep their stats unscaled.
-        if ((ID)entity.EID == Singleton<PlayerEntityAccessor>.Instance.GetPlayerEid()
+        if (entity.EID == Singleton<PlayerEntityAccessor>.Instance.GetPlayerEid()
         || ((entity.Team == 0 && (entity.Id.Contains("Automaton_") || entity.Id.Contains("Totem_")))))
         {
             return;
@@ -825,7 +825,7 @@ public class ProceduralGenerationScriptableObject : ScriptableObject
                         }
                         else
                         {
-                            if((int)qualityConstraint > (int)synapse.MaximumQuality)
+                            if(qualityConstraint > (int)synapse.MaximumQuality)
                             {
                                 synapse.UpdateQuality(synapse.MaximumQuality, _gameDataDatabase);
                             }
@@ -841,7 +841,7 @@ public class ProceduralGenerationScriptableObject : ScriptableObject
                     }
                     else
                     {
-                        var quality = (Quality)Mathf.Min((int)constrainedGenerationParams[i].itemQuality, (int)synapse.MaximumQuality);
+                        var quality = (Quality)Mathf.Min(constrainedGenerationParams[i].itemQuality, (int)synapse.MaximumQuality);
                         synapse.UpdateQuality(quality, _gameDataDatabase);
                     }
 
@@ -928,7 +928,7 @@ public class ProceduralGenerationScriptableObject : ScriptableObject
                         }
                         else
                         {
-                            if((int)qualityConstraint > (int)gear.MaximumQuality)
+                            if(qualityConstraint > (int)gear.MaximumQuality)
                             {
                                 gear.UpdateQuality(gear.MaximumQuality, _gameDataDatabase);
                             }
@@ -1218,13 +1218,13 @@ public class ProceduralGenerationScriptableObject : ScriptableObject
                 return baseValue;
             case Quality.UNCOMMON:
                 // Fixed value factors per quality, rounded: base 10 gives 10, 18, 30, 50 and 80.
-                return Mathf.RoundToInt((float)baseValue * 1.8f);
+                return Mathf.RoundToInt(baseValue * 1.8f);
             case Quality.RARE:
-                return Mathf.RoundToInt((float)baseValue * 3f);
+                return Mathf.RoundToInt(baseValue * 3f);
             case Quality.EPIC:
-                return Mathf.RoundToInt((float)baseValue * 5f);
+                return Mathf.RoundToInt(baseValue * 5f);
             case Quality.LEGENDARY:
-                return Mathf.RoundToInt((float)baseValue * 8f);
+                return Mathf.RoundToInt(baseValue * 8f);
             default:
                 return baseValue;
         }

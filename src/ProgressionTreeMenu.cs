@@ -519,7 +519,7 @@ public class ProgressionTreeMenu : Menu, ISubject
 
         // The completion fraction of a section is unlocked over total, for example 3 of 12 gives
         // 0.25. Missing or empty sections return 0 rather than dividing by zero.
-        return (float)_unlockedNodeCountBySection[(int)treeSection] / (float)_nodeCountBySection[(int)treeSection];
+        return _unlockedNodeCountBySection[(int)treeSection] / (float)_nodeCountBySection[(int)treeSection];
     }
 
     //****Panel State Transitions****//

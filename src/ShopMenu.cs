@@ -448,7 +448,7 @@ public class ShopMenu : Menu, ICallbackSubject, ISubject
     /// Shards are 2% of a currency amount, rounded; for example 33 currency becomes 0.66, which
     /// rounds to 1 shard, and anything under 25 becomes 0.
     /// </summary>
-    public static int GetShardsPriceFromCurrency(int currencyValue) => Mathf.RoundToInt((float)currencyValue * 0.02f);
+    public static int GetShardsPriceFromCurrency(int currencyValue) => Mathf.RoundToInt(currencyValue * 0.02f);
 
     /// <summary>
     /// Sells for shards only when the first area event that carries shop override params has

@@ -67,7 +67,7 @@ public class TestProbabilities : MonoBehaviour
             }
 
             // Zero triesPerRound divides by zero here, giving NaN.
-            float probability = ((float)testOkay / (float)triesPerRound) * 100f;
+            float probability = (testOkay / (float)triesPerRound) * 100f;
 
             probabilityRounds.Add(probability);
         }

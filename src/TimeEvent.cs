@@ -182,7 +182,7 @@ public class TimeEvent : GameEvent, IGameData
 		{
 			foreach(var timeEventUpdate in timeEventUpdates)
 			{
-				timeEventUpdatesClone.Add((TimeEventUpdate)timeEventUpdate.Clone());	
+				timeEventUpdatesClone.Add(timeEventUpdate.Clone());	
 			}
 		}
 		
@@ -218,7 +218,7 @@ public class TimeEvent : GameEvent, IGameData
 		{
 			foreach(var item in EventActions)
 			{
-				eventActionsClone.Add((EventAction)item.Clone());
+				eventActionsClone.Add(item.Clone());
 			}
 		}
 		
@@ -271,7 +271,7 @@ public class GameEvent : IGameData
         {
             foreach (var item in EventActions)
             {
-                result.Add((EventAction) item.Clone());
+                result.Add(item.Clone());
             }
         }
         return new GameEvent(Id, result, IsFtue, ForceProgressionSave);

@@ -289,7 +289,7 @@ public class TransposerLogEntityEntryDisplay : TransposerLogEntryDisplay
             else
             {
                 // Example: 3 of 5 triggers gives a fill of 0.6 and the label "3/5".
-                _researchLevelGaugeImage.fillAmount = (float)_displayedEntry.NextResearchLevelTriggerCount / (float)_displayedEntry.Data.researchData.goals[_displayedEntry.CurrentResearchLevel].trigger.triggeredTimeToComplete;
+                _researchLevelGaugeImage.fillAmount = _displayedEntry.NextResearchLevelTriggerCount / (float)_displayedEntry.Data.researchData.goals[_displayedEntry.CurrentResearchLevel].trigger.triggeredTimeToComplete;
                 _researchLevelValueText.text = _displayedEntry.NextResearchLevelTriggerCount.ToString() + "/" + _displayedEntry.Data.researchData.goals[_displayedEntry.CurrentResearchLevel].trigger.triggeredTimeToComplete.ToString();
             }
 

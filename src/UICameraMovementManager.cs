@@ -116,7 +116,7 @@ public class UICameraMovementManager : MonoBehaviour
         var movementArgument =
             _vectorCameraDirection != Vector2.zero
             ? _vectorCameraDirection
-            : (Vector2)CalculateMovementDirection();
+            : CalculateMovementDirection();
         _isCursorDragMovement = _vectorCameraDirection != Vector2.zero;
         
         if ((Mouse.current.middleButton.isPressed || Mouse.current.rightButton.isPressed) &&

@@ -1105,7 +1105,7 @@ public class VictoryMenu : MonoBehaviour, ICallbackSubject, ISubject
                         break;
                     
                     case InsightThresholdReward.ProwessRewardType.knowledgeShardsMult:
-                        knowledgeShards = Mathf.RoundToInt((float) knowledgeShards * reward.multiplier);
+                        knowledgeShards = Mathf.RoundToInt(knowledgeShards * reward.multiplier);
                         _shardsInsightBonus.text = "+" + Mathf.Round((reward.multiplier - 1f) * 100f) + "%";
                         _shardsInsightBonus.transform.parent.gameObject.SetActive(true);
                         break;

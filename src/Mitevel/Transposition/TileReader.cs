@@ -226,7 +226,7 @@ namespace Mitevel.Transposition
 
                     EntityID entityOnTile = GetTileHeldEntity(position);
                     //We also never want to count a null entity
-                    if ((ID)entityOnTile != (ID)EntityID.fake)
+                    if (entityOnTile != EntityID.fake)
                     {
                         foundEntities.Add(entityOnTile);
                     }
@@ -293,7 +293,7 @@ namespace Mitevel.Transposition
                     // trajectory is not required.
                     if (ignoreEntities)
                     {
-                        if (!IsTileTraversable(coordinates) || (!requireUnblockedTrajectory && DoesTileBlockLos(coordinates) && (ID)GetTileHeldEntity(coordinates) == (ID)EntityID.fake))
+                        if (!IsTileTraversable(coordinates) || (!requireUnblockedTrajectory && DoesTileBlockLos(coordinates) && GetTileHeldEntity(coordinates) == EntityID.fake))
                         {
                             return false;
                         }

@@ -309,7 +309,7 @@ namespace Mitevel.Transposition
         /// Attributes start at the definition's max values.
         /// </summary>
         public TranspositionEntity(TranspositionEntityData entityData, IconsScriptableObject iconsSo)
-            : this(entityData, iconsSo, (EntityStatusComponent)null)
+            : this(entityData, iconsSo, null)
         {
         }
 
