@@ -56,7 +56,7 @@ public class AlterationRecipeReforge : IAlterationRecipe
         }
 
         // Quality 0 items and uniques cannot be reforged.
-        if ((int)gearItem[0].GetQuality() == 0 || gearItem[0].IsUnique())
+        if (gearItem[0].GetQuality() == Quality.NORMAL || gearItem[0].IsUnique())
         {
             return false;
         }

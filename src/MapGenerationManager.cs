@@ -1620,12 +1620,12 @@ public class MapGenerationManager : MonoBehaviour
                 ids.Add("Chest_Mimic");
                 boolList.Add(false);
                 var rewardInteraction = GetRandomRewardInteraction(_mapInformationData, rewardInteractions, mapTier,
-                    (GenericItem.eItemType) 0);
+                    GenericItem.eItemType.undefined);
                 interactionIds.Add(rewardInteraction.Id);
             }
             
-            selectedGroup = new EntityGroupData("Mimics", EntityGroupData.GroupType.MONSTERS, (Biome)0, (SubBiome)0,
-                (RoomType)0, mapTier, 0, ids.Count, ids, interactionIds, boolList);
+            selectedGroup = new EntityGroupData("Mimics", EntityGroupData.GroupType.MONSTERS, (Biome)0, SubBiome.None,
+                RoomType.none, mapTier, 0, ids.Count, ids, interactionIds, boolList);
 
             return selectedGroup;
         }
@@ -2417,7 +2417,7 @@ public class MapGenerationManager : MonoBehaviour
         int rollIndex = UnityEngine.Random.Range(0, eligibleSecondaryObjectives.Count);
         UnlockConditionData selectedSecondaryObjective = eligibleSecondaryObjectives[rollIndex];
 
-        EntityGroupData rewardGroup = DetermineRewardEncounter(mapInformationData, interactions, mapTier, biomeData, (GenericItem.eItemType)0, Quality.NORMAL);
+        EntityGroupData rewardGroup = DetermineRewardEncounter(mapInformationData, interactions, mapTier, biomeData, GenericItem.eItemType.undefined, Quality.NORMAL);
         var interactionData = _gameDataDb.GetEntityInteractionInstance(rewardGroup.interactionIds[0]);
         var rewardData = _gameDataDb.GetRewardInstance(interactionData.reward);
         // The reward types are recorded before the chest is built, so later calls see a non-empty
@@ -3157,7 +3157,7 @@ public class MapGenerationManager : MonoBehaviour
         if ((int)entityQuality > 0)
         {
             constrainedParams = new List<ConstrainedItemGenerationParams>();
-            constrainedParams.Add(new ConstrainedItemGenerationParams((GenericItem.eItemType)0, "", (int)entityQuality));
+            constrainedParams.Add(new ConstrainedItemGenerationParams(GenericItem.eItemType.undefined, "", (int)entityQuality));
         }
         var items = _proceduralGenSo.GenerateItemRewards(rewardData.tier, averageTierValue, UnityEngine.Random.Range(rewardData.minRewardQuantity, rewardData.maxRewardQuantity + 1), compatibleItemTypes, -1, _mapInformationData?.neuralActivityEnhanceLevel ?? 0, mapInformationData.bonusItemRarity, null, typeToProbabilityDict, constrainedParams);
         foreach (var item in items)
