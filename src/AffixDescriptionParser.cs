@@ -101,7 +101,7 @@ public class AffixDescriptionParser
 	public string ParseAffix(AffixData affixData, GenericItem.eItemType itemType, Tier itemTier, int enhanceLevel, GameDataDatabase gameDataDb, string uniqueItemId, string affixId = "")
 	{
 		string text = "";
-		int num = 0;
+		int writtenFragmentCount = 0;
 		// A dummy affix has no rolled data, so every value read below is replaced with "x", and
 		// the tier hint is never added.
 		bool isDummyAffix = affixData == null && !string.IsNullOrEmpty(affixId);
@@ -130,42 +130,42 @@ public class AffixDescriptionParser
 			{
 				// An enhanceLevel of zero or less means there is no enhancer. The multiplier then
 				// falls back to 1 and the raw tier range is shown.
-				NeuralActivityEnhancerParams val = ((enhanceLevel <= 0) ? null : Singleton<ProcGenSoSingleton>.Instance.GetNeuralActivityEnhancerParams(enhanceLevel));
-				int num3 = GetAvailableTierCount(itemAffix, itemTier);
+				NeuralActivityEnhancerParams enhancerParams = ((enhanceLevel <= 0) ? null : Singleton<ProcGenSoSingleton>.Instance.GetNeuralActivityEnhancerParams(enhanceLevel));
+				int tierCount = GetAvailableTierCount(itemAffix, itemTier);
 				// The rolled tier indexes affixTiers, so a tier outside the list gets no hint
 				// instead of an index error.
 				if (affixData.affixTier >= itemAffix.affixTiers.Count)
 				{
 					return text;
 				}
-				int num4 = itemAffix.affixTiers[affixData.affixTier].valueRanges[0].min;
-				int num5 = itemAffix.affixTiers[affixData.affixTier].valueRanges[0].max;
-				bool flag = itemAffix.affixModifiers.Count > 0 && AffixInterpreter.IsAffixMult(itemAffix.affixModifiers[0].ModifierType);
-				var (num7, num8) = GetEnhancedRange(itemAffix.enhanceMethod, num4, num5, GetEnhanceMult(val, itemType), flag);
+				int tierMin = itemAffix.affixTiers[affixData.affixTier].valueRanges[0].min;
+				int tierMax = itemAffix.affixTiers[affixData.affixTier].valueRanges[0].max;
+				bool isMult = itemAffix.affixModifiers.Count > 0 && AffixInterpreter.IsAffixMult(itemAffix.affixModifiers[0].ModifierType);
+				var (shownMin, shownMax) = GetEnhancedRange(itemAffix.enhanceMethod, tierMin, tierMax, GetEnhanceMult(enhancerParams, itemType), isMult);
 				// With no enhancer, GetEnhancedRange would still collapse the range to a single
 				// value, so the plain tier min and max are restored here.
-				if (val == null)
+				if (enhancerParams == null)
 				{
-					num7 = num4;
-					num8 = num5;
+					shownMin = tierMin;
+					shownMax = tierMax;
 				}
 				// The tier number is shown 1-based. The total counts only tiers this item tier can
 				// roll.
-				string tierLabel = "\n<color=#A6A6A6>(Tier " + (affixData.affixTier + 1) + "/" + num3 + ": ";
+				string tierLabel = "\n<color=#A6A6A6>(Tier " + (affixData.affixTier + 1) + "/" + tierCount + ": ";
 				if (descriptionOverride == PurpleTongueOverride)
 				{
-					text = text + tierLabel + (num7 - 100) + " - " + (num8 - 100) + ")</color>";
+					text = text + tierLabel + (shownMin - 100) + " - " + (shownMax - 100) + ")</color>";
 				}
 				else if (RangedOverrides.Contains(descriptionOverride))
 				{
-					text = text + tierLabel + num7 + " - " + num8 + ")</color>";
+					text = text + tierLabel + shownMin + " - " + shownMax + ")</color>";
 				}
 			}
 			return text;
 		}
 		// For a dummy affix, template modifiers are built from the affix definition with a chosen
 		// value of 0, each flagged isDummy.
-		List<AffixModifierAndChosenValue> list2 = isDummyAffix ? new List<AffixModifierAndChosenValue>() : affixData.affixModifiers;
+		List<AffixModifierAndChosenValue> modifiersAndValues = isDummyAffix ? new List<AffixModifierAndChosenValue>() : affixData.affixModifiers;
 		if (isDummyAffix)
 		{
 			foreach (AffixModifier affixModifier in itemAffix.affixModifiers)
@@ -174,21 +174,21 @@ public class AffixDescriptionParser
 				{
 					isDummy = true
 				};
-				list2.Add(item);
+				modifiersAndValues.Add(item);
 			}
 		}
-		foreach (AffixModifierAndChosenValue item2 in list2)
+		foreach (AffixModifierAndChosenValue modifierAndValue in modifiersAndValues)
 		{
-			AffixModifier.AffixModifierType modifierType = item2.aMod.ModifierType;
-			// These modifier types produce no text and do not count toward num, so they never add
+			AffixModifier.AffixModifierType modifierType = modifierAndValue.aMod.ModifierType;
+			// These modifier types produce no text and do not count toward writtenFragmentCount, so they never add
 			// a separator.
 			if (modifierType == AffixModifier.AffixModifierType.EffectModifierAddition || modifierType == AffixModifier.AffixModifierType.EffectModifierMultiplication)
 			{
 				continue;
 			}
-			// num counts fragments already written. It puts ". " between them but not before the
+			// writtenFragmentCount counts fragments already written. It puts ". " between them but not before the
 			// first.
-			if (num > 0)
+			if (writtenFragmentCount > 0)
 			{
 				text += ". ";
 			}
@@ -204,19 +204,19 @@ public class AffixDescriptionParser
 			case AffixModifier.AffixModifierType.SynapseEfficiencyInstabilityCost:
 			case AffixModifier.AffixModifierType.SynapseAddShadowChance:
 			case AffixModifier.AffixModifierType.SynapseAddMinSkillCD:
-				text += locText.Replace("{value}", item2.isDummy ? "x" : item2.chosenValue.ToString());
+				text += locText.Replace("{value}", modifierAndValue.isDummy ? "x" : modifierAndValue.chosenValue.ToString());
 				break;
 			case AffixModifier.AffixModifierType.SynapseDisciplineCostReductionForEffect:
 				// Cost reductions are stored as a multiplier below 100, so 80 is shown as a 20
 				// reduction.
-				text += locText.Replace("{value}", item2.isDummy ? "x" : (100 - item2.chosenValue).ToString("N0")).Replace("{parseEffectMethod}", DescriptionParser.ParseEffectMethod(item2.aMod.stringValue));
+				text += locText.Replace("{value}", modifierAndValue.isDummy ? "x" : (100 - modifierAndValue.chosenValue).ToString("N0")).Replace("{parseEffectMethod}", DescriptionParser.ParseEffectMethod(modifierAndValue.aMod.stringValue));
 				break;
 			case AffixModifier.AffixModifierType.SynapseSkillDisciplineMult:
 				// Below 100 the value reads as a reduction (loc key suffix _1), and at or above
 				// 100 as an increase (_2). For example, 85 gives 15 and 120 gives 20.
-				text += ((item2.chosenValue < 100)
-					? Singleton<LocUtility>.Instance.GetLocStringText("affixModType_" + (int)modifierType + "_1").Replace("{value}", item2.isDummy ? "x" : (100 - item2.chosenValue).ToString("N0"))
-					: Singleton<LocUtility>.Instance.GetLocStringText("affixModType_" + (int)modifierType + "_2").Replace("{value}", item2.isDummy ? "x" : (item2.chosenValue - 100).ToString("N0")));
+				text += ((modifierAndValue.chosenValue < 100)
+					? Singleton<LocUtility>.Instance.GetLocStringText("affixModType_" + (int)modifierType + "_1").Replace("{value}", modifierAndValue.isDummy ? "x" : (100 - modifierAndValue.chosenValue).ToString("N0"))
+					: Singleton<LocUtility>.Instance.GetLocStringText("affixModType_" + (int)modifierType + "_2").Replace("{value}", modifierAndValue.isDummy ? "x" : (modifierAndValue.chosenValue - 100).ToString("N0")));
 				break;
 			case AffixModifier.AffixModifierType.SynapseSynapseDisciplineMult:
 			case AffixModifier.AffixModifierType.SynapseDisciplineCostMultPerSlottedEffect:
@@ -224,43 +224,43 @@ public class AffixDescriptionParser
 			case AffixModifier.AffixModifierType.SynapseDiscCostReductionAtZeroRange:
 			case AffixModifier.AffixModifierType.SynapseDiscCostReductionWithAoe:
 			case AffixModifier.AffixModifierType.SynapseDiscCostReductionWithSingleTarget:
-				text += locText.Replace("{value}", item2.isDummy ? "x" : (100 - item2.chosenValue).ToString("N0"));
+				text += locText.Replace("{value}", modifierAndValue.isDummy ? "x" : (100 - modifierAndValue.chosenValue).ToString("N0"));
 				break;
 			case AffixModifier.AffixModifierType.EffectAttributeModAdd:
 			case AffixModifier.AffixModifierType.SynapseEfficiencyEffectAttributeAdd:
 			case AffixModifier.AffixModifierType.SkillAttributeModAdd:
 				// ParseEffectAttribute always subtracts 100. Additive values are raw, so 100 is
 				// added here to cancel that subtraction.
-				text += ParseEffectAttribute(item2.aMod.stringValue, item2.chosenValue + 100, -1, "", item2.isDummy);
+				text += ParseEffectAttribute(modifierAndValue.aMod.stringValue, modifierAndValue.chosenValue + 100, -1, "", modifierAndValue.isDummy);
 				break;
 			case AffixModifier.AffixModifierType.EffectAttributeModMult:
 			case AffixModifier.AffixModifierType.SkillAttributeModMult:
 			{
 				// The Max variants are shown through their base attribute's secondary value, so
 				// they add no text of their own.
-				if (item2.aMod.stringValue == "Max dmg mult per dist" || item2.aMod.stringValue == "Max dmg mult per skill usage")
+				if (modifierAndValue.aMod.stringValue == "Max dmg mult per dist" || modifierAndValue.aMod.stringValue == "Max dmg mult per skill usage")
 				{
 					continue;
 				}
 				int secondaryValue = -1;
-				if (item2.aMod.stringValue == "Dmg mult per dist" || item2.aMod.stringValue == "Dmg mult per skill usage")
+				if (modifierAndValue.aMod.stringValue == "Dmg mult per dist" || modifierAndValue.aMod.stringValue == "Dmg mult per skill usage")
 				{
 					// This assumes the second modifier of the affix holds the matching Max value.
 					// It is shown as a percentage above 100.
 					secondaryValue = isDummyAffix ? 0 : (affixData.affixModifiers[1].chosenValue - 100);
 				}
-				text += ParseEffectAttribute(item2.aMod.stringValue, item2.chosenValue, secondaryValue, "", item2.isDummy);
+				text += ParseEffectAttribute(modifierAndValue.aMod.stringValue, modifierAndValue.chosenValue, secondaryValue, "", modifierAndValue.isDummy);
 				break;
 			}
 			case AffixModifier.AffixModifierType.SynapseFormEffectAttributeModMultPerEffect:
 			{
-				string text2 = ParseEffectAttribute(item2.aMod.stringValue2, item2.chosenValue, -1, "", item2.isDummy);
+				string attributeText = ParseEffectAttribute(modifierAndValue.aMod.stringValue2, modifierAndValue.chosenValue, -1, "", modifierAndValue.isDummy);
 				// The attribute text is set inside a longer sentence, so its first letter is
 				// lowercased. Enumerable.First throws if the localized text is empty.
-				char c = Enumerable.First(text2);
-				text2 = c.ToString().ToLower() + text2.Substring(1);
-				text += locText.Replace("{parseEffectMethod}", DescriptionParser.ParseEffectMethod(item2.aMod.stringValue))
-					.Replace("{effectAttributeDesc}", text2);
+				char c = Enumerable.First(attributeText);
+				attributeText = c.ToString().ToLower() + attributeText.Substring(1);
+				text += locText.Replace("{parseEffectMethod}", DescriptionParser.ParseEffectMethod(modifierAndValue.aMod.stringValue))
+					.Replace("{effectAttributeDesc}", attributeText);
 				break;
 			}
 			case AffixModifier.AffixModifierType.EffectAttributeWithSuffixModMult:
@@ -268,62 +268,62 @@ public class AffixDescriptionParser
 			case AffixModifier.AffixModifierType.AutoAttackEffectAttributeModAdd:
 			case AffixModifier.AffixModifierType.SkillAttributeWithSuffixModMult:
 			case AffixModifier.AffixModifierType.GearAttributeMultWithSuffix:
-				text += ParseEffectAttribute(item2.aMod.stringValue, item2.chosenValue, -1, item2.aMod.stringValue2, item2.isDummy);
+				text += ParseEffectAttribute(modifierAndValue.aMod.stringValue, modifierAndValue.chosenValue, -1, modifierAndValue.aMod.stringValue2, modifierAndValue.isDummy);
 				break;
 			case AffixModifier.AffixModifierType.SynapseEfficiencyMinusApPlusDoubleCD:
 				// {valueX2} is filled with double the rolled value, for example 2 gives 4.
-				text += locText.Replace("{value}", item2.isDummy ? "x" : item2.chosenValue.ToString("N0")).Replace("{valueX2}", item2.isDummy ? "(x * 2)" : (item2.chosenValue * 2).ToString("N0"));
+				text += locText.Replace("{value}", modifierAndValue.isDummy ? "x" : modifierAndValue.chosenValue.ToString("N0")).Replace("{valueX2}", modifierAndValue.isDummy ? "(x * 2)" : (modifierAndValue.chosenValue * 2).ToString("N0"));
 				break;
 			case AffixModifier.AffixModifierType.SynapseAddedSkillRangeWithEffect:
-				text += locText.Replace("{value}", item2.isDummy ? "x" : item2.chosenValue.ToString()).Replace("{parseEffectMethod}", DescriptionParser.ParseEffectMethod(item2.aMod.stringValue));
+				text += locText.Replace("{value}", modifierAndValue.isDummy ? "x" : modifierAndValue.chosenValue.ToString()).Replace("{parseEffectMethod}", DescriptionParser.ParseEffectMethod(modifierAndValue.aMod.stringValue));
 				break;
 			case AffixModifier.AffixModifierType.GearAttributeAdd:
 			{
-				AttributeInfo attributeInfo = DescriptionParser.GetAttributeInfo(item2.aMod.stringValue);
+				AttributeInfo attributeInfo = DescriptionParser.GetAttributeInfo(modifierAndValue.aMod.stringValue);
 				// A zero or positive value gets an explicit "+". A negative value carries its own
 				// sign. A non-zero attributeValueType adds a percent sign.
-				text = text + ((item2.chosenValue >= 0) ? "+" : "") + (item2.isDummy ? "x" : item2.chosenValue.ToString()) + ((attributeInfo.attributeValueType != 0) ? "% " : " ") + DescriptionParser.GetAttributeColoredLabelLocalized(attributeInfo);
+				text = text + ((modifierAndValue.chosenValue >= 0) ? "+" : "") + (modifierAndValue.isDummy ? "x" : modifierAndValue.chosenValue.ToString()) + ((attributeInfo.attributeValueType != 0) ? "% " : " ") + DescriptionParser.GetAttributeColoredLabelLocalized(attributeInfo);
 				break;
 			}
 			case AffixModifier.AffixModifierType.GearAttributeMult:
 			{
-				AttributeInfo attributeInfo2 = DescriptionParser.GetAttributeInfo(item2.aMod.stringValue);
-				text += ((item2.chosenValue < 100)
-					? Singleton<LocUtility>.Instance.GetLocStringText("affixModType_" + (int)modifierType + "_1").Replace("{value}", item2.isDummy ? "x" : (100 - item2.chosenValue).ToString("N0")).Replace("{attInfoLabel}", DescriptionParser.GetAttributeColoredLabelLocalized(attributeInfo2))
-					: Singleton<LocUtility>.Instance.GetLocStringText("affixModType_" + (int)modifierType + "_2").Replace("{value}", item2.isDummy ? "x" : (item2.chosenValue - 100).ToString("N0")).Replace("{attInfoLabel}", DescriptionParser.GetAttributeColoredLabelLocalized(attributeInfo2)));
+				AttributeInfo attributeInfo2 = DescriptionParser.GetAttributeInfo(modifierAndValue.aMod.stringValue);
+				text += ((modifierAndValue.chosenValue < 100)
+					? Singleton<LocUtility>.Instance.GetLocStringText("affixModType_" + (int)modifierType + "_1").Replace("{value}", modifierAndValue.isDummy ? "x" : (100 - modifierAndValue.chosenValue).ToString("N0")).Replace("{attInfoLabel}", DescriptionParser.GetAttributeColoredLabelLocalized(attributeInfo2))
+					: Singleton<LocUtility>.Instance.GetLocStringText("affixModType_" + (int)modifierType + "_2").Replace("{value}", modifierAndValue.isDummy ? "x" : (modifierAndValue.chosenValue - 100).ToString("N0")).Replace("{attInfoLabel}", DescriptionParser.GetAttributeColoredLabelLocalized(attributeInfo2)));
 				break;
 			}
 			case AffixModifier.AffixModifierType.SummonSkillDuration:
 			case AffixModifier.AffixModifierType.SummonAddDischargeApCost:
-				text += locText.Replace("{value}", item2.isDummy ? "x" : ((item2.chosenValue >= 0) ? ("+" + item2.chosenValue) : item2.chosenValue.ToString()));
+				text += locText.Replace("{value}", modifierAndValue.isDummy ? "x" : ((modifierAndValue.chosenValue >= 0) ? ("+" + modifierAndValue.chosenValue) : modifierAndValue.chosenValue.ToString()));
 				break;
 			case AffixModifier.AffixModifierType.GearPassiveEffectAdd:
 			case AffixModifier.AffixModifierType.SummonAddPassiveEffect:
 				// The effect method name is used twice: once as colored label text, and once as
 				// the link id behind the "effectDesc_" prefix.
-				text += locText.Replace("{effectLabel}", DescriptionParser.ColoredText(DescriptionParser.ParseEffectMethod(gameDataDb.GetEffectInstance(item2.aMod.stringValue).MethodName), DescColorType.Gameplay)).Replace("{effectLabelLink}", "effectDesc_" + gameDataDb.GetEffectInstance(item2.aMod.stringValue).MethodName);
+				text += locText.Replace("{effectLabel}", DescriptionParser.ColoredText(DescriptionParser.ParseEffectMethod(gameDataDb.GetEffectInstance(modifierAndValue.aMod.stringValue).MethodName), DescColorType.Gameplay)).Replace("{effectLabelLink}", "effectDesc_" + gameDataDb.GetEffectInstance(modifierAndValue.aMod.stringValue).MethodName);
 				break;
 			case AffixModifier.AffixModifierType.SynapseFormEffectAttributeWithSuffixModMultPerEffect:
 			{
-				string text2 = ParseEffectAttribute(item2.aMod.stringValue, item2.chosenValue, -1, item2.aMod.stringValue2, item2.isDummy);
-				char c = Enumerable.First(text2);
-				text2 = c.ToString().ToLower() + text2.Substring(1);
-				text += locText.Replace("{parseEffectMethod}", DescriptionParser.ParseEffectMethod(item2.aMod.stringValue3))
-					.Replace("{effectAttributeDesc}", text2);
+				string attributeText = ParseEffectAttribute(modifierAndValue.aMod.stringValue, modifierAndValue.chosenValue, -1, modifierAndValue.aMod.stringValue2, modifierAndValue.isDummy);
+				char c = Enumerable.First(attributeText);
+				attributeText = c.ToString().ToLower() + attributeText.Substring(1);
+				text += locText.Replace("{parseEffectMethod}", DescriptionParser.ParseEffectMethod(modifierAndValue.aMod.stringValue3))
+					.Replace("{effectAttributeDesc}", attributeText);
 				break;
 			}
 			case AffixModifier.AffixModifierType.SummonAttributeAdd:
 			{
-				AttributeInfo attributeInfo3 = DescriptionParser.GetAttributeInfo(item2.aMod.stringValue);
-				text = text + ((item2.chosenValue >= 0) ? "+" : "") + (item2.isDummy ? "x" : item2.chosenValue.ToString()) + ((attributeInfo3.attributeValueType != 0) ? "% " : " ") + Singleton<LocUtility>.Instance.GetLocStringText(attributeInfo3.gearMenuLabel);
+				AttributeInfo attributeInfo3 = DescriptionParser.GetAttributeInfo(modifierAndValue.aMod.stringValue);
+				text = text + ((modifierAndValue.chosenValue >= 0) ? "+" : "") + (modifierAndValue.isDummy ? "x" : modifierAndValue.chosenValue.ToString()) + ((attributeInfo3.attributeValueType != 0) ? "% " : " ") + Singleton<LocUtility>.Instance.GetLocStringText(attributeInfo3.gearMenuLabel);
 				break;
 			}
 			case AffixModifier.AffixModifierType.SummonAttributeMult:
 			{
-				AttributeInfo attributeInfo4 = DescriptionParser.GetAttributeInfo(item2.aMod.stringValue);
-				text += ((item2.chosenValue < 100)
-					? Singleton<LocUtility>.Instance.GetLocStringText("affixModType_" + (int)modifierType + "_1").Replace("{value}", item2.isDummy ? "x" : (100 - item2.chosenValue).ToString("N0")).Replace("{attInfoLabel}", Singleton<LocUtility>.Instance.GetLocStringText(attributeInfo4.gearMenuLabel))
-					: Singleton<LocUtility>.Instance.GetLocStringText("affixModType_" + (int)modifierType + "_2").Replace("{value}", item2.isDummy ? "x" : (item2.chosenValue - 100).ToString("N0")).Replace("{attInfoLabel}", Singleton<LocUtility>.Instance.GetLocStringText(attributeInfo4.gearMenuLabel)));
+				AttributeInfo attributeInfo4 = DescriptionParser.GetAttributeInfo(modifierAndValue.aMod.stringValue);
+				text += ((modifierAndValue.chosenValue < 100)
+					? Singleton<LocUtility>.Instance.GetLocStringText("affixModType_" + (int)modifierType + "_1").Replace("{value}", modifierAndValue.isDummy ? "x" : (100 - modifierAndValue.chosenValue).ToString("N0")).Replace("{attInfoLabel}", Singleton<LocUtility>.Instance.GetLocStringText(attributeInfo4.gearMenuLabel))
+					: Singleton<LocUtility>.Instance.GetLocStringText("affixModType_" + (int)modifierType + "_2").Replace("{value}", modifierAndValue.isDummy ? "x" : (modifierAndValue.chosenValue - 100).ToString("N0")).Replace("{attInfoLabel}", Singleton<LocUtility>.Instance.GetLocStringText(attributeInfo4.gearMenuLabel)));
 				break;
 			}
 			case AffixModifier.AffixModifierType.EffectAttributeWithSuffixModAdd:
@@ -331,24 +331,24 @@ public class AffixDescriptionParser
 			case AffixModifier.AffixModifierType.GearAttributeAddWithSuffix:
 				// Same offset as the additive cases above: adding 100 cancels the subtraction
 				// inside ParseEffectAttribute.
-				text += ParseEffectAttribute(item2.aMod.stringValue, item2.chosenValue + 100, -1, item2.aMod.stringValue2, item2.isDummy);
+				text += ParseEffectAttribute(modifierAndValue.aMod.stringValue, modifierAndValue.chosenValue + 100, -1, modifierAndValue.aMod.stringValue2, modifierAndValue.isDummy);
 				break;
 			case AffixModifier.AffixModifierType.SummonAddAutoCastOnSummoner:
 			{
-				Skill skill = gameDataDb.GetSkillInstance(item2.aMod.stringValue);
+				Skill skill = gameDataDb.GetSkillInstance(modifierAndValue.aMod.stringValue);
 				text += locText.Replace("{skillName}", Singleton<LocUtility>.Instance.GetLocStringText(skill.Name));
 				break;
 			}
 			case AffixModifier.AffixModifierType.TextOnly:
 				// Only the listed text affixes contain a {value} placeholder. All others are shown
 				// as plain localized text.
-				if (ValuedTextAffixes.Contains(item2.aMod.stringValue))
+				if (ValuedTextAffixes.Contains(modifierAndValue.aMod.stringValue))
 				{
-					text += Singleton<LocUtility>.Instance.GetLocStringText(item2.aMod.stringValue).Replace("{value}", item2.chosenValue.ToString());
+					text += Singleton<LocUtility>.Instance.GetLocStringText(modifierAndValue.aMod.stringValue).Replace("{value}", modifierAndValue.chosenValue.ToString());
 				}
 				else
 				{
-					text += Singleton<LocUtility>.Instance.GetLocStringText(item2.aMod.stringValue);
+					text += Singleton<LocUtility>.Instance.GetLocStringText(modifierAndValue.aMod.stringValue);
 				}
 				break;
 			}
@@ -356,18 +356,18 @@ public class AffixDescriptionParser
 			{
 				// Each modifier gets its own hint line. The tier range is always read from the
 				// first value range of the affix's tier.
-				NeuralActivityEnhancerParams val2 = ((enhanceLevel <= 0) ? null : Singleton<ProcGenSoSingleton>.Instance.GetNeuralActivityEnhancerParams(enhanceLevel));
-				int num9 = GetAvailableTierCount(itemAffix, itemTier);
+				NeuralActivityEnhancerParams enhancerParams = ((enhanceLevel <= 0) ? null : Singleton<ProcGenSoSingleton>.Instance.GetNeuralActivityEnhancerParams(enhanceLevel));
+				int tierCount = GetAvailableTierCount(itemAffix, itemTier);
 				if (affixData.affixTier >= itemAffix.affixTiers.Count)
 				{
 					continue;
 				}
-				int num4 = itemAffix.affixTiers[affixData.affixTier].valueRanges[0].min;
-				int num5 = itemAffix.affixTiers[affixData.affixTier].valueRanges[0].max;
-				ItemAffix.EnhanceMethod enhanceMethod2 = itemAffix.enhanceMethod;
+				int tierMin = itemAffix.affixTiers[affixData.affixTier].valueRanges[0].min;
+				int tierMax = itemAffix.affixTiers[affixData.affixTier].valueRanges[0].max;
+				ItemAffix.EnhanceMethod enhanceMethod = itemAffix.enhanceMethod;
 				// Whether the range is treated as a multiplier depends on this modifier's type,
 				// not on the affix's first modifier.
-				var (num7, num8) = GetEnhancedRange(enhanceMethod2, num4, num5, GetEnhanceMult(val2, itemType), AffixInterpreter.IsAffixMult(modifierType));
+				var (shownMin, shownMax) = GetEnhancedRange(enhanceMethod, tierMin, tierMax, GetEnhanceMult(enhancerParams, itemType), AffixInterpreter.IsAffixMult(modifierType));
 				text += "\n<color=#A6A6A6>";
 				// A unique item has a fixed value per enhance level. Its range collapses to that
 				// single chosen value and ignores enhancement scaling.
@@ -386,20 +386,20 @@ public class AffixDescriptionParser
 					}
 					if (uniqueAffixData != null && !CollectionsUtility.NullOrEmpty(uniqueAffixData.affixModifiers))
 					{
-						num4 = uniqueAffixData.affixModifiers[0].chosenValue;
-						num5 = uniqueAffixData.affixModifiers[0].chosenValue;
-						num7 = num4;
-						num8 = num5;
+						tierMin = uniqueAffixData.affixModifiers[0].chosenValue;
+						tierMax = uniqueAffixData.affixModifiers[0].chosenValue;
+						shownMin = tierMin;
+						shownMax = tierMax;
 					}
 				}
-				if (val2 == null)
+				if (enhancerParams == null)
 				{
-					num7 = num4;
-					num8 = num5;
+					shownMin = tierMin;
+					shownMax = tierMax;
 				}
 				// tierLabel has no closing bracket, so the cases below can end it with either a
 				// range or just ")".
-				string tierLabel = "(Tier " + (affixData.affixTier + 1) + "/" + num9;
+				string tierLabel = "(Tier " + (affixData.affixTier + 1) + "/" + tierCount;
 				string rangeLabel = tierLabel + ": ";
 				switch (modifierType)
 				{
@@ -421,18 +421,18 @@ public class AffixDescriptionParser
 					// Reductions are stored as 100 minus the percentage, so the bounds are
 					// inverted to keep the smaller number first. For example, 80..90 is shown as
 					// 10 - 20.
-					text = text + rangeLabel + (100 - num8) + " - " + (100 - num7) + ")</color>";
+					text = text + rangeLabel + (100 - shownMax) + " - " + (100 - shownMin) + ")</color>";
 					break;
 				case AffixModifier.AffixModifierType.SynapseSkillDisciplineMult:
 					// The sign of the range is decided by its lower bound only, matching how the
 					// rolled value text is chosen above.
-					if (num7 < 100)
+					if (shownMin < 100)
 					{
-						text = text + rangeLabel + (100 - num8) + " - " + (100 - num7) + ")</color>";
+						text = text + rangeLabel + (100 - shownMax) + " - " + (100 - shownMin) + ")</color>";
 					}
 					else
 					{
-						text = text + rangeLabel + (num7 - 100) + " - " + (num8 - 100) + ")</color>";
+						text = text + rangeLabel + (shownMin - 100) + " - " + (shownMax - 100) + ")</color>";
 					}
 					break;
 				case AffixModifier.AffixModifierType.EffectAttributeModAdd:
@@ -450,22 +450,22 @@ public class AffixDescriptionParser
 				case AffixModifier.AffixModifierType.GearAttributeMultWithSuffix:
 					// The listed attributes store plain numbers, not multipliers, so they are
 					// shown without the 100 offset.
-					if (RangedAttributes.Contains(item2.aMod.stringValue))
+					if (RangedAttributes.Contains(modifierAndValue.aMod.stringValue))
 					{
-						text = text + rangeLabel + num7 + " - " + num8 + ")</color>";
+						text = text + rangeLabel + shownMin + " - " + shownMax + ")</color>";
 					}
-					else if (TierOnlyAttributes.Contains(item2.aMod.stringValue) || item2.aMod.stringValue.Contains("Restore ap on "))
+					else if (TierOnlyAttributes.Contains(modifierAndValue.aMod.stringValue) || modifierAndValue.aMod.stringValue.Contains("Restore ap on "))
 					{
 						text = text + tierLabel + ")</color>";
 					}
 					else
 					{
-						text = text + rangeLabel + (num7 - 100) + " - " + (num8 - 100) + ")</color>";
+						text = text + rangeLabel + (shownMin - 100) + " - " + (shownMax - 100) + ")</color>";
 					}
 					break;
 				case AffixModifier.AffixModifierType.EffectAttributeModMult:
 				case AffixModifier.AffixModifierType.SkillAttributeModMult:
-					switch (item2.aMod.stringValue)
+					switch (modifierAndValue.aMod.stringValue)
 					{
 					case "Dmg mult per dist":
 					case "Dmg mult per skill usage":
@@ -474,21 +474,21 @@ public class AffixDescriptionParser
 						// first only when an enhancer exists.
 						int secondMin = itemAffix.affixTiers[affixData.affixTier].valueRanges[1].min;
 						int secondMax = itemAffix.affixTiers[affixData.affixTier].valueRanges[1].max;
-						var (num14, num15) = (val2 != null) ? GetEnhancedRange(enhanceMethod2, secondMin, secondMax, val2.mult, isMult: true) : (secondMin, secondMax);
-						text = text + rangeLabel + (num7 - 100) + " - " + (num8 - 100) + " | " + (num14 - 100) + " - " + (num15 - 100) + ")</color>";
+						var (secondShownMin, secondShownMax) = (enhancerParams != null) ? GetEnhancedRange(enhanceMethod, secondMin, secondMax, enhancerParams.mult, isMult: true) : (secondMin, secondMax);
+						text = text + rangeLabel + (shownMin - 100) + " - " + (shownMax - 100) + " | " + (secondShownMin - 100) + " - " + (secondShownMax - 100) + ")</color>";
 						break;
 					}
 					case "Thorn dmg % max hp":
 					case "Ignores dmg res %":
-						text = text + rangeLabel + num7 + " - " + num8 + ")</color>";
+						text = text + rangeLabel + shownMin + " - " + shownMax + ")</color>";
 						break;
 					case "Dmg mult per missing hp":
 					case "Heal mult per missing hp":
 						// These values are stored in thousandths, so 1500 is shown as 1.50.
-						text = text + rangeLabel + (num7 * 0.001f).ToString("0.00") + " - " + (num8 * 0.001f).ToString("0.00") + ")</color>";
+						text = text + rangeLabel + (shownMin * 0.001f).ToString("0.00") + " - " + (shownMax * 0.001f).ToString("0.00") + ")</color>";
 						break;
 					default:
-						text = text + rangeLabel + (num7 - 100) + " - " + (num8 - 100) + ")</color>";
+						text = text + rangeLabel + (shownMin - 100) + " - " + (shownMax - 100) + ")</color>";
 						break;
 					}
 					break;
@@ -496,20 +496,20 @@ public class AffixDescriptionParser
 				case AffixModifier.AffixModifierType.SummonAttributeMult:
 					// Each bound is shown as its distance from 100, whichever side it falls on.
 					// For example, 80 gives 20 and 125 gives 25.
-					text = text + rangeLabel + ((num7 >= 100) ? (num7 - 100) : (100 - num7)) + " - " + ((num8 >= 100) ? (num8 - 100) : (100 - num8)) + ")</color>";
+					text = text + rangeLabel + ((shownMin >= 100) ? (shownMin - 100) : (100 - shownMin)) + " - " + ((shownMax >= 100) ? (shownMax - 100) : (100 - shownMax)) + ")</color>";
 					break;
 				case AffixModifier.AffixModifierType.TextOnly:
-					if (ValuedTextAffixes.Contains(item2.aMod.stringValue))
+					if (ValuedTextAffixes.Contains(modifierAndValue.aMod.stringValue))
 					{
 						// Valued text affixes have no tier table here, so a fixed "Tier 1/1" with
 						// the chosen value at both ends is shown.
-						text = text + "(Tier 1/1: " + item2.chosenValue + " - " + item2.chosenValue + ")</color>";
+						text = text + "(Tier 1/1: " + modifierAndValue.chosenValue + " - " + modifierAndValue.chosenValue + ")</color>";
 					}
 					break;
 				case AffixModifier.AffixModifierType.SynapseAddMinSkillCD:
 					break;
 				default:
-					text = text + rangeLabel + num7 + " - " + num8 + ")</color>";
+					text = text + rangeLabel + shownMin + " - " + shownMax + ")</color>";
 					break;
 				}
 				if (affixData.engraved)
@@ -517,7 +517,7 @@ public class AffixDescriptionParser
 					text = text + " - <i><color=#A6A6A6>" + Singleton<LocUtility>.Instance.GetLocStringText("label_engraved") + "</color></i>";
 				}
 			}
-			num++;
+			writtenFragmentCount++;
 		}
 		return text;
 	}
@@ -616,37 +616,37 @@ public class AffixDescriptionParser
 		}
 		foreach (string key in skill.SkillApplicationAttributes.skillAttributes.Keys)
 		{
-			int num = skill.SkillApplicationAttributes.skillAttributes[key];
-			int num2 = -1;
+			int attributeValue = skill.SkillApplicationAttributes.skillAttributes[key];
+			int secondaryValue = -1;
 			string value = key;
-			string text2 = "";
+			string secondaryString = "";
 			if (key == "Dmg mult per dist")
 			{
 				// Reading this key with the indexer throws if the skill lacks the Max entry.
-				num2 = skill.SkillApplicationAttributes.skillAttributes["Max dmg mult per dist"] - 100;
+				secondaryValue = skill.SkillApplicationAttributes.skillAttributes["Max dmg mult per dist"] - 100;
 			}
 			else if (key == "Dmg mult per skill usage")
 			{
-				num2 = skill.SkillApplicationAttributes.skillAttributes["Max dmg mult per skill usage"] - 100;
+				secondaryValue = skill.SkillApplicationAttributes.skillAttributes["Max dmg mult per skill usage"] - 100;
 			}
 			else if (key.Contains("Damage mult on ") || key.Contains("Heal mult on ") || key.Contains("Shield mult on ") || key.Contains("Restore ap on ") || key.Contains("Auto-attack dmg mult on "))
 			{
 				// Splits the key after the first "on " into the prefix that ParseEffectAttribute
-				// matches (for example "Damage mult on ") and the effect name in text2.
-				int num3 = key.IndexOf("on") + 3;
-				if (num3 < key.Length)
+				// matches (for example "Damage mult on ") and the effect name in secondaryString.
+				int splitIndex = key.IndexOf("on") + 3;
+				if (splitIndex < key.Length)
 				{
-					text2 = key.Substring(num3);
-					value = key.Remove(num3, text2.Length);
+					secondaryString = key.Substring(splitIndex);
+					value = key.Remove(splitIndex, secondaryString.Length);
 				}
 			}
 			else if (key.Contains("Mult on "))
 			{
-				int num3 = key.IndexOf("on") + 3;
-				if (num3 < key.Length)
+				int splitIndex = key.IndexOf("on") + 3;
+				if (splitIndex < key.Length)
 				{
-					text2 = key.Substring(num3);
-					value = key.Remove(num3, text2.Length);
+					secondaryString = key.Substring(splitIndex);
+					value = key.Remove(splitIndex, secondaryString.Length);
 					// The prefix before "Mult" is dropped, so any "... Mult on X" key matches the
 					// single "Mult on " case.
 					value = value.Remove(0, key.IndexOf("Mult"));
@@ -654,21 +654,21 @@ public class AffixDescriptionParser
 			}
 			else if (key.Contains("Damage mult if caster "))
 			{
-				// Splits after "caster " in the same way, leaving the condition in text2.
-				int num3 = key.IndexOf("caster") + 7;
-				if (num3 < key.Length)
+				// Splits after "caster " in the same way, leaving the condition in secondaryString.
+				int splitIndex = key.IndexOf("caster") + 7;
+				if (splitIndex < key.Length)
 				{
-					text2 = key.Substring(num3);
-					value = key.Remove(num3, text2.Length);
+					secondaryString = key.Substring(splitIndex);
+					value = key.Remove(splitIndex, secondaryString.Length);
 				}
 			}
 			if (key.Contains("Reduce ap cost if max ap") || key.Contains("Reduce ap cost if max hp") || key.Contains("Reduce ap cost if awakened") || key.Contains("Restore cd if max ap") || key.Contains("Reduce ap cost under hp") || key.Contains("Skill chance spawn holy ground") || key.Contains("Reduce ap cost if max instability"))
 			{
 				// These attributes are stored without the 100 offset, so it is added here to
 				// survive the subtraction in ParseEffectAttribute.
-				num += 100;
+				attributeValue += 100;
 			}
-			text = text + "<sprite name=\"AffixBulletPoint\"> " + ParseEffectAttribute(value, num, num2, text2) + "\n";
+			text = text + "<sprite name=\"AffixBulletPoint\"> " + ParseEffectAttribute(value, attributeValue, secondaryValue, secondaryString) + "\n";
 		}
 		if (fontSize != -1)
 		{
@@ -701,44 +701,44 @@ public class AffixDescriptionParser
 		string text = "";
 		foreach (string key in effectAttributes.Keys)
 		{
-			int num = effectAttributes[key];
-			int num2 = -1;
+			int attributeValue = effectAttributes[key];
+			int secondaryValue = -1;
 			string value = key;
-			string text2 = "";
+			string secondaryString = "";
 			if (key == "Dmg mult per dist")
 			{
-				num2 = effectAttributes["Max dmg mult per dist"] - 100;
+				secondaryValue = effectAttributes["Max dmg mult per dist"] - 100;
 			}
 			else if (key == "Dmg mult per skill usage")
 			{
-				num2 = effectAttributes["Max dmg mult per skill usage"] - 100;
+				secondaryValue = effectAttributes["Max dmg mult per skill usage"] - 100;
 			}
 			else if (key.Contains("Damage mult on ") || key.Contains("Heal mult on ") || key.Contains("Shield mult on ") || key.Contains("Restore ap on ") || key.Contains("Auto-attack dmg mult on "))
 			{
-				int num3 = key.IndexOf("on") + 3;
-				if (num3 < key.Length)
+				int splitIndex = key.IndexOf("on") + 3;
+				if (splitIndex < key.Length)
 				{
-					text2 = key.Substring(num3);
-					value = key.Remove(num3, text2.Length);
+					secondaryString = key.Substring(splitIndex);
+					value = key.Remove(splitIndex, secondaryString.Length);
 				}
 			}
 			else if (key.Contains("Mult on "))
 			{
-				int num3 = key.IndexOf("on") + 3;
-				if (num3 < key.Length)
+				int splitIndex = key.IndexOf("on") + 3;
+				if (splitIndex < key.Length)
 				{
-					text2 = key.Substring(num3);
-					value = key.Remove(num3, text2.Length);
+					secondaryString = key.Substring(splitIndex);
+					value = key.Remove(splitIndex, secondaryString.Length);
 					value = value.Remove(0, key.IndexOf("Mult"));
 				}
 			}
 			else if (key.Contains("Damage mult if caster "))
 			{
-				int num3 = key.IndexOf("caster") + 7;
-				if (num3 < key.Length)
+				int splitIndex = key.IndexOf("caster") + 7;
+				if (splitIndex < key.Length)
 				{
-					text2 = key.Substring(num3);
-					value = key.Remove(num3, text2.Length);
+					secondaryString = key.Substring(splitIndex);
+					value = key.Remove(splitIndex, secondaryString.Length);
 				}
 			}
 			// Max keys were already folded into the secondary value of their base key, so they
@@ -747,9 +747,9 @@ public class AffixDescriptionParser
 			{
 				if (key.Contains("Restore cd per kill") || key.Contains("Restore ap per kill"))
 				{
-					num += 100;
+					attributeValue += 100;
 				}
-				text = text + "<sprite name=\"AffixBulletPoint\"> " + ParseEffectAttribute(value, num, num2, text2) + "\n";
+				text = text + "<sprite name=\"AffixBulletPoint\"> " + ParseEffectAttribute(value, attributeValue, secondaryValue, secondaryString) + "\n";
 			}
 		}
 		return text;
@@ -830,13 +830,13 @@ public class AffixDescriptionParser
 		case "Dmg mult while under ":
 		case "Dmg mult with ":
 			{
-				string text2 = DescriptionParser.GetEffectInfo(secondaryString)?.effectLabel ?? "";
+				string effectLabel = DescriptionParser.GetEffectInfo(secondaryString)?.effectLabel ?? "";
 				// "Instant damage" has its own label. When localization yields nothing, the raw
 				// effect name is kept.
-				text2 = ((!(secondaryString == "Instant damage")) ? Singleton<LocUtility>.Instance.GetLocStringText(text2) : Singleton<LocUtility>.Instance.GetLocStringText("label_Strike"));
-				if (!string.IsNullOrEmpty(text2))
+				effectLabel = ((!(secondaryString == "Instant damage")) ? Singleton<LocUtility>.Instance.GetLocStringText(effectLabel) : Singleton<LocUtility>.Instance.GetLocStringText("label_Strike"));
+				if (!string.IsNullOrEmpty(effectLabel))
 				{
-					secondaryString = text2;
+					secondaryString = effectLabel;
 				}
 				text = text.Replace("{value}", isDummy ? "x" : value.ToString());
 				text = text.Replace("{secondaryString}", secondaryString);
@@ -871,11 +871,11 @@ public class AffixDescriptionParser
 		case "Mult on ":
 		case "Restore ap on ":
 			{
-				string text2 = DescriptionParser.GetEffectInfo(secondaryString)?.effectLabel ?? "";
-				text2 = Singleton<LocUtility>.Instance.GetLocStringText(text2);
-				if (!string.IsNullOrEmpty(text2))
+				string effectLabel = DescriptionParser.GetEffectInfo(secondaryString)?.effectLabel ?? "";
+				effectLabel = Singleton<LocUtility>.Instance.GetLocStringText(effectLabel);
+				if (!string.IsNullOrEmpty(effectLabel))
 				{
-					secondaryString = text2;
+					secondaryString = effectLabel;
 				}
 				// Values that are still above 100 after the offset was removed are reduced by
 				// another 100. For example, 250 becomes 150, then 50.
