@@ -117,9 +117,6 @@ public class GearTooltipWidget : TooltipWidget<Gear>
         _itemTypeText.text = $"{qualityText}{DescriptionParser.GetLocalizedGearTypeLabel(item.Type).ToLowerInvariant()}<br>{DescriptionParser.GetLocalizedTierLabel(item.Tier)}";
         _priceText.text = LocUtility.Instance.GetLocStringText("synapseTooltip_priceText").Replace("{value}", ShopMenu.ReturnSalePrice(item.Value).ToString("N0"));
 
-        // This faded copy of the colour, at 0.18 alpha, is not applied to anything below.
-        Color gewinnColor = qualityColor;
-        gewinnColor.a = 0.18f;
         _nameText.color = qualityColor;
         _itemTypeText.color = qualityColor;
         _panelBgOutline.color = qualityColor; 
