@@ -472,11 +472,12 @@ public class Synapse : IItemizable
     {
         Synapse copyFromStaticDB = gameDatabase.GetSynapseInstance(Id);
         copyFromStaticDB.UpdateQuality(Quality, gameDatabase);
+        UniqueSynapseData uniqueSynapseData = string.IsNullOrEmpty(UniqueItemId) ? null : (UniqueSynapseData)(object)gameDatabase.GetUniqueItemDataInstance(UniqueItemId);
         // A unique synapse's minimum cooldown is set before the affix mods add to it, as in
         // ApplyUniqueItemStats.
-        if (!string.IsNullOrEmpty(UniqueItemId) && gameDatabase.GetUniqueItemDataInstance(UniqueItemId) is UniqueSynapseData uniqueMinCooldownData)
+        if (uniqueSynapseData != null)
         {
-            copyFromStaticDB.MinimumCooldownIfNoAwareness = uniqueMinCooldownData.minCooldown;
+            copyFromStaticDB.MinimumCooldownIfNoAwareness = uniqueSynapseData.minCooldown;
         }
         // The affix list is shared with the saved instance rather than cloned.
         copyFromStaticDB.AffixData = AffixData;
@@ -510,7 +511,6 @@ public class Synapse : IItemizable
         // saved affix list.
         if (!string.IsNullOrEmpty(UniqueItemId))
         {
-            UniqueSynapseData uniqueSynapseData = (UniqueSynapseData)(object)gameDatabase.GetUniqueItemDataInstance(UniqueItemId);
             if (uniqueSynapseData != null)
             {
                 copyFromStaticDB.Tier = uniqueSynapseData.Tier;
