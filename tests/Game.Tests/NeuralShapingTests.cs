@@ -81,9 +81,7 @@ public class NeuralShapingTests : IDisposable
 
 		// A click on the synapse slots it; a click on the recipe selects it, then the fuse button, whose confirmation shows only then, and its confirm.
 		Assert.True(fusionMenu.FindAndUpdateFirstFreeSlot(inventory.GetDraggable(synapse.ItemId)));
-		string recycle = LocUtility.Instance.GetLocStringText("fusionRecipe_Recycle");
-		NeuralFusionRecipeItem recipeItem = Array.Find(UnityEngine.Object.FindObjectsOfType<NeuralFusionRecipeItem>(true),
-			x => Array.Exists(x.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true), t => t.text == recycle));
+		NeuralFusionRecipeItem recipeItem = Recipe("fusionRecipe_Recycle");
 		Assert.True(recipeItem.IsAvailable);
 		GameObject confirmation = RunPlayer.Field<GameObject>(fusionMenu, "_fuseConfirmationPopup");
 		Assert.False(confirmation.activeInHierarchy);

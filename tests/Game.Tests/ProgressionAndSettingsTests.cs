@@ -91,7 +91,7 @@ public class ProgressionAndSettingsTests : IDisposable
 	{
 		_start.ToMainMenu().SettingsButton();
 		SettingsMenu settingsMenu = UnityEngine.Object.FindObjectOfType<SettingsMenu>();
-		InputRebidingItem endTurn = Array.Find(RunPlayer.Field<InputRebidingItem[]>(settingsMenu, "_inputRebidingItems"), x => RunPlayer.Field<string>(x, "_inputId") == "End turn");
+		InputRebidingItem endTurn = EndTurnItem(settingsMenu);
 		endTurn.RebindInput();
 		RunPlayer.Press("Pause");
 
@@ -101,6 +101,10 @@ public class ProgressionAndSettingsTests : IDisposable
 		Assert.True(UnityEngine.InputSystem.InputSystem.actions.FindAction("End turn").IsPressed());
 		e.Release();
 	}
+
+	// The settings menu's rebinding item of the "End turn" action.
+	private static InputRebidingItem EndTurnItem(SettingsMenu settingsMenu) =>
+		Array.Find(RunPlayer.Field<InputRebidingItem[]>(settingsMenu, "_inputRebidingItems"), x => RunPlayer.Field<string>(x, "_inputId") == "End turn");
 
 	// The brightness volume's weight, which the settings' brightness sets.
 	private static float Brightness() => RunPlayer.Field<UnityEngine.Rendering.Volume>(UnityEngine.Object.FindObjectOfType<PostProcessManager>(), "_brightnessPostProcess").weight;
@@ -112,7 +116,7 @@ public class ProgressionAndSettingsTests : IDisposable
 	{
 		_start.ToMainMenu().SettingsButton();
 		SettingsMenu settingsMenu = UnityEngine.Object.FindObjectOfType<SettingsMenu>();
-		InputRebidingItem endTurn = Array.Find(RunPlayer.Field<InputRebidingItem[]>(settingsMenu, "_inputRebidingItems"), x => RunPlayer.Field<string>(x, "_inputId") == "End turn");
+		InputRebidingItem endTurn = EndTurnItem(settingsMenu);
 		endTurn.RebindInput();
 		var k = (UnityEngine.InputSystem.Controls.ButtonControl)UnityEngine.InputSystem.Keyboard.current["k"];
 		k.Press();
@@ -127,7 +131,7 @@ public class ProgressionAndSettingsTests : IDisposable
 		Assert.Equal(0.3f, Brightness(), 5);
 		mainMenu.SettingsButton();
 		settingsMenu = UnityEngine.Object.FindObjectOfType<SettingsMenu>();
-		endTurn = Array.Find(RunPlayer.Field<InputRebidingItem[]>(settingsMenu, "_inputRebidingItems"), x => RunPlayer.Field<string>(x, "_inputId") == "End turn");
+		endTurn = EndTurnItem(settingsMenu);
 		Assert.Equal("K", RunPlayer.Field<TMPro.TextMeshProUGUI>(endTurn, "_inputKeybindText").text);
 		settingsMenu.Hide();
 
