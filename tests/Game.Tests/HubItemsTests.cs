@@ -51,7 +51,7 @@ public class HubItemsTests : IDisposable
 		ShopInventoryUI shopInventory = Find<ShopInventoryUI>();
 		shopInventory.SelectTab(ShopInventoryUI.ShopTab.shards);
 		EngineLoop.RunFrames(10);
-		ShopItem shopItem = gameState.hubState.shardShopItems.Values.Single(x => x.GetDataId() == "Steady");
+		ShopItem shopItem = gameState.hubState.shardShopItems.Values.Single(x => x.isDefault && x.GetDataId() == "Steady");
 		Assert.Equal(6, shopItem.unitValueShards);
 		int steadies = gameState.characterState.synapseInventory.ItemList.Count(x => x.GetDataId() == "Steady");
 		int shards = gameState.characterState.knowledgeShards;
