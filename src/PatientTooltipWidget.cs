@@ -11,8 +11,7 @@ public class PatientTooltipWidget : TooltipWidget<Patient>
     protected override void DisplayTooltipInternal(Patient item)
     {
         _name.text = item.IsUnique ? LocUtility.Instance.GetLocStringText(item) : item.Name;
-        // This sets the text of the loc key that the menu returns, not looked-up text.
-        _difficulty.text = _patientsMenu.GetEstimatedDifficultyLocKey(item);
+        _difficulty.text = LocUtility.Instance.GetLocStringText(_patientsMenu.GetEstimatedDifficultyLocKey(item));
     }
 
     public PatientTooltipWidget(RectTransform rectTransform, PatientsMenu patientsMenu, Vector2 hBounds, Vector2 vBounds) : base(rectTransform, hBounds, vBounds)
