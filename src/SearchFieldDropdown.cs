@@ -70,8 +70,8 @@ public class SearchFieldDropdown : MonoBehaviour
 
     public string GetSelectedStringValue()
     {
-        // Throws when the dropdown has no options.
-        return _dropdown.options[_dropdown.value].text;
+        // A filter that matched no option leaves none selected.
+        return _dropdown.options.Count > 0 ? _dropdown.options[_dropdown.value].text : null;
     }
 
     private void UpdateOptions(List<string> options)
