@@ -102,10 +102,10 @@ public class TranspositionDialogueWidget : EntityBoundWidget
     {
         _uiManager.ToggleEntityWidgetCg(entity, EntityWidgetContainer.EntityActivity.dialogue, false);
         ToggleDisplay(false);
-        callback?.Invoke();
-        // Clears the routine and tween handles after the callback, so a Display started inside the
-        // callback is cancelled too.
+        // Clears the routine and tween handles before the callback, so a Display started inside the
+        // callback keeps its own.
         CancelCurrent();
+        callback?.Invoke();
     }
 
     protected override void UpdatePositionInternal()

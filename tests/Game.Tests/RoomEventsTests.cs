@@ -62,6 +62,19 @@ public class RoomEventsTests : IDisposable
 		Assert.Equal(GenericItem.eItemType.currencyItem, item.ItemType);
 	}
 
+	// A speaker's dialogue whose end starts the next on the same speaker (the player's room-clear remark, twice): the next
+	// one plays through in turn and calls back at its end.
+	[Fact]
+	public void ADialogueStartedAsTheLastEndsOnTheSameSpeakerPlaysThrough()
+	{
+		TransposeToTheStartRoom();
+		GameDataDatabase gameDataDb = UnityEngine.Object.FindObjectOfType<GameDataDatabase>();
+		bool done = false;
+		UIManager.Instance.ShowDialogueWidget(Player, gameDataDb.GetTranspositionDialogueInstance("Player_RoomClear"),
+			() => UIManager.Instance.ShowDialogueWidget(Player, gameDataDb.GetTranspositionDialogueInstance("Player_RoomClear"), () => done = true));
+		Assert.True(EngineLoop.RunUntil(() => done, 2000));
+	}
+
 	// An item of the run's bag used: past the first patient (before which the player can't die) and before the give-up
 	// unlock, a death with no ankh held gifts a dull ankh to the run's bag, which the death panel's ankh button spends
 	// to bring the player back.
