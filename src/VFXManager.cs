@@ -155,14 +155,15 @@ public class VFXManager : MonoBehaviour {
     }
 
     /// <param name="duration">-1 for infinite loop</param>
-
-    public void DisplaVFX(string vfxType, Vector2 position, bool loops, int layer, float duration = -1) {
+    /// <returns>The effect's id, for MoveVFX and ReleaseVFX.</returns>
+    public int DisplaVFX(string vfxType, Vector2 position, bool loops, int layer, float duration = -1) {
         var vfx = GetVFXInstance();
         // Ids start at 0 and increase by one per call. They are never reused.
         vfx.id = currentId;
         activeVFX.Add(currentId, vfx);
         currentId++;
         vfx.Display(vfxType, position, loops, layer, duration);
+        return vfx.id;
     }
 
     public void ReleaseVFX(int id) {
