@@ -289,7 +289,7 @@ public class EntitySpawner : ICallbackSubject
                         string[] splitValues = auraEffect.Split(';');
                         if (splitValues.Length >= 2 && int.TryParse(splitValues[1], out int range))
                         {
-                            if (_effectInterpreter.IsEntityAuraAffected(range, entity))
+                            if (_effectInterpreter.IsEntityAuraAffected(range, otherEntity, entity))
                             {
                                 Effect effect = _gameDataDb.GetEffectInstance(splitValues[0]);
                                 effect.SetIsAura(true);

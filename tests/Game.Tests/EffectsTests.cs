@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Mitevel.Basics;
 using Mitevel.Transposition;
 using UnityEngine;
 using Xunit;
@@ -144,6 +145,24 @@ public class EffectsTests : System.IDisposable
 		Effect removeStack = MakeEffect(EffectInterpreter.DISTRESS, EffectType.Instant, 0, (0, "Stacks", -1));
 		_interpreter.InterpretEffect(removeStack, _player, _foe);
 		Assert.Equal(EffectInterpreter.DISTRESS_MAX_STACKS - 1, _foe.StatusComponent.DistressValue);
+	}
+
+	// A spawn beside the player takes her aura, but not the foe's, whose range the spawn is out of.
+	[Fact]
+	public void ASpawnTakesOnlyTheAurasWhoseHolderIsInRange()
+	{
+		_interpreter.InterpretEffect(MakeEffect(EffectInterpreter.AURA_RESISTANCES_UP, EffectType.Lasting, -1, (1, "Effect aura", "Shield 10"), (1, "Range", 1L)), _player, _player);
+		_interpreter.InterpretEffect(MakeEffect(EffectInterpreter.AURA_DAMAGE_UP, EffectType.Lasting, -1, (1, "Effect aura", "Damage up 50"), (1, "Range", 1L)), _foe, _foe);
+		GridFunctions grid = Orchestrators<GridFunctions>("_gridFunctions");
+		Position2D tile = grid.ReturnTilesInRange(_player.Position, 1, false, 1, false, emptyTilesOnly: true)
+			.First(x => grid.GetTilePublic(x).IsWalkable(false, false, true) && Distance(x, _foe.Position) > 1);
+
+		EntitySpawner spawner = Orchestrators<EntitySpawner>("_entitySpawner");
+		TranspositionEntity spawned = spawner.SummonSpecialEntity("Husk", 1, true, tile);
+		Assert.True(RunClosingIntros(() => !spawner.IsSpawningEntity, 20000));
+		List<string> auraEffects = spawned.StatusComponent.ActiveLastingEffects.Values
+			.Where(x => x.Parameters.Effect.IsFromAura).Select(x => x.Parameters.Effect.MethodName).ToList();
+		Assert.Equal(new[] { EffectInterpreter.SHIELD }, auraEffects);
 	}
 
 	[Fact]

@@ -243,21 +243,14 @@ namespace Mitevel.Transposition
         }
 
         /// <summary>
-        /// True when an effect aura of the given range held by another living entity reaches the
-        /// entity.
+        /// True when an effect aura of the given range held by the holder, another living entity,
+        /// reaches the entity.
         /// </summary>
-        public bool IsEntityAuraAffected(int range, TranspositionEntity entity)
+        public bool IsEntityAuraAffected(int range, TranspositionEntity holder, TranspositionEntity entity)
         {
-            if (entity == null)
+            if (entity == null || holder == entity || holder.IsDead)
                 return false;
-            foreach (TranspositionEntity holder in _turnBasedEncounterManager.GetAllEntities())
-            {
-                if (holder == entity || holder.IsDead || holder.StatusComponent.EffectAuraValue.Length == 0)
-                    continue;
-                if (GridUtility.GetManhattanDistance(holder.Position, entity.Position) <= range)
-                    return true;
-            }
-            return false;
+            return GridUtility.GetManhattanDistance(holder.Position, entity.Position) <= range;
         }
 
         /// <summary>
