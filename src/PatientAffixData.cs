@@ -70,10 +70,10 @@ public class PatientAffixData : IGameData
     public const string SPECIAL_AFFIX_HAUNTED = "Unique_PatientIsHaunted";
 
     /// <summary>
-    /// Flags combined with bitwise OR on an enum whose members count up from 0, so the result is
-    /// itself a number, not a clean set of these four types; test it with that in mind.
+    /// The solo affix types, as a set: the members count up from 0, so membership is tested with
+    /// Contains, not with bits.
     /// </summary>
-    public const PatientAffixType SOLO_TYPES = PatientAffixType.forcedMonsterFamily | PatientAffixType.forcedRoomQuality | PatientAffixType.moreRoomType | PatientAffixType.bossRoomHasQualityLevel;
+    public static readonly HashSet<PatientAffixType> SOLO_TYPES = new HashSet<PatientAffixType> { PatientAffixType.forcedMonsterFamily, PatientAffixType.forcedRoomQuality, PatientAffixType.moreRoomType, PatientAffixType.bossRoomHasQualityLevel };
 
 
     public AffixValue GetAffixValue(string label, Tier tier = Tier.T0)

@@ -21,14 +21,14 @@ public class RoomAffixData : IGameData
     public const string IS_ACTOR = "is actor";
     
     /// <summary>
-    /// Flag-style union of affix types. RoomAffixType has no Flags attribute and its values are
-    /// sequential, so OR-ing them merges bits; for example, 1 | 2 | 4 | 8 | 16 is 31.
+    /// The solo affix types, as a set: RoomAffixType has no Flags attribute and its values are
+    /// sequential, so membership is tested with Contains, not with bits.
     /// </summary>
-    public const RoomAffixType SOLO_TYPES = RoomAffixType.additionalEntities
-        | RoomAffixType.additionalEntitiesWithReward
-        | RoomAffixType.containsQualityEnemies
-        | RoomAffixType.hasExtraReinforcements
-        | RoomAffixType.additionalInteractibles;
+    public static readonly HashSet<RoomAffixType> SOLO_TYPES = new HashSet<RoomAffixType> { RoomAffixType.additionalEntities,
+        RoomAffixType.additionalEntitiesWithReward,
+        RoomAffixType.containsQualityEnemies,
+        RoomAffixType.hasExtraReinforcements,
+        RoomAffixType.additionalInteractibles };
         
     public string description;
 
