@@ -294,9 +294,9 @@ public class EntitySpawner : ICallbackSubject
                                 Effect effect = _gameDataDb.GetEffectInstance(splitValues[0]);
                                 effect.SetIsAura(true);
                                 effect.SetDuration(-1);
-                                // The entity is both caster and target of the aura effect it
-                                // receives.
-                                _effectInterpreter.InterpretEffect(effect, entity, entity, false, false);
+                                // The aura's holder is the caster, so the effect leaves the
+                                // entity when the holder's aura ends.
+                                _effectInterpreter.InterpretEffect(effect, otherEntity, entity, false, false);
                             }
                         }
                     }

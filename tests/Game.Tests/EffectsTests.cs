@@ -147,11 +147,12 @@ public class EffectsTests : System.IDisposable
 		Assert.Equal(EffectInterpreter.DISTRESS_MAX_STACKS - 1, _foe.StatusComponent.DistressValue);
 	}
 
-	// A spawn beside the player takes her aura, but not the foe's, whose range the spawn is out of.
+	// A spawn beside the player takes her aura, but not the foe's, whose range the spawn is out of, and loses it with hers.
 	[Fact]
 	public void ASpawnTakesOnlyTheAurasWhoseHolderIsInRange()
 	{
-		_interpreter.InterpretEffect(MakeEffect(EffectInterpreter.AURA_RESISTANCES_UP, EffectType.Lasting, -1, (1, "Effect aura", "Shield 10"), (1, "Range", 1L)), _player, _player);
+		Effect playersAura = MakeEffect(EffectInterpreter.AURA_RESISTANCES_UP, EffectType.Lasting, -1, (1, "Effect aura", "Shield 10"), (1, "Range", 1L));
+		_interpreter.InterpretEffect(playersAura, _player, _player);
 		_interpreter.InterpretEffect(MakeEffect(EffectInterpreter.AURA_DAMAGE_UP, EffectType.Lasting, -1, (1, "Effect aura", "Damage up 50"), (1, "Range", 1L)), _foe, _foe);
 		GridFunctions grid = Orchestrators<GridFunctions>("_gridFunctions");
 		Position2D tile = grid.ReturnTilesInRange(_player.Position, 1, false, 1, false, emptyTilesOnly: true)
@@ -163,6 +164,10 @@ public class EffectsTests : System.IDisposable
 		List<string> auraEffects = spawned.StatusComponent.ActiveLastingEffects.Values
 			.Where(x => x.Parameters.Effect.IsFromAura).Select(x => x.Parameters.Effect.MethodName).ToList();
 		Assert.Equal(new[] { EffectInterpreter.SHIELD }, auraEffects);
+
+		// The player's aura ends: the spawn loses what it gave.
+		_player.StatusComponent.RemoveLastingEffect(playersAura.Tag, true);
+		Assert.DoesNotContain(spawned.StatusComponent.ActiveLastingEffects.Values, x => x.Parameters.Effect.IsFromAura);
 	}
 
 	[Fact]
