@@ -223,7 +223,8 @@ public class EntityHighlightManager : MonoBehaviour
         private void ActivateHighlight(bool isTemporary, int index)
         {
             Color tweenedColor;
-            // The chosen entry leaves the queue while active, so queues hold only pending types.
+            // A temporary entry leaves its queue while active; a permanent one stays in its queue,
+            // so it can resume once a temporary highlight ends.
             HighlightType activatedHighlight = isTemporary ? _temporaryHighlightQueue[index] : _permanentHighlightQueue[index];
             if (isTemporary)
             {
@@ -232,7 +233,6 @@ public class EntityHighlightManager : MonoBehaviour
             }
             else
             {
-                _permanentHighlightQueue.RemoveAt(index);
                 _activePermanentHighlight = activatedHighlight;
             }
 

@@ -122,6 +122,24 @@ public class CombatTests : IDisposable
 		Assert.True(EngineLoop.RunUntil(() => count.text == Player.Awareness.ToString(), 20000));
 	}
 
+	// The cursor over a foe lights it as hovered; a hit on it flashes it, and once the flash is over the foe, the cursor still
+	// on it, is lit as hovered again.
+	[Fact]
+	public void AHoveredFoeIsLitAsHoveredAgainOnceAHitsFlashIsOver()
+	{
+		TranspositionActor foe = StartARun().GetEnemyActors().First();
+		EntityHighlightManager highlights = Orchestrators<EntityHighlightManager>("_entityHighlightManager");
+		PointAt(foe.Position);
+		Assert.True(highlights.HasActiveHighlight(foe.EID, EntityHighlightManager.HighlightType.AiHover));
+
+		EffectData hit = new EffectData { Id = EffectInterpreter.INSTANT_DAMAGE, methodName = EffectInterpreter.INSTANT_DAMAGE, effectType = EffectType.Instant };
+		hit.onApplicationModifiers.Add(new ModifierData("Hp", 1));
+		Assert.True(Orchestrators<EffectInterpreter>("_effectInterpreter").InterpretEffect(new Effect(hit, EffectTargetType.FOE), Player, foe));
+		Assert.True(EngineLoop.RunUntil(() => highlights.HasActiveHighlight(foe.EID, EntityHighlightManager.HighlightType.TakeDamage), 600));
+		Assert.True(EngineLoop.RunUntil(() => !highlights.HasActiveHighlight(foe.EID, EntityHighlightManager.HighlightType.TakeDamage), 600));
+		Assert.True(highlights.HasActiveHighlight(foe.EID, EntityHighlightManager.HighlightType.AiHover));
+	}
+
 	[Fact]
 	public void AnEffectTakesOnTheSidesItsTargetTypeNames()
 	{
