@@ -373,6 +373,12 @@ public class TileVisualEffectManager : MonoBehaviour
                         tEf.SetSpriteAndLayer(tileVisualEffectManager.transpoRaycastSo.restoreApTileEffectSprite, FEEDBACK_LAYER + 1);
                         tEf.spriteRenderer.color = tileVisualEffectManager.transpoRaycastSo.restoreApTileEffectColor;
                         break;
+                    default:
+                        // Types with no look of their own (valid and invalid movement, enemy
+                        // targeted tile, none) hide the pooled tile rather than show the sprite
+                        // and colour of its last use.
+                        tEf.spriteRenderer.color = Color.clear;
+                        break;
                 }
 
                 // Highlight-only tiles exist but stay invisible with their animation paused until
