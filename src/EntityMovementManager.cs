@@ -438,9 +438,9 @@ public class EntityMovementManager : ISubject, ICallbackSubject
         if (!effectParam.Effect.HasAttribute("Dash chance to avoid tile effects") ||
             UnityEngine.Random.Range(0, 100) > effectParam.Effect.EffectApplicationAttributes.GetEffectAttribute("Dash chance to avoid tile effects") - 100)
         {
-            // Stops are interpreted as inverted (passing through), except the last one in the loop
-            // below, which lands.
-            _tileEffectManager.InterpretTileEffect(origin, movedThroughPositions[0], entity, true, true, isMidMovement: true);
+            // Stops are interpreted as inverted (passing through), except the last one, which lands:
+            // here when it is the only stop, else in the loop below.
+            _tileEffectManager.InterpretTileEffect(origin, movedThroughPositions[0], entity, true, true, isMidMovement: movedThroughPositions.Count > 1);
         }
         if (!unobstrucedDash)
         {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Mitevel.Basics;
+using Mitevel.Tiles;
 using Mitevel.Transposition;
 using UnityEngine;
 using Xunit;
@@ -120,6 +121,25 @@ public class CombatTests : IDisposable
 		}
 		TMPro.TextMeshProUGUI count = Field<TMPro.TextMeshProUGUI>(UIManager.Instance.AwarenessWidget, "_currentAwarenessText");
 		Assert.True(EngineLoop.RunUntil(() => count.text == Player.Awareness.ToString(), 20000));
+	}
+
+	// A foe pushed one tile stops on it: the tile's effects that only take on an entity stopping there take on the foe.
+	[Fact]
+	public void AFoePushedOneTileTakesTheEffectsOfTheTileItStopsOn()
+	{
+		TurnBasedEncounterManager tbeManager = StartARun();
+		EffectInterpreter interpreter = Orchestrators<EffectInterpreter>("_effectInterpreter");
+		GameDataDatabase gameDataDb = Orchestrators<GameDataDatabase>("_gameDataDatabase");
+		TranspositionActor foe = tbeManager.GetEnemyActors().OrderBy(x => x.Position.y).First();
+		// The player stands left of the foe, so the push takes it one tile to the right.
+		Assert.True(foe.Position.x > Player.Position.x && Math.Abs(foe.Position.x - Player.Position.x) > Math.Abs(foe.Position.y - Player.Position.y));
+		Position2D landing = new Position2D(foe.Position.x + 1, foe.Position.y);
+		Orchestrators<GridManager>("_gridManager").GetTile(landing).AppliedEffects.Add(new TileEffect("Stopping ground", "Stopping ground", Player, gameDataDb.GetEffectInstance("Poison 3"),
+			TileEffect.ConsumeType.none, EffectTargetType.FOE, -1, false, false, true, false, 0, false, true, null, null, null));
+
+		interpreter.InterpretEffect(gameDataDb.GetEffectInstance("Push 1"), Player, foe);
+		Assert.Equal(landing, foe.Position);
+		Assert.True(EngineLoop.RunUntil(() => foe.StatusComponent.PoisonValue > 0, 2000));
 	}
 
 	[Fact]
