@@ -509,14 +509,6 @@ public class EntityMovementManager : ISubject, ICallbackSubject
 
         if (!_tbeManager.IsOutOfCombat)
             entity.StatusComponent.AddOneTileMovedTo();
-
-        // The loop covers impacts for stops 1..n-1 and the block above covers stop 0. Because the
-        // loop ends at Count-1, this call hits the last stop a second time when there are two or
-        // more stops. With a single stop, it repeats the impact at stop 0.
-        if (!unobstrucedDash)
-        {
-            InterpretImpactEffect(movedThroughPositions[^1], entity, caster, effectParam);
-        }
     }
 
     private void InterpretTrailEffects(TranspositionEntity entity, Position2D pos)

@@ -142,6 +142,30 @@ public class CombatTests : IDisposable
 		Assert.True(EngineLoop.RunUntil(() => foe.StatusComponent.PoisonValue > 0, 2000));
 	}
 
+	// An entity driven into a tile another entity holds strikes it once at that last stop, and takes the recoil once.
+	[Fact]
+	public void AnEntityDrivenIntoAnOccupiedTileStrikesItOnce()
+	{
+		TurnBasedEncounterManager tbeManager = StartARun();
+		EffectInterpreter interpreter = Orchestrators<EffectInterpreter>("_effectInterpreter");
+		GameDataDatabase gameDataDb = Orchestrators<GameDataDatabase>("_gameDataDatabase");
+		List<TranspositionActor> foes = tbeManager.GetEnemyActors().OrderBy(x => x.Position.y).ToList();
+		TranspositionActor struck = foes[0];
+		TranspositionActor mover = foes[1];
+		Assert.Equal(struck.Position.x, mover.Position.x);
+		struck.SetAttribute("Hp", 100, true);
+		struck.SetAttribute("Hp", 100, false);
+		interpreter.InterpretEffect(gameDataDb.GetEffectInstance("Impact damage"), Player, struck);
+		long oneImpact = 100 - struck.GetAttribute("Hp").CurrentValue;
+		Assert.True(oneImpact > 0);
+
+		bool done = false;
+		Orchestrators<EntityMovementManager>("_movementManager").MoveEntityInAStraightLine(IsometricWorldManager.Instance.GetEntityTransform(mover.EID), mover,
+			struck.Position, () => done = true, false, Player, new EffectParameterWrapper(gameDataDb.GetEffectInstance("Push 1"), Player, mover));
+		Assert.True(EngineLoop.RunUntil(() => done, 2000));
+		Assert.Equal(100 - 2 * oneImpact, struck.GetAttribute("Hp").CurrentValue);
+	}
+
 	[Fact]
 	public void AnEffectTakesOnTheSidesItsTargetTypeNames()
 	{
