@@ -726,7 +726,7 @@ public class EntityMovementManager : ISubject, ICallbackSubject
         }
         else if (checkedEntity.Team == EntityTeams.ENEMY)
         {
-            // A dead enemy sets the shared flag to false instead of leaving it unchanged.
+            // A dead enemy detects no one.
             if(!checkedEntity.IsDead)
             {
                 foreach (TranspositionActor otherActor in _tbeManager.GetAllyActors())
@@ -744,8 +744,10 @@ public class EntityMovementManager : ISubject, ICallbackSubject
             return;
         }
         
-        // This is one global flag, so the result of the last checked entity overwrites earlier
-        // ones.
+        // This is one global flag, so an ally that another living enemy detects keeps it set.
+        if (!isEnteringDetectionRange)
+            isEnteringDetectionRange = _tbeManager.GetAllyActors().Any(ally => ally != checkedEntity && _tbeManager.GetEnemyActors().Any(enemy => enemy != checkedEntity && !enemy.IsDead &&
+                GridUtility.GetManhattanDistance(ally.Position, enemy.Position) <= TranspositionPatientState.Instance.BaseDetectionRange));
         TranspositionPatientState.Instance.SetIsAllyInAnEnemyDetectionRange(isEnteringDetectionRange);
     }
 

@@ -166,6 +166,25 @@ public class CombatTests : IDisposable
 		Assert.Equal(100 - 2 * oneImpact, struck.GetAttribute("Hp").CurrentValue);
 	}
 
+	// Detection is the room's: a foe that no ally is near dying leaves the player, whom another foe stands near, detected.
+	[Fact]
+	public void AFoeFarFromTheAlliesDyingLeavesThePlayerDetectedByAnother()
+	{
+		TurnBasedEncounterManager tbeManager = StartARun();
+		List<TranspositionActor> foes = tbeManager.GetEnemyActors().OrderBy(x => x.Position.y).ToList();
+		int range = TranspositionPatientState.Instance.BaseDetectionRange;
+		Position2D near = new Position2D(foes[0].Position.x - range + 1, foes[0].Position.y);
+		Assert.True(Distance(near, foes[1].Position) > range);
+		Assert.True(WalkTo(tbeManager, near));
+		Assert.True(Field<bool>(TranspositionPatientState.Instance, "_isAllyInAnEnemyDetectionRange"));
+
+		Effect lethal = new Effect(new EffectData { methodName = EffectInterpreter.INSTANT_DAMAGE, effectType = EffectType.Instant,
+			onApplicationModifiers = { new ModifierData("Hp", 500), new ModifierData("Hp", 500), new ModifierData("Dmg type", (long)DamageType.pure) } }, EffectTargetType.FOE);
+		Orchestrators<EffectInterpreter>("_effectInterpreter").InterpretEffect(lethal, Player, foes[1]);
+		Assert.True(EngineLoop.RunUntil(() => tbeManager.IsActorDead(foes[1].EID), 20000));
+		Assert.True(Field<bool>(TranspositionPatientState.Instance, "_isAllyInAnEnemyDetectionRange"));
+	}
+
 	[Fact]
 	public void AnEffectTakesOnTheSidesItsTargetTypeNames()
 	{
