@@ -438,9 +438,9 @@ public class EntityMovementManager : ISubject, ICallbackSubject
         if (!effectParam.Effect.HasAttribute("Dash chance to avoid tile effects") ||
             UnityEngine.Random.Range(0, 100) > effectParam.Effect.EffectApplicationAttributes.GetEffectAttribute("Dash chance to avoid tile effects") - 100)
         {
-            // Stops are interpreted as inverted (passing through), except the last one in the loop
-            // below, which lands.
-            _tileEffectManager.InterpretTileEffect(origin, movedThroughPositions[0], entity, true, true, isMidMovement: true);
+            // Stops are interpreted as inverted (passing through), except the last one, which lands:
+            // here when it is the only stop, else in the loop below.
+            _tileEffectManager.InterpretTileEffect(origin, movedThroughPositions[0], entity, true, true, isMidMovement: movedThroughPositions.Count > 1);
         }
         if (!unobstrucedDash)
         {
@@ -509,14 +509,6 @@ public class EntityMovementManager : ISubject, ICallbackSubject
 
         if (!_tbeManager.IsOutOfCombat)
             entity.StatusComponent.AddOneTileMovedTo();
-
-        // The loop covers impacts for stops 1..n-1 and the block above covers stop 0. Because the
-        // loop ends at Count-1, this call hits the last stop a second time when there are two or
-        // more stops. With a single stop, it repeats the impact at stop 0.
-        if (!unobstrucedDash)
-        {
-            InterpretImpactEffect(movedThroughPositions[^1], entity, caster, effectParam);
-        }
     }
 
     private void InterpretTrailEffects(TranspositionEntity entity, Position2D pos)
@@ -734,7 +726,7 @@ public class EntityMovementManager : ISubject, ICallbackSubject
         }
         else if (checkedEntity.Team == EntityTeams.ENEMY)
         {
-            // A dead enemy sets the shared flag to false instead of leaving it unchanged.
+            // A dead enemy detects no one.
             if(!checkedEntity.IsDead)
             {
                 foreach (TranspositionActor otherActor in _tbeManager.GetAllyActors())
@@ -752,8 +744,10 @@ public class EntityMovementManager : ISubject, ICallbackSubject
             return;
         }
         
-        // This is one global flag, so the result of the last checked entity overwrites earlier
-        // ones.
+        // This is one global flag, so an ally that another living enemy detects keeps it set.
+        if (!isEnteringDetectionRange)
+            isEnteringDetectionRange = _tbeManager.GetAllyActors().Any(ally => ally != checkedEntity && _tbeManager.GetEnemyActors().Any(enemy => enemy != checkedEntity && !enemy.IsDead &&
+                GridUtility.GetManhattanDistance(ally.Position, enemy.Position) <= TranspositionPatientState.Instance.BaseDetectionRange));
         TranspositionPatientState.Instance.SetIsAllyInAnEnemyDetectionRange(isEnteringDetectionRange);
     }
 

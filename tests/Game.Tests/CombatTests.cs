@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Mitevel.Basics;
+using Mitevel.Tiles;
 using Mitevel.Transposition;
 using UnityEngine;
 using Xunit;
@@ -138,6 +139,68 @@ public class CombatTests : IDisposable
 		Assert.True(EngineLoop.RunUntil(() => highlights.HasActiveHighlight(foe.EID, EntityHighlightManager.HighlightType.TakeDamage), 600));
 		Assert.True(EngineLoop.RunUntil(() => !highlights.HasActiveHighlight(foe.EID, EntityHighlightManager.HighlightType.TakeDamage), 600));
 		Assert.True(highlights.HasActiveHighlight(foe.EID, EntityHighlightManager.HighlightType.AiHover));
+	}
+
+	// A foe pushed one tile stops on it: the tile's effects that only take on an entity stopping there take on the foe.
+	[Fact]
+	public void AFoePushedOneTileTakesTheEffectsOfTheTileItStopsOn()
+	{
+		TurnBasedEncounterManager tbeManager = StartARun();
+		EffectInterpreter interpreter = Orchestrators<EffectInterpreter>("_effectInterpreter");
+		GameDataDatabase gameDataDb = Orchestrators<GameDataDatabase>("_gameDataDatabase");
+		TranspositionActor foe = tbeManager.GetEnemyActors().OrderBy(x => x.Position.y).First();
+		// The player stands left of the foe, so the push takes it one tile to the right.
+		Assert.True(foe.Position.x > Player.Position.x && Math.Abs(foe.Position.x - Player.Position.x) > Math.Abs(foe.Position.y - Player.Position.y));
+		Position2D landing = new Position2D(foe.Position.x + 1, foe.Position.y);
+		Orchestrators<GridManager>("_gridManager").GetTile(landing).AppliedEffects.Add(new TileEffect("Stopping ground", "Stopping ground", Player, gameDataDb.GetEffectInstance("Poison 3"),
+			TileEffect.ConsumeType.none, EffectTargetType.FOE, -1, false, false, true, false, 0, false, true, null, null, null));
+
+		interpreter.InterpretEffect(gameDataDb.GetEffectInstance("Push 1"), Player, foe);
+		Assert.Equal(landing, foe.Position);
+		Assert.True(EngineLoop.RunUntil(() => foe.StatusComponent.PoisonValue > 0, 2000));
+	}
+
+	// An entity driven into a tile another entity holds strikes it once at that last stop, and takes the recoil once.
+	[Fact]
+	public void AnEntityDrivenIntoAnOccupiedTileStrikesItOnce()
+	{
+		TurnBasedEncounterManager tbeManager = StartARun();
+		EffectInterpreter interpreter = Orchestrators<EffectInterpreter>("_effectInterpreter");
+		GameDataDatabase gameDataDb = Orchestrators<GameDataDatabase>("_gameDataDatabase");
+		List<TranspositionActor> foes = tbeManager.GetEnemyActors().OrderBy(x => x.Position.y).ToList();
+		TranspositionActor struck = foes[0];
+		TranspositionActor mover = foes[1];
+		Assert.Equal(struck.Position.x, mover.Position.x);
+		struck.SetAttribute("Hp", 100, true);
+		struck.SetAttribute("Hp", 100, false);
+		interpreter.InterpretEffect(gameDataDb.GetEffectInstance("Impact damage"), Player, struck);
+		long oneImpact = 100 - struck.GetAttribute("Hp").CurrentValue;
+		Assert.True(oneImpact > 0);
+
+		bool done = false;
+		Orchestrators<EntityMovementManager>("_movementManager").MoveEntityInAStraightLine(IsometricWorldManager.Instance.GetEntityTransform(mover.EID), mover,
+			struck.Position, () => done = true, false, Player, new EffectParameterWrapper(gameDataDb.GetEffectInstance("Push 1"), Player, mover));
+		Assert.True(EngineLoop.RunUntil(() => done, 2000));
+		Assert.Equal(100 - 2 * oneImpact, struck.GetAttribute("Hp").CurrentValue);
+	}
+
+	// Detection is the room's: a foe that no ally is near dying leaves the player, whom another foe stands near, detected.
+	[Fact]
+	public void AFoeFarFromTheAlliesDyingLeavesThePlayerDetectedByAnother()
+	{
+		TurnBasedEncounterManager tbeManager = StartARun();
+		List<TranspositionActor> foes = tbeManager.GetEnemyActors().OrderBy(x => x.Position.y).ToList();
+		int range = TranspositionPatientState.Instance.BaseDetectionRange;
+		Position2D near = new Position2D(foes[0].Position.x - range + 1, foes[0].Position.y);
+		Assert.True(Distance(near, foes[1].Position) > range);
+		Assert.True(WalkTo(tbeManager, near));
+		Assert.True(Field<bool>(TranspositionPatientState.Instance, "_isAllyInAnEnemyDetectionRange"));
+
+		Effect lethal = new Effect(new EffectData { methodName = EffectInterpreter.INSTANT_DAMAGE, effectType = EffectType.Instant,
+			onApplicationModifiers = { new ModifierData("Hp", 500), new ModifierData("Hp", 500), new ModifierData("Dmg type", (long)DamageType.pure) } }, EffectTargetType.FOE);
+		Orchestrators<EffectInterpreter>("_effectInterpreter").InterpretEffect(lethal, Player, foes[1]);
+		Assert.True(EngineLoop.RunUntil(() => tbeManager.IsActorDead(foes[1].EID), 20000));
+		Assert.True(Field<bool>(TranspositionPatientState.Instance, "_isAllyInAnEnemyDetectionRange"));
 	}
 
 	[Fact]
